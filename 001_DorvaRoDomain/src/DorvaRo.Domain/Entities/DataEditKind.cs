@@ -1,0 +1,8 @@
+namespace DorvaRo.Domain.Entities;
+
+public enum DataEditKind
+{
+    Insert,
+    Update,
+    Delete
+}

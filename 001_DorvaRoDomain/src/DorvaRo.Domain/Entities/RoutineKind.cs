@@ -1,0 +1,7 @@
+namespace DorvaRo.Domain.Entities;
+
+public enum RoutineKind
+{
+    Procedure,
+    Function
+}

@@ -1,0 +1,11 @@
+namespace DorvaRo.Domain.Entities;
+
+public enum SyncMode
+{
+    InsertOnly,
+    InsertNew,
+    Upsert,
+    UpdateOnly,
+    ForceLoad,
+    Postback
+}

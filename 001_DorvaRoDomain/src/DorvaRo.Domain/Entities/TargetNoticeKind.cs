@@ -1,0 +1,10 @@
+namespace DorvaRo.Domain.Entities;
+
+public enum TargetNoticeKind
+{
+    ActiveTriggers,
+    TriggerGeneratorBehind,
+    GeneratedAlways,
+    CompressedChunks,
+    BulkLoadFallback
+}

@@ -1,0 +1,8 @@
+namespace DorvaRo.Domain.Interfaces;
+
+public enum ComparePhaseKind
+{
+    Info,
+    Warning,
+    Error
+}

@@ -1,0 +1,5 @@
+using DorvaRo.Domain.Enums;
+
+namespace DorvaRo.Domain.Entities;
+
+public sealed record IntegrationSourceField(string Name, IntegrationFieldType SuggestedType, string Sample);

@@ -1,0 +1,182 @@
+using System.Globalization;
+using DorvaRo.Domain.Entities;
+
+namespace DorvaRo.Infrastructure.Dialects;
+
+/// <summary>
+/// PostgreSQL dialect. Double-quoted identifiers preserve case, so <c>"EMPLOYEES"</c> and
+/// <c>"employees"</c> remain distinct.
+/// <para>
+/// Upsert: <c>ON CONFLICT (key) DO UPDATE SET col = EXCLUDED.col</c>, with
+/// <c>DO NOTHING</c> when every column is part of the key.
+/// </para>
+/// </summary>
+public sealed class PostgreSqlDialect : SqlDialectBase
+{
+    /// <summary>
+    /// Order-independent table checksum: each row's columns are hashed as text and the hashes
+    /// are summed across the table. Null when there are no columns to hash.
+    /// </summary>
+    public override string BuildChecksum(string tableName, IReadOnlyList<string> columns)
+    {
+        if (columns.Count == 0) return null!;
+        var hashes = string.Join(
+            ", ", columns.Select(c => "t." + QuoteIdentifier(c)));
+        return $"SELECT SUM(hashtext(ROW({hashes})::text)::bigint) FROM {QuoteIdentifier(tableName)} t";
+    }
+    public override DatabaseType TargetType => DatabaseType.PostgreSQL;
+    protected override char QuoteStartChar => '"';
+    protected override char QuoteEndChar => '"';
+
+    /// <summary>
+    /// Max parameter count per SQL command; stays below PostgreSQL's limit of 32,767
+    /// placeholders per statement.
+    /// </summary>
+    public override int MaxParametersPerCommand => 30_000;
+
+    /// <summary>
+    /// Single-table upsert: multi-row VALUES insert plus ON CONFLICT (key) DO UPDATE SET c =
+    /// EXCLUDED.c. With updateOnMatch false, a key hit does nothing instead.
+    /// </summary>
+    public override string BuildUpsert(
+        string tableName, IReadOnlyList<string> columns, string keyColumn, int rowCount,
+        bool updateOnMatch = true)
+    {
+        var insert = BuildInsert(tableName, columns, rowCount);
+        var conflict = BuildOnConflict(columns, keyColumn, updateOnMatch);
+        return insert + conflict;
+    }
+
+    /// <summary>
+    /// Set-based upsert from an already-loaded staging table: one INSERT ... SELECT
+    /// ... ON CONFLICT regardless of row count. The caller creates and fills the staging table first.
+    /// </summary>
+    public string BuildUpsertFromStaging(
+        string tableName, string stagingTable, IReadOnlyList<string> columns,
+        string keyColumn, bool updateOnMatch)
+    {
+        var insert = $"INSERT INTO {QuoteIdentifier(tableName)} ({ColumnList(columns)}) "
+                     + $"SELECT {ColumnList(columns)} FROM {stagingTable}";
+        return insert + BuildOnConflict(columns, keyColumn, updateOnMatch);
+    }
+
+    private string BuildOnConflict(IReadOnlyList<string> columns, string keyColumn, bool updateOnMatch)
+    {
+        var nonKey = columns.NonKey(keyColumn);
+        var sb = new System.Text.StringBuilder(" ON CONFLICT (").Append(ColumnList(KeyList.Split(keyColumn))).Append(") ");
+        if (nonKey.Count == 0 || !updateOnMatch)
+            sb.Append("DO NOTHING");
+        else
+            sb.Append("DO UPDATE SET ").Append(string.Join(", ", nonKey.Select(
+                c => QuoteIdentifier(c) + " = EXCLUDED." + QuoteIdentifier(c))));
+        return sb.ToString();
+    }
+
+    public override string FormatWatermark(object value, ColumnSchema column)
+    {
+        if (value is DateTime dt)
+        {
+            // UTC watermarks carry an explicit offset so the session timezone cannot shift
+            // the comparison.
+            return (dt.Kind == DateTimeKind.Utc ? "TIMESTAMPTZ '" : "TIMESTAMP '")
+                + dt.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture)
+                + (dt.Kind == DateTimeKind.Utc ? "+00'" : "'");
+        }
+
+        return base.FormatWatermark(value, column);
+    }
+
+    public static string CountingInserts(string upsertSql) =>
+        "WITH rows_inserted AS (" + upsertSql + ") SELECT COUNT(*)::BIGINT FROM rows_inserted";
+
+    public override string BuildGetTables() =>
+        "SELECT table_name AS TABLE_NAME FROM information_schema.tables WHERE table_schema = 'public' ORDER BY table_name";
+
+    public override string BuildGetColumns(string tableName) =>
+        "SELECT column_name AS Name, data_type AS DataType, "
+        + "COALESCE(character_maximum_length, CASE WHEN data_type IN ('text', 'bytea') THEN 10485760 ELSE NULL END) "
+        + "AS MaxLength, numeric_precision AS NumericPrecision, numeric_scale AS NumericScale, "
+        + "CASE WHEN is_nullable = 'YES' THEN 1 ELSE 0 END AS IsNullable "
+        + "FROM information_schema.columns WHERE table_schema = 'public' AND table_name = @tableName "
+        + "ORDER BY ordinal_position";
+
+    public override string BuildGetForeignKeyColumns(string tableName) =>
+        "SELECT kcu.column_name FROM information_schema.table_constraints tc "
+        + "JOIN information_schema.key_column_usage kcu ON kcu.constraint_name = tc.constraint_name "
+        + "AND kcu.constraint_schema = tc.constraint_schema WHERE tc.constraint_type = 'FOREIGN KEY' "
+        + "AND tc.table_schema = 'public' AND tc.table_name = @tableName";
+
+    public override string BuildGetIndexes(string tableName) =>
+        "SELECT i.relname AS index_name, ix.indexrelid::regclass::text AS index_definition, "
+        + "ix.indisprimary AS is_primary, ix.indisunique AS is_unique, "
+        + "string_agg(table_attribute.attname, ',' ORDER BY keys.position_number) AS column_names "
+        + "FROM pg_index ix JOIN pg_class i ON i.oid = ix.indexrelid "
+        + "CROSS JOIN LATERAL generate_subscripts(ix.indkey, 1) AS keys(position_number) "
+        + "JOIN pg_attribute table_attribute ON table_attribute.attrelid = ix.indrelid "
+        + "AND table_attribute.attnum = ix.indkey[keys.position_number] "
+        + "WHERE ix.indrelid = @tableName::regclass GROUP BY index_name, index_definition, "
+        + "is_primary, is_unique ORDER BY is_primary DESC, is_unique DESC, index_name";
+
+    public override string BuildCanCreateTable() =>
+        "SELECT has_schema_privilege(current_user, 'public', 'CREATE')";
+
+    public override string BuildGetForeignKeyRefs(string tableName) =>
+        "SELECT kcu1.column_name AS \"Column\", kcu2.column_name AS \"RefColumn\", kcu2.table_name AS \"RefTable\" "
+        + "FROM information_schema.table_constraints tc "
+        + "JOIN information_schema.key_column_usage kcu1 ON tc.constraint_name = kcu1.constraint_name AND tc.constraint_schema = kcu1.constraint_schema "
+        + "JOIN information_schema.referential_constraints rc ON tc.constraint_name = rc.constraint_name AND tc.constraint_schema = rc.constraint_schema "
+        + "JOIN information_schema.key_column_usage kcu2 ON rc.unique_constraint_name = kcu2.constraint_name AND rc.unique_constraint_schema = kcu2.constraint_schema AND kcu1.ordinal_position = kcu2.position_in_unique_constraint "
+        + "WHERE tc.constraint_type = 'FOREIGN KEY' AND tc.table_schema = 'public' AND tc.table_name = @tableName";
+
+    protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
+    {
+        TypeCategory.Boolean      => "BOOLEAN",
+        TypeCategory.SmallInteger => "SMALLINT",
+        TypeCategory.Integer      => "INTEGER",
+        TypeCategory.BigInteger   => "BIGINT",
+        TypeCategory.Decimal      => c.NumericPrecision is > 0 ? $"NUMERIC({c.NumericPrecision},{c.NumericScale ?? 0})" : "NUMERIC",
+        TypeCategory.Float        => "DOUBLE PRECISION",
+        TypeCategory.DateTime     => "TIMESTAMP",
+        TypeCategory.Date         => "DATE",
+        TypeCategory.Time         => "TIMESTAMPTZ",
+        TypeCategory.Guid         => "UUID",
+        TypeCategory.Text         => c.MaxLength is > 0 and <= 10_485_760 ? $"VARCHAR({c.MaxLength})" : "TEXT",
+        TypeCategory.Array        => "TEXT",
+        TypeCategory.Binary       => "BYTEA",
+        TypeCategory.Json         => "JSONB",
+        _                         => "TEXT"
+    };
+
+    public override string BuildGetRoutines() =>
+        SqlDialectBase.InformationSchemaRoutines("'public'", "p.proretset = false");
+
+    /// <summary>
+    /// A name is a safe bare identifier only when it has no uppercase letters: Postgres folds bare
+    /// names to lowercase, so an uppercase name must stay quoted.
+    /// </summary>
+    protected override bool IsPlainIdentifier(string identifier) =>
+        base.IsPlainIdentifier(identifier) && !identifier.Any(char.IsUpper);
+
+    /// <summary>
+    /// Functions run through SELECT, everything else through CALL; each argument is cast to
+    /// its parameter's catalog type.
+    /// </summary>
+    public override string BuildRoutineCall(RoutineInfo routine)
+    {
+        var arguments = string.Join(", ", routine.Parameters.Select((p, i) => ParamName(i) + Cast(p.DataType)));
+        return routine.Kind == RoutineKind.Function
+            ? "SELECT " + routine.Name + "(" + arguments + ")"
+            : "CALL " + routine.Name + "(" + arguments + ")";
+    }
+
+    // A bare bind is untyped; the catalog's own type name is passed to a cast, falling back
+    // to varchar when the name is empty, "null" or holds unexpected characters.
+    private static string Cast(string dataType)
+    {
+        var d = dataType.Trim();
+        if (d.Length == 0 || d.Equals("null", StringComparison.OrdinalIgnoreCase)
+                          || !d.All(ch => char.IsLetterOrDigit(ch) || ch is '_' or ' ' or '(' or ')' or ',' or '*' or '+'))
+            return "::varchar";
+        return "::" + d;
+    }
+}

@@ -1,0 +1,73 @@
+using DorvaRo.Domain.Entities;
+
+namespace DorvaRo.Infrastructure.Dialects;
+
+public sealed class SqliteDialect : SqlDialectBase
+{
+    public override DatabaseType TargetType => DatabaseType.Sqlite;
+
+    protected override char QuoteStartChar => '"';
+
+    protected override char QuoteEndChar => '"';
+
+    protected override string TextLength(string column) => $"total(length(cast({column} as text)))";
+
+    public override int MaxParametersPerCommand => 900;
+
+    public override string FormatWatermark(object? value, ColumnSchema column) => value switch
+    {
+        DateTime date => $"'{date.ToString("yyyy-MM-dd HH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture)}'",
+        _ => base.FormatWatermark(value, column),
+    };
+
+    public override bool SupportsMultiRowInsert => false;
+
+    public override bool SupportsMultiRowUpsert => false;
+
+    public override string BuildUpsert(string tableName, IReadOnlyList<string> columns, string keyColumn, int rowCount, bool updateOnMatch = true)
+    {
+        var nonKeys = KeyList.NonKey(columns, keyColumn);
+        var sb = new System.Text.StringBuilder();
+        sb.Append(BuildInsert(tableName, columns, rowCount))
+            .Append(" on conflict(").Append(ColumnList(KeyList.Split(keyColumn))).Append(')');
+        if (nonKeys.Count == 0 || !updateOnMatch)
+        {
+            sb.Append(" do nothing");
+        }
+        else
+        {
+            sb.Append(" do update set ").Append(string.Join(", ", nonKeys.Select(
+                c => $"{QuoteIdentifier(c)} = excluded.{QuoteIdentifier(c)}")));
+        }
+
+        return sb.ToString();
+    }
+
+    public override string BuildTruncate(string tableName) => $"delete from {QuoteIdentifier(tableName)}";
+
+    public override string BuildGetTables() => "select name as TableName from sqlite_master where type = 'table' and name not like 'sqlite_%'";
+
+    public override string BuildGetColumns(string tableName) =>
+        $"select m.name as TableName, p.name as ColumnName, p.type as DataType, cast(p.\"notnull\" as integer) as IsNullable, cast(p.pk as integer) as IsKey, p.dflt_value as DefaultValue from sqlite_master m join pragma_table_info(m.name) p where m.type = 'table' and m.name not like 'sqlite_%' order by m.name, p.cid";
+
+    public override string? BuildGetForeignKeyColumns(string tableName) =>
+        "select m.name as TableName, f.\"from\" as ColumnName from sqlite_master m join pragma_foreign_key_list(m.name) f where m.type = 'table'";
+
+    public override string BuildAddForeignKey(string tableName, ForeignKeyRef fk, string constraintName) => string.Empty;
+
+    public override string? BuildGetForeignKeyRefs(string tableName) =>
+        "select \"table\" as RefTable, \"from\" as ColumnName, \"table\" as RefTable, \"to\" as RefColumn from pragma_foreign_key_list('') where \"to\" is not null";
+
+    protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
+    {
+        TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Identity => "integer",
+        TypeCategory.Float or TypeCategory.Double => "real",
+        TypeCategory.Decimal or TypeCategory.Money or TypeCategory.Time => "text",
+        TypeCategory.Bool => "text",
+        TypeCategory.Bytes => "blob",
+        _ => "text",
+    };
+
+    public override string BuildRoutineCall(RoutineInfo routine) =>
+        throw new NotSupportedException("SQLite has no stored procedures.");
+}

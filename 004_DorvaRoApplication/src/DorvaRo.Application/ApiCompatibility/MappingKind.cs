@@ -1,0 +1,8 @@
+namespace ApiCompatibility;
+
+internal enum MappingKind
+{
+    Dto,
+    Model,
+    Mapper,
+}

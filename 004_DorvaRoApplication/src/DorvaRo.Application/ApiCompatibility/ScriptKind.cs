@@ -1,0 +1,7 @@
+namespace ApiCompatibility;
+
+internal enum ScriptKind
+{
+    Merge,
+    Ddl,
+}

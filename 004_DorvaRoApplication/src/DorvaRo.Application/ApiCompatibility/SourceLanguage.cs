@@ -1,0 +1,9 @@
+namespace ApiCompatibility;
+
+internal enum SourceLanguage
+{
+    Php,
+    CSharp,
+    NodeJs,
+    Java,
+}

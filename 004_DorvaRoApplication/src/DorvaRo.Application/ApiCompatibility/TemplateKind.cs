@@ -1,0 +1,9 @@
+namespace ApiCompatibility;
+
+internal enum TemplateKind
+{
+    Php,
+    Node,
+    Html,
+    HtmlForm,
+}

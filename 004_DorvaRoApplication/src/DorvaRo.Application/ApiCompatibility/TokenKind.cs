@@ -1,0 +1,13 @@
+namespace ApiCompatibility;
+
+internal enum TokenKind
+{
+    Ws,
+    Word,
+    Param,
+    Str,
+    Quoted,
+    LineComment,
+    BlockComment,
+    Punct,
+}

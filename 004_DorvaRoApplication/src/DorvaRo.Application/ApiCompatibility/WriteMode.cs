@@ -1,0 +1,9 @@
+namespace ApiCompatibility;
+
+internal enum WriteMode
+{
+    Insert,
+    Update,
+    InIdList,
+    BulkInsert,
+}

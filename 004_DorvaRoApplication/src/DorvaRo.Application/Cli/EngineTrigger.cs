@@ -1,0 +1,7 @@
+namespace DorvaRo.Application.Cli;
+
+public enum EngineTrigger
+{
+    Boot,
+    Logon,
+}

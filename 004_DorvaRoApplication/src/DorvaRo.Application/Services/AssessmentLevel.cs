@@ -1,0 +1,8 @@
+namespace DorvaRo.Application.Services;
+
+public enum AssessmentLevel
+{
+    Ok,
+    Attention,
+    Blocker,
+}

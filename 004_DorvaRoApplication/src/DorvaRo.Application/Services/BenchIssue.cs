@@ -1,0 +1,10 @@
+namespace DorvaRo.Application.Services;
+
+public enum BenchIssue
+{
+    None,
+    Blocked,
+    Data,
+    Alert,
+    Code,
+}

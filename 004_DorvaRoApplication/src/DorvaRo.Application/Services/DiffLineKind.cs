@@ -1,0 +1,11 @@
+namespace DorvaRo.Application.Services;
+
+public enum DiffLineKind
+{
+    Plain,
+    Head,
+    Rule,
+    Ok,
+    Warn,
+    Hint,
+}

@@ -1,0 +1,11 @@
+namespace DorvaRo.Application.Services.Health;
+
+public enum Hl7Unreadable
+{
+    None,
+    NotHl7,
+    NoFieldSeparator,
+    NotFhir,
+    Hl7InsteadOfFhir,
+    NotTiss,
+}

@@ -1,0 +1,3 @@
+namespace DorvaRo.Application.Services.Integration;
+
+public readonly record struct TransformContext(long RecordNumber, string RunId);

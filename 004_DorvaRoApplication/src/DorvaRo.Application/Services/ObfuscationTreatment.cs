@@ -1,0 +1,14 @@
+namespace DorvaRo.Application.Services;
+
+public enum ObfuscationTreatment
+{
+    KeepOriginal,
+    ByType,
+    KeepFirst,
+    Fixed,
+    Template,
+    Hash,
+    Digits,
+    Email,
+    Null,
+}

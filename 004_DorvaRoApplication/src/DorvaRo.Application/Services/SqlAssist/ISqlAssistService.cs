@@ -1,0 +1,9 @@
+using DorvaRo.Domain.Enums;
+using DorvaRo.Domain.Entities;
+using DorvaRo.Application.Services.Anonymization;
+
+namespace DorvaRo.Application.Services.SqlAssist;
+
+/// <summary>The kind of name a caret-position offers: a table in `FROM` / `JOIN`, a qualified column after
+/// `t.`, or either while typing the first word; <see cref="None"/> inside a string / comment (never suggest there).</summary>
+public enum CompletionKind { None, Table, Column, Any }

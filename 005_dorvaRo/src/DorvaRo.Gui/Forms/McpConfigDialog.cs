@@ -1,0 +1,43 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using App.Buttons;
+using App.ColumnMappingUi;
+using DorvaRo.Infrastructure.Services;
+using DorvaRo.Localization;
+
+namespace Dialogs;
+
+/// <summary>
+/// Copies a ready-to-paste MCP client configuration snippet and persists the
+/// environments the MCP server may run against.
+/// </summary>
+internal sealed partial class McpConfigDialog : SettingsDialogBase
+{
+    private readonly IAppSettings _settings;
+    private readonly TextBox _envs;
+
+    protected override bool Apply()
+    {
+        _settings.Current.McpRunEnvironments =
+            _envs.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        _settings.Save();
+        return true;
+    }
+
+    private void OnCopySnippet(object sender, EventArgs args)
+    {
+        JsonObject snippet = new()
+        {
+            [Resources.UiStrings.aeI()] = new JsonObject
+            {
+                [Resources.UiStrings.pk()] = new JsonObject
+                {
+                    [Resources.UiStrings.aei()] = ScheduleHelper.Executable,
+                    [Resources.UiStrings.aeJ()] = new JsonArray(Resources.UiStrings.Li()),
+                },
+            },
+        };
+        Clipboard.SetText(snippet.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        _ = MessageBox.Show(this, L.T(Resources.UiStrings.aej()), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DorvaRo.UI.Controls;
+
+public interface IRunStatusSource
+{
+    string RunTitle { get; }
+    bool IsBusy { get; }
+    void CancelRunning();
+    event Action<RunStatus> RunStatusChanged;
+}

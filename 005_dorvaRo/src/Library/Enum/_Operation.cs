@@ -1,0 +1,13 @@
+namespace App.Buttons;
+
+internal enum DataAction
+{
+	Migrate,
+	KeepInSync,
+	Compare,
+	SendToApi,
+	ExportFile,
+	GenerateData,
+	CloneTable,
+	LoadData
+}

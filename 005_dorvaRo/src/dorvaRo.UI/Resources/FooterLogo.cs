@@ -1,0 +1,18 @@
+using App.Buttons;
+using DorvaRo.UI.Resources.Manifest;
+
+namespace App.ColumnMappingUi;
+
+internal static class ThemedLogo
+{
+    /// <summary>Linked URL for the footer logo.</summary>
+    public const string Url = "https://www.vendor.example";
+
+    public static Image? Value => Lazy.Value;
+    private static readonly System.Lazy<Image?> Lazy = new System.Lazy<Image?>(() =>
+    {
+        using Stream? stream = typeof(ThemedLogo).Assembly.GetManifestResourceStream(
+            DarkModeTheme.IsDark ? AssemblyKey.LogoFooterDark : AssemblyKey.LogoFooterLight);
+        return stream == null ? null : Image.FromStream(stream);
+    });
+}

@@ -1,0 +1,94 @@
+using System.Security.Cryptography;
+using System.Text;
+using DorvaRo.Licensing.Models;
+
+namespace DorvaRo.Licensing.Crypto;
+
+public static class FingerprintGenerator
+{
+    public const string ProductNamespace = "PELTAZO-DORVARO-LICENSE-V1";
+
+    public const string ProductNamespaceV2 = "PELTAZO-DORVARO-LICENSE-V2";
+
+    public const string ProductId = "dorvaro";
+
+    public static string NormalizeEmail(string email)
+    {
+        if (string.IsNullOrWhiteSpace(email))
+        {
+            throw new ArgumentException("Email is required.", nameof(email));
+        }
+
+        return email.Trim().ToLowerInvariant();
+    }
+
+    public static DeviceFingerprint Create(
+        HardwareSnapshot hardware,
+        string email)
+    {
+        ArgumentNullException.ThrowIfNull(hardware);
+
+        if (!hardware.IsSufficient)
+        {
+            throw new InvalidOperationException(
+                "At least one stable hardware identifier is required to generate a device fingerprint.");
+        }
+
+        string deviceHash = DeviceHash(hardware);
+        string emailHash = EmailHash(email);
+
+        string combinedHash = Sha256Hex(
+            $"{ProductNamespace}:{emailHash}:{deviceHash}");
+
+        return new DeviceFingerprint(
+            HardwareHash: deviceHash,
+            EmailHash: emailHash,
+            FullHash: combinedHash,
+            RequestCode: FormatRequestCode(combinedHash));
+    }
+
+    public static string EmailHash(string email)
+    {
+        return Sha256Hex(ProductNamespace + ":" + NormalizeEmail(email));
+    }
+
+    public static string DeviceHash(HardwareSnapshot hardware)
+    {
+        // Prefer the Machine GUID-aware hash for new licenses.
+        return DeviceHashV2(hardware);
+    }
+
+    public static string DeviceHashV1(HardwareSnapshot hardware)
+    {
+        ArgumentNullException.ThrowIfNull(hardware);
+
+        return Sha256Hex(
+            $"{ProductNamespace}|{hardware.MotherboardSerial}|{hardware.SystemUuid}|{hardware.SystemDiskSerial}");
+    }
+
+    public static string DeviceHashV2(HardwareSnapshot hardware)
+    {
+        ArgumentNullException.ThrowIfNull(hardware);
+
+        return Sha256Hex(
+            $"{HardwareIdentityConstants.MachineGuidNamespace}|{hardware.MotherboardSerial}|{hardware.SystemUuid}|{hardware.SystemDiskSerial}|{hardware.MachineGuid}");
+    }
+
+    public static string Sha256Hex(string value)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(value);
+        byte[] hash = SHA256.HashData(bytes);
+
+        return Convert.ToHexString(hash);
+    }
+
+    public static string FormatRequestCode(string fullHashHex)
+    {
+        string shortHash = fullHashHex[..32];
+
+        return string.Join(
+            '-',
+            Enumerable.Range(0, 8)
+                .Select(index => shortHash.Substring(index * 4, 4)));
+    }
+}
