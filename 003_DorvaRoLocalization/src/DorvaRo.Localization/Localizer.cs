@@ -43,4 +43,10 @@ public static class Localizer
     /// <summary>Translated UI hint/description by its (unique, English) stable key string; falls back to the English literal.</summary>
     public static string Hint(string englishHint) => englishHint.Length == 0 ? englishHint : Rm.GetString("DH_" + new string(englishHint.Where(char.IsAsciiLetterOrDigit).ToArray()), CultureInfo.CurrentUICulture) ?? englishHint;
     public static string Translate(string key, params object[] args) => string.Format(CultureInfo.CurrentCulture, Translate(key), args);
+
+    /// <summary>The callers' short name for <see cref="Translate(string)"/>.</summary>
+    public static string T(string key) => Translate(key);
+    public static string T(string key, params object[] args) => Translate(key, args);
+    /// <summary>A key held by an enum (such as the UI's text keys) is looked up by its member name.</summary>
+    public static string T(Enum key, params object[] args) => Translate(key.ToString(), args);
 }

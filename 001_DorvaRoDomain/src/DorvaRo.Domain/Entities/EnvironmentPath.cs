@@ -33,7 +33,7 @@ public static class EnvironmentPath
     /// </summary>
     public static string[] Split(string? environment)
         => (environment ?? string.Empty)
-            .Split(Separator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split(Separator).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
 
     /// <summary>
     /// Enumerates ancestors from the most specific (the path itself) to the

@@ -104,17 +104,17 @@ public sealed record ExportOperation
     /// reading, and masking are all skipped. Keep in sync with ExportExecutor.
     /// </summary>
     public bool IsSchemaOnly =>
-        Format is >= ExportFormat.TableDdl and <= ExportFormat.OraclePlSql
-               or ExportFormat.SequenceSql
-               or ExportFormat.SchemaSql;
+        Format is >= ExportFormat.CSharpDto and <= ExportFormat.CSharpUtil
+               or >= ExportFormat.SqlDdl and <= ExportFormat.HtmlForm
+               or ExportFormat.IrisClass or ExportFormat.GoModel;
 
     /// <summary>
     /// True when the format renders statements against a concrete target
     /// object and therefore needs a non-empty object name.
     /// </summary>
     public bool NeedsObjectName =>
-        Format is >= ExportFormat.SqlInsert and <= ExportFormat.SqlDelete
-               or >= ExportFormat.TableDdl and <= ExportFormat.SchemaSql;
+        Format is >= ExportFormat.SqlInsert and <= ExportFormat.SqlInIdList
+               or ExportFormat.SqlMerge or ExportFormat.SqlDdl or ExportFormat.SqlBulkInsert;
 
     public void Validate()
     {

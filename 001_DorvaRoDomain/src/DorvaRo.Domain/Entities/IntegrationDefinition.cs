@@ -135,14 +135,14 @@ public sealed class IntegrationSource
     public HealthMessageFormat MessageFormat { get; set; }
 
     /// <summary>
-    /// Marks a Health source (any <see cref="MessageFormat"/> other than <see cref="HealthMessageFormat.Auto"/>).
+    /// Marks a Health source (any <see cref="MessageFormat"/> other than <see cref="HealthMessageFormat.None"/>).
     /// </summary>
     [JsonIgnore]
-    public bool IsHealth => MessageFormat != HealthMessageFormat.Auto;
+    public bool IsHealth => MessageFormat != HealthMessageFormat.None;
 
     /// <summary>True for the database link kinds.</summary>
     [JsonIgnore]
-    public bool IsDbLink => Kind is IntegrationSourceKind.Table or IntegrationSourceKind.Query;
+    public bool IsDbLink => Kind is IntegrationSourceKind.Database;
 
     /// <summary>Empty = one row per message; otherwise the dotted path to the array within each message's body to explode into one row per item.</summary>
     public string RowPer { get; set; } = string.Empty;

@@ -18,7 +18,7 @@ public static class KeyList
     {
         return string.IsNullOrWhiteSpace(key)
             ? []
-            : key.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            : key.Split(',').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
     }
 
     /// <summary>Vero se la chiave e' composita: piu' di una colonna.</summary>

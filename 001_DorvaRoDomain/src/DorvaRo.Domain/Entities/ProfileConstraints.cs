@@ -22,5 +22,5 @@ public static class ProfileAccessRules
     /// Vero se il diff cancellera' righe ma il profilo non concede delete.
     /// </summary>
     public static bool DeleteNotGrantedByProfile(this ProfileAccess access, SyncImpact impact) =>
-        impact.DeletesAll && access is ProfileAccess.ReadOnly or ProfileAccess.UpdateOnly;
+        impact.DeletesAll && access is ProfileAccess.ReadOnly or ProfileAccess.Write;
 }

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace DorvaRo.Domain.Entities;
 
 /// <summary>The mode component of a checkpoint signature.</summary>
-public enum SyncMode
+public enum CheckpointMode
 {
     /// <summary>Keyset-batched mode.</summary>
     Batched,
@@ -64,7 +64,7 @@ public sealed class SyncCheckpoint
     public CheckpointKeyKind KeyKind { get; init; }
 
     /// <summary>Current mode: Batched, or Single while a poison walk-back is active.</summary>
-    public SyncMode Mode { get; init; }
+    public CheckpointMode Mode { get; init; }
 
     /// <summary>Cumulative rows processed.</summary>
     public long Processed { get; init; }

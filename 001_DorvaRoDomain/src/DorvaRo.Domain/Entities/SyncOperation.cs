@@ -56,7 +56,7 @@ public sealed record SyncOperation
         {
             if (string.IsNullOrWhiteSpace(TieBreakColumns)) return new[] { KeyColumn };
             return new[] { KeyColumn }
-                .Concat(TieBreakColumns!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                .Concat(TieBreakColumns!.Split(',').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray())
                 .ToArray();
         }
     }
@@ -146,7 +146,7 @@ public sealed record SyncOperation
     {
         get
         {
-            if (!(Mode == SyncMode.Upsert || Mode == SyncMode.ForceLoad || Mode == SyncMode.Mirror) ||
+            if (!(Mode == SyncMode.Upsert || Mode == SyncMode.ForceLoad || Mode == SyncMode.InsertNew) ||
                 SkipDuplicateKeyErrors || StreamWithoutOrdering)
                 return 1;
             return Math.Clamp(Writers, 1, 4);

@@ -25,5 +25,9 @@ public enum TypeCategory
     Binary,
     /// <summary>JSON / JSONB: an unbounded document, compared and copied as text.</summary>
     Json,
-    Unknown
+    Unknown,
+    Integer,
+    Bool,
+    String
+
 }

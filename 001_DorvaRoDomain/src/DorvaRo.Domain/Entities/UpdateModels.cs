@@ -52,28 +52,6 @@ public sealed record UpdateCheckResult(
             ExpectedSha256: null, SizeBytes: 0, ReleaseNotesUrl: null, Mandatory: false);
 }
 
-/// <summary>Outcome discriminator for the Worker's <c>/api/update/request-link</c> endpoint.</summary>
-public enum UpdateLinkStatus
-{
-    /// <summary>Worker returned a fresh signed R2 URL — renderer hands it to <c>UpdaterService.Download</c>.</summary>
-    Ok,
-
-    /// <summary>Server signature failed or the credential is hand-forged. The banner explains
-    /// "license invalid — re-import" rather than retrying.</summary>
-    BadCredential,
-
-    /// <summary>The signed credential is well-formed but its <c>updatesUntil</c> is in the
-    /// past, so this build's license has lapsed. <see cref="UpdateLinkResult.ErrorUpdatesUntilUtc"/>
-    /// carries the cutoff so the banner can render "License expired ({N} days ago)".</summary>
-    UpdatesExpired,
-
-    /// <summary>Worker couldn't see the manifest or the build is no longer served (deprecated channel).</summary>
-    NotAvailable,
-
-    /// <summary>Generic transport / HTTP error — banner shows a retry affordance.</summary>
-    NetworkError
-}
-
 /// <summary>
 /// Result of <see cref="IUpdateService.RequestLinkAsync"/>. Returned synchronously from a
 /// renderer call (no SSE handshake needed — the request is a single round-trip) and given

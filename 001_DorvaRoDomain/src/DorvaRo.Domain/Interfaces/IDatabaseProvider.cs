@@ -98,7 +98,7 @@ public interface IDatabaseProvider
     /// </summary>
     async Task ClearTablesAsync(
         ConnectionProfile profile, IReadOnlyList<string> childrenFirst,
-        IReadOnlySet<string> referenced, CancellationToken ct = default)
+        ISet<string> referenced, CancellationToken ct = default)
     {
         foreach (var table in childrenFirst)
             await TruncateAsync(profile, table, ct).ConfigureAwait(false);
@@ -163,9 +163,9 @@ public interface IDatabaseProvider
 
     /// <summary>Columns the engine will not accept a write to, such as generated columns. The default reports
     /// none.</summary>
-    Task<IReadOnlySet<string>> GetReadOnlyColumnsAsync(
+    Task<ISet<string>> GetReadOnlyColumnsAsync(
         ConnectionProfile profile, string tableName, CancellationToken ct = default)
-        => Task.FromResult<IReadOnlySet<string>>(new HashSet<string>());
+        => Task.FromResult<ISet<string>>(new HashSet<string>());
 
     /// <summary>Whether <see cref="IDatabaseProvider"/> stores documents rather than rows.</summary>
     bool IsSchemaless => false;

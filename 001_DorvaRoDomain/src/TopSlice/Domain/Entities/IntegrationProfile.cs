@@ -1,5 +1,4 @@
 using System.Globalization;
-using DorvaRo.Domain.Enums;
 
 namespace DorvaRo.Domain.Entities;
 

@@ -1,4 +1,3 @@
-using DorvaRo.Domain.Enums;
 
 namespace DorvaRo.Domain.Entities;
 

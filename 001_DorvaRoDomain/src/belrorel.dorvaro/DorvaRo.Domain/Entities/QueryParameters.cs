@@ -22,11 +22,11 @@ public static partial class QueryParameters
     /// </remarks>
     public const string BoundPrefix = "dbsq_";
 
-    [GeneratedRegex(@"^\s*--\s*:(?<name>[A-Za-z_][A-Za-z0-9_]*)\s+(?<type>[A-Za-z]+)\s*=\s?(?<value>.*?)\s*$")]
-    private static partial Regex HeaderLine();
+    private static readonly Regex HeaderLineRegex = new(@"^\s*--\s*:(?<name>[A-Za-z_][A-Za-z0-9_]*)\s+(?<type>[A-Za-z]+)\s*=\s?(?<value>.*?)\s*$");
+    private static Regex HeaderLine() => HeaderLineRegex;
 
-    [GeneratedRegex("[A-Za-z_][A-Za-z0-9_]*")]
-    private static partial Regex Words();
+    private static readonly Regex WordsRegex = new("[A-Za-z_][A-Za-z0-9_]*");
+    private static Regex Words() => WordsRegex;
 
     /// <summary>
     /// The distinct parameter names the SQL references, in first-appearance order.
@@ -158,7 +158,7 @@ public static partial class QueryParameters
         string text = Mask(Body(sql)).Trim().TrimEnd(';').Trim();
         if (text.Contains(';'))
             return false;
-        var words = Words().Matches(text).Select(m => m.Value.ToUpperInvariant()).ToList();
+        var words = Words().Matches(text).Cast<Match>().Select(m => m.Value.ToUpperInvariant()).ToList();
         if (words.Count == 0 || (words[0] != "SELECT" && words[0] != "WITH"))
             return false;
         return !words.Any(w => w is "INSERT" or "UPDATE" or "DELETE" or "MERGE" or "CREATE" or "DROP" or "TRUNCATE" or "ALTER" or "GRANT" or "REVOKE" or "CALL" or "EXEC" or "INTO" or "EXECUTE");
