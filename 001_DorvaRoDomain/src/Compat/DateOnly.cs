@@ -8,6 +8,10 @@ public readonly struct DateOnly
     private readonly DateTime _date;
     public DateOnly(DateTime date) => _date = date.Date;
     public DateTime ToDateTime(TimeOnly time) => _date + new TimeSpan(time.Ticks);
+    public DateTime ToDateTime(TimeOnly time, DateTimeKind kind) => DateTime.SpecifyKind(ToDateTime(time), kind);
+    public int Year => _date.Year;
+    public int Month => _date.Month;
+    public int Day => _date.Day;
     public override string ToString() => _date.ToString("d");
 }
 

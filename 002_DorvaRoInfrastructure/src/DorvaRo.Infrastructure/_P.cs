@@ -4,7 +4,7 @@ namespace Sql
     using System.Text;
 
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal class StringTable
+    internal partial class StringTable
     {
         internal static byte[] EncodedData;
         internal static string[] Cache;

@@ -9,6 +9,9 @@ public readonly record struct DataOrigin(
     bool IsQuery)     // false = table / view name; true = Text is a raw SELECT
 {
     /// <summary>Implicit conversion from a plain string yields a <c>Table</c> origin.</summary>
+    /// <summary>The name every placeholder of a positional (<c>?</c>) query carries.</summary>
+    public const string QueryParameterName = "?";
+
     public static implicit operator DataOrigin(string tableOrView) => new(tableOrView, IsQuery: false);
 
     /// <summary>Factory for a plain table/view origin.</summary>

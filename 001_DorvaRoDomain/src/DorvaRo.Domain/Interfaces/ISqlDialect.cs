@@ -67,4 +67,7 @@ public interface ISqlDialect
     /// <summary>Optional single-pass per-column totals: one aggregate set per
     /// <paramref name="columns"/> entry, in that order; null when the dialect has no adaptation.</summary>
     string? BuildColumnTotals(string tableName, IReadOnlyList<(string Name, TypeCategory Category)> columns) => null;
+
+    /// <summary>Optional query for the newest row by the given columns; null when the dialect has none.</summary>
+    string? BuildFreshnessProbe(string tableName, IReadOnlyList<(string Name, TypeCategory)> columns) => null;
 }

@@ -23,6 +23,11 @@ public static partial class DorvaRoTelemetry
 {
     public const string ActivitySourceName = "dorvaro.operations";
     public const string MeterName = "dorvaro.operations";
+    public const string ServiceName = "dorvaro";
+    /// <summary>The deployment environment reported when the settings name none.</summary>
+    public const string ProductTrack = "production";
+    /// <summary>The runtime's own meter, exported when runtime metrics are on.</summary>
+    public const string RuntimeMeterName = "System.Runtime";
 
     public const string OperationExport = "export";
     public const string OperationCopy = "copy";

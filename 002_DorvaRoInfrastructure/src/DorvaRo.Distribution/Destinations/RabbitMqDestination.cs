@@ -17,19 +17,19 @@ internal sealed class RabbitMqDestination : IIntegrationDestination, IAsyncDispo
 {
 	public static readonly DestinationField[] Fields =
 	[
-		new(Sql.StringTable.Text47(), Sql.StringTable.Text283(), DestinationFieldKind.Text, Sql.StringTable.Text19(), null, Sql.StringTable.Text19(), IsRequired: false,
+		new(Sql.StringTable.Text47(), Sql.StringTable.Text283(), DestinationFieldKind.Text, Sql.StringTable.Text19(), null, Sql.StringTable.Text19(), Advanced: false,
 			Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text49(), Sql.StringTable.Text284(), DestinationFieldKind.Port,
-			Sql.StringTable.Text285(), null, Sql.StringTable.Text286(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text278(), Sql.StringTable.Text287(), DestinationFieldKind.Text, Sql.StringTable.Text44(), null, Sql.StringTable.Text19(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text52(), Sql.StringTable.Text259(), DestinationFieldKind.Text, Sql.StringTable.Text279(), null, Sql.StringTable.Text19(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text66(), Sql.StringTable.Text260(), DestinationFieldKind.Password, Sql.StringTable.Text19(), null, Sql.StringTable.Text19(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text277(), Sql.StringTable.Text288(), DestinationFieldKind.Boolean, Sql.StringTable.Text289(), null, Sql.StringTable.Text19(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text275(), Sql.StringTable.Text290(), DestinationFieldKind.Text, Sql.StringTable.Text19(), null, Sql.StringTable.Text291(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text226(), Sql.StringTable.Text292(), DestinationFieldKind.Text, Sql.StringTable.Text19(), null, Sql.StringTable.Text293(), IsRequired: false, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text276(), Sql.StringTable.Text294(), DestinationFieldKind.Boolean,
-			Sql.StringTable.Text295(), null, Sql.StringTable.Text19(), IsRequired: true, Sql.StringTable.Text19()),
-		new(Sql.StringTable.Text235(), Sql.StringTable.Text270(), DestinationFieldKind.Port, Sql.StringTable.Text271(), null, Sql.StringTable.Text272(), IsRequired: true,
+		new(Sql.StringTable.Text49(), Sql.StringTable.Text284(), DestinationFieldKind.Number,
+			Sql.StringTable.Text285(), null, Sql.StringTable.Text286(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text278(), Sql.StringTable.Text287(), DestinationFieldKind.Text, Sql.StringTable.Text44(), null, Sql.StringTable.Text19(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text52(), Sql.StringTable.Text259(), DestinationFieldKind.Text, Sql.StringTable.Text279(), null, Sql.StringTable.Text19(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text66(), Sql.StringTable.Text260(), DestinationFieldKind.Secret, Sql.StringTable.Text19(), null, Sql.StringTable.Text19(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text277(), Sql.StringTable.Text288(), DestinationFieldKind.Check, Sql.StringTable.Text289(), null, Sql.StringTable.Text19(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text275(), Sql.StringTable.Text290(), DestinationFieldKind.Text, Sql.StringTable.Text19(), null, Sql.StringTable.Text291(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text226(), Sql.StringTable.Text292(), DestinationFieldKind.Text, Sql.StringTable.Text19(), null, Sql.StringTable.Text293(), Advanced: false, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text276(), Sql.StringTable.Text294(), DestinationFieldKind.Check,
+			Sql.StringTable.Text295(), null, Sql.StringTable.Text19(), Advanced: true, Sql.StringTable.Text19()),
+		new(Sql.StringTable.Text235(), Sql.StringTable.Text270(), DestinationFieldKind.Number, Sql.StringTable.Text271(), null, Sql.StringTable.Text272(), Advanced: true,
 			Sql.StringTable.Text19()),
 	];
 

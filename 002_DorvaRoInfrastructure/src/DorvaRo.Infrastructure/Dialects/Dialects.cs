@@ -193,22 +193,20 @@ public sealed class SqlServerDialect : SqlDialectBase
 
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
-        TypeCategory.SmallInteger         => "SMALLINT",
-        TypeCategory.Integer              => "INT",
-        TypeCategory.BigInteger           => "BIGINT",
+        TypeCategory.Int16         => "SMALLINT",
+        TypeCategory.Int32              => "INT",
+        TypeCategory.Int64           => "BIGINT",
         TypeCategory.Boolean              => "BIT",
         TypeCategory.Decimal              => c.NumericPrecision is > 0
                                                 ? $"DECIMAL({Math.Min(c.NumericPrecision.Value, 38)},{Math.Min(c.NumericScale ?? 0, Math.Min(c.NumericPrecision.Value, 38))})"
                                                 : "NUMERIC(18,4)",
-        TypeCategory.Float                => "REAL",
         TypeCategory.Double               => "FLOAT",
-        TypeCategory.SmallText            => (c.MaxLength is > 0 and <= 4000 ? $"NVARCHAR({c.MaxLength})" : "NVARCHAR(MAX)"),
-        TypeCategory.Text                 => "NVARCHAR(MAX)",
-        TypeCategory.FixedText            => "NVARCHAR(MAX)",
-        TypeCategory.TimestampWithTimeZone => "DATETIMEOFFSET",
+        TypeCategory.Text            => (c.MaxLength is > 0 and <= 4000 ? $"NVARCHAR({c.MaxLength})" : "NVARCHAR(MAX)"),
+        TypeCategory.UnboundedText                 => "NVARCHAR(MAX)",
+        TypeCategory.DateTime => "DATETIMEOFFSET",
         TypeCategory.Date                 => "DATE",
         TypeCategory.Time                 => "TIME",
-        TypeCategory.Uuid                 => "UNIQUEIDENTIFIER",
+        TypeCategory.Guid                 => "UNIQUEIDENTIFIER",
         _                                 => "NVARCHAR(MAX)",
     };
 
@@ -216,7 +214,7 @@ public sealed class SqlServerDialect : SqlDialectBase
 
     public override string BuildRoutineCall(RoutineInfo routine)
     {
-        if (routine.Kind == RoutineKind.Scalar)
+        if (routine.Kind == RoutineKind.Function)
             throw new NotSupportedException("SQL Server scalar functions are per-row only and cannot be run as a source.");
         if (routine.Parameters.Count == 0) return "EXEC " + routine.Name;
         var named = routine.Parameters.All(p => p.Name.Length > 0);

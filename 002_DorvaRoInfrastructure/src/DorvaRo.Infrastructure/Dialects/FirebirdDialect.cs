@@ -116,11 +116,11 @@ public sealed class FirebirdDialect : SqlDialectBase
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
         TypeCategory.Boolean  => "BOOLEAN",
-        TypeCategory.Integer  => "INTEGER",
+        TypeCategory.Int32  => "INTEGER",
         TypeCategory.Int64    => "BIGINT",
         TypeCategory.Decimal  => (c.NumericPrecision is { } p and > 0 and <= 18) ? $"DECIMAL({p},{c.NumericScale ?? 0})" : "DECIMAL(38,4)",
-        TypeCategory.Real     => "DOUBLE PRECISION",
-        TypeCategory.SmallInt => "SMALLINT",
+        TypeCategory.Double     => "DOUBLE PRECISION",
+        TypeCategory.Int16 => "SMALLINT",
         TypeCategory.DateTime => "TIMESTAMP",
         TypeCategory.Date     => "DATE",
         TypeCategory.Time     => "TIME",
@@ -128,7 +128,7 @@ public sealed class FirebirdDialect : SqlDialectBase
         TypeCategory.Guid     => "CHAR(36)",
         TypeCategory.Binary   => "BLOB SUB_TYPE BINARY",
         TypeCategory.Json     => "BLOB SUB_TYPE TEXT",
-        TypeCategory.Xml      => "BLOB SUB_TYPE TEXT",
+        TypeCategory.UnboundedText      => "BLOB SUB_TYPE TEXT",
         _                     => "BLOB SUB_TYPE TEXT",
     };
 

@@ -82,13 +82,13 @@ public sealed class IrisDialect : SqlDialectBase
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
         TypeCategory.Boolean  => "BIT",
-        TypeCategory.Integer  => "INTEGER",
+        TypeCategory.Int32  => "INTEGER",
         TypeCategory.Int64    => "BIGINT",
         TypeCategory.Decimal  => (c.NumericPrecision is { } p and > 0)
                                      ? $"DECIMAL({p},{c.NumericScale ?? 0})"
                                      : "DECIMAL(38,4)",
-        TypeCategory.Real     => "DOUBLE",
-        TypeCategory.SmallInt => "SMALLINT",
+        TypeCategory.Double     => "DOUBLE",
+        TypeCategory.Int16 => "SMALLINT",
         TypeCategory.DateTime => "DATETIME",
         TypeCategory.Date     => "DATE",
         TypeCategory.Time     => "TIME",
@@ -96,7 +96,7 @@ public sealed class IrisDialect : SqlDialectBase
         TypeCategory.Guid     => "VARCHAR(36)",
         TypeCategory.Binary   => "LONGVARBINARY",
         TypeCategory.Json     => "LONGVARCHAR",
-        TypeCategory.Xml      => "LONGVARCHAR",
+        TypeCategory.UnboundedText      => "LONGVARCHAR",
         // Unrecognized types fall back to LONGVARCHAR.
         _                     => "LONGVARCHAR",
     };

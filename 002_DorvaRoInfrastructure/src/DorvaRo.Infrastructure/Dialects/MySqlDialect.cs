@@ -11,7 +11,7 @@ namespace DorvaRo.Infrastructure.Dialects;
 /// </summary>
 public class MySqlDialect : SqlDialectBase
 {
-    public override DatabaseType TargetType => DatabaseType.Mysql;
+    public override DatabaseType TargetType => DatabaseType.MySql;
 
     protected override char QuoteStartChar => '`';
     protected override char QuoteEndChar => '`';
@@ -52,13 +52,13 @@ public class MySqlDialect : SqlDialectBase
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
         TypeCategory.Boolean  => "TINYINT(1)",
-        TypeCategory.Integer  => "INT",
+        TypeCategory.Int32  => "INT",
         TypeCategory.Int64    => "BIGINT",
         TypeCategory.Decimal  => (c.NumericPrecision is > 0)
                                      ? $"DECIMAL({Math.Min(c.NumericPrecision.Value, 65)},{Math.Min(c.NumericScale ?? 0, 30)})"
                                      : "DECIMAL(38,4)",
-        TypeCategory.Real     => "DOUBLE",
-        TypeCategory.SmallInt => "SMALLINT",
+        TypeCategory.Double     => "DOUBLE",
+        TypeCategory.Int16 => "SMALLINT",
         TypeCategory.DateTime => "DATETIME",
         TypeCategory.Date     => "DATE",
         TypeCategory.Time     => "TIME",
@@ -66,7 +66,7 @@ public class MySqlDialect : SqlDialectBase
         TypeCategory.Guid     => "CHAR(36)",
         TypeCategory.Binary   => "BLOB",
         TypeCategory.Json     => "JSON",
-        TypeCategory.Xml      => "TEXT",
+        TypeCategory.UnboundedText      => "TEXT",
         _                     => "TEXT",
     };
 

@@ -17,7 +17,7 @@ public sealed class ProviderFactory : IProviderFactory
         [DatabaseType.MySql] = () => new MySqlProvider(),
         [DatabaseType.MariaDb] = () => new MariaDbProvider(),
         [DatabaseType.Sqlite] = () => new SqliteProvider(),
-        [DatabaseType.Oracle] = () => new OracleProvider(),
+        [DatabaseType.OracleDatabase] = () => new OracleProvider(),
         [DatabaseType.Firebird] = () => new FirebirdProvider(),
         [DatabaseType.Iris] = () => new IrisProvider(),
         [DatabaseType.Cache] = () => new CacheProvider(),

@@ -12,9 +12,9 @@ public sealed class ElasticsearchConnector : INoSqlConnector
 {
     private static int PageSize => ConnectionHelper.ReadPageSize;
 
-    public DatabaseType Type => DatabaseType.ElasticSearch;
+    public DatabaseType Type => DatabaseType.Elasticsearch;
     public NoSqlCapabilities Capabilities { get; } =
-        new(SupportsCount: false, ReadOnly: true, GreenfieldOnlyReason: StringTable.Text199());
+        new(OrderedByKey: false, CheapCount: true, KeyDescription: StringTable.Text199());
 
     private static Task<JsonNode?> Call(ConnectionProfile profile, HttpMethod method, string path, JsonNode? body, CancellationToken ct)
     {

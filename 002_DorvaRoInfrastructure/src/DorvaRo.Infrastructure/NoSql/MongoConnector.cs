@@ -13,7 +13,7 @@ namespace DorvaRo.Infrastructure.NoSql;
 public sealed class MongoConnector : INoSqlConnector
 {
     public DatabaseType Type => DatabaseType.MongoDb;
-    public NoSqlCapabilities Capabilities { get; } = new(SupportsWrite: true, SupportsUpsert: true, FieldId: StringTable.Text199(), CreateCollectionPattern: null);
+    public NoSqlCapabilities Capabilities { get; } = new(OrderedByKey: true, CheapCount: true, KeyDescription: StringTable.Text199(), Warning: null);
 
     private static readonly JsonWriterSettings Relaxed = new() { OutputMode = JsonOutputMode.RelaxedExtendedJson };
 

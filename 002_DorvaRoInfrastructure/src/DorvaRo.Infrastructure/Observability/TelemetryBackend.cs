@@ -92,7 +92,7 @@ public sealed record TelemetryBackend(
         }
 
         foreach (var pair in (Environment.GetEnvironmentVariable(TelemetryBootstrapper.HeadersEnvironmentVariable) ?? "")
-                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                 .Split(',').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray())
         {
             var separator = pair.IndexOf('=');
 

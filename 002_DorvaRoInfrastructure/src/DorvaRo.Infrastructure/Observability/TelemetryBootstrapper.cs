@@ -222,10 +222,10 @@ public sealed class TelemetryBootstrapper : IDisposable
         var traceFlush = Flush(Shutdown);
         var metricFlush = Flush(ShutdownMetrics);
 
-        var deadline = Environment.TickCount64 + ShutdownMilliseconds + 500;
+        var deadline = Environment.TickCount + ShutdownMilliseconds + 500;
 
-        traceFlush.Join((int)Math.Max(0, deadline - Environment.TickCount64));
-        metricFlush.Join((int)Math.Max(0, deadline - Environment.TickCount64));
+        traceFlush.Join((int)Math.Max(0, deadline - Environment.TickCount));
+        metricFlush.Join((int)Math.Max(0, deadline - Environment.TickCount));
 
         // Last, once the final flush has had its say above.
         _events?.Dispose();

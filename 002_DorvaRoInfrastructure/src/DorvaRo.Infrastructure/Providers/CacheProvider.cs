@@ -16,12 +16,12 @@ namespace DorvaRo.Infrastructure.Providers;
 ///
 /// Both use the same CacheConnection/CacheCommand/CacheDataReader ADO.NET wrapper.
 /// </summary>
-public sealed class CacheProvider : DatabaseProviderBase
+public class CacheProvider(DatabaseType type = DatabaseType.Cache) : DatabaseProviderBase
 {
-    private readonly IrisDialect _dialect = new(DatabaseType.IRIS);
+    private readonly IrisDialect _dialect = new(type);
     private static readonly char[] CacheUnsafeChars = { ';', '=', '"', '\'' };
 
-    public override DatabaseType SupportedType => DatabaseType.IRIS;
+    public override DatabaseType SupportedType => type;
     public override ISqlDialect GetDialect() => _dialect;
 
     protected override bool IsUniqueViolation(Exception ex)
@@ -74,8 +74,8 @@ public sealed class CacheProvider : DatabaseProviderBase
         ConnectionProfile profile, CancellationToken ct = default)
     {
         var tables = new List<TableInfo>();
-        await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var cmd  = CreateCommand(conn, """
+        using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var cmd  = CreateCommand(conn, """
             SELECT TABLE_NAME, TABLE_SCHEMA
             FROM   INFORMATION_SCHEMA.TABLES
             WHERE  TABLE_TYPE   = 'TABLE'
@@ -86,7 +86,7 @@ public sealed class CacheProvider : DatabaseProviderBase
               AND  TABLE_NAME   NOT LIKE 'INFORMATION_SCHEMA%'
             ORDER  BY TABLE_SCHEMA, TABLE_NAME
             """, null);
-        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             var name   = reader.GetValue(reader.GetOrdinal("TABLE_NAME"))?.ToString() ?? "Unknown";

@@ -16,8 +16,8 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
             return null;
         }
 
-        await using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using DbCommand command = CreateCommand(connection, sql);
+        using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using DbCommand command = CreateCommand(connection, sql);
         object? value = await command.ExecuteScalarAsync(ct).ConfigureAwait(false);
         if (value is null or DBNull)
         {
@@ -30,23 +30,23 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     public async Task TruncateTablesAsync(
         ConnectionProfile profile,
         IReadOnlyList<string> childrenFirst,
-        IReadOnlySet<string> referenced,
+        ISet<string> referenced,
         CancellationToken ct = default)
     {
-        await using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         ISqlDialect dialect = GetDialect();
         foreach (string table in childrenFirst)
         {
             string sql = referenced.Contains(table)
                 ? Sql.StringTable.StoredText399() + dialect.QuoteIdentifier(table)
                 : dialect.BuildTruncate(table);
-            await using DbCommand command = CreateCommand(connection, sql);
+            using DbCommand command = CreateCommand(connection, sql);
             command.CommandTimeout = 0;
             await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
     }
 
-    public async Task<(long Count, string Checksum)?> GetChecksumAsync(
+    public virtual async partial Task<(long, string)?> ChecksumAsync(
         ConnectionProfile profile,
         string tableName,
         IReadOnlyList<string> columns,
@@ -58,10 +58,10 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
             return null;
         }
 
-        await using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using DbCommand command = CreateCommand(connection, sql);
+        using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using DbCommand command = CreateCommand(connection, sql);
         command.CommandTimeout = 0; // snapshot checksums can be slow on large tables
-        await using DbDataReader reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using DbDataReader reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         if (!await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             return null;
@@ -84,10 +84,10 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
             return null;
         }
 
-        await using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using DbCommand command = CreateCommand(connection, sql);
+        using DbConnection connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using DbCommand command = CreateCommand(connection, sql);
         command.CommandTimeout = 0;
-        await using DbDataReader reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using DbDataReader reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         if (!await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             return null;

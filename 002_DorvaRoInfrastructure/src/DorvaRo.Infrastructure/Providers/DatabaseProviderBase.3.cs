@@ -13,10 +13,10 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         (DataOrigin origin, var @params) = PrepareOrigin(source);
 
         var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using (conn.ConfigureAwait(false))
+        using (conn)
         {
             var cmd = CreateCommand(conn, GetDialect().BuildCount(origin, whereClause), null);
-            await using (cmd.ConfigureAwait(false))
+            using (cmd)
             {
                 AddOriginParams(cmd, @params);
                 var raw = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
@@ -35,10 +35,10 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     {
         var sql = GetDialect().BuildCreateTable(tableName, columns, keyColumn);
         var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using (conn.ConfigureAwait(false))
+        using (conn)
         {
             var cmd = CreateCommand(conn, sql, null);
-            await using (cmd.ConfigureAwait(false))
+            using (cmd)
             {
                 await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
@@ -46,10 +46,10 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     }
 
     /// <summary>Ejecuta la consulta de totales por columna y devuelve su primera fila.</summary>
-    public async Task<object[]?> GetColumnTotalsAsync(
+    public virtual async partial Task<object?[]> ColumnTotalsAsync(
         ConnectionProfile profile,
         string tableName,
-        IReadOnlyList<(string Name, TypeCategory Category)> columns,
+        IReadOnlyList<(string, TypeCategory)> columns,
         CancellationToken ct = default)
     {
         var totalsSql = GetDialect().BuildColumnTotals(tableName, columns);
@@ -59,14 +59,14 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         }
 
         var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using (conn.ConfigureAwait(false))
+        using (conn)
         {
             var cmd = CreateCommand(conn, totalsSql, null);
-            await using (cmd.ConfigureAwait(false))
+            using (cmd)
             {
                 cmd.CommandTimeout = 0;
                 var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
-                await using (reader.ConfigureAwait(false))
+                using (reader)
                 {
                     var found = await reader.ReadAsync(ct).ConfigureAwait(false);
                     if (!found)
@@ -108,7 +108,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         Debug.Assert(conn is not null, "DatabaseProviderBase: la conexión no puede ser nula");
         Debug.Assert(tx is not null, "DatabaseProviderBase: DDL/escritura exigen la partición activa (Pilar 10)");
         var cmd = CreateCommand(conn, sql, tx);
-        await using (cmd.ConfigureAwait(false))
+        using (cmd)
         {
             await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }

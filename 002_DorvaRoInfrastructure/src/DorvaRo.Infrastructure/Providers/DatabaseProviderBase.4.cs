@@ -14,7 +14,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     /// <inheritdoc />
     public async Task ValidateSqlAsync(ConnectionProfile profile, string sql, CancellationToken ct)
     {
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         DbCommand? command = null;
         Exception? failure = null;
 
@@ -42,13 +42,13 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     }
 
     /// <inheritdoc />
-    public async Task<List<IDictionary<string, object?>>> ReadPageAsync(
+    public virtual async partial Task<List<IDictionary<string, object?>>> FetchPageAsync(
         ConnectionProfile profile,
         DataOrigin source,
-        object? lastKey,
         string keyColumn,
-        string? whereClause,
+        object? lastKey,
         int pageSize,
+        string? whereClause,
         IReadOnlyList<string>? columns,
         CancellationToken ct)
     {
@@ -57,7 +57,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         var (prepared, originParams) = PrepareOrigin(source);
         var sql = dialect.BuildSelectPage(prepared, keyColumn, hasKey, whereClause, pageSize, columns);
 
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         var command = CreateCommand(connection, sql);
         try
         {
@@ -86,13 +86,13 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     }
 
     /// <inheritdoc />
-    public async Task<List<IDictionary<string, object?>>> ReadPageCompositeAsync(
+    public virtual async partial Task<List<IDictionary<string, object?>>> FetchPageAsync(
         ConnectionProfile profile,
         DataOrigin source,
-        IReadOnlyList<object?>? lastKey,
         IReadOnlyList<string> keyColumns,
-        string? whereClause,
+        IReadOnlyList<object?>? lastKey,
         int pageSize,
+        string? whereClause,
         IReadOnlyList<string>? columns,
         CancellationToken ct)
     {
@@ -101,7 +101,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         var (prepared, originParams) = PrepareOrigin(source);
         var sql = dialect.BuildSelectPage(prepared, keyColumns, hasKey, whereClause, pageSize, columns);
 
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         var command = CreateCommand(connection, sql);
         try
         {

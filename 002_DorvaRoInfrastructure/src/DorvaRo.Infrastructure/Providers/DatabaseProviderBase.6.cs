@@ -16,9 +16,9 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     protected async Task<List<TableInfo>> FetchTablesFromNameCommentQueryAsync(ConnectionProfile profile, CancellationToken ct)
     {
         var tables = new List<TableInfo>();
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var command = CreateCommand(connection, GetDialect().BuildGetTables(), null);
-        await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var command = CreateCommand(connection, GetDialect().BuildGetTables(), null);
+        using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             var tableName = reader.GetValue(reader.GetOrdinal(StringTable.StoredText432()))?.ToString() ?? StringTable.Text19();
@@ -33,16 +33,16 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     /// <summary>
     /// Execute a scalar query to fetch MAX aggregate and return the raw value.
     /// </summary>
-    protected async Task<object?> FetchScalarMaxAsync(
+    public virtual async partial Task<object?> MaxAsync(
+        ConnectionProfile profile,
         DataOrigin source,
         string column,
         string? whereClause,
-        ConnectionProfile profile,
         CancellationToken ct)
     {
         var (prepared, parameters) = PrepareOrigin(source);
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var command = CreateCommand(connection, GetDialect().BuildMax(prepared, column, whereClause), null);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var command = CreateCommand(connection, GetDialect().BuildMax(prepared, column, whereClause), null);
         AddOriginParams(command, parameters);
         var scalar = await command.ExecuteScalarAsync(ct).ConfigureAwait(false);
         return scalar is DBNull ? null : scalar;
@@ -51,7 +51,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     /// <summary>
     /// Open a connection and prepare a call to the given routine on it.
     /// </summary>
-    public async Task<IRoutineCall> OpenRoutineCallAsync(RoutineInfo routine, ConnectionProfile profile, CancellationToken ct)
+    public virtual async partial Task<IRoutineCall> OpenRoutineCallAsync(ConnectionProfile profile, RoutineInfo routine, CancellationToken ct)
     {
         var sql = GetDialect().BuildRoutineCall(routine);
         var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
@@ -61,10 +61,10 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     /// <summary>
     /// Execute the command and read every result row into a dictionary sharing one column schema.
     /// </summary>
-    protected async Task<List<IDictionary<string, object?>>> ReadRowsAsync(DbCommand cmd, CancellationToken ct)
+    protected async partial Task<List<IDictionary<string, object?>>> ReadRowsAsync(DbCommand cmd, CancellationToken ct)
     {
         var rows = new List<IDictionary<string, object?>>();
-        await using var reader = await ExecuteRowsReaderAsync(cmd, ct).ConfigureAwait(false);
+        using var reader = await ExecuteRowsReaderAsync(cmd, ct).ConfigureAwait(false);
         var columnNames = new string[reader.FieldCount];
         for (var i = 0; i < reader.FieldCount; i++)
             columnNames[i] = reader.GetName(i);

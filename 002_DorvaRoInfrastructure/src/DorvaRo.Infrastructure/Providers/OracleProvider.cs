@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Exceptions;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Infrastructure.Dialects;
 using DorvaRo.Localization;
@@ -18,7 +17,7 @@ public sealed class OracleProvider : DatabaseProviderBase
     /// </summary>
     private const int ArrayBindBatch = 2000;
 
-    public override DatabaseType SupportedType => DatabaseType.Oracle;
+    public override DatabaseType SupportedType => DatabaseType.OracleDatabase;
 
     public override ISqlDialect GetDialect() => _dialect;
 
@@ -74,7 +73,7 @@ public sealed class OracleProvider : DatabaseProviderBase
             return await base.BulkInsertAsync(profile, tableName, columns, rows, keepIdentity,
                 skipDuplicateKeyErrors, onRowSkipped, ct);
         return await ArrayBindAsync(profile, columns, rows,
-            (tbl, cols) => _dialect.BuildInsert(tbl, cols, paramStart: 1), tableName, ct);
+            (tbl, cols) => _dialect.BuildInsert(tbl, cols, 1), tableName, ct);
     }
 
     public override async Task<long> BulkUpsertAsync(ConnectionProfile profile, string tableName,
@@ -87,7 +86,7 @@ public sealed class OracleProvider : DatabaseProviderBase
             return await base.BulkUpsertAsync(profile, tableName, keyColumn, columns, rows, updateOnMatch,
                 skipDuplicateKeyErrors, onRowSkipped, useTempStaging: false, ct);
         return await ArrayBindAsync(profile, columns, rows,
-            (tbl, cols) => _dialect.BuildUpsert(tbl, cols, keyColumn, paramStart: 1, updateOnMatch), tableName, ct);
+            (tbl, cols) => _dialect.BuildUpsert(tbl, cols, keyColumn, 1, updateOnMatch), tableName, ct);
     }
 
     /// <summary>Array-bind engine shared by the INSERT and UPSERT fast paths.</summary>
@@ -97,15 +96,15 @@ public sealed class OracleProvider : DatabaseProviderBase
     {
         if (rows.Count == 0 || columns.Count == 0) return 0;
         string sql = sqlBuilder(tableName, columns);
-        await using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
+        using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
         try
         {
             for (int offset = 0; offset < rows.Count; offset += ArrayBindBatch)
             {
                 ct.ThrowIfCancellationRequested();
                 int count = Math.Min(ArrayBindBatch, rows.Count - offset);
-                await using var command = (OracleCommand)CreateCommand(conn, sql, tx);
+                using var command = (OracleCommand)CreateCommand(conn, sql, tx);
                 command.ArrayBindCount = count;
                 for (int col = 0; col < columns.Count; col++)
                 {
@@ -163,11 +162,11 @@ public sealed class OracleProvider : DatabaseProviderBase
     /// </summary>
     public override async Task SyncIdentityAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
-        await using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         var statements = await BuildIdentityAdjustmentsAsync(conn, tableName, ct).ConfigureAwait(false);
         foreach (var statement in statements)
         {
-            await using var cmd = CreateCommand(conn, statement);
+            using var cmd = CreateCommand(conn, statement);
             await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
     }
@@ -177,7 +176,7 @@ public sealed class OracleProvider : DatabaseProviderBase
     /// </summary>
     public override async Task<IReadOnlyList<string>> IdentityAdjustmentsAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
-        await using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         return await BuildIdentityAdjustmentsAsync(conn, tableName, ct).ConfigureAwait(false);
     }
 
@@ -187,11 +186,11 @@ public sealed class OracleProvider : DatabaseProviderBase
         string qTable = _dialect.QuoteIdentifier(tableName);
         var statements = new List<string>();
         var identityColumns = new List<(string Column, bool IsSeq, decimal NextValue, decimal Increment)>();
-        await using (var cmd = CreateCommand(conn, Sql.StringTable.FetchString821()))
+        using (var cmd = CreateCommand(conn, Sql.StringTable.FetchString821()))
         {
             AddParam(cmd, Sql.StringTable.FetchString822(), (object?)(schema != null ? CatalogName(_dialect.QuoteIdentifier(schema)) : System.DBNull.Value));
             AddParam(cmd, Sql.StringTable.FetchString823(), (object?)CatalogName(_dialect.QuoteIdentifier(bare)));
-            await using var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await r.ReadAsync(ct).ConfigureAwait(false))
             {
                 bool isSeq = r.GetString(1) == Sql.StringTable.FetchString824();
@@ -202,7 +201,7 @@ public sealed class OracleProvider : DatabaseProviderBase
         {
             if (increment <= 0) continue;
             string quotedColumn = Sql.StringTable.Text93() + column.Replace(Sql.StringTable.Text93(), Sql.StringTable.Text92()) + Sql.StringTable.Text93();
-            await using var cmd = CreateCommand(conn, Sql.StringTable.Text319() + quotedColumn
+            using var cmd = CreateCommand(conn, Sql.StringTable.Text319() + quotedColumn
                 + Sql.StringTable.Text320() + qTable);
             var r = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
             if (r == null || r is DBNull || nextValue > Convert.ToDecimal(r)) continue;
@@ -222,15 +221,15 @@ public sealed class OracleProvider : DatabaseProviderBase
         object owner = schema != null ? CatalogName(_dialect.QuoteIdentifier(schema)) : System.DBNull.Value;
         string name = CatalogName(_dialect.QuoteIdentifier(bare));
         var notices = new List<TargetNotice>();
-        await using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var conn = (OracleConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
 
         async Task<List<string[]>> QueryAsync(string sql)
         {
             var rows = new List<string[]>();
-            await using var cmd = CreateCommand(conn, sql);
+            using var cmd = CreateCommand(conn, sql);
             AddParam(cmd, Sql.StringTable.FetchString822(), owner);
             AddParam(cmd, Sql.StringTable.FetchString823(), name);
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
             {
                 var row = new string[reader.FieldCount];
@@ -245,7 +244,7 @@ public sealed class OracleProvider : DatabaseProviderBase
         if (lobColumns.Count > 0) notices.Add(new(TargetNoticeKind.Lob, string.Join(Sql.StringTable.Text331(), lobColumns.Select(c => c[0])), null));
         if (lobColumns.Count > 0 && !string.IsNullOrWhiteSpace(keyColumn))
         {
-            await using var spaceCommand = CreateCommand(conn,
+            using var spaceCommand = CreateCommand(conn,
                 Sql.StringTable.Text319() + _dialect.QuoteIdentifier(keyColumn) + Sql.StringTable.Text320()
                 + _dialect.QuoteIdentifier(tableName));
             var maxKeyValue = await spaceCommand.ExecuteScalarAsync(ct).ConfigureAwait(false);

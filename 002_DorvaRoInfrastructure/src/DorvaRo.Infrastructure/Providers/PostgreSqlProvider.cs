@@ -4,6 +4,7 @@ using System.Globalization;
 using Npgsql;
 using NpgsqlTypes;
 using DorvaRo.Domain.Entities;
+using DorvaRo.Domain.Services;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Infrastructure.Dialects;
 using Sql;
@@ -64,7 +65,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
             Username = profile.Username,
             Password = profile.Password ?? StringTable.Text19(),
             Timeout = 15,
-            GssEncryptionMode = GssEncryptionMode.Disable, // no krb5 on Windows — bypass GSSAPI entirely
+            // GSS encryption (disabled here on Windows, which has no krb5) is not negotiated by Npgsql 8, the last for .NET Framework.
             Pooling = true,
             MaxPoolSize = 50
         };
@@ -281,8 +282,8 @@ public class PostgreSqlProvider : DatabaseProviderBase
         IReadOnlyList<IDictionary<string, object?>> rows,
         CancellationToken ct)
     {
-        await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
+        using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
         try
         {
             var inserted = await WriteBatchedAsync(
@@ -327,7 +328,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
         {
             var types = await GetCopyTypesAsync(profile, tableName, columns, ct).ConfigureAwait(false);
             await using var conn = (NpgsqlConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-            await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
+            using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
 
             var stagingTable = string.Concat(StringTable.FetchString849(), Guid.NewGuid().ToString(StringTable.Text87()).Substring(0, 12));
             var columnList = string.Join(StringTable.Text331(), columns.Select(_dialect.QuoteIdentifier));
@@ -342,7 +343,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
             long affected = rows.Count;
             if (countInserts)
             {
-                await using var cmd = CreateCommand(conn, PostgreSqlDialect.CountingInserts(upsertSql), null);
+                using var cmd = CreateCommand(conn, PostgreSqlDialect.CountingInserts(upsertSql), null);
                 affected = Convert.ToInt64(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false), CultureInfo.InvariantCulture);
             }
             else
@@ -378,7 +379,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
         await using var conn = (NpgsqlConnection)await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         foreach (var statement in await ComputeIdentityAsync(conn, tableName, ct).ConfigureAwait(false))
         {
-            await using var cmd = CreateCommand(conn, statement, null);
+            using var cmd = CreateCommand(conn, statement, null);
             await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
     }
@@ -397,10 +398,10 @@ public class PostgreSqlProvider : DatabaseProviderBase
             : string.Concat(_dialect.QuoteIdentifier(schema), StringTable.Text86(), _dialect.QuoteIdentifier(table));
 
         var identityColumns = new List<(string Column, string Sequence)>();
-        await using (var cmd = CreateCommand(conn, StringTable.FetchString837(), null))
+        using (var cmd = CreateCommand(conn, StringTable.FetchString837(), null))
         {
             AddParam(cmd, StringTable.FetchString805(), qualified);
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
             {
                 identityColumns.Add((reader.GetString(0), reader.GetString(1)));
@@ -410,7 +411,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
         var statements = new List<string>();
         foreach (var (column, sequence) in identityColumns)
         {
-            await using var cmd = CreateCommand(
+            using var cmd = CreateCommand(
                 conn,
                 $"{StringTable.FetchString838()}{_dialect.QuoteIdentifier(column)}{StringTable.FetchString839()}{qualified}{StringTable.FetchString840()}",
                 null);
@@ -425,7 +426,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
         return statements;
     }
 
-    public override async Task ClearTablesAsync(ConnectionProfile profile, IReadOnlyList<string> childrenFirst, IReadOnlySet<string> referenced, CancellationToken ct = default)
+    public override async Task ClearTablesAsync(ConnectionProfile profile, IReadOnlyList<string> childrenFirst, ISet<string> referenced, CancellationToken ct = default)
     {
         if (childrenFirst.Count == 0)
         {
@@ -441,7 +442,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
 
     private async Task RunNonQueryAsync(NpgsqlConnection conn, string sql, CancellationToken ct)
     {
-        await using var cmd = CreateCommand(conn, sql, null);
+        using var cmd = CreateCommand(conn, sql, null);
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
@@ -455,7 +456,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
     {
         var columnList = string.Join(StringTable.Text331(), columns.Select(_dialect.QuoteIdentifier));
         var copySql = $"{StringTable.FetchString835()}{quotedTarget}{StringTable.Text335()}{columnList}{StringTable.FetchString836()}";
-        var sessionZone = ((ReadOnlySpan<NpgsqlDbType?>)types).Contains(NpgsqlDbType.TimestampTz)
+        var sessionZone = types.Contains(NpgsqlDbType.TimestampTz)
             ? await GetSessionTimeZoneAsync(conn, ct).ConfigureAwait(false)
             : null;
 
@@ -531,21 +532,23 @@ public class PostgreSqlProvider : DatabaseProviderBase
 
     private async Task<TimeZoneInfo> GetSessionTimeZoneAsync(NpgsqlConnection conn, CancellationToken ct)
     {
-        await using var cmd = CreateCommand(conn, StringTable.FetchString846(), null);
+        using var cmd = CreateCommand(conn, StringTable.FetchString846(), null);
         var zoneId = (await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false))?.ToString() ?? StringTable.Text19();
-        if (!TimeZoneInfo.TryFindSystemTimeZoneById(zoneId, out var zone))
+        try
+        {
+            return TimeZoneInfo.FindSystemTimeZoneById(zoneId);
+        }
+        catch (Exception ex) when (ex is TimeZoneNotFoundException or InvalidTimeZoneException)
         {
             throw new InvalidOperationException(string.Concat(StringTable.FetchString847(), zoneId, StringTable.FetchString848()));
         }
-
-        return zone;
     }
 
     private static object RequireIntegral(object value)
     {
         if ((value is decimal m && m != decimal.Truncate(m))
             || (value is double d && d != Math.Truncate(d))
-            || (value is float f && f != MathF.Truncate(f)))
+            || (value is float f && f != Math.Truncate(f)))
         {
             throw new InvalidCastException(StringTable.StoredText473());
         }

@@ -16,7 +16,7 @@ public sealed class SqliteProvider : DatabaseProviderBase
 
     private readonly ISqlDialect _dialect = new SqliteDialect();
 
-    public override DatabaseType SupportedType => DatabaseType.SQLite;
+    public override DatabaseType SupportedType => DatabaseType.Sqlite;
 
     public override ISqlDialect GetDialect() => _dialect;
 

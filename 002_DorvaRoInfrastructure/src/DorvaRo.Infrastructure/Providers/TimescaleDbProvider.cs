@@ -96,7 +96,7 @@ public sealed class TimescaleDbProvider : PostgreSqlProvider
             StringTable.FetchString905(), ct).ConfigureAwait(false);
         if (chunkUnload > 0)
         {
-            notices.Add(new TargetNotice(TargetNoticeKind.PartialBulkLoad,
+            notices.Add(new TargetNotice(TargetNoticeKind.BulkLoadFallback,
                 chunkUnload.ToString(CultureInfo.InvariantCulture), null));
         }
         return notices;
@@ -111,8 +111,8 @@ public sealed class TimescaleDbProvider : PostgreSqlProvider
     {
         var (schema, table) = SplitQualified(tableName);
 
-        await using var cn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var cmd = CreateCommand(cn,
+        using var cn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var cmd = CreateCommand(cn,
             StringTable.FetchString898() + view + StringTable.FetchString899() + extra, null);
         cmd.Parameters.Add(new NpgsqlParameter(StringTable.FetchString900(), table));
         cmd.Parameters.Add(new NpgsqlParameter(StringTable.FetchString901(), NpgsqlDbType.Text)

@@ -38,7 +38,8 @@ public sealed class TelemetrySettings
     public double TraceSampleRatio     { get; set; } = 0.05;
     public int    ExportTimeoutMilliseconds { get; set; } = 3000;
     public bool   RuntimeMetrics       { get; set; }
-    public string Backend              { get; set; } = "otlp";
+    public const string DefaultBackend = "otlp";
+    public string Backend              { get; set; } = DefaultBackend;
     public string Auth                 { get; set; } = "anonymous";
     public string AuthHeaderName       { get; set; } = "";
     public string AuthScheme           { get; set; } = "";

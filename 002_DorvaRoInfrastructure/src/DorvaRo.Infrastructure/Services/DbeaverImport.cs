@@ -184,11 +184,11 @@ public static class DbeaverImport
         {
             if (d == StringTable.Text62())
             {
-                return DatabaseType.InterSystemsIris;
+                return DatabaseType.Iris;
             }
             if (d == StringTable.Text63())
             {
-                return DatabaseType.InterSystemsCache;
+                return DatabaseType.Cache;
             }
             return null;
         }
@@ -198,7 +198,7 @@ public static class DbeaverImport
         }
         if (p == StringTable.Text61())
         {
-            return DatabaseType.Oracle;
+            return DatabaseType.OracleDatabase;
         }
         return null;
     }
@@ -221,7 +221,8 @@ public static class DbeaverImport
             }
             using var aes = System.Security.Cryptography.Aes.Create();
             aes.Key = DefaultKey;
-            plain = aes.DecryptCbc(cipher.AsSpan(16), cipher.AsSpan(0, 16), PaddingMode.PKCS7);
+            using (var decryptor = aes.CreateDecryptor(aes.Key, cipher.AsSpan(0, 16).ToArray()))
+                plain = decryptor.TransformFinalBlock(cipher, 16, cipher.Length - 16);
             using var doc = JsonDocument.Parse(plain, JsonOpts);
             foreach (var env in doc.RootElement.EnumerateObject())
             {

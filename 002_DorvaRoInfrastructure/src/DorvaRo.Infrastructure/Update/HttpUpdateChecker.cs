@@ -9,6 +9,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DorvaRo.Infrastructure.Update;
 
+using UpdateResources = Sql;
+
 /// <summary>
 /// <see cref="IUpdateChecker"/> over HTTPS: fetches the manifest JSON and compares its version with
 /// the running one. No telemetry is sent - the GET carries nothing about the caller. Network, timeout,
@@ -87,11 +89,11 @@ public sealed class HttpUpdateChecker : IUpdateChecker
     }
 
     private UpdateCheckResult CreateAvailable(UpdateManifest manifest) => new(
-        UpdateAvailable: true,
+        Available: true,
         CurrentVersion: CurrentVersion,
         LatestVersion: ReleaseVersion.Normalize(manifest.Version),
-        DownloadUrl: ResolveDownloadUrl(manifest.DownloadAuthUrl),
-        Sha256: manifest.Exe.Sha256,
+        DownloadAuthUrl: ResolveDownloadUrl(manifest.DownloadAuthUrl),
+        ExpectedSha256: manifest.Exe.Sha256,
         SizeBytes: manifest.Exe.Size,
         ReleaseNotesUrl: string.IsNullOrWhiteSpace(manifest.ReleaseNotesUrl) ? null : manifest.ReleaseNotesUrl,
         Mandatory: manifest.Mandatory);

@@ -10,6 +10,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DorvaRo.Infrastructure.Update;
 
+using UpdateResources = Sql;
+
 /// <summary>
 /// Secure-link issuer over HTTPS: POSTs the signed license + e-mail to the licensing server and
 /// parses its <c>{ url, expiresAt, sha256, size }</c> reply or the rate-limit 429. Network and
@@ -41,7 +43,7 @@ public sealed class HttpUpdateLinkProvider : IUpdateLinkProvider
         if (!UpdateUrlPolicy.IsTrustedEndpoint(authUrl) || !Uri.TryCreate(authUrl.Trim(), UriKind.Absolute, out var uri))
         {
             _log.LogWarning(UpdateResources.StringTable.StoredText376());
-            return UpdateLinkResult.Fail(UpdateLinkStatus.RequestFailed);
+            return UpdateLinkResult.Fail(UpdateLinkStatus.NetworkError);
         }
 
         var request = new LicenseRequest
@@ -83,14 +85,14 @@ public sealed class HttpUpdateLinkProvider : IUpdateLinkProvider
                                    && !cancellationToken.IsCancellationRequested)
         {
             _log.LogInformation(UpdateResources.StringTable.StoredText383(), ex.Message);
-            return UpdateLinkResult.Fail(UpdateLinkStatus.RequestFailed);
+            return UpdateLinkResult.Fail(UpdateLinkStatus.NetworkError);
         }
     }
 
     /// <summary>Maps a successful body (<c>{ url, expiresAt, sha256, size }</c>) to a link, validating the URL scheme.</summary>
     public static UpdateLinkResult ParseOkBody(string body)
     {
-        if (string.IsNullOrWhiteSpace(body)) return UpdateLinkResult.Fail(UpdateLinkStatus.RequestFailed);
+        if (string.IsNullOrWhiteSpace(body)) return UpdateLinkResult.Fail(UpdateLinkStatus.NetworkError);
         LinkPayload? dto;
         try
         {
@@ -98,11 +100,11 @@ public sealed class HttpUpdateLinkProvider : IUpdateLinkProvider
         }
         catch (JsonException)
         {
-            return UpdateLinkResult.Fail(UpdateLinkStatus.RequestFailed);
+            return UpdateLinkResult.Fail(UpdateLinkStatus.NetworkError);
         }
 
         if (dto is null || !UpdateUrlPolicy.IsSecureDownload(dto.Url))
-            return UpdateLinkResult.Fail(UpdateLinkStatus.RequestFailed);
+            return UpdateLinkResult.Fail(UpdateLinkStatus.NetworkError);
 
         return new UpdateLinkResult(UpdateLinkStatus.Ok, dto.Url.Trim(), NonEmpty(dto.Sha256), dto.Size, dto.ExpiresAt);
     }
@@ -127,10 +129,10 @@ public sealed class HttpUpdateLinkProvider : IUpdateLinkProvider
     private static UpdateLinkStatus MapStatus(System.Net.HttpStatusCode status) => status switch
     {
         System.Net.HttpStatusCode.OK => UpdateLinkStatus.Ok,
-        System.Net.HttpStatusCode.Forbidden => UpdateLinkStatus.InvalidSignature,
-        System.Net.HttpStatusCode.NotFound => UpdateLinkStatus.NotFound,
-        System.Net.HttpStatusCode.TooManyRequests => UpdateLinkStatus.RateLimited,
-        _ => UpdateLinkStatus.RequestFailed,
+        System.Net.HttpStatusCode.Forbidden => UpdateLinkStatus.BadCredential,
+        System.Net.HttpStatusCode.NotFound => UpdateLinkStatus.NotAvailable,
+        (System.Net.HttpStatusCode)429 => UpdateLinkStatus.RateLimited,
+        _ => UpdateLinkStatus.NetworkError,
     };
 
     private static string? NonEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();

@@ -130,8 +130,8 @@ namespace DorvaRo.Infrastructure.Integration
             if (tls)
             {
                 // Finishing the handshake is the point.
-                await using var ssl = new SslStream(client.GetStream(), leaveInnerStreamOpen: false);
-                await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, timeout.Token)
+                using var ssl = new SslStream(client.GetStream(), leaveInnerStreamOpen: false);
+                await ssl.AuthenticateAsClientAsync(host)
                          .ConfigureAwait(false);
             }
         }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrokerDestinations;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Enums;
 using DorvaRo.Localization;
 using Sql;
 

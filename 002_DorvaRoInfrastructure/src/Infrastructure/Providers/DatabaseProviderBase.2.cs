@@ -20,13 +20,13 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
 
     // 浏览器：只读列名集合。单拉一个 SELECT * WHERE 1=0，读 GetSchemaTable（ColumnName +
     // IsReadOnly），IsReadOnly 为真的列计入集合。
-    public virtual async Task<IReadOnlySet<string>> GetReadOnlyColumnsAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
+    public virtual async Task<ISet<string>> GetReadOnlyColumnsAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
         var ro = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        await using var conn = await OpenAsync(profile, ct);
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT * FROM {GetDialect().Quote(tableName)} WHERE 1=0";
-        await using var rdr = await cmd.ExecuteReaderAsync(CommandBehavior.SchemaOnly, ct);
+        using var conn = await OpenConnectionAsync(profile, ct);
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"SELECT * FROM {GetDialect().QuoteIdentifier(tableName)} WHERE 1=0";
+        using var rdr = await cmd.ExecuteReaderAsync(CommandBehavior.SchemaOnly, ct);
         var st = rdr.GetSchemaTable();
         if (st == null) return ro;
         foreach (DataRow r in st.Rows)
@@ -41,54 +41,11 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     // 单个命令内可合并的 UPDATE 语句数上限；默认逐条。
     protected virtual int MaxUpdateStatementsPerBatch(int paramsPerStatement) => 1;
 
-    // 按键列逐行 UPDATE 非键列：每批 perBatch 条语句合并为一个命令，整体在一个事务内提交；返回影响行数之和。
-    private async Task<long> UpsertBatchAsync(ConnectionProfile profile, string tableName, IReadOnlyList<string> keyCols,
-        List<string> nonKey, IReadOnlyList<IDictionary<string, object?>> rows, int perBatch, CancellationToken ct)
-    {
-        var dialect = GetDialect();
-        var quotedTable = dialect.Quote(tableName);
-        var batchSize = Math.Max(1, perBatch);
-        long total = 0;
-        await using var conn = await OpenAsync(profile, ct);
-        await using var tx = await conn.BeginTransactionAsync(ct);
-        for (int start = 0; start < rows.Count; start += batchSize)
-        {
-            var count = Math.Min(batchSize, rows.Count - start);
-            await using var cmd = CreateCommand(conn, string.Empty, tx);
-            var statements = new List<string>();
-            int p = 0;
-            for (int r = start; r < start + count; r++)
-            {
-                var sets = new List<string>();
-                foreach (var col in nonKey)
-                {
-                    var name = dialect.ParamName(p++);
-                    rows[r].TryGetValue(col, out var value);
-                    AddParam(cmd, name, value);
-                    sets.Add($"{dialect.Quote(col)} = {name}");
-                }
-                var wheres = new List<string>();
-                foreach (var col in keyCols)
-                {
-                    var name = dialect.ParamName(p++);
-                    rows[r].TryGetValue(col, out var value);
-                    AddParam(cmd, name, value);
-                    wheres.Add($"{dialect.Quote(col)} = {name}");
-                }
-                statements.Add($"UPDATE {quotedTable} SET {string.Join(", ", sets)} WHERE {string.Join(" AND ", wheres)}");
-            }
-            cmd.CommandText = string.Join(";\n", statements);
-            total += await ExecuteCommandAsync(cmd, false, ct).ConfigureAwait(false);
-        }
-        await tx.CommitAsync(ct);
-        return total;
-    }
-
     public virtual async Task TruncateAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
         var dialect = GetDialect();
-        await using var conn = await OpenAsync(profile, ct);
-        await ExecuteSqlAsync(conn, null, $"TRUNCATE TABLE {dialect.Quote(tableName)}", ct);
+        using var conn = await OpenConnectionAsync(profile, ct);
+        await ExecuteSqlAsync(conn, null, $"TRUNCATE TABLE {dialect.QuoteIdentifier(tableName)}", ct);
     }
 
     public virtual Task SyncIdentityAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
@@ -116,21 +73,21 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         => Task.FromResult<IReadOnlyList<TargetNotice>>(Array.Empty<TargetNotice>());
 
     public virtual async Task ClearTablesAsync(ConnectionProfile profile, IReadOnlyList<string> childrenFirst,
-        IReadOnlySet<string> referenced, CancellationToken ct = default)
+        ISet<string> referenced, CancellationToken ct = default)
     {
         // 组内去重，顺序保持（子表在前）。
         childrenFirst = childrenFirst.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var dialect = GetDialect();
-        await using var conn = await OpenAsync(profile, ct);
+        using var conn = await OpenConnectionAsync(profile, ct);
         foreach (var table in childrenFirst)
         {
-            await ExecuteSqlAsync(conn, null, $"DELETE FROM {dialect.Quote(table)}", ct);
+            await ExecuteSqlAsync(conn, null, $"DELETE FROM {dialect.QuoteIdentifier(table)}", ct);
         }
     }
 
     private async Task ExecuteSqlAsync(DbConnection conn, DbTransaction? tx, string sql, CancellationToken ct)
     {
-        await using var cmd = CreateCommand(conn, sql, tx);
+        using var cmd = CreateCommand(conn, sql, tx);
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
@@ -140,12 +97,12 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         Func<string, IReadOnlyList<string>, int, string> sqlBuilder, bool multiRow, CancellationToken ct, bool sumScalar = false)
     {
         long total = 0;
-        var perBatch = multiRow ? Math.Max(1, dialect.MaxParamsPerStatement / Math.Max(1, columns.Count)) : 1;
+        var perBatch = multiRow ? Math.Max(1, dialect.MaxParametersPerCommand / Math.Max(1, columns.Count)) : 1;
         for (int start = 0; start < rows.Count; start += perBatch)
         {
             var count = Math.Min(perBatch, rows.Count - start);
             string sql = sqlBuilder(tableName, columns, count);
-            await using var cmd = CreateCommand(conn, sql, tx);
+            using var cmd = CreateCommand(conn, sql, tx);
             int p = 0;
             for (int r = start; r < start + count; r++)
             {
@@ -191,9 +148,9 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         {
             if (values.Count != parameterCount)
                 throw new ArgumentException(
-                    $"{global::Sql.StringTable.FetchString800()}{parameterCount}{global::Sql.StringTable.FetchString801()}{values.Count}{global::Sql.StringTable.FetchString802()}",
+                    $"{(global::Sql.StringTable.FetchString800())}{parameterCount}{(global::Sql.StringTable.FetchString801())}{values.Count}{(global::Sql.StringTable.FetchString802())}",
                     global::Sql.StringTable.StoredText570());
-            await using var cmd = provider.CreateCommand(connection, sql7, null);
+            using var cmd = provider.CreateCommand(connection, sql7, null);
             var dialect = provider.GetDialect();
             for (int i = 0; i < values.Count; i++)
                 provider.AddParam(cmd, dialect.ParamName(i), values[i]);

@@ -104,7 +104,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     {
         if (!source.IsQuery) return (source, Array.Empty<(string, object?)>());
         var prefix = GetDialect().ParameterPrefix;
-        var (sql, bind) = QueryParameters.Prepare(source.Text!, prefix, indexStyle: prefix == "?");
+        var (sql, bind) = QueryParameters.Prepare(source.Text!, prefix, positional: prefix == "?");
         return (DataOrigin.Query(sql), bind);
     }
 
@@ -160,7 +160,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     {
         try
         {
-            await using var conn = await OpenConnectionAsync(profile, ct);
+            using var conn = await OpenConnectionAsync(profile, ct);
             return new ConnectionTestResult(true);
         }
         catch (Exception ex)
@@ -229,21 +229,21 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
 
     public virtual async Task ExecuteDdlAsync(ConnectionProfile profile, string sql, CancellationToken ct = default)
     {
-        await using var conn = await OpenConnectionAsync(profile, ct);
-        await using var cmd = CreateCommand(conn, sql);
+        using var conn = await OpenConnectionAsync(profile, ct);
+        using var cmd = CreateCommand(conn, sql);
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
     public virtual async Task CreateTableAsync(ConnectionProfile profile, string tableName,
         IReadOnlyList<ColumnSchema> columns, string? keyColumn, CancellationToken ct = default)
-        => await ExecuteDdlAsync(profile, GetDialect().CreateTableSql(tableName, columns), ct);
+        => await ExecuteDdlAsync(profile, GetDialect().BuildCreateTable(tableName, columns, keyColumn!), ct);
 
     public virtual async Task<long> CountAsync(ConnectionProfile profile, DataOrigin source, string? whereClause,
         CancellationToken ct = default)
     {
-        await using var conn = await OpenConnectionAsync(profile, ct);
+        using var conn = await OpenConnectionAsync(profile, ct);
         var (src, bind) = PrepareOrigin(source);
-        await using var cmd = CreateCommand(conn, $"SELECT COUNT(*) FROM {src.ReadOriginSql(GetDialect(), whereClause)}");
+        using var cmd = CreateCommand(conn, GetDialect().BuildCount(src, whereClause!));
         AddOriginParams(cmd, bind);
         return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct));
     }

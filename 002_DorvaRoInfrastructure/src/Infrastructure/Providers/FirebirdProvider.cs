@@ -49,13 +49,13 @@ public sealed class FirebirdProvider : DatabaseProviderBase
     public override async Task SyncIdentityAsync(
         ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
-        await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
 
         var adjustments = await ComputeIncreasesAsync(conn, tableName, ct).ConfigureAwait(false);
 
         foreach (var alter in adjustments)
         {
-            await using var alterCmd = CreateCommand(conn, alter);
+            using var alterCmd = CreateCommand(conn, alter);
             await alterCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
     }
@@ -63,7 +63,7 @@ public sealed class FirebirdProvider : DatabaseProviderBase
     public override async Task<IReadOnlyList<string>> IdentityAdjustmentsAsync(
         ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
-        await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         return await ComputeIncreasesAsync(conn, tableName, ct).ConfigureAwait(false);
     }
 
@@ -74,19 +74,19 @@ public sealed class FirebirdProvider : DatabaseProviderBase
         var qualified = DatabaseProviderBase.CatalogName(quotedTable);
         var notices = new List<TargetNotice>();
 
-        await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
 
         // Triggers on the table.
         var triggers = await RunStringListSqlAsync(conn, StringTable.FetchString810(), qualified, ct).ConfigureAwait(false);
         if (triggers.Count > 0)
-            notices.Add(new TargetNotice(TargetNoticeKind.Trigger,
+            notices.Add(new TargetNotice(TargetNoticeKind.ActiveTriggers,
                 string.Join(StringTable.Text331(), triggers), null));
 
         // Generators whose current value is behind MAX(key column).
         if (triggers.Count > 0 && !string.IsNullOrWhiteSpace(keyColumn))
         {
             object? rawMax;
-            await using (var maxCmd = CreateCommand(conn,
+            using (var maxCmd = CreateCommand(conn,
                 StringTable.Text319() + _dialect.QuoteIdentifier(keyColumn) + StringTable.Text320() + quotedTable))
                 rawMax = await maxCmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
             if (rawMax is not null and not DBNull &&
@@ -97,10 +97,10 @@ public sealed class FirebirdProvider : DatabaseProviderBase
                 {
                     var quotedGen = StringTable.Text93() + gname.Replace(StringTable.Text93(), StringTable.Text92()) + StringTable.Text93();
                     object? genVal;
-                    await using (var genCmd = CreateCommand(conn, StringTable.FetchString812() + quotedGen + StringTable.FetchString813()))
+                    using (var genCmd = CreateCommand(conn, StringTable.FetchString812() + quotedGen + StringTable.FetchString813()))
                         genVal = await genCmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
                     if (Convert.ToInt64(genVal) < maxKey)
-                        notices.Add(new TargetNotice(TargetNoticeKind.GeneratorCapped, gname,
+                        notices.Add(new TargetNotice(TargetNoticeKind.TriggerGeneratorBehind, gname,
                             $"{StringTable.FetchString814()}{quotedGen}{StringTable.FetchString815()}{maxKey}"));
                 }
             }
@@ -136,10 +136,10 @@ public sealed class FirebirdProvider : DatabaseProviderBase
 
         // Identity columns for this table: column, generator, increment.
         var columns = new List<(string Column, string Generator, long Increment)>();
-        await using (var cmd = CreateCommand(conn, StringTable.FetchString804()))
+        using (var cmd = CreateCommand(conn, StringTable.FetchString804()))
         {
             AddParam(cmd, StringTable.FetchString805(), DatabaseProviderBase.CatalogName(quotedTable));
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
                 columns.Add((reader.GetString(0), reader.GetString(1), Convert.ToInt64(reader.GetValue(2))));
         }
@@ -171,9 +171,9 @@ public sealed class FirebirdProvider : DatabaseProviderBase
         DbConnection conn, string sql, string? relation, CancellationToken ct)
     {
         var list = new List<string>();
-        await using var cmd = CreateCommand(conn, sql);
+        using var cmd = CreateCommand(conn, sql);
         AddParam(cmd, StringTable.FetchString805(), relation);
-        await using var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await r.ReadAsync(ct).ConfigureAwait(false))
             list.Add(r.GetString(0));
         return list;
@@ -182,7 +182,7 @@ public sealed class FirebirdProvider : DatabaseProviderBase
     private async Task<object?> RunScalarSqlAsync(
         DbConnection conn, string sql, CancellationToken ct)
     {
-        await using var cmd = CreateCommand(conn, sql);
+        using var cmd = CreateCommand(conn, sql);
         return await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
     }
 }

@@ -40,8 +40,8 @@ public static class ConfigPortability
 
         byte[] salt = RandomNumberGenerator.GetBytes(SaltLen);
         byte[] nonce = RandomNumberGenerator.GetBytes(NonceLen);
-        byte[] key = Rfc2898DeriveBytes.Pbkdf2(
-            passphrase, salt, Iterations, HashAlgorithmName.SHA256, KeyLen);
+        byte[] key = new Rfc2898DeriveBytes(
+            passphrase, salt, Iterations, HashAlgorithmName.SHA256).GetBytes(KeyLen);
 
         byte[] cipher = new byte[plain.Length];
         byte[] tag = new byte[TagLen];
@@ -69,13 +69,13 @@ public static class ConfigPortability
         }
 
         int o = Magic.Length;
-        byte[] salt  = all[o..(o += SaltLen)];
-        byte[] nonce = all[o..(o += NonceLen)];
-        byte[] tag   = all[o..(o += TagLen)];
-        byte[] cipher = all[o..];
+        byte[] salt  = all.AsSpan(o, SaltLen).ToArray(); o += SaltLen;
+        byte[] nonce = all.AsSpan(o, NonceLen).ToArray(); o += NonceLen;
+        byte[] tag   = all.AsSpan(o, TagLen).ToArray(); o += TagLen;
+        byte[] cipher = all.AsSpan(o).ToArray();
 
-        byte[] key = Rfc2898DeriveBytes.Pbkdf2(
-            passphrase, salt, Iterations, HashAlgorithmName.SHA256, KeyLen);
+        byte[] key = new Rfc2898DeriveBytes(
+            passphrase, salt, Iterations, HashAlgorithmName.SHA256).GetBytes(KeyLen);
         byte[] plain = new byte[cipher.Length];
         try
         {

@@ -3,15 +3,14 @@ using System.Data.Common;
 using System.Runtime.CompilerServices;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
-using DorvaRo.Domain.Models;
 using Sql;
 
 namespace DorvaRo.Infrastructure.Providers;
 
 public abstract partial class DatabaseProviderBase
 {
-    public async Task ApplyDataEditAsync(ConnectionProfile profile, string tableName,
-        IReadOnlyList<DataEditStatement> statements, CancellationToken ct = default)
+    public virtual async partial Task ApplyEditsAsync(ConnectionProfile profile, string tableName,
+        IReadOnlyList<DataEditStatement> statements, CancellationToken ct)
     {
         if (statements.Count == 0) return;
         var dialect = GetDialect();
@@ -26,7 +25,7 @@ public abstract partial class DatabaseProviderBase
                 for (var i = 0; i < statements.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();
-                    await using var cmd = CreateCommand(conn, statements[i].Sql, txn);
+                    using var cmd = CreateCommand(conn, statements[i].Sql, txn);
 
                     var stringParams = new List<(DbParameter Param, string Value)>();
                     foreach (var (paramName, value) in statements[i].Parameters)
@@ -63,22 +62,22 @@ public abstract partial class DatabaseProviderBase
         }
     }
 
-    public async Task<long> InsertDataAsync(
+    public virtual async partial Task<long> BulkInsertAsync(
         ConnectionProfile profile,
         string tableName,
-        IReadOnlyList<IDictionary<string, object?>> rows,
         IReadOnlyList<string> columns,
-        bool skipDuplicateKeyErrors = false,
-        bool keepIdentity = false,
-        Action<IDictionary<string, object?>, string>? onRowSkipped = null,
-        CancellationToken ct = default)
+        IReadOnlyList<IDictionary<string, object?>> rows,
+        bool keepIdentity,
+        bool skipDuplicateKeyErrors,
+        Action<IDictionary<string, object?>, string>? onRowSkipped,
+        CancellationToken ct)
     {
         if (rows.Count == 0 || columns.Count == 0)
             return 0L;
 
         var dialect = GetDialect();
         Func<string, IReadOnlyList<string>, int, string> buildInsertSql =
-            (table, cols, rowCount) => dialect.BuildInsertSql(table, cols, rowCount);
+            (table, cols, rowCount) => dialect.BuildInsert(table, cols, rowCount);
 
         var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
         DbTransaction? txn = null;

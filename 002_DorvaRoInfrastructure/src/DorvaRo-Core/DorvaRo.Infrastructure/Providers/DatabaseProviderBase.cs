@@ -46,16 +46,16 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
 
         try
         {
-            await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-            await using var command = CreateCommand(connection, cols, null);
+            using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+            using var command = CreateCommand(connection, cols, null);
 
             AddParam(command, dialect.ParameterPrefix + "tbl",
-                SupportedType == DatabaseType.MySQL ? tableName : simpleTable);
+                SupportedType == DatabaseType.MySql ? tableName : simpleTable);
 
             if (cols.Contains("s"))
                 AddParam(command, dialect.ParameterPrefix + "s", schema ?? "public");
 
-            await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
             var ordinal = reader.GetOrdinal("pk_column");
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
             {
@@ -100,16 +100,16 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
 
         var (schema, simpleTable) = SplitQualified(tableName);
 
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var command    = CreateCommand(connection, refs, null);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var command    = CreateCommand(connection, refs, null);
 
         AddParam(command, dialect.ParameterPrefix + "tbl",
-            SupportedType == DatabaseType.MySQL ? tableName : simpleTable);
+            SupportedType == DatabaseType.MySql ? tableName : simpleTable);
 
         if (refs.Contains("s"))
             AddParam(command, dialect.ParameterPrefix + "s", schema ?? "public");
 
-        await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             var tableCol = GetStringOrNull(reader, "pk_column")?.Trim();
@@ -146,18 +146,18 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
 
         try
         {
-            await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-            await using var command    = CreateCommand(connection, sql, null);
+            using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+            using var command    = CreateCommand(connection, sql, null);
 
             AddParam(command, dialect.ParameterPrefix + "tbl",
-                SupportedType == DatabaseType.MySQL ? tableName : simpleTable);
+                SupportedType == DatabaseType.MySql ? tableName : simpleTable);
 
             if (sql.Contains("s"))
                 AddParam(command, dialect.ParameterPrefix + "s", schema ?? "public");
 
             var grouped = new Dictionary<string, (bool IsUnique, List<string> Columns)>(StringComparer.OrdinalIgnoreCase);
 
-            await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
             // index_name is the group key; an index row without a column name keeps the
             // entry with an empty column list.
             while (await reader.ReadAsync(ct).ConfigureAwait(false))

@@ -1,6 +1,7 @@
 using DotPulsar;
 using DotPulsar.Abstractions;
 using DotPulsar.Exceptions;
+using DotPulsar.Extensions;
 using System.Net.Sockets;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
@@ -62,7 +63,7 @@ internal sealed class PulsarDestination : IIntegrationDestination, IAsyncDisposa
 
         _client ??= PulsarClient.Builder()
             .ServiceUrl(_serviceUrl)
-            .AuthenticateUsingToken(_token.Trim())
+            .Authentication(AuthenticationFactory.Token(_token.Trim()))
             .Build();
 
         _producer ??= _client.NewProducer(Schema.ByteArray)
@@ -71,7 +72,7 @@ internal sealed class PulsarDestination : IIntegrationDestination, IAsyncDisposa
 
         try
         {
-            var availability = await _producer.OnStateChangeTo(ProducerState.Connected, connectCts.Token).ConfigureAwait(false);
+            var availability = await _producer.State.OnStateChangeTo(ProducerState.Connected, connectCts.Token).ConfigureAwait(false);
             if (availability != ProducerState.Connected)
                 throw new InvalidOperationException(availability.ToString());
             return _producer;

@@ -12,7 +12,7 @@ namespace DorvaRo.Infrastructure.Dialects;
 /// </summary>
 public sealed class OracleDialect : SqlDialectBase
 {
-    public override DatabaseType TargetType => DatabaseType.Oracle;
+    public override DatabaseType TargetType => DatabaseType.OracleDatabase;
 
     protected override string TextLength(string column) => "DBMS_LOB.GETLENGTH(" + column + ")";
 
@@ -66,7 +66,7 @@ public sealed class OracleDialect : SqlDialectBase
     public override string BuildUpsert(string tableName, IReadOnlyList<string> columns,
         string keyColumn, int rowCount, bool updateOnMatch = true)
     {
-        var nonKey = columns.NonKey(keyColumn);
+        var nonKey = KeyList.NonKey(columns, keyColumn);
         var sel = string.Join(", ", columns.Select((c, i) => ParamName(i) + " AS " + QuoteIdentifier(c)));
         var sb = new System.Text.StringBuilder();
         sb.Append("MERGE INTO ").Append(QuoteIdentifier(tableName)).Append(" d USING (SELECT ").Append(sel)
@@ -105,17 +105,16 @@ public sealed class OracleDialect : SqlDialectBase
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
         TypeCategory.Boolean      => "NUMBER(1)",
-        TypeCategory.SmallInteger => "NUMBER(5)",
-        TypeCategory.Integer      => "NUMBER(10)",
-        TypeCategory.BigInteger   => "NUMBER(19)",
+        TypeCategory.Int16 => "NUMBER(5)",
+        TypeCategory.Int32      => "NUMBER(10)",
+        TypeCategory.Int64   => "NUMBER(19)",
         TypeCategory.Decimal      => c.NumericPrecision is > 0 and <= 38 ? $"NUMBER({c.NumericPrecision},{c.NumericScale ?? 0})" : "NUMBER(19,6)",
-        TypeCategory.Float        => "BINARY_DOUBLE",
+        TypeCategory.Double        => "BINARY_DOUBLE",
         TypeCategory.DateTime     => "TIMESTAMP",
         TypeCategory.Date         => "DATE",
         TypeCategory.Time         => "TIMESTAMP",
         TypeCategory.Guid         => "RAW(16)",
         TypeCategory.Text         => c.MaxLength is > 0 and <= 4000 ? $"NVARCHAR2({c.MaxLength})" : "NCLOB",
-        TypeCategory.Array        => "NCLOB",
         TypeCategory.Binary       => "BLOB",
         TypeCategory.Json         => "NCLOB",
         _                         => "NCLOB"

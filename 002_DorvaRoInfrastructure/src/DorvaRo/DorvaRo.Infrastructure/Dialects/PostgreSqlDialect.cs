@@ -24,7 +24,7 @@ public sealed class PostgreSqlDialect : SqlDialectBase
             ", ", columns.Select(c => "t." + QuoteIdentifier(c)));
         return $"SELECT SUM(hashtext(ROW({hashes})::text)::bigint) FROM {QuoteIdentifier(tableName)} t";
     }
-    public override DatabaseType TargetType => DatabaseType.PostgreSQL;
+    public override DatabaseType TargetType => DatabaseType.PostgreSql;
     protected override char QuoteStartChar => '"';
     protected override char QuoteEndChar => '"';
 
@@ -62,7 +62,7 @@ public sealed class PostgreSqlDialect : SqlDialectBase
 
     private string BuildOnConflict(IReadOnlyList<string> columns, string keyColumn, bool updateOnMatch)
     {
-        var nonKey = columns.NonKey(keyColumn);
+        var nonKey = KeyList.NonKey(columns, keyColumn);
         var sb = new System.Text.StringBuilder(" ON CONFLICT (").Append(ColumnList(KeyList.Split(keyColumn))).Append(") ");
         if (nonKey.Count == 0 || !updateOnMatch)
             sb.Append("DO NOTHING");
@@ -131,17 +131,16 @@ public sealed class PostgreSqlDialect : SqlDialectBase
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
         TypeCategory.Boolean      => "BOOLEAN",
-        TypeCategory.SmallInteger => "SMALLINT",
-        TypeCategory.Integer      => "INTEGER",
-        TypeCategory.BigInteger   => "BIGINT",
+        TypeCategory.Int16 => "SMALLINT",
+        TypeCategory.Int32      => "INTEGER",
+        TypeCategory.Int64   => "BIGINT",
         TypeCategory.Decimal      => c.NumericPrecision is > 0 ? $"NUMERIC({c.NumericPrecision},{c.NumericScale ?? 0})" : "NUMERIC",
-        TypeCategory.Float        => "DOUBLE PRECISION",
+        TypeCategory.Double        => "DOUBLE PRECISION",
         TypeCategory.DateTime     => "TIMESTAMP",
         TypeCategory.Date         => "DATE",
         TypeCategory.Time         => "TIMESTAMPTZ",
         TypeCategory.Guid         => "UUID",
         TypeCategory.Text         => c.MaxLength is > 0 and <= 10_485_760 ? $"VARCHAR({c.MaxLength})" : "TEXT",
-        TypeCategory.Array        => "TEXT",
         TypeCategory.Binary       => "BYTEA",
         TypeCategory.Json         => "JSONB",
         _                         => "TEXT"

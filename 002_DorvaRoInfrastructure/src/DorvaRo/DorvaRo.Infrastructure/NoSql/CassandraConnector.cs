@@ -27,7 +27,7 @@ public sealed class CassandraConnector : INoSqlConnector
 
     internal static async Task<(Cluster cluster, ISession session)> OpenSessionAsync(ConnectionProfile profile)
     {
-        var builder = Cluster.Builder().AddContactPoints(profile.Host.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)).WithPort(global::BrokerDestinations.ConnectionHelper.ResolvePort(profile)).WithQueryOptions(new QueryOptions().SetPageSize(PageSize)).WithSocketOptions(new SocketOptions().SetConnectTimeoutMillis(15000).SetReadTimeoutMillis(60000));
+        var builder = Cluster.Builder().AddContactPoints(profile.Host.Split(',').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray()).WithPort(global::BrokerDestinations.ConnectionHelper.ResolvePort(profile)).WithQueryOptions(new QueryOptions().SetPageSize(PageSize)).WithSocketOptions(new SocketOptions().SetConnectTimeoutMillis(15000).SetReadTimeoutMillis(60000));
         if (!string.IsNullOrEmpty(profile.Username))
             builder = builder.WithCredentials(profile.Username, profile.Password ?? global::Sql.StringTable.Text19());
 

@@ -84,7 +84,7 @@ public abstract class SqlDialectBase : ISqlDialect
 
     protected static string FormatWatermarkScalar(object? value) => value switch
     {
-        string text => $"'{text.Replace("'", "''", StringComparison.Ordinal)}'",
+        string text => $"'{text.Replace("'", "''")}'",
         byte or sbyte or short or ushort or int or uint or long or ulong or decimal or double or float => ((IFormattable)value).ToString(null, System.Globalization.CultureInfo.InvariantCulture),
         _ => throw new NotSupportedException(value.GetType().Name),
     };
@@ -297,7 +297,7 @@ public abstract class SqlDialectBase : ISqlDialect
         {
             var c = columns[i];
             sb.Append("  ").Append(QuoteIdentifier(c.ColumnName)).Append(' ').Append(MapDataType(c));
-            if (Categorize(c) != TypeCategory.Identity)
+            if (!c.IsIdentity)
             {
                 var defaultValue = PortableDefault(c.DefaultValue);
                 if (defaultValue is not null)
@@ -353,6 +353,30 @@ public abstract class SqlDialectBase : ISqlDialect
 
     public string QuoteIfNeeded(string identifier) =>
         IsPlainIdentifier(identifier) ? identifier : QuoteIdentifier(identifier);
+
+    /// <summary>The columns of the table named by @tableName in the current database (MySQL/MariaDB), under the names the provider reads.</summary>
+    public const string InformationSchemaColumns =
+        "SELECT c.COLUMN_NAME, c.DATA_TYPE, c.COLUMN_TYPE AS DECLARED_TYPE, c.CHARACTER_MAXIMUM_LENGTH AS MAX_LENGTH, "
+        + "c.NUMERIC_PRECISION, c.NUMERIC_SCALE, CASE WHEN c.IS_NULLABLE = 'YES' THEN 1 ELSE 0 END AS IS_NULLABLE, "
+        + "CASE WHEN c.COLUMN_KEY = 'PRI' THEN 1 ELSE 0 END AS IS_PRIMARY_KEY, "
+        + "CASE WHEN c.EXTRA LIKE '%auto_increment%' THEN 1 ELSE 0 END AS IS_IDENTITY, c.COLUMN_DEFAULT, c.ORDINAL_POSITION "
+        + "FROM INFORMATION_SCHEMA.COLUMNS c WHERE c.TABLE_SCHEMA = DATABASE() AND c.TABLE_NAME = @tableName ORDER BY c.ORDINAL_POSITION";
+
+    /// <summary>The ANSI INFORMATION_SCHEMA.COLUMNS view alone, for engines that only have that.</summary>
+    public const string InformationSchemaColumnsBase =
+        "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH AS MAX_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, "
+        + "CASE WHEN IS_NULLABLE = 'YES' THEN 1 ELSE 0 END AS IS_NULLABLE, 0 AS IS_PRIMARY_KEY, 0 AS IS_IDENTITY, ORDINAL_POSITION "
+        + "FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tableName ORDER BY ORDINAL_POSITION";
+
+    /// <summary>The columns of @tbl that hold a foreign key, in the current database.</summary>
+    public const string InformationSchemaForeignKeysScoped =
+        "SELECT COLUMN_NAME AS pk_column FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE "
+        + "WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @tbl AND REFERENCED_TABLE_NAME IS NOT NULL";
+
+    /// <summary>Each foreign key column of @tbl with the table and column it references, in the current database.</summary>
+    public const string InformationSchemaForeignKeyRefsScoped =
+        "SELECT COLUMN_NAME AS pk_column, REFERENCED_TABLE_NAME AS ref_table, REFERENCED_COLUMN_NAME AS ref_column "
+        + "FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @tbl AND REFERENCED_TABLE_NAME IS NOT NULL";
 
     protected static string InformationSchemaRoutines(string schemaColumn, string filter) =>
         $"select {schemaColumn}, specific_name, routine_name from information_schema.routines where {filter}";

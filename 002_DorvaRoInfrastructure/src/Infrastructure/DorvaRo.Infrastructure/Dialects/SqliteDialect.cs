@@ -60,11 +60,11 @@ public sealed class SqliteDialect : SqlDialectBase
 
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
-        TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Identity => "integer",
-        TypeCategory.Float or TypeCategory.Double => "real",
-        TypeCategory.Decimal or TypeCategory.Money or TypeCategory.Time => "text",
-        TypeCategory.Bool => "text",
-        TypeCategory.Bytes => "blob",
+        TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 => "integer",
+        TypeCategory.Double => "real",
+        TypeCategory.Decimal or TypeCategory.Time => "text",
+        TypeCategory.Boolean => "text",
+        TypeCategory.Binary => "blob",
         _ => "text",
     };
 

@@ -193,13 +193,13 @@ internal sealed class KafkaDestination : IIntegrationDestination, IAsyncDisposab
         new(StringTable.Text217(), StringTable.Text245(), DestinationFieldKind.Text, StringTable.Text19(), null, StringTable.Text246(), false, StringTable.Text19()),
         new(StringTable.Text219(), StringTable.Text247(), DestinationFieldKind.Text, StringTable.Text19(), null, StringTable.Text248(), false, StringTable.Text19()),
         new(StringTable.Text210(), StringTable.Text249(), DestinationFieldKind.Text, StringTable.Text19(), null, StringTable.Text250(), false, StringTable.Text19()),
-        new(StringTable.Text221(), StringTable.Text251(), DestinationFieldKind.Dropdown, StringTable.Text222(), [StringTable.Text222(), StringTable.Text252(), StringTable.Text253(), StringTable.Text254()], StringTable.Text19(), false, StringTable.Text19()),
-        new(StringTable.Text239(), StringTable.Text255(), DestinationFieldKind.Dropdown, StringTable.Text240(), [StringTable.Text240(), StringTable.Text256(), StringTable.Text257()], StringTable.Text19(), false, StringTable.Text258()),
+        new(StringTable.Text221(), StringTable.Text251(), DestinationFieldKind.Choice, StringTable.Text222(), [StringTable.Text222(), StringTable.Text252(), StringTable.Text253(), StringTable.Text254()], StringTable.Text19(), false, StringTable.Text19()),
+        new(StringTable.Text239(), StringTable.Text255(), DestinationFieldKind.Choice, StringTable.Text240(), [StringTable.Text240(), StringTable.Text256(), StringTable.Text257()], StringTable.Text19(), false, StringTable.Text258()),
         new(StringTable.Text52(), StringTable.Text259(), DestinationFieldKind.Text, StringTable.Text19(), null, StringTable.Text19(), false, StringTable.Text258()),
         new(StringTable.Text66(), StringTable.Text260(), DestinationFieldKind.Secret, StringTable.Text19(), null, StringTable.Text19(), false, StringTable.Text258()),
         new(StringTable.Text236(), StringTable.Text261(), DestinationFieldKind.Text, StringTable.Text149(), null, StringTable.Text19(), true, StringTable.Text19()),
         new(StringTable.Text241(), StringTable.Text262(), DestinationFieldKind.Text, StringTable.Text19(), null, StringTable.Text263(), true, StringTable.Text264()),
-        new(StringTable.Text237(), StringTable.Text265(), DestinationFieldKind.Dropdown, StringTable.Text238(), [StringTable.Text238(), StringTable.Text266(), StringTable.Text267(), StringTable.Text268(), StringTable.Text269()], StringTable.Text19(), true, StringTable.Text19()),
+        new(StringTable.Text237(), StringTable.Text265(), DestinationFieldKind.Choice, StringTable.Text238(), [StringTable.Text238(), StringTable.Text266(), StringTable.Text267(), StringTable.Text268(), StringTable.Text269()], StringTable.Text19(), true, StringTable.Text19()),
         new(StringTable.Text235(), StringTable.Text270(), DestinationFieldKind.Number, StringTable.Text271(), null, StringTable.Text272(), true, StringTable.Text19()),
     ];
 }

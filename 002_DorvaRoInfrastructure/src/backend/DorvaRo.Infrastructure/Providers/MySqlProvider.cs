@@ -123,7 +123,7 @@ public class MySqlProvider : DatabaseProviderBase
         var k = string.Concat(profile.Id.ToString(), StringTable.StoredText509(), tableName);
         if (_bulkFallback.TryRemove(k, out var reason))
         {
-            notices.Add(new TargetNotice(TargetNoticeKind.BulkFallback, reason, null));
+            notices.Add(new TargetNotice(TargetNoticeKind.BulkLoadFallback, reason, null));
         }
 
         return notices;

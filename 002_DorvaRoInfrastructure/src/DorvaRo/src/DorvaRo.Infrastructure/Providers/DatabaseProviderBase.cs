@@ -10,15 +10,15 @@ namespace DorvaRo.Infrastructure.Providers
     {
         #region Foundational methods
 
-        protected async Task<RowList> FetchRows(string tableName, string keyColumn,
-            IReadOnlyList<object> keys, IReadOnlyList<string> columns,
-            ConnectionProfile profile, CancellationToken ct = default)
+        public virtual async partial Task<RowList> FetchRowsByKeysAsync(ConnectionProfile profile,
+            string tableName, string keyColumn, IReadOnlyList<object?> keys, IReadOnlyList<string>? columns,
+            CancellationToken ct)
         {
             if (keys.Count == 0) return new RowList();
             var dialect = GetDialect();
             var sql = dialect.BuildSelectByKeys(tableName, keyColumn, keys.Count, columns);
-            await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-            await using var cmd = CreateCommand(conn, sql);
+            using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+            using var cmd = CreateCommand(conn, sql);
             var keyParams = new List<(DbParameter Param, string Raw)>();
             var compositeParts = KeyList.Split(keyColumn);
             for (var i = 0; i < keys.Count; i++)
@@ -35,8 +35,8 @@ namespace DorvaRo.Infrastructure.Providers
             return await ReadRowsAsync(cmd, ct).ConfigureAwait(false);
         }
 
-        protected async Task<List<ColumnSchema>> FetchColumns(DataOrigin source, ConnectionProfile profile,
-                                                               CancellationToken ct = default)
+        public virtual async partial Task<List<ColumnSchema>> GetColumnsAsync(ConnectionProfile profile, DataOrigin source,
+                                                               CancellationToken ct)
         {
             if (source.IsQuery)
                 return await GetQueryColumnsAsync(profile, source, ct).ConfigureAwait(false);
@@ -45,8 +45,8 @@ namespace DorvaRo.Infrastructure.Providers
             var (schemaName, tableName) = SplitQualified(sourceText);
             var columnsSql = dialect.BuildGetColumns(sourceText);
             List<ColumnSchema> result = new List<ColumnSchema>();
-            await using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-            await using var cmd = CreateCommand(conn, columnsSql);
+            using var conn = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+            using var cmd = CreateCommand(conn, columnsSql);
             AddParam(cmd, dialect.ParameterPrefix + global::Sql.StringTable.StoredText400(),
                 SupportedType == DatabaseType.SqlServer ? sourceText : tableName);
             if (columnsSql.Contains(global::Sql.StringTable.StoredText401()))

@@ -18,9 +18,9 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     protected async Task<long> UpsertBatchAsync(
         ConnectionProfile profile,
         string tableName,
-        IReadOnlyList<IDictionary<string, object?>> rows,
-        List<string> nonKey,
         IReadOnlyList<string> keyCols,
+        List<string> nonKey,
+        IReadOnlyList<IDictionary<string, object?>> rows,
         int perBatch,
         CancellationToken ct)
     {
@@ -29,8 +29,8 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         var batchCount = nonKey.Count + keyCols.Count;
         long affectedRows = 0;
 
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
-        await using var transaction = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var transaction = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
         try
         {
             for (var batchStart = 0; batchStart < rows.Count; batchStart += perBatch)
@@ -38,7 +38,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
                 ct.ThrowIfCancellationRequested();
                 var take = Math.Min(perBatch, rows.Count - batchStart);
                 var sb = new StringBuilder();
-                await using var command = CreateCommand(connection, string.Empty, transaction);
+                using var command = CreateCommand(connection, string.Empty, transaction);
 
                 // String-valued key parameters are typed against the target's key columns.
                 var stringKeyParams = new List<(DbParameter, string)>();
@@ -108,16 +108,17 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     /// all batches run in one transaction that is rolled back when any batch fails.
     /// </summary>
     /// <returns>Number of rows written.</returns>
-    public virtual async Task<long> BulkUpsertAsync(
+    public virtual async partial Task<long> BulkUpsertAsync(
         ConnectionProfile profile,
         string tableName,
+        string keyColumn,
         IReadOnlyList<string> columns,
         IReadOnlyList<IDictionary<string, object?>> rows,
-        string keyColumn,
         bool updateOnMatch,
-        bool skipDuplicateKeyErrors = false,
-        Action<IDictionary<string, object?>, string>? onRowSkipped = null,
-        CancellationToken ct = default)
+        bool skipDuplicateKeyErrors,
+        Action<IDictionary<string, object?>, string>? onRowSkipped,
+        bool useTempStaging,
+        CancellationToken ct)
     {
         var context = new UpsertContext { keyColumn = keyColumn, updateOnMatch = updateOnMatch };
         if (rows.Count == 0 || columns.Count == 0)
@@ -126,12 +127,12 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         context.dialect = GetDialect();
         Func<string, IReadOnlyList<string>, int, string> keyResolver = context.BuildUpsertSql;
 
-        await using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
+        using var connection = await OpenConnectionAsync(profile, ct).ConfigureAwait(false);
 
         if (skipDuplicateKeyErrors)
             return await BulkInsertCore(connection, context.dialect, tableName, columns, rows, keyResolver, false, onRowSkipped, ct).ConfigureAwait(false);
 
-        await using var transaction = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
+        using var transaction = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
         try
         {
             await WriteBatchedAsync(connection, transaction, context.dialect, tableName, columns, rows, keyResolver, context.dialect.SupportsMultiRowUpsert, ct, false).ConfigureAwait(false);

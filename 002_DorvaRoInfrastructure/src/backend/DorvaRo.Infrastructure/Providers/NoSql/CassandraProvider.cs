@@ -63,16 +63,16 @@ public sealed class CassandraProvider : NoSqlProviderBase
 
     public static string CqlType(ColumnSchema c) => ColumnType.Categorize(c) switch
     {
-        TypeCategory.SmallInt => "smallint",
-        TypeCategory.Integer => "int",
-        TypeCategory.BigInt => "bigint",
+        TypeCategory.Int16 => "smallint",
+        TypeCategory.Int32 => "int",
+        TypeCategory.Int64 => "bigint",
         TypeCategory.Boolean => "boolean",
         TypeCategory.Decimal => "decimal",
-        TypeCategory.Float => "double",
+        TypeCategory.Double => "double",
         TypeCategory.DateTime => "timestamp",
         TypeCategory.Date => "date",
         TypeCategory.Time => "time",
-        TypeCategory.Uuid => "uuid",
+        TypeCategory.Guid => "uuid",
         TypeCategory.Binary => "blob",
         _ => "text",
     };
