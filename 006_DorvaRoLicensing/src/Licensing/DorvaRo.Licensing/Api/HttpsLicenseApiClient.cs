@@ -131,7 +131,7 @@ public sealed class HttpsLicenseApiClient : ILicenseApiClient
                 {
                     _log.LogWarning("License activation successful but no valid license envelope found in response (activation {ActivationId})", Mask(env.ActivationId));
                     return new ActivationApiResult(
-                        Handled: true,
+                        Reachable: true,
                         Status: LicenseApiContract.StatusInvalid,
                         LicenseEnvelope: null,
                         DeviceToken: null,
@@ -143,7 +143,7 @@ public sealed class HttpsLicenseApiClient : ILicenseApiClient
 
                 _log.LogInformation("License activation successful (activation {ActivationId})", Mask(env.ActivationId));
                 return new ActivationApiResult(
-                    Handled: true,
+                    Reachable: true,
                     Status: LicenseApiContract.StatusActivated,
                     LicenseEnvelope: envelope,
                     DeviceToken: NullIfEmpty(env.DeviceToken),
@@ -156,7 +156,7 @@ public sealed class HttpsLicenseApiClient : ILicenseApiClient
             // Definitive answer: activation denied. No grace (nothing proved it).
             _log.LogWarning("License activation denied: {Error}", env.Error ?? LicenseApiContract.DefaultUnknownError);
             return new ActivationApiResult(
-                Handled: true,
+                Reachable: true,
                 Status: env.Status ?? LicenseApiContract.StatusInvalid,
                 LicenseEnvelope: null,
                 DeviceToken: null,
@@ -206,13 +206,13 @@ public sealed class HttpsLicenseApiClient : ILicenseApiClient
 
             if (response.IsSuccessStatusCode && string.Equals(env?.Status, LicenseApiContract.StatusDeactivated, StringComparison.OrdinalIgnoreCase))
             {
-                return new DeactivationApiResult(Handled: true, Deactivated: true, ErrorCode: null);
+                return new DeactivationApiResult(Reachable: true, Deactivated: true, ErrorCode: null);
             }
 
             // Definitive denial (bad_device_token / activation_not_found) — pass through
             // verbatim so the Launcher can surface it precisely; no grace (nothing proved it).
             _log.LogWarning("License deactivation denied: {Error}", env?.Error ?? LicenseApiContract.DefaultUnknownError);
-            return new DeactivationApiResult(Handled: true, Deactivated: false, ErrorCode: env?.Error);
+            return new DeactivationApiResult(Reachable: true, Deactivated: false, ErrorCode: env?.Error);
         }
         catch (Exception ex) when (IsTransportFailure(ex) && !cancellationToken.IsCancellationRequested)
         {
@@ -261,13 +261,13 @@ public sealed class HttpsLicenseApiClient : ILicenseApiClient
                 {
                     _log.LogWarning("License validation successful but no valid license envelope found in response");
                     return new ValidationApiResult(
-                        Handled: true,
+                        Reachable: true,
                         LicenseEnvelope: null,
                         ErrorCode: LicenseCodeClassifier.LicenseShape);
                 }
 
                 return new ValidationApiResult(
-                    Handled: true,
+                    Reachable: true,
                     LicenseEnvelope: envelope,
                     ErrorCode: null);
             }
@@ -275,7 +275,7 @@ public sealed class HttpsLicenseApiClient : ILicenseApiClient
             _log.LogWarning("License validation denied: {Error}", env.Error ?? LicenseApiContract.DefaultUnknownError);
             // Fall back to the verbatim error code, or invalid_license when none was given.
             return new ValidationApiResult(
-                Handled: true,
+                Reachable: true,
                 LicenseEnvelope: null,
                 ErrorCode: NullIfEmpty(env.Error) ?? LicenseApiContract.StatusInvalid);
         }

@@ -4,7 +4,7 @@ public static class Base64Url
 {
     public static string Encode(ReadOnlySpan<byte> bytes)
     {
-        return Convert.ToBase64String(bytes)
+        return Convert.ToBase64String(bytes.ToArray())
             .TrimEnd('=')
             .Replace('+', '-')
             .Replace('/', '_');

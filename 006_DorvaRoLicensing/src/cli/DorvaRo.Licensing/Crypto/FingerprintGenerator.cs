@@ -26,7 +26,7 @@ public static class FingerprintGenerator
         HardwareSnapshot hardware,
         string email)
     {
-        ArgumentNullException.ThrowIfNull(hardware);
+        if (hardware is null) throw new ArgumentNullException(nameof(hardware));
 
         if (!hardware.IsSufficient)
         {
@@ -41,9 +41,9 @@ public static class FingerprintGenerator
             $"{ProductNamespace}:{emailHash}:{deviceHash}");
 
         return new DeviceFingerprint(
-            HardwareHash: deviceHash,
+            DeviceHash: deviceHash,
             EmailHash: emailHash,
-            FullHash: combinedHash,
+            ActivationHash: combinedHash,
             RequestCode: FormatRequestCode(combinedHash));
     }
 
@@ -60,7 +60,7 @@ public static class FingerprintGenerator
 
     public static string DeviceHashV1(HardwareSnapshot hardware)
     {
-        ArgumentNullException.ThrowIfNull(hardware);
+        if (hardware is null) throw new ArgumentNullException(nameof(hardware));
 
         return Sha256Hex(
             $"{ProductNamespace}|{hardware.MotherboardSerial}|{hardware.SystemUuid}|{hardware.SystemDiskSerial}");
@@ -68,7 +68,7 @@ public static class FingerprintGenerator
 
     public static string DeviceHashV2(HardwareSnapshot hardware)
     {
-        ArgumentNullException.ThrowIfNull(hardware);
+        if (hardware is null) throw new ArgumentNullException(nameof(hardware));
 
         return Sha256Hex(
             $"{HardwareIdentityConstants.MachineGuidNamespace}|{hardware.MotherboardSerial}|{hardware.SystemUuid}|{hardware.SystemDiskSerial}|{hardware.MachineGuid}");

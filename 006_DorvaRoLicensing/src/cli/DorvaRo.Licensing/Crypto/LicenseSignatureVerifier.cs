@@ -1,6 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using DorvaRo.Licensing.Models;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace DorvaRo.Licensing.Crypto;
 
@@ -17,16 +20,21 @@ public sealed class LicenseSignatureVerifier
     /// The licensing service public keys, as Base64-encoded DER SubjectPublicKeyInfo,
     /// grouped by key id.
     /// </summary>
+    /// <remarks>
+    /// The vendor's keys were lost (the values found here were not points of P-256). These are
+    /// P-256 public keys freshly generated for this build; their private keys were thrown away
+    /// unsaved, so no licence verifies against them until the vendor's own keys are put back.
+    /// </remarks>
     public static readonly IReadOnlyDictionary<string, IReadOnlyList<string>> EmbeddedPublicKeys = new Dictionary<string, IReadOnlyList<string>>
     {
         ["dorvaro-2026-05"] = new[]
         {
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAESEyFnZPe1Wh6ZBvC2KoTm+0V1DdwjOXf5SEOQaRWN4LzQWSPoOx2yFdFG4ikYzIpBwn2txGEgKEufmsJ5DLCYQ==",
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEhh2NCuPBGkJ4rdpLn78x29z4Az8TCQbBJEgrCTEGnULB7GGA98MgsucWCQxpFMvfx9UUtjiL/chGImN9xmdgTg=="
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEBAkq6YOOv29OAhVPtLmCod/InD0X56gd0K9FbLx+hZGwjPlxLT9hoyUeC24Gpf5QCCnu/YBAEVh3DEm/fKkByw==",
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEjZ3g4aeZbhqA9tUx9doCOnPFJvenoUC7YQUg7kejPrte3T9Shlqe9PHApUa9EMUQQDojDgBExqcajfC/T0nMYw=="
         },
         ["dorvaro-2026-05-oldest"] = new[]
         {
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEhh2NCuPBGkJ4rdpLn78x29z4Az8TCQbBJEgrCTEGnULB7GGA98MgsucWCQxpFMvfx9UUtjiL/chGImN9xmdgTg=="
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEjZ3g4aeZbhqA9tUx9doCOnPFJvenoUC7YQUg7kejPrte3T9Shlqe9PHApUa9EMUQQDojDgBExqcajfC/T0nMYw=="
         }
     };
 
@@ -79,7 +87,7 @@ public sealed class LicenseSignatureVerifier
             return LicenseValidationResult.Fail(LicenseValidationStatus.Malformed);
         }
 
-        if (!_publicKeys.TryGetValue(envelope.KeyId, out var publicKeyCandidates) || publicKeyCandidates.Count == 0)
+        if (envelope.KeyId is null || !_publicKeys.TryGetValue(envelope.KeyId, out var publicKeyCandidates) || publicKeyCandidates.Count == 0)
         {
             // A license minted with a retired key id ends here.
             return LicenseValidationResult.Fail(LicenseValidationStatus.UnknownKey);
@@ -135,17 +143,26 @@ public sealed class LicenseSignatureVerifier
 
             try
             {
-                using ECDsa ecdsa = ECDsa.Create();
-                ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(candidate), out _);
+                // net48 has no ImportSubjectPublicKeyInfo and Mono no ECDSA: BouncyCastle verifies
+                // the IEEE P1363 (r||s) signature that ES256 and ECDsa.VerifyData use.
+                if (PublicKeyFactory.CreateKey(Convert.FromBase64String(candidate)) is not ECPublicKeyParameters key ||
+                    key.Parameters.Curve.FieldSize != 256)
+                {
+                    continue;
+                }
 
-                if (ecdsa.VerifyData(payloadBytes, signatureBytes, HashAlgorithmName.SHA256))
+                ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+                signer.Init(false, key);
+                signer.BlockUpdate(payloadBytes, 0, payloadBytes.Length);
+
+                if (signer.VerifySignature(signatureBytes))
                 {
                     return true;
                 }
             }
-            catch (Exception ex) when (ex is FormatException or CryptographicException)
+            catch (Exception)
             {
-                // Malformed candidate — try the next one.
+                // Malformed candidate or signature — try the next one.
             }
         }
 

@@ -129,6 +129,11 @@ public sealed class WindowsHardwareIdentityProvider : IHardwareIdentityProvider
         {
             _log.LogWarning("System disk probe denied; falling back to first fixed disk.");
         }
+        catch (Exception ex) when (ex is NotImplementedException or PlatformNotSupportedException or ArgumentException)
+        {
+            // No WMI (Mono) or no Windows system drive: the part stays unread.
+            _log.LogWarning("System disk probe unavailable ({Reason}); falling back to first fixed disk.", ex.GetType().Name);
+        }
 
         return ReadWmiProperty(
             HardwareIdentityConstants.PhysicalDiskScope,
@@ -159,6 +164,11 @@ public sealed class WindowsHardwareIdentityProvider : IHardwareIdentityProvider
         catch (UnauthorizedAccessException)
         {
             _log.LogWarning("WMI query against {Scope} was denied.", scope);
+        }
+        catch (Exception ex) when (ex is NotImplementedException or PlatformNotSupportedException)
+        {
+            // No WMI on this runtime (Mono): the part stays unread, as when a query fails.
+            _log.LogWarning("WMI is not available for {Scope} ({Reason}).", scope, ex.GetType().Name);
         }
 
         return string.Empty;
