@@ -10,7 +10,7 @@ public sealed class SqlServerDialect : SqlDialectBase
     protected override string TextLength(string column) => $"LEN({column})";
     // CHECKSUM_AGG returns int (INT32 min is valid). Use SUM of CHECKSUM and compare to BIGINT on PG.
     public override string? BuildChecksum(string tableName, IReadOnlyList<string> columns) =>
-        columns.Count == 0 ? null : $"SELECT SUM({string.Join(" + ", columns.Select(col => $"CASE WHEN {QuoteIdentifier(col)} IS NULL THEN 0 ELSE CAST(CHECKSUM({QuoteIdentifier(col)}) AS BIGINT) END"))}) FROM {QuoteIdentifier(tableName)}";
+        columns.Count == 0 ? null : $"SELECT COUNT(*), SUM({string.Join(" + ", columns.Select(col => $"CASE WHEN {QuoteIdentifier(col)} IS NULL THEN 0 ELSE CAST(CHECKSUM({QuoteIdentifier(col)}) AS BIGINT) END"))}) FROM {QuoteIdentifier(tableName)}";
 
     public override DatabaseType TargetType => DatabaseType.SqlServer;
     protected override char QuoteStartChar => '[';
@@ -130,8 +130,9 @@ public sealed class SqlServerDialect : SqlDialectBase
 
     public override string       BuildGetTables()
         => """
-            SELECT s.name AS schema_name
-                 , t.name AS table_name
+            SELECT s.name AS TABLE_SCHEMA
+                 , t.name AS TABLE_NAME
+                 , 'BASE TABLE' AS TABLE_TYPE
             FROM sys.tables    t
             JOIN sys.schemas   s ON t.schema_id = s.schema_id
             WHERE t.is_ms_shipped = 0

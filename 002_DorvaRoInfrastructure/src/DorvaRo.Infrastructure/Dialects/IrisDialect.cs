@@ -73,7 +73,7 @@ public sealed class IrisDialect : SqlDialectBase
     }
 
     public override string BuildGetTables() =>
-        "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA = 'DATA' AND TABLE_TYPE = 'BASE TABLE'";
+        "SELECT TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA = 'DATA' AND TABLE_TYPE = 'BASE TABLE'";
 
     // IRIS exposes the ANSI INFORMATION_SCHEMA.COLUMNS view.
     public override string BuildGetColumns(string tableName) => SqlDialectBase.InformationSchemaColumnsBase;

@@ -11,5 +11,5 @@ public sealed class MariaDbDialect : MySqlDialect
 
     // DATABASE() identifies the connected database.
     public override string BuildGetTables() =>
-        "SELECT TABLE_NAME FROM information_schema.tables WHERE TABLE_SCHEMA = DATABASE()";
+        "SELECT TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM information_schema.tables WHERE TABLE_SCHEMA = DATABASE()";
 }

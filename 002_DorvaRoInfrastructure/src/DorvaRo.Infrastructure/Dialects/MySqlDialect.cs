@@ -43,7 +43,7 @@ public class MySqlDialect : SqlDialectBase
     }
 
     public override string BuildGetTables() =>
-        "SELECT TABLE_NAME FROM `INFORMATION_SCHEMA`.`TABLES` WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE'";
+        "SELECT TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM `INFORMATION_SCHEMA`.`TABLES` WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE'";
 
     public override string BuildGetColumns(string tableName) => SqlDialectBase.InformationSchemaColumns;
     public override string BuildGetForeignKeyColumns(string tableName) => SqlDialectBase.InformationSchemaForeignKeysScoped;

@@ -66,7 +66,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
             {
                 if (lastKey is string)
                 {
-                    var param = AddParamAndGetLast(command, dialect.ParameterPrefix + "ck", lastKey);
+                    var param = AddParamAndGetLast(command, dialect.ParameterPrefix + "lastKey", lastKey);
                     await TypeKeyParametersAsync(
                         profile, source,
                         [(param, keyColumn)],
@@ -74,7 +74,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
                 }
                 else
                 {
-                    AddParam(command, dialect.ParameterPrefix + "ck", lastKey!);
+                    AddParam(command, dialect.ParameterPrefix + "lastKey", lastKey!);
                 }
             }
             return await ReadRowsAsync(command, ct).ConfigureAwait(false);

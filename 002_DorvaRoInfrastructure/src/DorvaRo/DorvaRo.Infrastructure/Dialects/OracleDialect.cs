@@ -80,7 +80,7 @@ public sealed class OracleDialect : SqlDialectBase
     }
 
     public override string BuildGetTables() =>
-        "SELECT t.TABLE_NAME FROM ALL_TABLES t WHERE t.OWNER NOT IN " +
+        "SELECT t.OWNER AS TABLE_SCHEMA, t.TABLE_NAME, 'BASE TABLE' AS TABLE_TYPE FROM ALL_TABLES t WHERE t.OWNER NOT IN " +
         "('SYS','SYSTEM','XDB','DBSNMP','OUTLN','ORDSYS','APPQOSSYS','WMSYS','OJVMSYS','CTXSYS','MDSYS','EXFSYS') " +
         "ORDER BY t.TABLE_NAME";
 

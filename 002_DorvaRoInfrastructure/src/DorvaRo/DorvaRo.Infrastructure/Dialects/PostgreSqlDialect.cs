@@ -22,7 +22,7 @@ public sealed class PostgreSqlDialect : SqlDialectBase
         if (columns.Count == 0) return null!;
         var hashes = string.Join(
             ", ", columns.Select(c => "t." + QuoteIdentifier(c)));
-        return $"SELECT SUM(hashtext(ROW({hashes})::text)::bigint) FROM {QuoteIdentifier(tableName)} t";
+        return $"SELECT COUNT(*), SUM(hashtext(ROW({hashes})::text)::bigint) FROM {QuoteIdentifier(tableName)} t";
     }
     public override DatabaseType TargetType => DatabaseType.PostgreSql;
     protected override char QuoteStartChar => '"';
@@ -90,15 +90,21 @@ public sealed class PostgreSqlDialect : SqlDialectBase
         "WITH rows_inserted AS (" + upsertSql + ") SELECT COUNT(*)::BIGINT FROM rows_inserted";
 
     public override string BuildGetTables() =>
-        "SELECT table_name AS TABLE_NAME FROM information_schema.tables WHERE table_schema = 'public' ORDER BY table_name";
+        "SELECT table_schema AS TABLE_SCHEMA, table_name AS TABLE_NAME, table_type AS TABLE_TYPE FROM information_schema.tables WHERE table_schema = 'public' ORDER BY table_name";
 
     public override string BuildGetColumns(string tableName) =>
-        "SELECT column_name AS Name, data_type AS DataType, "
-        + "COALESCE(character_maximum_length, CASE WHEN data_type IN ('text', 'bytea') THEN 10485760 ELSE NULL END) "
-        + "AS MaxLength, numeric_precision AS NumericPrecision, numeric_scale AS NumericScale, "
-        + "CASE WHEN is_nullable = 'YES' THEN 1 ELSE 0 END AS IsNullable "
-        + "FROM information_schema.columns WHERE table_schema = 'public' AND table_name = @tableName "
-        + "ORDER BY ordinal_position";
+        "SELECT c.column_name AS COLUMN_NAME, c.data_type AS DATA_TYPE, c.udt_name AS DECLARED_TYPE, "
+        + "COALESCE(c.character_maximum_length, CASE WHEN c.data_type IN ('text', 'bytea') THEN 10485760 ELSE NULL END) "
+        + "AS MAX_LENGTH, c.numeric_precision AS NUMERIC_PRECISION, c.numeric_scale AS NUMERIC_SCALE, "
+        + "CASE WHEN c.is_nullable = 'YES' THEN 1 ELSE 0 END AS IS_NULLABLE, "
+        + "CASE WHEN EXISTS (SELECT 1 FROM information_schema.table_constraints tc JOIN information_schema.key_column_usage k "
+        + "ON k.constraint_name = tc.constraint_name AND k.table_schema = tc.table_schema AND k.table_name = tc.table_name "
+        + "WHERE tc.constraint_type = 'PRIMARY KEY' AND tc.table_schema = c.table_schema AND tc.table_name = c.table_name "
+        + "AND k.column_name = c.column_name) THEN 1 ELSE 0 END AS IS_PRIMARY_KEY, "
+        + "CASE WHEN c.is_identity = 'YES' OR c.column_default LIKE 'nextval(%' THEN 1 ELSE 0 END AS IS_IDENTITY, "
+        + "c.column_default AS COLUMN_DEFAULT, c.ordinal_position AS ORDINAL_POSITION "
+        + "FROM information_schema.columns c WHERE c.table_schema = 'public' AND c.table_name = @tableName "
+        + "ORDER BY c.ordinal_position";
 
     public override string BuildGetForeignKeyColumns(string tableName) =>
         "SELECT kcu.column_name FROM information_schema.table_constraints tc "

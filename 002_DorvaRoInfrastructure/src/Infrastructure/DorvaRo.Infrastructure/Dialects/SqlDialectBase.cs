@@ -241,11 +241,11 @@ public abstract class SqlDialectBase : ISqlDialect
     public virtual string? BuildChecksum(string tableName, IReadOnlyList<string> columns) => null;
 
     public virtual string BuildColumnTotals(string tableName, IReadOnlyList<(string Name, TypeCategory Category)> columns) =>
-        $"select {string.Concat(columns.SelectMany(c => ColumnTotals.Exprs(c.Category, QuoteIdentifier(c.Name), NumericSum, TextLength)).Select(e => $", {e}"))} from {QuoteIdentifier(tableName)}";
+        $"select {string.Join(", ", columns.SelectMany(c => ColumnTotals.Exprs(c.Category, QuoteIdentifier(c.Name), NumericSum, TextLength)))} from {QuoteIdentifier(tableName)}";
 
     protected virtual string NumericSum(string column) => $"sum({column})";
 
-    protected virtual string TextLength(string column) => $"sum(len({column}))";
+    protected virtual string TextLength(string column) => $"length({column})";
 
     public virtual string? BuildGetIndexes(string tableName) => null;
 

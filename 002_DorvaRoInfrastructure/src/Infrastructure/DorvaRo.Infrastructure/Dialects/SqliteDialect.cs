@@ -45,10 +45,13 @@ public sealed class SqliteDialect : SqlDialectBase
 
     public override string BuildTruncate(string tableName) => $"delete from {QuoteIdentifier(tableName)}";
 
-    public override string BuildGetTables() => "select name as TableName from sqlite_master where type = 'table' and name not like 'sqlite_%'";
+    public override string BuildGetTables() => "select null as TABLE_SCHEMA, name as TABLE_NAME, 'BASE TABLE' as TABLE_TYPE from sqlite_master where type = 'table' and name not like 'sqlite_%'";
 
     public override string BuildGetColumns(string tableName) =>
-        $"select m.name as TableName, p.name as ColumnName, p.type as DataType, cast(p.\"notnull\" as integer) as IsNullable, cast(p.pk as integer) as IsKey, p.dflt_value as DefaultValue from sqlite_master m join pragma_table_info(m.name) p where m.type = 'table' and m.name not like 'sqlite_%' order by m.name, p.cid";
+        "select p.name as COLUMN_NAME, p.type as DATA_TYPE, null as MAX_LENGTH, null as NUMERIC_PRECISION, null as NUMERIC_SCALE, "
+        + "case when p.\"notnull\" = 1 then 0 else 1 end as IS_NULLABLE, case when p.pk > 0 then 1 else 0 end as IS_PRIMARY_KEY, "
+        + "case when p.pk = 1 and lower(p.type) = 'integer' then 1 else 0 end as IS_IDENTITY, p.dflt_value as COLUMN_DEFAULT, "
+        + "p.cid + 1 as ORDINAL_POSITION from pragma_table_info(@tableName) p order by p.cid";
 
     public override string? BuildGetForeignKeyColumns(string tableName) =>
         "select m.name as TableName, f.\"from\" as ColumnName from sqlite_master m join pragma_foreign_key_list(m.name) f where m.type = 'table'";
