@@ -1,7 +1,7 @@
 namespace DorvaRo.Localization;
 
 /// <summary>Resource keys of messages shared by the Domain, the Application and the program.</summary>
-public static class I18nKeys
+public static partial class I18nKeys
 {
     public const string ValidationSourceProfile = "validation.sourceProfile";
     public const string ValidationSourceQuery = "validation.sourceQuery";

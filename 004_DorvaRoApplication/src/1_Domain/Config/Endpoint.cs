@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using DorvaRo.Config;
 using DorvaRo.Domain.Entities;
 using Resources;
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
-using DorvaRo.Localization.Services;
 
 namespace Export;
 

@@ -77,15 +77,15 @@ public sealed partial class JobRunner
             return rules;
         state.secret = null;
         if (_encryption is null || !_encryption.TryDecrypt(secret.Trim(), out state.secret) || string.IsNullOrEmpty(state.secret))
-            throw new JobException(Localizer.T(Resources2.LocalizedStrings.adn()));
+            throw new JobException(Localizer.T(Resources.LocalizedStrings.adn()));
         return rules.ToDictionary(kv => kv.Key, state.MaskSecret);
     }
 
     internal static bool IsAffirmativeValue(string? value)
     {
-        var v = (value ?? Resources2.LocalizedStrings.h()).Trim().ToUpperInvariant()
-            .Replace(Resources2.LocalizedStrings.Cm(), Resources2.LocalizedStrings.h());
-        return v == Resources2.LocalizedStrings.adO() || v == Resources2.LocalizedStrings.ado();
+        var v = (value ?? Resources.LocalizedStrings.h()).Trim().ToUpperInvariant()
+            .Replace(Resources.LocalizedStrings.Cm(), Resources.LocalizedStrings.h());
+        return v == Resources.LocalizedStrings.adO() || v == Resources.LocalizedStrings.ado();
     }
 
     /// <summary>Shared report shape for the read-only comparison jobs: takes a sample of the differences,

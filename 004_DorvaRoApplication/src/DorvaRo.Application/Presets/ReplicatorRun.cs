@@ -10,16 +10,16 @@ public static class ReplicatorRun
     public static System.Collections.Generic.List<(ReplicatorTable? Table, string Error)> Problems(ReplicatorPreset p)
     {
         List<(ReplicatorTable?, string)> problems = new();
-        if (!Enum.TryParse<SyncMode>((p.Mode ?? Resources.LocalizationKeys.h()).Trim(), ignoreCase: true, out var mode))
-            problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acB(), string.Join(Resources.LocalizationKeys.fI(), Enum.GetNames<SyncMode>()))));
+        if (!Enum.TryParse<SyncMode>((p.Mode ?? Resources.LocalizedStrings.h()).Trim(), ignoreCase: true, out var mode))
+            problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acB(), string.Join(Resources.LocalizedStrings.fI(), Enum.GetNames<SyncMode>()))));
         else if (mode == SyncMode.Drift)
-            problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acb())));
+            problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acb())));
         var selected = Selected(p);
-        if (selected.Count == 0) problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acC())));
+        if (selected.Count == 0) problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acC())));
         foreach (var t in selected)
         {
-            if (string.IsNullOrWhiteSpace(t.Table)) problems.Add((t, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acc())));
-            else if (string.IsNullOrWhiteSpace(t.Key)) problems.Add((t, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acD())));
+            if (string.IsNullOrWhiteSpace(t.Table)) problems.Add((t, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acc())));
+            else if (string.IsNullOrWhiteSpace(t.Key)) problems.Add((t, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acD())));
         }
         return problems;
     }
@@ -62,9 +62,9 @@ public static class ReplicatorRun
             ct.ThrowIfCancellationRequested();
             var keys = (await provider.GetColumnsAsync(profile, DataOrigin.Table(name), ct).ConfigureAwait(false)).Where(c => c.IsPrimaryKey).ToList();
             if (keys.Count == 1 || (compositeToo && keys.Count > 1)) pairs.Add((name, keys[0].ColumnName));
-            else note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoV(), name));
+            else note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoV(), name));
         }
-        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aov(), pattern.Trim(), pairs.Count));
+        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aov(), pattern.Trim(), pairs.Count));
         return pairs;
     }
 
@@ -94,12 +94,12 @@ public static class ReplicatorRun
     }
 
     public static string QualifiedName(TableInfo t)
-        => string.IsNullOrEmpty(t.SchemaName) || t.SchemaName.Equals(Resources.LocalizationKeys.acd(), StringComparison.OrdinalIgnoreCase)
-        ? t.TableName : t.SchemaName + Resources.LocalizationKeys.EV() + t.TableName;
+        => string.IsNullOrEmpty(t.SchemaName) || t.SchemaName.Equals(Resources.LocalizedStrings.acd(), StringComparison.OrdinalIgnoreCase)
+        ? t.TableName : t.SchemaName + Resources.LocalizedStrings.EV() + t.TableName;
 
     /// <summary>An unparsable mode falls back to Upsert.</summary>
     public static SyncMode ModeOf(ReplicatorPreset p)
-        => Enum.TryParse<SyncMode>((p.Mode ?? Resources.LocalizationKeys.h()).Trim(), ignoreCase: true, out var m) ? m : SyncMode.Upsert;
+        => Enum.TryParse<SyncMode>((p.Mode ?? Resources.LocalizedStrings.h()).Trim(), ignoreCase: true, out var m) ? m : SyncMode.Upsert;
 
     public static string TargetName(ReplicatorTable t) => string.IsNullOrWhiteSpace(t.TargetTable) ? t.Table.Trim() : t.TargetTable.Trim();
 
@@ -135,7 +135,7 @@ public static class ReplicatorRun
             if (error is not null)
             {
                 var failed = tables.Select((t, i) => new ReplicatorTableDone(i, t, false, 0, 0, 0,
-                    i == 0 ? error : DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoq()))).ToList();
+                    i == 0 ? error : DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoq()))).ToList();
                 foreach (var f in failed)
                     progress?.Report(new ReplicatorProgress(f.Index, tables.Count, f.Table, null, f));
                 return failed;
@@ -199,7 +199,7 @@ public static class ReplicatorRun
                 done = new ReplicatorTableDone(index, t, result.Success, result.TotalRecords, result.Inserted, result.Updated, result.Message);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; } // let the chain stop
-            catch (Exception ex) { done = new ReplicatorTableDone(index, t, false, 0, 0, 0, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoR(), ex.Message)); }
+            catch (Exception ex) { done = new ReplicatorTableDone(index, t, false, 0, 0, 0, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoR(), ex.Message)); }
             progress?.Report(new ReplicatorProgress(index, tables.Count, t, null, done));
             return done;
         }
@@ -225,10 +225,10 @@ public static class ReplicatorRun
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoW(), ex.Message));
+            note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoW(), ex.Message));
             return null; // without the relationships the run goes one table at a time
         }
-        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aow(), parallel));
+        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aow(), parallel));
         return dependencies;
     }
 
@@ -241,9 +241,9 @@ public static class ReplicatorRun
         List<string> ParentsOf(string table) => (parentsOf.FirstOrDefault(p => ReplicatorPairing.Same(p.Key, table)).Value ?? new())
             .Select(IndexOf).Where(i => i >= 0 && !ReplicatorPairing.Same(targets[i], table)).Distinct().Select(i => targets[i]).ToList();
         var external = parentsOf.Where(p => IndexOf(p.Key) < 0)
-            .SelectMany(p => p.Value.Where(v => IndexOf(v) >= 0).Select(v => p.Key + Resources.LocalizationKeys.IM() + targets[IndexOf(v)]))
+            .SelectMany(p => p.Value.Where(v => IndexOf(v) >= 0).Select(v => p.Key + Resources.LocalizedStrings.IM() + targets[IndexOf(v)]))
             .Distinct().ToList();
-        var outOfOrder = targets.SelectMany((t, i) => ParentsOf(t).Where(v => IndexOf(v) > i).Select(v => t + Resources.LocalizationKeys.IM() + v)).ToList();
+        var outOfOrder = targets.SelectMany((t, i) => ParentsOf(t).Where(v => IndexOf(v) > i).Select(v => t + Resources.LocalizedStrings.IM() + v)).ToList();
         var referenced = targets.SelectMany(t => ParentsOf(t)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var pending = targets.ToList();
         var order = new List<string>(targets.Count);
@@ -260,7 +260,7 @@ public static class ReplicatorRun
     private static async Task<string?> ClearTargetAsync(IDatabaseProvider provider, ConnectionProfile target,
         List<string> targets, Action<string>? note, CancellationToken ct)
     {
-        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aor(), targets.Count));
+        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aor(), targets.Count));
         var parentsOf = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         try
         {
@@ -268,7 +268,7 @@ public static class ReplicatorRun
             var missing = MissingTargets(targets, existing);
             // A schema-free provider creates its collections on write; every other one cannot clear a table that is not there.
             if (missing.Count > 0 && provider.SupportedType != DatabaseType.MongoDB)
-                return DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoS(), string.Join(Resources.LocalizationKeys.j(), missing));
+                return DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoS(), string.Join(Resources.LocalizedStrings.j(), missing));
             targets = targets.Except(missing, StringComparer.OrdinalIgnoreCase).ToList();
             foreach (var t in existing)
             {
@@ -277,19 +277,19 @@ public static class ReplicatorRun
                 parentsOf[t] = refs.Select(r => r.RefTable).ToList();
             }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException) { return DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aos(), ex.Message); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aos(), ex.Message); }
         var plan = PlanFullLoad(targets, parentsOf);
-        if (plan.External.Count > 0) return DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoT(), string.Join(Resources.LocalizationKeys.j(), plan.External));
-        if (plan.OutOfOrder.Count > 0) return DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aot(), string.Join(Resources.LocalizationKeys.j(), plan.OutOfOrder));
-        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoU(), string.Join(Resources.LocalizationKeys.j(), plan.ClearOrder)));
+        if (plan.External.Count > 0) return DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoT(), string.Join(Resources.LocalizedStrings.j(), plan.External));
+        if (plan.OutOfOrder.Count > 0) return DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aot(), string.Join(Resources.LocalizedStrings.j(), plan.OutOfOrder));
+        note?.Invoke(DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoU(), string.Join(Resources.LocalizedStrings.j(), plan.ClearOrder)));
         try { await provider.ClearTablesAsync(target, plan.ClearOrder, plan.Referenced, ct).ConfigureAwait(false); }
-        catch (Exception ex) when (ex is not OperationCanceledException) { return DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aou(), ex.Message); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aou(), ex.Message); }
         return null;
     }
 
     public static System.Collections.Generic.List<string> MissingTargets(System.Collections.Generic.IEnumerable<string> targets,
         System.Collections.Generic.IReadOnlyList<string> existing)
-        => targets.Where(t => !existing.Any(x => x.Equals(t, StringComparison.OrdinalIgnoreCase) || (!t.Contains('.') && x.EndsWith(Resources.LocalizationKeys.EV() + t, StringComparison.OrdinalIgnoreCase)))).ToList();
+        => targets.Where(t => !existing.Any(x => x.Equals(t, StringComparison.OrdinalIgnoreCase) || (!t.Contains('.') && x.EndsWith(Resources.LocalizedStrings.EV() + t, StringComparison.OrdinalIgnoreCase)))).ToList();
 
     public static CompareOperation BuildCompare(ReplicatorPreset p, ReplicatorTable t, Guid sourceId, Guid targetId, bool fromCli)
     {
@@ -328,7 +328,7 @@ public static class ReplicatorRun
             catch (Exception ex)
             {
                 status = new ReplicatorStatusDone(index, t, false, 0, 0, 0, 0, Array.Empty<string>(), Array.Empty<string>(),
-                    DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoR(), ex.Message));
+                    DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoR(), ex.Message));
             }
             done.Add(status);
             progress?.Report(new ReplicatorStatusProgress(index, tables.Count, t, null, status));
@@ -372,19 +372,19 @@ public static class ReplicatorRun
                 var totals = equal == true || pairs.Count == 0 ? null
                     : await CompareColumnTotalsAsync(source, target, src, dst, pairs, schemas[0], schemas[1], ct);
                 if (equal.HasValue)
-                    v = new ReplicatorChecksumDone(i, t, true, a!.Value.Item1, b!.Value.Item1, equal, Resources.LocalizationKeys.h(), false, totals?.Differing);
+                    v = new ReplicatorChecksumDone(i, t, true, a!.Value.Item1, b!.Value.Item1, equal, Resources.LocalizedStrings.h(), false, totals?.Differing);
                 else if (totals is { } found)
-                    v = new ReplicatorChecksumDone(i, t, true, found.SourceCount, found.TargetCount, found.Differing.Count == 0, Resources.LocalizationKeys.h(), true, found.Differing);
+                    v = new ReplicatorChecksumDone(i, t, true, found.SourceCount, found.TargetCount, found.Differing.Count == 0, Resources.LocalizedStrings.h(), true, found.Differing);
                 else
                 {
                     var counts = await Task.WhenAll(source.Provider.CountAsync(source.Profile, DataOrigin.Table(src), null, ct),
                         target.Provider.CountAsync(target.Profile, DataOrigin.Table(dst), null, ct));
-                    v = new ReplicatorChecksumDone(i, t, true, counts[0], counts[1], null, Resources.LocalizationKeys.h(), false, null);
+                    v = new ReplicatorChecksumDone(i, t, true, counts[0], counts[1], null, Resources.LocalizedStrings.h(), false, null);
                 }
                 v = v with { Message = ChecksumMessage(v) };
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (Exception ex) { v = new ReplicatorChecksumDone(i, t, false, 0, 0, null, DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.aoR(), ex.Message), false, null); }
+            catch (Exception ex) { v = new ReplicatorChecksumDone(i, t, false, 0, 0, null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoR(), ex.Message), false, null); }
             done.Add(v);
             progress?.Report(new ReplicatorChecksumProgress(i, tables.Count, t, v));
         }
@@ -434,19 +434,19 @@ public static class ReplicatorRun
     public static string ChecksumMessage(ReplicatorChecksumDone d) => d switch
     {
         { Success: false } => d.Message,
-        _ when d.SourceCount != d.TargetCount => DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acg(),
-            d.SourceCount.ToString(Resources.LocalizationKeys.v()), d.TargetCount.ToString(Resources.LocalizationKeys.v())),
-        { ContentEqual: false, DifferentColumns: { Count: > 0 } columns } => DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acG(),
-            d.SourceCount.ToString(Resources.LocalizationKeys.v()), string.Join(Resources.LocalizationKeys.j(), columns)),
-        { ContentEqual: null } => DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acE(), d.SourceCount.ToString(Resources.LocalizationKeys.v())),
-        { ContentEqual: true } => DorvaRo.Localization.Localizer.T(d.ByTotals ? Resources.LocalizationKeys.acF() : Resources.LocalizationKeys.ace(), d.SourceCount.ToString(Resources.LocalizationKeys.v())),
-        _ => DorvaRo.Localization.Localizer.T(Resources.LocalizationKeys.acf(), d.SourceCount.ToString(Resources.LocalizationKeys.v())),
+        _ when d.SourceCount != d.TargetCount => DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acg(),
+            d.SourceCount.ToString(Resources.LocalizedStrings.v()), d.TargetCount.ToString(Resources.LocalizedStrings.v())),
+        { ContentEqual: false, DifferentColumns: { Count: > 0 } columns } => DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acG(),
+            d.SourceCount.ToString(Resources.LocalizedStrings.v()), string.Join(Resources.LocalizedStrings.j(), columns)),
+        { ContentEqual: null } => DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acE(), d.SourceCount.ToString(Resources.LocalizedStrings.v())),
+        { ContentEqual: true } => DorvaRo.Localization.Localizer.T(d.ByTotals ? Resources.LocalizedStrings.acF() : Resources.LocalizedStrings.ace(), d.SourceCount.ToString(Resources.LocalizedStrings.v())),
+        _ => DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acf(), d.SourceCount.ToString(Resources.LocalizedStrings.v())),
     };
 
     internal static async Task<string> ResolveKeyColumnAsync((IDatabaseProvider Provider, ConnectionProfile Profile) side, string table, CancellationToken ct)
     {
         var cols = await side.Provider.GetColumnsAsync(side.Profile, DataOrigin.Table(table), ct).ConfigureAwait(false);
-        return cols.FirstOrDefault(c => c.IsPrimaryKey)?.ColumnName ?? (cols.Count > 0 ? cols[0].ColumnName : Resources.LocalizationKeys.h());
+        return cols.FirstOrDefault(c => c.IsPrimaryKey)?.ColumnName ?? (cols.Count > 0 ? cols[0].ColumnName : Resources.LocalizedStrings.h());
     }
 
     internal static TypeCategory CategorizeColumn(List<ColumnSchema> cols, string name) => ColumnType.Categorize(cols.First(c => c.ColumnName == name));

@@ -1,7 +1,5 @@
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Exceptions;
 using DorvaRo.Domain.Interfaces;
-using DorvaRo.Domain.ValueObjects;
 using DorvaRo.Localization;
 
 namespace DorvaRo.Application.Presets;

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Dictionaries;
 using System.Globalization;
 using DorvaRo.Localization;
 

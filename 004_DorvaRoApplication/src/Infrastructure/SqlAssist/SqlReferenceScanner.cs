@@ -1,5 +1,4 @@
 using DorvaRo.Application.Services.SqlAssist;
-using DorvaRo.Domain.Sql;
 
 namespace ApiCompatibility;
 

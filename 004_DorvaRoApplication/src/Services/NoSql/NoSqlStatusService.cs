@@ -31,7 +31,7 @@ public sealed class NoSqlStatusService
     /// </summary>
     public async Task<CompareResult> CompareAsync(
         CompareOperation op, ConnectionProfile source, ConnectionProfile target,
-        IReadOnlySet<string>? ignoreFields, IProgress<CompareProgress>? progress, CancellationToken ct)
+        ISet<string>? ignoreFields, IProgress<CompareProgress>? progress, CancellationToken ct)
     {
         var start = DateTime.Now;
         var watch = System.Diagnostics.Stopwatch.StartNew();
@@ -57,7 +57,7 @@ public sealed class NoSqlStatusService
     /// <summary>NoSQL ↔ NoSQL: key coverage + body diff, entirely through the connectors.</summary>
     private async Task<CompareResult> CompareNoSqlVersusNoSqlAsync(
         CompareOperation op, ConnectionProfile source, ConnectionProfile target,
-        IReadOnlySet<string>? ignoreFields, IProgress<CompareProgress>? progress,
+        ISet<string>? ignoreFields, IProgress<CompareProgress>? progress,
         DateTime start, System.Diagnostics.Stopwatch watch, CancellationToken ct)
     {
         var keyProgress = new Progress<NoSqlProgress>(p =>
@@ -172,7 +172,7 @@ public sealed class NoSqlStatusService
     private async Task<List<RowMismatch>> CompareDocumentsAsync(
         ConnectionProfile source, string sourceCollection,
         ConnectionProfile target, string targetCollection,
-        IReadOnlyList<string> keys, IReadOnlySet<string>? ignoreFields, CancellationToken ct)
+        IReadOnlyList<string> keys, ISet<string>? ignoreFields, CancellationToken ct)
     {
         var result = new List<RowMismatch>(keys.Count);
         foreach (var key in keys)
@@ -204,7 +204,7 @@ public sealed class NoSqlStatusService
     }
 
     /// <summary>Flattens a document body to leaf paths, dropping <paramref name="ignoreFields"/> and the document key.</summary>
-    private static Dictionary<string, string?> Flatten(System.Text.Json.Nodes.JsonObject body, IReadOnlySet<string>? ignoreFields)
+    private static Dictionary<string, string?> Flatten(System.Text.Json.Nodes.JsonObject body, ISet<string>? ignoreFields)
     {
         var flat = new Dictionary<string, string?>(StringComparer.Ordinal);
         NoSqlDocuments.Flatten(NoSqlDocuments.Canonical(body), string.Empty, flat);

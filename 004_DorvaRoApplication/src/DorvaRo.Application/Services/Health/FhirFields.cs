@@ -22,8 +22,8 @@ public static partial class FhirFields
     };
 
     // A reference's display text can identify the person it points to.
-    [GeneratedRegex(@"(^|\.)(subject|patient|beneficiary|individual|recorder|asserter|informationSource)\.display$")]
-    private static partial Regex SubjectReferenceDisplay();
+    private static readonly Regex SubjectReferenceDisplayRegex = new(@"(^|\.)(subject|patient|beneficiary|individual|recorder|asserter|informationSource)\.display$");
+    private static Regex SubjectReferenceDisplay() => SubjectReferenceDisplayRegex;
 
     /// <summary>Root key of a dotted path: everything before the first '.' or '(', or the whole
     /// path when it has neither.</summary>

@@ -149,14 +149,14 @@ public static partial class Hl7Fields
         return Segments.TryGetValue(segment, out var name) ? (portuguese ? name.PtName : name.EnName) : "";
     }
 
-    [GeneratedRegex(@"^([A-Z0-9]{3})(?:\(\d+\))?-(\d+)")]
-    private static partial Regex KeyRegex();
+    private static readonly Regex KeyRegexRegex = new(@"^([A-Z0-9]{3})(?:\(\d+\))?-(\d+)");
+    private static Regex KeyRegex() => KeyRegexRegex;
 
-    [GeneratedRegex(@"[.\-()]")]
-    private static partial Regex SegmentSeparators();
+    private static readonly Regex SegmentSeparatorsRegex = new(@"[.\-()]");
+    private static Regex SegmentSeparators() => SegmentSeparatorsRegex;
 
-    [GeneratedRegex(@"_{2,}")]
-    private static partial Regex MultiUnderscore();
+    private static readonly Regex MultiUnderscoreRegex = new(@"_{2,}");
+    private static Regex MultiUnderscore() => MultiUnderscoreRegex;
 
     private static Dictionary<string, (string, string)> BuildNames(
         Dictionary<string, (string, string)[]> bySegment)

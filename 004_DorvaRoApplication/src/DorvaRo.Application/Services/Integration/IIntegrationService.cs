@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
-using DorvaRo.Application.Services.Anonymization;
 using DorvaRo.Application.Services.Health;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Enums;
 
 namespace DorvaRo.Application.Services.Integration;
 

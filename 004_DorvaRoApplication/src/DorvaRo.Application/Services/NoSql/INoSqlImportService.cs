@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Enums;
 
 namespace DorvaRo.Application.Services.NoSql;
 

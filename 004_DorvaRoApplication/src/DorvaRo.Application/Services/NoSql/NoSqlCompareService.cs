@@ -16,7 +16,7 @@ public sealed class NoSqlCompareService(INoSqlConnectorFactory connectors)
     public async Task<NoSqlCompareResult> CompareAsync(
         ConnectionProfile source, string sourceCollection,
         ConnectionProfile target, string targetCollection,
-        IReadOnlySet<string> ignoreFields,
+        ISet<string> ignoreFields,
         IProgress<NoSqlProgress>? progress, CancellationToken ct)
     {
         var sourceHashes = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -21,7 +21,7 @@ public static class NoSqlDocuments
             _ => node.DeepClone()
         };
     /// <summary>Empreinte du corps (sans la clé) — sert de marqueur d'incertitude hors aplatissement.</summary>
-    public static string Hash(JsonObject body, IReadOnlySet<string>? ignore = null)
+    public static string Hash(JsonObject body, ISet<string>? ignore = null)
     {
         var basis = (Canonical(new JsonObject(body.Where(e => e.Key != "key" && (ignore == null || !ignore.Contains(e.Key))).Select(e => KeyValuePair.Create(e.Key, (JsonNode?)e.Value?.DeepClone())))))!.ToJsonString(Compact);
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(basis)));

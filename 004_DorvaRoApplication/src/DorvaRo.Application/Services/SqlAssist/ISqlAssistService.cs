@@ -1,6 +1,4 @@
-using DorvaRo.Domain.Enums;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Application.Services.Anonymization;
 
 namespace DorvaRo.Application.Services.SqlAssist;
 

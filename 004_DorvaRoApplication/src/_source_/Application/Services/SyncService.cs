@@ -46,7 +46,7 @@ public sealed partial class SyncService : ISyncService
                                     srcProfile, op.SourceOrigin, keyColumns, pageSize,
                                     op.EffectiveWhere, keyForPage, token),
                                 p,
-                                Resources2.LocalizedStrings.GetStringEntry4421(),
+                                Resources.LocalizedStrings.GetStringEntry4421(),
                                 pipeCts.Token).ConfigureAwait(false);
                             RunState.readTicks += Stopwatch.GetTimestamp() - readStart;
                             if (rows.Count == 0) break;
@@ -114,8 +114,8 @@ public sealed partial class SyncService : ISyncService
             lastKey = pageRows[^1].TryGetValue(op.KeyColumn, out var key) ? key : null;
 
             var pageDetail = RunState.sourceCount >= 0
-                ? Localizer.T(Resources2.LocalizedStrings.aHQ(), [pageNumber, RunState.processed.ToString(CultureInfo.InvariantCulture), RunState.sourceCount.ToString(CultureInfo.InvariantCulture)])
-                : Localizer.T(Resources2.LocalizedStrings.aHp(), [pageNumber, RunState.processed.ToString(CultureInfo.InvariantCulture)]);
+                ? Localizer.T(Resources.LocalizedStrings.aHQ(), [pageNumber, RunState.processed.ToString(CultureInfo.InvariantCulture), RunState.sourceCount.ToString(CultureInfo.InvariantCulture)])
+                : Localizer.T(Resources.LocalizedStrings.aHp(), [pageNumber, RunState.processed.ToString(CultureInfo.InvariantCulture)]);
             RunState.ReportProgress(SyncPhase.Transfer, pageDetail, SyncProgressKind.Detail);
 
             if (RunState.checkpoints && lastKey is not null)
@@ -129,8 +129,8 @@ public sealed partial class SyncService : ISyncService
                     RunState.processed,
                     RunState.inserted,
                     RunState.updated,
-                    Resources2.LocalizedStrings.h(),
-                    Resources2.LocalizedStrings.h());
+                    Resources.LocalizedStrings.h(),
+                    Resources.LocalizedStrings.h());
             }
         }
 
@@ -169,7 +169,7 @@ public sealed partial class SyncService : ISyncService
                 }
                 catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
                 {
-                    result = DeliveryResult.Unknown(Resources2.LocalizedStrings.bx());
+                    result = DeliveryResult.Unknown(Resources.LocalizedStrings.bx());
                 }
             }
 
@@ -190,7 +190,7 @@ public sealed partial class SyncService : ISyncService
                     RunState.inserted,
                     RunState.updated,
                     runId,
-                    Resources2.LocalizedStrings.h());
+                    Resources.LocalizedStrings.h());
             }
         }
     }
