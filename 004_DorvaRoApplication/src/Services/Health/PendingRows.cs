@@ -123,7 +123,7 @@ public sealed class PendingRows : IDisposable
                 case TimeSpan b: w.Write((byte)ValueKind2.TimeSpan); w.Write(b.Ticks); break;
                 case Guid b: w.Write((byte)ValueKind2.Guid); w.Write(b.ToByteArray()); break;
                 case byte[] b: w.Write((byte)ValueKind2.Bytes); w.Write(b.Length); w.Write(b); break;
-                case DateOnly b: w.Write((byte)ValueKind2.DateOnly); w.Write(b.DayNumber); break;
+                case DateOnly b: w.Write((byte)ValueKind2.DateOnly); w.Write((int)(b.ToDateTime(TimeOnly.MinValue).Ticks / TimeSpan.TicksPerDay)); break;
                 case TimeOnly b: w.Write((byte)ValueKind2.TimeOnly); w.Write(b.Ticks); break;
                 default:
                     w.Write((byte)ValueKind2.String);
@@ -159,7 +159,7 @@ public sealed class PendingRows : IDisposable
                 ValueKind2.TimeSpan => new TimeSpan(r.ReadInt64()),
                 ValueKind2.Guid => new Guid(r.ReadBytes(16)),
                 ValueKind2.Bytes => r.ReadBytes(r.ReadInt32()),
-                ValueKind2.DateOnly => DateOnly.FromDayNumber(r.ReadInt32()),
+                ValueKind2.DateOnly => new DateOnly(new DateTime(r.ReadInt32() * TimeSpan.TicksPerDay)),
                 ValueKind2.TimeOnly => new TimeOnly(r.ReadInt64()),
                 _ => throw new InvalidDataException($"Unknown spilled tag {(ValueKind2)body[r.BaseStream.Position - 1]}")
             };

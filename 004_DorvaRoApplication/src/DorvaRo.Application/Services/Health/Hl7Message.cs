@@ -172,7 +172,7 @@ public sealed class Hl7Message
 
         if (bad.Count > 0)
         {
-            problems.Add($"L{(bad.Count > 1 ? LocalizedStrings.mA() : "")}{LocalizedStrings.Cm()}" +
+            problems.Add($"Line{(bad.Count > 1 ? LocalizedStrings.mA() : "")}{LocalizedStrings.Cm()}" +
                          $"{string.Join(", ", bad.Take(10))}" +
                          $"{(bad.Count > 10 ? $" (+{bad.Count - 10})" : "")}: " +
                          $"the field separator appears inside " +

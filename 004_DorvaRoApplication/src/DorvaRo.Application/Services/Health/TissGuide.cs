@@ -74,8 +74,8 @@ public sealed class TissGuide
             return
             [
                 NotTiss((stripped.StartsWith("MSH", StringComparison.Ordinal)
-                    ? Hl7Unreadable.NoDocument
-                    : Hl7Unreadable.NotXml).Label())
+                    ? Hl7Unreadable.Hl7InsteadOfFhir
+                    : Hl7Unreadable.NotTiss).Label())
             ];
         }
 
@@ -96,7 +96,7 @@ public sealed class TissGuide
             }
             catch (XmlException)
             {
-                return [NotTiss($"text is not XML (n {malformed.LineNumber}c {malformed.LinePosition}")];
+                return [NotTiss($"text is not XML (line {malformed.LineNumber}, column {malformed.LinePosition})")];
             }
         }
 
@@ -180,7 +180,7 @@ public sealed class TissGuide
             var name = child.Name.LocalName;
             var count = counts[name] = counts.GetValueOrDefault(name) + 1;
             var head = prefix.Length == 0 ? "" : prefix + ".";
-            var tail = count == 1 ? name : name + "#" + count + LocalizedStrings.bg();
+            var tail = count == 1 ? name : name + "(" + count + LocalizedStrings.bg();
             var path = head + tail;
             if (child.HasElements) CollectFields(child, path, row, prune);
             else row[path] = child.Value;
@@ -225,5 +225,5 @@ public sealed class TissGuide
         return row;
     }
 
-    public override string ToString() => $"{Type} v{Version}{LocalizedStrings.bg()}";
+    public override string ToString() => $"{Type} (v{Version}{LocalizedStrings.bg()}";
 }

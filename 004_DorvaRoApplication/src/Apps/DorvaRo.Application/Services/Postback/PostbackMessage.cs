@@ -97,8 +97,8 @@ public static class PostbackMessage
         }
         return result.Status switch
         {
-            DeliveryStatus.RetryableFailure => LocalizedStrings.Fv(),
-            DeliveryStatus.SkippedUnauthorized => LocalizedStrings.FV(),
+            DeliveryStatus.NotSent => LocalizedStrings.Fv(),
+            DeliveryStatus.Rejected => LocalizedStrings.FV(),
             _ => LocalizedStrings.FW()
         };
     }
@@ -145,12 +145,12 @@ public static class PostbackMessage
                 writer.WriteNumberValue(dec);
                 return;
             }
-            if (v is double dbl && double.IsFinite(dbl))
+            if (v is double dbl && !double.IsNaN(dbl) && !double.IsInfinity(dbl))
             {
                 writer.WriteNumberValue(dbl);
                 return;
             }
-            if (v is float sgl && float.IsFinite(sgl))
+            if (v is float sgl && !float.IsNaN(sgl) && !float.IsInfinity(sgl))
             {
                 writer.WriteNumberValue(sgl);
                 return;

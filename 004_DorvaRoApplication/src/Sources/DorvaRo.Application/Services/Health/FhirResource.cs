@@ -99,7 +99,7 @@ public sealed class FhirResource
         try { return Batch(Of(JsonNode.Parse(trimmed, null, options), version), batch); }
         catch (JsonException cause)
         {
-            var lines = trimmed.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var lines = trimmed.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
             if (lines.Length < 2) return [NotReadable(Resource.Hl7v2Message + Location(cause), Hl7Unreadable.NotFhir)];
 
             var rows = new List<FhirResource>();
@@ -447,7 +447,7 @@ public sealed class FhirResource
     }
 
     public override string ToString() =>
-            string.Create(CultureInfo.InvariantCulture, $"{ResourceType}{Resource.Open}{Version}{Resource.Close}");
+            FormattableString.Invariant($"{ResourceType}{Resource.Open}{Version}{Resource.Close}");
 
     /// <summary>
     /// Members kept in the row as their JSON text rather than walked into.
