@@ -43,10 +43,10 @@ internal sealed class CrudScriptBuilder2
         AppendProviderHeader(sb);
         var select = LocalizedStrings.EY() + string.Join(LocalizedStrings.j(), _columns.Select(SelectExpression)) + LocalizedStrings.Ey() + _table;
         var key = Quote(_key);
-        var pageSql = _type is DatabaseType.MS_SQL or DatabaseType.Oracle
+        var pageSql = _type is DatabaseType.SqlServer or DatabaseType.OracleDatabase
             ? $"{select}{LocalizedStrings.uq()}{key}{LocalizedStrings.uR()}{ParameterName(1)}{LocalizedStrings.ur()}{ParameterName(2)}{LocalizedStrings.uS()}"
             : $"{select}{LocalizedStrings.uq()}{key}{LocalizedStrings.uu()}{ParameterName(1)}{LocalizedStrings.uR()}{ParameterName(2)}";
-        var pageArgs = _type is DatabaseType.MS_SQL or DatabaseType.Oracle
+        var pageArgs = _type is DatabaseType.SqlServer or DatabaseType.OracleDatabase
             ? new[] { LocalizedStrings.xN(), LocalizedStrings.xm() }
             : new[] { LocalizedStrings.xm(), LocalizedStrings.xN() };
         var getByIdSql = $"{select}{LocalizedStrings.Vw()}{key}{LocalizedStrings.CU()}{ParameterExpression(_key, 1)}";
@@ -56,7 +56,7 @@ internal sealed class CrudScriptBuilder2
         var idParameter = LocalizedStrings.xn() + KeyTypeName();
         sb.AppendLine($"{LocalizedStrings.xO()}{_typeName}{LocalizedStrings.xo()}");
         AppendMapMethod(sb);
-        var prefix = _type == DatabaseType.MS_SQL ? LocalizedStrings.xP() : LocalizedStrings.h();
+        var prefix = _type == DatabaseType.SqlServer ? LocalizedStrings.xP() : LocalizedStrings.h();
         var connectionType = ConnectionTypeName();
         var commandType = CommandTypeName();
         if (createSql is not null)
@@ -101,10 +101,10 @@ internal sealed class CrudScriptBuilder2
         sb.AppendLine($"{LocalizedStrings.YA()}{displayName}{LocalizedStrings.Ya()}");
         var usingLines = _type switch
         {
-            DatabaseType.SQLite => new[] { LocalizedStrings.YB() },
-            DatabaseType.Influx => new[] { LocalizedStrings.Yb() },
+            DatabaseType.Sqlite => new[] { LocalizedStrings.YB() },
+            DatabaseType.PostgreSql => new[] { LocalizedStrings.Yb() },
             DatabaseType.MySql or DatabaseType.MariaDb => new[] { LocalizedStrings.YC() },
-            DatabaseType.MS_SQL => new[] { LocalizedStrings.Yc(), LocalizedStrings.YD(), LocalizedStrings.Yd() },
+            DatabaseType.SqlServer => new[] { LocalizedStrings.Yc(), LocalizedStrings.YD(), LocalizedStrings.Yd() },
             _ => new[] { LocalizedStrings.YE() },
         };
         foreach (var line in usingLines)
@@ -112,19 +112,19 @@ internal sealed class CrudScriptBuilder2
         sb.AppendLine(LocalizedStrings.Ye());
         var memberLines = _type switch
         {
-            DatabaseType.SQLite => new[] { LocalizedStrings.YF(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.YG() },
-            DatabaseType.Influx => new[] { LocalizedStrings.Yg(), LocalizedStrings.YH(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.Yh() },
+            DatabaseType.Sqlite => new[] { LocalizedStrings.YF(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.YG() },
+            DatabaseType.PostgreSql => new[] { LocalizedStrings.Yg(), LocalizedStrings.YH(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.Yh() },
             DatabaseType.MySql or DatabaseType.MariaDb => new[] { LocalizedStrings.YI(), LocalizedStrings.Yi(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.YJ() },
-            DatabaseType.MS_SQL => new[] { LocalizedStrings.Yj(), LocalizedStrings.YK(), LocalizedStrings.Yk(), LocalizedStrings.YL(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.Yl() },
+            DatabaseType.SqlServer => new[] { LocalizedStrings.Yj(), LocalizedStrings.YK(), LocalizedStrings.Yk(), LocalizedStrings.YL(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.Yl() },
             _ => new[] { LocalizedStrings.YM(), LocalizedStrings.Yf() + _typeName + LocalizedStrings.YG(), LocalizedStrings.Ym() },
         };
         foreach (var line in memberLines)
             sb.AppendLine($"{LocalizedStrings.vJ()}{line}");
-        if (_type == DatabaseType.MS_SQL)
+        if (_type == DatabaseType.SqlServer)
         {
             sb.AppendLine(LocalizedStrings.YN());
         }
-        else if (_type == DatabaseType.Influx)
+        else if (_type == DatabaseType.PostgreSql)
         {
             sb.AppendLine(LocalizedStrings.Yn());
         }
@@ -135,10 +135,10 @@ internal sealed class CrudScriptBuilder2
     {
         return _type switch
         {
-            DatabaseType.Influx => $"{LocalizedStrings.vn()}{index}",
-            DatabaseType.MS_SQL => $"{LocalizedStrings.YO()}{index}",
-            DatabaseType.Oracle => $"{LocalizedStrings.cN()}{index}",
-            DatabaseType.SQLite => $"{LocalizedStrings.gI()}{index}",
+            DatabaseType.PostgreSql => $"{LocalizedStrings.vn()}{index}",
+            DatabaseType.SqlServer => $"{LocalizedStrings.YO()}{index}",
+            DatabaseType.OracleDatabase => $"{LocalizedStrings.cN()}{index}",
+            DatabaseType.Sqlite => $"{LocalizedStrings.gI()}{index}",
             _ => LocalizedStrings.gI(),
         };
     }
@@ -150,15 +150,15 @@ internal sealed class CrudScriptBuilder2
         var dataType = ColumnTypeMapper2.NormalizeDataType(c.DataType);
         return _type switch
         {
-            DatabaseType.Influx when type == LocalizedStrings.nq() => name + LocalizedStrings.Yo() + name,
-            DatabaseType.Influx when type == LocalizedStrings.YP() => name + LocalizedStrings.Yp() + name,
+            DatabaseType.PostgreSql when type == LocalizedStrings.nq() => name + LocalizedStrings.Yo() + name,
+            DatabaseType.PostgreSql when type == LocalizedStrings.YP() => name + LocalizedStrings.Yp() + name,
             DatabaseType.MySql or DatabaseType.MariaDb when type == LocalizedStrings.nq() && !ColumnTypeMapper2.IsNumericDataType(dataType) => LocalizedStrings.vO() + name + LocalizedStrings.YQ() + name,
             DatabaseType.MySql or DatabaseType.MariaDb when type == LocalizedStrings.Jr() => LocalizedStrings.bG() + name + LocalizedStrings.Yq() + name,
-            DatabaseType.MS_SQL when type == LocalizedStrings.nq()
+            DatabaseType.SqlServer when type == LocalizedStrings.nq()
                 && (dataType == LocalizedStrings.UB() || dataType == LocalizedStrings.Ub() || dataType == LocalizedStrings.tV()
                     || dataType == LocalizedStrings.UG() || dataType == LocalizedStrings.Up() || dataType == LocalizedStrings.UR()) => LocalizedStrings.YR() + name + LocalizedStrings.Yr() + name,
-            DatabaseType.MS_SQL when type == LocalizedStrings.nq() && !ColumnTypeMapper2.IsNumericDataType(dataType) => LocalizedStrings.vO() + name + LocalizedStrings.YS() + name,
-            DatabaseType.MS_SQL when type == LocalizedStrings.YP() => LocalizedStrings.vO() + name + LocalizedStrings.Ys() + name,
+            DatabaseType.SqlServer when type == LocalizedStrings.nq() && !ColumnTypeMapper2.IsNumericDataType(dataType) => LocalizedStrings.vO() + name + LocalizedStrings.YS() + name,
+            DatabaseType.SqlServer when type == LocalizedStrings.YP() => LocalizedStrings.vO() + name + LocalizedStrings.Ys() + name,
             _ => name,
         };
     }
@@ -166,7 +166,7 @@ internal sealed class CrudScriptBuilder2
     private string ParameterExpression(ColumnSchema c, int index)
     {
         var name = ParameterName(index);
-        if (_type != DatabaseType.Influx)
+        if (_type != DatabaseType.PostgreSql)
             return name;
 
         var type = TypeName(c);
@@ -195,19 +195,19 @@ internal sealed class CrudScriptBuilder2
 
     private string ConnectionTypeName() => _type switch
     {
-        DatabaseType.SQLite => LocalizedStrings.Yw(),
-        DatabaseType.Influx => LocalizedStrings.YX(),
+        DatabaseType.Sqlite => LocalizedStrings.Yw(),
+        DatabaseType.PostgreSql => LocalizedStrings.YX(),
         DatabaseType.MySql or DatabaseType.MariaDb => LocalizedStrings.Yx(),
-        DatabaseType.MS_SQL => LocalizedStrings.YY(),
+        DatabaseType.SqlServer => LocalizedStrings.YY(),
         _ => LocalizedStrings.Yy(),
     };
 
     private string CommandTypeName() => _type switch
     {
-        DatabaseType.SQLite => LocalizedStrings.YZ(),
-        DatabaseType.Influx => LocalizedStrings.Yz(),
+        DatabaseType.Sqlite => LocalizedStrings.YZ(),
+        DatabaseType.PostgreSql => LocalizedStrings.Yz(),
         DatabaseType.MySql or DatabaseType.MariaDb => LocalizedStrings.yA(),
-        DatabaseType.MS_SQL => LocalizedStrings.ya(),
+        DatabaseType.SqlServer => LocalizedStrings.ya(),
         _ => LocalizedStrings.yB(),
     };
 
@@ -215,10 +215,10 @@ internal sealed class CrudScriptBuilder2
     {
         var (readerType, readValue) = _type switch
         {
-            DatabaseType.SQLite => (LocalizedStrings.yb(), new Func<ColumnSchema, int, string>((_, i) => $"{LocalizedStrings.aOB()}{i}{LocalizedStrings.yI()}")),
-            DatabaseType.Influx => (LocalizedStrings.yC(), new Func<ColumnSchema, int, string>((_, i) => $"{LocalizedStrings.aOb()}{i}{LocalizedStrings.yI()}")),
+            DatabaseType.Sqlite => (LocalizedStrings.yb(), new Func<ColumnSchema, int, string>((_, i) => $"{LocalizedStrings.aOB()}{i}{LocalizedStrings.yI()}")),
+            DatabaseType.PostgreSql => (LocalizedStrings.yC(), new Func<ColumnSchema, int, string>((_, i) => $"{LocalizedStrings.aOb()}{i}{LocalizedStrings.yI()}")),
             DatabaseType.MySql or DatabaseType.MariaDb => (LocalizedStrings.yc(), new Func<ColumnSchema, int, string>((_, i) => $"{LocalizedStrings.aOC()}{i}{LocalizedStrings.yI()}")),
-            DatabaseType.MS_SQL => (LocalizedStrings.yD(), new Func<ColumnSchema, int, string>(ReadExpression)),
+            DatabaseType.SqlServer => (LocalizedStrings.yD(), new Func<ColumnSchema, int, string>(ReadExpression)),
             _ => (LocalizedStrings.yd(), new Func<ColumnSchema, int, string>((_, i) => $"{LocalizedStrings.aOB()}{i}{LocalizedStrings.yI()}")),
         };
 
@@ -265,10 +265,10 @@ internal sealed class CrudScriptBuilder2
         var joined = string.Join(LocalizedStrings.j(), args);
         switch (_type)
         {
-            case DatabaseType.SQLite:
+            case DatabaseType.Sqlite:
                 sb.AppendLine($"{LocalizedStrings.yK()}{CreateDelimiter(sql)}{LocalizedStrings.yk()}{joined.Replace(LocalizedStrings.xY(), LocalizedStrings.yL()).Replace(LocalizedStrings.yl(), LocalizedStrings.FP())}{LocalizedStrings.yM()}");
                 break;
-            case DatabaseType.Influx:
+            case DatabaseType.PostgreSql:
                 sb.AppendLine($"{LocalizedStrings.ym()}{CreateDelimiter(sql)}{LocalizedStrings.yN()}{joined}{LocalizedStrings.yn()}");
                 break;
             case DatabaseType.MySql:
@@ -276,7 +276,7 @@ internal sealed class CrudScriptBuilder2
                 sb.AppendLine($"{LocalizedStrings.yO()}{CreateDelimiter(sql)}{LocalizedStrings.j()}{ArgumentArray(args)}{LocalizedStrings.yo()}");
                 sb.AppendLine(LocalizedStrings.yP());
                 break;
-            case DatabaseType.MS_SQL:
+            case DatabaseType.SqlServer:
                 sb.AppendLine($"{LocalizedStrings.yp()}{CreateDelimiter(sql)}{LocalizedStrings.yN()}{joined}{LocalizedStrings.yQ()}");
                 break;
             default:
@@ -290,19 +290,19 @@ internal sealed class CrudScriptBuilder2
         var joined = string.Join(LocalizedStrings.j(), args);
         switch (_type)
         {
-            case DatabaseType.SQLite:
+            case DatabaseType.Sqlite:
                 sb.AppendLine($"{LocalizedStrings.yR()}{CreateDelimiter(sql)}{LocalizedStrings.yo()}");
                 sb.AppendLine($"{LocalizedStrings.yr()}{joined.Replace(LocalizedStrings.GT(), LocalizedStrings.h())}{LocalizedStrings.yS()}");
                 sb.AppendLine(LocalizedStrings.ys());
                 break;
-            case DatabaseType.Influx:
+            case DatabaseType.PostgreSql:
                 sb.AppendLine($"{LocalizedStrings.yT()}{CreateDelimiter(sql)}{LocalizedStrings.yN()}{joined}{LocalizedStrings.yt()}");
                 break;
             case DatabaseType.MySql or DatabaseType.MariaDb:
                 sb.AppendLine($"{LocalizedStrings.yU()}{CreateDelimiter(sql)}{LocalizedStrings.j()}{ArgumentArray(args)}{LocalizedStrings.yo()}");
                 sb.AppendLine(LocalizedStrings.yu());
                 break;
-            case DatabaseType.MS_SQL:
+            case DatabaseType.SqlServer:
                 sb.AppendLine($"{LocalizedStrings.yV()}{CreateDelimiter(sql)}{LocalizedStrings.yN()}{joined}{LocalizedStrings.yv()}");
                 sb.AppendLine(LocalizedStrings.yW());
                 break;
@@ -316,11 +316,11 @@ internal sealed class CrudScriptBuilder2
     {
         switch (_type)
         {
-            case DatabaseType.SQLite:
+            case DatabaseType.Sqlite:
                 sb.AppendLine(LocalizedStrings.yx());
                 sb.AppendLine($"{LocalizedStrings.yY()}{CreateDelimiter(sql)}{LocalizedStrings.yy()}");
                 break;
-            case DatabaseType.Influx:
+            case DatabaseType.PostgreSql:
                 sb.AppendLine($"{LocalizedStrings.yZ()}{CreateDelimiter(sql)}{LocalizedStrings.yz()}");
                 break;
             case DatabaseType.MySql:
@@ -328,7 +328,7 @@ internal sealed class CrudScriptBuilder2
                 sb.AppendLine($"{LocalizedStrings.ZA()}{CreateDelimiter(sql)}{LocalizedStrings.j()}{ArgumentArray(KeyArg)}{LocalizedStrings.yo()}");
                 sb.AppendLine(LocalizedStrings.Za());
                 break;
-            case DatabaseType.MS_SQL:
+            case DatabaseType.SqlServer:
                 sb.AppendLine($"{LocalizedStrings.ZB()}{CreateDelimiter(sql)}{LocalizedStrings.Zb()}");
                 sb.AppendLine(LocalizedStrings.ZC());
                 break;
@@ -347,7 +347,7 @@ internal sealed class CrudScriptBuilder2
 
     private void AppendExtensionSummary(StringBuilder sb)
     {
-        if (_type == DatabaseType.Influx)
+        if (_type == DatabaseType.PostgreSql)
         {
             sb.AppendLine();
             sb.AppendLine(LocalizedStrings.Zd());
@@ -368,7 +368,7 @@ internal sealed class CrudScriptBuilder2
             return;
         }
 
-        if (_type == DatabaseType.MS_SQL)
+        if (_type == DatabaseType.SqlServer)
         {
             sb.AppendLine();
             sb.AppendLine(LocalizedStrings.Zg());

@@ -138,7 +138,7 @@ internal static class NameResolver
                 }
                 else
                 {
-                    ApplyRow(snapshot, row[1..]);
+                    ApplyRow(snapshot, row.AsSpan(1).ToArray());
                 }
             }
             snapshots[version] = snapshot;

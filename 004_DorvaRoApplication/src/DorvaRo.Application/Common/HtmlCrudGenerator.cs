@@ -93,8 +93,8 @@ internal static class TableScriptBuilder
     {
         return targetType switch
         {
-            DatabaseType.PostgreSQL
-                or DatabaseType.SqlAzure =>
+            DatabaseType.PostgreSql
+                or DatabaseType.TimescaleDb =>
                 $"{LocalizedStrings.EY()}{positionalRow}{LocalizedStrings.Ey()}{quotedTable}{LocalizedStrings.uq()}{quotedKey}{LocalizedStrings.Xr()}",
             DatabaseType.MySql =>
                 $"{LocalizedStrings.EY()}{positionalRow}{LocalizedStrings.Ey()}{quotedTable}{LocalizedStrings.uq()}{quotedKey}{LocalizedStrings.XS()}",
@@ -122,12 +122,12 @@ internal static class TableScriptBuilder
         return targetType switch
         {
             DatabaseType.SqlServer => LocalizedStrings.XT(),
-            DatabaseType.Oracle    => LocalizedStrings.Xt(),
-            DatabaseType.PostgreSQL => LocalizedStrings.XU(),
-            DatabaseType.SqlAzure  => LocalizedStrings.Xu(),
+            DatabaseType.OracleDatabase    => LocalizedStrings.Xt(),
+            DatabaseType.PostgreSql => LocalizedStrings.XU(),
+            DatabaseType.TimescaleDb  => LocalizedStrings.Xu(),
             DatabaseType.MySql     => LocalizedStrings.XV(),
-            DatabaseType.Odbc
-                or DatabaseType.OleDb => LocalizedStrings.Xv(),
+            DatabaseType.Iris
+                or DatabaseType.Cache => LocalizedStrings.Xv(),
             _ => LocalizedStrings.XW(),
         };
     }

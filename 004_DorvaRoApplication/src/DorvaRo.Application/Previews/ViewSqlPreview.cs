@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.IO;
 using System.Text;
 using ApiCompatibility;

@@ -90,8 +90,7 @@ internal static class SchemaScriptBuilder
 
         return builder.ToString().Replace(
             LocalizedStrings.wT(),
-            LocalizedStrings.wt() + JsonQuote(LocalizedStrings.EY() + mapper.dialect.CountExpression + LocalizedStrings.wU() + quotedTable) + LocalizedStrings.BF(),
-            StringComparison.Ordinal);
+            LocalizedStrings.wt() + JsonQuote(LocalizedStrings.EY() + mapper.dialect.CountExpression + LocalizedStrings.wU() + quotedTable) + LocalizedStrings.BF());
     }
 
     internal static string BuildColumnScript(DatabaseType databaseType, string table, string key, string columnList)
@@ -99,7 +98,7 @@ internal static class SchemaScriptBuilder
         return databaseType switch
         {
             DatabaseType.SqlServer => LocalizedStrings.EY() + columnList + LocalizedStrings.Ey() + table + LocalizedStrings.uq() + key + LocalizedStrings.wu(),
-            DatabaseType.Oracle => LocalizedStrings.EY() + columnList + LocalizedStrings.Ey() + table + LocalizedStrings.uq() + key + LocalizedStrings.wu(),
+            DatabaseType.OracleDatabase => LocalizedStrings.EY() + columnList + LocalizedStrings.Ey() + table + LocalizedStrings.uq() + key + LocalizedStrings.wu(),
             DatabaseType.MariaDb => LocalizedStrings.EY() + columnList + LocalizedStrings.Ey() + table + LocalizedStrings.uq() + key + LocalizedStrings.wV(),
             _ => LocalizedStrings.EY() + columnList + LocalizedStrings.Ey() + table + LocalizedStrings.uq() + key + LocalizedStrings.wv(),
         };
@@ -109,7 +108,7 @@ internal static class SchemaScriptBuilder
     {
         return databaseType switch
         {
-            DatabaseType.SqlServer or DatabaseType.Oracle => LocalizedStrings.wW(),
+            DatabaseType.SqlServer or DatabaseType.OracleDatabase => LocalizedStrings.wW(),
             DatabaseType.MariaDb => LocalizedStrings.ww(),
             _ => LocalizedStrings.wX()
         };
@@ -121,9 +120,8 @@ internal static class SchemaScriptBuilder
         {
             DatabaseType.SqlServer => LocalizedStrings.wx(),
             DatabaseType.PostgreSql => LocalizedStrings.wY(),
-            DatabaseType.MySql or DatabaseType.Redshift => LocalizedStrings.wy(),
-            DatabaseType.Db2 => LocalizedStrings.wZ(),
-            DatabaseType.Oracle => LocalizedStrings.wz(),
+            DatabaseType.MySql => LocalizedStrings.wy(),
+            DatabaseType.OracleDatabase => LocalizedStrings.wz(),
             DatabaseType.MariaDb => LocalizedStrings.XA(),
             DatabaseType.Sqlite or DatabaseType.Firebird => LocalizedStrings.Xa(),
             _ => LocalizedStrings.XB()

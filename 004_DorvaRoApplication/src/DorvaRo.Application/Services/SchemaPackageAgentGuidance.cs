@@ -72,10 +72,8 @@ internal static class ReportWriter
             DatabaseType.SqlServer => "T-SQL",
             DatabaseType.PostgreSql => "PostgreSQL SQL",
             DatabaseType.MySql or DatabaseType.MariaDb => "MySQL SQL",
-            DatabaseType.Oracle => "Oracle SQL",
+            DatabaseType.OracleDatabase => "Oracle SQL",
             DatabaseType.Sqlite => "SQLite SQL",
-            DatabaseType.Db2 => "Db2 SQL",
-            DatabaseType.OdbcUserDsn or DatabaseType.OleDb => "provider-specific SQL",
             _ => "standard SQL"
         };
     }
@@ -87,10 +85,8 @@ internal static class ReportWriter
             DatabaseType.SqlServer => "SQL Server",
             DatabaseType.PostgreSql => "PostgreSQL",
             DatabaseType.MySql or DatabaseType.MariaDb => "MySQL",
-            DatabaseType.Oracle => "Oracle",
+            DatabaseType.OracleDatabase => "Oracle",
             DatabaseType.Sqlite => "SQLite",
-            DatabaseType.Db2 => "Db2",
-            DatabaseType.OdbcUserDsn or DatabaseType.OleDb => "SQL Server",
             _ => "the source database"
         };
     }

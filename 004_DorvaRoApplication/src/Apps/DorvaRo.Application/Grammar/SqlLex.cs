@@ -45,7 +45,7 @@ internal static class SqlIdentifiers
             else if (c is '"' or '\'' or '`')
             {
                 end = FindQuoteEnd(text, start, c, out closed);
-                kind = (c == '\'') ? TokenKind.Literal : TokenKind.Quoted;
+                kind = (c == '\'') ? TokenKind.Str : TokenKind.Quoted;
             }
             else if (c == '[' && !(char.IsLetterOrDigit(prev) || prev is ')' or ']' or '_') && (end = FindQuoteEnd(text, start, ']', out closed)) > 0 && closed && text.IndexOf('\n', start, end - start) < 0)
             {

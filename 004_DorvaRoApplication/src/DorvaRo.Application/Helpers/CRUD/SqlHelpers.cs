@@ -35,32 +35,32 @@ internal sealed class CrudScriptBuilder
 
     internal static string? GetTypeLabel(DatabaseType type) => type switch
     {
-        DatabaseType.MSSQL => LocalizedStrings.UY(),
-        DatabaseType.MySQL => LocalizedStrings.Uy(),
-        DatabaseType.PostgreSQL or DatabaseType.RedShift => LocalizedStrings.UZ(),
+        DatabaseType.SqlServer => LocalizedStrings.UY(),
+        DatabaseType.MySql => LocalizedStrings.Uy(),
+        DatabaseType.PostgreSql or DatabaseType.TimescaleDb => LocalizedStrings.UZ(),
         DatabaseType.Firebird => LocalizedStrings.Uz(),
-        DatabaseType.Oracle => LocalizedStrings.uA(),
-        DatabaseType.SQLite => LocalizedStrings.ua(),
+        DatabaseType.OracleDatabase => LocalizedStrings.uA(),
+        DatabaseType.Sqlite => LocalizedStrings.ua(),
         _ => null
     };
 
     private static string GetOpenStatement(DatabaseType type) => type switch
     {
-        DatabaseType.MSSQL => LocalizedStrings.uB(),
-        DatabaseType.MySQL => LocalizedStrings.ub(),
-        DatabaseType.PostgreSQL or DatabaseType.RedShift => LocalizedStrings.uC(),
+        DatabaseType.SqlServer => LocalizedStrings.uB(),
+        DatabaseType.MySql => LocalizedStrings.ub(),
+        DatabaseType.PostgreSql or DatabaseType.TimescaleDb => LocalizedStrings.uC(),
         DatabaseType.Firebird => LocalizedStrings.uc(),
-        DatabaseType.Oracle => LocalizedStrings.uD(),
+        DatabaseType.OracleDatabase => LocalizedStrings.uD(),
         _ => LocalizedStrings.ud()
     };
 
     private static string GetCloseStatement(DatabaseType type) => type switch
     {
-        DatabaseType.MSSQL => LocalizedStrings.uE(),
-        DatabaseType.MySQL => LocalizedStrings.ue(),
-        DatabaseType.PostgreSQL or DatabaseType.RedShift => LocalizedStrings.uF(),
+        DatabaseType.SqlServer => LocalizedStrings.uE(),
+        DatabaseType.MySql => LocalizedStrings.ue(),
+        DatabaseType.PostgreSql or DatabaseType.TimescaleDb => LocalizedStrings.uF(),
         DatabaseType.Firebird => LocalizedStrings.uf(),
-        DatabaseType.Oracle => LocalizedStrings.uG(),
+        DatabaseType.OracleDatabase => LocalizedStrings.uG(),
         _ => LocalizedStrings.ug()
     };
 
@@ -111,7 +111,7 @@ internal sealed class CrudScriptBuilder
         for (var i = 0; i < _columns.Count; i++)
         {
             var column = _columns[i];
-            var columnName = column.ColumnName.Replace(LocalizedStrings.BT(), LocalizedStrings.h(), StringComparison.Ordinal).Replace(LocalizedStrings.Fd(), LocalizedStrings.h(), StringComparison.Ordinal);
+            var columnName = column.ColumnName.Replace(LocalizedStrings.BT(), LocalizedStrings.h()).Replace(LocalizedStrings.Fd(), LocalizedStrings.h());
             accessStatements.AppendLine(LocalizedStrings.UV() + MemberName(column).PadRight(maxMemberName) + LocalizedStrings.Cm() + typeNames[i].PadRight(maxTypeName) + LocalizedStrings.uP() + columnName + LocalizedStrings.up() + columnName + LocalizedStrings.uQ());
         }
 
@@ -144,12 +144,12 @@ internal sealed class CrudScriptBuilder
         string sqlArguments;
         switch (_type)
         {
-            case DatabaseType.MSSQL:
-            case DatabaseType.Oracle:
+            case DatabaseType.SqlServer:
+            case DatabaseType.OracleDatabase:
                 sqlInit = fromClause + LocalizedStrings.uq() + keyName + LocalizedStrings.uR() + Param(1) + LocalizedStrings.ur() + Param(2) + LocalizedStrings.uS();
                 sqlArguments = LocalizedStrings.us();
                 break;
-            case DatabaseType.SQLite:
+            case DatabaseType.Sqlite:
                 sqlInit = fromClause + LocalizedStrings.uq() + keyName + LocalizedStrings.uT() + Param(1) + LocalizedStrings.ut() + Param(2);
                 sqlArguments = LocalizedStrings.uU();
                 break;
@@ -281,15 +281,15 @@ internal sealed class CrudScriptBuilder
 
     private string Param(int index) => _type switch
     {
-        DatabaseType.MSSQL => LocalizedStrings.vN() + index,
-        DatabaseType.MySQL => LocalizedStrings.vn() + index,
-        DatabaseType.Oracle => LocalizedStrings.cN() + index,
+        DatabaseType.SqlServer => LocalizedStrings.vN() + index,
+        DatabaseType.PostgreSql or DatabaseType.TimescaleDb => LocalizedStrings.vn() + index,
+        DatabaseType.OracleDatabase => LocalizedStrings.cN() + index,
         _ => LocalizedStrings.gI()
     };
 
     private string SelectColumn(ColumnSchema column)
     {
-        if (_type != DatabaseType.MSSQL || ColumnTypeMapper2.NormalizeDataType(column.DataType) != LocalizedStrings.Uo())
+        if (_type != DatabaseType.SqlServer || ColumnTypeMapper2.NormalizeDataType(column.DataType) != LocalizedStrings.Uo())
         {
             return this.Ref(column);
         }
@@ -299,7 +299,7 @@ internal sealed class CrudScriptBuilder
 
     private bool IsMssqlTimestamp(ColumnSchema column)
     {
-        if (_type != DatabaseType.MSSQL)
+        if (_type != DatabaseType.SqlServer)
         {
             return false;
         }
@@ -340,9 +340,9 @@ internal sealed class CrudScriptBuilder
 
     private static string MemberName(ColumnSchema column) => IdentifierFormatter.ToPascalCase(column.ColumnName);
 
-    internal static string QuoteName(string name) => !name.Contains('`', StringComparison.Ordinal) ? LocalizedStrings.Fd() + name + LocalizedStrings.Fd() : LocalizedStrings.BT() + name.Replace(LocalizedStrings.cK(), LocalizedStrings.vr(), StringComparison.Ordinal).Replace(LocalizedStrings.BT(), LocalizedStrings.vS(), StringComparison.Ordinal) + LocalizedStrings.BT();
+    internal static string QuoteName(string name) => !name.Contains('`', StringComparison.Ordinal) ? LocalizedStrings.Fd() + name + LocalizedStrings.Fd() : LocalizedStrings.BT() + name.Replace(LocalizedStrings.cK(), LocalizedStrings.vr()).Replace(LocalizedStrings.BT(), LocalizedStrings.vS()) + LocalizedStrings.BT();
 
-    private static string EscapeLiteral(string value) => value.Replace(LocalizedStrings.tC(), LocalizedStrings.Cm(), StringComparison.Ordinal).Replace(LocalizedStrings.Be(), LocalizedStrings.Cm(), StringComparison.Ordinal);
+    private static string EscapeLiteral(string value) => value.Replace(LocalizedStrings.tC(), LocalizedStrings.Cm()).Replace(LocalizedStrings.Be(), LocalizedStrings.Cm());
 
     private string IndexedParam(ColumnSchema column, int index) => this.Param(index + 1);
 

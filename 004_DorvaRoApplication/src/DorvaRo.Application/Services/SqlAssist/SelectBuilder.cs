@@ -14,6 +14,9 @@ public sealed record BuilderColumn(string Table, string Column);
 /// </summary>
 public static class SelectBuilder
 {
+    /// <summary>The column entry that stands for all of a table's columns.</summary>
+    public const string Star = "*";
+
     /// <summary>Composes the query from the selected columns.</summary>
     /// <param name="columns">The columns to select, in grid order.</param>
     /// <param name="foreignKeys">
