@@ -15,7 +15,7 @@ public sealed class SyncPreset
     public string? Name { get; set; }
     public SourceEndpointConfig Source { get; set; } = new();
     public TargetEndpointConfig Target { get; set; } = new();
-    public string Mode { get; set; } = SyncMode.Copy.ToString();
+    public string Mode { get; set; } = SyncMode.Upsert.ToString();
     // Flat legacy keys from older preset files: accepted on read and merged into Source/Target,
     // never written back.
     [JsonPropertyName("sourceProfile")]
@@ -84,20 +84,20 @@ public static class SyncPresetRun
     public static SyncOperation BuildOperation(SyncPreset p, Guid sourceId, Guid targetId,
         bool fromCli, string? jobName = null)
     {
-        SourceKind src = Enum.TryParse(p.Source.TypeName, true, out SourceKind parsedKind) ? parsedKind : SourceKind.DB;
+        SourceKind src = Enum.TryParse(p.Source.TypeName, true, out SourceKind parsedKind) ? parsedKind : SourceKind.Table;
         bool isQuery = src == SourceKind.Query;
-        SyncMode mode = Enum.TryParse(p.Mode, true, out SyncMode parsedMode) ? parsedMode : SyncMode.Merge;
+        SyncMode mode = Enum.TryParse(p.Mode, true, out SyncMode parsedMode) ? parsedMode : SyncMode.Upsert;
         string sourceKey = (p.Source.Key ?? "").Trim();
         // A target key equal to the source key is treated as "match source".
         string? targetKey = p.Target.Key?.Trim();
         var operation = BuildOperation(p, sourceId, targetId, fromCli, jobName, src, isQuery, mode, sourceKey, targetKey);
         var st = p.SourceFile;
-        if (st is { Kind: IntegrationSourceKind.PostbackCsv })
+        if (st is { Kind: IntegrationSourceKind.Database })
         {
             // Live-source write-back: the source table/query is carried by SourceTableName.
             return operation with {
                 SourceFile = st, SourceTableName = st.ObjectName.Trim(),
-                SourceKind = SourceKind.DB, SourceQuery = null,
+                SourceKind = SourceKind.Table, SourceQuery = null,
             };
         }
         if (st is not null)
@@ -106,7 +106,7 @@ public static class SyncPresetRun
             {
                 SourceFile = st,
                 SourceTableName = DisplayName(st),
-                SourceKind = SourceKind.DB,
+                SourceKind = SourceKind.Table,
                 SourceQuery = null,
                 StreamWithoutOrdering = true,
                 // A file source ignores filters, watermarks and ordering.

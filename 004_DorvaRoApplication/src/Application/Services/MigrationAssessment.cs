@@ -66,8 +66,8 @@ public static partial class MigrationAssessment
             // Engine-specific extra facts about this column's source->target path.
             mapped.AddRange((sourceType, NormalizeTarget(targetType)) switch
             {
-                (DatabaseType.MSSQL, DatabaseType.PostgreSQL) => MssqlToPostgresFindings(col),
-                (DatabaseType.PostgreSQL or DatabaseType.CockroachDb, DatabaseType.MSSQL) =>
+                (DatabaseType.SqlServer, DatabaseType.PostgreSql) => MssqlToPostgresFindings(col),
+                (DatabaseType.PostgreSql or DatabaseType.TimescaleDb, DatabaseType.SqlServer) =>
                     PostgresToMssqlFindings(col),
                 _ => [],
             });
@@ -91,7 +91,7 @@ public static partial class MigrationAssessment
 
     /// <summary>A PostgreSQL-compatible target is assessed as PostgreSQL.</summary>
     private static DatabaseType NormalizeTarget(DatabaseType type) =>
-        type == DatabaseType.CockroachDb ? DatabaseType.PostgreSQL : type;
+        type == DatabaseType.TimescaleDb ? DatabaseType.PostgreSql : type;
 
     /// <summary>Facts about the source&#8596;target engine pair itself, independent of any
     /// specific table.</summary>
@@ -99,12 +99,12 @@ public static partial class MigrationAssessment
         DatabaseType sourceType, DatabaseType targetType) =>
         (sourceType, NormalizeTarget(targetType)) switch
         {
-            (DatabaseType.MSSQL, DatabaseType.PostgreSQL) =>
+            (DatabaseType.SqlServer, DatabaseType.PostgreSql) =>
             [
                 new MigrationFinding(EngineTableKey, null, "", "",
                     AssessmentLevel.Attention, Localizer.T("migrationAssessment.clickhouseMergetreeOnlyCaveat")),
             ],
-            (DatabaseType.PostgreSQL or DatabaseType.CockroachDb, DatabaseType.MSSQL) =>
+            (DatabaseType.PostgreSql or DatabaseType.TimescaleDb, DatabaseType.SqlServer) =>
             [
                 new MigrationFinding(EngineTableKey, null, "", "",
                     AssessmentLevel.Attention, Localizer.T("migrationAssessment.clickhouseTargetNoForeignKeys")),

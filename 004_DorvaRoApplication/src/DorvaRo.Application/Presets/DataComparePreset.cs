@@ -45,12 +45,12 @@ public static class DataComparePresetRun
             SourceProfileId = sourceId,
             TargetProfileId = targetId,
             SourceKind      = src,
-            SourceTableName = src == SourceKind.ViewBuilder
+            SourceTableName = src == SourceKind.Query
                 ? Constants.ViewBuilderName : (p.Source.Object ?? "").Trim(),
-            SourceQuery     = src == SourceKind.ViewBuilder ? p.Source.Query?.Trim() : null,
+            SourceQuery     = src == SourceKind.Query ? p.Source.Query?.Trim() : null,
             DestKind        = dst,
-            DestQuery       = dst == SourceKind.ViewBuilder ? p.Target.Query?.Trim() : null,
-            DestTableName   = dst == SourceKind.ViewBuilder
+            DestQuery       = dst == SourceKind.Query ? p.Target.Query?.Trim() : null,
+            DestTableName   = dst == SourceKind.Query
                 ? Constants.ViewBuilderName
                 : string.IsNullOrWhiteSpace(p.Target.Object) ? null : p.Target.Object.Trim(),
             KeyColumn       = keyCol,
@@ -68,6 +68,6 @@ public static class DataComparePresetRun
     }
 
     private static SourceKind Parse(string e) => e.Equals("ViewBuilder", StringComparison.OrdinalIgnoreCase)
-        ? SourceKind.ViewBuilder
-        : Enum.TryParse<SourceKind>(e, true, out var k) ? k : SourceKind.Auto;
+        ? SourceKind.Query
+        : Enum.TryParse<SourceKind>(e, true, out var k) ? k : SourceKind.Table;
 }

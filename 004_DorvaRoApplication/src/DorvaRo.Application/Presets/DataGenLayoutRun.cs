@@ -27,7 +27,7 @@ public static class DataGenLayoutRun
     /// else the target's.</summary>
     public static string FileTableName(DataGenLayout layout) =>
         !layout.ToTable
-            && layout.FileKind == DataGenFileKind.Sql                             // SQL inserts
+            && layout.FileKind == DataGenFileKind.SqlInsert                             // SQL inserts
             && !string.IsNullOrWhiteSpace(layout.TargetTable)
                 ? layout.TargetTable.Trim()
                 : !string.IsNullOrWhiteSpace(layout.SourceTable)

@@ -16,7 +16,7 @@ public static class PostbackFile
     /// case-insensitive camelCase names.</summary>
     private static readonly JsonSerializerOptions Options = new(SyncPreset.Options)
     {
-        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, ignoreCase: true) },
+        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
 
     public static PostbackOptions Load(string path) =>

@@ -131,7 +131,7 @@ public static class ReplicatorPairing
     public static bool MatchesPattern(string table, string pattern)
     {
         if (string.IsNullOrEmpty(table) || string.IsNullOrWhiteSpace(pattern)) return false;
-        string[] parts = pattern.Split([';', ','], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        string[] parts = pattern.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         var include = parts.Where(p => !p.StartsWith('!')).ToList();   // '!' excludes, on top of the includes
         return (include.Count == 0 || include.Any(p => Wild(table, p)))
             && !parts.Where(p => p.StartsWith('!') && p.Length > 1).Any(p => Wild(table, p[1..]));

@@ -12,7 +12,7 @@ public static class ReplicatorRun
         List<(ReplicatorTable?, string)> problems = new();
         if (!Enum.TryParse<SyncMode>((p.Mode ?? Resources.LocalizedStrings.h()).Trim(), ignoreCase: true, out var mode))
             problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acB(), string.Join(Resources.LocalizedStrings.fI(), Enum.GetNames<SyncMode>()))));
-        else if (mode == SyncMode.Drift)
+        else if (mode == SyncMode.Postback)
             problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acb())));
         var selected = Selected(p);
         if (selected.Count == 0) problems.Add((null, DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.acC())));
@@ -116,7 +116,7 @@ public static class ReplicatorRun
             KeyColumn = key,
             DestKeyColumn = string.IsNullOrEmpty(targetKey) || targetKey.Equals(key, StringComparison.OrdinalIgnoreCase) ? null : targetKey,
             // A cleared target has no rows to match, so a cleared run only inserts.
-            Mode = cleared ? SyncMode.Insert : ModeOf(p), PageSize = p.PageSize, KeepIdentity = p.KeepIdentity,
+            Mode = cleared ? SyncMode.InsertOnly : ModeOf(p), PageSize = p.PageSize, KeepIdentity = p.KeepIdentity,
             UseTempStaging = p.UseTempStaging, AdvanceIdentity = p.AdvanceIdentity,
             ConfirmIdentityAdjust = confirmIdentityAdjust, SkipRowCount = p.SkipRowCount, FromCli = fromCli
         };
@@ -129,7 +129,7 @@ public static class ReplicatorRun
     {
         var tables = Selected(p);
         var cleared = false;
-        if (ModeOf(p) == SyncMode.Refresh && fullLoad is { } full)
+        if (ModeOf(p) == SyncMode.ForceLoad && fullLoad is { } full)
         {
             var error = await ClearTargetAsync(full.Src, full.Profile, tables.Select(TargetName).ToList(), note, ct).ConfigureAwait(false);
             if (error is not null)
@@ -210,7 +210,7 @@ public static class ReplicatorRun
         (IDatabaseProvider Src, ConnectionProfile Profile)? target, Action<string>? note, CancellationToken ct)
     {
         var parallel = Math.Clamp(p.ParallelTables, 1, 4);
-        if (parallel == 1 || tables.Count < 2 || target is not { } side || side.Profile.Type == DatabaseType.SQLite)
+        if (parallel == 1 || tables.Count < 2 || target is not { } side || side.Profile.Type == DatabaseType.Sqlite)
             return null;
         var names = tables.Select(TargetName).ToList();
         var dependencies = new List<int>[tables.Count];
@@ -267,7 +267,7 @@ public static class ReplicatorRun
             var existing = (await provider.GetTablesAsync(target, ct).ConfigureAwait(false)).Select(QualifiedName).ToList();
             var missing = MissingTargets(targets, existing);
             // A schema-free provider creates its collections on write; every other one cannot clear a table that is not there.
-            if (missing.Count > 0 && provider.SupportedType != DatabaseType.MongoDB)
+            if (missing.Count > 0 && provider.SupportedType != DatabaseType.MongoDb)
                 return DorvaRo.Localization.Localizer.T(Resources.LocalizedStrings.aoS(), string.Join(Resources.LocalizedStrings.j(), missing));
             targets = targets.Except(missing, StringComparer.OrdinalIgnoreCase).ToList();
             foreach (var t in existing)

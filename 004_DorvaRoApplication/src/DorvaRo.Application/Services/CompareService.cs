@@ -76,13 +76,13 @@ public sealed partial class CompareService : ICompareService
         {
             scanned += count;
             telemetry.Progress(scanned);
-            ReportPhase(ComparePhase.Scanning, $"{Localizer.T(LK.Cmp_progress_scanningSource)} — {scanned.ToString(Invariant.N0)} / {sourceTotal.ToString(Invariant.N0)}");
+            ReportPhase(ComparePhase.ScanningSource, $"{Localizer.T(LK.Cmp_progress_scanningSource)} — {scanned.ToString(Invariant.N0)} / {sourceTotal.ToString(Invariant.N0)}");
         }
 
         void AddIndexed(int count)
         {
             indexed += count;
-            ReportPhase(ComparePhase.Indexing, $"{Localizer.T(LK.Cmp_progress_indexingDestination)} — {indexed.ToString(Invariant.N0)} / {destTotal.ToString(Invariant.N0)}");
+            ReportPhase(ComparePhase.IndexingDestination, $"{Localizer.T(LK.Cmp_progress_indexingDestination)} — {indexed.ToString(Invariant.N0)} / {destTotal.ToString(Invariant.N0)}");
         }
 
         try
@@ -110,7 +110,7 @@ public sealed partial class CompareService : ICompareService
             if (!dstTest.Success)
                 throw new InvalidOperationException(Localizer.T(LK.Cmp_err_couldNotConnectDestination, dstProfile.Name, dstTest.Error!));
 
-            ReportPhase(ComparePhase.ReadingMetadata, Localizer.T(LK.Cmp_progress_readingMetadata));
+            ReportPhase(ComparePhase.PreparingSchema, Localizer.T(LK.Cmp_progress_readingMetadata));
 
             var srcColumns = await srcProvider.GetColumnsAsync(srcProfile, operation.SourceOrigin, cancellationToken);
             if (srcColumns.Count == 0)
@@ -159,7 +159,7 @@ public sealed partial class CompareService : ICompareService
             if (CompositeKeyGuard.MissingPkColumns(dstColumns, KeyList.Split(destKeyStr)).Count > 0)
                 throw new InvalidOperationException(Localizer.T(LK.Cmp_err_destKeyNotPrimaryKey, destKeyStr, string.Join(", ", CompositeKeyGuard.PrimaryKey(dstColumns))));
             if (KeyList.IsComposite(srcKey))
-                ReportPhase(ComparePhase.ReadingMetadata, Localizer.T(LK.Cmp_progress_compositeKey, destKeyStr));
+                ReportPhase(ComparePhase.PreparingSchema, Localizer.T(LK.Cmp_progress_compositeKey, destKeyStr));
 
             // The keyset pager cannot page past NULL key values, so both sides' keys are checked first.
             await KeysetNullGuard.EnsureNoNullKeysAsync(srcProvider, srcProfile, operation.SourceOrigin, operation.EffectiveWhere, srcColumns, KeyList.Split(srcKey), cancellationToken);
@@ -363,7 +363,7 @@ public sealed partial class CompareService : ICompareService
         {
             _log.LogError(ex, "Error while comparing {SourceTable} with {DestTable}", operation.SourceTableName, operation.DestTableNameOrDefault);
             telemetry.Failed(scanned, ex);
-            ReportPhase(ComparePhase.Error, Localizer.T(LK.Cmp_msg_errorException, ex.Message), ComparePhaseKind.Problem);
+            ReportPhase(ComparePhase.Error, Localizer.T(LK.Cmp_msg_errorException, ex.Message), ComparePhaseKind.Error);
             var err = new CompareResult { Success = false, SourceTotal = sourceTotal, DestinationTotal = destTotal, Exception = ex, StartTime = startTime, EndTime = DateTime.UtcNow, Message = ex.Message };
             await RecordCompareRunAsync(operation, srcName, dstName, err, sw.Elapsed.TotalSeconds, false);
             return err;
@@ -461,14 +461,14 @@ public sealed partial class CompareService : ICompareService
 
     internal static TypeCategory CategoryOf(ColumnSchema? column) => column is null ? TypeCategory.Unknown : ColumnType.Categorize(column);
     internal static bool IsNumericLike(TypeCategory category) =>
-        category is TypeCategory.Integer or TypeCategory.Decimal or TypeCategory.Float or TypeCategory.Money or TypeCategory.Real;
+        category is TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Decimal or TypeCategory.Double;
     internal static bool IsTemporalCategory(TypeCategory category) => category is TypeCategory.Date or TypeCategory.DateTime;
 
     private static bool IsNumericKey(IEnumerable<ColumnSchema> columns, string key)
     {
         var column = columns.FirstOrDefault(c => c.ColumnName.Equals(key, StringComparison.OrdinalIgnoreCase));
         return column is not null
-            && ColumnType.Categorize(column) is TypeCategory.Integer or TypeCategory.Decimal or TypeCategory.Float;
+            && ColumnType.Categorize(column) is TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Decimal or TypeCategory.Double;
     }
 
     private static ColumnSchema? FindColumn(IEnumerable<ColumnSchema> columns, string name)
@@ -541,7 +541,7 @@ public sealed partial class CompareService : ICompareService
                 return d.ToDateTime(TimeOnly.MinValue).ToString(FormatKey.ValueDateTimeInvariant, CultureInfo.InvariantCulture);
 
             case TimeOnly t:
-                return t.ToString(FormatKey.TimeOnlyInvariant, CultureInfo.InvariantCulture);
+                return new TimeSpan(t.Ticks).ToString(FormatKey.TimeOnlyInvariant, CultureInfo.InvariantCulture);
 
             case TimeSpan ts:
                 return ts.ToString(FormatKey.TimeSpanInvaraint, CultureInfo.InvariantCulture);
@@ -551,8 +551,8 @@ public sealed partial class CompareService : ICompareService
                 // arrived as a DateTimeOffset or as transport text.
                 return dto.UtcDateTime.ToString(FormatKey.ValueDateTimeInvariant, CultureInfo.InvariantCulture);
 
-            case double db when double.IsFinite(db) && Math.Abs(db) < 7.9E28:
-            case float f when float.IsFinite(f) && Math.Abs(f) < 7.9E28f:
+            case double db when !double.IsNaN(db) && !double.IsInfinity(db) && Math.Abs(db) < 7.9E28:
+            case float f when !float.IsNaN(f) && !float.IsInfinity(f) && Math.Abs(f) < 7.9E28f:
             case byte or sbyte or short or ushort or int or uint or long or ulong or decimal:
                 // Decimal, canonical text: exponent forms like 1.23E-07 come out as 0.000000123.
                 return Convert.ToDecimal(value, CultureInfo.InvariantCulture).ToString(FormatKey.DecimalInvariant, CultureInfo.InvariantCulture);
@@ -574,7 +574,7 @@ public sealed partial class CompareService : ICompareService
         {
             var record = new SyncRunRecord
             {
-                Kind = operation.FromCli ? RunKind.CliCompare : RunKind.Compare,
+                Kind = operation.FromCli ? RunKind.CliJob : RunKind.Compare,
                 TimestampUtc = result.StartTime,
                 SourceProfile = sourceProfile, TargetProfile = targetProfile,
                 SourceTable = operation.SourceKind == SourceKind.Query ? FormatKey.UnnamedQuery : operation.SourceTableName,
@@ -589,6 +589,30 @@ public sealed partial class CompareService : ICompareService
         {
             _log.LogWarning(ex, "Could not record the compare run in history");
         }
+    }
+
+    // Hash of a row's compared values, in mapping order, each canonicalized in its value space
+    // (the same text the mismatch sample shows), so equal values hash equal across engines.
+    // A null and an empty text hash differently; the first 128 bits of SHA-256 are kept.
+    private static UInt128 ValueHash(IDictionary<string, object?> row, List<ColumnMapping> valueMappings, ValueKind[] valueKinds, bool source)
+    {
+        var sha = t_sha ??= IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        for (var i = 0; i < valueMappings.Count; i++)
+        {
+            var column = source ? valueMappings[i].SourceColumn : valueMappings[i].DestColumn;
+            var text = NormalizeFor(row.TryGetValue(column, out var v) ? v : null, valueKinds[i]);
+            if (text is null)
+            {
+                sha.AppendData(new byte[] { 0 });
+                continue;
+            }
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            sha.AppendData(new byte[] { 1 });
+            sha.AppendData(BitConverter.GetBytes(bytes.Length));
+            sha.AppendData(bytes);
+        }
+        var digest = sha.GetHashAndReset();
+        return new UInt128(BitConverter.ToUInt64(digest, 0), BitConverter.ToUInt64(digest, 8));
     }
 
     // Batch size for fetching the mismatch value samples by key.

@@ -135,7 +135,7 @@ public static class CompareReport
 
     private static string FormatSide(SourceKind kind, string? table, string? query,
         Func<string?, string> encode)
-        => kind == SourceKind.StoredProcedure
+        => kind == SourceKind.Query
             ? H.BG + encode(query) + H.BH
             : H.AA + encode(table) + H.AB;
 
@@ -166,7 +166,7 @@ public static class CompareReport
         foreach (var (side, kind, table, query, keyColumn) in sides)
         {
             var (inClause, _) = DivergentKeysFile.InClause(keyColumn, shown);
-            var sqlText = kind == SourceKind.StoredProcedure
+            var sqlText = kind == SourceKind.Query
                 ? H.BK + (query ?? C.Empty).Trim().TrimEnd(';') + H.BM + inClause + H.BN
                 : H.BO + table + H.BP + inClause + H.BN;
             sb.Append(H.BQ).Append(encode(side)).Append(H.BR)

@@ -36,7 +36,7 @@ public sealed class NoSqlStatusService
         var start = DateTime.Now;
         var watch = System.Diagnostics.Stopwatch.StartNew();
         void Say(string message, ComparePhaseKind kind = ComparePhaseKind.Info) =>
-            progress?.Report(new CompareProgress { Phase = ComparePhase.Comparing, Kind = kind, Message = message });
+            progress?.Report(new CompareProgress { Phase = ComparePhase.ScanningSource, Kind = kind, Message = message });
 
         try
         {
@@ -63,7 +63,7 @@ public sealed class NoSqlStatusService
         var keyProgress = new Progress<NoSqlProgress>(p =>
             progress?.Report(new CompareProgress
             {
-                Phase = p.Phase == NoSqlProgress.Enumerating ? ComparePhase.Counting : ComparePhase.Comparing,
+                Phase = p.Phase == NoSqlProgress.Enumerating ? ComparePhase.Counting : ComparePhase.ScanningSource,
                 Message = p.Phase == NoSqlProgress.Enumerating
                     ? Localizer.T("nosql.status.progress.enumerating_keys", p.Done.ToString(Cf.N0))
                     : Localizer.T("nosql.status.progress.comparing", p.Done.ToString(Cf.N0), p.Total.GetValueOrDefault().ToString(Cf.N0))
@@ -276,7 +276,7 @@ public sealed class NoSqlStatusService
         if (targetCount is > MemoryWarningDocuments)
             progress?.Report(new CompareProgress
             {
-                Phase = ComparePhase.Preparing,
+                Phase = ComparePhase.PreparingSchema,
                 Kind = ComparePhaseKind.Warning,
                 Message = Localizer.T("nosql.status.memory_warning",
                               targetCount.Value.ToString(Cf.N0),

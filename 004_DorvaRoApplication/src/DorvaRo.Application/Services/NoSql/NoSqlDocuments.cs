@@ -10,6 +10,12 @@ namespace DorvaRo.Application.Services.NoSql;
 public static class NoSqlDocuments
 {
     private static readonly JsonSerializerOptions Compact = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    /// <summary>The field a connector's body carries the document's own key in (MongoDB's <c>_id</c>).</summary>
+    public const string DocumentKey = "_id";
+    /// <summary>The CSV export's first column: the document key, as <see cref="WithKey"/> names it in JSON.</summary>
+    public const string KeyColumn = "key";
+    /// <summary>The CSV export's last column: fields outside the sampled header, as one JSON object.</summary>
+    public const string RowJsonColumn = "_rowjson";
     /// <summary>Canonicalisation récursive : objets à clés triées, valeurs en copie. Reproductible octet à octet.</summary>
     public static JsonNode? Canonical(JsonNode? node)
         => node switch

@@ -37,7 +37,7 @@ public sealed class NoSqlExportService
         NoSqlExportFormat format, string path, IProgress<NoSqlProgress>? progress, CancellationToken ct)
     {
         if (!ExportRules.NoSqlAllowed(_license))
-            throw new InvalidOperationException(ExportRules.NeedsText(Capability.FileExport));
+            throw new InvalidOperationException(ExportRules.NeedsText(Capability.NoSql));
 
         var connector = _connectors.Get(profile.Type);
 
@@ -56,7 +56,7 @@ public sealed class NoSqlExportService
         long written = 0;
         try
         {
-            await using (var file = new StreamWriter(part, false,
+            using (var file = new StreamWriter(part, false,
                              new UTF8Encoding(encoderShouldEmitUTF8Identifier: format == NoSqlExportFormat.Csv)))
             {
                 var docs = connector.ReadAsync(profile, collection, ct: ct);

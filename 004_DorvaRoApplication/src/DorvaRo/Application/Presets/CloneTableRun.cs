@@ -340,7 +340,7 @@ public static class CloneTableRun
             return indexName;
 
         var derived = indexName.Contains(sk, StringComparison.OrdinalIgnoreCase)
-            ? indexName.Replace(sk, tk, StringComparison.OrdinalIgnoreCase)
+            ? System.Text.RegularExpressions.Regex.Replace(indexName, System.Text.RegularExpressions.Regex.Escape(sk), tk.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant)
             : tk + "_" + indexName;
         return derived.Length > 60 ? derived.Substring(0, 60) : derived;
     }
