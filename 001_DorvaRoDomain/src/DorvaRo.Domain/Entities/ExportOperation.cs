@@ -105,7 +105,7 @@ public sealed record ExportOperation
     /// </summary>
     public bool IsSchemaOnly =>
         Format is >= ExportFormat.CSharpDto and <= ExportFormat.CSharpUtil
-               or >= ExportFormat.SqlDdl and <= ExportFormat.HtmlForm
+               or >= ExportFormat.SqlMerge and <= ExportFormat.HtmlForm
                or ExportFormat.IrisClass or ExportFormat.GoModel;
 
     /// <summary>

@@ -117,7 +117,7 @@ public sealed class ObfuscationField
     public static void ApplyJobMap(IEnumerable<ObfuscationField> fields, IReadOnlyDictionary<string, string>? map)
     {
         if (map is null) return;
-        var lookup = new Dictionary<string, string>(map, StringComparer.OrdinalIgnoreCase);
+        var lookup = map.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
         foreach (var f in fields)
         {
             if (f.Locked || !lookup.TryGetValue(f.Column, out var rule)) continue;
@@ -166,7 +166,7 @@ public static class ObfuscationMask
     {
         null or DBNull => value,
         string s => s.Length > 3
-            ? string.Concat(s.AsSpan(0, 2), new string('*', Math.Min(4, s.Length - 2)))
+            ? string.Concat(s.Substring(0, 2), new string('*', Math.Min(4, s.Length - 2)))
             : new string('*', s.Length),
         bool => false,
         byte => (byte)0, sbyte => (sbyte)0,
@@ -255,7 +255,7 @@ public static class ObfuscationMask
         var bytes = Encoding.UTF8.GetBytes(text);
         var digest = salt.Length == 0
             ? SHA256.HashData(bytes)
-            : HMACSHA256.HashData(Encoding.UTF8.GetBytes(salt), bytes);
+            : new HMACSHA256(Encoding.UTF8.GetBytes(salt)).ComputeHash(bytes);
         return Convert.ToHexString(digest, 0, 8).ToLowerInvariant();
     }
 
@@ -273,7 +273,7 @@ public static class ObfuscationMask
     {
         var originalValue = keyValue is null ? "" : keyValue.ToString();
         if (originalValue is null) originalValue = "";
-        return template.Replace(ObfuscationRule.OriginalPlaceholder, originalValue, StringComparison.OrdinalIgnoreCase);
+        return System.Text.RegularExpressions.Regex.Replace(template, System.Text.RegularExpressions.Regex.Escape(ObfuscationRule.OriginalPlaceholder), _ => originalValue, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     }
 
     /// <summary>Tapa cada dígito con `*` y deja el resto de caracteres.</summary>

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -80,11 +81,11 @@ internal sealed class SqlScriptWriter : ApiCompatibility.IRowWriter, IAsyncDispo
     {
         return databaseType switch
         {
-            DatabaseType.Oracle => Resources.LocalizedStrings.anz(),
+            DatabaseType.OracleDatabase => Resources.LocalizedStrings.anz(),
             DatabaseType.SqlServer => Resources.LocalizedStrings.aOA(),
-            DatabaseType.PostgreSql or DatabaseType.Remote => Resources.LocalizedStrings.uC(),
+            DatabaseType.PostgreSql or DatabaseType.TimescaleDb => Resources.LocalizedStrings.uC(),
             DatabaseType.MySql => Resources.LocalizedStrings.aOa(),
-            DatabaseType.Dameng => Resources.LocalizedStrings.uD(),
+            DatabaseType.Sqlite => Resources.LocalizedStrings.uD(),
             _ => null,
         };
     }

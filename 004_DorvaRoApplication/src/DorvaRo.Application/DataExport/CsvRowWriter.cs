@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Text;
 using ApiCompatibility;
@@ -44,10 +45,10 @@ internal sealed class CsvRowWriter : IRowWriter,
       }
 
       await _writer.WriteLineAsync(
-            LocalizedStrings.GetStringEntry4530() + string.Join("\t", _columns.Select(Escape)) + LocalizedStrings.GetStringEntry4531())
+            LocalizedStrings.GetStringEntry4530() + string.Join(" | ", _columns.Select(Escape)) + LocalizedStrings.GetStringEntry4531())
          .ConfigureAwait(false);
       await _writer.WriteLineAsync(
-            LocalizedStrings.GetStringEntry4530() + string.Join("\t", _columns.Select(_ => LocalizedStrings.GetStringEntry4528())) + LocalizedStrings.GetStringEntry4531())
+            LocalizedStrings.GetStringEntry4530() + string.Join(" | ", _columns.Select(_ => LocalizedStrings.GetStringEntry4528())) + LocalizedStrings.GetStringEntry4531())
          .ConfigureAwait(false);
    }
 
@@ -59,7 +60,7 @@ internal sealed class CsvRowWriter : IRowWriter,
       {
          if (i > 0)
          {
-            sb.Append('\t');
+            sb.Append(" | ");
          }
 
          sb.Append(Escape(ValueFormatter2.FormatValue(
@@ -95,7 +96,7 @@ internal sealed class CsvRowWriter : IRowWriter,
          .Replace("\r\n", "%0D%0A")
          .Replace("\n", "%0A")
          .Replace("\t", "%09")
-         .Replace("\r\n", "%09")
-         .Replace("}", "%09");
+         .Replace("\r", "%0D")
+         .Replace("|", "\\|");
    }
 }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.Runtime.CompilerServices;
 using System.Text;
 using ApiCompatibility;
@@ -283,8 +284,8 @@ internal sealed class ScriptWriter : IRowWriter, IAsyncDisposable
     {
         return _dialect.TargetType switch
         {
-            DatabaseType.SqlServer or DatabaseType.Oracle => $"{LocalizedStrings.EY()}{columnList}{LocalizedStrings.Ey()}{tableIdentifier}{LocalizedStrings.uq()}{keyIdentifier}{LocalizedStrings.uR()}{Placeholder(LocalizedStrings.xN())}{LocalizedStrings.ur()}{Placeholder(LocalizedStrings.xm())}{LocalizedStrings.uS()}",
-            DatabaseType.Access => $"{LocalizedStrings.EY()}{columnList}{LocalizedStrings.Ey()}{tableIdentifier}{LocalizedStrings.uq()}{keyIdentifier}{LocalizedStrings.anl()}{Placeholder(LocalizedStrings.xN())}{LocalizedStrings.anM()}{Placeholder(LocalizedStrings.xN())}{LocalizedStrings.anm()}{Placeholder(LocalizedStrings.xm())}{LocalizedStrings.bg()}",
+            DatabaseType.SqlServer or DatabaseType.OracleDatabase => $"{LocalizedStrings.EY()}{columnList}{LocalizedStrings.Ey()}{tableIdentifier}{LocalizedStrings.uq()}{keyIdentifier}{LocalizedStrings.uR()}{Placeholder(LocalizedStrings.xN())}{LocalizedStrings.ur()}{Placeholder(LocalizedStrings.xm())}{LocalizedStrings.uS()}",
+            DatabaseType.Firebird => $"{LocalizedStrings.EY()}{columnList}{LocalizedStrings.Ey()}{tableIdentifier}{LocalizedStrings.uq()}{keyIdentifier}{LocalizedStrings.anl()}{Placeholder(LocalizedStrings.xN())}{LocalizedStrings.anM()}{Placeholder(LocalizedStrings.xN())}{LocalizedStrings.anm()}{Placeholder(LocalizedStrings.xm())}{LocalizedStrings.bg()}",
             _ => $"{LocalizedStrings.EY()}{columnList}{LocalizedStrings.Ey()}{tableIdentifier}{LocalizedStrings.uq()}{keyIdentifier}{LocalizedStrings.uu()}{Placeholder(LocalizedStrings.xm())}{LocalizedStrings.uR()}{Placeholder(LocalizedStrings.xN())}"
         };
     }
@@ -337,9 +338,9 @@ internal sealed class ScriptWriter : IRowWriter, IAsyncDisposable
             DatabaseType.PostgreSql => (LocalizedStrings.alD(), LocalizedStrings.ald(), LocalizedStrings.alD()),
             DatabaseType.MySql or DatabaseType.MariaDb => (LocalizedStrings.ale(), LocalizedStrings.alF(), LocalizedStrings.ale()),
             DatabaseType.Sqlite => (LocalizedStrings.alG(), LocalizedStrings.alg(), LocalizedStrings.alG()),
-            DatabaseType.Oracle => (LocalizedStrings.alh(), LocalizedStrings.alI(), LocalizedStrings.alJ()),
-            DatabaseType.Access => (LocalizedStrings.alj(), LocalizedStrings.alK(), LocalizedStrings.alj()),
-            DatabaseType.Odbc or DatabaseType.OleDb => (LocalizedStrings.alL(), LocalizedStrings.all(), LocalizedStrings.alL()),
+            DatabaseType.OracleDatabase => (LocalizedStrings.alh(), LocalizedStrings.alI(), LocalizedStrings.alJ()),
+            DatabaseType.Firebird => (LocalizedStrings.alj(), LocalizedStrings.alK(), LocalizedStrings.alj()),
+            DatabaseType.Iris or DatabaseType.Cache => (LocalizedStrings.alL(), LocalizedStrings.all(), LocalizedStrings.alL()),
             _ => (LocalizedStrings.alb(), LocalizedStrings.alC(), LocalizedStrings.alb())
         };
     }
@@ -352,9 +353,9 @@ internal sealed class ScriptWriter : IRowWriter, IAsyncDisposable
             DatabaseType.PostgreSql => LocalizedStrings.anP(),
             DatabaseType.SqlServer => LocalizedStrings.anp(),
             DatabaseType.MySql or DatabaseType.MariaDb => LocalizedStrings.anQ(),
-            DatabaseType.Oracle => LocalizedStrings.anq(),
-            DatabaseType.Access => LocalizedStrings.anR(),
-            DatabaseType.Odbc or DatabaseType.OleDb => LocalizedStrings.anr(),
+            DatabaseType.OracleDatabase => LocalizedStrings.anq(),
+            DatabaseType.Firebird => LocalizedStrings.anR(),
+            DatabaseType.Iris or DatabaseType.Cache => LocalizedStrings.anr(),
             _ => LocalizedStrings.anS()
         };
     }
@@ -376,10 +377,10 @@ internal sealed class ScriptWriter : IRowWriter, IAsyncDisposable
     }
 
     private static string EscapeSql(string value) =>
-        LocalizedStrings.BT() + value.Replace(LocalizedStrings.cK(), LocalizedStrings.vr(), StringComparison.Ordinal)
-                   .Replace(LocalizedStrings.BT(), LocalizedStrings.vS(), StringComparison.Ordinal)
-                   .Replace(LocalizedStrings.tC(), LocalizedStrings.aJE(), StringComparison.Ordinal)
-                   .Replace(LocalizedStrings.Be(), LocalizedStrings.aJd(), StringComparison.Ordinal)
+        LocalizedStrings.BT() + value.Replace(LocalizedStrings.cK(), LocalizedStrings.vr())
+                   .Replace(LocalizedStrings.BT(), LocalizedStrings.vS())
+                   .Replace(LocalizedStrings.tC(), LocalizedStrings.aJE())
+                   .Replace(LocalizedStrings.Be(), LocalizedStrings.aJd())
               + LocalizedStrings.BT();
 
     public async Task WriteRowAsync(IDictionary<string, object?> row, CancellationToken cancellationToken)

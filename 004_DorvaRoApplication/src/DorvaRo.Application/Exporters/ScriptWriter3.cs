@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text;
 using ApiCompatibility;
 using DorvaRo.Domain.Entities;

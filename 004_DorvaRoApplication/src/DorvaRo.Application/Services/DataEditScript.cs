@@ -27,10 +27,10 @@ public static class DataEditScript
 		var ordered = edits.ToList();
 		var keys = KeyList.Split(keyColumn);
 		var statements = new List<DataEditStatement>();
-		foreach (var kind in new[] { DataEditKind.Remove, DataEditKind.Add, DataEditKind.Modify, })
+		foreach (var kind in new[] { DataEditKind.Delete, DataEditKind.Insert, DataEditKind.Update, })
 			foreach (var edit in ordered.Where(e => e.Kind == kind))
 				// An added row without values produces no statement.
-				if (kind != DataEditKind.Add || edit.Values.Count > 0)
+				if (kind != DataEditKind.Insert || edit.Values.Count > 0)
 					statements.Add(One(dialect, dialect.QuoteIdentifier(table), keys, schema, edit));
 		return statements;
 	}
@@ -59,8 +59,8 @@ public static class DataEditScript
 			}));
 			return e.Kind switch
 			{
-				DataEditKind.Remove => "DELETE FROM " + table + " WHERE " + Predicate(),
-				DataEditKind.Add => "INSERT INTO " + table + " (" + string.Join(", ", e.Values.Select(kv => d.QuoteIdentifier(kv.Key))) + ") VALUES ("
+				DataEditKind.Delete => "DELETE FROM " + table + " WHERE " + Predicate(),
+				DataEditKind.Insert => "INSERT INTO " + table + " (" + string.Join(", ", e.Values.Select(kv => d.QuoteIdentifier(kv.Key))) + ") VALUES ("
 					+ string.Join(", ", e.Values.Select(kv => Param(kv.Key, kv.Value))) + ")",
 				_ => "UPDATE " + table + " SET "
 					+ string.Join(", ", e.Values.Select(kv => d.QuoteIdentifier(kv.Key) + " = " + Param(kv.Key, kv.Value)))
@@ -84,14 +84,14 @@ public static class DataEditScript
 			var cat = ColumnType.Categorize(column);
 			// Exact "numeric" columns on these engines are always compared.
 			var exactNumeric = cat == TypeCategory.Decimal && column.DataType.Equals("numeric", StringComparison.OrdinalIgnoreCase) &&
-				column.Engine is DatabaseType.PostgreSql or DatabaseType.Dameng;
+				column.Engine is DatabaseType.PostgreSql or DatabaseType.TimescaleDb;
 			var textTyped = column.DataType.Contains("char", StringComparison.OrdinalIgnoreCase);
 			if (!exactNumeric)
 			{
 				if (textTyped) continue;
 				switch (cat)
 				{
-					case TypeCategory.Numeric or TypeCategory.Integer or TypeCategory.Guid or TypeCategory.Temporal or TypeCategory.Boolean: break;
+					case TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Guid or TypeCategory.DateTime or TypeCategory.Date or TypeCategory.Time or TypeCategory.Boolean: break;
 					default: continue;
 				}
 			}
@@ -136,7 +136,7 @@ public static class DataEditScript
 	public static bool TryConvert(string text, TypeCategory category, out object? value)
 	{
 		value = text;
-		if (category is TypeCategory.String or TypeCategory.Decimal or TypeCategory.Binary) return true;
+		if (category is TypeCategory.Text or TypeCategory.UnboundedText or TypeCategory.Json or TypeCategory.Decimal or TypeCategory.Binary) return true;
 		var v = ValueCoercion.ForDestination(text, category);
 		if (v is null or string or DBNull) return false;
 		value = v;

@@ -100,8 +100,8 @@ public sealed class ExportService : IExportService
             });
         }
 
-        using var span = DorvaRoTelemetry.Start(DorvaRoTelemetry.Ops.Export)
-            .To(DorvaRoTelemetry.Providers.Sqlite)
+        using var span = DorvaRoTelemetry.Start(DorvaRoTelemetry.OperationExport)
+            .To(DatabaseType.Sqlite)
             .Mode(operation.Format.ToString())
             .BatchSize(operation.PageSize);
 
@@ -111,14 +111,14 @@ public sealed class ExportService : IExportService
             _log.LogInformation("Export: {Source} -> {Destination} (format {Format})", operation.SourceOrigin, operation.DestinationPath, operation.Format);
 
             var source = await _repo.GetByIdAsync(operation.SourceProfileId, cancellationToken);
-            Report(ExportPhase.ConnectingToSource, Localizer.T("Export.Phase.ConnectingToSource", source?.Name ?? "source database"));
+            Report(ExportPhase.Connecting, Localizer.T("Export.Phase.ConnectingToSource", source?.Name ?? "source database"));
 
             var (src, srcProvider, allCols) = await ValidateAndLoadSchemaAsync(operation, cancellationToken);
             var cols = SelectColumns(allCols, operation.Columns);
             srcName = src.Name;
-            span.From(src.Type).Names(src.Name, database: operation.EffectiveObjectName);
+            span.From(src.Type).Names(src.Name, null, objectName: operation.EffectiveObjectName);
 
-            Report(ExportPhase.ReadingSchema, Localizer.T("Export.Phase.CountingRows"));
+            Report(ExportPhase.PreparingSchema, Localizer.T("Export.Phase.CountingRows"));
 
             var columnMap = cols.Select(c => c.ColumnName).ToList();
 
@@ -128,7 +128,7 @@ public sealed class ExportService : IExportService
 
                 columnMap.Add(keyCol.ColumnName);
 
-                if (operation.Format == ExportFormat.SQLiteDb)
+                if (operation.Format == ExportFormat.SqliteDatabase)
                 {
                     var extended = new List<ColumnSchema>(1 + cols.Count);
                     extended.AddRange(cols);
@@ -143,26 +143,26 @@ public sealed class ExportService : IExportService
 
             // SQLiteDb is a separate export class: it builds a real .db via a second provider,
             // rather than rendering rows into one text stream.
-            if (operation.Format == ExportFormat.SQLiteDb)
+            if (operation.Format == ExportFormat.SqliteDatabase)
             {
                 outputCreated = true;
 
                 if (File.Exists(operation.DestinationPath)) File.Delete(operation.DestinationPath);
 
                 var target = CreateExportTargetProfile(operation.DestinationPath);
-                var targetProvider = _factory.GetProvider(DatabaseType.SQLite);
+                var targetProvider = _factory.GetProvider(DatabaseType.Sqlite);
 
                 await targetProvider.CreateTableAsync(target, operation.EffectiveObjectName, cols, operation.KeyColumn, cancellationToken);
-                Report(ExportPhase.CountingRows, Localizer.T("Export.Phase.CountingRows"));
+                Report(ExportPhase.Counting, Localizer.T("Export.Phase.CountingRows"));
                 totalRows = await srcProvider.CountAsync(src, operation.SourceOrigin, operation.EffectiveWhere, cancellationToken);
-                Report(ExportPhase.CountingRows, Localizer.T("Export.Phase.RowsTotal", totalRows.ToString("N0")));
+                Report(ExportPhase.Counting, Localizer.T("Export.Phase.RowsTotal", totalRows.ToString("N0")));
 
                 var obfuscateColumns = new HashSet<string>(operation.ObfuscateColumns ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
 
                 obfuscateColumns.Remove(operation.KeyColumn);
 
                 var obfuscateRules = operation.ObfuscateRules is { Count: > 0 } rules
-                    ? new Dictionary<string, string>(rules, StringComparer.OrdinalIgnoreCase)
+                    ? rules.ToDictionary(r => r.Key, r => r.Value, StringComparer.OrdinalIgnoreCase)
                     : null;
 
                 object? lastKey = null;
@@ -188,7 +188,7 @@ public sealed class ExportService : IExportService
 
                     lastKey = last.TryGetValue(operation.KeyColumn, out var lv) ? lv : null;
 
-                    Report(ExportPhase.ExportingRows, Localizer.T("Export.Phase.ExportingRows", writtenRows.ToString("N0"), totalRows.ToString("N0")));
+                    Report(ExportPhase.Writing, Localizer.T("Export.Phase.ExportingRows", writtenRows.ToString("N0"), totalRows.ToString("N0")));
 
                     if (page.Count < operation.PageSize || lastKey is null) break;
                 }
@@ -196,7 +196,7 @@ public sealed class ExportService : IExportService
 
             else
             {
-                await using var fs = new FileStream(operation.DestinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true);
+                using var fs = new FileStream(operation.DestinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true);
 
                 await using var writer = CreateWriter(operation, fs, srcProvider.GetDialect(), ExportManifest.Create(src, operation));
                 outputCreated = true;
@@ -204,17 +204,17 @@ public sealed class ExportService : IExportService
 
                 if (writer.NeedsRows)
                 {
-                    Report(ExportPhase.CountingRows, Localizer.T("Export.Phase.CountingRows"));
+                    Report(ExportPhase.Counting, Localizer.T("Export.Phase.CountingRows"));
                     totalRows = await srcProvider.CountAsync(src, operation.SourceOrigin, operation.EffectiveWhere, cancellationToken);
 
-                    Report(ExportPhase.CountingRows, Localizer.T("Export.Phase.RowsTotal", totalRows.ToString("N0")));
+                    Report(ExportPhase.Counting, Localizer.T("Export.Phase.RowsTotal", totalRows.ToString("N0")));
 
                     var obfuscateColumns = new HashSet<string>(operation.ObfuscateColumns ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
 
                     obfuscateColumns.Remove(operation.KeyColumn);
 
                     var obfuscateRules = operation.ObfuscateRules is { Count: > 0 } rules
-                        ? new Dictionary<string, string>(rules, StringComparer.OrdinalIgnoreCase)
+                        ? rules.ToDictionary(r => r.Key, r => r.Value, StringComparer.OrdinalIgnoreCase)
                         : null;
 
                     object? lastKey = null;
@@ -238,7 +238,7 @@ public sealed class ExportService : IExportService
 
                         span.Progress(writtenRows);
 
-                        Report(ExportPhase.ExportingRows, Localizer.T("Export.Phase.ExportingRows", writtenRows.ToString("N0"), totalRows.ToString("N0")));
+                        Report(ExportPhase.Writing, Localizer.T("Export.Phase.ExportingRows", writtenRows.ToString("N0"), totalRows.ToString("N0")));
 
                         var last = page[^1];
 
@@ -308,7 +308,7 @@ public sealed class ExportService : IExportService
 
             span.Failed(writtenRows, ex);
 
-            Report(ExportPhase.Failed, Localizer.T("Export.Phase.Failed", ex.Message), true);
+            Report(ExportPhase.Error, Localizer.T("Export.Phase.Failed", ex.Message), true);
 
             var failedResult = new ExportResult
             {
@@ -345,10 +345,10 @@ public sealed class ExportService : IExportService
             await _history.AppendAsync(new SyncRunRecord
             {
                 // A CLI invocation was never an interactive export — the kind says who asked.
-                Kind = operation.FromCli ? RunKind.CliExport : RunKind.Export,
+                Kind = operation.FromCli ? RunKind.CliJob : RunKind.Export,
                 TimestampUtc = result.StartTime,
                 SourceProfile = srcName,
-                SourceTable = operation.SourceKind == SourceKind.CustomQuery ? "(custom query)" : operation.EffectiveObjectName ?? operation.SourceTableName,
+                SourceTable = operation.SourceKind == SourceKind.Query ? "(custom query)" : operation.EffectiveObjectName ?? operation.SourceTableName,
                 Success = result.Success,
                 Cancelled = cancelled,
                 TotalRecords = result.RowsWritten,
@@ -456,37 +456,37 @@ public sealed class ExportService : IExportService
 
         return op.Format switch
         {
-            ExportFormat.ExcelXlsxInserts => new TableScriptWriter(stream, ScriptKind.Merge, dialect, obj, op.KeyColumn, quoter),
-            ExportFormat.ExcelXlsxDdl => new TableScriptWriter(stream, ScriptKind.Ddl, dialect, obj, op.KeyColumn, quoter),
-            ExportFormat.ExcelXlsxXml => new global::DataExport.SqlScriptWriter(stream, dialect, obj, op.KeyColumn, quoter),
-            ExportFormat.ExcelXlsBinary => new ScriptWriter(stream, dialect, obj, op.KeyColumn, quoter),
-            ExportFormat.PhpArray => new ScriptWriter3(stream, TemplateKind.Php, obj, op.KeyColumn, dialect, quoter),
-            ExportFormat.NodeJsArray => new ScriptWriter3(stream, TemplateKind.Node, obj, op.KeyColumn, dialect, quoter),
-            ExportFormat.HtmlTable => new ScriptWriter3(stream, TemplateKind.Html, obj, op.KeyColumn, dialect, quoter),
+            ExportFormat.SqlMerge => new TableScriptWriter(stream, ScriptKind.Merge, dialect, obj, op.KeyColumn, quoter),
+            ExportFormat.SqlDdl => new TableScriptWriter(stream, ScriptKind.Ddl, dialect, obj, op.KeyColumn, quoter),
+            ExportFormat.CSharpRepository => new global::DataExport.SqlScriptWriter(stream, dialect, obj, op.KeyColumn, quoter),
+            ExportFormat.CSharpMinimalApi => new ScriptWriter(stream, dialect, obj, op.KeyColumn, quoter),
+            ExportFormat.PhpRepository => new ScriptWriter3(stream, TemplateKind.Php, obj, op.KeyColumn, dialect, quoter),
+            ExportFormat.NodeRepository => new ScriptWriter3(stream, TemplateKind.Node, obj, op.KeyColumn, dialect, quoter),
+            ExportFormat.HtmlCrud => new ScriptWriter3(stream, TemplateKind.Html, obj, op.KeyColumn, dialect, quoter),
             ExportFormat.HtmlForm => new ScriptWriter3(stream, TemplateKind.HtmlForm, obj, op.KeyColumn, dialect, quoter),
             ExportFormat.Csv => new CsvWriter(stream, ExportTextOptions.ResolveDelimiter(op.CsvDelimiter), null, op.NeutralizeFormulas, encoding, true),
             ExportFormat.Json => new JsonRowWriter(stream, op.JsonCompact),
-            ExportFormat.Yaml => new global::Export.XmlRowWriter(stream, obj),
-            ExportFormat.Tsv => new CsvRowWriter(stream, obj, encoding),
-            ExportFormat.Xml => new HtmlTableWriter(stream, obj, encoding),
-            ExportFormat.PhpCreate => new ScriptWriter2(stream, SourceLanguage.Php, obj),
-            ExportFormat.CSharpClass => new ScriptWriter2(stream, SourceLanguage.CSharp, obj),
-            ExportFormat.NodeJsCreate => new ScriptWriter2(stream, SourceLanguage.NodeJs, obj),
-            ExportFormat.JavaCreate => new ScriptWriter2(stream, SourceLanguage.Java, obj),
-            ExportFormat.Properties => new global::DataExport.XmlRowWriter(stream, obj),
-            ExportFormat.Xlsx => new XlsxExportWriter(stream, obj),
-            ExportFormat.SqlInserts => new SqlRowWriter(stream, WriteMode.Insert, obj, op.KeyColumn, dialect, terminator, encoding),
+            ExportFormat.Xml => new global::Export.XmlRowWriter(stream, obj),
+            ExportFormat.Markdown => new CsvRowWriter(stream, obj, encoding),
+            ExportFormat.Html => new HtmlTableWriter(stream, obj, encoding),
+            ExportFormat.PhpArray => new ScriptWriter2(stream, SourceLanguage.Php, obj),
+            ExportFormat.CSharpArray => new ScriptWriter2(stream, SourceLanguage.CSharp, obj),
+            ExportFormat.NodeArray => new ScriptWriter2(stream, SourceLanguage.NodeJs, obj),
+            ExportFormat.JavaArray => new ScriptWriter2(stream, SourceLanguage.Java, obj),
+            ExportFormat.DbUnitXml => new global::DataExport.XmlRowWriter(stream, obj),
+            ExportFormat.Excel => new XlsxExportWriter(stream, obj),
+            ExportFormat.SqlInsert => new SqlRowWriter(stream, WriteMode.Insert, obj, op.KeyColumn, dialect, terminator, encoding),
             ExportFormat.SqlBulkInsert => new SqlRowWriter(stream, WriteMode.BulkInsert, obj, op.KeyColumn, dialect, terminator, encoding),
-            ExportFormat.SqlUpdates => new SqlRowWriter(stream, WriteMode.Update, obj, op.KeyColumn, dialect, terminator, encoding),
-            ExportFormat.SqlInClause => new SqlRowWriter(stream, WriteMode.InIdList, obj, op.KeyColumn, dialect, terminator, encoding),
-            ExportFormat.DelimiterFile => new CsvWriter(stream, ExportTextOptions.ResolveDelimiter(op.CsvDelimiter), [op.KeyColumn], false, encoding, true),
-            ExportFormat.DtoRecord => new RecordWriter(stream, MappingKind.Dto, obj, op.KeyColumn, quoter),
-            ExportFormat.ModelClass => new RecordWriter(stream, MappingKind.Model, obj, op.KeyColumn, quoter),
-            ExportFormat.Diff => new global::Export.SqlScriptWriter(stream, obj, op.KeyColumn, dialect, quoter),
-            ExportFormat.Slice => new SqlTableWriter(stream, obj, op.KeyColumn, dialect, quoter),
-            ExportFormat.DumpScript => new SqlScriptWriter2(stream, obj, op.KeyColumn, quoter),
-            ExportFormat.MapperClass => new RecordWriter(stream, MappingKind.Mapper, obj, op.KeyColumn, quoter),
-            ExportFormat.FactoryClass => new TableDocWriter(stream, obj, op.KeyColumn, quoter),
+            ExportFormat.SqlUpdate => new SqlRowWriter(stream, WriteMode.Update, obj, op.KeyColumn, dialect, terminator, encoding),
+            ExportFormat.SqlInIdList => new SqlRowWriter(stream, WriteMode.InIdList, obj, op.KeyColumn, dialect, terminator, encoding),
+            ExportFormat.CsvIdList => new CsvWriter(stream, ExportTextOptions.ResolveDelimiter(op.CsvDelimiter), [op.KeyColumn], false, encoding, true),
+            ExportFormat.CSharpDto => new RecordWriter(stream, MappingKind.Dto, obj, op.KeyColumn, quoter),
+            ExportFormat.CSharpModel => new RecordWriter(stream, MappingKind.Model, obj, op.KeyColumn, quoter),
+            ExportFormat.RustModel => new global::Export.SqlScriptWriter(stream, obj, op.KeyColumn, dialect, quoter),
+            ExportFormat.GoModel => new SqlTableWriter(stream, obj, op.KeyColumn, dialect, quoter),
+            ExportFormat.IrisClass => new SqlScriptWriter2(stream, obj, op.KeyColumn, quoter),
+            ExportFormat.CSharpMapper => new RecordWriter(stream, MappingKind.Mapper, obj, op.KeyColumn, quoter),
+            ExportFormat.CSharpUtil => new TableDocWriter(stream, obj, op.KeyColumn, quoter),
             _ => throw new NotSupportedException(Localizer.T("Export.Unexpected.UnsupportedFormat", op.Format)),
         };
     }
@@ -497,17 +497,13 @@ public sealed class ExportService : IExportService
 
         return ConnectionProfile.Create(
             name: name is { Length: > 0 } ? name : "export",
-            type: DatabaseType.SQLite,
+            type: DatabaseType.Sqlite,
             host: string.Empty,
             port: 0,
-            database: path,
+            databaseName: path,
             username: null,
             password: null,
-            warehouse: null,
-            schema: null,
-            envLabel: "Export",
-            color: null,
-            notes: null);
+            environment: "Export");
     }
 
     /// <summary>

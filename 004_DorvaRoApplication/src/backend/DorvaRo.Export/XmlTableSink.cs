@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Linq;
 using System.Text;
 using System.Xml;

@@ -92,10 +92,10 @@ public sealed class DataGeneratorService : IDataGeneratorService
 
         return format switch
         {
-            ModelFormat.Json => InferJson(text, asArray: false),
+            ModelFormat.JsonObject => InferJson(text, asArray: false),
             ModelFormat.JsonArray => InferJson(text, asArray: true),
             ModelFormat.Csv => InferCsv(text),
-            ModelFormat.XmlDoc => InferXml(text),
+            ModelFormat.Xml => InferXml(text),
             _ => throw new FormatException(Localizer.T(SR.Gen_ModelFormatUnknown))
         };
     }
@@ -221,7 +221,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         var category = InferCategory(present);
 
         int? maxLen = null;
-        if (category == TypeCategory.String && present.Count > 0)
+        if (category == TypeCategory.Text && present.Count > 0)
             maxLen = present.Max(v => v.Length);
 
         return new ColumnGenPlan
@@ -236,7 +236,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
 
     private static TypeCategory InferCategory(List<string> values)
     {
-        if (values.Count == 0) return TypeCategory.String;
+        if (values.Count == 0) return TypeCategory.Text;
 
         bool AllMatch(Func<string, bool> f) => values.All(f);
 
@@ -245,7 +245,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         if (AllMatch(v => long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out _)))
         {
             bool needsLong = values.Any(v => long.Parse(v, CultureInfo.InvariantCulture) is > int.MaxValue or < int.MinValue);
-            return needsLong ? TypeCategory.Integer64 : TypeCategory.Integer32;
+            return needsLong ? TypeCategory.Int64 : TypeCategory.Int32;
         }
         if (AllMatch(v => decimal.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
             return TypeCategory.Decimal;
@@ -256,7 +256,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
             bool hasTime = values.Any(v => v.Contains(':') || v.Contains('T'));
             return hasTime ? TypeCategory.DateTime : TypeCategory.Date;
         }
-        return TypeCategory.String;
+        return TypeCategory.Text;
     }
 
     // ------------------------------------------------ CSV parser
@@ -318,46 +318,46 @@ public sealed class DataGeneratorService : IDataGeneratorService
         foreach (var col in request.Columns)
         {
             var strategy = ResolveStrategy(col);
-            bool textual = col.Category is TypeCategory.String or TypeCategory.Text;
-            if (col.Category == TypeCategory.Other && strategy is not GenStrategy.DbDefault and not GenStrategy.Null)
+            bool textual = col.Category is TypeCategory.Text or TypeCategory.UnboundedText;
+            if (col.Category == TypeCategory.Unknown && strategy is not GenStrategy.Skip and not GenStrategy.Null)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_TypeUnsupported), false));
             if (!col.IsNullable && strategy == GenStrategy.Null)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_NotNullableWithNull), true));
-            if (!col.IsNullable && strategy == GenStrategy.DbDefault && !col.IsIdentity)
+            if (!col.IsNullable && strategy == GenStrategy.Skip && !col.IsIdentity)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_NotNullableWithDefault), false));
-            if (strategy is GenStrategy.WordList or GenStrategy.FirstName or GenStrategy.LastName or GenStrategy.FullName or GenStrategy.Email or GenStrategy.City or GenStrategy.Phone or GenStrategy.NationalId or GenStrategy.ReferenceCode or GenStrategy.CompanyTaxId or GenStrategy.Mask or GenStrategy.AlphaMask && !textual)
+            if (strategy is GenStrategy.Words or GenStrategy.FirstName or GenStrategy.LastName or GenStrategy.FullName or GenStrategy.Email or GenStrategy.City or GenStrategy.Phone or GenStrategy.Cpf or GenStrategy.Cep or GenStrategy.Cnpj or GenStrategy.MaskedSequence or GenStrategy.PostalCode && !textual)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_TextStrategyOnNonText), false));
-            if (strategy == GenStrategy.Sequence && col.Category is not (TypeCategory.Integer16 or TypeCategory.Integer32 or TypeCategory.Integer64))
+            if (strategy == GenStrategy.Sequence && col.Category is not (TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64))
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_SequenceRequiresInteger), false));
-            if (strategy is GenStrategy.Range or GenStrategy.Money)
+            if (strategy is GenStrategy.Range or GenStrategy.RandomDecimal)
             {
                 if (col.Options is { Length: > 0 } && !TryParseRange(col.Options, out _, out _))
                     warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_BadRange), true));
             }
-            if (strategy is GenStrategy.IntegerRange or GenStrategy.DecimalRange)
+            if (strategy is GenStrategy.IntRange or GenStrategy.DecimalRange)
                 if (!TryParseRange(col.Options, out _, out _))
                     warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_BadRange), true));
-            if (strategy == GenStrategy.Mask)
+            if (strategy == GenStrategy.MaskedSequence)
             {
                 if (col.Options is { Length: > 0 } && !col.Options.Contains('9'))
                     warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_MaskNeedsDigit), true));
             }
-            if (strategy == GenStrategy.AlphaMask)
+            if (strategy == GenStrategy.PostalCode)
             {
                 if (col.Options is { Length: > 0 } && !(col.Options.Contains('9') || col.Options.Contains('A')))
                     warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_AlphaMaskNeedsSubstitution), true));
             }
-            if (strategy == GenStrategy.Probability)
+            if (strategy == GenStrategy.BoolPair)
             {
                 if (col.Options is { Length: > 0 } && !TryParsePercent(col.Options, out _, out _, out _))
                     warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_BadProbability), true));
             }
-            if (strategy == GenStrategy.DateRange)
+            if (strategy == GenStrategy.DateBetween)
                 if (col.Options is { Length: > 0 } && !TryParseDateRange(col.Options, out _, out _))
                     warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_BadDateRange), true));
-            if (strategy == GenStrategy.Choice && ParseChoices(col.Options).Length == 0)
+            if (strategy == GenStrategy.PickList && ParseChoices(col.Options).Length == 0)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_ChoiceNeedsList), true));
-            if (strategy == GenStrategy.FixedValue && col.Options is null && !col.IsNullable)
+            if (strategy == GenStrategy.Fixed && col.Options is null && !col.IsNullable)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_FixedValueNull), true));
             if (strategy == GenStrategy.ForeignKey && col.ForeignKey is null)
                 warnings.Add(new GenWarning(col.ColumnName, Localizer.T(SR.Gen_FkWithoutReference), true));
@@ -373,7 +373,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
         var rng = request.Seed.HasValue ? new Random(request.Seed.Value) : new Random();
-        var planned = request.Columns.Where(c => ResolveStrategy(c) != GenStrategy.DbDefault).ToList();
+        var planned = request.Columns.Where(c => ResolveStrategy(c) != GenStrategy.Skip).ToList();
         var producers = planned.ToDictionary(c => c.ColumnName, c => BuildProducer(c, rng, fkPools), StringComparer.Ordinal);
 
         for (int i = 0; i < request.RowCount; i++)
@@ -410,7 +410,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
             case GenStrategy.Guid:
                 return _ => col.Category == TypeCategory.Guid ? (object)Guid.NewGuid() : Guid.NewGuid().ToString();
 
-            case GenStrategy.Boolean:
+            case GenStrategy.Bool:
                 return _ => rng.Next(2) == 1;
 
             case GenStrategy.FirstName:
@@ -431,30 +431,30 @@ public sealed class DataGeneratorService : IDataGeneratorService
             case GenStrategy.Phone:
                 return _ => Clip(FakeDataGenerator.RandomPhoneNumber(rng));
 
-            case GenStrategy.NationalId:
+            case GenStrategy.Cpf:
                 return _ => Clip(FakeDataGenerator.RandomNationalId(rng));
 
-            case GenStrategy.ReferenceCode:
+            case GenStrategy.Cep:
                 return _ => Clip(FakeDataGenerator.RandomReferenceCode(rng));
 
-            case GenStrategy.CompanyTaxId:
+            case GenStrategy.Cnpj:
                 return _ => Clip(FakeDataGenerator.RandomCompanyTaxId(rng));
 
-            case GenStrategy.AlphaMask:
+            case GenStrategy.PostalCode:
             {
                 string? opts = col.Options;
                 string mask = opts is { Length: > 0 } && (opts.Contains('9') || opts.Contains('A')) ? opts.Trim() : Lorem.DefaultAlphaMask;
                 return _ => Clip(FakeDataGenerator.RandomFromMask(rng, mask));
             }
 
-            case GenStrategy.Mask:
+            case GenStrategy.MaskedSequence:
             {
                 string? opts = col.Options;
                 string mask = opts is { Length: > 0 } && opts.Contains('9') ? opts.Trim() : Lorem.DefaultDigitMask;
                 return i => Clip(FakeDataGenerator.FillDigitsFromNumber(mask, i + 1L));
             }
 
-            case GenStrategy.Probability:
+            case GenStrategy.BoolPair:
             {
                 if (!TryParsePercent(col.Options, out int percent, out string yes, out string no))
                 {
@@ -467,13 +467,13 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 return i => rng.Next(100) < percent ? yesValue : noValue;
             }
 
-            case GenStrategy.WordList:
+            case GenStrategy.Words:
             {
                 int count = int.TryParse(col.Options, out var c) && c > 0 ? c : 3;
                 return i => Clip(FakeDataGenerator.RandomLoremText(rng, count));
             }
 
-            case GenStrategy.Gibberish:
+            case GenStrategy.Text:
             {
                 int lo, hi;
                 if (!TryParseRange(col.Options, out var decLo, out var decHi))
@@ -489,7 +489,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
             }
 
             case GenStrategy.Range:
-            case GenStrategy.IntegerRange:
+            case GenStrategy.IntRange:
             {
                 long lo, hi;
                 if (!TryParseRange(col.Options, out var decLo, out var decHi))
@@ -502,7 +502,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 return i => ClampIntegerRange(col.Category, lo == hi ? lo : lo + (long)(rng.NextDouble() * (hi - lo + 1)));
             }
 
-            case GenStrategy.Money:
+            case GenStrategy.RandomDecimal:
             case GenStrategy.DecimalRange:
             {
                 decimal lo, hi;
@@ -513,11 +513,11 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 {
                     decimal value = lo + (decimal)rng.NextDouble() * (hi - lo);
                     value = Math.Round(value, scale, MidpointRounding.AwayFromZero);
-                    return col.Category == TypeCategory.Float ? (object)(double)value : value;
+                    return col.Category == TypeCategory.Double ? (object)(double)value : value;
                 };
             }
 
-            case GenStrategy.DateRange:
+            case GenStrategy.DateBetween:
             {
                 DateTime from, to;
                 if (!TryParseDateRange(col.Options, out from, out to)) { from = new DateTime(2015, 1, 1); to = DateTime.Today; }
@@ -535,14 +535,14 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 };
             }
 
-            case GenStrategy.Choice:
+            case GenStrategy.PickList:
             {
                 var choices = ParseChoices(col.Options);
                 if (choices.Length == 0) return _ => null;
                 return i => ConvertSample(col.Category, choices[rng.Next(choices.Length)]);
             }
 
-            case GenStrategy.FixedValue:
+            case GenStrategy.Fixed:
             {
                 var constant = col.Options is null ? null : ConvertSample(col.Category, col.Options);
                 return _ => constant;
@@ -567,19 +567,19 @@ public sealed class DataGeneratorService : IDataGeneratorService
     {
         if (col.Strategy != GenStrategy.Auto) return col.Strategy;
         if (col.ForeignKey is not null) return GenStrategy.ForeignKey;
-        if (col.IsIdentity) return GenStrategy.DbDefault;
+        if (col.IsIdentity) return GenStrategy.Skip;
 
         string n = NormalizeColumnName(col.ColumnName);
 
         bool Has(string token) => n.Contains(token, StringComparison.Ordinal);
 
-        if (col.Category is TypeCategory.String or TypeCategory.Text)
+        if (col.Category is TypeCategory.Text or TypeCategory.UnboundedText)
         {
             if (Has(Lorem.EmailToken) || Has(Lorem.MailToken)) return GenStrategy.Email;
-            if (Has(Lorem.NationalIdToken)) return GenStrategy.NationalId;
-            if (Has(Lorem.TaxIdToken)) return GenStrategy.CompanyTaxId;
-            if (n == Lorem.ReferenceCodeName) return GenStrategy.ReferenceCode;
-            if (Has(Lorem.AlphaMaskToken1) || Has(Lorem.AlphaMaskToken2) || Has(Lorem.AlphaMaskToken3) || Has(Lorem.AlphaMaskToken4) || n == Lorem.AlphaMaskName) return GenStrategy.AlphaMask;
+            if (Has(Lorem.NationalIdToken)) return GenStrategy.Cpf;
+            if (Has(Lorem.TaxIdToken)) return GenStrategy.Cnpj;
+            if (n == Lorem.ReferenceCodeName) return GenStrategy.Cep;
+            if (Has(Lorem.AlphaMaskToken1) || Has(Lorem.AlphaMaskToken2) || Has(Lorem.AlphaMaskToken3) || Has(Lorem.AlphaMaskToken4) || n == Lorem.AlphaMaskName) return GenStrategy.PostalCode;
             if (Has(Lorem.LastNameToken1) || Has(Lorem.LastNameToken2)) return GenStrategy.LastName;
             if (Has(Lorem.FirstNameToken1) || Has(Lorem.FirstNameToken2)) return GenStrategy.FirstName;
             if (Has(Lorem.FullNameToken1) || n == Lorem.FullNameName || Has(Lorem.FullNameToken2) || Has(Lorem.FullNameToken3)) return GenStrategy.FullName;
@@ -589,18 +589,18 @@ public sealed class DataGeneratorService : IDataGeneratorService
 
         return col.Category switch
         {
-            TypeCategory.Integer16 or TypeCategory.Integer32 or TypeCategory.Integer64
+            TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64
                 => col.IsPrimaryKey ? GenStrategy.Sequence : GenStrategy.Range,
-            TypeCategory.Boolean => GenStrategy.Boolean,
-            TypeCategory.Decimal or TypeCategory.Float => GenStrategy.Money,
+            TypeCategory.Boolean => GenStrategy.Bool,
+            TypeCategory.Decimal or TypeCategory.Double => GenStrategy.RandomDecimal,
             TypeCategory.Date or TypeCategory.DateTime or TypeCategory.Time
-                => GenStrategy.DateRange,
+                => GenStrategy.DateBetween,
             TypeCategory.Guid => GenStrategy.Guid,
-            TypeCategory.String => Has(Lorem.DateToken1) || Has(Lorem.DateToken2) ? GenStrategy.DateRange : GenStrategy.WordList,
-            TypeCategory.Text => GenStrategy.WordList,
-            TypeCategory.JsonOrXml => GenStrategy.FixedValue, // null/value are the only generic options
-            TypeCategory.BinaryData => GenStrategy.Null,
-            _ => col.IsNullable ? GenStrategy.Null : GenStrategy.WordList
+            TypeCategory.Text => Has(Lorem.DateToken1) || Has(Lorem.DateToken2) ? GenStrategy.DateBetween : GenStrategy.Words,
+            TypeCategory.UnboundedText => GenStrategy.Words,
+            TypeCategory.Json => GenStrategy.Fixed, // null/value are the only generic options
+            TypeCategory.Binary => GenStrategy.Null,
+            _ => col.IsNullable ? GenStrategy.Null : GenStrategy.Words
         };
     }
 
@@ -620,15 +620,15 @@ public sealed class DataGeneratorService : IDataGeneratorService
 
     private static long ClampIntegerRange(TypeCategory cat, long value) => cat switch
     {
-        TypeCategory.Integer16 => Math.Clamp(value, short.MinValue, short.MaxValue),
-        TypeCategory.Integer64 => value,
+        TypeCategory.Int16 => Math.Clamp(value, short.MinValue, short.MaxValue),
+        TypeCategory.Int64 => value,
         _ => Math.Clamp(value, int.MinValue, int.MaxValue)
     };
 
     private static (long lo, long hi) DefaultIntegerRange(TypeCategory cat) => cat switch
     {
-        TypeCategory.Integer16 => (0L, 30000L),
-        TypeCategory.Integer64 => (1L, 9_000_000_000L),
+        TypeCategory.Int16 => (0L, 30000L),
+        TypeCategory.Int64 => (1L, 9_000_000_000L),
         _ => (1L, 1_000_000L)
     };
 
@@ -640,12 +640,12 @@ public sealed class DataGeneratorService : IDataGeneratorService
         {
             return cat switch
             {
-                TypeCategory.Integer16 => short.Parse(value, CultureInfo.InvariantCulture),
-                TypeCategory.Integer32 => int.Parse(value, CultureInfo.InvariantCulture),
-                TypeCategory.Integer64 => long.Parse(value, CultureInfo.InvariantCulture),
+                TypeCategory.Int16 => short.Parse(value, CultureInfo.InvariantCulture),
+                TypeCategory.Int32 => int.Parse(value, CultureInfo.InvariantCulture),
+                TypeCategory.Int64 => long.Parse(value, CultureInfo.InvariantCulture),
                 TypeCategory.Boolean => bool.Parse(value),
                 TypeCategory.Decimal => decimal.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture),
-                TypeCategory.Float => double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture),
+                TypeCategory.Double => double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture),
                 TypeCategory.Date or TypeCategory.DateTime or TypeCategory.Time =>
                     DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
                 TypeCategory.Guid => Guid.Parse(value),
@@ -659,7 +659,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
     {
         lo = hi = 0;
         if (string.IsNullOrWhiteSpace(opt)) return false;
-        var parts = opt.Split(',', StringSplitOptions.TrimEntries);
+        var parts = opt.Split(',').Select(p => p.Trim()).ToArray();
         return parts.Length == 2
             && decimal.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out lo)
             && decimal.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out hi);
@@ -670,7 +670,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         percent = 50;
         yes = no = string.Empty;
         if (string.IsNullOrWhiteSpace(opt)) return false;
-        var parts = opt.Split(',', StringSplitOptions.TrimEntries);
+        var parts = opt.Split(',').Select(p => p.Trim()).ToArray();
         if (parts.Length is < 2 or > 3 || parts[0].Length == 0 || parts[1].Length == 0) return false;
         yes = parts[0];
         no = parts[1];
@@ -682,7 +682,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
     {
         from = to = default;
         if (string.IsNullOrWhiteSpace(opt)) return false;
-        var parts = opt.Split(',', StringSplitOptions.TrimEntries);
+        var parts = opt.Split(',').Select(p => p.Trim()).ToArray();
         return parts.Length == 2
             && DateTime.TryParse(parts[0], CultureInfo.InvariantCulture, DateTimeStyles.None, out from)
             && DateTime.TryParse(parts[1], CultureInfo.InvariantCulture, DateTimeStyles.None, out to);
@@ -691,10 +691,10 @@ public sealed class DataGeneratorService : IDataGeneratorService
     private static string[] ParseChoices(string? opt)
         => string.IsNullOrWhiteSpace(opt)
             ? Array.Empty<string>()
-            : opt.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            : opt.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
 
     public IReadOnlyList<string> WritesIdentityColumns(DataGenRequest request)
-        => request.Columns.Where(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.DbDefault).Select(c => c.ColumnName).ToList();
+        => request.Columns.Where(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.Skip).Select(c => c.ColumnName).ToList();
 
     public async Task<long> WriteToTableAsync(
         ConnectionProfile target, string table, DataGenRequest request,
@@ -707,12 +707,12 @@ public sealed class DataGeneratorService : IDataGeneratorService
         var fkPools = await CollectFkPoolsAsync(provider, target, request, ct).ConfigureAwait(false);
 
         var columns = request.Columns
-            .Where(c => ResolveStrategy(c) != GenStrategy.DbDefault)
+            .Where(c => ResolveStrategy(c) != GenStrategy.Skip)
             .Select(c => c.ColumnName)
             .ToList();
 
         // Identity columns with a strategy of their own keep their generated values.
-        bool keepIdentity = request.Columns.Any(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.DbDefault);
+        bool keepIdentity = request.Columns.Any(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.Skip);
 
         return await BulkWriteAsync(provider, target, table, request, fkPools, columns, keepIdentity, progress, ct).ConfigureAwait(false);
     }
@@ -757,7 +757,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         if (fkProvider is not null)
             fkPools = await CollectFkPoolsAsync(fkProvider, fkSource!, request, ct).ConfigureAwait(false);
 
-        var plannedColumns = request.Columns.Where(c => ResolveStrategy(c) != GenStrategy.DbDefault).ToList();
+        var plannedColumns = request.Columns.Where(c => ResolveStrategy(c) != GenStrategy.Skip).ToList();
         var columnSchemas = plannedColumns.Select(c => new ColumnSchema
         {
             ColumnName = c.ColumnName,
@@ -773,7 +773,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         string? dir = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
-        if (kind == DataGenFileKind.Sqlite3)
+        if (kind == DataGenFileKind.SqliteDatabase)
         {
             // On any failure (cancel or a bad value mid-population) the file is removed
             // rather than left behind half filled.
@@ -786,7 +786,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 var writeProvider = _factory.GetProviderFor(profile) ?? throw new InvalidOperationException(Localizer.T(LocalizedStrings.GetStringEntry4550(), profile.Type.ToString()));
                 await writeProvider.CreateTableAsync(profile, tableName, columnSchemas, pkCol, ct).ConfigureAwait(false);
 
-                bool keepIdentity = plannedColumns.Any(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.DbDefault);
+                bool keepIdentity = plannedColumns.Any(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.Skip);
                 return await BulkWriteAsync(writeProvider, profile, tableName, request, fkPools, plannedColumns.Select(c => c.ColumnName).ToList(), keepIdentity, progress, ct).ConfigureAwait(false);
             }
             catch
@@ -798,7 +798,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
 
         // Other formats: rows are streamed to disk as they are generated, so memory stays bounded.
         long total = 0;
-        await using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+        using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
         await using (var writer = CreateRowWriter(kind, stream, tableName, pkCol))
         {
             await writer.WriteColumnsAsync(columnSchemas, ct).ConfigureAwait(false);
@@ -823,7 +823,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
     private static IRowWriter CreateRowWriter(DataGenFileKind kind, Stream stream, string tableName, string pkColumn)
         => kind switch
         {
-            DataGenFileKind.Sql => new SqlRowWriter(stream, WriteMode.Insert, tableName, pkColumn, null, Lorem.SqlWriterSetting, null),
+            DataGenFileKind.SqlInsert => new SqlRowWriter(stream, WriteMode.Insert, tableName, pkColumn, null, Lorem.SqlWriterSetting, null),
             DataGenFileKind.Csv => new CsvWriter(stream, ',', null, false, null, true),
             DataGenFileKind.Json => new JsonRowWriter(stream, false),
             _ => throw new NotSupportedException(kind.ToString())

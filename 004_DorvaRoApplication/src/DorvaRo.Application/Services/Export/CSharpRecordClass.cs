@@ -54,10 +54,11 @@ public static partial class CSharpRecordClass
         return sb.AppendLine("};").ToString();
     }
 
-    private static string FormatLiteral(object? v)
+    private static string FormatLiteral(object? v, string type)
     {
         string value = v switch
         {
+            null or DBNull => "null",
             string s => ScriptWriter2.EscapeCSharpString(s),
             bool b => b ? "true" : "false",
             decimal d => d.ToString(System.Globalization.CultureInfo.InvariantCulture) + "M",

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.Text;
 using ApiCompatibility;
 using DorvaRo.Domain.Entities;
@@ -36,7 +37,7 @@ internal sealed class TableScriptWriter : IRowWriter, IAsyncDisposable
     {
         var keyColumn = ResolveKeyColumn(columns);
         var builder = new StringBuilder();
-        ReportWriter.WriteSection(builder, ".sql", _context, $"{(_kind == ScriptKind.Data ? "TableData" : "TableDdl")}:{_table}", "Generated SQL table", true);
+        ReportWriter.WriteSection(builder, "--", _context, $"{(_kind == ScriptKind.Merge ? "TableData" : "TableDdl")}:{_table}", "Generated SQL table", true);
         builder.AppendLine();
 
         if (_kind == ScriptKind.Ddl)
@@ -84,6 +85,7 @@ internal sealed class TableScriptWriter : IRowWriter, IAsyncDisposable
             var pkLabel = column.IsPrimaryKey ? "PK" : column.IsNullable ? "NULL" : "NOT NULL";
             builder.AppendLine($" * {column.ColumnName.PadRight(maxNameLength)} | {pkLabel} | {column.DisplayType} -> {_dialect.MapDataType(column)}");
         }
+        builder.AppendLine(" */");
     }
 
     private void WriteData(StringBuilder builder, IReadOnlyList<ColumnSchema> columns, string keyColumn)

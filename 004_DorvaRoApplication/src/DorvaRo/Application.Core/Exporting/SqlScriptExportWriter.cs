@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text;
 using ApiCompatibility;
 using DorvaRo.Domain.Entities;
@@ -33,7 +34,7 @@ internal sealed class SqlTableWriter : IRowWriter, IAsyncDisposable
     public async Task WriteColumnsAsync(IReadOnlyList<ColumnSchema> columns, CancellationToken ct)
     {
         var script = new CrudScriptBuilder(_dialect, _table, _keyColumn, columns, _context).GenerateScript();
-        await _writer.WriteAsync(script.Replace("\r\n", "\n", StringComparison.Ordinal)).ConfigureAwait(false);
+        await _writer.WriteAsync(script.Replace("\r\n", "\n")).ConfigureAwait(false);
     }
 
     public Task WriteRowAsync(IDictionary<string, object?> row, CancellationToken ct) => Task.CompletedTask;

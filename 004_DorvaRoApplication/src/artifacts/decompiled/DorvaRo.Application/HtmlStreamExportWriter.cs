@@ -5,6 +5,7 @@ namespace DataExport;
 using global::System;
 using global::System.Collections.Generic;
 using global::System.Data;
+using global::System.Data.Common;
 using global::System.IO;
 using global::System.Linq;
 using global::System.Net;

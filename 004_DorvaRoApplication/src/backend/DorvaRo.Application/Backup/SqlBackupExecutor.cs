@@ -8,7 +8,7 @@ internal static class SqlTypeMapper
     private const int MaxStringLength = 32_000;
 
     public static bool IsBooleanDatabaseType(DatabaseType type) =>
-        type is DatabaseType.MariaDb or DatabaseType.MySql or DatabaseType.Db2;
+        type is DatabaseType.MariaDb or DatabaseType.MySql or DatabaseType.Firebird;
 
     private static string NormalizedType(ColumnSchema column)
     {
@@ -82,7 +82,7 @@ internal static class IdentifierNaming
     public static (string? Schema, string TableName, string? OriginalTableName) SplitQualifiedName(string materialized)
     {
         var parts = (materialized ?? string.Empty)
-            .Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split('.', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim())
             .Select(p => p.Trim('[', ']', '"', '`'))
             .Where(p => p.Length > 0)
             .ToArray();
@@ -90,7 +90,7 @@ internal static class IdentifierNaming
         var tableName = parts.Length > 0 ? parts[^1] : string.Empty;
         var tableNameSafe = Sanitize(IdentifierFormatter.ToPascalCase(tableName), "DorvaRo_Table");
         var schemaParts = parts.Length > 1
-            ? parts[..^1].Select(p => Sanitize(KeepAsciiLettersAndDigits(p), "DorvaRo_")).ToArray()
+            ? parts.AsSpan(0, parts.Length - 1).ToArray().Select(p => Sanitize(KeepAsciiLettersAndDigits(p), "DorvaRo_")).ToArray()
             : new[] { "public" };
         var foundOriginal = IsValidIdentifier(tableName) && !tableName.Equals(tableNameSafe, StringComparison.Ordinal)
             ? tableName
@@ -102,7 +102,7 @@ internal static class IdentifierNaming
     public static Dictionary<ColumnSchema, string> AssignUniqueColumnNames(IReadOnlyList<ColumnSchema> selected)
     {
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var sanitized = new Dictionary<ColumnSchema, string>(ReferenceEqualityComparer.Instance);
+        var sanitized = new Dictionary<ColumnSchema, string>(); // ColumnSchema compares by reference
 
         foreach (var column in selected)
         {

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text;
 using ApiCompatibility;
 using DorvaRo.Domain.Entities;
@@ -31,6 +32,7 @@ internal sealed class SqlRowWriter : IRowWriter, IAsyncDisposable
     // so a literal backslash has to be doubled too — unlike SQL Server, Oracle
     // and PostgreSQL, where only the quote needs doubling.
     private readonly bool _backslash;
+    private readonly DatabaseType? _target;
     // Identifiers are quoted by the dialect where needed; a null dialect
     // quotes nothing.
     private readonly Func<string, string> _id;
@@ -54,6 +56,7 @@ internal sealed class SqlRowWriter : IRowWriter, IAsyncDisposable
         _terminator = terminator;
         _mode = mode;
         _backslash = dialect?.TargetType is DatabaseType.MySql or DatabaseType.MariaDb;
+        _target = dialect?.TargetType;
         _id = dialect == null ? static s => s : dialect.QuoteIfNeeded;
         _objectName = _id(objectName);
         _keyColumn = keyColumn;
@@ -69,7 +72,7 @@ internal sealed class SqlRowWriter : IRowWriter, IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    private string Lit(object? v) => SqlLiteral.FormatLiteral(v, _backslash);
+    private string Lit(object? v) => SqlLiteral.FormatLiteral(v, _backslash, _target);
 
     public async Task WriteRowAsync(IDictionary<string, object?> row, CancellationToken ct)
     {

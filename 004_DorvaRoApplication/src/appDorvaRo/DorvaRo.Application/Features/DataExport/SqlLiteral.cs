@@ -1,4 +1,5 @@
 using System.Globalization;
+using DorvaRo.Domain.Entities;
 
 namespace ApiCompatibility;
 
@@ -10,7 +11,7 @@ namespace ApiCompatibility;
 /// </summary>
 internal static class SqlLiteral
 {
-    public static string FormatLiteral(object? value, bool backslashEscapes = false)
+    public static string FormatLiteral(object? value, bool backslashEscapes = false, DatabaseType? target = null)
     {
         if (value is null or DBNull) return "NULL";
         return value switch
@@ -27,7 +28,10 @@ internal static class SqlLiteral
             DateTimeOffset dto => Quote(dto.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture), backslashEscapes),
             TimeSpan ts => Quote(ts.ToString("c", CultureInfo.InvariantCulture), backslashEscapes),
             Guid g => Quote(g.ToString(), backslashEscapes),
-            byte[] bytes => "0x" + Convert.ToHexString(bytes),
+            // Hex blob literal: PostgreSQL reads bytea from '\x..', SQLite takes X'..'.
+            byte[] bytes => target is DatabaseType.PostgreSql or DatabaseType.TimescaleDb ? "'\\x" + Convert.ToHexString(bytes) + "'"
+                : target is DatabaseType.Sqlite ? "X'" + Convert.ToHexString(bytes) + "'"
+                : "0x" + Convert.ToHexString(bytes),
             // InvariantCulture so the decimal separator is always '.', even
             // on a comma-decimal locale.
             byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal
