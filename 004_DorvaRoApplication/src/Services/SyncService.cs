@@ -11,6 +11,7 @@ using DorvaRo.Application.Services.Postback;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Domain.Observability;
+using DorvaRo.Domain.Services;
 using DorvaRo.Localization;
 using Microsoft.Extensions.Logging;
 using Resources;
@@ -64,7 +65,7 @@ public sealed partial class SyncService : ISyncService
     /// </summary>
     internal static int EffectiveBatchSize(SyncOperation l, ConnectionProfile m)
     {
-        if (m.Type != DatabaseType.Sqlite || l.Mode == SyncMode.ChangedRows || l.PageSize < 10_000)
+        if (m.Type != DatabaseType.Sqlite || l.Mode == SyncMode.Postback || l.PageSize < 10_000)
         {
             return l.PageSize;
         }
@@ -243,7 +244,7 @@ public sealed partial class SyncService : ISyncService
             {
                 await Parent.Owner._history.AppendAsync(new SyncRunRecord
                 {
-                    Kind = (Parent.operation.FromCli ? RunKind.Cli : RunKind.Gui),
+                    Kind = (Parent.operation.FromCli ? RunKind.CliJob : RunKind.Sync),
                     TimestampUtc = start,
                     SourceProfile = srcName,
                     TargetProfile = dstName,
@@ -337,10 +338,31 @@ public sealed partial class SyncService : ISyncService
         // across drivers and locales.
         if (l is DbException db)
         {
-            return db.IsTransient || db.InnerException is TimeoutException or System.Net.Sockets.SocketException or System.IO.IOException;
+            return db.GetType().GetProperty("IsTransient")?.GetValue(db) is true || db.InnerException is TimeoutException or System.Net.Sockets.SocketException or System.IO.IOException;
         }
 
         return l.InnerException is { } inner && IsTransientException(inner);
+    }
+
+    /// <summary>
+    /// Runs one read or write of a page, running it again after a short pause when it fails
+    /// with a transient fault, up to <see cref="MaxTransientAttempts"/> attempts in all.
+    /// </summary>
+    private async Task<T> RunWithRetryAsync<T>(Func<CancellationToken, Task<T>> action, int page, string what, CancellationToken ct)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await action(ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (attempt < MaxTransientAttempts && !ct.IsCancellationRequested && IsTransientException(ex))
+            {
+                _log.LogWarning(ex, "Transient failure while {Operation} page {Page} (attempt {Attempt} of {Max}); trying again",
+                    what, page, attempt, MaxTransientAttempts);
+                await Task.Delay(TimeSpan.FromSeconds(attempt), ct).ConfigureAwait(false);
+            }
+        }
     }
 
     private string UnprotectPairValue(KeyValuePair<string, string> l)
@@ -352,11 +374,11 @@ public sealed partial class SyncService : ISyncService
     {
         public HashSet<string> found;
 
-        public WriteRetryHost Owner;
+        public SyncRun.WriteRetryHost Owner;
 
         internal bool IsNewRow(IDictionary<string, object> l)
         {
-            string? text = GetNormalizedKey(l, Owner.bvp.bvo.destKey);
+            string? text = GetNormalizedKey(l, Owner.Owner.destKey);
             return text == null || !found.Contains(text);
         }
     }
@@ -364,11 +386,11 @@ public sealed partial class SyncService : ISyncService
     private sealed class ExistingLookup
     {
         public HashSet<string> found;
-        public WriteRetryHost Owner;
+        public SyncRun.WriteRetryHost Owner;
 
         internal bool IsExistingRow(IDictionary<string, object> l)
         {
-            string? text = GetNormalizedKey(l, Owner.bvp.bvo.destKey);
+            string? text = GetNormalizedKey(l, Owner.Owner.destKey);
             return text != null && found.Contains(text);
         }
     }
@@ -403,7 +425,7 @@ public sealed partial class SyncService : ISyncService
         public object? lastKey;
         public RunState RunState;
 
-        internal string ResolveDestColumn(string l) => mappings!.FirstOrDefault((ColumnMapping m) => m.SourceColumn.EqualsCheap(l))?.DestColumn ?? throw new InvalidOperationException(Localizer.T(LocalizedStrings.Ec(), new object[2] { l, l }));
+        internal string ResolveDestColumn(string l) => mappings!.FirstOrDefault((ColumnMapping m) => m.SourceColumn.Equals(l, StringComparison.OrdinalIgnoreCase))?.DestColumn ?? throw new InvalidOperationException(Localizer.T(LocalizedStrings.Ec(), new object[2] { l, l }));
 
         internal void RecordDuplicateSkip(IDictionary<string, object> row, string l)
         {
@@ -412,7 +434,7 @@ public sealed partial class SyncService : ISyncService
             string key = value is object[] array
                 ? string.Join(LocalizedStrings.j(), array)
                 : value?.ToString() ?? LocalizedStrings.h();
-            RunState.ReportProgress(SyncPhase.Writing, Localizer.T(LocalizedStrings.agU(), new object[2] { key, l }), SyncProgressKind.Warning);
+            RunState.ReportProgress(SyncPhase.Processing, Localizer.T(LocalizedStrings.agU(), new object[2] { key, l }), SyncProgressKind.Warning);
         }
 
         internal void RecordPostbackFailure(IDictionary<string, object> row, string l, string m, string n, string o)

@@ -44,7 +44,7 @@ public static class CompositeKeyGuard
 
 	/// <summary>True for the sync modes that need to identify each row by its key.</summary>
 	public static bool NeedsRowIdentity(SyncMode mode) =>
-		mode is SyncMode.Default or SyncMode.VersionCheck or SyncMode.Incremental;
+		mode is SyncMode.Upsert or SyncMode.InsertNew or SyncMode.UpdateOnly;
 
 	/// <summary>True for the target engines whose writes go by the real primary key.</summary>
 	public static bool WritesByRealPrimaryKey(DatabaseType target) =>

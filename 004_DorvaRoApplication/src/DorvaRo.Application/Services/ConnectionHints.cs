@@ -23,7 +23,7 @@ public static class ConnectionHints
 				if (Has("Unknown database")) return "app.hint.datadbrange";
 				if (timedOut || Has("timeout", "timed out")) return "app.hint.timeout";
 				break;
-			case DatabaseType.Oracle:
+			case DatabaseType.OracleDatabase:
 				if (Has("ORA-01017")) return "app.hint.orarange";
 				if (Has("ORA-12514", "ORA-12505")) return "app.hint.oraservice";
 				if (Has("ORA-01033")) return "app.hint.dbrange";
@@ -32,7 +32,7 @@ public static class ConnectionHints
 				if (Has("unable to open")) return "app.hint.file";
 				if (Has("authorization denied")) return "app.hint.msrange";
 				break;
-			case DatabaseType.PostgreSql or DatabaseType.Dameng:
+			case DatabaseType.PostgreSql or DatabaseType.TimescaleDb:
 				if (Has("password")) return "app.hint.msrange";
 				if (Has("does not exist")) return "app.hint.dbrange";
 				if (timedOut || Has("timeout", "timed out", "超时")) return "app.hint.timeout";

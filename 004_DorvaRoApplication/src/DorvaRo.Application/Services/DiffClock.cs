@@ -15,8 +15,8 @@ public sealed class DiffClock
 
 	public void Track(CompareProgress p)
 	{
-		if (p.Phase is ComparePhase.ReadingTarget or ComparePhase.VerifyingTarget)
+		if (p.Phase is ComparePhase.ScanningSource or ComparePhase.Completed)
 			TargetDone ??= DateTime.Now;
-		if (p.Phase == ComparePhase.VerifyingTarget) SourceDone ??= DateTime.Now;
+		if (p.Phase == ComparePhase.Completed) SourceDone ??= DateTime.Now;
 	}
 }

@@ -38,10 +38,10 @@ public static class DiffReport
         {
             (Localizer.T("diff.row.source"), d.SourceTotal, d.Clock.SourceDone ?? len, DiffLineKind.Plain),
             (Localizer.T("diff.row.destination"), d.TargetTotal, d.Clock.TargetDone ?? len, DiffLineKind.Plain),
-            (Localizer.T("diff.row.divergences"), divergences, len, divergences == 0 ? DiffLineKind.Ok : DiffLineKind.Note),
+            (Localizer.T("diff.row.divergences"), divergences, len, divergences == 0 ? DiffLineKind.Ok : DiffLineKind.Warn),
         };
         if (d.Mismatched is { } mm)
-            counts.Add((Localizer.T("diff.row.mismatches"), mm, len, mm == 0 ? DiffLineKind.Ok : DiffLineKind.Note));
+            counts.Add((Localizer.T("diff.row.mismatches"), mm, len, mm == 0 ? DiffLineKind.Ok : DiffLineKind.Warn));
 
         var nameWidth = counts.Max(c => c.Label.Length);
         foreach (var (label, value, at, kind) in counts)

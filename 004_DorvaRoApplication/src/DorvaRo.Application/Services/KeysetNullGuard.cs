@@ -36,20 +36,20 @@ public static class KeysetNullGuard
         if (nullableKeys.Count == 0) return;
 
         var dialect    = provider.GetDialect();
-        var colNames   = string.Join(", ",
-            nullableKeys.Select(k => dialect.QuoteIdentifier(k) + "[0"));
+        var colNames   = string.Join(" OR ",
+            nullableKeys.Select(k => dialect.QuoteIdentifier(k) + " IS NULL"));
         var extraWhere = !string.IsNullOrWhiteSpace(whereClause)
-            ? $"({whereClause}) {colNames}"
+            ? $"({whereClause}) AND ({colNames})"
             : colNames;
 
         var rows = await provider
-            .FetchPageAsync(profile, origin, nullableKeys[0], null, limit: 1,
+            .FetchPageAsync(profile, origin, nullableKeys[0], null, pageSize: 1,
                             whereClause: extraWhere, new[] { nullableKeys[0] }, ct)
             .ConfigureAwait(false);
 
         if (rows.Count > 0)
             throw new InvalidOperationException(
-                Localizer.T(Localizer.IdExportKeysetNullKey,
+                Localizer.T(L.IdExportKeysetNullKey,
                     string.Join(", ", nullableKeys)));
     }
 }

@@ -13,10 +13,10 @@ public sealed class ReferenceBenchmark : IReferenceBenchmark
 {
     public static readonly IReadOnlyList<SyncMode> ComboOrder =
     [
-        SyncMode.ReplaceAll,
-        SyncMode.InsertMissing,
-        SyncMode.UpdateExisting,
-        SyncMode.UpsertAll
+        SyncMode.ForceLoad,
+        SyncMode.InsertNew,
+        SyncMode.UpdateOnly,
+        SyncMode.Upsert
     ];
 
     private readonly IProfileRepository _repo;
@@ -124,11 +124,11 @@ public sealed class ReferenceBenchmark : IReferenceBenchmark
                     Success = result.Success,
                     Message = result.Success ? "" : FirstLine(result.Exception?.GetBaseException().Message ?? result.Message)
                 };
-                var postCheck = mode == SyncMode.Merge ? before : srcRows;
+                var postCheck = mode == SyncMode.UpdateOnly ? before : srcRows;
                 if (!result.Success)
                 {
                     var (issue, hint) = ClassifyIssue(result.Exception, result.Message);
-                    if (mode == SyncMode.UpsertAll && issue == BenchIssue.Blocked && IsBlockedError(result.Exception, result.Message))
+                    if (mode == SyncMode.Upsert && issue == BenchIssue.Blocked && IsBlockedError(result.Exception, result.Message))
                     {
                         hint = Localizer.T("ref.upsertGuardHint");
                         issue = BenchIssue.Alert;
@@ -209,14 +209,14 @@ public sealed class ReferenceBenchmark : IReferenceBenchmark
     {
         switch (mode)
         {
-            case SyncMode.ReplaceAll:
+            case SyncMode.ForceLoad:
                 await TruncateTableAsync(tgtProvider, tgtProfile, req.TargetTable, line, ct);
                 return Localizer.T("ref.untouched");
-            case SyncMode.UpsertAll:
+            case SyncMode.Upsert:
                 await SeedAsync(sync, tgtProvider, tgtProfile, req, line, ct);
                 return Localizer.T("ref.synced", srcRows.ToString("N0"));
-            case SyncMode.InsertMissing:
-            case SyncMode.UpdateExisting:
+            case SyncMode.InsertNew:
+            case SyncMode.UpdateOnly:
                 await SeedAsync(sync, tgtProvider, tgtProfile, req, line, ct);
                 if (req.MissingPercent <= 0)
                     return Localizer.T("ref.synced", srcRows.ToString("N0"));
@@ -254,7 +254,7 @@ public sealed class ReferenceBenchmark : IReferenceBenchmark
             SourceTableName = req.SourceTable,
             DestTableName = req.TargetTable,
             KeyColumn = req.KeyColumn,
-            Mode = SyncMode.ReplaceAll,
+            Mode = SyncMode.ForceLoad,
             PageSize = req.PageSize
         }, null, ct);
         if (!result.Success)
@@ -263,9 +263,9 @@ public sealed class ReferenceBenchmark : IReferenceBenchmark
 
     private static async Task<long> ExecuteSqlAsync(IDatabaseProvider provider, ConnectionProfile profile, string sql, CancellationToken ct)
     {
-        await using var connection = provider.CreateConnection(profile);
+        using var connection = provider.CreateConnection(profile);
         await connection.OpenAsync(ct);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = sql;
         command.CommandTimeout = 0;
         return await command.ExecuteNonQueryAsync(ct);
@@ -372,7 +372,7 @@ public sealed class ReferenceBenchmark : IReferenceBenchmark
             if (!r.Success)
                 Add(lines, $"  {r.Mode,-11}  {"-",-26}  {"-",10}  ⚠", DiffLineKind.Warn);
             else
-                Add(lines, $"  {r.Mode,-11}  {Abbrev(r.StartState, 26),-26}  {r.RowsPerSecond,10:N0}  {r.Seconds,8:F2}  {r.SetupSeconds,8:F2}  {r.Inserted,10:N0}  {r.Updated,10:N0}  {phases,16}  {r.AllocatedMB,7:F0}  {pct}" + (r.Success ? "" : "  ⚠"), r.Issue == BenchIssue.None ? DiffLineKind.Ok : DiffLineKind.Alert);
+                Add(lines, $"  {r.Mode,-11}  {Abbrev(r.StartState, 26),-26}  {r.RowsPerSecond,10:N0}  {r.Seconds,8:F2}  {r.SetupSeconds,8:F2}  {r.Inserted,10:N0}  {r.Updated,10:N0}  {phases,16}  {r.AllocatedMB,7:F0}  {pct}" + (r.Success ? "" : "  ⚠"), r.Issue == BenchIssue.None ? DiffLineKind.Ok : DiffLineKind.Warn);
         }
 
         var succeeded = results.Where(r => r.Success).ToList();

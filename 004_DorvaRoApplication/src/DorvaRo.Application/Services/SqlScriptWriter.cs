@@ -213,9 +213,9 @@ internal sealed class SqlScriptWriter : IRowWriter, IAsyncDisposable
             DatabaseType.PostgreSql => (LocalizedStrings.alD(), LocalizedStrings.ald(), LocalizedStrings.alE(), LocalizedStrings.alD()),
             DatabaseType.MySql or DatabaseType.MariaDb => (LocalizedStrings.ale(), LocalizedStrings.alF(), LocalizedStrings.alf(), LocalizedStrings.ale()),
             DatabaseType.Sqlite => (LocalizedStrings.alG(), LocalizedStrings.alg(), LocalizedStrings.alH(), LocalizedStrings.alG()),
-            DatabaseType.Oracle => (LocalizedStrings.alh(), LocalizedStrings.alI(), LocalizedStrings.ali(), LocalizedStrings.alJ()),
+            DatabaseType.OracleDatabase => (LocalizedStrings.alh(), LocalizedStrings.alI(), LocalizedStrings.ali(), LocalizedStrings.alJ()),
             DatabaseType.Firebird => (LocalizedStrings.alj(), LocalizedStrings.alK(), LocalizedStrings.alk(), LocalizedStrings.alj()),
-            DatabaseType.Odbc or DatabaseType.OleDb => (LocalizedStrings.alL(), LocalizedStrings.all(), LocalizedStrings.alM(), LocalizedStrings.alL()),
+            DatabaseType.Iris or DatabaseType.Cache => (LocalizedStrings.alL(), LocalizedStrings.all(), LocalizedStrings.alM(), LocalizedStrings.alL()),
             _ => (LocalizedStrings.alb(), LocalizedStrings.alC(), LocalizedStrings.alc(), LocalizedStrings.alb()),
         };
 
@@ -238,6 +238,7 @@ internal sealed class SqlScriptWriter : IRowWriter, IAsyncDisposable
     public Task FlushAsync(CancellationToken ct) => _writer.FlushAsync(ct);
     public async ValueTask DisposeAsync()
     {
-        await _writer.DisposeAsync().ConfigureAwait(false);
+        await _writer.FlushAsync().ConfigureAwait(false);
+        _writer.Dispose();
     }
 }

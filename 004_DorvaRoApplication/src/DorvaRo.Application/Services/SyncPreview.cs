@@ -75,7 +75,7 @@ public sealed record SyncPlan
         // Identity columns reject explicit values, so a mapped source column feeding one would fail
         // every row at insert; refuse the plan up front with a clear message instead. Scoped to Mirror/Update.
         if (dstType == DatabaseType.SqlServer
-            && operation.Mode is SyncMode.Mirror or SyncMode.Update
+            && operation.Mode is SyncMode.InsertNew or SyncMode.UpdateOnly
             && dstColumns.FirstOrDefault(c => c.IsIdentity && destCols.Contains(c.ColumnName, StringComparer.OrdinalIgnoreCase))
                 is { } idCol)
             throw new InvalidOperationException(
@@ -87,7 +87,7 @@ public sealed record SyncPlan
         // then any mapping-level rule layers on top (mapping-level is more
         // specific so it wins on conflict).
         var rules = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (rKey, rVal) in operation.ObfuscateRules ?? [])
+        foreach (var (rKey, rVal) in operation.ObfuscateRules ?? new Dictionary<string, string>())
             rules[rKey] = rVal;
         foreach (var m in mappings.Where(m => m.Obfuscate && !m.IsKey))
         {
@@ -112,8 +112,8 @@ public sealed record SyncPlan
             var dstCat = ColumnType.Categorize(destTypeByName.GetValueOrDefault(m.DestColumn));
             var srcCat = ColumnType.Categorize(srcTypeByName.GetValueOrDefault(m.SourceColumn));
             if (dstCat == srcCat) return false;
-            return dstCat is TypeCategory.Boolean or TypeCategory.Integer or TypeCategory.Decimal or TypeCategory.Date or TypeCategory.DateTime
-                || (dstCat is TypeCategory.Unknown or TypeCategory.Text or TypeCategory.Json or TypeCategory.Xml or TypeCategory.Guid
+            return dstCat is TypeCategory.Boolean or TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Decimal or TypeCategory.Date or TypeCategory.DateTime
+                || (dstCat is TypeCategory.Unknown or TypeCategory.Text or TypeCategory.Json or TypeCategory.UnboundedText or TypeCategory.Guid
                     && srcCat is TypeCategory.Boolean or TypeCategory.Binary or TypeCategory.Time);
         }).Select(m => $"{m.SourceColumn}→{m.DestColumn}").ToList();
 

@@ -11,13 +11,15 @@ public sealed partial class SyncService : ISyncService
 {
     // ---- checkpoint -----------------------------------------------------
 
-    private sealed partial class WriteRetryHost
+    private sealed partial class SyncRun
     {
-        internal async Task<long> BulkWriteAsync(CancellationToken ct)
+    internal sealed partial class WriteRetryHost
+    {
+        internal async Task<long> WriteAsync(CancellationToken ct)
         {
             try
             {
-                return writtenBefore + await a(ct).ConfigureAwait(false);
+                return writtenBefore + await DispatchWriteAsync(ct).ConfigureAwait(false);
             }
             catch (PartialWriteException ex)
             {
@@ -27,6 +29,7 @@ public sealed partial class SyncService : ISyncService
                 throw;
             }
         }
+    }
     }
 
     private async Task ClearCheckpointAsync(string signature)
@@ -58,7 +61,7 @@ public sealed partial class SyncService : ISyncService
                 TargetProfile = dstName,
                 SourceTable = operation.SourceTableName,
                 DestTable   = operation.DestTableNameOrDefault,
-                Mode        = operation.Mode,
+                Mode        = CheckpointMode.Batched,
                 KeyKind     = encoded.Value.Item1,
                 LastKey     = encoded.Value.Item2,
                 Processed   = processed,
@@ -92,7 +95,7 @@ public sealed partial class SyncService : ISyncService
         if (provider.IsSchemaless)
         {
             // NoSQL: el destino es un contenedor (colección/tabla), no un esquema rígido.
-            var exists = provider.SupportedType == DatabaseType.MongoDB
+            var exists = provider.SupportedType == DatabaseType.MongoDb
                 || await provider.TableExistsAsync(profile, table, ct).ConfigureAwait(false);
             if (!exists) throw new InvalidOperationException(Localizer.T(LocalizedStrings.agZ(), table));
             return;
@@ -197,13 +200,13 @@ public sealed partial class SyncService : ISyncService
         {
             var text = n.Kind switch
             {
-                TargetNoticeKind.NotNull =>
+                TargetNoticeKind.ActiveTriggers =>
                     Localizer.T(LocalizedStrings.aHA(), table, n.Name),
-                TargetNoticeKind.CheckConstraint =>
+                TargetNoticeKind.TriggerGeneratorBehind =>
                     Localizer.T(LocalizedStrings.aHa(), table, n.Name, n.Command ?? LocalizedStrings.h()),
-                TargetNoticeKind.DropsRejected =>
+                TargetNoticeKind.CompressedChunks =>
                     Localizer.T(LocalizedStrings.aHB(), table, n.Name),
-                TargetNoticeKind.BlocksIdentity =>
+                TargetNoticeKind.GeneratedAlways =>
                     Localizer.T(LocalizedStrings.aHb(), table, n.Name),
                 _ =>
                     Localizer.T(LocalizedStrings.aHC(), table, n.Name),

@@ -29,7 +29,7 @@ public sealed partial class SyncService : ISyncService
         var state = new RunState { Parent = scope };
         state.start = DateTime.UtcNow;
         state.sw = Stopwatch.StartNew();
-        var allocationsBefore = GC.GetTotalAllocatedBytes(false);
+        var allocationsBefore = GC.GetTotalMemory(false);
         state.readTicks = 0;
         long transformTicks = 0;
         state.writeTicks = 0;
@@ -53,7 +53,7 @@ public sealed partial class SyncService : ISyncService
             {
                 var run = new SyncRun { RunState = state };
                 scope.operation.Validate();
-                if (scope.operation.Mode == SyncMode.CustomSql)
+                if (scope.operation.Mode == SyncMode.Postback)
                     ValidatePostback(scope.operation);
                 _log.LogInformation(R.aHe(), scope.operation.SourceTableName, scope.operation.DestTableNameOrDefault,
                     scope.operation.Mode, scope.operation.PageSize);
@@ -66,7 +66,7 @@ public sealed partial class SyncService : ISyncService
                     : file is null
                         ? await _repo.GetByIdAsync(scope.operation.SourceProfileId, cancellationToken)
                             ?? throw new InvalidOperationException(Localizer.T(R.aFO()))
-                        : new ConnectionProfile { Name = file.IsDbLink ? $"{file.Kind}{R.gl()}{scope.operation.SourceTableName}" : Path.GetFileName(file.FilePath), Type = DatabaseType.File };
+                        : new ConnectionProfile { Name = file.IsDbLink ? $"{file.Kind}{R.gl()}{scope.operation.SourceTableName}" : Path.GetFileName(file.FilePath), Type = DatabaseType.Sqlite };
                 state.srcName = run.srcProfile.Name; state.dstName = run.dstProfile.Name;
                 state.telemetry.From(run.srcProfile.Type).To(run.dstProfile.Type)
                     .Names(run.srcProfile.Name, run.dstProfile.Name, scope.operation.DestTableNameOrDefault);
@@ -74,12 +74,12 @@ public sealed partial class SyncService : ISyncService
                     ? _factory.GetProvider(run.srcProfile.Type)
                     : new FileSourceProvider(file, scope.operation.KeyColumn, file.IsDbLink ? UnprotectSecret(file.Connection) : null);
                 run.dstProvider = _factory.GetProvider(run.dstProfile.Type);
-                state.ReportProgress(SyncPhase.Validating, Localizer.T(R.aFP(), run.srcProfile.Name, run.dstProfile.Name),
+                state.ReportProgress(SyncPhase.Connecting, Localizer.T(R.aFP(), run.srcProfile.Name, run.dstProfile.Name),
                     SyncProgressKind.Info);
 
                 run.pageSize = EffectiveBatchSize(scope.operation, run.dstProfile);
                 if (run.pageSize != scope.operation.PageSize)
-                    state.ReportProgress(SyncPhase.Validating, Localizer.T(R.aHF(), run.pageSize), SyncProgressKind.Info);
+                    state.ReportProgress(SyncPhase.Connecting, Localizer.T(R.aHF(), run.pageSize), SyncProgressKind.Info);
 
                 var srcTestResult = await run.srcProvider.TestConnectionAsync(run.srcProfile, cancellationToken);
                 if (!srcTestResult.Success)
@@ -88,7 +88,7 @@ public sealed partial class SyncService : ISyncService
                 if (!dstTestResult.Success)
                     throw new InvalidOperationException(Localizer.T(R.aFQ(), run.dstProfile.Name, dstTestResult.Error));
 
-                state.ReportProgress(SyncPhase.Inspecting, Localizer.T(R.aFq()), SyncProgressKind.Info);
+                state.ReportProgress(SyncPhase.PreparingSchema, Localizer.T(R.aFq()), SyncProgressKind.Info);
                 var allColumns = await run.srcProvider.GetColumnsAsync(run.srcProfile, scope.operation.SourceOrigin, cancellationToken);
                 if (allColumns.Count == 0)
                     throw new InvalidOperationException(Localizer.T(R.aFR(), scope.operation.SourceTableName));
@@ -106,14 +106,14 @@ public sealed partial class SyncService : ISyncService
                         ?? throw new InvalidOperationException(Localizer.T(R.aHG(), scope.operation.WatermarkColumn.Trim()));
                     maxObserved = await run.srcProvider.MaxAsync(run.srcProfile, scope.operation.SourceOrigin,
                         watermarkColumn.ColumnName, scope.operation.EffectiveWhere, cancellationToken);
-                    if (maxObserved is not null && SyncCheckpoint.Encode(maxObserved) is null or (CheckpointKeyKind.Integer, _))
+                    if (maxObserved is not null && SyncCheckpoint.Encode(maxObserved) is null or (CheckpointKeyKind.Int64, _))
                         throw new InvalidOperationException(
                             Localizer.T(R.aHg(), watermarkColumn.ColumnName, maxObserved.GetType().Name));
 
                     var resume = _checkpoint is null ? null
                         : await _checkpoint.LoadAsync(scope.operation.WatermarkKey, cancellationToken);
                     if (resume is null)
-                        progress?.Report(new SyncProgress { Phase = SyncPhase.Inspecting,
+                        progress?.Report(new SyncProgress { Phase = SyncPhase.PreparingSchema,
                             Message = Localizer.T(R.aHh(), watermarkColumn.ColumnName), ForCli = true });
                     else
                     {
@@ -122,7 +122,7 @@ public sealed partial class SyncService : ISyncService
                             WatermarkWhere = WatermarkCondition(run.srcProvider.GetDialect(), watermarkColumn, resume.DecodeKey(),
                                 scope.operation.WatermarkLookbackMinutes),
                         };
-                        progress?.Report(new SyncProgress { Phase = SyncPhase.Inspecting,
+                        progress?.Report(new SyncProgress { Phase = SyncPhase.PreparingSchema,
                             Message = Localizer.T(R.aHH(), watermarkColumn.ColumnName, resume.LastKey), ForCli = true });
                     }
                 }
@@ -145,9 +145,9 @@ public sealed partial class SyncService : ISyncService
                     var tie = scope.operation.EffectiveKeyColumns.Skip(1).Concat(tieColumns).ToList();
                     scope.operation = scope.operation with { TieBreakColumns = string.Join(R.j(), tie) };
                     state.checkpoints = false;
-                    state.ReportProgress(SyncPhase.Inspecting, Localizer.T(R.aHi(),
+                    state.ReportProgress(SyncPhase.PreparingSchema, Localizer.T(R.aHi(),
                         string.Join(R.j(), docKey ?? CompositeKeyGuard.PrimaryKey(allColumns)), string.Join(R.j(), tieColumns)),
-                        SyncProgressKind.Warn);
+                        SyncProgressKind.Warning);
                 }
                 if (!scope.operation.StreamWithoutOrdering)
                     await KeysetNullGuard.EnsureNoNullKeysAsync(run.srcProvider, run.srcProfile, scope.operation.SourceOrigin,
@@ -172,7 +172,7 @@ public sealed partial class SyncService : ISyncService
                     throw new InvalidOperationException(Localizer.T(R.aFT(),
                         run.destKey, string.Join(R.j(), CompositeKeyGuard.PrimaryKey(destColumns))));
                 if (docKey is not null)
-                    state.ReportProgress(SyncPhase.Inspecting, Localizer.T(R.aFt(), run.destKey), SyncProgressKind.Info);
+                    state.ReportProgress(SyncPhase.PreparingSchema, Localizer.T(R.aFt(), run.destKey), SyncProgressKind.Info);
 
                 run.destCols = plan.DestColumns;
                 var obfuscateRules = plan.ObfuscateRules;
@@ -182,7 +182,7 @@ public sealed partial class SyncService : ISyncService
                 {
                     var note = Localizer.T(R.aHJ(), string.Join(R.j(), coerced));
                     _log.LogInformation(R.aHj(), note);
-                    state.ReportProgress(SyncPhase.Inspecting, note, SyncProgressKind.Warn);
+                    state.ReportProgress(SyncPhase.PreparingSchema, note, SyncProgressKind.Warning);
                 }
 
                 run.countCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -233,7 +233,7 @@ public sealed partial class SyncService : ISyncService
                         return dryResult;
                     }
 
-                    run.postback = scope.operation.Mode == SyncMode.CustomSql
+                    run.postback = scope.operation.Mode == SyncMode.Postback
                         ? CreateDestination(scope.operation.Postback) : null;
                     try
                     {
@@ -264,9 +264,9 @@ public sealed partial class SyncService : ISyncService
                             await run.DeliverAsync(run.BuildPostbackEnvelope(textRow, pending, state.processed), textRow, resumeKey, pending,
                                 state.processed).ConfigureAwait(false);
                         }
-                        if (scope.operation.Mode == SyncMode.Truncate)
+                        if (scope.operation.Mode == SyncMode.ForceLoad)
                         {
-                            state.ReportProgress(SyncPhase.Inspecting, Localizer.T(R.aHN(), run.destTable), SyncProgressKind.Info);
+                            state.ReportProgress(SyncPhase.PreparingSchema, Localizer.T(R.aHN(), run.destTable), SyncProgressKind.Info);
                             try { await run.dstProvider.TruncateAsync(run.dstProfile, run.destTable, cancellationToken); }
                             catch (DbException ex) { throw new InvalidOperationException(Localizer.T(R.aHn(), run.destTable, ex.Message), ex); }
                         }
@@ -295,14 +295,14 @@ public sealed partial class SyncService : ISyncService
                             state.sourceCount = -1;
                             run.countSeen = false;
 
-                            int writers = run.dstProfile.Type == DatabaseType.File
+                            int writers = run.dstProfile.Type == DatabaseType.Sqlite
                                 ? 1
                                 : scope.operation.EffectiveWriters;
                             run.inFlight = new Queue<(int Page,
                                 List<IDictionary<string, object?>> Rows,
                                 Task<(long Rows, int Fallbacks)> Pending)>();
                             if (writers > 1)
-                                state.ReportProgress(SyncPhase.Writing, Localizer.T(R.aHP(), writers), SyncProgressKind.Info);
+                                state.ReportProgress(SyncPhase.Processing, Localizer.T(R.aHP(), writers), SyncProgressKind.Info);
 
                             try
                             {
@@ -342,7 +342,7 @@ public sealed partial class SyncService : ISyncService
 
                                     if (run.postback is not null)
                                     {
-                                        await run.ProcessPageAsync(rows, records, page).ConfigureAwait(false);
+                                        await run.ProcessPageAsync(records, rows, page).ConfigureAwait(false);
                                         state.writeTicks += Stopwatch.GetTimestamp() - writeStart;
                                         state.processed += rows.Count;
                                         state.telemetry.Progress(state.processed - scope.operation.ResumeProcessed);
@@ -351,7 +351,7 @@ public sealed partial class SyncService : ISyncService
                                         var rate = state.sw.Elapsed.TotalMinutes > 0 ? (state.processed - scope.operation.ResumeProcessed) / state.sw.Elapsed.TotalMinutes : 0;
                                         var countText = state.sourceCount >= 0 ? Localizer.T(R.aHQ(), page, state.processed.ToString(R.v()), state.sourceCount.ToString(R.v()))
                                             : Localizer.T(R.aHp(), page, state.processed.ToString(R.v()));
-                                        state.ReportProgress(SyncPhase.Writing,
+                                        state.ReportProgress(SyncPhase.Processing,
                                               countText + R.aHq() + Localizer.T(R.aHR(), rate.ToString(R.v()), run.postbacks.ToString(R.v())),
                                               SyncProgressKind.Info);
                                         if (capped) break;
@@ -375,7 +375,7 @@ public sealed partial class SyncService : ISyncService
                                     {
                                         var written = (await queued.Item3.ConfigureAwait(false)).Item1;
                                         leftover += queued.Item2.Count;
-                                        if (scope.operation.Mode == SyncMode.HistoryOnly)
+                                        if (scope.operation.Mode == SyncMode.UpdateOnly)
                                             state.updated += written;
                                         else
                                             state.inserted += written;
@@ -385,7 +385,7 @@ public sealed partial class SyncService : ISyncService
                                 if (leftover > 0)
                                 {
                                     state.processed += leftover;
-                                    state.ReportProgress(SyncPhase.Writing, Localizer.T(R.aHr(), leftover.ToString(R.v())), SyncProgressKind.Warn);
+                                    state.ReportProgress(SyncPhase.Processing, Localizer.T(R.aHr(), leftover.ToString(R.v())), SyncProgressKind.Warning);
                                 }
                                 run.pipeCts.Cancel();
                                 try { await producer.ConfigureAwait(false); } catch { }
@@ -393,7 +393,7 @@ public sealed partial class SyncService : ISyncService
                                 if (!run.countSeen) run.countCts.Cancel();
                                 _ = run.countTask.ContinueWith(static t => t.Exception, TaskScheduler.Default);
 
-                                if (state.processed > 0 && scope.operation.Mode != SyncMode.HistoryOnly)
+                                if (state.processed > 0 && scope.operation.Mode != SyncMode.UpdateOnly)
                                     await CountRowsAsync(run.dstProvider, run.dstProfile, run.destTable, scope.operation, state.ReportProgress).ConfigureAwait(false);
                                 if (state.processed > 0)
                                     await VerifyKeyUniquenessAsync(run.dstProvider, run.dstProfile, run.destTable, plan.DestKey, state.ReportProgress).ConfigureAwait(false);
@@ -404,7 +404,7 @@ public sealed partial class SyncService : ISyncService
                             if (run.producerError is not null)
                                 throw run.producerError;
 
-                            if (state.checkpoints) await ProcessSignatureAsync(state.signature);
+                            if (state.checkpoints) await ClearCheckpointAsync(state.signature);
                             if (pageNumber == 0 && scope.operation.ResumeFromKey is null)
                             {
                                 var emptyResult = new SyncResult { Success = true, TotalRecords = 0, StartTime = state.start,
@@ -417,7 +417,7 @@ public sealed partial class SyncService : ISyncService
                             {
                                 await _checkpoint.SaveAsync(new SyncCheckpoint {
                                     Signature = scope.operation.WatermarkKey, SourceProfile = state.srcName, TargetProfile = state.dstName,
-                                    SourceTable = scope.operation.SourceTableName, DestTable = run.destTable, Mode = scope.operation.Mode,
+                                    SourceTable = scope.operation.SourceTableName, DestTable = run.destTable, Mode = CheckpointMode.Batched,
                                     KeyKind = encoded.Item1, LastKey = encoded.Item2 }, CancellationToken.None).ConfigureAwait(false);
                                 state.ReportProgress(SyncPhase.Finalizing, Localizer.T(R.aHs(), watermarkColumn.ColumnName, encoded.Item2),
                                     SyncProgressKind.Info);
@@ -433,7 +433,7 @@ public sealed partial class SyncService : ISyncService
                             var readSeconds = (double)state.readTicks / Stopwatch.Frequency;
                             var transformSeconds = (double)transformTicks / Stopwatch.Frequency;
                             var writeSeconds = (double)state.writeTicks / Stopwatch.Frequency;
-                            var allocated = GC.GetTotalAllocatedBytes(false) - allocationsBefore;
+                            var allocated = GC.GetTotalMemory(false) - allocationsBefore;
                             var msg = Localizer.T(R.aHt(), state.processed.ToString(R.v()), state.inserted.ToString(R.v()), state.updated.ToString(R.v()),
                                 state.sw.Elapsed.TotalSeconds.ToString(R.BS()))
                                 + R.aHU() + readSeconds.ToString(R.BS()) + R.aHu() + transformSeconds.ToString(R.BS())
@@ -441,7 +441,7 @@ public sealed partial class SyncService : ISyncService
                             if (capped && allowed is { } cap)
                             {
                                 msg += R.Cm() + Localizer.T(R.aHv(), cap);
-                                state.ReportProgress(SyncPhase.Writing, Localizer.T(R.aHv(), cap), SyncProgressKind.Warn);
+                                state.ReportProgress(SyncPhase.Processing, Localizer.T(R.aHv(), cap), SyncProgressKind.Warning);
                             }
                             if (state.duplicatesSkipped > 0)
                                 msg += R.Cm() + Localizer.T(R.aHW(), state.duplicatesSkipped.ToString(R.v()));
@@ -475,7 +475,7 @@ public sealed partial class SyncService : ISyncService
             {
                 _log.LogWarning(R.ahA(), state.processed, scope.operation.SourceTableName);
                 state.telemetry.WasCancelled(state.processed - scope.operation.ResumeProcessed);
-                state.ReportProgress(SyncPhase.Cancelled, Localizer.T(R.aFZ()), SyncProgressKind.Warn);
+                state.ReportProgress(SyncPhase.Cancelled, Localizer.T(R.aFZ()), SyncProgressKind.Warning);
                 var cancelled = new SyncResult { Success = false,
                     TotalRecords = state.sourceCount >= 0 ? state.sourceCount : state.processed,
                     Inserted = state.inserted, Updated = state.updated,
@@ -490,7 +490,7 @@ public sealed partial class SyncService : ISyncService
                 var message = HasTransientMessage(ex)
                     ? Localizer.T(R.ahB(), scope.operation.DestTableNameOrDefault, ex.Message)
                     : ex.Message;
-                state.ReportProgress(SyncPhase.Failed, Localizer.T(R.afA(), message), SyncProgressKind.Error);
+                state.ReportProgress(SyncPhase.Error, Localizer.T(R.afA(), message), SyncProgressKind.Error);
                 var failed = new SyncResult { Success = false,
                     TotalRecords = state.sourceCount >= 0 ? state.sourceCount : state.processed,
                     Inserted = state.inserted, Updated = state.updated, Exception = ex,

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using ApiCompatibility;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
+using DorvaRo.Domain.Services;
 using DorvaRo.Localization;
 using Resources;
 
@@ -16,7 +17,7 @@ public sealed partial class SyncService : ISyncService
         /// as insert or update against the keys already present in the destination, and saves a
         /// checkpoint once the whole page has been written.
         /// </summary>
-        private async Task ProcessPageAsync(List<IDictionary<string, object?>> destRows, List<IDictionary<string, object?>> rows, int pageNumber)
+        internal async Task ProcessPageAsync(List<IDictionary<string, object?>> destRows, List<IDictionary<string, object?>> rows, int pageNumber)
         {
             PostbackOptions postback = RunState.Parent.operation.Postback;
             HashSet<string> existingKeys = await RunState.Parent.Owner.RunWithRetryAsync(
@@ -75,7 +76,7 @@ public sealed partial class SyncService : ISyncService
                     double rate = (RunState.processed + RunState.rowsInPage - RunState.Parent.operation.ResumeProcessed)
                         / Math.Max(RunState.sw!.Elapsed.TotalMinutes, 1e-09);
                     RunState.ReportProgress(
-                        SyncPhase.InProgress,
+                        SyncPhase.Processing,
                         Localizer.T(LocalizedStrings.GetRowsRateMessage(), rate.ToString(LocalizedStrings.GetFormatCulture()), postbacks.ToString(LocalizedStrings.GetFormatCulture())),
                         SyncProgressKind.Info);
                 }
@@ -106,14 +107,14 @@ public sealed partial class SyncService : ISyncService
         /// write is retried directly. Returns the written row count and the count of rows that
         /// already existed.
         /// </summary>
-        private async Task<(long, int)> ApplyPageAsync(int currentPage, List<IDictionary<string, object?>> destRows)
+        internal async Task<(long, int)> ApplyPageAsync(int currentPage, List<IDictionary<string, object?>> destRows)
         {
             var writer = new WriteRetryHost { Owner = this, DestRows = destRows, };
             long startTicks = Stopwatch.GetTimestamp();
             writer.existing = 0;
             writer.toInsert = writer.DestRows;
 
-            if (RunState.Parent.operation.Mode == SyncMode.Upsert)
+            if (RunState.Parent.operation.Mode == SyncMode.InsertNew)
             {
                 HashSet<string> found = await RunState.Parent.Owner.RunWithRetryAsync(
                     ct => LoadExistingKeysAsync(dstProvider, dstProfile, destTable, destKey, destRows, ct),
@@ -143,7 +144,7 @@ public sealed partial class SyncService : ISyncService
             {
                 useStaging = false;
                 RunState.ReportProgress(
-                    SyncPhase.InProgress,
+                    SyncPhase.Processing,
                     Localizer.T(LocalizedStrings.GetStringEntry4424(), ex.InnerException?.Message ?? ex.Message),
                     SyncProgressKind.Warning);
                 written = await RunState.Parent.Owner.RunWithRetryAsync<long>(writer.WriteAsync, currentPage, LocalizedStrings.GetStringEntry4423(), RunState.Parent.cancellationToken).ConfigureAwait(false);
@@ -154,7 +155,7 @@ public sealed partial class SyncService : ISyncService
         }
 
         /// <summary>Per-page write state shared by the retried bulk write attempts.</summary>
-        private sealed partial class WriteRetryHost
+        internal sealed partial class WriteRetryHost
         {
             public SyncRun Owner = null!;
             public List<IDictionary<string, object?>> DestRows = null!;
@@ -179,17 +180,17 @@ public sealed partial class SyncService : ISyncService
                 Task<long> task;
                 switch (Owner.RunState.Parent.operation.Mode)
                 {
-                    case SyncMode.Insert:
-                    case SyncMode.CloneTable:
+                    case SyncMode.InsertOnly:
+                    case SyncMode.ForceLoad:
                         task = Owner.dstProvider.BulkInsertKeyedAsync(Owner.dstProfile, Owner.destTable, Owner.destKey, Owner.destCols, RemainingRows(DestRows), Owner.RunState.Parent.operation.KeepIdentity, Owner.RunState.Parent.operation.SkipDuplicateKeyErrors, new Action<IDictionary<string, object?>, string>(Owner.RecordDuplicateSkip), cancellationToken);
                         break;
-                    case SyncMode.Upsert:
+                    case SyncMode.InsertNew:
                         task = Owner.dstProvider.BulkUpsertAsync(Owner.dstProfile, Owner.destTable, Owner.destKey, Owner.destCols, RemainingRows(toInsert), false, Owner.RunState.Parent.operation.SkipDuplicateKeyErrors, new Action<IDictionary<string, object?>, string>(Owner.RecordDuplicateSkip), Owner.useStaging, cancellationToken);
                         break;
-                    case SyncMode.SourceOnly:
+                    case SyncMode.Upsert:
                         task = WriteCountingAsync(cancellationToken);
                         break;
-                    case SyncMode.BidirectionalSync:
+                    case SyncMode.UpdateOnly:
                         task = Owner.dstProvider.BulkUpdateAsync(Owner.dstProfile, Owner.destTable, Owner.destKey, Owner.destCols, DestRows, cancellationToken);
                         break;
                     default:

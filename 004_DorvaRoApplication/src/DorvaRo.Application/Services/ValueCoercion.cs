@@ -24,12 +24,60 @@ public static partial class ValueCoercion
     public static TypeCategory? CoercionCategory(string nativeType)
     {
         TypeCategory category = ColumnType.Categorize(nativeType);
-        return category >= TypeCategory.Text && category <= TypeCategory.Guid ? category : null;
+        return category <= TypeCategory.UnboundedText ? category : null;
     }
 
     /// <summary>Converts <paramref name="value"/> for a destination column of the given native type.</summary>
     public static object ForDestination(object value, string destNativeType)
         => ForDestination(value, ColumnType.Categorize(destNativeType));
+
+    /// <summary>
+    /// Converts <paramref name="value"/> for a destination column of <paramref name="category"/>. Blank text
+    /// becomes null outside text columns; a value that cannot be read as the category's type, or of a
+    /// category that needs no conversion, passes as it is, so the database reports it.
+    /// </summary>
+    public static object? ForDestination(object? value, TypeCategory category)
+    {
+        if (value is null or DBNull)
+            return value;
+        if (value is string blank && blank.Trim().Length == 0 && category is not (TypeCategory.Text or TypeCategory.UnboundedText))
+            return null;
+        try
+        {
+            return category switch
+            {
+                TypeCategory.Boolean => ToBoolean(value) ?? value,
+                TypeCategory.Int16 => checked((short)ToInt64(value)),
+                TypeCategory.Int32 => checked((int)ToInt64(value)),
+                TypeCategory.Int64 => ToInt64(value),
+                TypeCategory.Decimal => ToDecimal(value),
+                TypeCategory.Double => ToDouble(value),
+                TypeCategory.DateTime => ToDateTime(value),
+                TypeCategory.Date => ToDateTime(value) is DateTime date ? date.Date : value,
+                TypeCategory.Time => ToTime(value),
+                TypeCategory.Guid => value switch
+                {
+                    string text => Guid.Parse(text.Trim()),
+                    byte[] { Length: 16 } bytes => new Guid(bytes),
+                    _ => value
+                },
+                TypeCategory.Text or TypeCategory.UnboundedText => value switch
+                {
+                    string or byte[] => value,
+                    bool flag => flag ? "true" : "false",
+                    DateTime dateTime => dateTime.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", Inv),
+                    TimeSpan time => time.ToString("c", Inv),
+                    IFormattable formattable => formattable.ToString(null, Inv),
+                    _ => value.ToString()
+                },
+                _ => value
+            };
+        }
+        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException or ArgumentException)
+        {
+            return value;
+        }
+    }
 
     private static object? ToBoolean(object value) => value switch
     {

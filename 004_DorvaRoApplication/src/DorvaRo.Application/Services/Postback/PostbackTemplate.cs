@@ -285,7 +285,7 @@ public static class PostbackTemplate
             }
             else
                 foreach (var transform in IntegrationTransforms.Compile(segment))
-                    steps.Add((value, context, _) => transform(value, context));
+                    steps.Add((value, context, _) => transform(value, context ?? default));
         }
 
         return steps;

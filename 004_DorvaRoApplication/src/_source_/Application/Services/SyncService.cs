@@ -42,9 +42,9 @@ public sealed partial class SyncService : ISyncService
                             var keyForPage = afterKey;
                             var readStart = Stopwatch.GetTimestamp();
                             var rows = await RunState.Parent.Owner.RunWithRetryAsync(
-                                token => srcProvider.ReadKeyRangeAsync(
-                                    srcProfile, op.SourceOrigin, keyColumns, pageSize,
-                                    op.EffectiveWhere, keyForPage, token),
+                                token => srcProvider.FetchPageAsync(
+                                    srcProfile, op.SourceOrigin, keyColumns, keyForPage, pageSize,
+                                    op.EffectiveWhere, null, token),
                                 p,
                                 Resources.LocalizedStrings.GetStringEntry4421(),
                                 pipeCts.Token).ConfigureAwait(false);
@@ -73,7 +73,7 @@ public sealed partial class SyncService : ISyncService
                 return;
 
             countSeen = true;
-            if (countTask.IsCompletedSuccessfully)
+            if (countTask.Status == TaskStatus.RanToCompletion)
             {
                 RunState.sourceCount = countTask.Result;
             }
@@ -85,7 +85,7 @@ public sealed partial class SyncService : ISyncService
             var countDetail = RunState.sourceCount >= 0
                 ? Localizer.T("execution.count_detail", [RunState.sourceCount.ToString(CultureInfo.InvariantCulture)])
                 : Localizer.T("execution.count_unavailable");
-            RunState.ReportProgress(SyncPhase.CountSource, countDetail, SyncProgressKind.Detail);
+            RunState.ReportProgress(SyncPhase.Counting, countDetail, SyncProgressKind.Info);
         }
 
         internal async Task DrainInFlightAsync()
@@ -95,12 +95,12 @@ public sealed partial class SyncService : ISyncService
             inFlight.Dequeue();
 
             var op = RunState.Parent.operation;
-            if (op.Mode == SyncMode.Merge)
+            if (op.Mode == SyncMode.Upsert)
             {
                 RunState.inserted += pageRows.Count - updatedRows;
                 RunState.updated += updatedRows;
             }
-            else if (op.Mode is SyncMode.Insert or SyncMode.Append or SyncMode.Replace)
+            else if (op.Mode is SyncMode.InsertOnly or SyncMode.InsertNew or SyncMode.ForceLoad)
             {
                 RunState.inserted += affected;
             }
@@ -116,7 +116,7 @@ public sealed partial class SyncService : ISyncService
             var pageDetail = RunState.sourceCount >= 0
                 ? Localizer.T(Resources.LocalizedStrings.aHQ(), [pageNumber, RunState.processed.ToString(CultureInfo.InvariantCulture), RunState.sourceCount.ToString(CultureInfo.InvariantCulture)])
                 : Localizer.T(Resources.LocalizedStrings.aHp(), [pageNumber, RunState.processed.ToString(CultureInfo.InvariantCulture)]);
-            RunState.ReportProgress(SyncPhase.Transfer, pageDetail, SyncProgressKind.Detail);
+            RunState.ReportProgress(SyncPhase.Processing, pageDetail, SyncProgressKind.Info);
 
             if (RunState.checkpoints && lastKey is not null)
             {
@@ -173,7 +173,7 @@ public sealed partial class SyncService : ISyncService
                 }
             }
 
-            if (result.Status != DeliveryStatus.Sent)
+            if (result.Status != DeliveryStatus.Confirmed)
                 RecordPostbackFailure(row, operationName, envelope.DeliveryId, PostbackMessage.SafeReason(result), result.Status.ToString());
 
             postbacks++;
