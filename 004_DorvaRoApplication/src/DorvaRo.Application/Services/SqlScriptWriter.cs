@@ -239,6 +239,7 @@ internal sealed class SqlScriptWriter : IRowWriter, IAsyncDisposable
     public Task FlushAsync(CancellationToken ct) => _writer.FlushAsync(ct);
     public async ValueTask DisposeAsync()
     {
-        await _writer.DisposeAsync().ConfigureAwait(false);
+        await _writer.FlushAsync().ConfigureAwait(false);
+        _writer.Dispose();
     }
 }
