@@ -45,7 +45,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     {
         var dialect = GetDialect();
         using var conn = await OpenConnectionAsync(profile, ct);
-        await ExecuteSqlAsync(conn, null, $"TRUNCATE TABLE {dialect.QuoteIdentifier(tableName)}", ct);
+        await ExecuteSqlAsync(conn, null, dialect.BuildTruncate(tableName), ct);
     }
 
     public virtual Task SyncIdentityAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)

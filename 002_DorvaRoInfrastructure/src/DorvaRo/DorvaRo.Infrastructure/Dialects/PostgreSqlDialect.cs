@@ -87,7 +87,7 @@ public sealed class PostgreSqlDialect : SqlDialectBase
     }
 
     public static string CountingInserts(string upsertSql) =>
-        "WITH rows_inserted AS (" + upsertSql + ") SELECT COUNT(*)::BIGINT FROM rows_inserted";
+        "WITH rows_inserted AS (" + upsertSql + " RETURNING (xmax = 0) AS inserted) SELECT COUNT(*) FILTER (WHERE inserted)::BIGINT FROM rows_inserted";
 
     public override string BuildGetTables() =>
         "SELECT table_schema AS TABLE_SCHEMA, table_name AS TABLE_NAME, table_type AS TABLE_TYPE FROM information_schema.tables WHERE table_schema = 'public' ORDER BY table_name";
