@@ -182,7 +182,7 @@ public static class IntegrationTransforms
             case GlobalEn._9D09E9CB37BC1E1464312861E88478DA: // replace
                 var from = Arg(args, 0, name);
                 var to = Arg(args, 1, name);
-                return (value, _) => AsText(value)?.Replace(from, to, StringComparison.Ordinal) ?? value;
+                return (value, _) => AsText(value)?.Replace(from, to) ?? value;
             case GlobalEn._AACB04D42F6034FF6B574FEF7343E21E: // substring(start[, length])
                 var start = ParseInt(Arg(args, 0, name), name);
                 var length = args.Length > 1 ? ParseInt(Arg(args, 1, name), name) : int.MaxValue;
@@ -426,7 +426,7 @@ public static class IntegrationTransforms
         }
         try
         {
-            return CultureInfo.GetCultureInfo(args[index], true);
+            return CultureInfo.GetCultureInfo(args[index]);
         }
         catch (CultureNotFoundException)
         {

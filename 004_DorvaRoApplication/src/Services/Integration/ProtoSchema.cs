@@ -725,7 +725,7 @@ public sealed class ProtoSchema
                 {
                     throw new FormatException(Localizer.T("{0}: Timestamp requires an RFC 3339 string.", path));
                 }
-                long seconds = Math.DivRem(moment.UtcTicks - DateTimeOffset.UnixEpoch.UtcTicks, 10_000_000L, out long remainder);
+                long seconds = Math.DivRem(moment.UtcTicks - new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero).UtcTicks, 10_000_000L, out long remainder);
                 if (remainder < 0)
                 {
                     seconds--;
@@ -751,7 +751,7 @@ public sealed class ProtoSchema
                 {
                     throw new FormatException(Localizer.T("{0}: FieldMask requires a string.", path));
                 }
-                foreach (string part in json.GetValue<string>().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (string part in json.GetValue<string>().Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray())
                 {
                     Bytes(output, 1, Encoding.UTF8.GetBytes(part));
                 }

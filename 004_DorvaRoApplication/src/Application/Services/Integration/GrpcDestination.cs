@@ -37,9 +37,9 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
         new("hname", "dest.http.f.hname", DestinationFieldKind.Text, "", null, "dest.grpc.f.hname.h", false, "grp.dest.grpc.h2"),
         new(SecretNames.HeaderValue, "dest.http.f.hvalue", DestinationFieldKind.Secret, "", null, "", false, "grp.dest.grpc.h2"),
         new("includes", "dest.grpc.f.includes", DestinationFieldKind.Text, "", null, "dest.grpc.f.includes.h", true),
-        new("timeout", "dest.http.f.timeout", DestinationFieldKind.Int, "60", null, "dest.grpc.f.timeout.h", true),
-        new("retries", "dest.http.f.retries", DestinationFieldKind.Int, "2", null, "grp.dest.grpc.h3", true),
-        new("insecure", "dest.http.f.https", DestinationFieldKind.Bool, "false", null, "dest.grpc.f.insecure.h", true)
+        new("timeout", "dest.http.f.timeout", DestinationFieldKind.Number, "60", null, "dest.grpc.f.timeout.h", true),
+        new("retries", "dest.http.f.retries", DestinationFieldKind.Number, "2", null, "grp.dest.grpc.h3", true),
+        new("insecure", "dest.http.f.https", DestinationFieldKind.Check, "false", null, "dest.grpc.f.insecure.h", true)
     ];
 
     readonly IntegrationDestination _config;
@@ -64,11 +64,9 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
         _auth = config.Get("auth", "none").ToLowerInvariant();
         _retries = Math.Clamp(config.GetInt("retries", 2), 0, 10);
         _timeoutSeconds = Math.Clamp(config.GetInt("timeout", 30), 1, 600);
-        var h = handler ?? new SocketsHttpHandler
+        var h = handler ?? new HttpClientHandler
         {
-            AllowAutoRedirect = false, UseCookies = false,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-            EnableMultipleHttp2Connections = true
+            AllowAutoRedirect = false, UseCookies = false
         };
         _http = new HttpClient(h, disposeHandler: handler is null)
         {
@@ -85,7 +83,7 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
 
     static ProtoSchema Load(IntegrationDestination e) =>
         ProtoSchema.Load(e.Get("schema"), e.Get("includes")
-            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            .Split(';').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray());
 
     public static IReadOnlyList<string> Validate(IntegrationDestination config)
     {
@@ -174,8 +172,7 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
         {
             using var msg = new HttpRequestMessage(HttpMethod.Post,
                 _address + "/" + _method.FullName);
-            msg.Version = HttpVersion.Version20;
-            msg.VersionPolicy = HttpVersionPolicy.RequestVersionExact;
+            msg.Version = new Version(2, 0);
             msg.Content = new ByteArrayContent(frame);
             msg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/proto");
             msg.Headers.TE.Add(new TransferCodingWithQualityHeaderValue("trailers"));
@@ -206,8 +203,8 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
                 var retryable = x.InnerException is SocketException s && s.SocketErrorCode
                                     is SocketError.NetworkUnreachable or SocketError.ConnectionRefused
                                     or SocketError.HostUnreachable or SocketError.HostNotFound
-                                || x.HttpRequestError is HttpRequestError.NameResolutionError or HttpRequestError.ConnectionError
-                                    or HttpRequestError.SecureConnectionError;
+                                || x.InnerException is WebException { Status: WebExceptionStatus.NameResolutionFailure
+                                    or WebExceptionStatus.ConnectFailure or WebExceptionStatus.SecureChannelFailure };
                 if (retryable && attempt < _retries) { await RestDestination.DelayBeforeRetryAsync(attempt, null, ct).ConfigureAwait(false); continue; }
                 return retryable
                     ? DeliveryResult.NotSent(Localizer.T("dest.http.e.transport", x.Message))
@@ -215,7 +212,7 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
             }
             using var _ = response;
 
-            if (response.StatusCode == HttpStatusCode.TooManyRequests || response.StatusCode == HttpStatusCode.ServiceUnavailable)
+            if (response.StatusCode == (HttpStatusCode)429 || response.StatusCode == HttpStatusCode.ServiceUnavailable)
             {
                 if (attempt < _retries) { await RestDestination.DelayBeforeRetryAsync(attempt, response.Headers.RetryAfter, ct).ConfigureAwait(false); continue; }
             }
@@ -227,13 +224,12 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
 
             // grpc-status travels in trailers on a full response, or in the initial headers on a
             // trailers-only one (error before any message) — both are allowed by the protocol.
-            var grpcStatus = ReadHeader(response.TrailingHeaders, "grpc-status") ?? ReadHeader(response.Headers, "grpc-status");
+            var grpcStatus = ReadHeader(response.Headers, "grpc-status");
             if (grpcStatus is null || !int.TryParse(grpcStatus, out var gs))
                 return DeliveryResult.Unknown(Localizer.T("dest.grpc.e.nostatus"));
             if (gs == 0)
                 return DeliveryResult.Confirmed(Localizer.T("dest.grpc.ok", Math.Max(0, body.Length - 5)));
-            var msgText = ReadHeader(response.TrailingHeaders, "grpc-message")
-                          ?? ReadHeader(response.Headers, "grpc-message");
+            var msgText = ReadHeader(response.Headers, "grpc-message");
             var detail = msgText is { Length: > 0 } ? " " + SanitizeDetail(Uri.UnescapeDataString(msgText)) : "";
             var code = StatusName(gs);
             if (gs is 8 or 14 && attempt < _retries)

@@ -29,7 +29,7 @@ public sealed class DatabaseTableDestination : IIntegrationDestination, System.I
             null, LocalizedStrings.HZ(), false, LocalizedStrings.h()),
         new(LocalizedStrings.Fo(), LocalizedStrings.hk(), DestinationFieldKind.Text, LocalizedStrings.h(),
             null, LocalizedStrings.hL(), false, LocalizedStrings.h()),
-        new(LocalizedStrings.hE(), LocalizedStrings.hl(), DestinationFieldKind.Selector, LocalizedStrings.he(),
+        new(LocalizedStrings.hE(), LocalizedStrings.hl(), DestinationFieldKind.Choice, LocalizedStrings.he(),
             [LocalizedStrings.he(), LocalizedStrings.hF()], LocalizedStrings.hM(), false, LocalizedStrings.h()),
         new(LocalizedStrings.hf(), LocalizedStrings.hm(), DestinationFieldKind.Text, LocalizedStrings.h(),
             null, LocalizedStrings.hN(), false, LocalizedStrings.h())
@@ -182,7 +182,7 @@ public sealed class DatabaseTableDestination : IIntegrationDestination, System.I
         for (var i = 0; i < batch.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
-            var row = JsonDictionaries.ParseToDictionary(batch[i].Message.Payload);
+            var row = JsonDictionaries.ParseToDictionary(batch[i].Payload);
 
             // Los miembros que la tabla no declara se eliminan, para no fallar con su nombre.
             foreach (var name in row.Keys.Where(name => !columns.ContainsKey(name)).ToList())

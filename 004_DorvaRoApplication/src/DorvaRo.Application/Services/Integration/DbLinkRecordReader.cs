@@ -36,13 +36,13 @@ public static class DbLinkRecordReader
         IntegrationSource s, string connection,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
-        await using var conn = Open(s.Kind, connection);
-        await using var cmd = conn.CreateCommand();
+        using var conn = Open(s.Kind, connection);
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = Select(s);
         cmd.CommandTimeout = 0;
         // SequentialAccess: forward-only reading, so large results stream without full buffering.
         // Values are read positionally in the same order the column names were captured.
-        await using var r = await cmd.ExecuteReaderAsync(CommandBehavior.SequentialAccess, ct).ConfigureAwait(false);
+        using var r = await cmd.ExecuteReaderAsync(CommandBehavior.SequentialAccess, ct).ConfigureAwait(false);
         var names = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToArray();
         while (await r.ReadAsync(ct).ConfigureAwait(false))
         {

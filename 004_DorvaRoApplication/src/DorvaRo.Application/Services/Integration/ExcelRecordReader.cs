@@ -14,7 +14,7 @@ public static class ExcelRecordReader
         IntegrationSource source,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
-        await using var stream = new FileStream(source.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var stream = new FileStream(source.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var book = new XLWorkbook(stream);
 
         IXLWorksheet sheet;

@@ -27,7 +27,7 @@ public sealed class FileDestination : IIntegrationDestination, IAsyncDisposable
         new(IntegrationConfigKeys.Format, Strings.FieldFormat, DestinationFieldKind.Choice, Csv, [Csv, JsonLines], Strings.FieldFormatHelp, false, ""),
         new(IntegrationConfigKeys.FileMode, Strings.FieldFileMode, DestinationFieldKind.Choice, Replace, [Replace, Append], Strings.FieldFileModeHelp, false, ""),
         new(IntegrationConfigKeys.Delimiter, Strings.FieldDelimiter, DestinationFieldKind.Text, ",", null, Strings.FieldDelimiterHelp, false, ""),
-        new(IntegrationConfigKeys.Neutralize, Strings.FieldNeutralize, DestinationFieldKind.Flag, "true", null, Strings.FieldNeutralizeHelp, false, ""),
+        new(IntegrationConfigKeys.Neutralize, Strings.FieldNeutralize, DestinationFieldKind.Check, "true", null, Strings.FieldNeutralizeHelp, false, ""),
     ];
 
     private readonly string _path;
@@ -60,7 +60,7 @@ public sealed class FileDestination : IIntegrationDestination, IAsyncDisposable
 
         if (path.Length == 0)
             problems.Add(Localizer.T(Strings.IntDestPathRequired));
-        else if (!Path.IsPathFullyQualified(path))
+        else if (!Path.IsPathRooted(path))
             problems.Add(Localizer.T(Strings.IntDestPathNotAbsolute));
         else
         {
@@ -174,7 +174,7 @@ public sealed class FileDestination : IIntegrationDestination, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_csvWriter is not null) await _csvWriter.DisposeAsync().ConfigureAwait(false);
-        else if (_jsonWriter is not null) await _jsonWriter.DisposeAsync().ConfigureAwait(false);
+        else if (_jsonWriter is not null) _jsonWriter.Dispose();
         else if (_stream is not null) await _stream.DisposeAsync().ConfigureAwait(false);
     }
 }

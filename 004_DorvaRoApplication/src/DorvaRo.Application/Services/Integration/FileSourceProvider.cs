@@ -37,7 +37,7 @@ public sealed partial class FileSourceProvider : IDatabaseProvider
     public static IAsyncEnumerable<IDictionary<string, object?>> ReadRecordsAsync(IntegrationSource source, string? connection = null, CancellationToken ct = default)
         => source.Kind switch
         {
-            IntegrationSourceKind.DbLink or IntegrationSourceKind.SqliteCyvabex => DbLinkRecordReader.ReadAsync(source, connection ?? source.Connection, ct),
+            IntegrationSourceKind.Odbc or IntegrationSourceKind.OleDb => DbLinkRecordReader.ReadAsync(source, connection ?? source.Connection, ct),
             IntegrationSourceKind.Csv => CsvRecordReader.ReadAsync(source, ct),
             IntegrationSourceKind.Excel => ExcelRecordReader.ReadAsync(source, ct),
             IntegrationSourceKind.Json => JsonRecordReader.ReadAsync(source, ct),
@@ -51,7 +51,7 @@ public sealed partial class FileSourceProvider : IDatabaseProvider
         new()
         {
             Name = Path.GetFileName(source.FilePath),
-            Type = DatabaseType.SQLite,
+            Type = DatabaseType.Sqlite,
             DatabaseName = source.FilePath,
             ExtraParams = "Pooling=False;Cache=Shared;"
         };
@@ -101,7 +101,7 @@ public sealed partial class FileSourceProvider : IDatabaseProvider
         }
     }
 
-    public DatabaseType SupportedType => DatabaseType.SQLite;
+    public DatabaseType SupportedType => DatabaseType.Sqlite;
 
     public bool IsSchemaless => false;
 

@@ -50,7 +50,7 @@ public static class JsonRecordReader
         }
 
         var path = (source.JsonCollectionPath ?? "").Trim();
-        await using (var stream = new FileStream(source.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, useAsync: true))
+        using (var stream = new FileStream(source.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, useAsync: true))
         {
             // Массив записей в корне без пути — читается потоково.
             if (path.Length == 0 && await StartsWithArrayAsync(stream, ct).ConfigureAwait(false))
@@ -71,8 +71,7 @@ public static class JsonRecordReader
             using (var doc = await JsonDocument.ParseAsync(stream, new JsonDocumentOptions { MaxDepth = MaxDepth }, ct).ConfigureAwait(false))
             {
                 JsonElement root = doc.RootElement;
-                foreach (string part in path.Split(
-                    '.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (string part in path.Split('.').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray())
                 {
                     if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(part, out JsonElement next))
                         throw new InvalidDataException(Localizer.T("Tab.JsonPathNotFound", path, part));

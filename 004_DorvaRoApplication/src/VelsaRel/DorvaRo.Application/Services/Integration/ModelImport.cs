@@ -110,10 +110,10 @@ public static class ModelImport
         if (node is not JsonValue v) return IntegrationFieldType.String;
         if (v.TryGetValue<bool>(out _)) return IntegrationFieldType.Boolean;
         if (v.GetValueKind() == JsonValueKind.Number)
-            return v.TryGetValue<long>(out _) ? IntegrationFieldType.Long : IntegrationFieldType.Decimal;
+            return v.TryGetValue<long>(out _) ? IntegrationFieldType.Integer : IntegrationFieldType.Decimal;
         if (v.TryGetValue<string>(out var text) && text.Length >= 10 && text[4] == '-' && text[7] == '-' &&
             DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out _))
-            return IntegrationFieldType.Date;
+            return IntegrationFieldType.DateTime;
         return IntegrationFieldType.String;   // text, null, or a date-shaped guess that did not parse
     }
 
@@ -154,10 +154,10 @@ public static class ModelImport
                     Required = required.Contains(name),
                     Type = type switch
                     {
-                        "integer" => IntegrationFieldType.Long,
+                        "integer" => IntegrationFieldType.Integer,
                         "number" => IntegrationFieldType.Decimal,
                         "boolean" => IntegrationFieldType.Boolean,
-                        _ => resolved["format"]?.ToString() is "date" or "date-time" ? IntegrationFieldType.Date : IntegrationFieldType.String
+                        _ => resolved["format"]?.ToString() is "date" or "date-time" ? IntegrationFieldType.DateTime : IntegrationFieldType.String
                     }
                 });
         }

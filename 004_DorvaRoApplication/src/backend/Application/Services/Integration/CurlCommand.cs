@@ -132,7 +132,7 @@ public static class CurlCommand
 
         var destination = new IntegrationDestination
         {
-            Kind = IntegrationDestinationKind.Curl
+            Kind = IntegrationDestinationKind.Rest
         };
         var secrets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

@@ -150,19 +150,19 @@ public sealed class SendCheckpoints
     /// (not a health source) with a key column.
     /// </summary>
     public static bool ResumesByKey(IntegrationSource s) =>
-        s.Kind == IntegrationSourceKind.Databank && !s.IsHealth && !string.IsNullOrWhiteSpace(s.KeyColumn);
+        s.Kind == IntegrationSourceKind.Database && !s.IsHealth && !string.IsNullOrWhiteSpace(s.KeyColumn);
 
     /// <summary>Whether the source can be resumed at all - countable or by the key counter.</summary>
     public static bool Resumable(IntegrationSource s) =>
         s.IsHealth
-            ? s.MessageInput != HealthMessageInput.Databank
+            ? s.MessageInput != HealthMessageInput.DatabaseColumn
               || !string.IsNullOrWhiteSpace(s.KeyColumn)
-            : s.Kind != IntegrationSourceKind.Databank || !string.IsNullOrWhiteSpace(s.KeyColumn);
+            : s.Kind != IntegrationSourceKind.Database || !string.IsNullOrWhiteSpace(s.KeyColumn);
 
     /// <summary>The source's (union) content stamp - see SendCheckpoint.SourceStamp.</summary>
     public static string? SourceStamp(IntegrationSource s)
     {
-        var databank = s.IsHealth ? s.MessageInput == HealthMessageInput.Databank : s.Kind == IntegrationSourceKind.Databank;
+        var databank = s.IsHealth ? s.MessageInput == HealthMessageInput.DatabaseColumn : s.Kind == IntegrationSourceKind.Database;
         var path = s.FilePath;
         if (databank || string.IsNullOrWhiteSpace(path))
             return null;   // databank source or no path - no file stamp

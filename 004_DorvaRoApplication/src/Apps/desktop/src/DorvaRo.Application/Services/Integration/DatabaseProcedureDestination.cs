@@ -34,9 +34,9 @@ public sealed partial class DatabaseProcedureDestination : IIntegrationDestinati
     public static readonly DestinationField[] Fields =
     [
         new(ConnectionProfileHostId.FieldName, "integration.dest.host",
-            DestinationFieldKind.Host, "", HintKey: "integration.dest.hostHint"),
+            DestinationFieldKind.Connection, "", Hint: "integration.dest.hostHint"),
         new(FieldName, "integration.dest.routine",
-            DestinationFieldKind.Text, "", HintKey: "integration.dest.procedureHint"),
+            DestinationFieldKind.Text, "", Hint: "integration.dest.procedureHint"),
         new(FieldKindName, "integration.dest.routineKind",
             DestinationFieldKind.Choice, FieldKindAuto, [FieldKindAuto, FieldKindProcedure, "function"],
             "integration.dest.routineKindHint"),
@@ -60,7 +60,7 @@ public sealed partial class DatabaseProcedureDestination : IIntegrationDestinati
                 config.Get(ConnectionProfileHostId.FieldName, string.Empty)));
         else
         {
-            if (profile.Type == DatabaseType.Csv)
+            if (profile.Type == DatabaseType.Sqlite)
                 issues.Add(Localizer.T("integration.dest.err.csvNotSupported"));
             if (profile.Access == ProfileAccess.ReadOnly)
                 issues.Add(Localizer.T("integration.dest.err.profileReadOnly", profile.Name));
