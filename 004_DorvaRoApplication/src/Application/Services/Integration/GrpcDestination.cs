@@ -31,14 +31,14 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
             null, "dest.grpc.f.rpc.h"),
         new("auth", "dest.grpc.f.auth", DestinationFieldKind.Choice, "none",
             ["none", "bearer", "basic", "header"], "dest.grpc.f.auth.h"),
-        new(SecretNames.Token, "dest.grpc.f.token", DestinationFieldKind.Secret, "", null, "", false, "grp.dest.grpc.h"),
-        new("username", "dest.http.f.user", DestinationFieldKind.Text, "", null, "", false, "grp.dest.grpc.h1"),
-        new(SecretNames.Password, "dest.http.f.pass", DestinationFieldKind.Secret, "", null, "", false, "grp.dest.grpc.h1"),
-        new("hname", "dest.http.f.hname", DestinationFieldKind.Text, "", null, "dest.grpc.f.hname.h", false, "grp.dest.grpc.h2"),
-        new(SecretNames.HeaderValue, "dest.http.f.hvalue", DestinationFieldKind.Secret, "", null, "", false, "grp.dest.grpc.h2"),
+        new(SecretNames.Token, "dest.grpc.f.token", DestinationFieldKind.Secret, "", null, "", false, "auth=bearer"),
+        new("username", "dest.http.f.user", DestinationFieldKind.Text, "", null, "", false, "auth=basic"),
+        new(SecretNames.Password, "dest.http.f.pass", DestinationFieldKind.Secret, "", null, "", false, "auth=basic"),
+        new("hname", "dest.http.f.hname", DestinationFieldKind.Text, "", null, "dest.grpc.f.hname.h", false, "auth=header"),
+        new(SecretNames.HeaderValue, "dest.http.f.hvalue", DestinationFieldKind.Secret, "", null, "", false, "auth=header"),
         new("includes", "dest.grpc.f.includes", DestinationFieldKind.Text, "", null, "dest.grpc.f.includes.h", true),
         new("timeout", "dest.http.f.timeout", DestinationFieldKind.Number, "60", null, "dest.grpc.f.timeout.h", true),
-        new("retries", "dest.http.f.retries", DestinationFieldKind.Number, "2", null, "grp.dest.grpc.h3", true),
+        new("retries", "dest.http.f.retries", DestinationFieldKind.Number, "2", null, "dest.grpc.f.retries.h", true),
         new("insecure", "dest.http.f.https", DestinationFieldKind.Check, "false", null, "dest.grpc.f.insecure.h", true)
     ];
 
