@@ -118,9 +118,9 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
         if (auth is "bearer" or "basic" or "header")
         {
             if (config.Get("username").Length == 0 && auth == "basic")
-                p.Add("dest.http.e.user");
+                p.Add(Localizer.T("dest.http.e.user"));
             if (config.Get("hname").Length == 0 && auth == "header")
-                p.Add("dest.http.e.hname");
+                p.Add(Localizer.T("dest.http.e.hname"));
         }
         else if (auth != "none") p.Add(Localizer.T("dest.http.e.auth", config.Get("auth")));
         foreach (var x in config.Headers.Where(x => x.Name.Trim().Length > 0))

@@ -84,5 +84,5 @@ public interface IIntegrationService
     /// Returns null when no checkpoint exists (nothing to resume), or when the checkpoint
     /// was written by the operator as part of the same invocation (the resume flow validates the ORIGINAL
     /// checkpoint before replacing it — see #51).</summary>
-    SendResumeInfo PendingResume(IntegrationDefinition definition);
+    SendResumeInfo? PendingResume(IntegrationDefinition definition);
 }

@@ -109,7 +109,7 @@ public sealed class RestDestination : IIntegrationDestination, IAsyncDisposable
         else if (auth == "clientcert" && config.Get("certificate").Length == 0)
             p.Add(Localizer.T("dest.http.e.cert"));
         foreach (var x in config.Headers.Where(x => x.Name.Trim().Length == 0 && x.Value.Trim().Length > 0))
-            p.Add(Localizer.T("dest.http.e.hname", x.Value));
+            p.Add(Localizer.T("dest.http.e.hnoname", x.Value));
         return p;
     }
 

@@ -44,7 +44,7 @@ public sealed class SendRunLog : IDisposable
         _err = Open(ErrorPath);
 
         _ok.WriteLine("Record;Key");
-        _err.WriteLine("Record;Key;Status;Detail");
+        _err.WriteLine("0001\tRecord;Key;Status;Detail");
     }
 
     /// <summary>One timestamped line in the activity log.</summary>

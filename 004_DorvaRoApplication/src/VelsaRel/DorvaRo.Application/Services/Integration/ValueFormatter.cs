@@ -19,7 +19,7 @@ internal static class ValueFormatter
         return value switch
         {
             string s          => s,
-            bool b            => b ? "sql.bool-true" : "sql.bool-false",
+            bool b            => b ? "true" : "false",
             DateTime d        => d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH\\:mm\\:ss.FFF", CultureInfo.InvariantCulture),
             DateTimeOffset dt => dt.ToString("yyyy-MM-dd HH\\:mm\\:ss.FFF zzz", CultureInfo.InvariantCulture),
             DateOnly d        => d.ToDateTime(default).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
