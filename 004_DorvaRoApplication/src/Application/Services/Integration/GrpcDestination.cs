@@ -94,7 +94,7 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
         else
         {
             if (uri.Scheme == Uri.UriSchemeHttp && !uri.IsLoopback && !config.GetBool("insecure"))
-                p.Add(Localizer.T("dest.grpc.e.http"));
+                p.Add(Localizer.T("dest.http.e.plain"));
             if (uri.AbsolutePath.Trim('/').Length > 0 || uri.Query.Length > 0)
                 p.Add(Localizer.T("dest.grpc.e.endpoint.path"));
         }
