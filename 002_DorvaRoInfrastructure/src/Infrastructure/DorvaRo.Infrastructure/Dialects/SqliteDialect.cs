@@ -10,7 +10,7 @@ public sealed class SqliteDialect : SqlDialectBase
 
     protected override char QuoteEndChar => '"';
 
-    protected override string TextLength(string column) => $"total(length(cast({column} as text)))";
+    protected override string TextLength(string column) => $"length(cast({column} as text))";
 
     public override int MaxParametersPerCommand => 900;
 

@@ -1,0 +1,296 @@
+using System.Text;
+using System.Text.Json;
+using System.Xml.Linq;
+using ClosedXML.Excel;
+using DorvaRo.Application.Presets;
+using DorvaRo.Application.Services;
+using DorvaRo.Application.Services.DataGen;
+using DorvaRo.Application.Services.Health;
+using DorvaRo.Application.Services.Integration;
+using DorvaRo.Application.Services.SqlAssist;
+using DorvaRo.Domain.Entities;
+using DorvaRo.Domain.Interfaces;
+using DorvaRo.Infrastructure.Factories;
+using DorvaRo.Infrastructure.Services;
+using DorvaRo.Licensing.Api;
+using DorvaRo.Licensing.Crypto;
+using DorvaRo.Licensing.Hardware;
+using DorvaRo.Licensing.Services;
+using DorvaRo.Licensing.Storage;
+using Xunit;
+
+namespace DorvaRo.Tests;
+
+/// <summary>The Application's services as the program creates them, on tables the tests make.</summary>
+public class ApplicationTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "dorvaro-app-" + Guid.NewGuid().ToString("N"));
+    private readonly ProviderFactory _providers = new();
+    private readonly ProfileRepository _repo;
+
+    public ApplicationTests()
+    {
+        Directory.CreateDirectory(_dir);
+        _repo = new ProfileRepository(Path.Combine(_dir, "profiles.json"));
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    public static TheoryData<DatabaseType> Engines => InfrastructureTests.Engines;
+
+    /// <summary>The licence service with no licence stored: the Free tier.</summary>
+    private LicenseService FreeTier() => new(new WindowsHardwareIdentityProvider(), new LocalLicenseStorage(Path.Combine(_dir, "licence.dat")),
+        new LicenseSignatureVerifier(), new OfflineLicenseApiClient(), "1.0.0");
+
+    private async Task<ConnectionProfile> SavedAsync(DatabaseType type, string name)
+    {
+        var profile = InfrastructureTests.Server(type, _dir);
+        profile.Name = name;
+        if (type == DatabaseType.Sqlite) profile.DatabaseName = Path.Combine(_dir, name + ".db");
+        await _repo.SaveAsync(profile);
+        return profile;
+    }
+
+    private async Task<string> TableAsync(ConnectionProfile profile, int rows, Func<int, string>? name = null)
+    {
+        var table = "a_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var provider = _providers.GetProvider(profile.Type);
+        await provider.ExecuteDdlAsync(profile, $"CREATE TABLE {table} (id INT NOT NULL PRIMARY KEY, name VARCHAR(40), amount DECIMAL(10,2))");
+        if (rows > 0)
+            await provider.BulkInsertAsync(profile, table, new[] { "id", "name", "amount" },
+                Enumerable.Range(1, rows).Select(i => (IDictionary<string, object?>)new Dictionary<string, object?>
+                    { ["id"] = i, ["name"] = name?.Invoke(i) ?? "n" + i, ["amount"] = i * 1.25m }).ToList());
+        return table;
+    }
+
+    private async Task<List<IDictionary<string, object?>>> RowsAsync(ConnectionProfile profile, string table)
+        => await _providers.GetProvider(profile.Type).FetchPageAsync(profile, table, "id", null, 1000, null);
+
+    [Theory]
+    [MemberData(nameof(Engines))]
+    public async Task Sync_copies_and_updates_rows_by_key_in_each_mode(DatabaseType type)
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(type, "dst");
+        var from = await TableAsync(source, 6, i => "new" + i);
+        var sync = new SyncService(_repo, _providers);
+        SyncOperation Op(SyncMode mode, string to) => new()
+        {
+            SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = from, DestTableName = to, KeyColumn = "id", Mode = mode, PageSize = 4
+        };
+        foreach (var (mode, expected) in new[]
+        {
+            (SyncMode.InsertNew, new[] { "old1", "old2", "new3", "new4", "new5", "new6" }),
+            (SyncMode.Upsert, new[] { "new1", "new2", "new3", "new4", "new5", "new6" }),
+            (SyncMode.UpdateOnly, new[] { "new1", "new2" }),
+            (SyncMode.ForceLoad, new[] { "new1", "new2", "new3", "new4", "new5", "new6" }),
+        })
+        {
+            var to = await TableAsync(target, 2, i => "old" + i);
+            try
+            {
+                var result = await sync.SynchronizeAsync(Op(mode, to));
+                Assert.True(result.Success, mode + ": " + result.Message);
+                Assert.Equal(expected, (await RowsAsync(target, to)).Select(r => r["name"]));
+            }
+            finally { await _providers.GetProvider(type).ExecuteDdlAsync(target, $"DROP TABLE {to}"); }
+        }
+        var empty = await TableAsync(target, 0);
+        var inserted = await sync.SynchronizeAsync(Op(SyncMode.InsertOnly, empty));
+        Assert.Equal(6, inserted.Inserted);
+        await _providers.GetProvider(type).ExecuteDdlAsync(target, $"DROP TABLE {empty}");
+    }
+
+    [Fact]
+    public async Task Sync_on_the_free_tier_stops_at_its_row_cap()
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(DatabaseType.Sqlite, "dst");
+        var from = await TableAsync(source, 130);
+        var to = await TableAsync(target, 0);
+        var result = await new SyncService(_repo, _providers, license: FreeTier()).SynchronizeAsync(new SyncOperation
+        {
+            SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = from, DestTableName = to, KeyColumn = "id", Mode = SyncMode.Upsert
+        });
+        Assert.Equal(TrialLimits.MaxRowsPerRun, (await RowsAsync(target, to)).Count);
+        Assert.Equal(TrialLimits.MaxRowsPerRun, result.Inserted);
+    }
+
+    [Theory]
+    [MemberData(nameof(Engines))]
+    public async Task Compare_finds_missing_extra_and_changed_rows(DatabaseType type)
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(type, "dst");
+        var left = await TableAsync(source, 5);
+        var right = await TableAsync(target, 6, i => i == 2 ? "changed" : "n" + i);
+        var provider = _providers.GetProvider(type);
+        try
+        {
+            await provider.ExecuteDdlAsync(target, $"DELETE FROM {right} WHERE id = 4");
+            var result = await new CompareService(_repo, _providers).CompareAsync(new CompareOperation
+            {
+                SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = left, DestTableName = right, KeyColumn = "id"
+            });
+            Assert.True(result.Success, result.Message);
+            Assert.Equal((1, 1, 1, 3), (result.MissingInDestinationCount, result.MissingInSourceCount, result.MismatchedCount, result.MatchedCount));
+        }
+        finally { await provider.ExecuteDdlAsync(target, $"DROP TABLE {right}"); }
+    }
+
+    [Fact]
+    public async Task Export_writes_a_table_in_each_file_format_that_reads_back()
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var table = await TableAsync(source, 3, i => i == 2 ? "a \"quoted\", name" : "n" + i);
+        var export = new ExportService(_repo, _providers);
+        async Task<string> Export(ExportFormat format, string ext)
+        {
+            var path = Path.Combine(_dir, "out." + ext);
+            var result = await export.ExportAsync(new ExportOperation
+            {
+                SourceProfileId = source.Id, SourceTableName = table, KeyColumn = "id", Format = format, DestinationPath = path,
+                CsvDelimiter = ",", EncodingName = "utf-8", SqlTerminator = ";", TargetObjectName = "copy"
+            });
+            Assert.True(result.Success, format + ": " + result.Message);
+            Assert.Equal(3, result.RowsWritten);
+            return path;
+        }
+        var csv = File.ReadAllLines(await Export(ExportFormat.Csv, "csv"));
+        Assert.Equal(4, csv.Length);
+        Assert.Contains("\"a \"\"quoted\"\", name\"", csv[2]);
+        using (var json = JsonDocument.Parse(File.ReadAllText(await Export(ExportFormat.Json, "json"))))
+            Assert.Equal("a \"quoted\", name", json.RootElement[1].GetProperty("name").GetString());
+        Assert.Equal(3, XDocument.Load(await Export(ExportFormat.Xml, "xml")).Root!.Elements().Count());
+        Assert.Contains("<table", File.ReadAllText(await Export(ExportFormat.Html, "html")), StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("| n3 |", File.ReadAllText(await Export(ExportFormat.Markdown, "md")));
+        using (var book = new XLWorkbook(await Export(ExportFormat.Excel, "xlsx")))
+            Assert.Equal("n3", book.Worksheet(1).Cell(4, 2).GetString());
+
+        var script = File.ReadAllText(await Export(ExportFormat.SqlInsert, "sql"));
+        var target = await SavedAsync(DatabaseType.Sqlite, "dst");
+        var copy = await TableAsync(target, 0);
+        await _providers.GetProvider(DatabaseType.Sqlite).ExecuteDdlAsync(target, script.Replace("copy", copy));
+        Assert.Equal(3, (await RowsAsync(target, copy)).Count);
+    }
+
+    [Theory]
+    [MemberData(nameof(Engines))]
+    public async Task Data_generation_inserts_rows_that_keep_their_rules(DatabaseType type)
+    {
+        var target = await SavedAsync(type, "dst");
+        var table = await TableAsync(target, 0);
+        var service = new DataGeneratorService(_providers);
+        var request = new DataGenRequest(new List<ColumnGenPlan>
+        {
+            new() { ColumnName = "id", Category = TypeCategory.Int32, IsPrimaryKey = true, Strategy = GenStrategy.Sequence },
+            new() { ColumnName = "name", Category = TypeCategory.Text, MaxLength = 40, Strategy = GenStrategy.PickList, Options = "red, green" },
+            new() { ColumnName = "amount", Category = TypeCategory.Decimal, Strategy = GenStrategy.IntRange, Options = "5,9" },
+        }, 50, Seed: 7);
+        Assert.DoesNotContain(service.Validate(request), w => w.Blocking);
+        Assert.Equal(50, await service.WriteToTableAsync(target, table, request));
+        var rows = await RowsAsync(target, table);
+        Assert.Equal(Enumerable.Range(1, 50).Select(i => (long)i), rows.Select(r => Convert.ToInt64(r["id"])));
+        Assert.All(rows, r => Assert.Contains((string)r["name"]!, new[] { "red", "green" }));
+        Assert.All(rows, r => Assert.InRange(Convert.ToDecimal(r["amount"]), 5m, 9m));
+        Assert.Contains(service.Validate(request with { Columns = new List<ColumnGenPlan> { new() { ColumnName = "name", Strategy = GenStrategy.PickList } } }), w => w.Blocking);
+        await _providers.GetProvider(type).ExecuteDdlAsync(target, $"DROP TABLE {table}");
+    }
+
+    [Theory]
+    [MemberData(nameof(Engines))]
+    public async Task Integration_sends_a_csv_file_to_a_table_and_a_json_file_to_a_file(DatabaseType type)
+    {
+        var target = await SavedAsync(type, "dst");
+        var table = await TableAsync(target, 0);
+        var csv = Path.Combine(_dir, "people.csv");
+        File.WriteAllText(csv, "id;name;amount\n1;Ana;10.5\n2;\"Bo; Jr\";7\n", new UTF8Encoding(false));
+        var service = new IntegrationService(_repo, _providers, new IntegrationDestinationFactory(null, _repo, _providers), null, null, _dir);
+        List<IntegrationFieldMap> Maps(params string[] names) => names.Select(n => new IntegrationFieldMap { Source = n, Target = n, Type = IntegrationFieldType.String }).ToList();
+        var toTable = new IntegrationDefinition
+        {
+            Name = "csv-table", Source = new IntegrationSource { Kind = IntegrationSourceKind.Csv, FilePath = csv, Encoding = "utf-8" },
+            Mapping = Maps("id", "name", "amount"),
+            Destination = new IntegrationDestination { Kind = IntegrationDestinationKind.DatabaseTable, Settings = new() { ["profile"] = target.Name, ["table"] = table } },
+        };
+        var result = await service.RunAsync(toTable);
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(new[] { "Ana", "Bo; Jr" }, (await RowsAsync(target, table)).Select(r => r["name"]));
+        await _providers.GetProvider(type).ExecuteDdlAsync(target, $"DROP TABLE {table}");
+
+        var json = Path.Combine(_dir, "people.json");
+        File.WriteAllText(json, "[{\"id\":1,\"addr\":{\"city\":\"Lx\"}},{\"id\":2,\"addr\":{\"city\":\"Po\"}}]");
+        var output = Path.Combine(_dir, "cities.csv");
+        var toFile = new IntegrationDefinition
+        {
+            Name = "json-file", Source = new IntegrationSource { Kind = IntegrationSourceKind.Json, FilePath = json, Encoding = "utf-8" },
+            Mapping = new() { new() { Source = "addr.city", Target = "city", Type = IntegrationFieldType.String } },
+            Destination = new IntegrationDestination { Kind = IntegrationDestinationKind.File, Settings = new() { ["path"] = output, ["format"] = "csv" } },
+        };
+        Assert.True((await service.RunAsync(toFile)).Success);
+        Assert.Contains("Po", File.ReadAllText(output));
+    }
+
+    [Fact]
+    public void Health_messages_are_parsed_and_an_unreadable_one_is_reported()
+    {
+        var hl7 = Hl7Message.Parse("MSH|^~\\&|LAB|HOSP|EHR|HOSP|20240101120000||ADT^A01|MSG0001|P|2.5\rPID|1||12345^^^HOSP||Doe^John||19800101|M\r");
+        Assert.Equal(Hl7Unreadable.None, hl7.Unreadable);
+        Assert.Equal("ADT^A01", hl7.MessageType);
+        Assert.Equal("Doe^John", hl7.Field("PID", 5));
+        Assert.NotEqual(Hl7Unreadable.None, Hl7Message.Parse("MSH/bad separators").Unreadable);
+
+        var bundle = "{\"resourceType\":\"Bundle\",\"type\":\"collection\",\"entry\":[{\"resource\":{\"resourceType\":\"Patient\",\"id\":\"p1\",\"name\":[{\"family\":\"Doe\"}]}}]}";
+        var resources = FhirResource.ParseAll(bundle);
+        Assert.Contains(resources, r => r.Unreadable == Hl7Unreadable.None && r.Flatten().Values.Contains("Doe"));
+
+        var tiss = "<ans:mensagemTISS xmlns:ans=\"http://www.ans.gov.br/padroes/tiss/schemas\"><ans:cabecalho><ans:Padrao>3.05.00</ans:Padrao></ans:cabecalho>"
+            + "<ans:prestadorParaOperadora><ans:loteGuias><ans:numeroLote>12</ans:numeroLote><ans:guiasTISS><ans:guiaConsulta><ans:numeroGuiaPrestador>777</ans:numeroGuiaPrestador>"
+            + "</ans:guiaConsulta></ans:guiasTISS></ans:loteGuias></ans:prestadorParaOperadora></ans:mensagemTISS>";
+        var guide = Assert.Single(TissGuide.ParseAll(tiss));
+        Assert.Equal(Hl7Unreadable.None, guide.Unreadable);
+        Assert.Contains("777", guide.Fields.Values.Select(v => v?.ToString()));
+        Assert.NotEqual(Hl7Unreadable.None, Assert.Single(TissGuide.ParseAll("not xml at all")).Unreadable);
+    }
+
+    [Fact]
+    public void Sql_assist_formats_a_query_and_completes_tables_and_columns()
+    {
+        var formatted = SqlFormatter.Format("select a.id,b.name from orders a join items b on a.id=b.order_id where a.id>1 and b.name like 'x%'");
+        Assert.StartsWith("SELECT", formatted);
+        Assert.Contains("\nFROM", formatted.Replace("\r", ""));
+        Assert.Contains("\n  AND", formatted.Replace("\r", ""));
+        Assert.Equal(formatted, SqlFormatter.Format(formatted));
+        const string sql = "SELECT u. FROM users u WHERE ";
+        var column = SqlCompletion.At(sql, sql.IndexOf("u.") + 2);
+        Assert.Equal((CompletionKind.Column, "users"), (column.Kind, column.Table));
+        Assert.Equal(CompletionKind.Table, SqlCompletion.At("SELECT * FROM us", 16).Kind);
+        Assert.Equal(CompletionKind.None, SqlCompletion.At("SELECT 'FROM x", 14).Kind);
+    }
+
+    [Theory]
+    [MemberData(nameof(Engines))]
+    public async Task Clone_table_copies_a_table_with_its_data_and_the_replicated_pair_checks_by_checksum(DatabaseType type)
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(type, "dst");
+        var table = await TableAsync(source, 5);
+        var src = (_providers.GetProvider(source.Type), source);
+        var dst = (_providers.GetProvider(type), target);
+        var preset = new CloneTablePreset { Tables = { table }, CopyData = true };
+        var plan = await CloneTableRun.PlanAsync(src, dst, preset.Tables, default);
+        var cloned = await CloneTableRun.RunAsync(new SyncService(_repo, _providers), preset, plan, src, dst, _ => { }, default);
+        try
+        {
+            Assert.True(cloned.Success, cloned.Error);
+            Assert.Equal(new[] { "n1", "n2", "n3", "n4", "n5" }, (await RowsAsync(target, table)).Select(r => r["name"]));
+
+            var pair = new ReplicatorPreset { Tables = { new ReplicatorTable { Table = table, Key = "id", Selected = true } } };
+            var same = Assert.Single(await ReplicatorRun.ChecksumAsync(pair, src, dst, null, default));
+            Assert.True(same.Success && same.ContentEqual == true && same.SourceCount == 5 && same.TargetCount == 5, same.Message);
+            await dst.Item1.ExecuteDdlAsync(target, $"UPDATE {table} SET amount = 99 WHERE id = 3");
+            Assert.False(Assert.Single(await ReplicatorRun.ChecksumAsync(pair, src, dst, null, default)).ContentEqual);
+        }
+        finally { await dst.Item1.ExecuteDdlAsync(target, $"DROP TABLE {table}"); }
+    }
+}
