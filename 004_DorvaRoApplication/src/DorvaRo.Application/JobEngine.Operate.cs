@@ -36,12 +36,12 @@ public sealed partial class JobEngine
     /// <summary>Sets a queued run's priority — a run already running is not touched; priority orders what has not started.</summary>
     public bool SetPriority(Guid id, int priority)
     {
-        ArgumentOutOfRangeException.ThrowIfLessThan(priority, 1);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(priority, 9);
+        if (priority < 1) throw new ArgumentOutOfRangeException(nameof(priority));
+        if (priority > 9) throw new ArgumentOutOfRangeException(nameof(priority));
         lock (_gate)
         {
             var run = _runs.FirstOrDefault(r => r.Id == id);
-            if (run == null || run.Status != ServerRunStatus.Queued)
+            if (run == null || run.Status != EngineRunStatus.Queued)
             {
                 return false;
             }
@@ -108,9 +108,9 @@ public sealed partial class JobEngine
                 return false;
             }
             run.Cancel.Cancel();
-            if (run.Status == ServerRunStatus.Queued)
+            if (run.Status == EngineRunStatus.Queued)
             {
-                Finish(run, ServerRunStatus.Cancelled, Msg.K("jobEngine.summary.cancelled"));
+                Finish(run, EngineRunStatus.Cancelled, Msg.K("jobEngine.summary.cancelled"));
             }
         }
         Dispatch();

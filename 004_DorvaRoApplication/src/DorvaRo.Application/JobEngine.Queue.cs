@@ -22,7 +22,7 @@ public sealed partial class JobEngine
             Cancel(run.Id);
             throw;
         }
-        return (run.Status == ServerRunStatus.Succeeded ? 0 : 1,
+        return (run.Status == EngineRunStatus.Succeeded ? 0 : 1,
             $"{run.Status} — {run.Summary}\n{run.Log}");
     }
 
@@ -37,12 +37,12 @@ public sealed partial class JobEngine
     /// repeat with no useful interval would saturate the server, which is exactly what the floor prevents.</summary>
     public EngineRepeat Repeat(string job, string file, TimeSpan every, string? queue = null, int? priority = null, int maxFailures = 5, bool paused = false)
     {
-        if (Resolve(queue ?? EngineQueue.Default) == null)
+        if (Resolve(queue ?? EngineConfig.DefaultQueue) == null)
         {
             throw new ArgumentException(string.Concat(Msg.K("jobEngine.unknownQueue"), queue), nameof(queue));
         }
-        ArgumentOutOfRangeException.ThrowIfLessThan(every, MinEvery);
-        ArgumentOutOfRangeException.ThrowIfLessThan(maxFailures, 1);
+        if (every < MinEvery) throw new ArgumentOutOfRangeException(nameof(every));
+        if (maxFailures < 1) throw new ArgumentOutOfRangeException(nameof(maxFailures));
         var repeat = new EngineRepeat
         {
             Job = job,
@@ -59,7 +59,7 @@ public sealed partial class JobEngine
 
         lock (_gate)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_disposed) throw new ObjectDisposedException(nameof(JobEngine));
             _repeats[job] = repeat;
         }
         RepeatsChanged?.Invoke();
@@ -95,12 +95,12 @@ public sealed partial class JobEngine
     /// <summary>Queues one run — refused if a job of the same name is already going.</summary>
     public EngineRun Enqueue(string job, string file, string origin, string? queue = null, int? priority = null)
     {
-        var target = Resolve(queue ?? EngineQueue.Default)
+        var target = Resolve(queue ?? EngineConfig.DefaultQueue)
             ?? throw new ArgumentException(string.Concat(Msg.K("jobEngine.unknownQueue"), queue), nameof(queue));
         EngineRun run;
         lock (_gate)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_disposed) throw new ObjectDisposedException(nameof(JobEngine));
             if (_runs.Any(r => !r.Finished && string.Equals(r.Job, job, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new InvalidOperationException(Msg.K("jobEngine.alreadyRunning"));

@@ -13,7 +13,7 @@ public sealed partial class JobEngine
     /// <summary>A run's effective priority now — its own value, raised one step per <see cref="AgingStep"/> waited,
     /// capped at 9.</summary>
     internal int GetEffectivePriority(EngineRun run)
-        => Math.Min(9, run.Priority + (int)((_clock.GetUtcNow().UtcDateTime - run.QueuedUtc) / AgingStep));
+        => Math.Min(9, run.Priority + (int)((_clock.GetUtcNow().UtcDateTime - run.QueuedUtc).Ticks / AgingStep.Ticks));
 
     /// <summary>The timer's tick — due repeats and aging are picked up here.</summary>
     private void Drive(object? state) => Dispatch();
@@ -41,21 +41,21 @@ public sealed partial class JobEngine
                     continue;
                 }
                 // A repeat naming a queue that is not configured runs on a stand-in of that name.
-                var queue = config.Queues.FirstOrDefault(q => string.Equals(q.Name, rep.Queue ?? EngineQueue.Default, StringComparison.OrdinalIgnoreCase))
-                    ?? new EngineQueue(rep.Queue ?? EngineQueue.Default, 1, 5, 0, 0);
+                var queue = config.Queues.FirstOrDefault(q => string.Equals(q.Name, rep.Queue ?? EngineConfig.DefaultQueue, StringComparison.OrdinalIgnoreCase))
+                    ?? new EngineQueue(rep.Queue ?? EngineConfig.DefaultQueue, 1, 5, 0, 0);
                 Create(rep.Job, rep.File, RepeatOrigin, queue, rep.Priority);
                 rep.NextUtc = DateTime.MaxValue; // one in flight — the next interval is set when this one ends
             }
 
             var pairs = _runs
-                .Where(r => r.Status == ServerRunStatus.Queued)
+                .Where(r => r.Status == EngineRunStatus.Queued)
                 .Select(r => (run: r, queue: config.Queues.FirstOrDefault(q => string.Equals(q.Name, r.Queue, StringComparison.OrdinalIgnoreCase))))
-                .Select(x => (x.run, queue: x.queue ?? (config.Queues.Count > 0 ? config.Queues[0] : new EngineQueue(EngineQueue.Default, 1, 5, 0, 0))));
-            while (_runs.Count(r => r.Status == ServerRunStatus.Running) < Math.Max(1, config.MaxParallel))
+                .Select(x => (x.run, queue: x.queue ?? (config.Queues.Count > 0 ? config.Queues[0] : new EngineQueue(EngineConfig.DefaultQueue, 1, 5, 0, 0))));
+            while (_runs.Count(r => r.Status == EngineRunStatus.Running) < Math.Max(1, config.MaxParallel))
             {
                 var candidate = pairs
                     .Where(x => !_pausedQueues.Contains(x.run.Queue)) // a paused queue takes no more jobs.
-                    .Where(x => _runs.Count(r => r.Status == ServerRunStatus.Running
+                    .Where(x => _runs.Count(r => r.Status == EngineRunStatus.Running
                         && string.Equals(r.Queue, x.run.Queue, StringComparison.OrdinalIgnoreCase)) < Math.Max(1, x.queue.Parallel))
                     .OrderByDescending(x => GetEffectivePriority(x.run))
                     .ThenBy(x => x.run.QueuedUtc) // same effective priority: the longer-waiting run goes first.
@@ -64,7 +64,7 @@ public sealed partial class JobEngine
                 {
                     break;
                 }
-                candidate.run.Status = ServerRunStatus.Running;
+                candidate.run.Status = EngineRunStatus.Running;
                 candidate.run.StartedUtc = _clock.GetUtcNow().UtcDateTime;
                 DorvaRoTelemetry.RunStarted(candidate.run.Queue, candidate.run.Wait ?? TimeSpan.Zero);
                 starting.Add((candidate.run, new EngineLimits(candidate.queue.CpuCores, candidate.queue.MemoryMb)));
@@ -85,18 +85,18 @@ public sealed partial class JobEngine
             var result = await _launch(new EngineLaunch(run.File, limits, run.Queue, run.Origin, run.Span?.Id), run.Cancel.Token).ConfigureAwait(false);
             run.Log = result.Log;
             run.Usage = result.Usage;
-            status = result.ExitCode == 0 ? ServerRunStatus.Succeeded : ServerRunStatus.Failed;
+            status = result.ExitCode == 0 ? EngineRunStatus.Succeeded : EngineRunStatus.Failed;
             summary = $"exit {result.ExitCode}";
         }
         catch (OperationCanceledException)
         {
-            status = ServerRunStatus.Cancelled;
+            status = EngineRunStatus.Cancelled;
             summary = Msg.K("jobEngine.summary.cancelled");
         }
         catch (Exception e)
         {
             summary = e.Message;
-            status = ServerRunStatus.Failed;
+            status = EngineRunStatus.Failed;
         }
         EngineRepeat? paused;
         lock (_gate)
@@ -131,7 +131,7 @@ public sealed partial class JobEngine
         }
         repeat.Last = $"{status}: {summary}";
         repeat.LastEndedUtc = now;
-        if (status == ServerRunStatus.Succeeded)
+        if (status == EngineRunStatus.Succeeded)
         {
             repeat.Failures = 0;
             repeat.LastSuccessUtc = now;
@@ -139,7 +139,7 @@ public sealed partial class JobEngine
             return null;
         }
         // Cancelled is not the step's fault — it waits the normal interval rather than counting as a failure.
-        if (status != ServerRunStatus.Failed)
+        if (status != EngineRunStatus.Failed)
         {
             repeat.NextUtc = now + repeat!.Every;
             return null;

@@ -76,7 +76,7 @@ public sealed partial class JobEngine : IDisposable
                 .Where(r => !r.Finished)
                 .GroupBy(r => r.Queue, StringComparer.OrdinalIgnoreCase)
                 .Select(g => new DorvaRoTelemetry.EngineQueueCount(
-                    g.Key, g.Count(r => r.Status == ServerRunStatus.Queued), g.Count(r => r.Status == ServerRunStatus.Running))));
+                    g.Key, g.Count(r => r.Status == EngineRunStatus.Queued), g.Count(r => r.Status == EngineRunStatus.Running))));
             var queueView = new ReadOnlyListView<DorvaRoTelemetry.EngineQueueCount>(queues);
             var overdue = new List<KeyValuePair<string, double>>();
             overdue.AddRange(_repeats.Values.Select(r => new KeyValuePair<string, double>(r.Job, (now - (r.LastSuccessUtc ?? r.CreatedUtc)).TotalSeconds)));
@@ -90,9 +90,9 @@ public sealed partial class JobEngine : IDisposable
         lock (_gate)
         {
             return (
-                _runs.Count(r => r.Status == ServerRunStatus.Running),
-                _runs.Count(r => r.Status == ServerRunStatus.Queued),
-                _runs.Where(r => r.Status == ServerRunStatus.Failed).Select(r => r.EndedUtc).Max());
+                _runs.Count(r => r.Status == EngineRunStatus.Running),
+                _runs.Count(r => r.Status == EngineRunStatus.Queued),
+                _runs.Where(r => r.Status == EngineRunStatus.Failed).Select(r => r.EndedUtc).Max());
         }
     }
 

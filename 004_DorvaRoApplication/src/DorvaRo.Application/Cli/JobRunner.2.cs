@@ -13,11 +13,9 @@ namespace DorvaRo.Application.Cli;
 
 public sealed partial class JobRunner
 {
-    public async Task<JobReport> RunAsync(JobDefinition job, IProgress<string> log, CancellationToken ct)
+    /// <summary>Runs the job by its type: every failure but a cancellation becomes a failed report.</summary>
+    private async Task<JobReport> DispatchAsync(JobDefinition job, DateTime startUtc, Action<string> Line, CancellationToken ct)
     {
-        void Line(string message) => log.Report(message);
-
-        var startUtc = DateTime.UtcNow;
         var name = job.Nome ?? LocalizedStrings.h();
         using var telemetryScope = DorvaRoTelemetry.StartJob(name, job.Tipo.ToString());
 
@@ -26,19 +24,19 @@ public sealed partial class JobRunner
             job.Validate();
 
             if (job.Tipo == JobType.Send) return await ExecuteJobAsync(job, startUtc, Line, ct);
-            if (job.Tipo == JobType.Replicate) return await ExecuteJobCoreAsync(job, startUtc, Line, ct);
+            if (job.Tipo == JobType.Replicate) return await RunReplicatorAsync(job, startUtc, Line, ct);
             if (job.Tipo == JobType.Status && !string.IsNullOrWhiteSpace(job.Replicator))
-                return await ExecuteStagedJobAsync(job, startUtc, Line, ct);
+                return await RunChecksumAsync(job, startUtc, Line, ct);
             if (job.Tipo == JobType.Sync && !string.IsNullOrWhiteSpace(job.Sync))
-                return await ExecuteRetryJobAsync(job, startUtc, Line, ct);
+                return await ExecuteStagedJobAsync(job, startUtc, Line, ct);
             if (job.Tipo == JobType.Status && !string.IsNullOrWhiteSpace(job.Compare))
-                return await ExecuteValidateJobAsync(job, startUtc, Line, ct);
+                return await ExecuteJobCoreAsync(job, startUtc, Line, ct);
             if (job.Tipo == JobType.Assess)
                 return await ExecuteSourceStageJobAsync(job, startUtc, Line, ct);
             if (job.Tipo == JobType.Generate)
-                return await ExecuteCompareJobAsync(job, startUtc, Line, ct);
+                return await RunDataGen(job, startUtc, Line, ct);
             if (job.Tipo == JobType.CloneTable)
-                return await ExecuteExportJobAsync(job, startUtc, Line, ct);
+                return await ExecuteCloneTableJobAsync(job, startUtc, Line, ct);
 
             var profiles = await _profiles.GetAllAsync(ct);
             var sourceProfile = FindProfileForEndpoint(profiles, job.Origem, Localizer.T(LocalizedStrings.aDl()));
@@ -124,14 +122,14 @@ public sealed partial class JobRunner
         };
     }
 
-    private static async Task<List<(string Schema, string Table)>> ReadTableListAsync(IDatabaseProvider provider, ConnectionProfile source, List<(string Schema, string Table)> tables, CancellationToken ct)
+    private static async Task<List<(string Table, string Key)>> ReadTableListAsync(IDatabaseProvider provider, ConnectionProfile source, List<(string Table, string Key)> tables, CancellationToken ct)
     {
-        var pendingTables = tables.Select(t => new ReplicatorTable(t.Schema, t.Table)).ToList();
+        var pendingTables = tables.Select(t => new ReplicatorTable { Table = t.Table, Key = t.Key }).ToList();
         var parents = new Dictionary<ReplicatorTable, List<string>>();
         foreach (var table in pendingTables)
-            parents[table] = (await provider.GetForeignKeyReferencesAsync(source, table.Table, ct)).Select(r => r.DestinationTable).ToList();
+            parents[table] = (await provider.GetForeignKeyReferencesAsync(source, table.Table, ct)).Select(r => r.RefTable).ToList();
         return ReplicatorPairing.SuggestOrder(pendingTables, t => parents[t], _ => 0L)
-            .Select(t => (Schema: t.Schema, Table: t.Table))
+            .Select(t => (Table: t.Table, Key: t.Key))
             .ToList();
     }
 }

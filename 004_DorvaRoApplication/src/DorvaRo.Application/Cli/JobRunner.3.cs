@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DorvaRo.Application.Export;
 using DorvaRo.Application.Presets;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
@@ -18,7 +17,7 @@ public sealed partial class JobRunner
     /// <summary>Runs a clone-table job from its preset: resolves both profiles,
     /// plans the tables, checks that the target can create them and runs the
     /// clone. On failure it logs the drop script for the tables already created.</summary>
-    private async Task<JobReport> ExecuteJobAsync(
+    private async Task<JobReport> ExecuteCloneTableJobAsync(
         JobDefinition job, DateTime start, Action<string> line, CancellationToken ct)
     {
         string path = job.ResolveCloneTablePath();
@@ -194,7 +193,7 @@ public sealed partial class JobRunner
              $"{op.DestTableNameOrDefault} · {Localizer.T(Str.Job_CompareKeyPrefix)}: {op.EffectiveDestKey}");
 
         line(Localizer.T(Str.Job_Proceeding));
-        var progress = new Progress<CompareProgress>(p => line(p.Line));
+        var progress = new Progress<CompareProgress>(p => line(p.Message));
 
         CompareResult result = await _compare.CompareAsync(op, progress, ct);
         line((result.Success ? Localizer.T(Str.Job_Done) : Localizer.T(Str.Job_Error)) + " · " + result.Message);

@@ -115,7 +115,7 @@ public sealed partial class JobRunner
 
             if (writer != null)
             {
-                await writer.DisposeAsync();
+                writer.Dispose();
                 writer = null;
                 if (succeeded == tables.Count)
                     File.Move(stagingFile!, Path.GetFullPath(job.OutputPath), true);
@@ -124,7 +124,7 @@ public sealed partial class JobRunner
         finally
         {
             if (writer != null)
-                await writer.DisposeAsync();
+                writer.Dispose();
 
             if (stagingFile != null && File.Exists(stagingFile))
             {
@@ -245,7 +245,7 @@ public sealed partial class JobRunner
             : Localizer.T(LocalizedStrings.GetStringEntry4306(), request.RowCount.ToString(LocalizedStrings.v()), targetLabel));
 
         Stopwatch sw = Stopwatch.StartNew();
-        long rowsWritten = await DataGenLayoutRun.WriteAsync(_dataGen, layout, request, target, filePath, source, onProgress: null, ct);
+        long rowsWritten = await DataGenLayoutRun.WriteAsync(_dataGen, layout, request, target, filePath, source, progress: null, ct);
         sw.Stop();
 
         string summary = Localizer.T(LocalizedStrings.GetStringEntry4308(), rowsWritten.ToString(LocalizedStrings.v()),
@@ -261,4 +261,14 @@ public sealed partial class JobRunner
             Metrics = new Dictionary<string, long> { [Localizer.T(LocalizedStrings.GetStringEntry4309())] = rowsWritten },
         };
     }
+
+    private static bool ReportFailed(JobReport report) => !report.Success;
+
+    private static string ReportLine(JobReport report) => report.ObjectName + ": " + (report.Error ?? report.Summary);
+
+    /// <summary>The size in KB of the file one table's export wrote.</summary>
+    private static long ReportMetric(JobReport report)
+        => report.Metrics.TryGetValue(Localizer.T(Str.Job_FileSizeKb), out var kb) ? kb : 0L;
+
+    private static bool WarningBlocking(GenWarning warning) => warning.Blocking;
 }

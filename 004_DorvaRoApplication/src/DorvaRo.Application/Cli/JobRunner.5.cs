@@ -1,4 +1,3 @@
-using DorvaRo.Application.Commands;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Localization;

@@ -43,26 +43,7 @@ public sealed partial class JobRunner
         }
 
         Line(Localizer.T(I18nKeys.JobStart));
-        var report = job.Type switch
-        {
-            JobType.Status => await ExecuteSourceStageJobAsync(job, start, Line, ct),
-            JobType.Compare => await ExecuteCompareJobAsync(job, start, Line, ct),
-            JobType.Slice => await ExecuteExportJobAsync(job, start, Line, ct),
-            JobType.Sync => await ExecuteValidateJobAsync(job, start, Line, ct),
-            _ => throw new JobException(Localizer.T(I18nKeys.JobUnknownType, job.Type))
-        };
-
-        if (_integration is not null)
-        {
-            var shared = _integration.Options.Current.Authentication;
-            if (shared.BearerEnabled && string.IsNullOrWhiteSpace(shared.BearerToken))
-                Line(Localizer.T(I18nKeys.JobNoReportToken));
-            else
-            {
-                var n = _integration.Report(report);
-                if (n > 0) Line(Localizer.T(I18nKeys.JobReportSent, n.ToString()));
-            }
-        }
+        var report = await DispatchAsync(job, start, Line, ct);
 
         Line(Localizer.T(report.Success ? I18nKeys.JobOkSuccess : I18nKeys.JobOkFailed, report.RowsProcessed.ToString()));
         return report;
@@ -175,7 +156,7 @@ public sealed partial class JobRunner
         => e.Params?.ToDictionary(kv => kv.Key, kv => kv.Value.ToString());
 
     private static SourceKind ParseSourceKind(JobEndpoint e) =>
-        e.Type.Trim().ToUpperInvariant() switch { "QUERY" => SourceKind.Query, "STORED" or "PROC" => SourceKind.Stored, _ => SourceKind.Table };
+        e.Type.Trim().ToUpperInvariant() switch { "QUERY" => SourceKind.Query, "VIEW" or "STORED" or "PROC" => SourceKind.View, _ => SourceKind.Table };
 
     private static string GetEndpointObjectName(JobEndpoint e) => e.IsQuery ? Localizer.T(I18nKeys.JobEndpointIsQuery) : e.Object!;
 
@@ -200,15 +181,17 @@ public sealed partial class JobRunner
     private static ExportFormat ParseExportFormat(string raw)
     {
         var v = raw.Trim().ToUpperInvariant().Replace("-", "_").Replace("XML_SCHEMA", "XMLSCHEMA");
-        return v switch
+        return v.Replace(' ', '_') switch
         {
             "CSV" => ExportFormat.Csv,
             "JSON" => ExportFormat.Json,
-            "JSONF" or "JSON_FORMATTED" => ExportFormat.FormattedJson,
+            "JSONF" or "JSON_FORMATTED" => ExportFormat.Json,
             "XML" => ExportFormat.Xml,
-            "XMLSCHEMA" or "XML_SCHEMA" or "ASXML" => ExportFormat.XmlSchema,
-            "XLSX" or "EXCEL" => ExportFormat.Xlsx,
-            "SQL" => ExportFormat.Sql,
+            "XMLSCHEMA" or "XML_SCHEMA" or "ASXML" => ExportFormat.DbUnitXml,
+            "XLSX" or "EXCEL" => ExportFormat.Excel,
+            "SQL" or "SQL_INSERT" => ExportFormat.SqlInsert,
+            "SQL_DDL" or "DDL" => ExportFormat.SqlDdl,
+            "MD" or "MARKDOWN" => ExportFormat.Markdown,
             "HTML" => ExportFormat.Html,
             _ => throw new JobException(Localizer.T(I18nKeys.JobUnknownFormat, raw))
         };

@@ -223,7 +223,7 @@ public sealed partial class LocalJobApi : IDisposable
     private static object RepeatDto(EngineRepeat r) => new
     {
         job = r.Job, everySeconds = (int)r.Every.TotalSeconds,
-        queue = r.Queue ?? KnownQueue.Default, priority = r.Priority, maxFailures = r.MaxFailures,
+        queue = r.Queue ?? EngineConfig.DefaultQueue, priority = r.Priority, maxFailures = r.MaxFailures,
         failures = r.Failures, paused = r.Paused, last = r.Last, lastEndedUtc = r.LastEndedUtc,
         nextUtc = r.Paused || r.NextUtc == DateTime.MaxValue ? (DateTime?)null : r.NextUtc,
     };

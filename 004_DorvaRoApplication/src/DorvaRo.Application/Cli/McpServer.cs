@@ -436,7 +436,7 @@ public sealed partial class McpServer
                 $"A job of type {job.Tipo} has no target connection to check, so it cannot run through MCP.");
         }
 
-        if (string.Equals(mode, "FullLoad", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(mode, nameof(SyncMode.ForceLoad), StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException(
                 "A full load (TRUNCATE) is never run through MCP; start it from dorvaRo yourself.");
 

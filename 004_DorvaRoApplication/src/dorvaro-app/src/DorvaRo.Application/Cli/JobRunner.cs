@@ -37,14 +37,13 @@ public sealed partial class JobRunner
 
         var progress = new ActionProgress<ReplicatorProgress>(p =>
         {
-            line($"  [{p.Current}/{p.Total}] {p.Detail}");
-            if (p.OutputPath is not null)
-                line($"    → {Localizer.T("GUI.Replicator.DoneSee", p.OutputPath)}");
+            if (p.Done is { } d)
+                line($"  [{p.Index}/{p.Count}] {ReplicatorRun.TargetName(p.Table)}: {d.Message}");
         });
 
         var targetProvider = _factory.GetProvider(target.Type);
         var results = await ReplicatorRun.RunAsync(_sync, preset, source.Id, target.Id, progress, true, ct,
-            pooled: (targetProvider, target), onLog: line);
+            fullLoad: (targetProvider, target), note: line);
         ct.ThrowIfCancellationRequested();
 
         var ok = results.Count(r => r.Success);
@@ -58,15 +57,15 @@ public sealed partial class JobRunner
             Source = source.Name, Target = target.Name,
             ObjectName = Path.GetFileName(path), Success = failed == 0 && ok == selected.Count,
             StartUtc = start, EndUtc = DateTime.UtcNow,
-            RowsProcessed = results.Sum(r => r.Rows), Summary = summary,
+            RowsProcessed = results.Sum(r => r.Total), Summary = summary,
             Error = failed == 0 ? null : string.Join(Environment.NewLine,
-                results.Where(r => !r.Success).Select(r => r.Error)),
+                results.Where(r => !r.Success).Select(r => r.Message)),
             Metrics = new Dictionary<string, long>
             {
                 [Localizer.T("GUI.Replicator.SuccessCount")] = ok,
                 [Localizer.T("GUI.Replicator.ErrorCount")] = failed,
-                [Localizer.T("GUI.Replicator.RowsRead")] = results.Sum(r => r.Rows),
-                [Localizer.T("GUI.Replicator.RowsWritten")] = results.Sum(r => r.RowsWritten)
+                [Localizer.T("GUI.Replicator.RowsRead")] = results.Sum(r => r.Total),
+                [Localizer.T("GUI.Replicator.RowsWritten")] = results.Sum(r => r.Inserted + r.Updated)
             }
         };
     }
@@ -88,9 +87,8 @@ public sealed partial class JobRunner
 
         var progress = new ActionProgress<ReplicatorChecksumProgress>(p =>
         {
-            line($"  [{p.Current}/{p.Total}] {p.Detail}");
-            if (!p.Success && p.OutputPath is not null)
-                line($"    → {Localizer.T("GUI.Replicator.DoneSee", p.OutputPath)}");
+            if (p.Done is { } d)
+                line($"  [{p.Index}/{p.Count}] {p.Table.Table}: {ChecksumDetail(d)}");
         });
 
         var results = await ReplicatorRun.ChecksumAsync(preset,
@@ -98,9 +96,9 @@ public sealed partial class JobRunner
             (_factory.GetProvider(target.Type), target), progress, ct);
         ct.ThrowIfCancellationRequested();
 
-        var equal = results.Count(r => r.Equal == true);
-        var differ = results.Count(r => r.Equal == false);
-        var unknown = results.Count(r => r.Equal is null);
+        var equal = results.Count(r => r.Equal);
+        var differ = results.Count(r => r.Success && !r.Equal);
+        var unknown = results.Count(r => !r.Success);
         var summary = Localizer.T("GUI.ChecksumStatus.Summary", equal, differ, unknown);
         line(summary);
 
@@ -110,9 +108,9 @@ public sealed partial class JobRunner
             Source = source.Name, Target = target.Name,
             ObjectName = Path.GetFileName(path), Success = equal == selected.Count,
             StartUtc = start, EndUtc = DateTime.UtcNow,
-            RowsProcessed = results.Sum(r => r.Rows), Summary = summary,
+            RowsProcessed = results.Sum(r => r.SourceCount), Summary = summary,
             Error = equal == selected.Count ? null : string.Join(Environment.NewLine,
-                results.Where(r => r.Equal is not true).Select(r => r.Detail)),
+                results.Where(r => !r.Equal).Select(r => r.Table.Table + ": " + ChecksumDetail(r))),
             Metrics = new Dictionary<string, long>
             {
                 [Localizer.T("GUI.Replicator.SuccessCount")] = equal,
@@ -141,11 +139,11 @@ public sealed partial class JobRunner
             if (endpoint is null && !isOriginal)
                 throw new JobException(Localizer.T("GUI.Job.Cli.UnknownEndpoint",
                     job.Endpoint,
-                    string.Join(", ", idef.Destination.Profiles.Select(p => p.EndpointName))));
+                    string.Join(", ", idef.Destination.Profiles.Select(p => p.Environment))));
             idef.Destination.ActiveProfile = isOriginal ? "" : job.Endpoint.Trim();
         }
 
-        var sourceDesc = idef.Source.Kind != IntegrationSourceKind.DataBase
+        var sourceDesc = idef.Source.Kind != IntegrationSourceKind.Database
             ? $"{idef.Source.Kind}→{Path.GetFileName(idef.Source.FilePath)}"
             : idef.Source.ProfileName + "→" +
               (idef.Source.ObjectKind == SourceKind.Query ? "Query" : idef.Source.ObjectName);
@@ -159,21 +157,19 @@ public sealed partial class JobRunner
         var lastCount = DateTime.MinValue;
         var prog = new ActionProgress<IntegrationProgress>(p =>
         {
-            if (p.Cancelled || p.Error is not null) return;
+            if (p.IsError) return;
             var now = DateTime.UtcNow;
-            if (p.Done && p.Counters is null)
-            {
-                // A passada terminou: a linha "processed" precede o resultado.
-                line(Localizer.T("GUI.Job.Cli.Processed", p.Read, p.Sent, p.NotSent));
-                return;
-            }
-            if (p.Done || (now - lastCount).TotalSeconds < 5) return;
+            if ((now - lastCount).TotalSeconds < 5) return;
             lastCount = now;
-            line(Localizer.T("GUI.Job.Cli.Counters", p.Counters!.StatusCounters()));
+            line(Localizer.T("GUI.Job.Cli.Counters", StatusCounters(p.Read, p.Confirmed, p.Invalid, p.Rejected, p.Unknown, p.NotSent)));
         });
 
-        var r = await _integration.RunAsync(idef, job.MaxRecords, prog, null, continueOnError: true, ct: ct);
+        // A job runs unattended: a record that fails is logged and the run goes on (in memory only).
+        idef.Execution.OnRecordError = IntegrationErrorPolicy.Skip;
+        var r = await _integration.RunAsync(idef, job.MaxRecords, prog, null, ct: ct);
         if (r.Cancelled) ct.ThrowIfCancellationRequested();
+        // A passada terminou: a linha "processed" precede o resultado.
+        line(Localizer.T("GUI.Job.Cli.Processed", r.Read, r.Confirmed + r.Rejected + r.Unknown, r.NotSent));
 
         line((r.Success ? Localizer.T("GUI.Job.Cli.OperationSuccess") : Localizer.T("GUI.Job.Cli.OperationError"))
              + $": {r.Message}");
@@ -199,4 +195,19 @@ public sealed partial class JobRunner
             }
         };
     }
+
+    /// <summary>Why a checksummed table is not equal: the check's own message, or the two row counts and
+    /// the columns whose content differs.</summary>
+    private static string ChecksumDetail(ReplicatorChecksumDone d)
+    {
+        if (d.Message is { Length: > 0 } m) return m;
+        var text = $"{d.SourceCount:N0} / {d.TargetCount:N0}";
+        if (d.DifferentColumns is { Count: > 0 } cols) text += " · " + string.Join(", ", cols);
+        return d.Equal ? text + " = " : text;
+    }
+
+    private static string StatusCounters(long read, long confirmed, long invalid, long rejected, long unknown, long notSent)
+        => $"{read:N0} {Localizer.T("GUI.Replicator.RowsRead")} · {confirmed:N0} {Localizer.T("GUI.Replicator.StatusCountConfirmed")} · "
+         + $"{invalid:N0} {Localizer.T("GUI.Replicator.StatusCountInvalid")} · {rejected:N0} {Localizer.T("GUI.Replicator.StatusCountRejected")} · "
+         + $"{unknown:N0} {Localizer.T("GUI.Replicator.StatusCountUnknown")} · {notSent:N0} {Localizer.T("GUI.Replicator.StatusCountNotSent")}";
 }
