@@ -202,8 +202,9 @@ public sealed class JobDefinition
         if (string.IsNullOrWhiteSpace(endpoint.Db)) throw Missing(field + ".db");
     }
 
+    /// <summary>«"field": missing ...» — the field as the file spells it, then why it is needed.</summary>
     private JobException Missing(string field)
-        => new(Localizer.T("Job.Validate.Missing", field, JobTypeConverter.Name(Tipo)));
+        => new($"\"{field}\": " + Localizer.T("Job.Validate.Missing", JobTypeConverter.Name(Tipo)));
 
     // ---------------------------------------------------------------- files
 
@@ -225,7 +226,7 @@ public sealed class JobDefinition
         {
             var text = System.IO.File.ReadAllText(path); // a missing file throws here, an unreadable one below
             JsonNode.Parse(text, documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            throw new JobException(Localizer.T("Job.Validate.Missing", "tipo", Path.GetFileName(path)));
+            throw new JobException("\"tipo\": " + Localizer.T("Job.NotAJob", Path.GetFileName(path)));
         }
         return LoadDraft(path);
     }

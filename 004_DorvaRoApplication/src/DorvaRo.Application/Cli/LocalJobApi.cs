@@ -215,7 +215,7 @@ public sealed partial class LocalJobApi : IDisposable
         priority = null; error = null;
         if (string.IsNullOrEmpty(s)) return true;
         if (int.TryParse(s, out var p) && p is >= 1 and <= 9) { priority = p; return true; }
-        error = Err(400, "bad_priority", "Priority must be 1 (high) .. 9 (low).");
+        error = Err(400, "bad_priority", "Priority must be 1 (low) .. 9 (high).");
         return false;
     }
 
@@ -284,7 +284,7 @@ public sealed partial class LocalJobApi : IDisposable
         var run = RunById(id);
         if (run == null) return Err(404, "run_not_found");
         if (!ParsePriority(priority, out var prio, out var err)) return err!;
-        if (prio == null) return Err(400, "bad_priority", "Priority must be 1 (high) .. 9 (low).");
+        if (prio == null) return Err(400, "bad_priority", "Priority must be 1 (low) .. 9 (high).");
         return _engine.SetPriority(run.Id, prio.Value)
             ? Ok(RunDto(run))
             : Err(409, "not_queued");      // reordering applies to runs waiting in a queue

@@ -15,9 +15,9 @@ public sealed class ReferenceBenchmarkJob(IReferenceBenchmark benchmark, IProfil
         var source = JobRunner.FindProfileOrThrow(all, config.Source.Environment ?? "", config.Source.RawProfile, Localizer.T("source"));
         var target = JobRunner.FindProfileOrThrow(all, config.Target.Environment ?? "", config.Target.RawProfile, Localizer.T("destination"));
         var table = config.Source.Object?.Trim();
-        if (string.IsNullOrEmpty(table)) throw new JobException(Localizer.T("Job.Validate.Missing", "source.object", "benchmark"));
+        if (string.IsNullOrEmpty(table)) throw new JobException("\"source.object\": " + Localizer.T("Job.Validate.Missing", "benchmark"));
         var key = (config.Source.Key ?? config.Target.Key)?.Trim();
-        if (string.IsNullOrEmpty(key)) throw new JobException(Localizer.T("Job.Validate.Missing", "source.key", "benchmark"));
+        if (string.IsNullOrEmpty(key)) throw new JobException("\"source.key\": " + Localizer.T("Job.Validate.Missing", "benchmark"));
 
         var modes = new List<SyncMode>();
         foreach (var name in config.Modes ?? [])
