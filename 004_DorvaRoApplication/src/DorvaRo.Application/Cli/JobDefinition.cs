@@ -289,6 +289,9 @@ public sealed class JobDefinition
         foreach (var key in new[] { "format", "pageSize", "writers", "useTempStaging", "advanceIdentity", "ofuscar",
                      "neutralizarFormulas", "jsonCompacto", "falharSeDiferente", "maxRecords", "alertEmail", "alertWebhook" })
             if (!(type == JobType.Export && key == "format")) node.Remove(key);
+        foreach (var side in new[] { node["origem"], node["destino"] }.OfType<JsonObject>())
+            foreach (var key in new[] { "environment", "type", "watermarkLookbackMinutes" })
+                side.Remove(key);
         return node.ToJsonString(Options);
     }
 }

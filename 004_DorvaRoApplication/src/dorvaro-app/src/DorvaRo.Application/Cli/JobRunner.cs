@@ -38,7 +38,7 @@ public sealed partial class JobRunner
         var progress = new ActionProgress<ReplicatorProgress>(p =>
         {
             if (p.Done is { } d)
-                line($"  [{p.Index}/{p.Count}] {ReplicatorRun.TargetName(p.Table)}: {d.Message}");
+                line($"  [{p.Index + 1}/{p.Count}] {ReplicatorRun.TargetName(p.Table)}: {d.Message}");
         });
 
         var targetProvider = _factory.GetProvider(target.Type);
@@ -88,7 +88,7 @@ public sealed partial class JobRunner
         var progress = new ActionProgress<ReplicatorChecksumProgress>(p =>
         {
             if (p.Done is { } d)
-                line($"  [{p.Index}/{p.Count}] {p.Table.Table}: {ChecksumDetail(d)}");
+                line($"  [{p.Index + 1}/{p.Count}] {p.Table.Table}: {ChecksumDetail(d)}");
         });
 
         var results = await ReplicatorRun.ChecksumAsync(preset,
