@@ -42,7 +42,7 @@ internal partial class LocalizedStrings
     public static string cK() => "\\";
     public static string cN() => ":";
     public static string cn() => " [";
-    public static string cO() => " table ";
+    public static string cO() => "] ";
     public static string cZ() => "*";
     public static string Db() => "time";
     public static string Dh() => "Assessment_Blockers";
