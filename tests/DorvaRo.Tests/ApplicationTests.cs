@@ -288,7 +288,7 @@ public class ApplicationTests : IDisposable
             var pair = new ReplicatorPreset { Tables = { new ReplicatorTable { Table = table, Key = "id", Selected = true } } };
             var same = Assert.Single(await ReplicatorRun.ChecksumAsync(pair, src, dst, null, default));
             Assert.True(same.Success && same.ContentEqual == true && same.SourceCount == 5 && same.TargetCount == 5, same.Message);
-            await dst.Item1.ExecuteDdlAsync(target, $"UPDATE {table} SET amount = 99 WHERE id = 3");
+            await dst.Item1.ExecuteDdlAsync(target, $"UPDATE {table} SET name = 'a longer name' WHERE id = 3");
             Assert.False(Assert.Single(await ReplicatorRun.ChecksumAsync(pair, src, dst, null, default)).ContentEqual);
         }
         finally { await dst.Item1.ExecuteDdlAsync(target, $"DROP TABLE {table}"); }

@@ -57,7 +57,8 @@ public class InfrastructureTests : IDisposable
             var checksum = await provider.ChecksumAsync(profile, table, names);
             Assert.Equal(type == DatabaseType.PostgreSql ? 5 : null, checksum?.Count);
             var totals = await provider.ColumnTotalsAsync(profile, table, new[] { ("amount", TypeCategory.Decimal) });
-            Assert.Contains(totals!, v => v is not null && Convert.ToDecimal(v) == 1.5m + 3m + 4.5m + 10m + 2m);
+            Assert.Equal(5L, Convert.ToInt64(totals![0]));
+            Assert.Equal(1.5m + 3m + 4.5m + 10m + 2m, Convert.ToDecimal(totals[2]));
         }
         finally
         {

@@ -241,7 +241,7 @@ public abstract class SqlDialectBase : ISqlDialect
     public virtual string? BuildChecksum(string tableName, IReadOnlyList<string> columns) => null;
 
     public virtual string BuildColumnTotals(string tableName, IReadOnlyList<(string Name, TypeCategory Category)> columns) =>
-        $"select {string.Join(", ", columns.SelectMany(c => ColumnTotals.Exprs(c.Category, QuoteIdentifier(c.Name), NumericSum, TextLength)))} from {QuoteIdentifier(tableName)}";
+        $"select count(*){string.Concat(columns.SelectMany(c => ColumnTotals.Exprs(c.Category, QuoteIdentifier(c.Name), NumericSum, TextLength)).Select(e => $", {e}"))} from {QuoteIdentifier(tableName)}";
 
     protected virtual string NumericSum(string column) => $"sum({column})";
 
