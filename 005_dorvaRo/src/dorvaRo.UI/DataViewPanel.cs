@@ -97,7 +97,7 @@ public sealed class DataViewPanel : UserControl
     sealed record LoadedSource(ConnectionProfile Profile, DataOrigin Origin, string? Where, bool NoSql);
     LoadedSource? _loaded;
     List<ColumnSchema> _schema = new();
-    IReadOnlySet<string> _readOnlyColumns = new HashSet<string>();
+    ISet<string> _readOnlyColumns = new HashSet<string>();
     readonly Dictionary<string, TypeCategory> _kinds = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Escala significativa por columna (0–10).</summary>
     readonly Dictionary<string, int> _scales = new(StringComparer.OrdinalIgnoreCase);

@@ -1,4 +1,3 @@
-using DorvaRo.Domain.Core;
 using DorvaRo.Domain.Defaults;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Localization;

@@ -4,7 +4,6 @@ using System.Drawing;
 #nullable enable
 using System.Windows.Forms;
 using App.Buttons;
-using DorvaRo.Domain.Model;
 using DorvaRo.Localization;
 
 using DorvaRo.UI.Controls;

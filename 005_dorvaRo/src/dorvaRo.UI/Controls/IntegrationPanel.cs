@@ -1,7 +1,6 @@
 using System.Data;
 using App.Buttons;
 using App.ColumnMappingUi;
-using DorvaRo.Application.Services.Data;
 using DorvaRo.Application.Services.Health;
 using DorvaRo.Application.Services.Integration;
 using DorvaRo.Domain;

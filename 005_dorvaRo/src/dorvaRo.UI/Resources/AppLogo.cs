@@ -1,4 +1,3 @@
-using DorvaRo.UI.Resources.Manifest;
 
 namespace App.ColumnMappingUi;
 

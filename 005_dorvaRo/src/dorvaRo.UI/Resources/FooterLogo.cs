@@ -1,5 +1,4 @@
 using App.Buttons;
-using DorvaRo.UI.Resources.Manifest;
 
 namespace App.ColumnMappingUi;
 

@@ -4,7 +4,6 @@ using App.Buttons;
 using App.ColumnMappingUi;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
-using DorvaRo.Infrastructure.Data.Repositories;
 using DorvaRo.Infrastructure.Services;
 using DorvaRo.Licensing;
 using DorvaRo.Localization;
@@ -104,10 +103,10 @@ public sealed partial class MainShellForm : Form
     }
 
     /// <summary>
-    /// Checks for a newer DorvaRo release and, when one is available, opens the update
-    /// window to install it — or states that the application is up to date.
+    /// Lists the DorvaRo releases older than this one and opens the update
+    /// window on them — or states that there is none to go back to.
     /// </summary>
-    private async Task CheckForUpdatesAsync()
+    private async Task ShowOlderVersionsAsync()
     {
         if (TryOpenActivation())
         {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using App.Buttons;
 using DorvaRo.Application.Presets;
 using DorvaRo.Domain.Entities;
-using DorvaRo.Domain.Exceptions;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Localization;
 using DorvaRo.Shared;

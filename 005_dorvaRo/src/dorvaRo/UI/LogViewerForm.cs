@@ -33,8 +33,8 @@ public sealed partial class LogViewerForm : Form
         nint wParam,
         nint lParam);
 
-    [GeneratedRegex("^(?<ts>\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\\.\\d{3}) \\[(?<lvl>[A-Z]{3})\\] (?<cat>[^\\s]+) - (?<msg>.*)$")]
-    private static partial Regex LogLineRegex();
+    private static readonly Regex LogLineRegexRegex = new("^(?<ts>\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\\.\\d{3}) \\[(?<lvl>[A-Z]{3})\\] (?<cat>[^\\s]+) - (?<msg>.*)$");
+    private static Regex LogLineRegex() => LogLineRegexRegex;
 
     public LogViewerForm()
     {

@@ -72,16 +72,6 @@ public sealed partial class MainShellForm : Form {
         if (form.ShowDialog(this) == DialogResult.OK) { await this.RunConnectionSetupAsync(); }
     }
 
-    private IEnumerable<TreeNode> EnumerateTreeNodes(TreeNodeCollection nodes) {
-        var queue = new Queue<TreeNode>();
-        foreach (TreeNode root in nodes) { queue.Enqueue(root); }
-        while (queue.Count > 0) {
-            var node = queue.Dequeue();
-            yield return node;
-            foreach (TreeNode child in node.Nodes) { queue.Enqueue(child); }
-        }
-    }
-
     private async Task RestoreSessionAsync() {
         try {
             await DemoDatabase.RefreshDemoAsync(this._settings, this._profiles);

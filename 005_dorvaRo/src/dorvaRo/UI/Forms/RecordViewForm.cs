@@ -5,7 +5,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using App.Buttons;
 using App.ColumnMappingUi;
-using DorvaRo.Application.DataBrowser.Mutation;
 using DorvaRo.Application.Services;
 using DorvaRo.Application.Services.Export;
 using DorvaRo.Domain.Entities;

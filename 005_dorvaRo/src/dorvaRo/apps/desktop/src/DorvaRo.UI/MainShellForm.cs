@@ -348,17 +348,6 @@ public sealed partial class MainShellForm : Form
 		}
 	}
 
-	private static IEnumerable<TreeNode> EnumerateTreeNodes(TreeNodeCollection nodes)
-	{
-		foreach (TreeNode node in nodes)
-		{
-			yield return node;
-			foreach (TreeNode item in EnumerateTreeNodes(node.Nodes))
-			{
-				yield return item;
-			}
-		}
-	}
 
 	private void OnFormClosedDisposeInspector(object sender, FormClosedEventArgs e)
 	{

@@ -1,0 +1,3 @@
+// SCAFFOLD (temporary, replaced by the real class): EngineSnapshot
+namespace JobEngineAdapters;
+public class EngineSnapshot { }

@@ -1,0 +1,3 @@
+// SCAFFOLD (temporary, replaced by the real class): SuggestPopup
+namespace DorvaRo.UI;
+public class SuggestPopup : System.Windows.Forms.Form { }

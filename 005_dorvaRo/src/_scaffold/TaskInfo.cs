@@ -1,0 +1,3 @@
+// SCAFFOLD (temporary, replaced by the real class): TaskInfo
+namespace App.Buttons;
+public class TaskInfo { }
