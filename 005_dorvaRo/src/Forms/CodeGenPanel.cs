@@ -29,34 +29,34 @@ public sealed class CodeGenPanel : UserControl
     private static readonly (ExportFormat? Format, string Label)[] Kinds =
     {
         (null, L.T(T.ExportUi_Kind_Group_Types)),
-        (ExportFormat.CsharpType, L.T(T.ExportUi_Kind_CsharpType)),
-        (ExportFormat.CsharpRecord, L.T(T.ExportUi_Kind_CsharpRecord)),
-        (ExportFormat.CsharpClass, L.T(T.ExportUi_Kind_CsharpClass)),
-        (ExportFormat.CsharpRepository, L.T(T.ExportUi_Kind_CsharpRepository)),
-        (ExportFormat.CsharpRepositoryInterface, L.T(T.ExportUi_Kind_CsharpRepositoryInterface)),
+        (ExportFormat.CSharpDto, L.T(T.ExportUi_Kind_CsharpType)),
+        (ExportFormat.CSharpModel, L.T(T.ExportUi_Kind_CsharpRecord)),
+        (ExportFormat.CSharpMapper, L.T(T.ExportUi_Kind_CsharpClass)),
+        (ExportFormat.CSharpRepository, L.T(T.ExportUi_Kind_CsharpRepository)),
+        (ExportFormat.CSharpMinimalApi, L.T(T.ExportUi_Kind_CsharpRepositoryInterface)),
 
         (null, L.T(T.ExportUi_Kind_Group_Rust)),
-        (ExportFormat.RustStruct, L.T(T.ExportUi_Kind_RustStruct)),
+        (ExportFormat.RustModel, L.T(T.ExportUi_Kind_RustStruct)),
 
         (null, L.T(T.ExportUi_Kind_Group_Go)),
-        (ExportFormat.GoStruct, L.T(T.ExportUi_Kind_GoStruct)),
+        (ExportFormat.GoModel, L.T(T.ExportUi_Kind_GoStruct)),
 
         (null, L.T(T.ExportUi_Kind_Group_ObjectScript)),
-        (ExportFormat.ObjectScriptClass, L.T(T.ExportUi_Kind_ObjectScriptClass)),
+        (ExportFormat.IrisClass, L.T(T.ExportUi_Kind_ObjectScriptClass)),
 
         (null, L.T(T.ExportUi_Kind_Group_Php)),
-        (ExportFormat.PhpClass, L.T(T.ExportUi_Kind_PhpClass)),
+        (ExportFormat.PhpRepository, L.T(T.ExportUi_Kind_PhpClass)),
 
         (null, L.T(T.ExportUi_Kind_Group_Web)),
-        (ExportFormat.JavaScriptClass, L.T(T.ExportUi_Kind_JavaScriptClass)),
+        (ExportFormat.NodeRepository, L.T(T.ExportUi_Kind_JavaScriptClass)),
 
         (null, L.T(T.ExportUi_Kind_Group_Html)),
-        (ExportFormat.HtmlTable, L.T(T.ExportUi_Kind_HtmlTable)),
+        (ExportFormat.HtmlCrud, L.T(T.ExportUi_Kind_HtmlTable)),
         (ExportFormat.HtmlForm, L.T(T.ExportUi_Kind_HtmlForm)),
 
         (null, L.T(T.ExportUi_Kind_Group_Sql)),
         (ExportFormat.SqlDdl, L.T(T.ExportUi_Kind_SqlDdl)),
-        (ExportFormat.SqlSelectAll, L.T(T.ExportUi_Kind_SqlSelectAll)),
+        (ExportFormat.CSharpUtil, L.T(T.ExportUi_Kind_SqlSelectAll)),
         (ExportFormat.SqlUpdate, L.T(T.ExportUi_Kind_SqlUpdate))
     };
 
@@ -99,7 +99,7 @@ public sealed class CodeGenPanel : UserControl
         get
         {
             var format = Kinds[_cboKind.SelectedIndex].Format;
-            return format ?? Kinds[_lastKindIndex].Format ?? ExportFormat.CsharpType;
+            return format ?? Kinds[_lastKindIndex].Format ?? ExportFormat.CSharpDto;
         }
     }
 
@@ -255,20 +255,20 @@ public sealed class CodeGenPanel : UserControl
         var baseName = string.IsNullOrWhiteSpace(_txtTargetObject.Text) ? Hints.ExportUi_Query_Default : _txtTargetObject.Text.Trim();
         var (suffix, ext) = kind switch
         {
-            ExportFormat.CsharpClass => (Hints.SuffixCsharpClass, Hints.ExtCs),
-            ExportFormat.CsharpType => (Hints.SuffixCsharp, Hints.ExtCs),
-            ExportFormat.CsharpRecord => (Hints.SuffixRecord, Hints.ExtCs),
-            ExportFormat.CsharpRepository => (Hints.SuffixRepository, Hints.ExtCs),
-            ExportFormat.CsharpRepositoryInterface => (Hints.SuffixRepositoryInterface, Hints.ExtCs),
-            ExportFormat.RustStruct => (Hints.SuffixRecord, Hints.ExtRs),
-            ExportFormat.GoStruct => (string.Empty, Hints.ExtGo),
-            ExportFormat.ObjectScriptClass => (string.Empty, Hints.ExtObjectScript),
-            ExportFormat.PhpClass => (Hints.SuffixRepository, Hints.ExtPhp),
-            ExportFormat.JavaScriptClass => (Hints.SuffixJavaScript, Hints.ExtJs),
-            ExportFormat.HtmlTable => (Hints.SuffixHtmlTable, Hints.ExtHtml),
+            ExportFormat.CSharpMapper => (Hints.SuffixCsharpClass, Hints.ExtCs),
+            ExportFormat.CSharpDto => (Hints.SuffixCsharp, Hints.ExtCs),
+            ExportFormat.CSharpModel => (Hints.SuffixRecord, Hints.ExtCs),
+            ExportFormat.CSharpRepository => (Hints.SuffixRepository, Hints.ExtCs),
+            ExportFormat.CSharpMinimalApi => (Hints.SuffixRepositoryInterface, Hints.ExtCs),
+            ExportFormat.RustModel => (Hints.SuffixRecord, Hints.ExtRs),
+            ExportFormat.GoModel => (string.Empty, Hints.ExtGo),
+            ExportFormat.IrisClass => (string.Empty, Hints.ExtObjectScript),
+            ExportFormat.PhpRepository => (Hints.SuffixRepository, Hints.ExtPhp),
+            ExportFormat.NodeRepository => (Hints.SuffixJavaScript, Hints.ExtJs),
+            ExportFormat.HtmlCrud => (Hints.SuffixHtmlTable, Hints.ExtHtml),
             ExportFormat.HtmlForm => (Hints.SuffixHtmlForm, Hints.ExtHtml),
             ExportFormat.SqlDdl => (Hints.SuffixSqlDdl, Hints.ExtSql),
-            ExportFormat.SqlSelectAll => (Hints.SuffixSqlSelectAll, Hints.ExtSql),
+            ExportFormat.CSharpUtil => (Hints.SuffixSqlSelectAll, Hints.ExtSql),
             ExportFormat.SqlUpdate => (Hints.SuffixSqlUpdate, Hints.ExtSql),
             _ => throw new NotSupportedException($"{Hints.ExportUi_Err_UnknownKind}{kind}")
         };
@@ -319,14 +319,14 @@ public sealed class CodeGenPanel : UserControl
     /// <summary>Grammar highlighting based on the generated format.</summary>
     private static CodeLang LangFor(ExportFormat format) => format switch
     {
-        ExportFormat.CsharpType or ExportFormat.CsharpRecord or ExportFormat.CsharpClass
-            or ExportFormat.CsharpRepository or ExportFormat.CsharpRepositoryInterface => CodeLang.CSharp,
-        ExportFormat.RustStruct => CodeLang.Rust,
-        ExportFormat.GoStruct => CodeLang.Go,
-        ExportFormat.ObjectScriptClass => CodeLang.ObjectScript,
-        ExportFormat.PhpClass => CodeLang.Php,
-        ExportFormat.JavaScriptClass => CodeLang.JavaScript,
-        ExportFormat.HtmlTable or ExportFormat.HtmlForm => CodeLang.Html,
+        ExportFormat.CSharpDto or ExportFormat.CSharpModel or ExportFormat.CSharpMapper
+            or ExportFormat.CSharpRepository or ExportFormat.CSharpMinimalApi => CodeLang.CSharp,
+        ExportFormat.RustModel => CodeLang.Rust,
+        ExportFormat.GoModel => CodeLang.Go,
+        ExportFormat.IrisClass => CodeLang.ObjectScript,
+        ExportFormat.PhpRepository => CodeLang.Php,
+        ExportFormat.NodeRepository => CodeLang.JavaScript,
+        ExportFormat.HtmlCrud or ExportFormat.HtmlForm => CodeLang.Html,
         _ => CodeLang.Sql
     };
 

@@ -12,7 +12,7 @@ using DorvaRo.Localization;
 using DorvaRo.UI.Controls;
 using App.Buttons;
 using App.ColumnMappingUi;
-using UiStrings = Resources.UiStrings;
+using UiStrings = Resources.Properties.UiStrings;
 
 namespace DorvaRo.UI;
 
@@ -43,9 +43,9 @@ public sealed class DataViewPanel : UserControl
 
     readonly ComboBox _cboFilterColumn = new() { Width = 150, DropDownStyle = ComboBoxStyle.DropDownList };
     readonly ComboBox _cboFilterMode = new() { Width = 130, DropDownStyle = ComboBoxStyle.DropDownList };
-    readonly TextBox _txtFilter = new() { Width = 150, PlaceholderText = string.Empty };
+    readonly TextBox _txtFilter = new() { Width = 150 };
     readonly Button _btnClearFilter = UiBuilders.CreateSecondaryButton(L.T(UiStrings.ClearFilter));
-    readonly TextBox _txtFind = new() { Width = 150, PlaceholderText = string.Empty };
+    readonly TextBox _txtFind = new() { Width = 150 };
     readonly Button _btnFindPrevious = UiBuilders.CreateIconButton(UiStrings.Back);
     readonly Button _btnFindNext = UiBuilders.CreateIconButton(UiStrings.Forward);
     readonly Label _lblFind = new() { AutoSize = true, Padding = new(6, 6, 0, 0), ForeColor = Color.DimGray };
@@ -180,8 +180,8 @@ public sealed class DataViewPanel : UserControl
     {
         _btnFindPrevious.Enabled = _btnFindNext.Enabled = _btnClearFilter.Enabled = false;
 
-        _txtFilter.PlaceholderText = L.T(UiStrings.FilterRows);
-        _txtFind.PlaceholderText = L.T(UiStrings.Text);
+        _txtFilter.SetPlaceholder(L.T(UiStrings.FilterRows));
+        _txtFind.SetPlaceholder(L.T(UiStrings.Text));
         _cboFilterMode.Items.AddRange(new object[]
         {
             new FilterOption(FilterMode.Contains, L.T(UiStrings.Contains)),
@@ -437,8 +437,8 @@ public sealed class DataViewPanel : UserControl
             if (SchemaOf(name) is { } sch
                 && ScaleOf(sch) is > 0 and <= 10)
                 _scales[name] = ScaleOf(sch)!.Value;
-            var logical = kind <= TypeCategory.Integer
-                || kind is TypeCategory.Decimal or TypeCategory.Float;
+            var logical = kind is TypeCategory.Int16 or TypeCategory.Int32 or TypeCategory.Int64 or TypeCategory.Integer
+                || kind is TypeCategory.Decimal or TypeCategory.Double;
             DataGridViewColumn column = sample.Count > 0 && sample.All(v => v is bool)
                 ? new DataGridViewCheckBoxColumn
                 {
@@ -458,7 +458,7 @@ public sealed class DataViewPanel : UserControl
                 {
                     TypeCategory.Boolean => 'B',
                     TypeCategory.DateTime or TypeCategory.Date or TypeCategory.Time => 'D',
-                    TypeCategory.Guid or TypeCategory.Text or TypeCategory.Xml or TypeCategory.Json => 'T',
+                    TypeCategory.Guid or TypeCategory.Text or TypeCategory.UnboundedText or TypeCategory.Json => 'T',
                     _ => '?'
                 });
             // Cabecera: el glifo de clave o la marca de tipo + el nombre.
@@ -486,7 +486,7 @@ public sealed class DataViewPanel : UserControl
         TimeSpan or TimeOnly => TypeCategory.Time,
         Guid => TypeCategory.Guid,
         byte[] => TypeCategory.Binary,
-        float or double => TypeCategory.Float,
+        float or double => TypeCategory.Double,
         decimal => TypeCategory.Decimal,
         null => TypeCategory.Text,
         var x when IsIntegral(x) => TypeCategory.Integer,
@@ -615,7 +615,7 @@ public sealed class DataViewPanel : UserControl
 
     static bool Between(object value, string text, string rendered)
     {
-        var parts = rendered.Split(UiStrings.RangeSeparator, 2, StringSplitOptions.TrimEntries);
+        var parts = rendered.Split(new[] { UiStrings.RangeSeparator }, 2, StringSplitOptions.None).Select(p => p.Trim()).ToArray();
         return parts.Length == 2
             && CompareToString(value, text, parts[0]) >= 0
             && CompareToString(value, text, parts[1]) <= 0;
@@ -929,7 +929,7 @@ public sealed class DataViewPanel : UserControl
         if (loaded == null || _columns.Count == 0) return L.T(UiStrings.EditUnavailable);
         if (loaded.NoSql || loaded.Origin.IsQuery)
             return L.T("solo edita tablas simples (no vistas ni consultas)");
-        if (loaded.Profile.Type is not (DatabaseType.SqlServer or DatabaseType.Oracle or DatabaseType.Sqlite))
+        if (loaded.Profile.Type is not (DatabaseType.SqlServer or DatabaseType.OracleDatabase or DatabaseType.Sqlite))
             return L.T(UiStrings.EngineNotEditable);
         if (loaded.Profile.Access == ProfileAccess.ReadOnly) return L.T("el perfil «{0}» está en solo lectura — edítalo para permitir cambios", loaded.Profile.Name);
 
@@ -1075,7 +1075,7 @@ public sealed class DataViewPanel : UserControl
 
     void DeleteSelectedRows()
     {
-        if (_loaded is { Profile.Access: ProfileAccess.NoDelete }) { UiBuilders.ShowError(this, L.T(UiStrings.ProfileCannotDelete, _loaded.Profile.Name)); return; }
+        if (_loaded is { Profile.Access: ProfileAccess.Write }) { UiBuilders.ShowError(this, L.T(UiStrings.ProfileCannotDelete, _loaded.Profile.Name)); return; }
         foreach (var row in SelectedRawRows())
         {
             if (_inserted.Remove(row)) _pending.Remove(row);                                  // alta aún no enviada: desaparece sin más
@@ -1266,7 +1266,7 @@ public sealed class DataViewPanel : UserControl
         {
             Clipboard.SetText(builder.ToString());
             StatusChanged?.Invoke(L.T(UiStrings.CopiedRows, rows.Count)
-                + (truncated ? UiStrings.LimitSeparator + LicenseHelper.GetUpgradeText(Capability.UnlimitedExport) : string.Empty));
+                + (truncated ? UiStrings.LimitSeparator + LicenseHelper.GetUpgradeText(Capability.UnlimitedRows) : string.Empty));
         }
         catch
         {
@@ -1327,4 +1327,12 @@ public sealed class DataViewPanel : UserControl
     }
 
     void SetStatus(string text) => StatusChanged?.Invoke(text);
+
+    /// <summary>Compares rows by reference (net48 has no System.Collections.Generic.ReferenceEqualityComparer).</summary>
+    sealed class ReferenceEqualityComparer : IEqualityComparer<object?>
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object? obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj!);
+    }
 }

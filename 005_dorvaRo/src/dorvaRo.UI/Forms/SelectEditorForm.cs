@@ -64,20 +64,51 @@ public sealed class SelectEditorForm : Form
     private static readonly string[] TypeNames =
         Enum.GetValues<QueryParamType>().Select(QueryParameter.TypeName).ToArray();
 
-    [DllImport("user32.dll")]
-    private static extern int SendMessage(nint hWnd, int msg, int wParam, int lParam);
+    [DllImport("user32.dll", EntryPoint = "SendMessage")]
+    private static extern int SendMessageNative(nint hWnd, int msg, int wParam, int lParam);
 
-    [DllImport("user32.dll")]
-    private static extern bool CreateCaret(nint hWnd, nint bitmap, int width, int height);
+    [DllImport("user32.dll", EntryPoint = "CreateCaret")]
+    private static extern bool CreateCaretNative(nint hWnd, nint bitmap, int width, int height);
 
-    [DllImport("user32.dll")]
-    private static extern bool ShowCaret(nint hWnd);
+    [DllImport("user32.dll", EntryPoint = "ShowCaret")]
+    private static extern bool ShowCaretNative(nint hWnd);
 
-    [DllImport("user32.dll")]
-    private static extern bool GetCaretPos(out Point point);
+    [DllImport("user32.dll", EntryPoint = "GetCaretPos")]
+    private static extern bool GetCaretPosNative(out Point point);
 
-    [DllImport("user32.dll")]
-    private static extern bool SetCaretPos(int x, int y);
+    [DllImport("user32.dll", EntryPoint = "SetCaretPos")]
+    private static extern bool SetCaretPosNative(int x, int y);
+
+    // Without user32 (Mono) the calls do nothing: no redraw batching, no wide caret, no scroll restore.
+    private static int SendMessage(nint hWnd, int msg, int wParam, int lParam)
+    {
+        try { return SendMessageNative(hWnd, msg, wParam, lParam); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return 0; }
+    }
+
+    private static bool CreateCaret(nint hWnd, nint bitmap, int width, int height)
+    {
+        try { return CreateCaretNative(hWnd, bitmap, width, height); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
+    }
+
+    private static bool ShowCaret(nint hWnd)
+    {
+        try { return ShowCaretNative(hWnd); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
+    }
+
+    private static bool GetCaretPos(out Point point)
+    {
+        try { return GetCaretPosNative(out point); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { point = Point.Empty; return false; }
+    }
+
+    private static bool SetCaretPos(int x, int y)
+    {
+        try { return SetCaretPosNative(x, y); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
+    }
 
     /// <summary>SQL (parameter header + body); replaced when the user accepts.</summary>
     public string? Sql { get; private set; }
@@ -99,9 +130,9 @@ public sealed class SelectEditorForm : Form
 
         _txtFilter = new TextBox
         {
-            Dock = DockStyle.Top,
-            PlaceholderText = L.T(I18nKeys.TableFilter)
+            Dock = DockStyle.Top
         };
+        _txtFilter.SetPlaceholder(L.T(I18nKeys.TableFilter));
 
         _tree = new TreeView
         {
@@ -774,26 +805,26 @@ public sealed class SelectEditorForm : Form
         }
         if (t.StartsWith("bool"))
         {
-            return QueryParamType.Bool;
+            return QueryParamType.Boolean;
         }
         if (t == "bit" || t == "bit(1)" || t == "bit varying")
         {
-            return QueryParamType.Bit;
+            return QueryParamType.Boolean;
         }
         if (t.Contains("int") || t.Contains("serial"))
         {
-            return QueryParamType.Long;
+            return QueryParamType.Integer;
         }
         if (t == "numeric" || t == "money" || t == "decimal")
         {
-            return (c.NumericScale ?? 0) == 0 ? QueryParamType.Long : QueryParamType.Decimal;
+            return (c.NumericScale ?? 0) == 0 ? QueryParamType.Integer : QueryParamType.Decimal;
         }
         if (t.Contains("float") || t.Contains("double") || t.Contains("real") || t.Contains("smallmoney"))
         {
             return QueryParamType.Decimal;
         }
 
-        return QueryParamType.String;
+        return QueryParamType.Text;
     }
 
     /// <summary>Completion applies only while typing a word right after FROM/JOIN.</summary>
@@ -815,14 +846,14 @@ public sealed class SelectEditorForm : Form
         var caret = _editor.SelectionStart;
         var ctx = SqlCompletion.At(sql, caret);
 
-        if (ctx.Kind == CompletionKind.None || (!manual && ctx.Kind == CompletionKind.OperatorClause))
+        if (ctx.Kind == CompletionKind.None || (!manual && ctx.Kind == CompletionKind.Any))
         {
             DismissCompletion();
             return;
         }
 
         var source = new List<string>();
-        if (ctx.Kind is CompletionKind.Table or CompletionKind.OperatorClause)
+        if (ctx.Kind is CompletionKind.Table or CompletionKind.Any)
         {
             source.AddRange(_allTables.Select(Quote));
         }
@@ -834,7 +865,7 @@ public sealed class SelectEditorForm : Form
                 source.AddRange((await ColumnsAsync(owner, report: false) ?? new()).Select(QuotedColumn));
             }
         }
-        else if (ctx.Kind == CompletionKind.OperatorClause)
+        else if (ctx.Kind == CompletionKind.Any)
         {
             foreach (var alias in SqlCompletion.Aliases(sql).Values.Distinct(StringComparer.OrdinalIgnoreCase))
             {
@@ -923,7 +954,7 @@ public sealed class SelectEditorForm : Form
             return;
         }
         GetCaretPos(out var at);
-        if (!CreateCaret(_editor.Handle, nint.Zero, 2, _editor.Font.Height))
+        if (!CreateCaret(_editor.Handle, IntPtr.Zero, 2, _editor.Font.Height))
         {
             return;
         }
@@ -1004,7 +1035,7 @@ public sealed class SelectEditorForm : Form
             {
                 var p = _known.TryGetValue(name, out var known)
                     ? known
-                    : new QueryParameter(name, QueryParamType.String, string.Empty);
+                    : new QueryParameter(name, QueryParamType.Text, string.Empty);
                 _paramGrid.Rows.Add(name, QueryParameter.TypeName(p.Type), p.Value ?? UiStrings.ReservedWord21());
             }
             _syncing = false;

@@ -1,3 +1,0 @@
-// SCAFFOLD (temporary, replaced by the real class): ProfileComboBox
-namespace DorvaRo.UI.Controls;
-public class ProfileComboBox : System.Windows.Forms.ComboBox { }

@@ -1,3 +1,0 @@
-// SCAFFOLD (temporary, replaced by the real class): SuggestPopup
-namespace DorvaRo.UI;
-public class SuggestPopup : System.Windows.Forms.Form { }
