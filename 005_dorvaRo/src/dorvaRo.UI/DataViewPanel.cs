@@ -43,9 +43,9 @@ public sealed class DataViewPanel : UserControl
 
     readonly ComboBox _cboFilterColumn = new() { Width = 150, DropDownStyle = ComboBoxStyle.DropDownList };
     readonly ComboBox _cboFilterMode = new() { Width = 130, DropDownStyle = ComboBoxStyle.DropDownList };
-    readonly TextBox _txtFilter = new() { Width = 150 };
+    readonly TextBox _txtFilter = new() { Width = 150, PlaceholderText = string.Empty };
     readonly Button _btnClearFilter = UiBuilders.CreateSecondaryButton(L.T(UiStrings.ClearFilter));
-    readonly TextBox _txtFind = new() { Width = 150 };
+    readonly TextBox _txtFind = new() { Width = 150, PlaceholderText = string.Empty };
     readonly Button _btnFindPrevious = UiBuilders.CreateIconButton(UiStrings.Back);
     readonly Button _btnFindNext = UiBuilders.CreateIconButton(UiStrings.Forward);
     readonly Label _lblFind = new() { AutoSize = true, Padding = new(6, 6, 0, 0), ForeColor = Color.DimGray };
@@ -180,8 +180,8 @@ public sealed class DataViewPanel : UserControl
     {
         _btnFindPrevious.Enabled = _btnFindNext.Enabled = _btnClearFilter.Enabled = false;
 
-        _txtFilter.SetPlaceholder(L.T(UiStrings.FilterRows));
-        _txtFind.SetPlaceholder(L.T(UiStrings.Text));
+        _txtFilter.PlaceholderText = L.T(UiStrings.FilterRows);
+        _txtFind.PlaceholderText = L.T(UiStrings.Text);
         _cboFilterMode.Items.AddRange(new object[]
         {
             new FilterOption(FilterMode.Contains, L.T(UiStrings.Contains)),

@@ -242,15 +242,15 @@ public sealed class DataComparePanel : UserControl
             clock.Track(p);
             last = p;
             StatusChanged?.Invoke(p.Message);
-            if (p.Kind != ComparePhaseKind.NotADifference)
+            if (p.Kind != ComparePhaseKind.Info)
             {
-                Log(p.Message, p.Kind == ComparePhaseKind.RealError ? Color.OrangeRed : Color.Orange);
+                Log(p.Message, p.Kind == ComparePhaseKind.Error ? Color.OrangeRed : Color.Orange);
             }
-            else if (p.Phase is ComparePhase.CompareSource or ComparePhase.CompareDestination)
+            else if (p.Phase is ComparePhase.ScanningSource or ComparePhase.IndexingDestination)
             {
                 LiveProgress(p, force: false);
             }
-            else if (p.Phase != ComparePhase.CompleteCompare)
+            else if (p.Phase != ComparePhase.Completed)
             {
                 Log(p.Message, Color.Gainsboro);
             }

@@ -130,9 +130,9 @@ public sealed class SelectEditorForm : Form
 
         _txtFilter = new TextBox
         {
-            Dock = DockStyle.Top
+            Dock = DockStyle.Top,
+            PlaceholderText = L.T(I18nKeys.TableFilter)
         };
-        _txtFilter.SetPlaceholder(L.T(I18nKeys.TableFilter));
 
         _tree = new TreeView
         {
