@@ -261,17 +261,27 @@ public sealed class SyncPanel : UserControl, IRunStatusSource
         if (_txtFile.Text.Trim().Length == 0) BeginInvoke(new Action(BrowseFile));
     }
 
-    /// <summary>Fills in a copy of <paramref name="table"/> from <paramref name="source"/> into the table of
-    /// the same name on <paramref name="target"/>, ready to run.</summary>
-    public async Task PrefillAsync(ConnectionProfile source, ConnectionProfile target, string table)
+    /// <summary>
+    /// Sets up a copy from <paramref name="source"/> to <paramref name="target"/> and shows the text of
+    /// <paramref name="introKey"/> in the log: the source's first table is picked (the target table of the
+    /// same name), so the copy is ready to run.
+    /// </summary>
+    public async Task PrefillAsync(ConnectionProfile source, ConnectionProfile target, string introKey)
     {
         SetSource(source);
         SetTarget(target);
         _cboMode.SelectedIndex = 0;
         _target.ObjectName = string.Empty;
-        await _source.ConnectAndPickTableAsync(table);
-        _target.ObjectName = table;
-        Log(L.T("SyncPanel.Prefilled", table, source.Name, target.Name), Color.LightSkyBlue);
+        Log(L.T(introKey), Color.LightSkyBlue);
+        try
+        {
+            var tables = await _factory.GetProvider(source.Type).GetTablesAsync(source);
+            if (tables.FirstOrDefault() is { } first) await _source.ConnectAndPickTableAsync(first.TableName);
+        }
+        catch (Exception ex)
+        {
+            Log(L.T("SyncPanel.Error", ex.Message), Color.OrangeRed);
+        }
     }
 
     // ---------------------------------------------------------------- run
@@ -337,7 +347,7 @@ public sealed class SyncPanel : UserControl, IRunStatusSource
             var summary = L.T("SyncPanel.Summary",
                 result.TotalRecords.ToString("N0"), result.Inserted.ToString("N0"), result.Updated.ToString("N0"),
                 result.Skipped.ToString("N0"), result.Errors.ToString("N0"), result.Duration.TotalSeconds.ToString("N1"));
-            if (result.PostBacks > 0) summary += L.T("SyncPanel.SummaryPostbacks", result.PostBacks.ToString("N0"));
+            if (result.PostBacks > 0) summary += " " + L.T("SyncPanel.SummaryPostbacks", result.PostBacks.ToString("N0"));
             Log((cancelled ? L.T("SyncPanel.Cancelled") : result.Success ? L.T("SyncPanel.Done") : L.T("SyncPanel.Failed"))
                 + (string.IsNullOrWhiteSpace(result.Message) ? string.Empty : " " + result.Message),
                 cancelled ? Color.Orange : result.Success ? Color.LightGreen : Color.OrangeRed);
