@@ -111,7 +111,7 @@ internal sealed class TelemetrySettingsForm : Form
         foreach (var b in TelemetryBackend.All)
             _cboBackend.Items.Add(new ComboItem(b.Id, b.Id switch
             {
-                TelemetryBackend.Otlp or TelemetryBackend.OpenObserve or TelemetryBackend.Loki
+                TelemetrySettings.DefaultBackend or "openobserve" or "loki"
                     => L.T(T.TelemetryBackendNamePrefix + b.Id.Replace('-', '_')),
                 _ => b.Label
             }));
@@ -124,8 +124,8 @@ internal sealed class TelemetrySettingsForm : Form
         });
         _cboTemporality.Items.AddRange(new object[]
         {
-            new ComboItem(TelemetryBackend.TemporalityCumulative, L.T(T.TelemetryTemporalityCumulative)),
-            new ComboItem(TelemetryBackend.TemporalityDelta, L.T(T.TelemetryTemporalityDelta))
+            new ComboItem(TelemetryBackend.Cumulative, L.T(T.TelemetryTemporalityCumulative)),
+            new ComboItem(TelemetryBackend.Delta, L.T(T.TelemetryTemporalityDelta))
         });
         _cboEnvironment.Items.AddRange(new object[] { "production", "preview", "staging" });
 

@@ -156,28 +156,30 @@ internal sealed class UpdateDialog : Form
 
         var progress = new Progress<int>(ReportProgress);
 
-        string error;
-        if (_rollback)
+        // The download link comes from the link provider, authorised by the stored update credential;
+        // a ROLLBACK must install exactly the version picked.
+        UpdateCredential credential = new(string.Empty, string.Empty);
+        _credentials?.TryGet(out credential);
+
+        UpdateLinkResult link = await _linkProvider!.RequestAsync(_update.DownloadAuthUrl ?? string.Empty, credential,
+            string.Empty, _update.LatestVersion ?? string.Empty);
+        if (link.Status != UpdateLinkStatus.Ok || string.IsNullOrWhiteSpace(link.Url))
         {
-            // ROLLBACK: the download link comes from the link provider,
-            // authorised by the stored update credential.
-            UpdateCredential? credential = _credentials != null
-                ? await _credentials.GetAsync()
-                : null;
-
-            UpdateLinkResult link = await _linkProvider!.GetAsync(credential);
-            if (link.Status != UpdateLinkStatus.Available || string.IsNullOrWhiteSpace(link.Url))
-            {
-                ShowFailure(LinkError(link));
-                return;
-            }
-
-            var files = UpdateInstaller.InstalledFiles();
-            var rollback = await _installer.RollbackAndInstallAsync(link.Url, files, progress);
-            error = rollback.Error;
+            ShowFailure(LinkError(link));
+            return;
         }
-        else
-            error = await _installer.InstallAsync(_update.LatestVersion, progress);
+
+        string? error = null;
+        try
+        {
+            await _installer.DownloadAndApplyAsync(link.Url!, link.Sha256 ?? _update.ExpectedSha256, progress,
+                CancellationToken.None, _rollback ? _update.LatestVersion : null);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException
+            or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            error = ex.Message;
+        }
 
         if (error == null)
         {
@@ -249,9 +251,9 @@ internal sealed class UpdateDialog : Form
     {
         return status switch
         {
-            UpdateLinkStatus.SubscriptionExpired => "dialog.rollback.expired",
-            UpdateLinkStatus.NoPreviousVersion   => "update.noArchive",
-            UpdateLinkStatus.LinkUnavailable     => "update.linkUnavailable",
+            UpdateLinkStatus.UpdatesExpired      => "dialog.rollback.expired",
+            UpdateLinkStatus.VersionNotAvailable => "update.noArchive",
+            UpdateLinkStatus.Unavailable         => "update.linkUnavailable",
             _                                    => "update.checkFailed"
         };
     }

@@ -18,11 +18,11 @@ static class DiffReportWriter {
 		foreach ((string text, DiffLineKind kind) in lines) {
 			box.SelectionStart = box.TextLength;
 			box.SelectionColor = kind switch {
-				DiffLineKind.Added => Color.Aqua,
-				DiffLineKind.Unchanged => Color.DimGray,
-				DiffLineKind.ObjectAdded => Color.LightGreen,
-				DiffLineKind.ObjectRemoved => Color.Khaki,
-				DiffLineKind.ObjectUpdated => Color.LightSkyBlue,
+				DiffLineKind.Head => Color.Aqua,
+				DiffLineKind.Rule => Color.DimGray,
+				DiffLineKind.Ok => Color.LightGreen,
+				DiffLineKind.Warn => Color.Khaki,
+				DiffLineKind.Hint => Color.LightSkyBlue,
 				_ => Color.Gainsboro,
 			};
 			box.AppendText(text + Environment.NewLine);

@@ -16,10 +16,23 @@ internal sealed partial class McpConfigDialog : SettingsDialogBase
     private readonly IAppSettings _settings;
     private readonly TextBox _envs;
 
+    public McpConfigDialog(IAppSettings settings) : base(L.T("Mcp.Title"), 300)
+    {
+        _settings = settings;
+        _envs = new TextBox { Text = string.Join("; ", settings.Current.McpRunEnvironments) };
+        Button copy = UiBuilders.CreateSecondaryButton(L.T("Mcp.CopySnippet"));
+        copy.Click += OnCopySnippet;
+        AddContent(
+            CreateNote(L.T("Mcp.Intro"), 48),
+            UiBuilders.CreateLabeledRow(L.T("Mcp.Environments"), _envs),
+            CreateNote(L.T("Mcp.EnvironmentsNote"), 36),
+            UiBuilders.CreateLabeledRow(string.Empty, copy));
+    }
+
     protected override bool Apply()
     {
         _settings.Current.McpRunEnvironments =
-            _envs.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            _envs.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(e => e.Trim()).Where(e => e.Length > 0).ToList();
         _settings.Save();
         return true;
     }

@@ -17,6 +17,28 @@ internal sealed partial class ApiSettingsDialog : SettingsDialogBase
     private readonly NumericUpDown _port;
     private readonly TextBox _token;
 
+    public ApiSettingsDialog() : base(L.T("Api.Title"), 330)
+    {
+        _config = AppSettings2.Load();
+        _startup = new CheckBox { Text = L.T("Api.KeepInTray"), Checked = _config.KeepInTray };
+        _enabled = new CheckBox { Text = L.T("Api.Enabled"), Checked = _config.ApiEnabled };
+        _port = new NumericUpDown { Minimum = 1024, Maximum = 65535, Value = Math.Min(65535, Math.Max(1024, _config.ApiPort)) };
+        _token = new TextBox { Text = _config.EnsureApiToken(), ReadOnly = true };
+        Button copyToken = UiBuilders.CreateSecondaryButton(L.T("Api.CopyToken"));
+        copyToken.Click += OnCopyToken;
+        Button newToken = UiBuilders.CreateSecondaryButton(L.T("Api.NewToken"));
+        newToken.Click += OnRegenerateToken;
+        Button copyEndpoint = UiBuilders.CreateSecondaryButton(L.T("Api.CopyEndpoint"));
+        copyEndpoint.Click += OnCopyEndpoint;
+        AddContent(
+            UiBuilders.CreateCheckBoxRow(_startup),
+            UiBuilders.CreateCheckBoxRow(_enabled),
+            UiBuilders.CreateLabeledRow(L.T("Api.Port"), _port, copyEndpoint),
+            UiBuilders.CreateLabeledRow(L.T("Api.Token"), _token, copyToken),
+            UiBuilders.CreateLabeledRow(string.Empty, newToken),
+            CreateNote(L.T("Api.Note"), 40));
+    }
+
     protected override bool Apply()
     {
         AppSettings2 currentConfig = AppSettings2.Load();

@@ -18,11 +18,7 @@ internal static class DarkModeTheme
     /// <summary>Selects the color mode once, before any form is created.</summary>
     public static void ApplyMode(string mode)
     {
-        IsDark = IsDarkModeName(mode);
-        if(IsDark)
-        {
-            Application.SetColorMode(SystemColorMode.Dark);
-        }
+        IsDark = IsDarkModeName(mode); // no system colour mode on .NET Framework: ThemeColor does the work
     }
 
     /// <summary>Whether the given mode name selects dark mode.</summary>
@@ -74,7 +70,8 @@ internal static class DarkModeTheme
         ((Control)form).HandleCreated += (_, _) =>
         {
             int enabled = 1;
-            DwmSetWindowAttribute(((Control)form).Handle, DwmUseImmersiveDarkMode, ref enabled, 4);
+            try { DwmSetWindowAttribute(((Control)form).Handle, DwmUseImmersiveDarkMode, ref enabled, 4); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { } // no dwmapi (Mono)
         };
     }
 
@@ -301,7 +298,8 @@ internal static class DarkModeTheme
         {
             if(box.IsHandleCreated) // Reading Handle would create the native window; wait until one exists.
             {
-                SetWindowTheme(box.Handle, Resources.UiStrings.aeD(), null);
+                try { SetWindowTheme(box.Handle, Resources.UiStrings.aeD(), null); }
+                catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { } // no uxtheme (Mono)
             }
         }
         box.HandleCreated += (_, _) => ApplyTheme();

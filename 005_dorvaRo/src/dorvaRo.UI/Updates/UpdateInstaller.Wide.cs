@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using DorvaRo.Domain;
 using DorvaRo.Infrastructure.Update;
 using DorvaRo.Licensing;
 using DorvaRo.Localization;
@@ -23,7 +24,7 @@ namespace DorvaRo.UI
     public sealed class UpdateInstaller
     {
         /// <summary>Dedicated folder we own, for staging the installer.</summary>
-        private static readonly string UpdateDir = Path.Combine(LicensingPaths.DataDirectory, "A");
+        private static readonly string UpdateDir = Path.Combine(AppDataDir.Root, "Updates");
 
         private readonly HttpClient _http;
         private readonly string _currentVersion;
@@ -33,9 +34,9 @@ namespace DorvaRo.UI
         /// </summary>
         internal static readonly string[] TrustedPublisherOrganizations =
         {
-            "L",
-            "D",
-            "D",
+            "DorvaRo",
+            "DorvaRo Ltd",
+            "DorvaRo Software",
         };
 
         public UpdateInstaller(string currentVersion, HttpClient? http = null)
@@ -57,10 +58,10 @@ namespace DorvaRo.UI
         public async Task<bool> DownloadAndApplyAsync(string downloadUrl, string? expectedSha256, IProgress<int>? progress,
                                                       CancellationToken ct, string? exactVersion = null)
         {
-            if (!UpdateUrlPolicy.IsSecureDownload(downloadUrl)) throw new InvalidOperationException(L.T("N"));
+            if (!UpdateUrlPolicy.IsSecureDownload(downloadUrl)) throw new InvalidOperationException(L.T("update.verifyFailed"));
 
             Directory.CreateDirectory(UpdateDir);
-            var newExe = Path.Combine(UpdateDir, "w");
+            var newExe = Path.Combine(UpdateDir, "DorvaRo.new.exe");
 
             await DownloadFileAsync(downloadUrl, newExe, progress, ct).ConfigureAwait(false);
             progress?.Report(-1); // verifying
@@ -78,7 +79,7 @@ namespace DorvaRo.UI
                 throw;
             }
 
-            var target = Environment.ProcessPath ?? throw new InvalidOperationException("U");
+            var target = Environment.ProcessPath ?? throw new InvalidOperationException(L.T("update.noProcessPath"));
             WriteHelperAndLaunch(newExe, target);
             return true;
         }
@@ -90,8 +91,8 @@ namespace DorvaRo.UI
             response.EnsureSuccessStatusCode();
             var total = response.Content.Headers.ContentLength ?? -1L;
 
-            await using var inStream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var outStream = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var inStream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var outStream = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
 
             var buffer = new byte[81920];
             long read = 0;
@@ -111,7 +112,7 @@ namespace DorvaRo.UI
             var actual = Convert.ToHexString(SHA256.HashData(fs));
             if (!string.Equals(actual, expected?.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                throw new InvalidOperationException(L.T("N"));
+                throw new InvalidOperationException(L.T("update.verifyFailed"));
             }
         }
 
@@ -124,7 +125,7 @@ namespace DorvaRo.UI
             var result = AuthenticodeVerifier.Verify(filePath, TrustedPublisherOrganizations, LoadTrustedCertificates());
             if (!result.Accepted)
             {
-                throw new InvalidOperationException(L.T("N") + "t" + result.Reason + "j");
+                throw new InvalidOperationException(L.T("update.verifyFailed") + " (" + result.Reason + ")");
             }
         }
 
@@ -134,11 +135,11 @@ namespace DorvaRo.UI
         /// </summary>
         internal static IReadOnlyCollection<byte[]> LoadTrustedCertificates()
         {
-            using var stream = typeof(UpdateInstaller).Assembly.GetManifestResourceStream("k");
+            using var stream = typeof(UpdateInstaller).Assembly.GetManifestResourceStream("DorvaRo.Resources.ReleaseSigning.cer");
             if (stream is null) return Array.Empty<byte[]>();
             using var copy = new MemoryStream();
             stream.CopyTo(copy);
-            using var certificate = X509CertificateLoader.LoadCertificate(copy.ToArray());
+            using var certificate = new X509Certificate2(copy.ToArray());
             return new[] { certificate.RawData };
         }
 
@@ -149,9 +150,9 @@ namespace DorvaRo.UI
         private static void VerifyPayloadVersion(string filePath, string expectedVersion)
         {
             var actual = FileVersionInfo.GetVersionInfo(filePath).ProductVersion;
-            if (ReleaseVersion.Normalize(actual) == "J" || ReleaseVersion.Compare(actual, expectedVersion) < 0)
+            if (ReleaseVersion.Normalize(actual) == ReleaseVersion.Normalize(null) || ReleaseVersion.Compare(actual, expectedVersion) < 0)
             {
-                throw new InvalidOperationException(L.T("V") + "h" + (actual ?? "i") + "j");
+                throw new InvalidOperationException(L.T("update.versionMismatch") + " (" + (actual ?? "?") + ")");
             }
         }
 
@@ -161,9 +162,9 @@ namespace DorvaRo.UI
         private static void VerifyPayloadVersionExact(string filePath, string expectedVersion)
         {
             var actual = FileVersionInfo.GetVersionInfo(filePath).ProductVersion;
-            if (ReleaseVersion.Normalize(actual) == "J" || ReleaseVersion.Compare(actual, expectedVersion) != 0)
+            if (ReleaseVersion.Normalize(actual) == ReleaseVersion.Normalize(null) || ReleaseVersion.Compare(actual, expectedVersion) != 0)
             {
-                throw new InvalidOperationException(L.T("V") + "h" + (actual ?? "i") + "j");
+                throw new InvalidOperationException(L.T("update.versionMismatch") + " (" + (actual ?? "?") + ")");
             }
         }
 
@@ -171,7 +172,7 @@ namespace DorvaRo.UI
         /// Marker the helper leaves behind when it could NOT copy the new build over the install
         /// (file locked / no permission). The next launch reads it so the swap's failure surfaces.
         /// </summary>
-        private static readonly string ApplyFailedMarker = Path.Combine(UpdateDir, "l");
+        private static readonly string ApplyFailedMarker = Path.Combine(UpdateDir, "apply-failed.txt");
 
         /// <summary>Returns and clears the "helper couldn't apply the update" reason, or null if none.</summary>
         public static string? TakeApplyFailure()
@@ -181,7 +182,7 @@ namespace DorvaRo.UI
                 if (!File.Exists(ApplyFailedMarker)) return null;
                 var reason = File.ReadAllText(ApplyFailedMarker).Trim();
                 File.Delete(ApplyFailedMarker);
-                return reason.Length > 0 ? reason : "Y";
+                return reason.Length > 0 ? reason : L.T("update.applyFailed");
             }
             catch (IOException) { return null; }
             catch (UnauthorizedAccessException) { return null; }
@@ -199,12 +200,12 @@ namespace DorvaRo.UI
         /// </summary>
         private static void WriteHelperAndLaunch(string newExe, string target)
         {
-            var helperPath = Path.Combine(UpdateDir, "m");
+            var helperPath = Path.Combine(UpdateDir, "apply-update.ps1");
             File.WriteAllText(helperPath, HelperScript);
             TryDelete(ApplyFailedMarker);
 
-            var psExe = "n";
-            var args = $"{"o"}{helperPath}{"p"}{Environment.ProcessId}{"q"}{target}{"r"}{newExe}{"r"}{ApplyFailedMarker}{"s"}";
+            var psExe = "powershell.exe";
+            var args = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{helperPath}\" {Environment.ProcessId} \"{target}\" \"{newExe}\" \"{ApplyFailedMarker}\"";
 
             var psi = new ProcessStartInfo(psExe, args)
             {

@@ -447,6 +447,6 @@ internal static class UiBuilders {
                 return Task.FromResult(false);
 
             var text = L.T(Resources.UiStrings.DeleteConfirmationMessage(), string.Join(Environment.NewLine, names));
-            return Task.FromResult(owner.Invoke(() => MessageBox.Show(owner, text, L.T(Resources.UiStrings.DeleteConfirmationTitle()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2)) == DialogResult.Yes);
+            return Task.FromResult((DialogResult)owner.Invoke(() => MessageBox.Show(owner, text, L.T(Resources.UiStrings.DeleteConfirmationTitle()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2)) == DialogResult.Yes);
         };
 }

@@ -206,7 +206,7 @@ public sealed partial class LogViewerForm : Form
         try
         {
             lines = ReadAllLinesShared(path);
-            if (TailLines > 0 && lines.Length > TailLines) lines = lines[^TailLines..];
+            if (TailLines > 0 && lines.Length > TailLines) lines = lines.AsSpan(lines.Length - TailLines).ToArray();
         }
         catch (Exception ex)
         {

@@ -168,7 +168,7 @@ internal sealed class SyncHistoryForm : Form
     {
         try
         {
-            var rows = await _history.GetRecentAsync(limit: 500);
+            var rows = await _history.GetRecentAsync(500);
             _all = rows.ToList();
         }
         catch (Exception ex)
@@ -186,11 +186,11 @@ internal sealed class SyncHistoryForm : Form
     private static readonly (string Label, RunKind? Kind)[] TypeOptions =
     [
         (L.T(UiStrings.HistoryFilterAll()), null),
-        (L.T(UiStrings.HistoryFilterTableSync()), RunKind.TableSync),
-        (L.T(UiStrings.HistoryFilterSqlQuery()), RunKind.SqlQuery),
-        (L.T(UiStrings.HistoryFilterDataQuality()), RunKind.DataQuality),
-        (L.T(UiStrings.HistoryFilterSchemaDiff()), RunKind.SchemaDiff),
-        (L.T(UiStrings.HistoryFilterDataCompare()), RunKind.DataCompare),
+        (L.T(UiStrings.HistoryFilterTableSync()), RunKind.Sync),
+        (L.T(UiStrings.HistoryFilterSqlQuery()), RunKind.Export),
+        (L.T(UiStrings.HistoryFilterDataQuality()), RunKind.Integration),
+        (L.T(UiStrings.HistoryFilterSchemaDiff()), RunKind.CliJob),
+        (L.T(UiStrings.HistoryFilterDataCompare()), RunKind.Compare),
     ];
 
     /// <summary>Enumerates currently filtered rows.</summary>
@@ -226,13 +226,13 @@ internal sealed class SyncHistoryForm : Form
                     : L.T(UiStrings.StatusFailed());
 
             // For an exported query the "source table" column carries the output file name.
-            var table = r.Kind == RunKind.SqlQuery
+            var table = r.Kind == RunKind.Export
                 ? r.SourceTable
                 : r.SourceTable == r.DestTable
                     ? r.SourceTable
                     : $"{r.SourceTable} → {r.DestTable}";
 
-            var mode = r.Kind != RunKind.TableSync
+            var mode = r.Kind != RunKind.Sync
                 ? UiStrings.NotApplicable()
                 : r.DryRun
                     ? L.T(UiStrings.TableHistoryModeDryRun(), r.Mode)
@@ -242,7 +242,7 @@ internal sealed class SyncHistoryForm : Form
                 r.TimestampUtc.ToLocalTime().ToString(UiStrings.DateTimeFormat()),
                 KindLabel(r.Kind),
                 r.SourceProfile,
-                r.Kind == RunKind.SqlQuery ? UiStrings.NotApplicable() : r.TargetProfile,
+                r.Kind == RunKind.Export ? UiStrings.NotApplicable() : r.TargetProfile,
                 table,
                 mode,
                 status,
@@ -282,10 +282,10 @@ internal sealed class SyncHistoryForm : Form
     /// <summary>Returns localized label for run kind.</summary>
     private static string KindLabel(RunKind kind) => kind switch
     {
-        RunKind.SqlQuery    => L.T(UiStrings.HistoryFilterSqlQuery()),
-        RunKind.DataQuality => L.T(UiStrings.HistoryFilterDataQuality()),
-        RunKind.SchemaDiff  => L.T(UiStrings.HistoryFilterSchemaDiff()),
-        RunKind.DataCompare => L.T(UiStrings.HistoryFilterDataCompare()),
+        RunKind.Export    => L.T(UiStrings.HistoryFilterSqlQuery()),
+        RunKind.Integration => L.T(UiStrings.HistoryFilterDataQuality()),
+        RunKind.CliJob  => L.T(UiStrings.HistoryFilterSchemaDiff()),
+        RunKind.Compare => L.T(UiStrings.HistoryFilterDataCompare()),
         _ => L.T(UiStrings.HistoryFilterTableSync()),
     };
 

@@ -177,7 +177,7 @@ public sealed class RecordViewForm : Form
             }
             if (insert && text.Length == 0) continue;
             if (!insert && !wasNull && text == Application.Services.DataEditScript.EditText(original)) continue;
-            if (!Application.Services.DataEditScript.TryConvert(text, f.Category, ref v))
+            if (!Application.Services.DataEditScript.TryConvert(text, f.Category, out v))
             {
                 _grid.CurrentCell = r.Cells[2];                                      // reveal the bad cell
                 UiBuilders.ShowError(this, L.T(L.Msg.EditTypeMismatch, f.Name, f.TypeLabel));

@@ -178,10 +178,10 @@ internal static class Program
         services.AddSingleton<DorvaRo.Licensing.Storage.ILicenseStorage>(_ => new DorvaRo.Licensing.Storage.LocalLicenseStorage());
         services.AddSingleton<LicenseSignatureVerifier>();
 
-        var appVersion = ResolveAppVersion();
+        var appVersion = GetAppVersion();
         services.AddSingleton<ILicenseApiClient>(sp => new HttpsLicenseApiClient(
             sp.GetRequiredService<HttpClient>(),
-            licenseFingerprint: null,
+            null,
             appVersion,
             sp.GetService<ILogger<HttpsLicenseApiClient>>()));
         services.AddSingleton(sp => new LicenseService(
@@ -202,7 +202,7 @@ internal static class Program
                           ?? appVersion;
         services.AddSingleton(new HttpClient { Timeout = TimeSpan.FromSeconds(15) });
         services.AddSingleton<IUpdateChecker>(sp => new HttpUpdateChecker(infoVersion,
-            sp.GetRequiredService<HttpClient>(), updateAppService: null, sp.GetService<ILogger<HttpUpdateChecker>>()));
+            sp.GetRequiredService<HttpClient>(), null, sp.GetService<ILogger<HttpUpdateChecker>>()));
         services.AddSingleton(sp => new UpdateInstaller(infoVersion, sp.GetRequiredService<HttpClient>()));
         services.AddSingleton<IUpdateLinkProvider>(sp => new HttpUpdateLinkProvider(sp.GetRequiredService<HttpClient>(), infoVersion, sp.GetService<ILogger<HttpUpdateLinkProvider>>()));
         services.AddSingleton<IUpdateCredentialProvider>(sp => new StoredLicenseUpdateCredentialProvider(sp.GetRequiredService<DorvaRo.Licensing.Storage.ILicenseStorage>()));
@@ -265,14 +265,14 @@ internal static class Program
 
         return TelemetryBootstrapper.Start(
           tel,
-          ResolveAppVersion(),
+          GetAppVersion(),
           services.GetService<ILoggerFactory>()?.CreateLogger(UiStrings.LL()),
           DorvaRo.Infrastructure.Services.SecretProtector.Unprotect(tel?.AuthSecretProtected ?? UiStrings.af()));
     }
 
     /// <summary>The installed release version WITHOUT a build-metadata suffix. Prefers the informational version
     /// (strips "+commit") over the assembly version.</summary>
-    internal static string ResolveAppVersion()
+    internal static string GetAppVersion()
     {
         var asm = typeof(Program).Assembly;
         var informational = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
@@ -309,7 +309,7 @@ internal static class Program
         InstallCrashReporting(logger);
         ControlNamer.ScheduleNaming();
 
-        logger.LogInformation(UiStrings.Ll(), ResolveAppVersion());
+        logger.LogInformation(UiStrings.Ll(), GetAppVersion());
 
         using (StartTelemetry(provider))
         {
@@ -400,9 +400,9 @@ internal static class Program
     /// <summary>Opens a prefilled crash report mail in the default mail client.</summary>
     private static void OpenIssueInBrowser(Exception exception)
     {
-        var title = Uri.EscapeDataString(UiStrings.ak() + ResolveAppVersion() + UiStrings.LP() + exception.GetType().Name);
+        var title = Uri.EscapeDataString(UiStrings.ak() + GetAppVersion() + UiStrings.LP() + exception.GetType().Name);
         var body = Uri.EscapeDataString(
-            $"{UiStrings.ak()}{ResolveAppVersion()}{UiStrings.GX()}{Environment.OSVersion}{UiStrings.Lp()}");
+            $"{UiStrings.ak()}{GetAppVersion()}{UiStrings.GX()}{Environment.OSVersion}{UiStrings.Lp()}");
 
         try
         {
@@ -425,7 +425,7 @@ internal static class Program
         private const int WmKeyDown = 0x0100;
         public bool PreFilterMessage(ref Message message)
         {
-            if (message.Msg != WmKeyDown || message.WParam != 0x70)
+            if (message.Msg != WmKeyDown || message.WParam != (IntPtr)0x70)
             {
                 return false;
             }

@@ -84,13 +84,13 @@ internal sealed partial class LicenseForm
         {
             _btnCheck.Enabled = _btnRecheck.Enabled = false;
             UseWaitCursor = true;
-            LicenseOnlineCheck result = await _license.CheckOnlineAsync(manual: true);
+            LicenseOnlineCheck result = await _license.CheckOnlineAsync(force: true);
             Refresh_();
             (string message, MessageBoxIcon icon) = result.Status switch
             {
-                LicenseOnlineCheckStatus.Active => (L.T("Licença validada online. Exposição válida até {0}.", UpdatesUntil(_license.Current)), MessageBoxIcon.Information),
+                LicenseOnlineCheckStatus.Valid => (L.T("Licença validada online. Exposição válida até {0}.", UpdatesUntil(_license.Current)), MessageBoxIcon.Information),
                 LicenseOnlineCheckStatus.Revoked => (L.T("A licença foi revogada no servidor."), MessageBoxIcon.Warning),
-                LicenseOnlineCheckStatus.Rejected => (L.T(CliCommands.DescribeLicenseError(result.ErrorCode)), MessageBoxIcon.Warning),
+                LicenseOnlineCheckStatus.RejectionPending => (L.T(CliCommands.DescribeLicenseError(result.ErrorCode)), MessageBoxIcon.Warning),
                 default(LicenseOnlineCheckStatus) when result.ErrorCode == LicenseErrorCodes.OnlineRateLimited => (L.T("Só pode solicitar a verificação uma vez por dia."), MessageBoxIcon.Information),
                 _ => (L.T("O servidor não respondeu. Confirme o ligação à rede e tente novamente. Em caso de erro repetido será necessário utilizar as opções de ativação manual (Job/Ciclo, Ajuda e License)."), MessageBoxIcon.Information)
             };

@@ -1,4 +1,5 @@
 using DorvaRo.Domain.Entities;
+using DorvaRo.Localization;
 
 namespace App.ColumnMappingUi;
 
@@ -7,4 +8,23 @@ internal sealed partial class LicenseForm
     private async void BtnRequest_Click(object? sender, EventArgs e) => await RequestKeyAsync();
 
     private async void BtnActivate_Click(object? sender, EventArgs e) => await ActivateManualKeyAsync();
+
+    /// <summary>Builds the offline activation request for the e-mail and this computer, shown for copying.</summary>
+    private async Task RequestKeyAsync()
+    {
+        if (string.IsNullOrWhiteSpace(_email.Text))
+        {
+            MessageBox.Show(this, L.T("Indique primeiro o e-mail da licença."), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            _email.Focus();
+            return;
+        }
+        try
+        {
+            _btnRequest.Enabled = false;
+            UseWaitCursor = true;
+            _request.Text = await _license.BuildActivationRequestAsync(_email.Text.Trim());
+            _request.Visible = _btnCopy.Visible = true;
+        }
+        finally { UseWaitCursor = false; _btnRequest.Enabled = true; }
+    }
 }

@@ -31,22 +31,22 @@ internal static class DemoDatabase
     public const int MaxRows = 10_000_000;
 
     private const string Schema = """
-        CREATE TABLE Customer (
+        CREATE TABLE Customers (
           CustomerId INTEGER PRIMARY KEY, Name TEXT NOT NULL, Email TEXT NOT NULL, Phone TEXT,
           City TEXT, Country TEXT, CreatedAt TEXT NOT NULL);
-        CREATE TABLE Item (
+        CREATE TABLE Products (
           ItemId INTEGER PRIMARY KEY, Sku TEXT NOT NULL UNIQUE, Name TEXT NOT NULL, Category TEXT NOT NULL,
           UnitPrice NUMERIC(10,2) NOT NULL, Active INTEGER NOT NULL DEFAULT 1);
-        CREATE TABLE SalesOrder (
-          OrderId INTEGER PRIMARY KEY, CustomerId INTEGER NOT NULL REFERENCES Customer(CustomerId),
+        CREATE TABLE Orders (
+          OrderId INTEGER PRIMARY KEY, CustomerId INTEGER NOT NULL REFERENCES Customers(CustomerId),
           OrderDate TEXT NOT NULL, Status TEXT NOT NULL, Total NUMERIC(12,2) NOT NULL);
-        CREATE TABLE SalesOrderItem (
-          OrderItemId INTEGER PRIMARY KEY, OrderId INTEGER NOT NULL REFERENCES SalesOrder(OrderId),
-          ItemId INTEGER NOT NULL REFERENCES Item(ItemId), Quantity INTEGER NOT NULL,
+        CREATE TABLE OrderItems (
+          OrderItemId INTEGER PRIMARY KEY, OrderId INTEGER NOT NULL REFERENCES Orders(OrderId),
+          ItemId INTEGER NOT NULL REFERENCES Products(ItemId), Quantity INTEGER NOT NULL,
           UnitPrice NUMERIC(10,2) NOT NULL, LineTotal NUMERIC(12,2) NOT NULL);
-        CREATE INDEX IX_SalesOrder_CustomerId ON SalesOrder(CustomerId);
-        CREATE INDEX IX_SalesOrderItem_OrderId ON SalesOrderItem(OrderId);
-        CREATE INDEX IX_SalesOrderItem_ItemId ON SalesOrderItem(ItemId);
+        CREATE INDEX IX_Orders_CustomerId ON Orders(CustomerId);
+        CREATE INDEX IX_OrderItems_OrderId ON OrderItems(OrderId);
+        CREATE INDEX IX_OrderItems_ItemId ON OrderItems(ItemId);
         """;
 
     private static readonly string[] First = { "Ana", "Bruno", "Carla", "Diego", "Elena", "Felipe", "Gabriela", "Hugo", "Isabela", "João",
@@ -96,7 +96,7 @@ internal static class DemoDatabase
     }
 
     private static bool IsDemo(ConnectionProfile p)
-        => p.Type == DatabaseType.SQLite
+        => p.Type == DatabaseType.Sqlite
            && p.Name is SourceName or TargetName
            && string.Equals(Path.GetDirectoryName(p.DatabaseName), Dir, StringComparison.OrdinalIgnoreCase);
 
@@ -134,16 +134,16 @@ internal static class DemoDatabase
         {
             if (all.Any(p => p.Name == name && IsDemo(p)))
                 continue;
-            await profiles.SaveAsync(ConnectionProfile.Create(name, DatabaseType.SQLite, "", 0, path, null,
-                null, null, null, DemoFiles.PrimaryEnvironmentName, null, null), ct);
+            await profiles.SaveAsync(ConnectionProfile.Create(name, DatabaseType.Sqlite, "", 0, path, null,
+                null, null, null, Environment, null, null), ct);
         }
 
         var settings2 = settings.Current;
-        if (!settings2.EffectiveEnvironments.Any(e => e.Name == DemoFiles.PrimaryEnvironmentName))
+        if (!settings2.EffectiveEnvironments.Any(e => e.Name == Environment))
         {
             settings2.Environments = new List<AppEnvironment>(settings2.EffectiveEnvironments) { new()
             {
-                Name = DemoFiles.PrimaryEnvironmentName,
+                Name = Environment,
                 ColorArgb = -9823334,
             } };
         }
@@ -230,7 +230,7 @@ internal static class DemoDatabase
         using var tx = con.BeginTransaction();
         var random = new Random(Seed);
 
-        using (var c = Insert(con, tx, "Customer", 7))
+        using (var c = Insert(con, tx, "Customers", 7))
         for (int i = 1; i <= counts.Customers; i++)
         {
             var first = First[(i - 1) % First.Length];
@@ -244,7 +244,7 @@ internal static class DemoDatabase
 
         var unitPrices = new double[counts.Items + 1];
 
-        using (var c = Insert(con, tx, "Item", 6))
+        using (var c = Insert(con, tx, "Products", 6))
         for (int i = 1; i <= counts.Items; i++)
         {
             var (category, terms) = Categories[(i - 1) % Categories.Length];
@@ -263,7 +263,7 @@ internal static class DemoDatabase
             totals[OrderFor(l, counts)] += Math.Round(unitPrices[itemId] * again.Next(1, 11), 2);
         }
 
-        using (var c = Insert(con, tx, "SalesOrder", 5))
+        using (var c = Insert(con, tx, "Orders", 5))
         for (int i = 1; i <= counts.Orders; i++)
         {
             var date = Epoch.AddDays(random.Next(0, 1061)).AddSeconds(random.Next(0, 86400));
@@ -273,7 +273,7 @@ internal static class DemoDatabase
 
         // Reseeded identically, so the lines written here match the totals summed above.
         again = new Random(Seed + 1);
-        using (var c = Insert(con, tx, "SalesOrderItem", 6))
+        using (var c = Insert(con, tx, "OrderItems", 6))
         for (long l = 0; l < counts.OrderItems; l++)
         {
             var itemId = again.Next(1, counts.Items + 1);
