@@ -160,7 +160,7 @@ internal sealed partial class TrayHost : IDisposable {
         }
         _engineOwner = owner;
         _engine = new JobEngine(() => AppSettings2.Load().ToEngineConfig(), (launch, token) => v.A(launch, token), null);
-        _engine.HoldRepeats(AppSettings2.Load().SchedulesPaused || !LicenseHelper.IsAllowed(LicenseCapability.ApiBackground));
+        _engine.HoldRepeats(AppSettings2.Load().SchedulesPaused || !LicenseHelper.IsAllowed(LicenseCapability.EngineService));
         RegisterRepeats(_engine);
     }
 
@@ -255,7 +255,7 @@ internal sealed partial class TrayHost : IDisposable {
         }
         s.SchedulesPaused = value;
         s.Save();
-        _engine?.HoldRepeats(value || !LicenseHelper.IsAllowed(LicenseCapability.ApiBackground));
+        _engine?.HoldRepeats(value || !LicenseHelper.IsAllowed(LicenseCapability.EngineService));
         ShowBalloon(L.T(value ? L.Main.Tray.SchedulesPaused : L.Main.Tray.SchedulesResumed), ToolTipIcon.Info);
     }
 

@@ -28,7 +28,7 @@ public sealed partial class MainShellForm
     {
         try
         {
-            await CheckUpdatesAsync();
+            await CheckForUpdatesOnStartupAsync();
         }
         catch (Exception)
         {
@@ -37,7 +37,7 @@ public sealed partial class MainShellForm
 
     private async void StartShown()
     {
-        await OnShownAsync();
+        await RunBusyOperationAsync(OpenWizardAsync);
     }
 
     private async void StartSessionRestore()
@@ -47,33 +47,45 @@ public sealed partial class MainShellForm
 
     private async void StartProfileRefresh()
     {
-        await RunBusyOperationAsync(RunProfileRefreshAsync);
+        await RunBusyOperationAsync(OpenConnectionEditAsync);
     }
 
     private async void StartNodeLoad()
     {
-        await RunBusyOperationAsync(RunNodeLoadAsync);
+        await RunBusyOperationAsync(EditSelectedProfileAsync);
     }
 
     private async void StartSchemaLoad()
     {
-        await RunBusyOperationAsync(RunSchemaLoadAsync);
+        await RunBusyOperationAsync(DuplicateSelectedProfileAsync);
     }
 
     private async void StartExport()
     {
-        await RunBusyOperationAsync(RunExportAsync);
+        await RunBusyOperationAsync(OnTestConnection);
     }
 
     private async void StartDataGeneration()
     {
-        await RunBusyOperationAsync(RunDataGenerationAsync);
+        await RunBusyOperationAsync(DeleteSelectedProfileAsync);
     }
 
     private async void StartStartupTasks()
     {
-        await RunBusyOperationAsync(RunStartupTasksAsync);
+        await RunBusyOperationAsync(CheckLicenseOnlineAsync);
     }
+
+    // The window's start: Load fills the connection tree and starts the licence check, Shown offers the
+    // demo databases and starts the update check; the empty-tabs Info button opens the wizard.
+    private void OnShownStartupAsync(object? sender, EventArgs e) => StartupProfileCheck();
+
+    private void OnLicenseChangedAsync(object? sender, EventArgs e) => StartStartupTasks();
+
+    private void OnSettingsChangedAsync(object? sender, EventArgs e) => SilentUpdateCheck();
+
+    private void OnTreeRefreshAsync(object? sender, EventArgs e) => StartSessionRestore();
+
+    private void OnTabActivatedAsync(object? sender, EventArgs e) => StartShown();
 
     private sealed partial class MainMenuHandlers
     {
@@ -85,6 +97,22 @@ public sealed partial class MainShellForm
             Owner.ExitApplication();
         }
 
+        // File: new connection, import from DBeaver, import and export connections; Functions: the wizard;
+        // Tools: settings; Database: the demo data.
+        internal async void OnRefreshClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.OpenConnectionEditAsync);
+
+        internal async void OnSyncClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.ImportDbeaverAsync);
+
+        internal async void OnImportClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.ImportConfigAsync);
+
+        internal async void OnExportClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.ExportProfilesAsync);
+
+        internal async void OnCheckClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.OpenWizardAsync);
+
+        internal async void OnRunClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.OpenSettingsAsync);
+
+        internal async void OnStopClicked(object sender, EventArgs e) => await Owner.RunBusyOperationAsync(Owner.OpenSeedDataAsync);
+
         internal void ShowAboutDialog()
         {
             using (var form = new TaskForm())
@@ -95,22 +123,22 @@ public sealed partial class MainShellForm
 
         internal void OpenFormL()
         {
-            Owner.ShowGatedForm(new JobDashboardForm(), Capability.JobDashboard);
+            Owner.ShowGatedForm(new JobDashboardForm(), Capability.EngineQueues);
         }
 
         internal void OpenForml()
         {
-            Owner.ShowGatedForm(new EngineForm(), Capability.Engine);
+            Owner.ShowGatedForm(new EngineForm(), Capability.EngineService);
         }
 
         internal void OpenFormO()
         {
-            Owner.ShowGatedForm(new ApiSettingsDialog(), Capability.ApiSettings);
+            Owner.ShowGatedForm(new ApiSettingsDialog(), Capability.Api);
         }
 
         internal void OpenSettingsForm()
         {
-            Owner.ShowGatedForm(new McpConfigDialog(Owner._settings), Capability.McpServer);
+            Owner.ShowGatedForm(new McpConfigDialog(Owner._settings), Capability.Mcp);
         }
 
         internal void OnHelpClicked(object sender, EventArgs e)
@@ -120,12 +148,12 @@ public sealed partial class MainShellForm
 
         internal void RunRefreshAsync()
         {
-            Owner.RunBusyOperationAsync(Owner.CloseConfirmAsync);
+            _ = Owner.RunBusyOperationAsync(Owner.CheckForUpdatesAsync);
         }
 
         internal void RunSyncAsync()
         {
-            Owner.RunBusyOperationAsync(Owner.ExitCleanupAsync);
+            _ = Owner.RunBusyOperationAsync(Owner.ShowOlderVersionsAsync);
         }
 
         internal void OnRefreshMenu(object sender, EventArgs e)

@@ -31,17 +31,17 @@ public sealed partial class MainShellForm : Form
         _functionsMenu.DropDownItems.Add(new ToolStripSeparator());
         var connMenu = new ToolStripMenuItem(L.T(Ui.JT()));
         var ci = connMenu.DropDownItems;
-        AddGatedMenu(ci, L.T(Ui.Jt()), ShowHistoryDialog, Capability.SettingsEditor);
+        AddGatedMenu(ci, L.T(Ui.Jt()), ShowHistoryDialog, Capability.History);
         ci.Add(new ToolStripSeparator());
-        _jobsMenu = AddGatedMenu(ci, L.T(Ui.JU()), ShowSyncSettingsDialog, Capability.JobsManager);
-        AddGatedMenu(ci, L.T(Ui.Iq()), handlers.ShowAboutDialog, Capability.CloneTab);
-        AddGatedMenu(ci, L.T(Ui.Ju()), handlers.OpenFormL, Capability.ServerReplicationTab);
-        AddGatedMenu(ci, L.T(Ui.JV()), handlers.OpenForml, Capability.ServerReplicationTab);
+        _jobsMenu = AddGatedMenu(ci, L.T(Ui.JU()), ShowSyncSettingsDialog, Capability.Jobs);
+        AddGatedMenu(ci, L.T(Ui.Iq()), handlers.ShowAboutDialog, Capability.ScheduledTasks);
+        AddGatedMenu(ci, L.T(Ui.Ju()), handlers.OpenFormL, Capability.EngineQueues);
+        AddGatedMenu(ci, L.T(Ui.JV()), handlers.OpenForml, Capability.EngineService);
         ci.Add(new ToolStripSeparator());
-        AddGatedMenu(ci, L.T(Ui.Jv()), handlers.OpenFormO, Capability.ServerReplicationTab);
-        AddGatedMenu(ci, L.T(Ui.JW()), handlers.OpenSettingsForm, Capability.ServerReplicationTab);
+        AddGatedMenu(ci, L.T(Ui.Jv()), handlers.OpenFormO, Capability.Api);
+        AddGatedMenu(ci, L.T(Ui.JW()), handlers.OpenSettingsForm, Capability.Mcp);
         ci.Add(new ToolStripSeparator());
-        _referenceBenchmarkMenu = AddGatedMenu(ci, L.T(Ui.Jw()), RunReferenceBenchmark, Capability.ReferenceBenchmarkTab);
+        _referenceBenchmarkMenu = AddGatedMenu(ci, L.T(Ui.Jw()), RunReferenceBenchmark, Capability.ReferenceBenchmark);
         ci.Add(new ToolStripSeparator());
         ci.Add(L.T(Ui.JX()), null, handlers.OnRunClicked);
 
@@ -53,7 +53,7 @@ public sealed partial class MainShellForm : Form
         var hd = helpMenu.DropDownItems;
         hd.Add(L.T(Ui.JZ()), null, handlers.OnHelpClicked);
         hd.Add(new ToolStripSeparator());
-        AddGatedMenu(hd, L.T(Ui.Jz()), ShowLogViewer, Capability.Integration);
+        AddGatedMenu(hd, L.T(Ui.Jz()), ShowLogViewer, Capability.Logs);
         if (!PackageEnvironment.UpdatesManagedExternally)
         {
             AddGatedMenu(hd, L.T(Ui.jA()), handlers.RunRefreshAsync, Capability.Updates);
@@ -112,7 +112,7 @@ public sealed partial class MainShellForm : Form
         foreach (var dbType in Enum.GetValues<DatabaseType>())
             treeImages.Images.Add(dbType.ToString(), DatabaseIcons.GetIcon(dbType));
         _tree.ImageList = treeImages;
-        StatusIndicator.AddChanged(RefreshNodeTooltips);
+        StatusIndicator.Changed += RefreshNodeTooltips;
 
         FormClosed += handlers.OnFormClosed2;
         _tree.NodeMouseDoubleClick += handlers.OnTreeNodeClickedAsync;
@@ -261,7 +261,7 @@ public sealed partial class MainShellForm : Form
                  { _syncPanel, _replicatorPanel, _exportPanel, _dataGenPanel, _integrationPanel, _healthPanel })
             _runStatus.Attach(runSource);
         _statusCancel.Click += handlers.OnRunStatusRefresh;
-        _runStatus.AddRendered(RefreshStatusProgress);
+        _runStatus.Rendered += RefreshStatusProgress;
 
         _syncPanel.StatusChanged += handlers.SetStatusText;
         _replicatorPanel.StatusChanged += handlers.SetStatusMessage;

@@ -229,11 +229,11 @@ public sealed partial class MainShellForm : Form
 
     private static Capability? CapabilityForTab(string name)
     {
-        if (name == UiStrings.HQ()) return Capability.StructureCompare;
-        if (name == UiStrings.Jk()) return Capability.DataCompare;
-        if (name == UiStrings.ib()) return Capability.DataGenerator;
-        if (name == UiStrings.JL()) return Capability.Replicator;
-        if (name == UiStrings.Jl()) return Capability.CodeGenerator;
+        if (name == UiStrings.HQ()) return Capability.Replicator;
+        if (name == UiStrings.Jk()) return Capability.DataGen;
+        if (name == UiStrings.ib()) return Capability.SendData;
+        if (name == UiStrings.JL()) return Capability.HealthData;
+        if (name == UiStrings.Jl()) return Capability.CompareData;
         return null;
     }
 
@@ -326,9 +326,9 @@ public sealed partial class MainShellForm : Form
         if (LicenseHelper.IsAllowed(Capability.Api) &&
             (s.ApiEnabled || s.KeepInTray))
             return true;
-        if (LicenseHelper.IsAllowed(Capability.Engine) &&
-            s.EngineRepeats.Any(r => r.Enabled)) return true;
-        if (!LicenseHelper.IsAllowed(Capability.Watch)) return false;
+        if (LicenseHelper.IsAllowed(Capability.EngineService) &&
+            s.EngineRepeats.Any(r => !r.Paused)) return true;
+        if (!LicenseHelper.IsAllowed(Capability.ScheduledTasks)) return false;
         try { return SliceHost.GetInstances().Any(w => w.Enabled); }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or UnauthorizedAccessException or InvalidOperationException)
         { return false; }

@@ -31,7 +31,7 @@ public sealed partial class MainShellForm : Form
         _tree.BeginUpdate();
         _tree.Nodes.Clear();
         var order = _settings.Current.EffectiveEnvironments
-            .Select((environment, index) => (Name: EnvironmentPath.Normalize(environment), Index: index))
+            .Select((environment, index) => (Name: EnvironmentPath.Normalize(environment.Name), Index: index))
             .GroupBy(position => position.Name, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => (int?)group.First().Index, StringComparer.OrdinalIgnoreCase);
         _groupFont ??= new Font(_tree.Font, FontStyle.Bold);
@@ -91,7 +91,7 @@ public sealed partial class MainShellForm : Form
         UpdateToolStripEnabledState();
         await _syncPanel.ReloadProfilesAsync();
         await _replicatorPanel.ReloadProfilesAsync();
-        await _clonePanel.LoadAsync();
+        await _clonePanel.LoadProfilesAsync();
         await _exportPanel.ReloadProfilesAsync();
         await _codeGenPanel.ReloadProfilesAsync();
         await _dataGenPanel.ReloadProfilesAsync();
@@ -142,7 +142,7 @@ public sealed partial class MainShellForm : Form
     private async Task OpenSettingsAsync()
     {
         using var dialog = new SettingsForm(_settings);
-        dialog.AddLayoutReset(ResetWindowLayout);
+        dialog.LayoutReset += ResetWindowLayout;
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {
             return;
@@ -239,8 +239,8 @@ public sealed partial class MainShellForm : Form
                 break;
 
             case DataAction.CloneTable:
-                _clonePanel.ForceSource(source);
-                _clonePanel.ForceTarget(wizard.Target);
+                _clonePanel.SelectSourceProfile(source);
+                if (wizard.Target is { } cloneTarget) _clonePanel.SelectTargetProfile(cloneTarget);
                 panel = _clonePanel;
                 break;
 

@@ -50,7 +50,7 @@ namespace DorvaRo.UI
         /// <summary>The O= part of the certificate's subject, empty when there is none.</summary>
         private static string OrganizationOf(X509Certificate2 certificate)
         {
-            foreach (string part in certificate.SubjectName.Decode(X509NameFlags.UseNewLines).Split('\n'))
+            foreach (string part in certificate.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines).Split('\n'))
             {
                 string item = part.Trim();
                 if (item.StartsWith("O=", StringComparison.Ordinal))

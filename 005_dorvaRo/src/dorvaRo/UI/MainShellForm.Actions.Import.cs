@@ -68,7 +68,7 @@ public sealed partial class MainShellForm
         }
         internal void OnFormClosed2(object sender, FormClosedEventArgs e)
         {
-            StatusIndicator.RemoveChanged(Owner.RefreshNodeTooltips);
+            StatusIndicator.Changed -= Owner.RefreshNodeTooltips;
         }
         internal void OnShowConnectionsPanel(object sender, EventArgs e)
         {
@@ -96,7 +96,7 @@ public sealed partial class MainShellForm
         }
         internal void OnRunStatusRefresh(object sender, EventArgs e)
         {
-            Owner._runStatus.A();
+            Owner._runStatus.CancelRun();
         }
         internal void SetStatusText(string text)
         {
@@ -152,17 +152,17 @@ public sealed partial class MainShellForm
         }
 
         internal async void OnTreeNodeClickedAsync(object sender, TreeNodeMouseClickEventArgs e) =>
-            await Owner.RunBusyOperationAsync(() => Owner.RunNodeLoadAsync());
+            await Owner.RunBusyOperationAsync(() => Owner.EditSelectedProfileAsync());
         internal async void OnShownAsync(object sender, EventArgs e) =>
-            await Owner.RunBusyOperationAsync(() => Owner.RunProfileRefreshAsync());
+            await Owner.RunBusyOperationAsync(() => Owner.OpenConnectionEditAsync());
         internal async void OnConnectAsync(object sender, EventArgs e) =>
-            await Owner.RunBusyOperationAsync(() => Owner.RunNodeLoadAsync());
+            await Owner.RunBusyOperationAsync(() => Owner.EditSelectedProfileAsync());
         internal async void OnDisconnectAsync(object sender, EventArgs e) =>
-            await Owner.RunBusyOperationAsync(() => Owner.RunSchemaLoadAsync());
+            await Owner.RunBusyOperationAsync(() => Owner.DuplicateSelectedProfileAsync());
         internal async void OnSchemaReloadAsync(object sender, EventArgs e) =>
-            await Owner.RunBusyOperationAsync(() => Owner.RunExportAsync());
+            await Owner.RunBusyOperationAsync(() => Owner.OnTestConnection());
         internal async void OnCompareAsync(object sender, EventArgs e) =>
-            await Owner.RunBusyOperationAsync(() => Owner.RunDataGenerationAsync());
+            await Owner.RunBusyOperationAsync(() => Owner.DeleteSelectedProfileAsync());
         internal void OnUpdateLinkClicked(object sender, EventArgs e)
         {
             var result = Owner._updateLink.Tag as UpdateCheckResult;

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.ColumnMappingUi;
+using DorvaRo.Domain;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Infrastructure.Services;
 using DorvaRo.Localization;
@@ -31,7 +32,7 @@ public sealed partial class MainShellForm : Form {
             var toImport = new List<ConnectionProfile>();
             var conflicts = result.Skipped.Select(item => item.Name).ToList();
             foreach (var profile in result.Profiles) {
-                if (existing.Concat(toImport).Any(current => current.SqlServer.IdentityKey == profile.SqlServer.IdentityKey)) {
+                if (existing.Concat(toImport).Any(current => current.SameIdentity(profile))) {
                     conflicts.Add(L.T("Imp.Exists", profile.IdentityLabel));
                 }
                 else { toImport.Add(profile); }
@@ -40,7 +41,7 @@ public sealed partial class MainShellForm : Form {
                 MessageBox.Show(this, L.T("Imp.NoneNew") + FormatConnectionSummary(conflicts), L.T("Main.Title"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            var readOnlyPassword = toImport.Count(profile => profile.SqlServer.HasStoredPassword);
+            var readOnlyPassword = toImport.Count(profile => !string.IsNullOrEmpty(profile.Password));
             if (MessageBox.Show(this, L.T("Imp.Confirm", result.Profiles.Count + result.Skipped.Count, toImport.Count, readOnlyPassword) + FormatConnectionSummary(conflicts), L.T("Main.Title"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) { return; }
             foreach (var profile in toImport) { await this._profiles.SaveAsync(profile); }
             await this.RunConnectionSetupAsync();
@@ -88,8 +89,8 @@ public sealed partial class MainShellForm : Form {
                     if (prepare) {
                         await this.RunConnectionSetupAsync();
                         profiles = await this._profiles.GetAllAsync();
-                        var profile = profiles.FirstOrDefault(item => item.Kind == ConnectionKind.SqlServer);
-                        var credential = profiles.FirstOrDefault(item => item.Kind == ConnectionKind.SqlCredential);
+                        var profile = profiles.FirstOrDefault(item => DemoFiles.Is(item, DemoFiles.Source));
+                        var credential = profiles.FirstOrDefault(item => DemoFiles.Is(item, DemoFiles.Target));
                         if (profile is not null && credential is not null) {
                             this.ShowTab(this._tabSync);
                             await this._syncPanel.PrefillAsync(profile, credential, "Demo.InitialSnippet");

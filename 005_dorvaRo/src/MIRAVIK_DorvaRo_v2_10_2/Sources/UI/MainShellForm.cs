@@ -87,7 +87,7 @@ public sealed partial class MainShellForm
             return;
         }
 
-        if (check.Status == LicenseOnlineCheckStatus.Rejected)
+        if (check.Status == LicenseOnlineCheckStatus.RejectionPending)
         {
             MessageBox.Show(this, L.T(CliCommands.DescribeLicenseError(check.ErrorCode)), L.T(UiStrings.Bb()), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

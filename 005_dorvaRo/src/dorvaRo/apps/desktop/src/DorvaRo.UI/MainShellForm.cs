@@ -224,11 +224,11 @@ public sealed partial class MainShellForm : Form
 			CanOverflow = true,
 			Renderer = new BorderlessToolStripRenderer()
 		};
-		ToolStripButton toolStripButton = CreateToolButton("shell.toolbar.Add", IconFactory.NewFileIcon(), RunAddConnectionAsync);
-		ToolStripButton toolStripButton2 = CreateToolButton("shell.toolbar.Edit", IconFactory.EditIcon(), RunEditConnectionAsync);
-		ToolStripButton toolStripButton3 = CreateToolButton("shell.toolbar.Lock", IconFactory.DocumentIcon(), RunDeleteConnectionAsync);
-		ToolStripButton toolStripButton4 = CreateToolButton("shell.toolbar.Delete", IconFactory.FlashIcon(), RunDuplicateConnectionAsync);
-		ToolStripButton toolStripButton5 = CreateToolButton("shell.toolbar.clone", IconFactory.CrossIcon(), RunRefreshConnectionAsync);
+		ToolStripButton toolStripButton = CreateToolButton("shell.toolbar.Add", IconFactory.NewFileIcon(), StartProfileRefresh);
+		ToolStripButton toolStripButton2 = CreateToolButton("shell.toolbar.Edit", IconFactory.EditIcon(), StartNodeLoad);
+		ToolStripButton toolStripButton3 = CreateToolButton("shell.toolbar.Lock", IconFactory.DocumentIcon(), StartSchemaLoad);
+		ToolStripButton toolStripButton4 = CreateToolButton("shell.toolbar.Delete", IconFactory.FlashIcon(), StartExport);
+		ToolStripButton toolStripButton5 = CreateToolButton("shell.toolbar.clone", IconFactory.CrossIcon(), StartDataGeneration);
 		ToolStripButton toolStripButton6 = CreateToolButton("shell.toolbar.ExpandAll", IconFactory.TreeNodeIcon(true, true), ExpandTree);
 		ToolStripButton toolStripButton7 = CreateToolButton("shell.tree.action.CollapseAll", IconFactory.TreeNodeIcon(false, true), CollapseTree);
 		ToolStripButton toolStripButton8 = CreateToolButton("shell.tree.action.ExpandMe", IconFactory.TreeNodeIcon(true, false), ExpandSelectedNode);
@@ -340,7 +340,15 @@ public sealed partial class MainShellForm : Form
 		return EnumerateTreeNodes(_tree.Nodes).Where(IsCollapsibleWithChildren).Select(GetNodeName).ToList();
 	}
 
-	private static void UpdateNodeImage(TreeNode node)
+	private const int CollapsedImageIndex = 0;
+
+	private static bool HasNoInheritedColor(KeyValuePair<string, AppEnvironment> environment) => !environment.Value.InheritColor;
+
+	private static bool IsCollapsibleWithChildren(TreeNode node) => node.Nodes.Count > 0 && !node.IsExpanded;
+
+	private static string GetNodeName(TreeNode node) => node.Name;
+
+	internal static void UpdateNodeImage(TreeNode node)
 	{
 		if (node != null && !(node.Tag is ConnectionProfile))
 		{
