@@ -42,9 +42,9 @@ internal sealed partial class LicenseForm
         LicenseErrorCodes.ActivationLimitReached => L.T("Limite de instalações/ativações atingido."),
         LicenseErrorCodes.ActivationUnavailable => L.T("Servidor temporariamente indisponível."),
         _ => string.IsNullOrWhiteSpace(r.UserMessage)
-            ? L.T("A ativação online não está disponível de momento. Confirme a ligação à internet ou use a área de baixo por ativação manual."
+            ? L.T("A ativação online não está disponível de momento. Confirme a ligação à internet ou use a área de baixo por ativação manual.")
                 + "\r\n" + "\r\n"
-                + "Verifique-as em containers Docker mais abaixo nesta dialog (Limitações do produto).")
+                + L.T("Verifique-as em containers Docker mais abaixo nesta dialog (Limitações do produto).")
             : r.UserMessage
     };
 
