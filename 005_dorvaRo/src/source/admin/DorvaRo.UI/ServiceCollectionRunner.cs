@@ -17,15 +17,14 @@ internal static class ServiceCollectionRunner
     /// <summary>The engine's log: when it started and stopped, and what the local API did.</summary>
     public static string LogFile => Path.Combine(WorkDirs.Logs, "engine.log");
 
-    /// <summary>0 after a stop; 3 when another process runs the engine; 4 when the licence does not allow it.</summary>
+    /// <summary>0 after a stop; 3 when another process runs the engine.</summary>
     public static int Run(ServiceCollection services)
     {
         using var provider = services.BuildServiceProvider();
-        if (!LicenseHelper.IsAllowedAfterRefresh(provider, Capability.EngineService))
-        {
-            Console.Error.WriteLine(LicenseHelper.GetUpgradeText(Capability.EngineService));
-            return 4;
-        }
+        // As in the tray: the repeats run with the engine service licensed, the API with the API licensed.
+        var license = provider.GetRequiredService<DorvaRo.Domain.Interfaces.ILicenseService>();
+        try { license.RefreshAsync().Wait(TimeSpan.FromSeconds(10)); }
+        catch (AggregateException) { } // the cached licence state stands
 
         using var owner = EngineTask.TryOwnEngine(null);
         if (owner is null)
@@ -72,7 +71,7 @@ internal static class ServiceCollectionRunner
                 Log(repeat.Job + ": " + ex.Message);
             }
         }
-        engine.HoldRepeats(settings.SchedulesPaused);
+        engine.HoldRepeats(settings.SchedulesPaused || !license.Current.Allows(Capability.EngineService));
         engine.RepeatsChanged += () =>
         {
             var s = AppSettings2.Load();
@@ -86,9 +85,7 @@ internal static class ServiceCollectionRunner
             () =>
             {
                 var s = AppSettings2.Load();
-                return new ApiSettings(s.ApiEnabled
-                    && provider.GetRequiredService<DorvaRo.Domain.Interfaces.ILicenseService>().Current.Allows(Capability.Api),
-                    s.ApiPort, s.EnsureApiToken());
+                return new ApiSettings(s.ApiEnabled && license.Current.Allows(Capability.Api), s.ApiPort, s.EnsureApiToken());
             },
             Log, null, McpHandlerFactory.CreateHandler(provider, engine));
 
