@@ -20,7 +20,7 @@ internal sealed class JobEngineService : IEngineJobApi
             runs.Count(r => r.Status == "running" && string.Equals(r.Queue, q.Name, StringComparison.OrdinalIgnoreCase)),
             runs.Count(r => r.Status == "queued" && string.Equals(r.Queue, q.Name, StringComparison.OrdinalIgnoreCase)))).ToList();
         var reps = _engine.Repeats.OrderBy(r => r.Job, StringComparer.OrdinalIgnoreCase).Select(r => new EngineRepeatRow(
-            r.Job, (int)r.Every.TotalSeconds, r.Queue ?? JobRunStore.DefaultQueue, r.Priority,
+            r.Job, (int)r.Every.TotalSeconds, r.Queue ?? EngineConfig.DefaultQueue, r.Priority,
             r.MaxFailures, r.Failures, r.Paused, r.Last, r.Paused || r.NextUtc == DateTime.MaxValue ? null : r.NextUtc)).ToList();
         return Task.FromResult(new EngineSnapshot(queues, runs.OrderByDescending(r => r.QueuedUtc).Select(r => new App.ColumnMappingUi.EngineRun(
             r.Id, r.Job, r.Status, r.Queue, r.Priority, r.Origin, r.QueuedUtc, r.StartedUtc, r.EndedUtc)).ToList(), reps));

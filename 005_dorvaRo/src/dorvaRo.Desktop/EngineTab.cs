@@ -18,7 +18,7 @@ internal sealed class EngineForm : Form
     private readonly Button _btnOn, _btnOff, _btnStart, _btnStop;
 
     private static string User => Environment.UserDomainName + '\\' + Environment.UserName;
-    private EngineTrigger Trigger => _cboTrigger.SelectedIndex switch { 1 => EngineTrigger.AtLogon, _ => EngineTrigger.AtStartup };
+    private EngineTrigger Trigger => _cboTrigger.SelectedIndex switch { 1 => EngineTrigger.Logon, _ => EngineTrigger.Boot };
 
     private void Safely(System.Action action)
     {
@@ -101,7 +101,7 @@ internal sealed class EngineForm : Form
     private void TurnOn()
     {
         string? password = null;
-        if (Trigger == EngineTrigger.AtStartup)
+        if (Trigger == EngineTrigger.Boot)
         {
             password = _txtPassword.Text;
             if (password.Length == 0) { UiBuilders.ShowError(this, L.T(UiStrings.fS())); _txtPassword.Focus(); return; }
@@ -120,7 +120,7 @@ internal sealed class EngineForm : Form
 
         if (error != null)
         {
-            UiBuilders.ShowError(this, L.T(UiStrings.fv(), Trigger == EngineTrigger.AtStartup ? error + UiStrings.BL() + L.T(UiStrings.fW()) : error));
+            UiBuilders.ShowError(this, L.T(UiStrings.fv(), Trigger == EngineTrigger.Boot ? error + UiStrings.BL() + L.T(UiStrings.fW()) : error));
             return;
         }
 
@@ -167,7 +167,7 @@ internal sealed class EngineForm : Form
 
     private void OnTriggerChanged(object? sender, EventArgs e)
     {
-        _txtPassword.Enabled = Trigger == EngineTrigger.AtStartup;
+        _txtPassword.Enabled = Trigger == EngineTrigger.Boot;
         if (!_txtPassword.Enabled) _txtPassword.Clear();
     }
 

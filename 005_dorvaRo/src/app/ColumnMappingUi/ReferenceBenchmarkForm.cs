@@ -156,7 +156,7 @@ internal sealed class ReferenceBenchmarkForm : Form
         var dir = BenchmarkLog.Dir;
         if (Directory.Exists(dir))
         {
-            var n = Directory.GetFiles(dir, BenchmarkLog.FilePattern).Length;
+            var n = Directory.GetFiles(dir, "*.txt").Length;
             if (n > 0) AppendLog($"{n} benchmark log(s) — {dir}", Color.Gray);
         }
     }

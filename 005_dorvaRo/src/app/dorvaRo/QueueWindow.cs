@@ -1,12 +1,14 @@
 using System.Drawing;
 using App.Buttons;
 using DorvaRo.Localization;
+using JobEngineAdapters;
 
 namespace App.ColumnMappingUi;
+using Resources = global::Resources.Properties;
 
 internal sealed class JobDashboardForm : Form
 {
-    private readonly IQueueAdminView? _view;
+    private readonly IEngineJobApi? _view;
     private readonly DataGridView _queues = Grid();
     private readonly DataGridView _runs = Grid();
     private readonly DataGridView _repeats = Grid();
@@ -14,12 +16,12 @@ internal sealed class JobDashboardForm : Form
     private readonly TableLayoutPanel _sections = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 2_000 };
     private readonly CancellationTokenSource _closing = new();
-    private QueueAdminState _state = new([], [], []);
+    private EngineSnapshot _state = new([], [], []);
     private bool _busy;
 
-    public JobDashboardForm() : this(IQueueAdminView.Create()) { }
+    public JobDashboardForm() : this(IEngineJobApi.Create()) { }
 
-    public JobDashboardForm(IQueueAdminView view)
+    public JobDashboardForm(IEngineJobApi view)
     {
         _view = view;
         Text = L.T(Resources.UiStrings.QueuesWindowTitle);
@@ -106,7 +108,7 @@ internal sealed class JobDashboardForm : Form
                 return;
             }
             await action();
-            _state = await _view.LoadAsync(_closing.Token);
+            _state = await _view.GetSnapshotAsync(_closing.Token);
             ShowUnavailable(false);
             RenderGrids();
         }
@@ -162,14 +164,14 @@ internal sealed class JobDashboardForm : Form
     private T Selected<T>(DataGridView grid, IReadOnlyList<T> values) where T : class
         => grid.SelectedRows.Count == 1 && grid.SelectedRows[0].Index < values.Count ? values[grid.SelectedRows[0].Index] : null!;
 
-    private QueueInfo? SelectedQueue() => Selected(_queues, _state.Queues);
-    private GoalCard? SelectedRun() => Selected(_runs, _state.Runs);
-    private ImageLoader? SelectedRepeat() => Selected(_repeats, _state.Repeats);
+    private EngineQueueRow? SelectedQueue() => Selected(_queues, _state.Queues);
+    private EngineRun? SelectedRun() => Selected(_runs, _state.Runs);
+    private EngineRepeatRow? SelectedRepeat() => Selected(_repeats, _state.Repeats);
 
     private Task PauseSelectedQueueAsync() { var queue = SelectedQueue(); return queue is null || _view is null ? Task.CompletedTask : _view.SetQueuePausedAsync(queue.Name, !queue.Paused, _closing.Token); }
-    private Task PrioritizeSelectedAsync(int delta) { var run = SelectedRun(); return run is null || run.Status != Resources.UiStrings.StatusPending || _view is null ? Task.CompletedTask : _view.PrioritizeAsync(run.Id, Math.Clamp(run.Priority + delta, 1, 9), _closing.Token); }
+    private Task PrioritizeSelectedAsync(int delta) { var run = SelectedRun(); return run is null || run.Status != Resources.UiStrings.StatusPending || _view is null ? Task.CompletedTask : _view.SetPriorityAsync(run.Id, Math.Clamp(run.Priority + delta, 1, 9), _closing.Token); }
     private Task CancelSelectedAsync() { var run = SelectedRun(); if (run is null || run.Status is not (Resources.UiStrings.StatusPending or Resources.UiStrings.StatusExecuting) || _view is null || MessageBox.Show(this, L.T(Resources.UiStrings.ConfirmCancelRun, run.Job), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return Task.CompletedTask; return _view.CancelAsync(run.Id, _closing.Token); }
-    private Task RemoveSelectedRepeatAsync() { var repeat = SelectedRepeat(); if (repeat is null || MessageBox.Show(this, L.T(Resources.UiStrings.ConfirmForgetRepeat, repeat.Job), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return Task.CompletedTask; return _view?.ForgetAsync(repeat.Job, _closing.Token) ?? Task.CompletedTask; }
+    private Task RemoveSelectedRepeatAsync() { var repeat = SelectedRepeat(); if (repeat is null || MessageBox.Show(this, L.T(Resources.UiStrings.ConfirmForgetRepeat, repeat.Job), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return Task.CompletedTask; return _view?.StopRepeatAsync(repeat.Job, _closing.Token) ?? Task.CompletedTask; }
 
     private ToolStripButton Toolbar(string text, Image icon, Func<Task> call)
     {
@@ -177,5 +179,5 @@ internal sealed class JobDashboardForm : Form
         return button;
     }
 
-    private Task PauseSelectedRepeatAsync() { var repeat = SelectedRepeat(); return repeat is null || _view is null ? Task.CompletedTask : _view.PauseRepeatAsync(repeat.Job, _closing.Token); }
+    private Task PauseSelectedRepeatAsync() { var repeat = SelectedRepeat(); return repeat is null || _view is null ? Task.CompletedTask : _view.ResumeRepeatAsync(repeat.Job, _closing.Token); }
 }

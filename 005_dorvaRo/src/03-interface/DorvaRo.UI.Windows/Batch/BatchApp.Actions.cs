@@ -40,7 +40,7 @@ internal sealed partial class JobEditorForm
         {
             Filter = L.T(L.JB_OPEN_FILTER),
             InitialDirectory = _folder,
-            DefaultExt = "dbjob",
+            DefaultExt = "json",
             CheckFileExists = true
         };
 
@@ -53,7 +53,7 @@ internal sealed partial class JobEditorForm
     private void LoadJob(string path, bool syncList)
     {
         var name = Path.GetFileName(path);
-        if (!Path.GetExtension(path).Equals(".dbjob", StringComparison.OrdinalIgnoreCase) ||
+        if (!path.EndsWith(".job.json", StringComparison.OrdinalIgnoreCase) ||
             !JobDefinition.LooksLikeJob(path))
         {
             Info(L.T(L.JB_NOT_A_JOB, name), Color.Khaki);
@@ -68,18 +68,18 @@ internal sealed partial class JobEditorForm
             return;
         }
 
-        if (job.Tipo == JobType.IMPORT)
+        if (job.Tipo == JobType.Assess)
         {
             Info(L.T(L.JB_IMPORT_NO_LONGER, name), Color.Orange);
             return;
         }
 
         // Worker heartbeat files are deployment-generated, not user-editable jobs.
-        if (job.Tipo == JobType.DATAGEN_WORKER ||
-            (job.Tipo == JobType.SYNC && !string.IsNullOrWhiteSpace(job.Sync)))
+        if (job.Tipo == JobType.Generate ||
+            (job.Tipo == JobType.Sync && !string.IsNullOrWhiteSpace(job.Sync)))
         {
             Info(L.T(L.JB_WORKER_FILE, name,
-                job.Tipo == JobType.DATAGEN_WORKER ? job.Datagen : job.Sync), Color.Orange);
+                job.Tipo == JobType.Generate ? job.Datagen : job.Sync), Color.Orange);
             return;
         }
 
@@ -128,7 +128,7 @@ internal sealed partial class JobEditorForm
         Apply(new JobDefinition
         {
             Nome = L.T(L.JB_DEFAULT_NAME),
-            Tipo = JobType.SYNC,
+            Tipo = JobType.Sync,
             Mode = "CREATE",
             Origem = new JobEndpoint { Type = "DB2" },
             Directory = _folder
@@ -150,7 +150,7 @@ internal sealed partial class JobEditorForm
         // EXPORT's Directory/File live in the export section.
         _format.SelectedIndex = Math.Max(0, Array.FindIndex(Formats,
             f => Canon(f).Equals(Canon(j.Format), StringComparison.OrdinalIgnoreCase)));
-        _integrationFile.Text = (j.Tipo == JobType.REPLICATE ? j.Replicator : j.Integration) ?? "";
+        _integrationFile.Text = (j.Tipo == JobType.Replicate ? j.Replicator : j.Integration) ?? "";
         _maxRecords.Value = Math.Clamp(j.MaxRecords, 0, (int)_maxRecords.Maximum);
 
         _diretory.Text = j.Directory ?? _folder;
@@ -214,7 +214,7 @@ internal sealed partial class JobEditorForm
 
     private bool IsPostbackMode =>
         JobDefinition.SyncModeNames[Math.Max(0, _mode.SelectedIndex)]
-            .Equals("DATAGEN-POSTBACK", StringComparison.Ordinal);
+            .Equals(nameof(SyncMode.Postback), StringComparison.Ordinal);
 
     private async Task ConfigurePostback()
     {
@@ -257,7 +257,7 @@ internal sealed partial class JobEditorForm
         _btnMapFields.Enabled = false;
         try
         {
-            var mapa = await MaskingPreviewForm.ShowForAsync(this, _factory.GetProvider(profile.Type),
+            var mapa = await MaskingPreviewForm.ShowAsync(this, _factory.GetProvider(profile.Type),
                 profile, origin.Value, _source.KeyColumn,
                 _source.ApplyWhere ? _source.Where : null,
                 ApplyObfuscationMap, Warn);
@@ -276,7 +276,7 @@ internal sealed partial class JobEditorForm
 
     private void BrowseIntegration()
     {
-        var replicator = CurrentType == JobType.REPLICATE;
+        var replicator = CurrentType == JobType.Replicate;
         using var dlg = new OpenFileDialog
         {
             Filter = replicator ? L.T(L.JB_REPLICATOR_FILTER) : L.JB_INTEGRATION_FILTER,

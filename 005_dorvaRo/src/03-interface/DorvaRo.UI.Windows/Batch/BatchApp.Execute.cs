@@ -15,38 +15,38 @@ internal sealed partial class JobEditorForm
         {
             Nome = _nome.Text.Trim(),
             Tipo = CurrentType,
-            Mode = CurrentType == JobType.SYNC
+            Mode = CurrentType == JobType.Sync
                 ? JobDefinition.SyncModeNames[Math.Max(0, _mode.SelectedIndex)] : null,
             Origem = Origem(_source, true),
             PageSize = (int)_pageSize.Value,
             Writers = (int)_writers.Value,
             UseTempStaging = _chkTempStaging.Checked,
             AdvanceIdentity = _chkAdvanceIdentity.Checked,
-            Postback = CurrentType == JobType.SYNC && IsPostbackMode ? _postback : null,
-            Ofuscar = _chkOfuscar.Checked && CurrentType != JobType.SCHEMA,
-            OfuscarCampos = _chkOfuscar.Checked && CurrentType != JobType.SCHEMA ? _ofuscarCampos : null,
+            Postback = CurrentType == JobType.Sync && IsPostbackMode ? _postback : null,
+            Ofuscar = _chkOfuscar.Checked && CurrentType != JobType.Status,
+            OfuscarCampos = _chkOfuscar.Checked && CurrentType != JobType.Status ? _ofuscarCampos : null,
             AlertEmail = _chkEmail.Checked,
-            Email = _email.Text.Split(EmailSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .ToList(),
+            Email = _email.Text.Split(EmailSeparators, StringSplitOptions.RemoveEmptyEntries)
+                .Select(e => e.Trim()).Where(e => e.Length > 0).ToList(),
             AlertWebhook = _chkWebhook.Checked,
             WebhookOk = _chkWebhook.Checked ? NullIfBlank(_hookOk.Text) : null,
             WebhookFail = _chkWebhook.Checked ? NullIfBlank(_hookFail.Text) : null,
 
-            SourceFilePath = _currentFile ?? Path.Combine(_folder, "novo.dbjob")
+            SourceFilePath = _currentFile ?? Path.Combine(_folder, "novo.job.json")
         };
 
         switch (CurrentType)
         {
-            case JobType.INTEGRATE:
+            case JobType.Send:
                 job.Origem = new JobEndpoint();
                 job.Integration = _integrationFile.Text.Trim();
                 job.MaxRecords = (int)_maxRecords.Value;
                 break;
-            case JobType.REPLICATE:
+            case JobType.Replicate:
                 job.Origem = new JobEndpoint();
                 job.Replicator = _integrationFile.Text.Trim();
                 break;
-            case JobType.EXPORT:
+            case JobType.Export:
                 job.Format = Formats[_format.SelectedIndex];
                 job.Directory = _diretory.Text.Trim();
                 job.File = _file.Text.Trim();
@@ -67,19 +67,19 @@ internal sealed partial class JobEditorForm
         _errors.SetError(_diretory, string.Empty);
         _errors.SetError(_file, string.Empty);
         _errors.SetError(_integrationFile, string.Empty);
-        if (CurrentType is JobType.INTEGRATE or JobType.REPLICATE)
+        if (CurrentType is JobType.Send or JobType.Replicate)
         {
             if (!string.IsNullOrWhiteSpace(_integrationFile.Text))
                 return true;
 
             _errors.SetError(_integrationFile,
-                L.T(L.ERR_REQUIRED, CurrentType == JobType.INTEGRATE ? L.LBL_INTEGRATION : L.LBL_REPLICATOR));
+                L.T(L.ERR_REQUIRED, CurrentType == JobType.Send ? L.LBL_INTEGRATION : L.LBL_REPLICATOR));
             Info(L.T(L.JB_FIELDS_INVALID), Color.Orange);
             return false;
         }
 
         var okSource = _source.ValidateInputs();
-        if (CurrentType == JobType.EXPORT)
+        if (CurrentType == JobType.Export)
         {
             if (string.IsNullOrWhiteSpace(_diretory.Text))
             {
@@ -119,7 +119,7 @@ internal sealed partial class JobEditorForm
             return;
         }
 
-        var path = _currentFile ?? Path.Combine(_folder, Fold(job.Nome ?? L.JB_EXPORT_FILE) + ".dbjob");
+        var path = _currentFile ?? Path.Combine(_folder, Fold(job.Nome ?? L.JB_EXPORT_FILE) + ".job.json");
         var name = Path.GetFileName(path);
 
         try
@@ -179,7 +179,7 @@ internal sealed partial class JobEditorForm
     private async Task RunAsync()
     {
         // Premium engine job (CLI parity)
-        if (!_license.Current.Allows(Capability.JobBatch))
+        if (!_license.Current.Allows(Capability.Jobs))
         {
             MessageBox.Show(this, L.T(_license.IsActivated ? L.LIC_NEED_JOBS_ACTIVE : L.LIC_NEED_JOBS),
                 Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -240,7 +240,7 @@ internal sealed partial class JobEditorForm
         var token = cts.Token;
 
         SetBusy(true);
-        Info($"  {job.Nome} [{job.Tipo}{(job.Tipo == JobType.SYNC ? " " + job.Mode : "")}]", Color.White);
+        Info($"  {job.Nome} [{job.Tipo}{(job.Tipo == JobType.Sync ? " " + job.Mode : "")}]", Color.White);
         if (banner is not null)
             Info(banner, Color.Orange);
         var progress = new Progress<string>(m => Info(m, Color.Gainsboro));

@@ -47,7 +47,7 @@ internal sealed partial class JobEditorForm
         lines.AddRange(ExportHelper.SourceLines(L.T(L.CON_TITLE_SOURCE), _source));
         lines.AddRange(ExportHelper.SourceLines(L.T(L.CON_TITLE_DESTINATION), _dest));
         lines.AddRange(ExportHelper.FileLines(_currentFile));
-        return new ReadOnlyView<string>(lines);
+        return lines.AsReadOnly();
     }
 
     private static void Browse(TextBox target)

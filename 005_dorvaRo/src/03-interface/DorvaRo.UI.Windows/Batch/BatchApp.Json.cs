@@ -13,7 +13,7 @@ internal sealed partial class JobEditorForm
 
         if (Directory.Exists(_folder))
         {
-            foreach (var file in Directory.EnumerateFiles(_folder, "*.dbjob").OrderBy(f => f))
+            foreach (var file in Directory.EnumerateFiles(_folder, "*.job.json").OrderBy(f => f))
                 _list.Items.Add(Path.GetFileName(file));
         }
 

@@ -21,11 +21,11 @@ internal sealed partial class JobEditorForm
     private void Pages()
     {
         var type = CurrentType;
-        var export = type == JobType.EXPORT;
-        var schema = type == JobType.SCHEMA;
-        var copies = type is JobType.MIGRATE or JobType.DATAGEN or JobType.SYNC;
-        var replicator = type == JobType.REPLICATE;
-        var targetFile = type == JobType.INTEGRATE || replicator;
+        var export = type == JobType.Export;
+        var schema = type == JobType.Status;
+        var copies = type is JobType.Insert or JobType.Clone or JobType.Sync;
+        var replicator = type == JobType.Replicate;
+        var targetFile = type == JobType.Send || replicator;
 
         _grpExp.Visible = export;
         _grpDst.Visible = !export && !targetFile;
@@ -40,8 +40,8 @@ internal sealed partial class JobEditorForm
         _defGrid.GetControlFromPosition(0, 2)!.Visible = !replicator;
         _defGrid.RowStyles[2].Height = replicator ? 0 : 30;
         _pageSize.Enabled = !targetFile;
-        _writers.Enabled = type == JobType.SYNC;
-        var sync = type == JobType.SYNC;
+        _writers.Enabled = type == JobType.Sync;
+        var sync = type == JobType.Sync;
         _mode.Visible = _lblModeRow.Visible = sync;
         _btnPostback.Visible = sync && IsPostbackMode;
         _genGrid.RowStyles[2].Height = sync ? 30 : 0;

@@ -36,9 +36,9 @@ internal sealed partial class JobEditorForm : Form
     private readonly ErrorProvider _errors = new() { BlinkStyle = ErrorBlinkStyle.NeverBlink };
     private static readonly (string Label, JobType Type)[] Types =
     [
-        (L.JBT, JobType.EXPORT), (L.SYNC, JobType.SYNC), (L.JBM, JobType.MIGRATE),
-        (L.DATAGEN, JobType.DATAGEN), (L.JBS, JobType.SCHEMA),
-        (L.JBI, JobType.INTEGRATE), (L.JBR, JobType.REPLICATE)
+        (L.JBT, JobType.Export), (L.SYNC, JobType.Sync), (L.JBM, JobType.Insert),
+        (L.DATAGEN, JobType.Clone), (L.JBS, JobType.Status),
+        (L.JBI, JobType.Send), (L.JBR, JobType.Replicate)
     ];
     private static readonly char[] EmailSeparators = [';', ','];
 

@@ -106,11 +106,11 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
 
     static readonly (SyncMode Mode, string Label)[] Modes =
     {
-        (SyncMode.Sync, L.T(TextKey.ForMtUiReplicatorpanel55)),
-        (SyncMode.MissingInTarget, L.T(TextKey.ForMtUiReplicatorpanel56)),
-        (SyncMode.MissingInSource, L.T(TextKey.ForMtUiReplicatorpanel57)),
-        (SyncMode.MissingInBoth, L.T(TextKey.ForMtUiReplicatorpanel58)),
-        (SyncMode.DifferentRows, L.T(TextKey.ForMtUiReplicatorpanel59)),
+        (SyncMode.Upsert, L.T(TextKey.ForMtUiReplicatorpanel55)),
+        (SyncMode.InsertNew, L.T(TextKey.ForMtUiReplicatorpanel56)),
+        (SyncMode.UpdateOnly, L.T(TextKey.ForMtUiReplicatorpanel57)),
+        (SyncMode.InsertOnly, L.T(TextKey.ForMtUiReplicatorpanel58)),
+        (SyncMode.ForceLoad, L.T(TextKey.ForMtUiReplicatorpanel59)),
     };
 
     static readonly Color ResultNeutral = Color.Black;
@@ -426,7 +426,7 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
         lines.AddRange(ExportHelper.ProfileLines(L.T(UiStrings.ix()), _cboTarget.SelectedProfile!));
         lines.Add(L.T(UiStrings.SR()) + UiStrings.hj() + _cboMode.Text);
         lines.AddRange(ExportHelper.FileLines(_presetFile!));
-        return new ReadOnlyView<string>(lines);
+        return lines.AsReadOnly();
     }
 
     public void SetSource(ConnectionProfile profile) => _cboSource.SelectById(profile.Id);
@@ -997,7 +997,7 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
         var mode = CurrentMode;
         var list = string.Join(UiStrings.Lc(), names.Take(10)) + (names.Count > 10 ? UiStrings.adV() : string.Empty);
         if (!ConfirmationDialogs.ConfirmProfileAction(this, list, target,
-            SyncImpact.Of(mode).Writes, mode == SyncMode.DifferentRows,
+            SyncImpact.Of(mode).Writes, mode == SyncMode.ForceLoad,
             _chkKeepIdentity.Checked ? list : null!, source))
             return;
 
@@ -1040,9 +1040,9 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
                     ? s.Message
                     : L.T(TextKey.ForMtUiReplicatorpanel11, s.Processed.ToString(UiStrings.DB()), s.Total.ToString(UiStrings.DB()), s.Inserted.ToString(UiStrings.DB()), s.Updated.ToString(UiStrings.DB()), s.RowsPerSecond.ToString(UiStrings.DB())));
                 StatusChanged?.Invoke(_lblStats.Text);
-                if (s.Kind != SyncProgressKind.Processing)
+                if (s.Kind != SyncProgressKind.Info)
                     Log(prefix + UiStrings.kM() + s.Message,
-                        s.Kind == SyncProgressKind.Failed ? Color.OrangeRed : Color.Orange);
+                        s.Kind == SyncProgressKind.Error ? Color.OrangeRed : Color.Orange);
                 else
                 {
                     var now = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -1152,8 +1152,8 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
             else if (p.Compare is { } c)
             {
                 if (clocks.TryGetValue(p.Index, out var clock)) clock.Track(c);
-                var total = c.Phase == ComparePhase.SourceIndex ? c.SourceTotal : c.DestinationTotal;
-                var processed = c.Phase == ComparePhase.SourceIndex ? c.SourceScanned : c.DestinationIndexed;
+                var total = c.Phase == ComparePhase.ScanningSource ? c.SourceTotal : c.DestinationTotal;
+                var processed = c.Phase == ComparePhase.ScanningSource ? c.SourceScanned : c.DestinationIndexed;
                 Report(new DorvaRo.UI.Controls.RunStatus
                 {
                     Detail = prefix,
@@ -1162,8 +1162,8 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
                 });
                 _lblStats.Text = $"{prefix} — {c.Message}";
                 StatusChanged?.Invoke(_lblStats.Text);
-                if (c.Kind != ComparePhaseKind.Normal)
-                    Log(UiStrings.aGy() + c.Message, c.Kind == ComparePhaseKind.Excluded ? Color.OrangeRed : Color.Orange);
+                if (c.Kind != ComparePhaseKind.Info)
+                    Log(UiStrings.aGy() + c.Message, c.Kind == ComparePhaseKind.Error ? Color.OrangeRed : Color.Orange);
             }
             else
             {

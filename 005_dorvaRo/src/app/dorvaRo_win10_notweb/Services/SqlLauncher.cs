@@ -123,7 +123,7 @@ namespace App.ColumnMappingUi
 
 		public static bool TryCopyToClipboard(IWin32Window owner, string file, string kind = null, string property = null)
 		{
-			if (!CheckCapability(owner, Capability.CopyCommandLine) || !CheckFileExists(owner, file))
+			if (!CheckCapability(owner, Capability.Cli) || !CheckFileExists(owner, file))
 			{
 				return false;
 			}

@@ -63,20 +63,20 @@ public static int RunReferenceBenchmark(string[] x, IServiceProvider y) {
 
     var z = Path.GetFullPath(x[1]);
     var x0 = x.Length >= 3 && !string.IsNullOrWhiteSpace(x[2]) ? Path.GetFullPath(x[2]) : null;
-    using var zj = new u(x0);
+    using var zj = new JobLogWriter(x0);
     if (!CheckLicense(y, zj)) { return 2; } // licença vencida: o benchmark encerra como os jobs
     using var ax = new CancellationTokenSource();
-    Console.CancelKeyPress += (_, w) => { w.Cancel = true; zj.A(L.T(UiStrings.aFR())); ax.Cancel(); };
+    Console.CancelKeyPress += (_, w) => { w.Cancel = true; zj.Write(L.T(UiStrings.aFR())); ax.Cancel(); };
     try {
         var config = RB.Load(z);
         var job = y.GetRequiredService<RM>();
-        IProgress<string> log = new Progress<string>(zj.A);
+        IProgress<string> log = new Progress<string>(zj.Write);
         var result = job.RunAsync(config, log, ax.Token).GetAwaiter().GetResult();
-        zj.A();
+        zj.Flush();
         return result.Success ? 0 : 1;
     } catch (Exception ex) {
-        zj.A(L.T(UiStrings.XZ(), ex.Message));
-        zj.A();
+        zj.Write(L.T(UiStrings.XZ(), ex.Message));
+        zj.Flush();
         return 1;
     }
 }
@@ -112,8 +112,8 @@ public static int WriteJobTemplate(string[] x) {
 
     Console.WriteLine(L.T(UiStrings.xB(), y0));
     Console.WriteLine(type switch {
-        JT.CopyMySqlDump => L.T(UiStrings.xb(), Path.GetFileName(y0), UiStrings.ib()),
-        JT.CopyMySqlSemTmp => L.T(UiStrings.xb(), Path.GetFileName(y0), UiStrings.HQ()),
+        JT.Send => L.T(UiStrings.xb(), Path.GetFileName(y0), UiStrings.ib()),
+        JT.Replicate => L.T(UiStrings.xb(), Path.GetFileName(y0), UiStrings.HQ()),
         _ => L.T(UiStrings.xC(), Path.GetFileName(y0))
     });
     return 0;
@@ -137,7 +137,7 @@ public static int ProtectSecret(string[] x) {
 // Expõe o dorvaRo como servidor MCP (stdio) para IAs executarem jobs. Quando a API REST está ligada,
 // os jobs passam pela API, com fallback na fila local de engenhos.
 public static int RunMcpServer(IServiceProvider x) {
-    if (!LicenseHelper.IsAllowedAfterRefresh(x, Capability.HeadlessJobRunner)) { Console.Error.WriteLine(LicenseHelper.GetUpgradeText(Capability.HeadlessJobRunner)); return 4; }
+    if (!LicenseHelper.IsAllowedAfterRefresh(x, Capability.Mcp)) { Console.Error.WriteLine(LicenseHelper.GetUpgradeText(Capability.Mcp)); return 4; }
     var rc = x.GetRequiredService<DorvaRo.Infrastructure.Services.IAppSettings>().Current;
     var y = new McpOptions(ScheduleHelper.GetJobsFolder(rc.JobsFolder), rc.McpRunEnvironments, RunEngineJobAsync, Program.GetAppVersion());
     var z = new M(x.GetRequiredService<DorvaRo.Domain.Interfaces.IProfileRepository>(), x.GetRequiredService<DorvaRo.Domain.Interfaces.IProviderFactory>(), y);
@@ -190,30 +190,30 @@ public static int RunJob(string[] x, IServiceProvider y) {
     try { Console.OutputEncoding = Encoding.UTF8; } catch { }
     var jobFile = Path.GetFullPath(x[0]);
     var x0 = x.Length >= 2 && !string.IsNullOrWhiteSpace(x[1]) ? Path.GetFullPath(x[1]) : null;
-    using var zj = new u(x0);
+    using var zj = new JobLogWriter(x0);
     if (!CheckLicense(y, zj, out var zz)) { return 2; }
     using var ax = new CancellationTokenSource();
-    Console.CancelKeyPress += (_, z) => { z.Cancel = true; zj.A(L.T(UiStrings.aFR())); ax.Cancel(); };
+    Console.CancelKeyPress += (_, z) => { z.Cancel = true; zj.Write(L.T(UiStrings.aFR())); ax.Cancel(); };
 
     JobDefinition job;
     try {
-        zj.A(L.T(UiStrings.xD(), jobFile));
+        zj.Write(L.T(UiStrings.xD(), jobFile));
         job = JD.Load(jobFile);
     } catch (Exception ex) {
-        zj.A(L.T(UiStrings.xd(), ex.Message));
-        zj.A();
+        zj.Write(L.T(UiStrings.xd(), ex.Message));
+        zj.Flush();
         return 2;
     }
 
     var y0 = y.GetRequiredService<JobRunner>();
-    IProgress<string> y1 = new Progress<string>(zj.A);
+    IProgress<string> y1 = new Progress<string>(zj.Write);
     var y2 = DateTime.UtcNow;
     JobReport y3;
     try {
         y3 = y0.RunAsync(job, y1, ax.Token).GetAwaiter().GetResult();
     } catch (Exception z) {
         // falha fora do provider: vira relatório de erro para o webhook.
-        zj.A(L.T(UiStrings.XZ(), z.Message));
+        zj.Write(L.T(UiStrings.XZ(), z.Message));
         PostWebhook(y, job, new JobReport()
         {
             Type = job.Tipo,
@@ -225,32 +225,32 @@ public static int RunJob(string[] x, IServiceProvider y) {
             EndUtc = DateTime.UtcNow,
             Error = z.Message
         }, zz, zj);
-        zj.A();
+        zj.Flush();
         return 1;
     }
 
     var z0 = FormatReport(y3, zz);
-    zj.A(UiStrings.af());
-    zj.A(z0);
+    zj.Write(UiStrings.af());
+    zj.Write(z0);
 
     // alerta por e-mail é responsabilidade do exe (orquestrador): roda sempre que o job tem alerta e destinatário, sucesso ou erro.
     if (job.AlertEmail && job.Email.Count > 0) {
-        var z1 = V.A(y.GetRequiredService<DorvaRo.Infrastructure.Services.IAppSettings>().Current.Smtp, job.Email, y3, z0);
-        zj.A(z1 is null ? L.T(UiStrings.xe(), string.Join(UiStrings.Lc(), job.Email)) : L.T(UiStrings.xE(), z1));
+        var z1 = MailNotifier.Send(y.GetRequiredService<DorvaRo.Infrastructure.Services.IAppSettings>().Current.Smtp, job.Email, y3, z0);
+        zj.Write(z1 is null ? L.T(UiStrings.xe(), string.Join(UiStrings.Lc(), job.Email)) : L.T(UiStrings.xE(), z1));
     }
 
     PostWebhook(y, job, y3, zz, zj);
-    zj.A();
+    zj.Flush();
     return y3.Success ? 0 : 1;
 }
 
 // Bloqueio do exec por capability: sem JobExecution não roda; com atualizações vencidas mas dentro da carência, roda com aviso.
-static bool CheckLicense(IServiceProvider x, u y) => CheckLicense(x, y, out _);
+static bool CheckLicense(IServiceProvider x, JobLogWriter y) => CheckLicense(x, y, out _);
 
 internal static readonly TimeSpan LicenseOnlineWait = TimeSpan.FromSeconds(5);
 
 /// <summary>Exec: bloqueio por capability e mensagens de licença; devolve o aviso de atualizações, se houver.</summary>
-static bool CheckLicense(IServiceProvider x, u y, out string notice) {
+static bool CheckLicense(IServiceProvider x, JobLogWriter y, out string notice) {
     notice = null;
     var g = x.GetRequiredService<ILicenseService>();
 
@@ -263,9 +263,9 @@ static bool CheckLicense(IServiceProvider x, u y, out string notice) {
         if (t.Wait(LicenseOnlineWait + TimeSpan.FromSeconds(1))) { onlineCheck = t.Result; }
     } catch { }
 
-    if (!g.Current.Allows(Capability.JobExecution)) {
-        y.A(L.T(((ILicenseGate)g).IsActivated ? UiStrings.xG() : onlineCheck is { Status: LicenseOnlineCheckStatus.Invalid } ? DescribeLicenseError(onlineCheck.ErrorCode) : g.NeedsOnlineConfirmation ? UiStrings.xf() : UiStrings.xF()));
-        y.A();
+    if (!g.Current.Allows(Capability.Cli)) {
+        y.Write(L.T(((ILicenseGate)g).IsActivated ? UiStrings.xG() : onlineCheck is { Status: LicenseOnlineCheckStatus.Revoked } ? DescribeLicenseError(onlineCheck.ErrorCode) : g.NeedsOnlineConfirmation ? UiStrings.xf() : UiStrings.xF()));
+        y.Flush();
         return false;
     }
 
@@ -276,8 +276,8 @@ static bool CheckLicense(IServiceProvider x, u y, out string notice) {
         // Atualizações vencidas: o exec usa a carência de manutenção; sem carência disponível, é bloqueado.
         var grace = g.UseMaintenanceGraceAsync().GetAwaiter().GetResult();
         if (!grace.Allowed) {
-            y.A(L.T(UiStrings.xg(), d));
-            y.A();
+            y.Write(L.T(UiStrings.xg(), d));
+            y.Flush();
             return false;
         }
 
@@ -286,7 +286,7 @@ static bool CheckLicense(IServiceProvider x, u y, out string notice) {
         notice = DescribeUpdateWindow(l);
     }
 
-    if (notice is not null) { y.A(notice); }
+    if (notice is not null) { y.Write(notice); }
     return true;
 }
 
@@ -318,13 +318,13 @@ static string FormatReport(JobReport x, string licenseNotice = null) {
 }
 
 // Webhook: aviso best-effort — falha de rede não muda o código de saída nem o alerta por e-mail.
-static void PostWebhook(IServiceProvider provider, JobDefinition job, JobReport x, string licenseNotice, u log) {
+static void PostWebhook(IServiceProvider provider, JobDefinition job, JobReport x, string licenseNotice, JobLogWriter log) {
     DorvaRo.Infrastructure.Services.WebhookSettings y = provider.GetRequiredService<DorvaRo.Infrastructure.Services.IAppSettings>().Current.Webhooks;
     var z = WebhookNotifier.ResolveUrl(job, x.Success, y?.OnSuccessUrl, y?.OnFailureUrl);
     if (z is null) { return; }
 
     var aa = WebhookNotifier.TryPostAsync(z, WebhookNotifier.BuildPayload(x, Program.GetAppVersion(), licenseNotice)).GetAwaiter().GetResult();
     var zj = WebhookNotifier.SafeTarget(z);
-    log.A(aa is null ? L.T(UiStrings.aFS(), zj) : L.T(UiStrings.aFr(), zj, aa));
+    log.Write(aa is null ? L.T(UiStrings.aFS(), zj) : L.T(UiStrings.aFr(), zj, aa));
 }
 } }

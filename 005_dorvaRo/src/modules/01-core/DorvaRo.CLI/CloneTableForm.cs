@@ -121,9 +121,9 @@ internal sealed partial class CloneTableForm : UserControl
         btnLoadF.Click += async (_, _) => await LoadFileAsync();
         btnSaveF.Click += (_, _) => SaveFile();
         toolbar.Items.AddRange(new ToolStripItem[] { btnNewF, new ToolStripSeparator(), btnLoadF, new ToolStripSeparator(), btnSaveF });
-        toolbar.Items.AddRange(ScheduleHelper.CreateCopyMenuItems(this, () => _file, "cod.1160", "cod.1160", () => AppendLog(L.T("cod.1155"))));
+        toolbar.Items.AddRange(ScheduleHelper.CreateCopyMenuItems(this, () => _file, "cloneTable", "cloneTable", () => AppendLog(L.T("cod.1155"))));
 
-        _lstTables.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "cod.1159", FillWeight = 10, MinimumWidth = 28 });
+        _lstTables.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "", FillWeight = 10, MinimumWidth = 28 });
         _lstTables.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = L.T("cod.1173"), ReadOnly = true, FillWeight = 45 });
         _lstTables.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = L.T("cod.1174"), FillWeight = 45 });
         _lstTables.CurrentCellDirtyStateChanged += (_, _) =>
@@ -263,7 +263,7 @@ internal sealed partial class CloneTableForm : UserControl
     private IEnumerable<DataGridViewRow> RowsChecked() =>
         _lstTables.Rows.Cast<DataGridViewRow>().Where(r => r.Cells[0].Value is bool b && b);
 
-    private List<string> Selected() => RowsChecked().Select(r => r.Cells[1].Value as string ?? "cod.1159").ToList();
+    private List<string> Selected() => RowsChecked().Select(r => r.Cells[1].Value as string ?? "").ToList();
 
     /// <summary>Mapa fuente-a-destino de las tablas con nombre de destino
     /// distinto (solo renombres).</summary>
@@ -315,7 +315,7 @@ internal sealed partial class CloneTableForm : UserControl
     /// <summary>Guarda la selección actual como preset en la carpeta de presets.</summary>
     private void SaveFile()
     {
-        var baseName = (_cboSource.SelectedProfile?.Name ?? "cod.147") + "-clon";
+        var baseName = (_cboSource.SelectedProfile?.Name ?? L.T("cod.147")) + "-clon";
         baseName = new string(baseName.Where(ch => !Path.GetInvalidFileNameChars().Contains(ch)).ToArray());
         using var dlg = new SaveFileDialog
         {
@@ -500,7 +500,7 @@ internal sealed partial class CloneTableForm : UserControl
             return;
         }
 
-        AppendLog(L.T("cod.1196", result.Error ?? "cod.1159"), Color.Salmon);
+        AppendLog(L.T("cod.1196", result.Error ?? ""), Color.Salmon);
         if (result.Created.Count == 0) return;
 
         if (MessageBox.Show(this,
@@ -517,6 +517,13 @@ internal sealed partial class CloneTableForm : UserControl
         AppendLog(L.T("cod.1199", dropped));
         foreach (var f in failures) AppendLog(f, Color.Salmon);
         created.AddRange(CloneTableRun.DropScript(targetEndpoint.Item1.GetDialect(), result.Created).Select(s => "-- " + s));
+    }
+
+    /// <summary>Mientras la clonación corre, solo Cancelar queda activo.</summary>
+    private void SetBusy(bool busy)
+    {
+        _btnRun.Enabled = _btnScript.Enabled = _btnLoad.Enabled = _cboSource.Enabled = _cboTarget.Enabled = _lstTables.Enabled = !busy;
+        _btnCancel.Enabled = busy;
     }
 
     /// <summary>Conexión válida como destino: motor soportado y con esquema.</summary>

@@ -384,7 +384,7 @@ internal sealed class SettingsForm : Form
         _smtpTest.Enabled = false; UseWaitCursor = true;
         try
         {
-            string? error = await Task.Run(() => SmtpMailer.TrySend(smtp, new KeyList2<string>(smtp.From),
+            string? error = await Task.Run(() => SmtpMailer.TrySend(smtp, [smtp.From],
                 L.T("settings.folders.test_mail_subject"), L.T("settings.folders.test_mail_body"), typedPassword));
             if (IsDisposed)
             {

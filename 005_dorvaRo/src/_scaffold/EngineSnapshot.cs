@@ -1,3 +1,0 @@
-// SCAFFOLD (temporary, replaced by the real class): EngineSnapshot
-namespace JobEngineAdapters;
-public class EngineSnapshot { }

@@ -1,3 +1,0 @@
-// SCAFFOLD (temporary, replaced by the real class): GoalCard
-namespace App.ColumnMappingUi;
-public class GoalCard { }

@@ -1,3 +1,0 @@
-// SCAFFOLD (temporary, replaced by the real class): ImageLoader
-namespace App.ColumnMappingUi;
-public class ImageLoader { }

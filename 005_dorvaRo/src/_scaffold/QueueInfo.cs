@@ -1,3 +1,0 @@
-// SCAFFOLD (temporary, replaced by the real class): QueueInfo
-namespace App.Buttons;
-public class QueueInfo { }

@@ -1,0 +1,20 @@
+namespace App.Buttons;
+
+/// <summary>The command lines of the Windows Task Scheduler (<c>schtasks.exe</c>) for DorvaRo's scheduled jobs.</summary>
+internal static class TaskSchedulerArgs
+{
+    /// <summary>Creates (or replaces) the task <paramref name="name"/> in DorvaRo's folder running
+    /// <paramref name="command"/> on <paramref name="schedule"/> (DAILY, WEEKLY, MONTHLY) at <paramref name="time"/>;
+    /// with a user and password it runs whether the user is logged on or not.</summary>
+    public static string[] Create(string name, string command, string schedule, TimeSpan time, string? runAsUser = null, string? password = null)
+    {
+        List<string> args = ["/Create", "/TN", SliceHost.Folder + "\\" + name, "/TR", command, "/SC", schedule,
+            "/ST", time.ToString("hh\\:mm"), "/F"];
+        if (runAsUser is not null) args.AddRange(["/RU", runAsUser, "/RP", password ?? ""]);
+        return [.. args];
+    }
+
+    /// <summary>The text with the password masked, for messages shown and logged.</summary>
+    public static string Redact(string text, string? password)
+        => string.IsNullOrEmpty(password) ? text : text.Replace(password, "********");
+}
