@@ -9,21 +9,21 @@ namespace DorvaRo.UI;
 
 public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
 {
+    /// <summary>Prefix of the destination editors' control names.</summary>
+    const string GoalControlPrefix = "dest.";
+
     SplitContainer BuildLayout()
     {
+        var layout = new LayoutContext { Owner = this };
         _cboDestKind.Items.AddRange([
-            IntegrationDestinationKind.SqlTable.Label(), IntegrationDestinationKind.File.Label(),
-            IntegrationDestinationKind.S3.Label(), IntegrationDestinationKind.Rabbit.Label(),
-            IntegrationDestinationKind.Ftp.Label(),
-            IntegrationDestinationKind.Procedure.Label(), IntegrationDestinationKind.Http.Label(),
-            IntegrationDestinationKind.Function.Label(), IntegrationDestinationKind.Kafka.Label(),
-            IntegrationDestinationKind.Redis.Label()]);
+            IntegrationDestinationKind.Rest.Label(), IntegrationDestinationKind.Kafka.Label(),
+            IntegrationDestinationKind.Redpanda.Label(), IntegrationDestinationKind.Pulsar.Label(),
+            IntegrationDestinationKind.RabbitMq.Label(),
+            IntegrationDestinationKind.Soap.Label(), IntegrationDestinationKind.Grpc.Label(),
+            IntegrationDestinationKind.DatabaseProcedure.Label(), IntegrationDestinationKind.DatabaseTable.Label(),
+            IntegrationDestinationKind.File.Label()]);
         _cboDestKind.SelectedIndex = 0;
-        _cboDestKind.SelectedIndexChanged += (_, _) =>
-        {
-            var kind = (IntegrationDestinationKind)_cboDestKind.SelectedIndex;
-            LoadDestination(kind, kind.IsEndpointDriven() ? _endpointBase : new IntegrationDestination { Kind = kind });
-        };
+        _cboDestKind.SelectedIndexChanged += layout.OnDestinationKindChanged;
 
         _cboOnError.Items.AddRange([L.T(Strings.Eng.OnErrorSkip), L.T(Strings.Eng.OnErrorAbort)]);
         _cboResume.Items.AddRange([L.T(Strings.Eng.ResumeContinue), L.T(Strings.Eng.ResumeTimestamp), L.T(Strings.Eng.ResumeOptimisticLock)]);
@@ -35,7 +35,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             UiBuilders.CreateLabeledRow(L.T(Strings.Eng.GoalEndpoint), _cboEndpoint, null));
         _cboEndpoint.Name = "endpoint";
         _tips.SetToolTip(_cboEndpoint, L.T(Strings.Eng.DestinationEndpointHint));
-        _cboEndpoint.SelectedIndexChanged += (_, _) => OnEndpointChanged();
+        _cboEndpoint.SelectedIndexChanged += layout.OnRefreshRequested;
 
         var grpDest = new GroupBox { Text = L.T(Strings.Eng.DestinationSettings), Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(8) };
         grpDest.Controls.Add(_destFields);
@@ -76,7 +76,8 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, SplitterWidth = 6 };
         split.Panel1.Controls.Add(scroll);
         split.Panel2.Controls.Add(mainPanel);
-        split.HandleCreated += (_, _) => CenterSplitter();
+        layout.split = split;
+        split.HandleCreated += layout.ApplySplitterDistance;
         return split;
     }
 
@@ -136,7 +137,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
     /// <summary>Build the editors for this destination and populate them.</summary>
     void LoadDestination(IntegrationDestinationKind kind, IntegrationDestination cfg)
     {
-        _endpointProfiles = cfg.Profiles.Select(p => p.Clone()).ToList();
+        _endpointProfiles = cfg.Profiles.Select(CloneProfile).ToList();
         _endpointActive = (cfg.FindProfile(cfg.ActiveProfile)?.Environment) ?? "";
         _endpointBase = cfg;
         cfg = cfg.Effective();
@@ -149,7 +150,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         var rows = new List<Control>();
 
         var descriptor = _destinations.Describe(kind);
-        foreach (var fd in descriptor.Where(f => f.SourceOriented).Concat(descriptor.Where(f => !f.SourceOriented)))
+        foreach (var fd in descriptor.Where(f => !f.Advanced).Concat(descriptor.Where(f => f.Advanced)))
         {
             var stored = cfg.Get(fd.Key, fd.Default);
             Control ed;
@@ -159,26 +160,26 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
                     ed = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList }; ((ComboBox)ed).Items.AddRange(fd.Choices ?? []);
                     ((ComboBox)ed).SelectedIndex = Math.Max(0, Array.FindIndex(fd.Choices ?? [], x => x.Equals(stored, StringComparison.OrdinalIgnoreCase)));
                     break;
-                case DestinationFieldKind.Profile:
+                case DestinationFieldKind.Connection:
                     var pc = new ProfileComboBox { Dock = DockStyle.Fill };
                     pc.SetProfiles(_allProfiles, _settings.Current.EffectiveEnvironments);
                     if (stored.Length > 0) pc.SelectByIdentity(cfg.Get(fd.Key + IntegrationDefaults.ScopeSuffix, ""), stored);
                     else pc.SelectedIndex = -1;
                     ed = pc;
                     break;
-                case DestinationFieldKind.Bool: ed = new CheckBox { Text = L.Field(fd.Label), AutoSize = true, Checked = bool.TryParse(stored, out var b) && b }; break;
+                case DestinationFieldKind.Check: ed = new CheckBox { Text = L.Field(fd.Label), AutoSize = true, Checked = bool.TryParse(stored, out var b) && b }; break;
                 case DestinationFieldKind.Secret: ed = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = cfg.Secrets.TryGetValue(fd.Key, out var sv) && sv.Length > 0 ? L.T(Strings.Eng.KeepSavedSecretPlaceholder) : "" }; break;
                 default: ed = new TextBox { Dock = DockStyle.Fill, Text = stored, PlaceholderText = fd.Kind == DestinationFieldKind.Number ? fd.Default : "" }; break;
             }
             _destEditors[fd.Key] = ed; ed.Name = GoalControlPrefix + fd.Key;
             if (fd.Hint.Length > 0) _tips.SetToolTip(ed, L.Hint(fd.Hint));
-            var container = fd.Kind == DestinationFieldKind.Bool
+            var container = fd.Kind == DestinationFieldKind.Check
                 ? UiBuilders.CreateCheckBoxRow((CheckBox)ed)
                 : UiBuilders.CreateLabeledRow(L.Field(fd.Label), ed, null);
             _destRows[fd.Key] = container; rows.Add(container);
             if (ed is ComboBox combo) combo.SelectedIndexChanged += OnSaveClick;
         }
-        if (kind == IntegrationDestinationKind.SqlTable)
+        if (kind == IntegrationDestinationKind.Rest)
         {
             var btnTest = UiBuilders.CreateSecondaryButton(L.T(Strings.Eng.Btn_TestConnection));
             var btnView = UiBuilders.CreateSecondaryButton(L.T(Strings.Eng.BtnPreviewPayload));
@@ -192,14 +193,14 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             testRow.Height = 42;
             rows.Add(testRow);
         }
-        if (kind == IntegrationDestinationKind.Http)
+        if (kind == IntegrationDestinationKind.Grpc)
         {
             var btn = UiBuilders.CreateSecondaryButton(L.T(Strings.Eng.HttpRegenerateSwagger)); btn.Dock = DockStyle.Left; btn.AutoSize = true; btn.Click += OnSelectClick;
             var panel = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty };
             panel.Controls.Add(btn);
             rows.Insert(0, UiBuilders.CreateLabeledRow(Strings.Eng.HttpSwaggerHintShort, panel, null));
         }
-        if (kind == IntegrationDestinationKind.Procedure)
+        if (kind == IntegrationDestinationKind.Soap)
         {
             var btn = UiBuilders.CreateSecondaryButton(L.T(Strings.Eng.ProcedurePickSelect));
             btn.Dock = DockStyle.Left; btn.AutoSize = true; btn.Click += OnAdvanceClick;
@@ -207,7 +208,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             panel.Controls.Add(btn);
             rows.Insert(0, UiBuilders.CreateLabeledRow(Strings.Eng.GoalSelectProcedure, panel, null));
         }
-        if (kind == IntegrationDestinationKind.Function)
+        if (kind == IntegrationDestinationKind.DatabaseProcedure)
         {
             var btn = UiBuilders.CreateSecondaryButton(L.T(Strings.Eng.FunctionPickSelect));
             btn.Dock = DockStyle.Left; btn.AutoSize = true; btn.Click += OnDeleteClick;
@@ -225,18 +226,18 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         FillNameValueGrid(_gridQuery, cfg.Query);
         _grpHeaders.Text = kind switch
         {
-            IntegrationDestinationKind.SqlTable or IntegrationDestinationKind.Procedure => L.T(Strings.Eng.FileColumns),
-            IntegrationDestinationKind.Rabbit => L.T(Strings.Eng.GoalHeaders),
-            IntegrationDestinationKind.Http => L.T(Strings.Eng.HttpHeaders),
-            IntegrationDestinationKind.Function => L.T(Strings.Eng.ParamsInputFunction),
+            IntegrationDestinationKind.Rest or IntegrationDestinationKind.Soap => L.T(Strings.Eng.FileColumns),
+            IntegrationDestinationKind.Pulsar => L.T(Strings.Eng.GoalHeaders),
+            IntegrationDestinationKind.Grpc => L.T(Strings.Eng.HttpHeaders),
+            IntegrationDestinationKind.DatabaseProcedure => L.T(Strings.Eng.ParamsInputFunction),
             _ => L.T(Strings.Eng.GoalMessage),
         };
-        _grpQuery.Visible = kind == IntegrationDestinationKind.SqlTable;
-        _grpHeaders.Visible = kind != IntegrationDestinationKind.Kafka && kind != IntegrationDestinationKind.Redis;
+        _grpQuery.Visible = kind == IntegrationDestinationKind.Rest;
+        _grpHeaders.Visible = kind != IntegrationDestinationKind.DatabaseTable && kind != IntegrationDestinationKind.File;
         if (_grpQuery.Parent is TableLayoutPanel layout)
         {
-            layout.RowStyles[0].Height = kind == IntegrationDestinationKind.SqlTable ? 50 : 100;
-            layout.RowStyles[1].Height = kind == IntegrationDestinationKind.SqlTable ? 50 : 0;
+            layout.RowStyles[0].Height = kind == IntegrationDestinationKind.Rest ? 50 : 100;
+            layout.RowStyles[1].Height = kind == IntegrationDestinationKind.Rest ? 50 : 0;
         }
     }
 
@@ -260,6 +261,6 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         AppendLog(L.T(Strings.Eng.ProcedurePickApplied, r.Name, r.Parameters.Count), Color.LightGreen);
         if (r.Parameters.Count > 0)
             AppendLog(L.T(Strings.Eng.ProcedurePickParameters, string.Join(Strings.Eng.ListSeparator, r.Parameters.Select(p => p.Name))), Color.Gainsboro);
-        if (r.Parameters.Any(p => p.HasDefault)) AppendLog(L.T(Strings.Eng.ProcedurePickDefaults), Color.Orange);
+        if (r.Parameters.Any(p => p.IsOutput)) AppendLog(L.T(Strings.Eng.ProcedurePickDefaults), Color.Orange);
     }
 }

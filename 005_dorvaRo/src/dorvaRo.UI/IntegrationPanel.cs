@@ -3,6 +3,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using App.Buttons;
 using DorvaRo.Application.Services.Integration;
+using DorvaRo.Domain;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Localization;
@@ -60,7 +61,7 @@ public sealed partial class IntegrationPanel
         {
             return;
         }
-        if (!_license.Current.Allows(Capability.IntegrationSync))
+        if (!_license.Current.Allows(Capability.SendData))
         {
             UiBuilders.ShowError(this, L.T(_license.Current.IsActivated ? "nav.license.required" : "license.invalid"));
             return;
@@ -92,7 +93,7 @@ public sealed partial class IntegrationPanel
         }
 
         string scope = retry is not null
-            ? L.T("integration.confirm.scope.retry", retry.Count.ToString("F1"), IoPath.GetFileName(retry.FilePath))
+            ? L.T("integration.confirm.scope.retry", retry.Count.ToString("N0"), IoPath.GetFileName(retry.FilePath))
             : sample > 0
                 ? L.T("integration.confirm.scope.sample", sample)
                 : resumeSkip > 0
@@ -119,10 +120,9 @@ public sealed partial class IntegrationPanel
         try
         {
             AppendLog(L.T("integration.detail.starting", sample > 0 ? L.T("integration.counter.rows") + ": " + sample : L.T("confirm")), Color.LightSkyBlue);
-            var progress = new Progress<IntegrationProgress>(p => ReportProgress(p, total, detail));
-            result = await Task.Run(() => retry is null
-                ? _service.RunAsync(definition, progress, _cts.Token, resume, sample)
-                : _service.RunRetryAsync(definition, retry, progress, _cts.Token));
+            var reporter = new ProgressReporter { Owner = this, lastStats = lastStats, total = total, detail = detail, definition = definition, sample = sample, resume = resume, retry = retry };
+            var run = new ProgressContext { Reporter = reporter, progress = new Progress<IntegrationProgress>(reporter.ReportProgress) };
+            result = await Task.Run(run.RunAsync);
             _lastErrorFile = result.ErrorLogPath ?? _lastErrorFile;
             ReportProgress(new IntegrationProgress(
                 result.Read,
@@ -205,7 +205,7 @@ public sealed partial class IntegrationPanel
             {
                 AppendLog(L.T("integration.detail.testing"), Color.Gainsboro);
                 string database = await _service.TestDestinationAsync(definition, _cts.Token);
-                AppendLog(L.T("ok") + L.T("integration.result.destinationUsable", database), Color.LightGreen);
+                AppendLog(L.T("ok") + " " + L.T("integration.result.destinationUsable", database), Color.LightGreen);
             }
             catch (IntegrationConfigException ex)
             {
@@ -217,7 +217,7 @@ public sealed partial class IntegrationPanel
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                AppendLog(L.T("status.error") + L.T("integration.result.destinationFailed", ex.Message), Color.OrangeRed);
+                AppendLog(L.T("status.error") + " " + L.T("integration.result.destinationFailed", ex.Message), Color.OrangeRed);
             }
         }
         finally

@@ -183,20 +183,20 @@ internal sealed class TransformEditorForm : Form
     {
         try
         {
-            var mapper = new IntegrationMapper(new KeyList2<IntegrationFieldMap>(new IntegrationFieldMap
+            var mapper = new IntegrationMapper([new IntegrationFieldMap
             {
                 Source = UiStrings.Kw(),
                 Target = UiStrings.Kw(),
                 Type = _type,
                 Transforms = _txtSteps.Text,
-            }), true);
-            var record = mapper.Map(new Dictionary<string, object> { [UiStrings.Kw()] = _txtSample.Text }, 1L, UiStrings.TE(), null);
+            }]);
+            var record = mapper.Map(new Dictionary<string, object?> { [UiStrings.Kw()] = _txtSample.Text }, 1L, UiStrings.TE());
             if (record.IsValid)
             {
                 _lblResult.ForeColor = Color.FromArgb(0, 110, 60);
                 var value = record.Values[UiStrings.Kw()];
                 _lblResult.Text = value != null
-                    ? _type == IntegrationFieldType.String ? UiStrings.aV() + value + UiStrings.aV() : value
+                    ? _type == IntegrationFieldType.String ? UiStrings.aV() + value + UiStrings.aV() : value.ToString()
                     : UiStrings.mV();
             }
             else
@@ -209,7 +209,7 @@ internal sealed class TransformEditorForm : Form
         catch (IntegrationConfigException ex)
         {
             _lblResult.ForeColor = Color.Firebrick;
-            _lblResult.Text = UiStrings.ls() + ex.Message.Replace(UiStrings.Te(), UiStrings.af(), StringComparison.Ordinal);
+            _lblResult.Text = UiStrings.ls() + ex.Message.Replace(UiStrings.Te(), UiStrings.af());
         }
     }
 }

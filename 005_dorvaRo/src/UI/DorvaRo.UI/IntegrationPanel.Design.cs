@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using App.Buttons;
 using DorvaRo.Application.Services.Health;
@@ -29,7 +30,7 @@ public sealed partial class IntegrationPanel
         }
 
         var kind = (IntegrationSourceKind)_cboSourceKind.SelectedIndex;
-        var isQualitySample = kind == IntegrationSourceKind.QualitySample;
+        var isQualitySample = kind == IntegrationSourceKind.Json;
         using var file = new OpenFileDialog
         {
             Filter = kind == IntegrationSourceKind.Excel ? S.excel_filter
@@ -71,7 +72,7 @@ public sealed partial class IntegrationPanel
 
     private void ApplyLicenseGate()
     {
-        var allowed = _license.Current.Allows(_health ? Capability.IntegrationHealth : Capability.Integration);
+        var allowed = _license.Current.Allows(_health ? Capability.HealthData : Capability.SendData);
         var idle = _cts is null;
         _btnRun.Enabled = _btnSample.Enabled = _btnRetry.Enabled = allowed && idle;
         if (!allowed)
@@ -210,6 +211,12 @@ public sealed partial class IntegrationPanel
         ResetPreview();
     }
 
+    /// <summary>The secret of an hmac transform already set in a row, so every de-identified field shares it.</summary>
+    private static readonly Regex HmacSecret = new(@"hmac\(([^)]*)\)", RegexOptions.IgnoreCase);
+
+    private static Match MatchUnit(DataGridViewRow row) =>
+        HmacSecret.Match(row.Cells[S.intg_col_transform].Value?.ToString() ?? string.Empty);
+
     private void DeidentifyEmptyTargets()
     {
         _grid.EndEdit();
@@ -237,7 +244,7 @@ public sealed partial class IntegrationPanel
     {
         if (_previewItems.Count == 0) return;
         _previewItems = [];
-        _preview.SetPlain(L.T(S.intg_idle), showStep: true);
+        _preview.SetPlain(L.T(S.intg_idle), wrap: true);
         _lblPreview.Text = string.Empty;
         foreach (DataGridViewRow row in _grid.Rows)
         {
@@ -255,7 +262,7 @@ public sealed partial class IntegrationPanel
         if (item.PayloadJson is not null)
             _preview.SetCode(item.PayloadJson, CodeLang.JavaScript);
         else
-            _preview.SetPlain(S.intg_error_mark + string.Join(Environment.NewLine + S.intg_error_mark, item.Errors), showStep: true);
+            _preview.SetPlain(S.intg_error_mark + string.Join(Environment.NewLine + S.intg_error_mark, item.Errors), wrap: true);
 
         var payload = item.PayloadJson is null ? null : JsonNode.Parse(item.PayloadJson);
         foreach (DataGridViewRow row in _grid.Rows)
@@ -297,26 +304,21 @@ public sealed partial class IntegrationPanel
         if (!info.CanContinue)
             text += S.intg_resume_separator + L.T(info.Block == SendResumeBlock.SourceChanged ? S.intg_resume_blocked_source : S.intg_resume_blocked);
 
-        var resume = new TaskDialogButton(L.T(S.intg_resume_continue, checkpoint.Handled + 1L), true, true) { Enabled = info.CanContinue };
-        var restart = new TaskDialogButton(L.T(S.intg_resume_restart), true, true);
-        var page = new TaskDialogPage
-        {
-            Caption = L.T(S.intg_resume_caption),
-            Heading = L.T(S.intg_resume_heading),
-            Text = text,
-            Icon = TaskDialogIcon.Information,
-        };
-        page.Buttons.Add(resume);
-        page.Buttons.Add(restart);
-        page.Buttons.Add(TaskDialogButton.Cancel);
-        page.DefaultButton = info.CanContinue ? resume : restart;
-
-        var owner = FindForm();
-        var result = owner is not null
-            ? TaskDialog.ShowDialog(owner, page, TaskDialogStartupLocation.CenterOwner)
-            : TaskDialog.ShowDialog(page, TaskDialogStartupLocation.CenterOwner);
-        if (result == resume) return IntegrationResumeMode.Continue;
-        if (result == restart) return IntegrationResumeMode.Restart;
+        // A message box with the same choices: Yes continues (only when it can), No starts again, Cancel stops.
+        var resume = L.T(S.intg_resume_continue, checkpoint.Handled + 1L);
+        var restart = L.T(S.intg_resume_restart);
+        var choices = info.CanContinue
+            ? L.T("integration.resume.choices", resume, restart)
+            : L.T("integration.resume.restartChoice", restart);
+        var result = MessageBox.Show(
+            FindForm(),
+            L.T(S.intg_resume_heading) + S.intg_resume_separator + text + S.intg_resume_separator + choices,
+            L.T(S.intg_resume_caption),
+            info.CanContinue ? MessageBoxButtons.YesNoCancel : MessageBoxButtons.OKCancel,
+            MessageBoxIcon.Information,
+            MessageBoxDefaultButton.Button1);
+        if (result == DialogResult.Yes) return IntegrationResumeMode.Continue;
+        if (result is DialogResult.No or DialogResult.OK) return IntegrationResumeMode.FromStart;
         return null;
     }
 

@@ -135,7 +135,7 @@ namespace App.ColumnMappingUi
 
             try
             {
-                var schema = ProtoSchema.Load(FilePath, _importFolders.Split(';', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries));
+                var schema = ProtoSchema.Load(FilePath, _importFolders.Split(';').Select(folder => folder.Trim()).Where(folder => folder.Length > 0).ToArray());
                 foreach (var method in schema.Methods)
                     _grid.Rows.Add(method.FullName, method.IsUnary ? Localization.L.T("Unary") : Localization.L.T("Streaming"),
                         method.InputType, string.Join(", ", schema.FieldNames(method.InputType)));

@@ -18,6 +18,8 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
 {
     private sealed partial class CellValueMatcher
     {
+        public string @field;
+
         internal bool MatchesCell(DataGridViewRow row)
         {
             return string.Equals(row.Cells[UiStrings.aBR()].Value?.ToString(), @field, StringComparison.Ordinal);
@@ -291,7 +293,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
                     unreadable = messages.Select(DelegateCache.Instance.GetHl7Unreadable).ToList();
                     if (unreadable.Count > 0 && unreadable.All(DelegateCache.Instance.HasUnreadableBits))
                     {
-                        string key = unreadable[0] == Hl7Unreadable.Encrypted ? UiStrings.aGl() : UiStrings.aGL();
+                        string key = unreadable[0] == Hl7Unreadable.NotHl7 ? UiStrings.aGl() : UiStrings.aGL();
                         error = L.T(key);
                     }
                 }
@@ -337,7 +339,9 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         }
     }
 
-    private async Task LoadProfilesAsync()
+    /// <summary>Refreshes the source picker and the destinations' profile pickers with the current connection list,
+    /// keeping each picker's choice; called on every tab visit.</summary>
+    public async Task ReloadProfilesAsync()
     {
         List<ConnectionProfile> profiles = (await _profiles.GetAllAsync(default)).Where(DelegateCache.Instance.IsSupportedConnection).ToList();
         _dbSource.SetProfiles(profiles, _settings.Current.EffectiveEnvironments);

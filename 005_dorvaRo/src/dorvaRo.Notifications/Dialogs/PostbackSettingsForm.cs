@@ -20,11 +20,11 @@ internal sealed class PostbackSettingsForm : Form
 {
     private static readonly (IntegrationDestinationKind, string)[] Kinds =
     [
-        (IntegrationDestinationKind.MasterDataService, "kind.masterDataService"),
-        (IntegrationDestinationKind.WebHook, "kind.webHook"),
-        (IntegrationDestinationKind.Http, "kind.http"),
-        (IntegrationDestinationKind.None, "kind.none"),
-        (IntegrationDestinationKind.Email, "kind.email"),
+        (IntegrationDestinationKind.Rest, "kind.masterDataService"),
+        (IntegrationDestinationKind.Soap, "kind.webHook"),
+        (IntegrationDestinationKind.Grpc, "kind.http"),
+        (IntegrationDestinationKind.DatabaseProcedure, "kind.none"),
+        (IntegrationDestinationKind.RabbitMq, "kind.email"),
     ];
 
     private static readonly JsonSerializerOptions PrettyJson = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -88,7 +88,7 @@ internal sealed class PostbackSettingsForm : Form
         _gridHeaders.Columns.Add(new DataGridViewTextBoxColumn { Name = "name", HeaderText = L.T("ccol.pb.name"), FillWeight = 40 });
         _gridHeaders.Columns.Add(new DataGridViewTextBoxColumn { Name = "value", HeaderText = L.T("ccol.pb.value"), FillWeight = 60 });
 
-        foreach (var (_, label) in Kinds) _cboKind.Items.Add(label);
+        foreach (var (_, label) in Kinds) _cboKind.Items.Add(L.T(label));
         LoadInto(current ?? new PostbackOptions());
         _cboKind.SelectedIndexChanged += OnKindChanged;
 
@@ -136,7 +136,7 @@ internal sealed class PostbackSettingsForm : Form
         tsMessage.Click += async (_, _) => await EditMessageAsync();
 
         // --- bottom buttons ---
-        var btnOK = UiBuilders.CreatePrimaryButton("btn.ok");
+        var btnOK = UiBuilders.CreatePrimaryButton(L.T("btn.ok"));
         var btnCancel = UiBuilders.CreateSecondaryButton(L.T("btn.cancel"));
         btnCancel.DialogResult = DialogResult.Cancel;
         CancelButton = btnCancel;
@@ -164,7 +164,7 @@ internal sealed class PostbackSettingsForm : Form
         // Toolbar and its header stay above the living area, outside its padding.
         toolStrip.Padding = new Padding(6, 0, 0, 0);
         toolStrip.BackColor = BackColor;
-        Controls.Add(UiBuilders.CreateSectionHeader("lbl.pb.tools", toolStrip));
+        Controls.Add(UiBuilders.CreateSectionHeader(L.T("lbl.pb.tools"), toolStrip));
 
         btnOK.Click += (_, _) => OnSave();
     }
@@ -261,7 +261,7 @@ internal sealed class PostbackSettingsForm : Form
         var rows = new List<Control>();
         var fields = _destinations.Describe(kind);
         // The timeout has its own box in the triggers section.
-        foreach (var field in fields.Where(f => !f.Advanced).Concat(fields.Where(f => f.Advanced)).Where(f => f.Key != "timeoutSeconds"))
+        foreach (var field in fields.Where(f => !f.Advanced).Concat(fields.Where(f => f.Advanced)).Where(f => f.Key != "timeout"))
         {
             var stored = source.Get(field.Key, field.Default);
             Control editor;
@@ -277,7 +277,7 @@ internal sealed class PostbackSettingsForm : Form
                         editor = combo;
                         break;
                     }
-                case DestinationFieldKind.Reference:
+                case DestinationFieldKind.Connection:
                     {
                         var picker = new ProfileComboBox { Dock = DockStyle.Fill };
                         picker.SetProfiles(_profiles, _settings.Current.EffectiveEnvironments);
@@ -286,7 +286,7 @@ internal sealed class PostbackSettingsForm : Form
                         editor = picker;
                         break;
                     }
-                case DestinationFieldKind.Boolean:
+                case DestinationFieldKind.Check:
                     editor = new CheckBox { Text = L.Field(field.Label), AutoSize = true, Checked = bool.TryParse(stored, out var b) && b };
                     break;
                 case DestinationFieldKind.Secret:
@@ -297,13 +297,13 @@ internal sealed class PostbackSettingsForm : Form
                     };
                     break;
                 default:
-                    editor = new TextBox { Dock = DockStyle.Fill, Text = stored, PlaceholderText = field.Kind == DestinationFieldKind.Url ? field.Default : string.Empty };
+                    editor = new TextBox { Dock = DockStyle.Fill, Text = stored, PlaceholderText = field.Kind == DestinationFieldKind.Number ? field.Default : string.Empty };
                     break;
             }
 
             _editors[field.Key] = editor;
             if (field.Hint.Length > 0) _tips.SetToolTip(editor, L.Hint(field.Hint));
-            var row = field.Kind == DestinationFieldKind.Boolean ? UiBuilders.CreateCheckBoxRow((CheckBox)editor) : UiBuilders.CreateLabeledRow(L.Field(field.Label), editor, null);
+            var row = field.Kind == DestinationFieldKind.Check ? UiBuilders.CreateCheckBoxRow((CheckBox)editor) : UiBuilders.CreateLabeledRow(L.Field(field.Label), editor, null);
             _rows[field.Key] = row;
             rows.Add(row);
         }
@@ -380,8 +380,8 @@ internal sealed class PostbackSettingsForm : Form
     {
         var options = CollectAll();
         // MDS has its own endpoint timeout; mirror the timeout box onto it.
-        if (options.Destination.Kind == IntegrationDestinationKind.MasterDataService)
-            options.Destination.Settings["timeoutSeconds"] = options.TimeoutSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (options.Destination.Kind == IntegrationDestinationKind.Rest)
+            options.Destination.Settings["timeout"] = options.TimeoutSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
         return options;
     }
 
@@ -444,7 +444,7 @@ internal sealed class PostbackSettingsForm : Form
         var validation = _destinations.Validate(options.Destination);
         if (validation.Count > 0)
         {
-            SetStatus(string.Join("msg.pb.sep", validation), error: true);
+            SetStatus(string.Join("; ", validation), error: true);
             return;
         }
 
@@ -528,7 +528,7 @@ internal sealed class PostbackSettingsForm : Form
         var validation = _destinations.Validate(options.Destination);
         if (validation.Count > 0)
         {
-            SetStatus(string.Join("msg.pb.sep", validation), error: true);
+            SetStatus(string.Join("; ", validation), error: true);
             return;
         }
 
@@ -554,7 +554,7 @@ internal sealed class PostbackSettingsForm : Form
                     : string.Empty;
         var events = new System.Text.StringBuilder();
         if (options.OnInsert) events.Append("INSERT");
-        if (options.OnUpdate) events.Append(events.Length > 0 ? "value.pb.sep" : "UPDATE");
+        if (options.OnUpdate) events.Append(events.Length > 0 ? "+UPDATE" : "UPDATE");
         return $"{options.Destination.Kind.ToString().ToUpperInvariant()} → {display} → {events}";
     }
 }

@@ -80,30 +80,30 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
 
     private static readonly (ModelFormat Format, string Label)[] ModelFormats =
     [
-        (ModelFormat.Examples, L.T(S.dg_format_examples)),
-        (ModelFormat.DataTypes, L.T(S.dg_format_datatypes)),
-        (ModelFormat.Ddl, L.T(S.dg_format_ddl)),
-        (ModelFormat.Json, L.T(S.dg_format_json)),
+        (ModelFormat.Csv, L.T(S.dg_format_examples)),
+        (ModelFormat.JsonObject, L.T(S.dg_format_datatypes)),
+        (ModelFormat.Xml, L.T(S.dg_format_ddl)),
+        (ModelFormat.JsonArray, L.T(S.dg_format_json)),
     ];
 
     private static readonly (DataGenFileKind Kind, string Label, string Ext)[] FileKinds =
     [
         (DataGenFileKind.Csv, L.T(S.dg_file_csv), ".csv"),
-        (DataGenFileKind.JsonLines, L.T(S.dg_file_jsonl), ".jsonl"),
-        (DataGenFileKind.Excel, L.T(S.dg_file_excel), ".xlsx"),
-        (DataGenFileKind.SqlInserts, L.T(S.dg_file_sql), ".sql"),
+        (DataGenFileKind.Json, L.T(S.dg_file_jsonl), ".jsonl"),
+        (DataGenFileKind.SqliteDatabase, L.T(S.dg_file_excel), ".db"),
+        (DataGenFileKind.SqlInsert, L.T(S.dg_file_sql), ".sql"),
     ];
 
     // Generation-type catalog, grouped for the drop-down. A group is a
     // header row (never selectable); a member is one GenStrategy.
     private static readonly (string Group, GenStrategy[] Members)[] StrategyGroups =
     [
-        (S.dg_grp_string, [GenStrategy.RandomString, GenStrategy.RandomName, GenStrategy.RandomCode, GenStrategy.RandomEmail, GenStrategy.Pattern, GenStrategy.ConstantString]),
-        (S.dg_grp_numeric, [GenStrategy.RandomInteger, GenStrategy.Gaussian, GenStrategy.RandomDecimal, GenStrategy.Autoincrement, GenStrategy.Sequence, GenStrategy.ConstantNumber]),
-        (S.dg_grp_basic, [GenStrategy.Distribution, GenStrategy.ScaledDecimal, GenStrategy.Step, GenStrategy.WeightedChoice]),
-        (S.dg_grp_dateTime, [GenStrategy.RandomDate, GenStrategy.CreatedDate]),
-        (S.dg_grp_other, [GenStrategy.RandomBoolean, GenStrategy.RandomEnum, GenStrategy.RandomGuid, GenStrategy.RandomJson, GenStrategy.NullOrEmptyJson, GenStrategy.AlwaysNull, GenStrategy.SparseValue]),
-        (S.dg_grp_reference, [GenStrategy.ForeignKey, GenStrategy.LookupValue, GenStrategy.CopyFromSource]),
+        (S.dg_grp_string, [GenStrategy.Text, GenStrategy.Words, GenStrategy.FullName, GenStrategy.FirstName, GenStrategy.LastName, GenStrategy.Email]),
+        (S.dg_grp_numeric, [GenStrategy.Sequence, GenStrategy.Range, GenStrategy.IntRange, GenStrategy.RandomDecimal, GenStrategy.DecimalRange, GenStrategy.Skip]),
+        (S.dg_grp_basic, [GenStrategy.PickList, GenStrategy.BoolPair, GenStrategy.MaskedSequence, GenStrategy.PostalCode]),
+        (S.dg_grp_dateTime, [GenStrategy.DateBetween, GenStrategy.Auto]),
+        (S.dg_grp_other, [GenStrategy.Bool, GenStrategy.Guid, GenStrategy.Fixed, GenStrategy.Null, GenStrategy.City, GenStrategy.Phone, GenStrategy.Cep]),
+        (S.dg_grp_reference, [GenStrategy.ForeignKey, GenStrategy.Cpf, GenStrategy.Cnpj]),
     ];
 
     private static readonly GenStrategy[] Strategies = StrategyGroups.SelectMany(group => group.Members).ToArray();
@@ -125,11 +125,11 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
     /// strategy takes no example options.</summary>
     private static string? DefaultOptions(GenStrategy s) => s switch
     {
-        GenStrategy.Gaussian => "mean=0;stddev=1",
-        GenStrategy.SparseValue => "skipProbability=0.3",
-        GenStrategy.Distribution => "epsilon=100",
-        GenStrategy.ScaledDecimal => "scale=2",
-        GenStrategy.WeightedChoice => "weights=1,1,2",
+        GenStrategy.IntRange => "1,100",
+        GenStrategy.DecimalRange => "0,1000",
+        GenStrategy.PickList => "A,B,C",
+        GenStrategy.BoolPair => "Y,N,50",
+        GenStrategy.DateBetween => "2020-01-01,2025-12-31",
         _ => null
     };
 
@@ -272,10 +272,10 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
         var deviceList = UiBuilders.CreateSecondaryButton(L.T(S.dg_device));
         helpDg.Click += (_, _) =>
         {
-            if (ScheduleHelper.TryCopyToClipboard(this, _layoutFile, "datagen", App.Project))
+            if (ScheduleHelper.TryCopyToClipboard(this, _layoutFile, "datagen", "datagen"))
                 Rowsmessage(L.T(S.common_copied));
         };
-        deviceList.Click += (_, _) => ScheduleHelper.ShowCopyDialog(this, _layoutFile, "datagen", App.Project);
+        deviceList.Click += (_, _) => ScheduleHelper.ShowCopyDialog(this, _layoutFile, "datagen", "datagen");
         modelBar.Controls.Add(helpDg);
         modelBar.Controls.Add(deviceList);
 
@@ -340,7 +340,7 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
         bottom.Controls.Add(btnRow);
         bottom.Controls.Add(new MaxWidthPanel(actionPanel, 1600));
 
-        Controls.Add(LogSplitter.CreateLogSplitter(bottom, logPanel, _settings, App.Project, true, true));
+        Controls.Add(LogSplitter.CreateLogSplitter(bottom, logPanel, _settings, "datagen", true, true));
 
         ApplySourceVisibility();
         ApplyTargetVisibility();
@@ -425,7 +425,7 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
         lines.Add($"{L.T(S.dg_rows)}={_numRows.Value.ToString(Cond.KeyColumn)}");
         lines.Add(L.T(S.dg_file) + "=" + _txtFile.Text);
         lines.AddRange(ExportHelper.FileLines(_layoutFile));
-        return new ReadOnlyView<string>(lines);
+        return [.. lines];
     }
 
     /// <summary>Refreshes the profile-backed combos with the current
@@ -440,7 +440,7 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
         _cboTargetConn.SetProfiles(profiles, environments);
         if (_lastRunRecalled) return;
         _lastRunRecalled = true;
-        if (LastRunMemory.Recall<LastGen>(_settings, App.Project) is not { } last) return;
+        if (LastRunMemory.Recall<LastGen>(_settings, LastRunKey) is not { } last) return;
         if (last.SourceProfileId is { } sid) _cboSourceConn.SelectById(sid);
         _cboSourceTable.Text = last.SourceTable;
         if (last.TargetProfileId is { } tid) _cboTargetConn.SelectById(tid);

@@ -252,7 +252,7 @@ public sealed class Hl7InspectorControl : UserControl
         foreach (Hl7Segment seg in m.Segments)
         {
             int rep = occurrence[seg.Name] = occurrence.GetValueOrDefault(seg.Name) + 1;
-            string prefix = rep > 1 ? seg.Name + "-" + rep + "(" : seg.Name;
+            string prefix = rep > 1 ? seg.Name + "(" + rep + ")" : seg.Name;
             for (int f = 1; f < seg.Fields.Length; f++)
             {
                 string key = prefix + "-" + f;

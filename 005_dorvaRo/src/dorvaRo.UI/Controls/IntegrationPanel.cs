@@ -1,4 +1,5 @@
 using System.Data;
+using System.Text.RegularExpressions;
 using App.Buttons;
 using App.ColumnMappingUi;
 using DorvaRo.Application.Services.Health;
@@ -166,6 +167,13 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         .Where(p => p.Name.Length > 0)
         .ToList();
 
+    static EndpointProfile CloneProfile(EndpointProfile profile) => new()
+    {
+        Environment = profile.Environment,
+        Settings = profile.Settings,   // the setters copy into new dictionaries
+        Secrets = profile.Secrets,
+    };
+
     /// <summary>The destination as edited, with the endpoint profiles; when a profile is active, it keeps only
     /// the settings and secrets that differ from the base values.</summary>
     IntegrationDestination BuildDestination()
@@ -266,7 +274,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         {
             source.MessageFormat = (HealthMessageFormat)(Math.Max(0, _cboFormat.SelectedIndex) + 1);
             source.MessageInput = (HealthMessageInput)Math.Max(0, _cboHlInput.SelectedIndex);
-            source.Kind = IntegrationSourceKind.File;
+            source.Kind = IntegrationSourceKind.Json;
             source.FolderPattern = _txtPattern.Text.Trim();
             source.FolderRecursive = _chkRecursive.Checked;
             source.MessageColumn = _txtMessageColumn.Text.Trim();
@@ -292,7 +300,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             Destination = destination,
             Execution = new IntegrationExecution
             {
-                OnRecordError = _cboOnError.SelectedIndex == 1 ? IntegrationErrorPolicy.FailFast : default,
+                OnRecordError = _cboOnError.SelectedIndex == 1 ? IntegrationErrorPolicy.Stop : IntegrationErrorPolicy.Skip,
                 MaxErrors = (int)_numMaxErrors.Value,
                 MaxRecords = (int)_numLimit.Value,
                 LogDetails = !_health && _chkLogDetails.Checked,
@@ -306,7 +314,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         Include = r.Cells[0].Value is true,
         Source = r.Cells[AIL.aBR()].Value?.ToString() ?? AIL.af(),
         Target = r.Cells[AIL.aBS()].Value?.ToString() ?? AIL.af(),
-        Type = Enum.TryParse<IntegrationFieldType>(r.Cells[AIL.Kc()].Value?.ToString(), out var t) ? t : IntegrationFieldType.Text,
+        Type = Enum.TryParse<IntegrationFieldType>(r.Cells[AIL.Kc()].Value?.ToString(), out var t) ? t : IntegrationFieldType.String,
         Required = r.Cells[4].Value is true,
         Transforms = r.Cells[AIL.aBU()].Value?.ToString() ?? AIL.af(),
     }).ToList();
@@ -320,7 +328,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         var row = _grid.Rows[rowIndex];
         var source = row.Cells[AIL.aBR()].Value?.ToString()?.Trim() ?? AIL.af();
         var sample = _sourceFields.FirstOrDefault(f => f.Name.Equals(source, StringComparison.OrdinalIgnoreCase))?.Sample ?? AIL.af();
-        var targetType = Enum.TryParse<IntegrationFieldType>(row.Cells[AIL.Kc()].Value?.ToString(), out var declared) ? declared : IntegrationFieldType.Text;
+        var targetType = Enum.TryParse<IntegrationFieldType>(row.Cells[AIL.Kc()].Value?.ToString(), out var declared) ? declared : IntegrationFieldType.String;
         var target = row.Cells[AIL.aBS()].Value?.ToString()?.Trim() ?? AIL.af();
 
         using var editor = new TransformEditorForm(target, targetType, row.Cells[AIL.aBU()].Value?.ToString() ?? AIL.af(), sample);
@@ -380,7 +388,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         _cboDestKind.SelectedIndex = (int)d.Destination.Kind;
         if (_currentKind != d.Destination.Kind) LoadDestination(d.Destination.Kind, d.Destination);
 
-        _cboOnError.SelectedIndex = d.Execution.OnRecordError == IntegrationErrorPolicy.FailFast ? 1 : 0;
+        _cboOnError.SelectedIndex = d.Execution.OnRecordError == IntegrationErrorPolicy.Stop ? 1 : 0;
         _numMaxErrors.Value = Math.Clamp(d.Execution.MaxErrors, (int)_numMaxErrors.Minimum, (int)_numMaxErrors.Maximum);
         _numLimit.Value = Math.Clamp(d.Execution.MaxRecords, 0, (int)_numLimit.Maximum);
         _chkLogDetails.Checked = d.Execution.LogDetails;
@@ -412,7 +420,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         {
             _currentFile = dialog.FileName;
             var definition = BuildDefinition2();
-            definition.Name = Path.GetFileName(dialog.FileName).Replace(AIL.aCi(), AIL.af(), StringComparison.OrdinalIgnoreCase).Replace(AIL.HN(), AIL.af(), StringComparison.OrdinalIgnoreCase);
+            definition.Name = Regex.Replace(Path.GetFileName(dialog.FileName), Regex.Escape(AIL.aCi()) + "|" + Regex.Escape(AIL.HN()), AIL.af(), RegexOptions.IgnoreCase);
             IntegrationDefinitionFile.Save(dialog.FileName, definition);
             AppendLog(L.T(AIL.aCJ(), [dialog.FileName]), Color.LightGreen);
         }

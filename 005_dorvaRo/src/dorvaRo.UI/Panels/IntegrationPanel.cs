@@ -19,18 +19,18 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         r.Add(L.T("Entrada") + " · " + L.T("Carpeta del repo") + ": " + _txtFile.Text);
         r.Add(L.T("Salida") + ": " + _cboDestKind.Text);
         r.AddRange(ExportHelper.FileLines(_currentFile));
-        return new ReadOnlyView<string>(r);
+        return [.. r];
     }
 
     private async void OnValidateAsync(object? s, EventArgs e) => await ConfirmStepAsync(true);
 
-    private async void OnLoadAsync(object? s, EventArgs e) => await ReadStructureAsync();
+    private async void OnLoadAsync(object? s, EventArgs e) => await TestDestinationAsync();
 
     private async void OnSendSampleAsync(object? s, EventArgs e) => await SendSampleAsync((int)_numSample.Value, null);
 
     private async void OnSendAllAsync(object? s, EventArgs e) => await SendSampleAsync(0, null);
 
-    private async void OnRefreshAsync(object? s, EventArgs e) => await SendAllAsync();
+    private async void OnRefreshAsync(object? s, EventArgs e) => await RetryFailedAsync();
 
     private void OnValidateClicked(object? s, EventArgs e) => UpdateSourceVisibility();
 

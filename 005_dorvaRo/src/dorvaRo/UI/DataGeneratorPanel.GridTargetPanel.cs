@@ -110,7 +110,7 @@ public sealed partial class DataGeneratorPanel
 
         if (!Strategies.Any(s => GenLabel(s) == label))
         {
-            sc.Value = sc.Tag as string ?? GenLabel(GenStrategy.RandomString);
+            sc.Value = sc.Tag as string ?? GenLabel(GenStrategy.Text);
             _grid.RefreshEdit();
             return;
         }

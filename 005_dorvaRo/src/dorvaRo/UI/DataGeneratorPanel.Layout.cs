@@ -171,7 +171,7 @@ public sealed partial class DataGeneratorPanel
     {
         bool toTable = _rbToTable.Checked;
         bool toSql = !toTable
-            && FileKinds[Math.Max(0, _cboFileKind.SelectedIndex)].Kind == DataGenFileKind.SqlInserts;
+            && FileKinds[Math.Max(0, _cboFileKind.SelectedIndex)].Kind == DataGenFileKind.SqlInsert;
 
         _cboTargetConn.Parent!.Visible = toTable;
         _cboTargetTable.Parent!.Visible = toTable || toSql;
@@ -193,9 +193,9 @@ public sealed partial class DataGeneratorPanel
         }
 
         int rows = (int)_numRows.Value;
-        ProfileAccess access = _cboTargetConn.SelectedProfile?.Access ?? ProfileAccess.Unchecked;
+        ProfileAccess access = _cboTargetConn.SelectedProfile?.Access ?? ProfileAccess.Unknown;
         string state = L.T(S.dg_impact, rows.ToString(Cond.KeyColumn));
-        bool production = access == ProfileAccess.Production;
+        bool production = access == ProfileAccess.WriteDelete;
         if (production)
             state += L.T(S.dg_impact_production);
         _lblImpact.Text = state;

@@ -149,7 +149,7 @@ public sealed partial class DataGeneratorPanel
     private void Rememberrun()
     {
         if (!_rbFromTable.Checked) return;
-        LastRunMemory.Save(_settings, App.Project, new LastGen(
+        LastRunMemory.Save(_settings, LastRunKey, new LastGen(
             _cboSourceConn.SelectedProfile?.Id, _cboSourceTable.Text.Trim(),
             _cboTargetConn.SelectedProfile?.Id, _cboTargetTable.Text.Trim(),
             _rbToTable.Checked, _cboFileKind.SelectedIndex, _txtFile.Text.Trim(), _numRows.Value));

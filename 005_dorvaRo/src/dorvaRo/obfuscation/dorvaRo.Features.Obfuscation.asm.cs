@@ -100,21 +100,21 @@ internal sealed class MaskingPreviewForm : Form
             return null;
         }
 
-        using var form = new MaskingPreviewForm(origin.IsQuery ? "COMMON.QUERY" : origin.Text, fields, sample, keyColumn);
+        using var form = new MaskingPreviewForm(origin.IsQuery ? L.T("COMMON.QUERY") : origin.Text, fields, sample, keyColumn);
         return form.ShowDialog(owner) == DialogResult.OK ? form.Fields.ToList() : null;
     }
 
     private static readonly (ObfuscationTreatment Treatment, string Key, string Group)[] Treatments =
     [
-        (ObfuscationTreatment.Replace, "OBFUSGY_REPLACE", "OBFUSGY_GROUP_STATIC"),
+        (ObfuscationTreatment.ByType, "OBFUSGY_REPLACE", "OBFUSGY_GROUP_STATIC"),
         (ObfuscationTreatment.Null, "OBFUSGY_NULL", "OBFUSGY_GROUP_STATIC"),
-        (ObfuscationTreatment.Anonymize, "OBFUSGY_ANONYMIZE", "OBFUSGY_GROUP_STATIC"),
-        (ObfuscationTreatment.FalsePositive, "OBFUSGY_FALSE_POS", "OBFUSGY_GROUP_SCRAMBLE"),
-        (ObfuscationTreatment.FalseNegative, "OBFUSGY_FALSE_NEG", "OBFUSGY_GROUP_SCRAMBLE"),
-        (ObfuscationTreatment.FalseLower, "OBFUSGY_FALSE_LOWER", "OBFUSGY_GROUP_SCRAMBLE"),
-        (ObfuscationTreatment.FalseUpper, "OBFUSGY_FALSE_UPPER", "OBFUSGY_GROUP_SCRAMBLE"),
-        (ObfuscationTreatment.AddNumber, "OBFUSGY_ADD_NUMBER", "OBFUSGY_GROUP_DATETIME"),
-        (ObfuscationTreatment.AddDay, "OBFUSGY_ADD_DAY", "OBFUSGY_GROUP_DATETIME"),
+        (ObfuscationTreatment.Fixed, "OBFUSGY_ANONYMIZE", "OBFUSGY_GROUP_STATIC"),
+        (ObfuscationTreatment.KeepFirst, "OBFUSGY_FALSE_POS", "OBFUSGY_GROUP_SCRAMBLE"),
+        (ObfuscationTreatment.Template, "OBFUSGY_FALSE_NEG", "OBFUSGY_GROUP_SCRAMBLE"),
+        (ObfuscationTreatment.Hash, "OBFUSGY_FALSE_LOWER", "OBFUSGY_GROUP_SCRAMBLE"),
+        (ObfuscationTreatment.Digits, "OBFUSGY_FALSE_UPPER", "OBFUSGY_GROUP_SCRAMBLE"),
+        (ObfuscationTreatment.Email, "OBFUSGY_ADD_NUMBER", "OBFUSGY_GROUP_DATETIME"),
+        (ObfuscationTreatment.KeepOriginal, "OBFUSGY_ADD_DAY", "OBFUSGY_GROUP_DATETIME"),
     ];
 
     private static string treatmentText(ObfuscationTreatment aa) => L.T(Treatments.First(t => t.Treatment == aa).Key);
@@ -213,7 +213,7 @@ internal sealed class MaskingPreviewForm : Form
     private static string preview(object? value)
     {
         return value is null or DBNull
-            ? "COMMON.NULL"
+            ? L.T("COMMON.NULL")
             : value switch
             {
                 byte[] b => $"{Resources.UiStrings.Ki()}{b.Length}{Resources.UiStrings.KJ()}",
@@ -224,7 +224,7 @@ internal sealed class MaskingPreviewForm : Form
             };
     }
 
-    private void replaceAll(object? sender, EventArgs e) => apply(ObfuscationTreatment.Replace);
+    private void replaceAll(object? sender, EventArgs e) => apply(ObfuscationTreatment.ByType);
     private void nullAll(object? sender, EventArgs e) => apply(ObfuscationTreatment.Null);
     private void done(object? sender, EventArgs e) => _grid.EndEdit();
 

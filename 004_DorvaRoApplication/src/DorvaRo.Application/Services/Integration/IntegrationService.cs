@@ -570,7 +570,7 @@ public sealed class IntegrationService : IIntegrationService
     // ------------------------------------------------------------------ shaping --
 
     /// <summary>The mapping compiled once: each included row's transforms, type and required flag.</summary>
-    private sealed class Shaper
+    internal sealed class Shaper
     {
         private readonly List<(IntegrationFieldMap Map, IReadOnlyList<IntegrationTransforms.Step> Steps, bool Hide)> _maps = [];
         private readonly bool _passThrough;

@@ -107,13 +107,13 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         if (_health)
         {
             var hin = (HealthMessageInput)Math.Max(0, _cboHlInput.SelectedIndex);
-            _grpDb.Visible = hin == HealthMessageInput.Database;
-            _grpFile.Visible = hin != HealthMessageInput.Database;
+            _grpDb.Visible = hin == HealthMessageInput.DatabaseColumn;
+            _grpFile.Visible = hin != HealthMessageInput.DatabaseColumn;
             _grpJson.Visible = _grpCsv.Visible = _rowSheet.Visible = false; // JSON, CSV and sheet options do not apply to messages
             _rowEncoding.Visible = true;
-            _rowPattern.Visible = hin == HealthMessageInput.Pattern;
-            _btnView.Visible = hin == HealthMessageInput.Path;
-            _grpFile.Text = _lblFile.Text = L.T(hin == HealthMessageInput.Pattern ? L.hlInPattern : L.srcFile);
+            _rowPattern.Visible = hin == HealthMessageInput.Folder;
+            _btnView.Visible = hin == HealthMessageInput.File;
+            _grpFile.Text = _lblFile.Text = L.T(hin == HealthMessageInput.Folder ? L.hlInPattern : L.srcFile);
             return;
         }
 
@@ -123,8 +123,8 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         _grpFile.Visible = k != IntegrationSourceKind.Database;
         _grpJson.Visible = k == IntegrationSourceKind.Json;
         _grpCsv.Visible = k == IntegrationSourceKind.Csv;
-        _rowEncoding.Visible = k != IntegrationSourceKind.Dataset;
-        _rowSheet.Visible = k == IntegrationSourceKind.Dataset;
+        _rowEncoding.Visible = k != IntegrationSourceKind.Excel;
+        _rowSheet.Visible = k == IntegrationSourceKind.Excel;
     }
 
     private SplitContainer BuildFieldMapView()
@@ -196,10 +196,72 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         ResetPreview();
     }
 
+    /// <summary>The expression button of a row opens its transform editor.</summary>
+    private void onExprClick(DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && _grid.Columns[e.ColumnIndex].Name == IntegrationPanelTestAccessor.ColExpr)
+            EditExpressionRow(e.RowIndex);
+    }
+
+    /// <summary>A source typed into a row whose target is still empty suggests the target name.</summary>
+    private void onCheckRef(DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex < 0 || e.ColumnIndex < 0 || _grid.Columns[e.ColumnIndex].Name != IntegrationPanelTestAccessor.ColSource) return;
+        SuggestTarget(_grid.Rows[e.RowIndex]);
+    }
+
+    /// <summary>Fills every empty target name from its source field name.</summary>
+    private void applyRef()
+    {
+        _grid.EndEdit();
+        foreach (DataGridViewRow row in _grid.Rows) SuggestTarget(row);
+    }
+
+    private void SuggestTarget(DataGridViewRow row)
+    {
+        var source = row.Cells[IntegrationPanelTestAccessor.ColSource].Value?.ToString()?.Trim() ?? string.Empty;
+        var target = row.Cells[IntegrationPanelTestAccessor.ColTarget].Value?.ToString()?.Trim() ?? string.Empty;
+        if (source.Length > 0 && target.Length == 0)
+            row.Cells[IntegrationPanelTestAccessor.ColTarget].Value = _health ? Hl7Fields.TargetName(source) : source;
+    }
+
+    private void addRow()
+    {
+        _grid.EndEdit();
+        AddFieldMapRow(new IntegrationFieldMap());
+        _grid.CurrentCell = _grid.Rows[^1].Cells[IntegrationPanelTestAccessor.ColSource];
+        ResetPreview();
+    }
+
+    private void delRow()
+    {
+        if (_grid.CurrentCell is not { RowIndex: >= 0 } cell) return;
+        _grid.EndEdit();
+        _grid.Rows.RemoveAt(cell.RowIndex);
+        ResetPreview();
+    }
+
+    private void moveUp()
+    {
+        if (_grid.CurrentCell is not { RowIndex: > 0 } cell) return;
+        _grid.EndEdit();
+        int index = cell.RowIndex, column = cell.ColumnIndex;
+        var row = _grid.Rows[index];
+        _grid.Rows.RemoveAt(index);
+        _grid.Rows.Insert(index - 1, row);
+        _grid.CurrentCell = _grid.Rows[index - 1].Cells[column];
+    }
+
+    private void autoMapFields() => DeidentifyEmptyTargets();
+
+    private Task doPreviewAsync() => ConfirmStepAsync(false);
+
+    private Task doLoadAsync() => RunIntegrationAsync(false);
+
     private IntegrationDefinition BuildDefinition()
     {
         var def = new IntegrationDefinition();
-        if (_health) def.Source.MessageFormat = HealthMessageFormat.Auto;
+        if (_health) def.Source.MessageFormat = HealthMessageFormat.Hl7v2;
         return def;
     }
 
