@@ -227,7 +227,7 @@ public sealed class ExportPanel : UserControl, IRunStatusSource
         _allFormats = snapshot.Allows(Capability.ExportAllFormats);
         _source.NoSqlConnectors = ExportRules.NoSqlAllowed(_license) ? _noSql : null;
         var notes = new List<string>();
-        if (!_allFormats) notes.Add(ExportRules.NeedsText(Capability.ExportAllFormats));
+        if (!_allFormats) notes.Add(L.T("ExportPanel.FormatsLocked", ExportRules.NeedsText(Capability.ExportAllFormats)));
         if (snapshot.MaxRowsPerRun is { } cap) notes.Add(L.T("ExportPanel.RowCap", cap));
         _lblGate.Text = string.Join("  ·  ", notes);
         _lblGate.Visible = notes.Count > 0;

@@ -112,8 +112,9 @@ public sealed class StructureComparePanel : UserControl
             _recalled = true;
             if (LastRunMemory.Recall<LastPair>(_settings, LastRunKey) is { } last)
             {
-                _cboSource.SelectById(last.SourceId);
-                _cboTarget.SelectById(last.TargetId);
+                // A remembered connection deleted since leaves the default choice.
+                if (all.Any(p => p.Id == last.SourceId)) _cboSource.SelectById(last.SourceId);
+                if (all.Any(p => p.Id == last.TargetId)) _cboTarget.SelectById(last.TargetId);
             }
         }
         PickOtherTarget();

@@ -300,8 +300,9 @@ internal sealed class SyncWizardForm : Form
         var last = LastRunMemory.Recall<LastChoice>(_settings, LastRunKey);
         var goal = last?.Goal ?? DataAction.Migrate;
         (_goalButtons.FirstOrDefault(b => b.Tag is DataAction g && g == goal) ?? _goalButtons[0]).Checked = true;
-        if (last?.Source is { } sourceId) _cboSource.SelectById(sourceId);
-        if (last?.Target is { } targetId) _cboTarget.SelectById(targetId);
+        // A remembered connection deleted since leaves the default choice.
+        if (last?.Source is { } sourceId && _cboSource.Items.OfType<ConnectionProfile>().Any(p => p.Id == sourceId)) _cboSource.SelectById(sourceId);
+        if (last?.Target is { } targetId && _cboTarget.Items.OfType<ConnectionProfile>().Any(p => p.Id == targetId)) _cboTarget.SelectById(targetId);
         if (_cboTarget.SelectedProfile is { } target && _cboSource.SelectedProfile is { } source && target.Id == source.Id
             && DorvaRo.UI.StructureComparePanel.FindMatchingProfile(_cboTarget.Items.OfType<ConnectionProfile>(), source) is { } other)
             _cboTarget.SelectById(other.Id);
