@@ -148,7 +148,8 @@ public sealed class StructureComparePanel : UserControl
         if (_cboSource.SelectedProfile is not { } source) return;
         if (_cboTarget.SelectedProfile is { } target && target.Id != source.Id) return;
         var candidates = _cboTarget.Items.OfType<ConnectionProfile>().ToList();
-        if (FindMatchingProfile(candidates, source) is { } other) _cboTarget.SelectById(other.Id);
+        if ((FindMatchingProfile(candidates, source) ?? candidates.FirstOrDefault(p => p.Id != source.Id)) is { } other)
+            _cboTarget.SelectById(other.Id);
     }
 
     private async Task CompareAsync()

@@ -303,9 +303,12 @@ internal sealed class SyncWizardForm : Form
         // A remembered connection deleted since leaves the default choice.
         if (last?.Source is { } sourceId && _cboSource.Items.OfType<ConnectionProfile>().Any(p => p.Id == sourceId)) _cboSource.SelectById(sourceId);
         if (last?.Target is { } targetId && _cboTarget.Items.OfType<ConnectionProfile>().Any(p => p.Id == targetId)) _cboTarget.SelectById(targetId);
-        if (_cboTarget.SelectedProfile is { } target && _cboSource.SelectedProfile is { } source && target.Id == source.Id
-            && DorvaRo.UI.StructureComparePanel.FindMatchingProfile(_cboTarget.Items.OfType<ConnectionProfile>(), source) is { } other)
-            _cboTarget.SelectById(other.Id);
+        if (_cboTarget.SelectedProfile is { } target && _cboSource.SelectedProfile is { } source && target.Id == source.Id)
+        {
+            var targets = _cboTarget.Items.OfType<ConnectionProfile>().ToList();
+            if ((DorvaRo.UI.StructureComparePanel.FindMatchingProfile(targets, source) ?? targets.FirstOrDefault(p => p.Id != source.Id)) is { } other)
+                _cboTarget.SelectById(other.Id);
+        }
         OnGoalChanged();
     }
 
