@@ -29,7 +29,9 @@ using static DorvaRo.Localization.L;
 namespace App.Buttons { /// <summary>Modos de saída do exe: versão, template e execução via linha de comando.</summary>
 internal static class CliCommands {
 /// <summary>Anexa o console do processo pai (Windows). Sem parent, retorna false e o entry point continua sem console.</summary>
-[DllImport("kernel32.dll", EntryPoint = "AttachConsole")] private static extern bool AttachConsole(int p);
+[DllImport("kernel32.dll", EntryPoint = "AttachConsole")] private static extern bool AttachConsoleNative(int p);
+// Off Windows (Mono) there is no kernel32: the process already writes to the terminal it was started from.
+private static bool AttachConsole(int p) { try { return AttachConsoleNative(p); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { return false; } }
 private const int AttachParentProcess = -1;
 public static bool IsVersionArgument(string[] x) => x.Length >= 1 && x[0].Equals(UiStrings.XT(), StringComparison.OrdinalIgnoreCase);
 
