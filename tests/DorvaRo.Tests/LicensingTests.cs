@@ -174,6 +174,16 @@ public sealed class LicensingTests : IDisposable
         return Base64Url.Encode(JsonSerializer.SerializeToUtf8Bytes(envelope));
     }
 
+    /// <summary>A licence service activated for one caller's test, with a key only that service's verifier trusts.</summary>
+    internal static async Task<LicenseService> ActivatedAsync(string edition, string storagePath)
+    {
+        var tests = new LicensingTests();
+        var service = new LicenseService(new FixedHardware(Machine), new LocalLicenseStorage(storagePath), tests.TestVerifier(),
+            new OfflineLicenseApiClient(), "1.0.0", null, "Test OS", "Professional");
+        Assert.True((await service.ActivateAsync(Email, tests.Sign(Payload(edition)))).Ok);
+        return service;
+    }
+
     private static AsymmetricCipherKeyPair NewKeyPair()
     {
         var generator = new ECKeyPairGenerator();
