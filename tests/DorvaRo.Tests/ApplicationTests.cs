@@ -251,6 +251,9 @@ public class ApplicationTests : IDisposable
         Assert.Equal(Hl7Unreadable.None, guide.Unreadable);
         Assert.Contains("777", guide.Fields.Values.Select(v => v?.ToString()));
         Assert.NotEqual(Hl7Unreadable.None, Assert.Single(TissGuide.ParseAll("not xml at all")).Unreadable);
+        // The de-identifying transform each format suggests for an identifying field is one the send can run.
+        foreach (var key in new[] { "PID-3", "PID-5" })
+            Assert.True(IntegrationTransforms.Deidentifies(Hl7Fields.DeidentifyTransform(key, "k")), key);
     }
 
     [Fact]

@@ -19,8 +19,8 @@ public static class TissFields
     {
         if (!IsIdentifying(path)) return null;
         return Codes.Contains(Local(path))
-            ? $"CodeTag{{{secret}}}"
-            : "Redact";
+            ? Resources.LocalizedStrings.nv() + secret + Resources.LocalizedStrings.bg()
+            : Resources.LocalizedStrings.dE();
     }
 
     private static string Local(string path)

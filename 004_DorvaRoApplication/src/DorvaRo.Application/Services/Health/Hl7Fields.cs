@@ -122,8 +122,8 @@ public static partial class Hl7Fields
         }
 
         return TryParse(key, out var segment, out var field) && segment == "PID" && IdentifierPid.Contains(field)
-            ? "hmac:" + secret + ":STATIC"
-            : "fullname";
+            ? Resources.LocalizedStrings.nv() + secret + Resources.LocalizedStrings.bg()
+            : Resources.LocalizedStrings.dE();
     }
 
     public static string TargetName(string key)
