@@ -17,6 +17,11 @@ public static class DemoFiles
     public const string TargetName = "Demo Target (SQLite)";
 
     /// <summary>
+    /// The environment the demo profiles are filed under (one of the default environments).
+    /// </summary>
+    public const string PrimaryEnvironmentName = "Test";
+
+    /// <summary>
     /// The only tables the demo databases contain.
     /// </summary>
     public static readonly IReadOnlyList<string> Tables = new[]

@@ -135,15 +135,15 @@ internal static class DemoDatabase
             if (all.Any(p => p.Name == name && IsDemo(p)))
                 continue;
             await profiles.SaveAsync(ConnectionProfile.Create(name, DatabaseType.Sqlite, "", 0, path, null,
-                null, null, null, Environment, null, null), ct);
+                null, null, null, DemoFiles.PrimaryEnvironmentName, null, null), ct);
         }
 
         var settings2 = settings.Current;
-        if (!settings2.EffectiveEnvironments.Any(e => e.Name == Environment))
+        if (!settings2.EffectiveEnvironments.Any(e => e.Name == DemoFiles.PrimaryEnvironmentName))
         {
             settings2.Environments = new List<AppEnvironment>(settings2.EffectiveEnvironments) { new()
             {
-                Name = Environment,
+                Name = DemoFiles.PrimaryEnvironmentName,
                 ColorArgb = -9823334,
             } };
         }
