@@ -496,13 +496,5 @@ public sealed class ExportPanel : UserControl, IRunStatusSource
         StatusChanged?.Invoke(text);
     }
 
-    private void Log(string text, Color color)
-    {
-        _log.SelectionStart = _log.TextLength;
-        _log.SelectionColor = Color.DimGray;
-        _log.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] ");
-        _log.SelectionColor = color;
-        _log.AppendText(text + Environment.NewLine);
-        _log.ScrollToCaret();
-    }
+    private void Log(string text, Color color) => ExportHelper.AppendStamped(_log, text, color);
 }

@@ -216,7 +216,7 @@ public sealed class StructureComparePanel : UserControl
                 }
                 differ++;
                 Log(L.T("Structure.TableDiffers", name, diffs.Count), Differs);
-                foreach (var diff in diffs) Append("      " + Describe(diff) + Environment.NewLine, DiffColor(diff));
+                foreach (var diff in diffs) ExportHelper.AppendColored(_log, "      " + Describe(diff) + Environment.NewLine, DiffColor(diff));
             }
 
             var summary = L.T("Structure.Summary", same, differ, onlySource, onlyTarget);
@@ -303,19 +303,7 @@ public sealed class StructureComparePanel : UserControl
         StatusChanged?.Invoke(text);
     }
 
-    private void Append(string text, Color color)
-    {
-        _log.SelectionStart = _log.TextLength;
-        _log.SelectionColor = color;
-        _log.AppendText(text);
-        _log.ScrollToCaret();
-    }
-
-    private void Log(string text, Color color)
-    {
-        Append("[" + DateTime.Now.ToString("HH:mm:ss") + "] ", Color.DimGray);
-        Append(text + Environment.NewLine, color);
-    }
+    private void Log(string text, Color color) => ExportHelper.AppendStamped(_log, text, color);
 
     /// <summary>The pair compared last, remembered between sessions.</summary>
     public sealed record LastPair(Guid SourceId, Guid TargetId);

@@ -506,7 +506,7 @@ public sealed class SyncPanel : UserControl, IRunStatusSource
                 _ => Color.Gainsboro
             });
             if (p.Kind == SyncProgressKind.SqlShown && !string.IsNullOrWhiteSpace(p.SqlSnippet))
-                Append(p.SqlSnippet + Environment.NewLine, Color.DarkGray);
+                ExportHelper.AppendColored(_log, p.SqlSnippet + Environment.NewLine, Color.DarkGray);
         }
         Report(new RunStatus
         {
@@ -814,17 +814,5 @@ public sealed class SyncPanel : UserControl, IRunStatusSource
         StatusChanged?.Invoke(text);
     }
 
-    private void Append(string text, Color color)
-    {
-        _log.SelectionStart = _log.TextLength;
-        _log.SelectionColor = color;
-        _log.AppendText(text);
-        _log.ScrollToCaret();
-    }
-
-    private void Log(string text, Color color)
-    {
-        Append("[" + DateTime.Now.ToString("HH:mm:ss") + "] ", Color.DimGray);
-        Append(text + Environment.NewLine, color);
-    }
+    private void Log(string text, Color color) => ExportHelper.AppendStamped(_log, text, color);
 }

@@ -35,6 +35,22 @@ internal static partial class ExportHelper
     internal static IEnumerable<string> FileLines(string? file)
         => [L.T(UiStrings.QueryFileLabel()) + UiStrings.LabelSeparator() + (string.IsNullOrEmpty(file) ? UiStrings.NotSet() : file)];
 
+    /// <summary>Appends a line to a run log: the time in grey, then the text in its colour.</summary>
+    internal static void AppendStamped(System.Windows.Forms.RichTextBox log, string text, System.Drawing.Color color)
+    {
+        AppendColored(log, "[" + DateTime.Now.ToString("HH:mm:ss") + "] ", System.Drawing.Color.DimGray);
+        AppendColored(log, text + Environment.NewLine, color);
+    }
+
+    /// <summary>Appends text to a run log in a colour and scrolls to it.</summary>
+    internal static void AppendColored(System.Windows.Forms.RichTextBox log, string text, System.Drawing.Color color)
+    {
+        log.SelectionStart = log.TextLength;
+        log.SelectionColor = color;
+        log.AppendText(text);
+        log.ScrollToCaret();
+    }
+
     /// <summary>Copies the selected text, or the whole output when nothing is selected, to the clipboard.</summary>
     internal static void CopyText(System.Windows.Forms.RichTextBox log)
     {
