@@ -103,15 +103,7 @@ public sealed class ColumnMappingDialog : Form
         _btnReset.Click += (_, _) => Fill(ColumnMapping.BuildDefault(_sourceColumns.Select(c => c.ColumnName),
             _destColumns.Select(c => c.ColumnName), _sourceKey, _destKey));
 
-        var bottom = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 46, ColumnCount = 4, Padding = new Padding(8, 6, 8, 6) };
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.Controls.Add(_btnReset, 0, 0);
-        bottom.Controls.Add(_lblStatus, 1, 0);
-        bottom.Controls.Add(_btnOk, 2, 0);
-        bottom.Controls.Add(cancel, 3, 0);
+        var bottom = UiBuilders.CreateDialogBar(_btnReset, _lblStatus, _btnOk, cancel);
 
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8, 0, 8, 0) };
         body.Controls.Add(_grid);

@@ -59,13 +59,7 @@ public sealed class RoutineSelectionForm : Form
         var cancel = UiBuilders.CreateSecondaryButton(L.T("Common.Cancel"));
         cancel.DialogResult = DialogResult.Cancel;
 
-        var bottom = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 46, ColumnCount = 3, Padding = new Padding(8, 6, 8, 6) };
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.Controls.Add(_lblStatus, 0, 0);
-        bottom.Controls.Add(_btnOk, 1, 0);
-        bottom.Controls.Add(cancel, 2, 0);
+        var bottom = UiBuilders.CreateDialogBar(null, _lblStatus, _btnOk, cancel);
 
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8) };
         body.Controls.Add(_list);

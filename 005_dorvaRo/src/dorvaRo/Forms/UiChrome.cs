@@ -290,6 +290,22 @@ internal static class UiBuilders {
     }
 
     /// <summary>
+    /// A dialog's bottom bar: an optional leading button, the status text over the free width,
+    /// then the OK and Cancel buttons.
+    /// </summary>
+    public static TableLayoutPanel CreateDialogBar(Control? leading, Control status, Button ok, Button cancel)
+    {
+        Control[] cells = leading is null ? [status, ok, cancel] : [leading, status, ok, cancel];
+        var bar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 46, ColumnCount = cells.Length, Padding = new Padding(8, 6, 8, 6) };
+        for (var i = 0; i < cells.Length; i++)
+        {
+            bar.ColumnStyles.Add(cells[i] == status ? new ColumnStyle(SizeType.Percent, 100) : new ColumnStyle(SizeType.AutoSize));
+            bar.Controls.Add(cells[i], i, 0);
+        }
+        return bar;
+    }
+
+    /// <summary>
     /// Two controls side by side: the first keeps its own width, the second stretches over
     /// the rest of the row.
     /// </summary>

@@ -136,15 +136,7 @@ public sealed class ConnectionEditForm : Form
 
         var cancel = UiBuilders.CreateSecondaryButton(L.T("Common.Cancel"));
         cancel.DialogResult = DialogResult.Cancel;
-        var bottom = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 46, ColumnCount = 4, Padding = new Padding(8, 6, 8, 6) };
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        bottom.Controls.Add(_btnTest, 0, 0);
-        bottom.Controls.Add(_lblStatus, 1, 0);
-        bottom.Controls.Add(_btnSave, 2, 0);
-        bottom.Controls.Add(cancel, 3, 0);
+        var bottom = UiBuilders.CreateDialogBar(_btnTest, _lblStatus, _btnSave, cancel);
 
         Controls.Add(body);
         Controls.Add(bottom);
