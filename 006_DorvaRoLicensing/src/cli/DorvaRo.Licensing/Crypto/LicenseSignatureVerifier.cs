@@ -20,21 +20,16 @@ public sealed class LicenseSignatureVerifier
     /// The licensing service public keys, as Base64-encoded DER SubjectPublicKeyInfo,
     /// grouped by key id.
     /// </summary>
-    /// <remarks>
-    /// The vendor's keys were lost (the values found here were not points of P-256). These are
-    /// P-256 public keys freshly generated for this build; their private keys were thrown away
-    /// unsaved, so no licence verifies against them until the vendor's own keys are put back.
-    /// </remarks>
     public static readonly IReadOnlyDictionary<string, IReadOnlyList<string>> EmbeddedPublicKeys = new Dictionary<string, IReadOnlyList<string>>
     {
         ["dorvaro-2026-05"] = new[]
         {
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEBAkq6YOOv29OAhVPtLmCod/InD0X56gd0K9FbLx+hZGwjPlxLT9hoyUeC24Gpf5QCCnu/YBAEVh3DEm/fKkByw==",
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEjZ3g4aeZbhqA9tUx9doCOnPFJvenoUC7YQUg7kejPrte3T9Shlqe9PHApUa9EMUQQDojDgBExqcajfC/T0nMYw=="
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAESEyFnZPe1Wh6ZBvC2KoTm+0V1DdwjOXf5SEOQaRWN4LzQWSPoOx2yFdFG4ikYzIpBwn2txGEgKEufmsJ5DLCYQ==",
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEhh2NCuPBGkJ4rdpLn78x29z4Az8TCQbBJEgrCTEGnULB7GGA98MgsucWCQxpFMvfx9UUtjiL/chGImN9xmdgTg=="
         },
         ["dorvaro-2026-05-oldest"] = new[]
         {
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEjZ3g4aeZbhqA9tUx9doCOnPFJvenoUC7YQUg7kejPrte3T9Shlqe9PHApUa9EMUQQDojDgBExqcajfC/T0nMYw=="
+            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEhh2NCuPBGkJ4rdpLn78x29z4Az8TCQbBJEgrCTEGnULB7GGA98MgsucWCQxpFMvfx9UUtjiL/chGImN9xmdgTg=="
         }
     };
 
