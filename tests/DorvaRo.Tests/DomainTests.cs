@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Localization;
 using Xunit;
@@ -124,5 +125,22 @@ public class DomainTests
             Assert.Equal("en", L.Culture.Name);
         }
         finally { CultureInfo.CurrentUICulture = before; CultureInfo.CurrentCulture = before; }
+    }
+
+    [Fact]
+    public void Every_key_the_code_passes_to_the_localizer_as_a_literal_has_an_English_text()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "DorvaRo.slnx"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
+        var call = new Regex(@"\b(?:L|Localizer)\.(?:T|Translate)\(\s*""((?:[^""\\]|\\.)*)""\s*[,)]");
+        var missing = (from dir in Directory.GetDirectories(root, "00?_*")
+                       from file in Directory.EnumerateFiles(dir, "*.cs", SearchOption.AllDirectories)
+                       let rel = file.Substring(root.Length)
+                       where !rel.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")
+                       from Match m in call.Matches(File.ReadAllText(file))
+                       let key = Regex.Unescape(m.Groups[1].Value)
+                       where L.T(key) == "[" + key + "]"
+                       select key + "  (" + rel + ")").Distinct().ToList();
+        Assert.Empty(missing);
     }
 }

@@ -8,7 +8,9 @@ namespace DorvaRo.Localization;
 /// <summary>Localization facade over .resx resources. Missing keys fall back to a bracketed key or the English text.</summary>
 public static class Localizer
 {
-    private static readonly ResourceManager Rm = new("DorvaRo.Localization.Strings", typeof(Localizer).Assembly);
+    /// <summary>Looks keys up as the text resource format (Strings.restext) files them: one text per key in any case
+    /// (its compiler drops a second spelling), and no key that starts with a space (it reads such a line as a comment).</summary>
+    private static readonly ResourceManager Rm = new("DorvaRo.Localization.Strings", typeof(Localizer).Assembly) { IgnoreCase = true };
 
     /// <summary>Supported UI languages (code, native display name).</summary>
     public static readonly IReadOnlyList<(string Code, string Name)> Supported =
@@ -36,7 +38,7 @@ public static class Localizer
     /// <summary>Primary UI font for the active language: Microsoft YaHei UI for Simplified Chinese, which has the CJK glyphs Segoe UI lacks; Segoe UI otherwise.</summary>
     public static string UiFont => Culture.Name == "zh-CN" ? "Microsoft YaHei UI" : "Segoe UI";
 
-    public static string Translate(string key) => Rm.GetString(key, CultureInfo.CurrentUICulture) ?? $"[{key}]";
+    public static string Translate(string key) => Rm.GetString(key.TrimStart(), CultureInfo.CurrentUICulture) ?? $"[{key}]";
 
     /// <summary>Translated display label for a DataField by its English display name; falls back to the English name.</summary>
     public static string Field(string englishLabel) => Rm.GetString("DF_" + new string(englishLabel.Where(char.IsAsciiLetterOrDigit).ToArray()), CultureInfo.CurrentUICulture) ?? englishLabel;
