@@ -716,8 +716,8 @@ namespace Resources
         public static string QueryFileExtension() => "sql";
         public static string QueryFileLabel() => "Output.Details.QueryFile";
         public static string RangeSeparator() => "Common.RangeTo";
-        public static string ReportDefaultExtension() => "txt";
-        public static string ReportFileExtension() => ".txt";
+        public static string ReportDefaultExtension() => "html";
+        public static string ReportFileExtension() => ".html";
         public static string ReportFileFilter() => "Output.ReportFilter";
         public static string ReservedWord01() => "ADD";
         public static string ReservedWord02() => "ALL";

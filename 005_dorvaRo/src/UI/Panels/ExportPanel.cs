@@ -220,7 +220,7 @@ public sealed class ExportPanel : UserControl, IRunStatusSource
     public void SetSource(ConnectionProfile profile) => _source.SelectProfileById(profile.Id);
 
     /// <summary>Marks what the licence does not cover: a locked format keeps its place in the list with a
-    /// lock sign, NoSQL collections are offered only with the NoSQL capability, and the row cap is named.</summary>
+    /// lock sign, and NoSQL collections are offered only with the NoSQL capability (the export has no row cap).</summary>
     public void RefreshLicenseGate()
     {
         var snapshot = _license.Current;
@@ -228,7 +228,6 @@ public sealed class ExportPanel : UserControl, IRunStatusSource
         _source.NoSqlConnectors = ExportRules.NoSqlAllowed(_license) ? _noSql : null;
         var notes = new List<string>();
         if (!_allFormats) notes.Add(L.T("ExportPanel.FormatsLocked", ExportRules.NeedsText(Capability.ExportAllFormats)));
-        if (snapshot.MaxRowsPerRun is { } cap) notes.Add(L.T("ExportPanel.RowCap", cap));
         _lblGate.Text = string.Join("  ·  ", notes);
         _lblGate.Visible = notes.Count > 0;
         FillFormats();

@@ -89,7 +89,7 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
     private static readonly (DataGenFileKind Kind, string Label, string Ext)[] FileKinds =
     [
         (DataGenFileKind.Csv, L.T(S.dg_file_csv), ".csv"),
-        (DataGenFileKind.Json, L.T(S.dg_file_jsonl), ".jsonl"),
+        (DataGenFileKind.Json, L.T(S.dg_file_jsonl), ".json"),
         (DataGenFileKind.SqliteDatabase, L.T(S.dg_file_excel), ".db"),
         (DataGenFileKind.SqlInsert, L.T(S.dg_file_sql), ".sql"),
     ];
