@@ -29,11 +29,7 @@ internal static class v
     private static async Task<(int Code, string Log, DorvaRoTelemetry.RunUsage? Usage)> RunAsync(
         string file, EngineLimits limits, string? traceParent, CancellationToken ct)
     {
-        var exe = Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry ? entry : ScheduleHelper.Executable;
-        // Under Mono the program is an assembly that the runtime runs.
-        var psi = Type.GetType("Mono.Runtime") is null
-            ? new ProcessStartInfo(exe, Quote(file))
-            : new ProcessStartInfo(MonoRuntime(), Quote(exe) + " " + Quote(file));
+        var psi = StartInfo(file);
         psi.UseShellExecute = false;
         psi.CreateNoWindow = true;
         psi.RedirectStandardOutput = psi.RedirectStandardError = true;
@@ -92,6 +88,21 @@ internal static class v
         string text;
         lock (log) text = log.ToString();
         return (process.ExitCode, text, new DorvaRoTelemetry.RunUsage(cpu, peak, memoryHit));
+    }
+
+    /// <summary>What starts this DorvaRo: the program, then the arguments before DorvaRo's own.</summary>
+    internal static string[] Command()
+    {
+        var exe = Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry ? entry : ScheduleHelper.Executable;
+        // Under Mono the program is an assembly that the runtime runs.
+        return Type.GetType("Mono.Runtime") is null ? [exe] : [MonoRuntime(), exe];
+    }
+
+    /// <summary>A start of this DorvaRo with <paramref name="args"/> (see <see cref="Command"/>).</summary>
+    internal static ProcessStartInfo StartInfo(params string[] args)
+    {
+        var command = Command();
+        return new ProcessStartInfo(command[0], string.Join(" ", command.Skip(1).Concat(args).Select(Quote)));
     }
 
     /// <summary>Keeps the process on the first cores when its queue allows fewer than the computer has.</summary>

@@ -340,12 +340,8 @@ internal static class Program
 
             if (RestartRequested)
             {
-                var exe = Environment.ProcessPath;
-                if (exe is not null)
-                {
-                    try { _ = Process.Start(exe); }
-                    catch { }
-                }
+                try { _ = Process.Start(v.StartInfo()); }
+                catch { }
             }
 
             return 0;
