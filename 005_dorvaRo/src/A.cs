@@ -26,7 +26,7 @@ internal sealed partial class TrayHost : IDisposable {
     [DllImport("user32.dll")]
     private static extern bool AllowSetForegroundWindow(int processId);
 
-    private TrayHost(System.Threading.Mutex owner, MenuStrip topMenu, Action open, Action exit, bool quiet) {
+    private TrayHost(IDisposable owner, MenuStrip topMenu, Action open, Action exit, bool quiet) {
         _owner = owner;
         _topMenu = topMenu;
         _open = open;
@@ -60,11 +60,8 @@ internal sealed partial class TrayHost : IDisposable {
 
     /// <summary>True when a tray holds the name.</summary>
     public static bool IsAlreadyRunning() {
-        if (!System.Threading.Mutex.TryOpenExisting(MutexName, out var m)) {
-            return false;
-        }
-        m.Dispose();
-        return true;
+        using var claim = EngineTask.TryClaim(MutexName);
+        return claim is null;
     }
 
     /// <summary>Claims the engine for this process, or null when another process holds it.</summary>
@@ -85,11 +82,10 @@ internal sealed partial class TrayHost : IDisposable {
 
     /// <summary>A new tray when this process takes the name first; null when another copy holds it.</summary>
     public static TrayHost? TryCreate(MenuStrip topMenu, Action open, Action exit, bool quiet = false) {
-        var owner = new System.Threading.Mutex(true, MutexName, out var created);
-        if (created) {
+        var owner = EngineTask.TryClaim(MutexName);
+        if (owner is not null) {
             return Current = new TrayHost(owner, topMenu, open, exit, quiet);
         }
-        owner.Dispose();
         return null;
     }
 
@@ -106,7 +102,7 @@ internal sealed partial class TrayHost : IDisposable {
         }
     }
 
-    private readonly System.Threading.Mutex _owner;
+    private readonly IDisposable _owner;
     private readonly NotifyIcon _icon;
     private readonly MenuStrip _topMenu;
     private readonly Action _open;
@@ -138,10 +134,6 @@ internal sealed partial class TrayHost : IDisposable {
         _timer.Dispose();
         _icon.Visible = false;
         _icon.Dispose();
-        try {
-            _owner.ReleaseMutex();
-        } catch (ApplicationException) {
-        }
         _owner.Dispose();
     }
 

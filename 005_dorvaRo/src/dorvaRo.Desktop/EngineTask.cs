@@ -72,9 +72,30 @@ internal static class EngineTask
 
     /// <summary>Claims the engine for this process: the claim while it is held, or null when another process
     /// runs the engine.</summary>
-    public static IDisposable? TryOwnEngine(string? name)
+    public static IDisposable? TryOwnEngine(string? name) => TryClaim(OwnerName(name));
+
+    /// <summary>Claims the kernel name <paramref name="name"/> for this process: the claim while it is held, or null
+    /// when another process holds it. Mono's named mutexes are not seen by other processes: there the claim is a
+    /// lock on a file of that name in the temp folder.</summary>
+    public static IDisposable? TryClaim(string name)
     {
-        var mutex = new Mutex(false, OwnerName(name), out var created);
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            FileStream? file = null;
+            try
+            {
+                file = new FileStream(Path.Combine(Path.GetTempPath(), name.Replace('\\', '.') + ".lock"),
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                file.Lock(0, 0);
+                return file;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                file?.Dispose();
+                return null;
+            }
+        }
+        var mutex = new Mutex(false, name, out var created);
         if (created) return mutex;
         mutex.Dispose();
         return null;

@@ -45,7 +45,7 @@ public sealed class EngineServer(JobEngine engine, string jobsFolder,
                                 api = candidate;
                                 log($"local API ready: http://localhost:{target.Port}");
                             }
-                            catch (Exception ex) when (ex is HttpListenerException or InvalidOperationException)
+                            catch (Exception ex) when (ex is HttpListenerException or InvalidOperationException or System.Net.Sockets.SocketException)
                             {
                                 candidate.Dispose();
                                 lastFailedPort = target;
