@@ -3,8 +3,8 @@ using System.Text;
 namespace DorvaRo.Application.Cli;
 
 /// <summary>The log of a command-line run: each line goes to the console and, when a log file is given,
-/// to that file (UTF-8, appended, time-stamped).</summary>
-public sealed class JobLogWriter : IDisposable
+/// to that file (UTF-8, appended, time-stamped). As the run's progress it writes each line as it is reported.</summary>
+public sealed class JobLogWriter : IDisposable, IProgress<string>
 {
     private readonly StreamWriter? _file;
     private readonly object _gate = new();
@@ -25,6 +25,8 @@ public sealed class JobLogWriter : IDisposable
             _file?.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {line}");
         }
     }
+
+    void IProgress<string>.Report(string value) => Write(value);
 
     /// <summary>Pushes what was written to the console and the file.</summary>
     public void Flush()

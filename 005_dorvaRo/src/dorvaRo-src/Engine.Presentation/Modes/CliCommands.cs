@@ -72,7 +72,7 @@ public static int RunReferenceBenchmark(string[] x, IServiceProvider y) {
     try {
         var config = RB.Load(z);
         var job = y.GetRequiredService<RM>();
-        IProgress<string> log = new Progress<string>(zj.Write);
+        IProgress<string> log = zj;
         var result = job.RunAsync(config, log, ax.Token).GetAwaiter().GetResult();
         zj.Flush();
         return result.Success ? 0 : 1;
@@ -208,7 +208,7 @@ public static int RunJob(string[] x, IServiceProvider y) {
     }
 
     var y0 = y.GetRequiredService<JobRunner>();
-    IProgress<string> y1 = new Progress<string>(zj.Write);
+    IProgress<string> y1 = zj;
     var y2 = DateTime.UtcNow;
     JobReport y3;
     try {
