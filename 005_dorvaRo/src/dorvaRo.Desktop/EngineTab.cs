@@ -152,7 +152,12 @@ internal sealed class EngineForm : Form
     private void OpenLog()
     {
         if (!File.Exists(ServiceCollectionRunner.LogFile)) { UiBuilders.ShowError(this, L.T(UiStrings.fw())); return; }
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ServiceCollectionRunner.LogFile) { UseShellExecute = true });
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ServiceCollectionRunner.LogFile) { UseShellExecute = true }); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
+        {
+            // No program to open the log with: say where it is.
+            MessageBox.Show(this, L.T("Engine.NoLogViewer", ServiceCollectionRunner.LogFile), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
     }
 
     private static (int, string) RunCommand(IReadOnlyList<string> args)
@@ -218,7 +223,10 @@ internal sealed class EngineForm : Form
         if (!sc.ApiEnabled) { _lblApi.Text = L.T(UiStrings.zp()); return; }
         _lblApi.Text = UiStrings.db();
         bool on;
-        try { on = (await Http.GetAsync(UiStrings.PM() + sc.ApiPort + UiStrings.zQ())).IsSuccessStatusCode; }
+        // Every route of the local API wants the token.
+        using var probe = new HttpRequestMessage(HttpMethod.Get, UiStrings.PM() + sc.ApiPort + UiStrings.zQ());
+        probe.Headers.Authorization = new(UiStrings.zs(), sc.EnsureApiToken());
+        try { on = (await Http.SendAsync(probe)).IsSuccessStatusCode; }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException ) { on = false; }
         // The form may close during the probe; don't touch a disposed label then
         if (!IsDisposed) _lblApi.Text = L.T(on ? UiStrings.zR() : UiStrings.zq(), sc.ApiPort);
