@@ -237,6 +237,20 @@ public class JobTests : IDisposable
         Assert.True(await host);
     }
 
+    [Fact]
+    public void Local_api_lists_each_job_file_under_the_name_its_run_takes()
+    {
+        var jobs = Path.Combine(_dir, "jobs");
+        Directory.CreateDirectory(jobs);
+        File.WriteAllText(Path.Combine(jobs, "nightly.job.json"), """{"nome":"nightly","tipo":"export","origem":{"db":"src","object":"customers","key":"id"},"format":"JSON","directory":"..","file":"nightly.json"}""");
+        using var engine = new JobEngine(() => new EngineConfig(1, [new EngineQueue(EngineConfig.DefaultQueue)]),
+            (_, _) => Task.FromResult(new EngineResult(0, "")));
+        using var api = new LocalJobApi(jobs, "t0ken", engine);
+
+        var name = Assert.Single(JsonNode.Parse(api.Handle("GET", "/api/jobs/jobs", "Bearer t0ken").Body)!.AsArray())!.GetValue<string>();
+        Assert.Equal(202, api.Handle("POST", "/api/jobs/jobs/" + name + "/run", "Bearer t0ken").Status);
+    }
+
     /// <summary>A clock the test moves by hand.</summary>
     private sealed class ManualClock : TimeProvider
     {

@@ -174,8 +174,8 @@ public sealed partial class LocalJobApi : IDisposable
     // ── Jobs (the scheduled-jobs folder) ─────────────────────────────────────
     private List<string> JobNames() =>
         Directory.Exists(_jobsFolder)
-            ? Directory.EnumerateFiles(_jobsFolder, "*.json").Select(Path.GetFileNameWithoutExtension)
-                .OfType<string>().Order(StringComparer.OrdinalIgnoreCase).ToList() : [];
+            ? Directory.EnumerateFiles(_jobsFolder, "*" + DaemonHost.JobFile).Select(f => Path.GetFileName(f)[..^DaemonHost.JobFile.Length])
+                .Order(StringComparer.OrdinalIgnoreCase).ToList() : [];
 
     private string? Resolve(string name)
     {
