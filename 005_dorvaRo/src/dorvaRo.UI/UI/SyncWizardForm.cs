@@ -138,7 +138,8 @@ internal sealed class SyncWizardForm : Form
                 Font = new Font(L.UiFont, 9.5f, FontStyle.Bold),
                 Margin = new Padding(4, 6, 4, 0)
             };
-            button.CheckedChanged += (_, _) => { if (button.Checked) OnGoalChanged(); };
+            // Each button sits in a cell of its own, so choosing one clears the others here.
+            button.CheckedChanged += (_, _) => { if (!button.Checked) return; foreach (var other in _goalButtons) other.Checked = other == button; OnGoalChanged(); };
             var caption = new Label { Text = hint, AutoSize = false, Height = 34, Dock = DockStyle.Fill, ForeColor = Color.DimGray, Padding = new Padding(20, 0, 4, 0) };
             caption.Click += (_, _) => button.Checked = true;
             var cell = new Panel { Dock = DockStyle.Fill, Height = 62, Margin = new Padding(0) };
