@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -114,6 +115,26 @@ public class ApplicationTests : IDisposable
         });
         Assert.Equal(TrialLimits.MaxRowsPerRun, (await RowsAsync(target, to)).Count);
         Assert.Equal(TrialLimits.MaxRowsPerRun, result.Inserted);
+    }
+
+    [Fact]
+    public async Task Run_history_filter_finds_a_sync_by_its_table_and_profile()
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(DatabaseType.Sqlite, "dst");
+        var from = await TableAsync(source, 3);
+        var to = await TableAsync(target, 0);
+        var history = new SyncHistoryStore(Path.Combine(_dir, "history.json"));
+        await new SyncService(_repo, _providers, history: history).SynchronizeAsync(new SyncOperation
+        {
+            SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = from, DestTableName = to, KeyColumn = "id", Mode = SyncMode.Upsert
+        });
+        // The history window's own filter, over the run as the store reads it back.
+        var matches = Type.GetType("App.ColumnMappingUi.SyncHistoryForm, DorvaRo", true)!.GetMethod("MatchesFilter", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var run = Assert.Single(await history.GetRecentAsync());
+        foreach (var needle in new[] { to.ToUpperInvariant(), "dst" })
+            Assert.True((bool)matches.Invoke(null, new object[] { run, needle })!, needle);
+        Assert.False((bool)matches.Invoke(null, new object[] { run, "clone" })!);
     }
 
     [Theory]

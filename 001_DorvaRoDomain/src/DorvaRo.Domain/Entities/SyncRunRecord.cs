@@ -1,7 +1,7 @@
 namespace DorvaRo.Domain.Entities;
 
 /// <summary>One finished run (sync, export, compare, send) as the run history keeps it.</summary>
-public sealed class SyncRunRecord
+public sealed record SyncRunRecord
 {
     public RunKind Kind { get; init; }
     public DateTime TimestampUtc { get; init; } = DateTime.UtcNow;
