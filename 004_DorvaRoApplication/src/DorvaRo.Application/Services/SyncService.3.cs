@@ -451,8 +451,8 @@ public sealed partial class SyncService : ISyncService
                             state.ReportProgress(SyncPhase.Completed, msg, SyncProgressKind.Info);
                             var completed = new SyncResult { Success = true,
                                     TotalRecords = state.sourceCount >= 0 ? state.sourceCount : state.processed,
-                                    Inserted = state.inserted, Updated = state.updated, Errors = state.duplicatesSkipped,
-                                    PostBacks = run.postbacks, Skipped = run.skipped,
+                                    Inserted = state.inserted, Updated = state.updated,
+                                    PostBacks = run.postbacks, Skipped = run.skipped + state.duplicatesSkipped,
                                     StartTime = state.start, EndTime = DateTime.UtcNow, Message = msg,
                                     ReadSeconds = readSeconds, TransformSeconds = transformSeconds, WriteSeconds = writeSeconds,
                                     AllocatedBytes = allocated };
