@@ -8,6 +8,7 @@ using DorvaRo.Application.Services;
 using DorvaRo.Application.Services.DataGen;
 using DorvaRo.Application.Services.Health;
 using DorvaRo.Application.Services.Integration;
+using DorvaRo.Application.Services.Postback;
 using DorvaRo.Application.Services.SqlAssist;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
@@ -275,6 +276,19 @@ public class ApplicationTests : IDisposable
         // The de-identifying transform each format suggests for an identifying field is one the send can run.
         foreach (var key in new[] { "PID-3", "PID-5" })
             Assert.True(IntegrationTransforms.Deidentifies(Hl7Fields.DeidentifyTransform(key, "k")), key);
+    }
+
+    [Fact]
+    public void Postback_template_generated_for_the_columns_is_accepted_and_rendered_by_its_own_parser()
+    {
+        string[] columns = ["id", "name"];
+        var template = PostbackTemplate.Generate(columns);
+        Assert.Empty(PostbackTemplate.Validate(template, columns));
+        Assert.Empty(PostbackTemplate.Validate(PostbackTemplate.Generate([]), []));
+        var variables = new Dictionary<string, object?> { ["uuid"] = "u-1", ["date"] = DateTime.Today, ["seq"] = 1L, ["now"] = DateTime.Now, ["next"] = 2L };
+        var body = PostbackTemplate.Render(template, variables, new Dictionary<string, object?> { ["id"] = 7L, ["name"] = "Ana" }, null);
+        using var json = JsonDocument.Parse(body);
+        Assert.Equal((7, "Ana", "u-1"), (json.RootElement.GetProperty("id").GetInt32(), json.RootElement.GetProperty("name").GetString(), json.RootElement.GetProperty("$uuid").GetString()));
     }
 
     [Fact]

@@ -113,7 +113,7 @@ public static class PostbackTemplate
 
         foreach (var placeholder in placeholders)
         {
-            if (!placeholder.IsVariable ? !names.Contains(placeholder.Name) : !Variables.Contains(placeholder.Name[1..], StringComparer.OrdinalIgnoreCase))
+            if (!placeholder.IsVariable ? !names.Contains(placeholder.Name) : !Variables.Contains(placeholder.Name, StringComparer.OrdinalIgnoreCase))
                 problems.Add(Localizer.T("Postback body · placeholder “{{{0}}}” does not name a column or variable", placeholder.Name));
 
             try
@@ -202,9 +202,9 @@ public static class PostbackTemplate
         StringBuilder body = new("{");
 
         foreach (string variable in (string[])["$uuid", "$date", "$seq", "$now", "$next"])
-            body.Append($"\"{variable}\":\"{{{{{variable}|string}}}}\",");
+            body.Append($"\"{variable}\":\"{{{{{variable}}}}}\",");
 
-        body.Append('}');
+        if (columns.Count == 0) body.Length--;
 
         for (int i = 0; i < columns.Count; i++)
             body.Append(i == 0 ? " " : ", ").Append($"\"{Encoder.Encode(columns[i])}\": {{{{{columns[i]}}}}}");
