@@ -179,6 +179,7 @@ public sealed class LicenseService : ILicenseService
     public async Task<string> BuildActivationRequestAsync(string email, CancellationToken cancellationToken = default)
     {
         var hardware = await ReadHardwareAsync(cancellationToken).ConfigureAwait(false);
+        if (!hardware.IsSufficient) throw new InvalidOperationException(HardwareUnavailable().UserMessage);
         var fingerprint = FingerprintGenerator.Create(hardware, email);
         var blob = new ActivationRequestBlob
         {

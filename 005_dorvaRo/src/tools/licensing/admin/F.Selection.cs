@@ -25,6 +25,11 @@ internal sealed partial class LicenseForm
             _request.Text = await _license.BuildActivationRequestAsync(_email.Text.Trim());
             _request.Visible = _btnCopy.Visible = true;
         }
+        catch (InvalidOperationException ex)
+        {
+            // No request without this computer's hardware identity (e.g. where WMI is missing): say why.
+            MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
         finally { UseWaitCursor = false; _btnRequest.Enabled = true; }
     }
 }
