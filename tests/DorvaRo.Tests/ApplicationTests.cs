@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -7,6 +8,7 @@ using DorvaRo.Application.Services;
 using DorvaRo.Application.Services.DataGen;
 using DorvaRo.Application.Services.Health;
 using DorvaRo.Application.Services.Integration;
+using DorvaRo.Application.Services.Postback;
 using DorvaRo.Application.Services.SqlAssist;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
@@ -114,6 +116,26 @@ public class ApplicationTests : IDisposable
         });
         Assert.Equal(TrialLimits.MaxRowsPerRun, (await RowsAsync(target, to)).Count);
         Assert.Equal(TrialLimits.MaxRowsPerRun, result.Inserted);
+    }
+
+    [Fact]
+    public async Task Run_history_filter_finds_a_sync_by_its_table_and_profile()
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(DatabaseType.Sqlite, "dst");
+        var from = await TableAsync(source, 3);
+        var to = await TableAsync(target, 0);
+        var history = new SyncHistoryStore(Path.Combine(_dir, "history.json"));
+        await new SyncService(_repo, _providers, history: history).SynchronizeAsync(new SyncOperation
+        {
+            SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = from, DestTableName = to, KeyColumn = "id", Mode = SyncMode.Upsert
+        });
+        // The history window's own filter, over the run as the store reads it back.
+        var matches = Type.GetType("App.ColumnMappingUi.SyncHistoryForm, DorvaRo", true)!.GetMethod("MatchesFilter", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var run = Assert.Single(await history.GetRecentAsync());
+        foreach (var needle in new[] { to.ToUpperInvariant(), "dst" })
+            Assert.True((bool)matches.Invoke(null, new object[] { run, needle })!, needle);
+        Assert.False((bool)matches.Invoke(null, new object[] { run, "clone" })!);
     }
 
     [Theory]
@@ -254,6 +276,19 @@ public class ApplicationTests : IDisposable
         // The de-identifying transform each format suggests for an identifying field is one the send can run.
         foreach (var key in new[] { "PID-3", "PID-5" })
             Assert.True(IntegrationTransforms.Deidentifies(Hl7Fields.DeidentifyTransform(key, "k")), key);
+    }
+
+    [Fact]
+    public void Postback_template_generated_for_the_columns_is_accepted_and_rendered_by_its_own_parser()
+    {
+        string[] columns = ["id", "name"];
+        var template = PostbackTemplate.Generate(columns);
+        Assert.Empty(PostbackTemplate.Validate(template, columns));
+        Assert.Empty(PostbackTemplate.Validate(PostbackTemplate.Generate([]), []));
+        var variables = new Dictionary<string, object?> { ["uuid"] = "u-1", ["date"] = DateTime.Today, ["seq"] = 1L, ["now"] = DateTime.Now, ["next"] = 2L };
+        var body = PostbackTemplate.Render(template, variables, new Dictionary<string, object?> { ["id"] = 7L, ["name"] = "Ana" }, null);
+        using var json = JsonDocument.Parse(body);
+        Assert.Equal((7, "Ana", "u-1"), (json.RootElement.GetProperty("id").GetInt32(), json.RootElement.GetProperty("name").GetString(), json.RootElement.GetProperty("$uuid").GetString()));
     }
 
     [Fact]
