@@ -174,6 +174,27 @@ public class ApplicationTests : IDisposable
         Assert.Equal(3, (await RowsAsync(target, copy)).Count);
     }
 
+    [Fact]
+    public async Task Code_generation_writes_a_csharp_record_with_the_csharp_type_of_each_column()
+    {
+        var source = await SavedAsync(DatabaseType.PostgreSql, "src");
+        var table = "a_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var provider = _providers.GetProvider(source.Type);
+        await provider.ExecuteDdlAsync(source, $"CREATE TABLE {table} (id BIGINT NOT NULL PRIMARY KEY, n INT, name VARCHAR(40), amount NUMERIC(10,2), "
+            + "f DOUBLE PRECISION, active BOOLEAN, born TIMESTAMP, g UUID, b BYTEA)");
+        try
+        {
+            var code = await new ExportService(_repo, _providers).GenerateAsync(new ExportOperation
+            {
+                SourceProfileId = source.Id, SourceTableName = table, KeyColumn = "id", Format = ExportFormat.CSharpModel, TargetObjectName = "people", DestinationPath = "SEED_ONLY"
+            });
+            var lines = code.Split('\n').Select(l => string.Join(" ", l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))).ToList();
+            var parameters = lines.Skip(lines.IndexOf("public sealed record peopleRecord") + 2).TakeWhile(l => l != ");");
+            Assert.Equal(new[] { "long id,", "int? n,", "string name,", "decimal? amount,", "double? f,", "bool? active,", "DateTime? born,", "Guid? g,", "byte[] b" }, parameters);
+        }
+        finally { await provider.ExecuteDdlAsync(source, $"DROP TABLE {table}"); }
+    }
+
     [Theory]
     [MemberData(nameof(Engines))]
     public async Task Data_generation_inserts_rows_that_keep_their_rules(DatabaseType type)

@@ -7,26 +7,23 @@ internal static class ColumnTypeMapper
 {
     public static string MapSqlType(ColumnSchema column)
     {
-        var dataType = (column.DataType ?? "").Trim().ToUpperInvariant();
-        var parenIndex = dataType.IndexOf('(');
-        if (parenIndex > 0)
-            dataType = dataType[..parenIndex].Trim();
-
-        var baseType = dataType switch
+        var baseType = ColumnType.Categorize(column) switch
         {
-            "INT" or "INTEGER" => "INT64",
-            "BIGINT" or "LONG" => "INT64",
-            "FLOAT" or "DOUBLE" or "DOUBLE PRECISION" => "FLOAT64",
-            "DECIMAL" or "NUMERIC" or "NUMBER" or "REAL" => "NUMERIC",
-            "BOOLEAN" or "BIT" or "BOOL" => "BOOL",
-            "DATE" or "TIMESTAMP" or "TIMESTAMP WITHOUT TIME ZONE" or "TIMESTAMP WITH TIME ZONE" or "TIMESTAMPTZ" or "DATETIME2" => "DATETIME",
-            "TIME" => "TIME",
-            "BINARY" or "VARBINARY" or "BLOB" or "BYTEA" or "IMAGE" => "BYTES",
-            _ => "STRING"
+            TypeCategory.Int16 => "short",
+            TypeCategory.Int32 => "int",
+            TypeCategory.Int64 => "long",
+            TypeCategory.Double => "double",
+            TypeCategory.Decimal => "decimal",
+            TypeCategory.Boolean => "bool",
+            TypeCategory.DateTime or TypeCategory.Date => "DateTime",
+            TypeCategory.Time => "TimeSpan",
+            TypeCategory.Guid => "Guid",
+            TypeCategory.Binary => "byte[]",
+            _ => "string"
         };
 
-        return !column.IsNullable || column.IsPrimaryKey || baseType == "STRING" || baseType == "BYTES"
+        return !column.IsNullable || column.IsPrimaryKey || baseType == "string" || baseType == "byte[]"
             ? baseType
-            : baseType + "!";
+            : baseType + "?";
     }
 }

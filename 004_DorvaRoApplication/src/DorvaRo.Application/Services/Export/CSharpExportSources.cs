@@ -42,7 +42,6 @@ internal sealed class RecordWriter : IRowWriter, IAsyncDisposable
     private string BuildTableRecord(IReadOnlyList<ColumnSchema> columns, bool isDto)
     {
         var className = isDto ? $"{_objectName}Dto" : $"{_objectName}Record";
-        var mappedType = isDto ? $"{_objectName}Dto" : $"{_objectName}Mapped";
         var sb = new StringBuilder();
         ReportWriter.WriteSection(sb, Messages.Get("CSHARP_GENERATE_BY"), _context, $"{(isDto ? "Dto" : "Record")} {_objectName}", "C# record", false);
         sb.AppendLine("// <summary>Generated record code. ACTION: delete if not needed.</summary>");
@@ -51,8 +50,6 @@ internal sealed class RecordWriter : IRowWriter, IAsyncDisposable
             sb.AppendLine("// <summary>KEY Column is a #primary key columns. Annotation.</summary>");
             sb.AppendLine("// <summary>Null column value flattened to string.Empty. Not null. Annotation.</summary>");
         }
-        sb.AppendLine();
-        sb.AppendLine($"using {mappedType};");
         sb.AppendLine();
         if (isDto) { sb.AppendLine($"/// <summary>Record {_objectName} for API/Frontend DTO.</summary>"); }
         sb.AppendLine($"public sealed record {className}");
@@ -69,7 +66,7 @@ internal sealed class RecordWriter : IRowWriter, IAsyncDisposable
                 else if (!column.IsNullable) sb.AppendLine("    /// <summary>Not nullable value; null flattened.</summary>");
                 sb.AppendLine($"    /// <summary>Original: {ScriptWriter2.EscapeCSharpString(column.ColumnName)}</summary>");
             }
-            sb.AppendLine($"    {propType.PadRight(typeWidth)} {propName},");
+            sb.AppendLine($"    {propType.PadRight(typeWidth)} {propName}{(ReferenceEquals(column, columns[columns.Count - 1]) ? "" : ",")}");
             if (isDto)
             {
                 sb.AppendLine();
@@ -87,8 +84,6 @@ internal sealed class RecordWriter : IRowWriter, IAsyncDisposable
         var sb = new StringBuilder();
         ReportWriter.WriteSection(sb, Messages.Get("CSHARP_GENERATE_BY"), _context, $"Mapper {_objectName}", "C# mapper", false);
         sb.AppendLine("using System.Collections.Generic;");
-        sb.AppendLine();
-        sb.AppendLine($"using {_objectName}.Models;");
         sb.AppendLine();
         sb.AppendLine($"/// <summary> Extension mapper: {schemaParam} to {resultType} </summary>");
         sb.AppendLine($"public static class {_objectName}Mapper");
@@ -109,7 +104,7 @@ internal sealed class RecordWriter : IRowWriter, IAsyncDisposable
         sb.AppendLine("        => new (");
         for (var i = 0; i < paramNames.Count; i++)
         {
-            sb.AppendLine($"                {paramNames[i]}: self.{paramNames[i]},");
+            sb.AppendLine($"                {paramNames[i]}: self.{paramNames[i]}{(i < paramNames.Count - 1 ? "," : "")}");
         }
         sb.AppendLine("        );");
     }
