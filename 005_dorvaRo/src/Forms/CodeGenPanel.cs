@@ -57,7 +57,7 @@ public sealed class CodeGenPanel : UserControl
         (null, L.T(T.ExportUi_Kind_Group_Sql)),
         (ExportFormat.SqlDdl, L.T(T.ExportUi_Kind_SqlDdl)),
         (ExportFormat.CSharpUtil, L.T(T.ExportUi_Kind_SqlSelectAll)),
-        (ExportFormat.SqlUpdate, L.T(T.ExportUi_Kind_SqlUpdate))
+        (ExportFormat.SqlMerge, L.T(T.ExportUi_Kind_SqlUpdate))
     };
 
     private int _lastKindIndex = 1;
@@ -269,7 +269,7 @@ public sealed class CodeGenPanel : UserControl
             ExportFormat.HtmlForm => (Hints.SuffixHtmlForm, Hints.ExtHtml),
             ExportFormat.SqlDdl => (Hints.SuffixSqlDdl, Hints.ExtSql),
             ExportFormat.CSharpUtil => (Hints.SuffixSqlSelectAll, Hints.ExtSql),
-            ExportFormat.SqlUpdate => (Hints.SuffixSqlUpdate, Hints.ExtSql),
+            ExportFormat.SqlMerge => (Hints.SuffixSqlUpdate, Hints.ExtSql),
             _ => throw new NotSupportedException($"{Hints.ExportUi_Err_UnknownKind}{kind}")
         };
 

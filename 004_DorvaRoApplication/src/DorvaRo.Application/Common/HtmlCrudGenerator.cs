@@ -46,8 +46,8 @@ internal static class TableScriptBuilder
 
         var sb = new StringBuilder();
 
-        sb.AppendLine("@* DorvaRo v2.3 — Generated CRUD page *@");
-        sb.AppendLine("@using System.Text.Json");
+        sb.AppendLine("<?php");
+        sb.AppendLine("// DorvaRo v2.3 — Generated CRUD page");
         sb.AppendLine();
 
         ReportWriter.WriteBlock(sb, LocalizedStrings.wa(), LocalizedStrings.wB(), LocalizedStrings.wb(), manifest, "DorvaRo.Table." + tableName, "Controlled by scaffold config (anonymous).", false);
