@@ -253,6 +253,38 @@ public class ApplicationTests : IDisposable
     }
 
     [Fact]
+    public async Task Grpc_destination_sends_each_record_to_the_method_its_settings_name()
+    {
+        var proto = Path.Combine(_dir, "people.proto");
+        File.WriteAllText(proto, "syntax = \"proto3\";\npackage vint;\nmessage Person { int64 id = 1; string name = 2; }\nmessage Ack { bool ok = 1; }\n"
+            + "service People { rpc AddPerson (Person) returns (Ack); rpc DropPerson (Person) returns (Ack); }\n");
+        var config = new IntegrationDestination
+        {
+            Kind = IntegrationDestinationKind.Grpc, Settings = new() { ["endpoint"] = "http://127.0.0.1:50051", ["schema"] = proto, ["rpc"] = "vint.People.AddPerson" },
+        };
+        Assert.Empty(GrpcDestination.Validate(config));
+        var server = new RecordingHandler();
+        var destination = new GrpcDestination(config, new Dictionary<string, string>(), server);
+        var sent = await destination.SendAsync(new[] { new DeliveryEnvelope("d1", 1, Encoding.UTF8.GetBytes("{\"id\":7,\"name\":\"Ana\"}"), new Dictionary<string, string>()) }, default);
+        Assert.Equal(DeliveryStatus.Confirmed, Assert.Single(sent).Status);
+        Assert.Equal("/vint.People/AddPerson", Assert.Single(server.Paths));
+    }
+
+    /// <summary>A gRPC server that answers every call with OK and keeps the paths it was called at.</summary>
+    private sealed class RecordingHandler : HttpMessageHandler
+    {
+        public List<string> Paths { get; } = new();
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Paths.Add(request.RequestUri!.AbsolutePath);
+            var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[5]) };
+            response.Headers.Add("grpc-status", "0");
+            return Task.FromResult(response);
+        }
+    }
+
+    [Fact]
     public void Health_messages_are_parsed_and_an_unreadable_one_is_reported()
     {
         var hl7 = Hl7Message.Parse("MSH|^~\\&|LAB|HOSP|EHR|HOSP|20240101120000||ADT^A01|MSG0001|P|2.5\rPID|1||12345^^^HOSP||Doe^John||19800101|M\r");

@@ -105,7 +105,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
     void ApplyProtoSelection(string path, ProtoMethod method, IReadOnlyList<string> collectionFields)
     {
         if (_destEditors.TryGetValue(AIL.pE(), out var file)) file.Text = path;
-        if (_destEditors.TryGetValue(AIL.LT(), out var message)) message.Text = method.FullName;
+        if (_destEditors.TryGetValue(AIL.aCg(), out var message)) message.Text = method.FullName;
 
         AppendLog(L.T(AIL.aCd(), [method.FullName, method.InputType]), Color.LightGreen);
         if (collectionFields.Count > 0)

@@ -171,7 +171,7 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
         for (var attempt = 0;; attempt++)
         {
             using var msg = new HttpRequestMessage(HttpMethod.Post,
-                _address + "/" + _method.FullName);
+                _address + "/" + _method.Service + "/" + _method.Name);
             msg.Version = new Version(2, 0);
             msg.Content = new ByteArrayContent(frame);
             msg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/proto");
