@@ -145,7 +145,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             if (col.HeaderText.Length > 0)
                 col.MinimumWidth = TextRenderer.MeasureText(col.HeaderText, _grid.Font).Width + 24;
         _grid.DataError += (_, e) => e.ThrowException = false;   // bad cell values are not raised as exceptions
-        _grid.CellValueChanged += (_, e) => { onCheckRef(e); ResetPreview(); };   // refresh auto-suggestions while the source changes
+        _grid.CellValueChanged += (_, e) => { onCheckRef(e); if (e.ColumnIndex < 0 || _grid.Columns[e.ColumnIndex].Name != IntegrationPanelTestAccessor.ColSql) ResetPreview(); };   // refresh auto-suggestions while the source changes; the preview's own cells keep it
         _grid.CurrentCellDirtyStateChanged += (_, _) => { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };  // combo/check changes reach the model immediately
 
         // Toolbar: row management; in health mode also field mapping.
