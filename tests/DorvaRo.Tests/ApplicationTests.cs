@@ -285,6 +285,24 @@ public class ApplicationTests : IDisposable
     }
 
     [Fact]
+    public void A_fhir_bundle_written_in_xml_reads_to_the_fields_of_its_json_twin()
+    {
+        var json = "{\"resourceType\":\"Bundle\",\"type\":\"collection\",\"entry\":["
+            + "{\"resource\":{\"resourceType\":\"Patient\",\"id\":\"p1\",\"active\":true,\"name\":[{\"family\":\"Doe\",\"given\":[\"John\"]}],\"gender\":\"male\","
+            + "\"birthDate\":\"1980-01-01\",\"maritalStatus\":{\"coding\":[{\"code\":\"M\"}]},\"contact\":[{\"name\":{\"family\":\"Doe\",\"given\":[\"Jane\"]}}]}},"
+            + "{\"resource\":{\"resourceType\":\"Patient\",\"id\":\"p2\",\"name\":[{\"family\":\"Roe\",\"given\":[\"Ann\",\"Marie\"]}],\"multipleBirthInteger\":2}}]}";
+        var xml = "<Bundle xmlns=\"http://hl7.org/fhir\"><type value=\"collection\"/>"
+            + "<entry><resource><Patient><id value=\"p1\"/><active value=\"true\"/><name><family value=\"Doe\"/><given value=\"John\"/></name><gender value=\"male\"/>"
+            + "<birthDate value=\"1980-01-01\"/><maritalStatus><coding><code value=\"M\"/></coding></maritalStatus><contact><name><family value=\"Doe\"/><given value=\"Jane\"/></name></contact></Patient></resource></entry>"
+            + "<entry><resource><Patient><id value=\"p2\"/><name><family value=\"Roe\"/><given value=\"Ann\"/><given value=\"Marie\"/></name><multipleBirthInteger value=\"2\"/></Patient></resource></entry></Bundle>";
+        // XML carries every value as text: the fields and their values match, as text.
+        static List<string> Fields(string text) => FhirResource.ParseAll(text).SelectMany(r =>
+            r.Flatten().Select(f => f.Key + "=" + Convert.ToString(f.Value, System.Globalization.CultureInfo.InvariantCulture)!.ToLowerInvariant()).OrderBy(f => f, StringComparer.Ordinal).Prepend(r.Unreadable + ":" + r.Version)).ToList();
+        Assert.Contains("name(1).given(1)=john", Fields(xml));
+        Assert.Equal(Fields(json), Fields(xml));
+    }
+
+    [Fact]
     public void Health_messages_are_parsed_and_an_unreadable_one_is_reported()
     {
         var hl7 = Hl7Message.Parse("MSH|^~\\&|LAB|HOSP|EHR|HOSP|20240101120000||ADT^A01|MSG0001|P|2.5\rPID|1||12345^^^HOSP||Doe^John||19800101|M\r");
