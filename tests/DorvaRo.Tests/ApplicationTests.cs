@@ -196,6 +196,27 @@ public class ApplicationTests : IDisposable
         Assert.Equal(3, (await RowsAsync(target, copy)).Count);
     }
 
+    [Fact]
+    public async Task Code_generation_writes_a_csharp_record_with_the_csharp_type_of_each_column()
+    {
+        var source = await SavedAsync(DatabaseType.PostgreSql, "src");
+        var table = "a_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var provider = _providers.GetProvider(source.Type);
+        await provider.ExecuteDdlAsync(source, $"CREATE TABLE {table} (id BIGINT NOT NULL PRIMARY KEY, n INT, name VARCHAR(40), amount NUMERIC(10,2), "
+            + "f DOUBLE PRECISION, active BOOLEAN, born TIMESTAMP, g UUID, b BYTEA)");
+        try
+        {
+            var code = await new ExportService(_repo, _providers).GenerateAsync(new ExportOperation
+            {
+                SourceProfileId = source.Id, SourceTableName = table, KeyColumn = "id", Format = ExportFormat.CSharpModel, TargetObjectName = "people", DestinationPath = "SEED_ONLY"
+            });
+            var lines = code.Split('\n').Select(l => string.Join(" ", l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))).ToList();
+            var parameters = lines.Skip(lines.IndexOf("public sealed record peopleRecord") + 2).TakeWhile(l => l != ");");
+            Assert.Equal(new[] { "long id,", "int? n,", "string name,", "decimal? amount,", "double? f,", "bool? active,", "DateTime? born,", "Guid? g,", "byte[] b" }, parameters);
+        }
+        finally { await provider.ExecuteDdlAsync(source, $"DROP TABLE {table}"); }
+    }
+
     [Theory]
     [MemberData(nameof(Engines))]
     public async Task Data_generation_inserts_rows_that_keep_their_rules(DatabaseType type)
@@ -251,6 +272,56 @@ public class ApplicationTests : IDisposable
         };
         Assert.True((await service.RunAsync(toFile)).Success);
         Assert.Contains("Po", File.ReadAllText(output));
+    }
+
+    [Fact]
+    public async Task Grpc_destination_sends_each_record_to_the_method_its_settings_name()
+    {
+        var proto = Path.Combine(_dir, "people.proto");
+        File.WriteAllText(proto, "syntax = \"proto3\";\npackage vint;\nmessage Person { int64 id = 1; string name = 2; }\nmessage Ack { bool ok = 1; }\n"
+            + "service People { rpc AddPerson (Person) returns (Ack); rpc DropPerson (Person) returns (Ack); }\n");
+        var config = new IntegrationDestination
+        {
+            Kind = IntegrationDestinationKind.Grpc, Settings = new() { ["endpoint"] = "http://127.0.0.1:50051", ["schema"] = proto, ["rpc"] = "vint.People.AddPerson" },
+        };
+        Assert.Empty(GrpcDestination.Validate(config));
+        var server = new RecordingHandler();
+        var destination = new GrpcDestination(config, new Dictionary<string, string>(), server);
+        var sent = await destination.SendAsync(new[] { new DeliveryEnvelope("d1", 1, Encoding.UTF8.GetBytes("{\"id\":7,\"name\":\"Ana\"}"), new Dictionary<string, string>()) }, default);
+        Assert.Equal(DeliveryStatus.Confirmed, Assert.Single(sent).Status);
+        Assert.Equal("/vint.People/AddPerson", Assert.Single(server.Paths));
+    }
+
+    /// <summary>A gRPC server that answers every call with OK and keeps the paths it was called at.</summary>
+    private sealed class RecordingHandler : HttpMessageHandler
+    {
+        public List<string> Paths { get; } = new();
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Paths.Add(request.RequestUri!.AbsolutePath);
+            var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[5]) };
+            response.Headers.Add("grpc-status", "0");
+            return Task.FromResult(response);
+        }
+    }
+
+    [Fact]
+    public void A_fhir_bundle_written_in_xml_reads_to_the_fields_of_its_json_twin()
+    {
+        var json = "{\"resourceType\":\"Bundle\",\"type\":\"collection\",\"entry\":["
+            + "{\"resource\":{\"resourceType\":\"Patient\",\"id\":\"p1\",\"active\":true,\"name\":[{\"family\":\"Doe\",\"given\":[\"John\"]}],\"gender\":\"male\","
+            + "\"birthDate\":\"1980-01-01\",\"maritalStatus\":{\"coding\":[{\"code\":\"M\"}]},\"contact\":[{\"name\":{\"family\":\"Doe\",\"given\":[\"Jane\"]}}]}},"
+            + "{\"resource\":{\"resourceType\":\"Patient\",\"id\":\"p2\",\"name\":[{\"family\":\"Roe\",\"given\":[\"Ann\",\"Marie\"]}],\"multipleBirthInteger\":2}}]}";
+        var xml = "<Bundle xmlns=\"http://hl7.org/fhir\"><type value=\"collection\"/>"
+            + "<entry><resource><Patient><id value=\"p1\"/><active value=\"true\"/><name><family value=\"Doe\"/><given value=\"John\"/></name><gender value=\"male\"/>"
+            + "<birthDate value=\"1980-01-01\"/><maritalStatus><coding><code value=\"M\"/></coding></maritalStatus><contact><name><family value=\"Doe\"/><given value=\"Jane\"/></name></contact></Patient></resource></entry>"
+            + "<entry><resource><Patient><id value=\"p2\"/><name><family value=\"Roe\"/><given value=\"Ann\"/><given value=\"Marie\"/></name><multipleBirthInteger value=\"2\"/></Patient></resource></entry></Bundle>";
+        // XML carries every value as text: the fields and their values match, as text.
+        static List<string> Fields(string text) => FhirResource.ParseAll(text).SelectMany(r =>
+            r.Flatten().Select(f => f.Key + "=" + Convert.ToString(f.Value, System.Globalization.CultureInfo.InvariantCulture)!.ToLowerInvariant()).OrderBy(f => f, StringComparer.Ordinal).Prepend(r.Unreadable + ":" + r.Version)).ToList();
+        Assert.Contains("name(1).given(1)=john", Fields(xml));
+        Assert.Equal(Fields(json), Fields(xml));
     }
 
     [Fact]
