@@ -210,18 +210,18 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         return tables.Any(t => string.Equals(t.TableName, tableName, StringComparison.OrdinalIgnoreCase));
     }
 
-    /// <summary>Returns the table's foreign-key column names. The base returns an empty set.</summary>
+    /// <summary>Returns the table's foreign-key column names, read by the dialect's foreign-key column query.</summary>
     public virtual Task<HashSet<string>> GetForeignKeyColumnsAsync(ConnectionProfile profile, string tableName,
-        CancellationToken ct = default) => Task.FromResult(new HashSet<string>());
+        CancellationToken ct = default) => GetForeignKeyColumnsAsync(tableName, profile, ct);
 
-    /// <summary>Returns the tables referenced by this table's foreign keys. The base returns an empty list.</summary>
+    /// <summary>Returns the tables referenced by this table's foreign keys, read by the dialect's foreign-key query.</summary>
     public virtual Task<List<ForeignKeyRef>> GetForeignKeyReferencesAsync(
         ConnectionProfile profile, string tableName, CancellationToken ct = default)
-        => Task.FromResult(new List<ForeignKeyRef>());
+        => GetForeignKeyRefsAsync(tableName, profile, ct);
 
-    /// <summary>Returns the table's indexes. The base returns an empty list.</summary>
+    /// <summary>Returns the table's indexes, read by the dialect's index query.</summary>
     public virtual Task<List<IndexInfo>> GetIndexesAsync(ConnectionProfile profile, string tableName,
-        CancellationToken ct = default) => Task.FromResult(new List<IndexInfo>());
+        CancellationToken ct = default) => GetIndexesAsync(tableName, profile, ct);
 
     /// <summary>Three-state: <c>null</c> means unknown.</summary>
     public virtual Task<bool?> CanCreateTablesAsync(ConnectionProfile profile, CancellationToken ct = default)

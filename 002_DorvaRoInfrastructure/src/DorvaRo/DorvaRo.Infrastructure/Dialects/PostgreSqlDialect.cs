@@ -107,32 +107,32 @@ public sealed class PostgreSqlDialect : SqlDialectBase
         + "ORDER BY c.ordinal_position";
 
     public override string BuildGetForeignKeyColumns(string tableName) =>
-        "SELECT kcu.column_name FROM information_schema.table_constraints tc "
+        "SELECT kcu.column_name AS pk_column FROM information_schema.table_constraints tc "
         + "JOIN information_schema.key_column_usage kcu ON kcu.constraint_name = tc.constraint_name "
         + "AND kcu.constraint_schema = tc.constraint_schema WHERE tc.constraint_type = 'FOREIGN KEY' "
-        + "AND tc.table_schema = 'public' AND tc.table_name = @tableName";
+        + "AND tc.table_schema = @s AND tc.table_name = @tbl";
 
     public override string BuildGetIndexes(string tableName) =>
         "SELECT i.relname AS index_name, ix.indexrelid::regclass::text AS index_definition, "
         + "ix.indisprimary AS is_primary, ix.indisunique AS is_unique, "
-        + "string_agg(table_attribute.attname, ',' ORDER BY keys.position_number) AS column_names "
+        + "table_attribute.attname AS index_column "
         + "FROM pg_index ix JOIN pg_class i ON i.oid = ix.indexrelid "
         + "CROSS JOIN LATERAL generate_subscripts(ix.indkey, 1) AS keys(position_number) "
         + "JOIN pg_attribute table_attribute ON table_attribute.attrelid = ix.indrelid "
         + "AND table_attribute.attnum = ix.indkey[keys.position_number] "
-        + "WHERE ix.indrelid = @tableName::regclass GROUP BY index_name, index_definition, "
-        + "is_primary, is_unique ORDER BY is_primary DESC, is_unique DESC, index_name";
+        + "WHERE ix.indrelid = format('%I.%I', @s::text, @tbl::text)::regclass AND NOT ix.indisprimary "
+        + "ORDER BY is_unique DESC, index_name, keys.position_number";
 
     public override string BuildCanCreateTable() =>
         "SELECT has_schema_privilege(current_user, 'public', 'CREATE')";
 
     public override string BuildGetForeignKeyRefs(string tableName) =>
-        "SELECT kcu1.column_name AS \"Column\", kcu2.column_name AS \"RefColumn\", kcu2.table_name AS \"RefTable\" "
+        "SELECT kcu1.column_name AS pk_column, kcu2.column_name AS ref_column, kcu2.table_name AS ref_table "
         + "FROM information_schema.table_constraints tc "
         + "JOIN information_schema.key_column_usage kcu1 ON tc.constraint_name = kcu1.constraint_name AND tc.constraint_schema = kcu1.constraint_schema "
         + "JOIN information_schema.referential_constraints rc ON tc.constraint_name = rc.constraint_name AND tc.constraint_schema = rc.constraint_schema "
-        + "JOIN information_schema.key_column_usage kcu2 ON rc.unique_constraint_name = kcu2.constraint_name AND rc.unique_constraint_schema = kcu2.constraint_schema AND kcu1.ordinal_position = kcu2.position_in_unique_constraint "
-        + "WHERE tc.constraint_type = 'FOREIGN KEY' AND tc.table_schema = 'public' AND tc.table_name = @tableName";
+        + "JOIN information_schema.key_column_usage kcu2 ON rc.unique_constraint_name = kcu2.constraint_name AND rc.unique_constraint_schema = kcu2.constraint_schema AND kcu1.position_in_unique_constraint = kcu2.ordinal_position "
+        + "WHERE tc.constraint_type = 'FOREIGN KEY' AND tc.table_schema = @s AND tc.table_name = @tbl";
 
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {

@@ -54,12 +54,12 @@ public sealed class SqliteDialect : SqlDialectBase
         + "p.cid + 1 as ORDINAL_POSITION from pragma_table_info(@tableName) p order by p.cid";
 
     public override string? BuildGetForeignKeyColumns(string tableName) =>
-        "select m.name as TableName, f.\"from\" as ColumnName from sqlite_master m join pragma_foreign_key_list(m.name) f where m.type = 'table'";
+        "select f.\"from\" as pk_column from pragma_foreign_key_list(@tbl) f";
 
     public override string BuildAddForeignKey(string tableName, ForeignKeyRef fk, string constraintName) => string.Empty;
 
     public override string? BuildGetForeignKeyRefs(string tableName) =>
-        "select \"table\" as RefTable, \"from\" as ColumnName, \"table\" as RefTable, \"to\" as RefColumn from pragma_foreign_key_list('') where \"to\" is not null";
+        "select \"from\" as pk_column, \"table\" as ref_table, \"to\" as ref_column from pragma_foreign_key_list(@tbl) where \"to\" is not null";
 
     protected override string MapCategory(TypeCategory category, ColumnSchema c) => category switch
     {
