@@ -28,7 +28,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         cmd.CommandText = $"SELECT * FROM {GetDialect().QuoteIdentifier(tableName)} WHERE 1=0";
         using var rdr = await cmd.ExecuteReaderAsync(CommandBehavior.SchemaOnly, ct);
         var st = rdr.GetSchemaTable();
-        if (st == null) return ro;
+        if (st == null || !st.Columns.Contains("IsReadOnly")) return ro;
         foreach (DataRow r in st.Rows)
         {
             if (!(r["IsReadOnly"] is bool b && b)) continue;
