@@ -153,7 +153,7 @@ public sealed class PostgreSqlDialect : SqlDialectBase
     };
 
     public override string BuildGetRoutines() =>
-        SqlDialectBase.InformationSchemaRoutines("'public'", "p.proretset = false");
+        SqlDialectBase.InformationSchemaRoutines("'public'", "r.routine_schema = 'public'");
 
     /// <summary>
     /// A name is a safe bare identifier only when it has no uppercase letters: Postgres folds bare

@@ -379,5 +379,7 @@ public abstract class SqlDialectBase : ISqlDialect
         + "FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @tbl AND REFERENCED_TABLE_NAME IS NOT NULL";
 
     protected static string InformationSchemaRoutines(string schemaColumn, string filter) =>
-        $"select {schemaColumn}, specific_name, routine_name from information_schema.routines where {filter}";
+        $"select {schemaColumn} as schema_name, r.specific_name, r.routine_name as name, r.routine_type as kind, p.ordinal_position, p.parameter_mode, p.parameter_name, p.data_type "
+        + "from information_schema.routines r left join information_schema.parameters p on p.specific_schema = r.specific_schema and p.specific_name = r.specific_name "
+        + $"where {filter} order by r.routine_name, r.specific_name, p.ordinal_position";
 }
