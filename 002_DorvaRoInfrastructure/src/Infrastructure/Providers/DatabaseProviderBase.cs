@@ -207,7 +207,8 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
     public virtual async Task<bool> TableExistsAsync(ConnectionProfile profile, string tableName, CancellationToken ct = default)
     {
         var tables = await GetTablesAsync(profile, ct);
-        return tables.Any(t => string.Equals(t.TableName, tableName, StringComparison.OrdinalIgnoreCase));
+        return tables.Any(t => string.Equals(t.TableName, tableName, StringComparison.OrdinalIgnoreCase)
+                               || string.Equals(t.SchemaName + "." + t.TableName, tableName, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Returns the table's foreign-key column names, read by the dialect's foreign-key column query.</summary>

@@ -152,7 +152,8 @@ public sealed class ExportService : IExportService
                 var target = CreateExportTargetProfile(operation.DestinationPath);
                 var targetProvider = _factory.GetProvider(DatabaseType.Sqlite);
 
-                await targetProvider.CreateTableAsync(target, operation.EffectiveObjectName, cols, operation.KeyColumn, cancellationToken);
+                var fileTable = operation.EffectiveObjectName[(operation.EffectiveObjectName.LastIndexOf('.') + 1)..];
+                await targetProvider.CreateTableAsync(target, fileTable, cols, operation.KeyColumn, cancellationToken);
                 Report(ExportPhase.Counting, Localizer.T("Export.Phase.CountingRows"));
                 totalRows = await srcProvider.CountAsync(src, operation.SourceOrigin, operation.EffectiveWhere, cancellationToken);
                 Report(ExportPhase.Counting, Localizer.T("Export.Phase.RowsTotal", totalRows.ToString("N0")));
@@ -180,7 +181,7 @@ public sealed class ExportService : IExportService
                     foreach (var row in page)
                         ObfuscationMask.ApplyToRow(row, obfuscateColumns, obfuscateRules, operation.KeyColumn);
 
-                    writtenRows += await targetProvider.BulkInsertAsync(target, operation.EffectiveObjectName, columnMap, page,
+                    writtenRows += await targetProvider.BulkInsertAsync(target, fileTable, columnMap, page,
                         cols.Any(c => c.IsIdentity), false, null, cancellationToken);
                     span.Progress(writtenRows);
 

@@ -274,7 +274,7 @@ public sealed class ExportPanel : UserControl, IRunStatusSource
         _neutralizeRow.Visible = csv || format == ExportFormat.Excel;
         _encodingRow.Visible = text;
         _terminatorRow.Visible = sql;
-        _targetRow.Visible = sql || format is ExportFormat.Xml or ExportFormat.DbUnitXml or ExportFormat.Html or ExportFormat.Markdown;
+        _targetRow.Visible = sql || format is ExportFormat.Xml or ExportFormat.DbUnitXml or ExportFormat.Html or ExportFormat.Markdown or ExportFormat.SqliteDatabase;
         _compactRow.Visible = format == ExportFormat.Json;
     }
 

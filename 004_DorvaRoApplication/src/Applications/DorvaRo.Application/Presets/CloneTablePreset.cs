@@ -20,8 +20,8 @@ public sealed class CloneTablePreset
     /// keep their source name.</summary>
     public Dictionary<string, string> TargetNames { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>The target name a source table is created under (its own when unset).</summary>
-    public string TargetOf(string table) => TargetNames.TryGetValue(table, out var n) && !string.IsNullOrWhiteSpace(n) ? n.Trim() : table;
+    /// <summary>The target name a source table is created under (its own, without the source's schema, when unset).</summary>
+    public string TargetOf(string table) => TargetNames.TryGetValue(table, out var n) && !string.IsNullOrWhiteSpace(n) ? n.Trim() : CloneTableRun.ShortName(table);
     public List<string> Tables { get; set; } = [];
     public bool CopyData { get; set; } = true;
     public bool DropExisting { get; set; }
