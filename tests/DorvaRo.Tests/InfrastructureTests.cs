@@ -1,3 +1,5 @@
+using DorvaRo.Application.Presets;
+using DorvaRo.Application.Services;
 using DorvaRo.Domain.Entities;
 using DorvaRo.Domain.Interfaces;
 using DorvaRo.Infrastructure.Dialects;
@@ -63,6 +65,113 @@ public class InfrastructureTests : IDisposable
         finally
         {
             await provider.ExecuteDdlAsync(profile, $"DROP TABLE {table}");
+        }
+    }
+
+    [Theory]
+    [InlineData(DatabaseType.PostgreSql)]
+    [InlineData(DatabaseType.MariaDb)]
+    public async Task Foreign_keys_are_read_so_the_suggested_order_puts_the_parent_before_its_child(DatabaseType type)
+    {
+        var provider = new ProviderFactory().GetProvider(type);
+        var profile = Server(type, _dir);
+        var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+        string child = $"fk_{id}_a", parent = $"fk_{id}_b";
+        await provider.ExecuteDdlAsync(profile, $"CREATE TABLE {parent} (id INT NOT NULL PRIMARY KEY)");
+        await provider.ExecuteDdlAsync(profile, $"CREATE TABLE {child} (id INT NOT NULL PRIMARY KEY, parent_id INT NOT NULL REFERENCES {parent} (id))");
+        try
+        {
+            var expanded = await ReplicatorRun.ExpandPatternAsync(provider, profile, new ReplicatorPreset { TablePattern = $"*fk_{id}_*" }, null, default);
+            Assert.Equal(new[] { parent, child }, expanded.Tables.Select(t => t.Table.Substring(t.Table.LastIndexOf('.') + 1)));
+            Assert.Equal(new ForeignKeyRef("parent_id", parent, "id"), Assert.Single(await provider.GetForeignKeyReferencesAsync(profile, child)));
+        }
+        finally
+        {
+            await provider.ExecuteDdlAsync(profile, $"DROP TABLE {child}");
+            await provider.ExecuteDdlAsync(profile, $"DROP TABLE {parent}");
+        }
+    }
+
+    [Fact]
+    public async Task Clone_from_PostgreSql_to_MariaDb_creates_bare_named_tables_with_their_index_foreign_key_and_rows()
+    {
+        var repo = new ProfileRepository(Path.Combine(_dir, "profiles.json"));
+        var pg = Server(DatabaseType.PostgreSql, _dir);
+        var maria = Server(DatabaseType.MariaDb, _dir);
+        await repo.SaveAsync(pg);
+        await repo.SaveAsync(maria);
+        var factory = new ProviderFactory();
+        var src = (factory.GetProvider(pg.Type), pg);
+        var dst = (factory.GetProvider(maria.Type), maria);
+        var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+        string child = $"cl_{id}_a", parent = $"cl_{id}_b";
+        await src.Item1.ExecuteDdlAsync(pg, $"CREATE TABLE {parent} (id INT NOT NULL PRIMARY KEY, name VARCHAR(20))");
+        await src.Item1.ExecuteDdlAsync(pg, $"CREATE TABLE {child} (id INT NOT NULL PRIMARY KEY, parent_id INT NOT NULL REFERENCES {parent} (id))");
+        await src.Item1.ExecuteDdlAsync(pg, $"CREATE INDEX ix_{child} ON {child} (parent_id)");
+        await src.Item1.ExecuteDdlAsync(pg, $"INSERT INTO {parent} VALUES (1, 'one'), (2, 'two'); INSERT INTO {child} VALUES (10, 2)");
+        var preset = new CloneTablePreset { Tables = { "public." + child, "public." + parent }, CopyData = true };
+        var plan = await CloneTableRun.PlanAsync(src, dst, preset.Tables, default, targetOf: preset.TargetOf);
+        var cloned = await CloneTableRun.RunAsync(new SyncService(repo, factory), preset, plan, src, dst, _ => { }, default);
+        try
+        {
+            Assert.True(cloned.Success, cloned.Error);
+            Assert.Equal(new[] { parent, child }, cloned.Created);
+            Assert.Contains(plan.Items[1].IndexSql, sql => sql.Contains($"ix_{child}"));
+            Assert.Equal(new ForeignKeyRef("parent_id", parent, "id"), Assert.Single(await dst.Item1.GetForeignKeyReferencesAsync(maria, child)));
+            Assert.Equal(2, await dst.Item1.CountAsync(maria, parent, ""));
+            Assert.Equal(2L, Convert.ToInt64(Assert.Single(await dst.Item1.FetchPageAsync(maria, child, "id", null, 10, null))["parent_id"]));
+        }
+        finally
+        {
+            foreach (var table in new[] { child, parent })
+            {
+                await dst.Item1.ExecuteDdlAsync(maria, $"DROP TABLE IF EXISTS {table}");
+                await src.Item1.ExecuteDdlAsync(pg, $"DROP TABLE {table}");
+            }
+        }
+    }
+
+    [Fact]
+    public async Task Sqlite_table_edits_update_insert_and_delete_rows()
+    {
+        var provider = new ProviderFactory().GetProvider(DatabaseType.Sqlite);
+        var profile = Server(DatabaseType.Sqlite, _dir);
+        await provider.ExecuteDdlAsync(profile, "CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT)");
+        await provider.ExecuteDdlAsync(profile, "INSERT INTO customers VALUES (1, 'Ann'), (2, 'Bob')");
+        var schema = await provider.GetColumnsAsync(profile, "customers");
+        Assert.Empty(await provider.GetReadOnlyColumnsAsync(profile, "customers"));
+        Dictionary<string, object?> Values(long key, string name) => new() { ["id"] = key, ["name"] = name };
+        var statements = DataEditScript.Build(provider.GetDialect(), "customers", "id", schema, new[]
+        {
+            new DataEdit(DataEditKind.Update, Values(1, "Ann"), new Dictionary<string, object?> { ["name"] = "Anna" }),
+            new DataEdit(DataEditKind.Insert, null!, Values(3, "Cy")),
+            new DataEdit(DataEditKind.Delete, Values(2, "Bob"), new Dictionary<string, object?>()),
+        });
+        await provider.ApplyEditsAsync(profile, "customers", statements);
+        var rows = await provider.FetchPageAsync(profile, "customers", "id", null, 10, null);
+        Assert.Equal(new[] { "1 Anna", "3 Cy" }, rows.Select(r => $"{r["id"]} {r["name"]}"));
+    }
+
+    [Fact]
+    public async Task PostgreSql_lists_a_function_and_a_procedure_with_their_parameters()
+    {
+        var provider = new ProviderFactory().GetProvider(DatabaseType.PostgreSql);
+        var profile = Server(DatabaseType.PostgreSql, _dir);
+        var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+        await provider.ExecuteDdlAsync(profile, $"CREATE FUNCTION fn_{id}(a integer, b text) RETURNS integer LANGUAGE sql AS 'SELECT a'");
+        await provider.ExecuteDdlAsync(profile, $"CREATE PROCEDURE pr_{id}(a integer) LANGUAGE sql AS 'SELECT 1'");
+        try
+        {
+            var routines = await provider.GetRoutinesAsync(profile);
+            var fn = Assert.Single(routines, r => r.Name == $"public.fn_{id}");
+            Assert.Equal(RoutineKind.Function, fn.Kind);
+            Assert.Equal(new[] { "a integer", "b text" }, fn.Parameters.Select(p => p.Name + " " + p.DataType));
+            Assert.Equal(RoutineKind.Procedure, Assert.Single(routines, r => r.Name == $"public.pr_{id}").Kind);
+        }
+        finally
+        {
+            await provider.ExecuteDdlAsync(profile, $"DROP FUNCTION fn_{id}");
+            await provider.ExecuteDdlAsync(profile, $"DROP PROCEDURE pr_{id}");
         }
     }
 
