@@ -255,7 +255,7 @@ internal sealed partial class CloneTableForm : UserControl
         _lstTables.Rows.Clear();
         foreach (var t in checkedTables.Concat(tables).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            _lstTables.Rows.Add(checkedTables.Contains(t), t, targets.TryGetValue(t, out var d) ? d : t);
+            _lstTables.Rows.Add(checkedTables.Contains(t), t, targets.TryGetValue(t, out var d) ? d : t[(t.LastIndexOf('.') + 1)..]);
         }
     }
 
