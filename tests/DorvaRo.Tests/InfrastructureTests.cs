@@ -152,21 +152,23 @@ public class InfrastructureTests : IDisposable
         Assert.Equal(new[] { "1 Anna", "3 Cy" }, rows.Select(r => $"{r["id"]} {r["name"]}"));
     }
 
-    [Fact]
-    public async Task PostgreSql_lists_a_function_and_a_procedure_with_their_parameters()
+    [Theory]
+    [InlineData(DatabaseType.PostgreSql, "public", "integer", "LANGUAGE sql AS 'SELECT a'", "LANGUAGE sql AS 'SELECT 1'")]
+    [InlineData(DatabaseType.MariaDb, "dorvaro_test", "int", "RETURN a", "SELECT 1")]
+    public async Task Lists_a_function_and_a_procedure_with_their_parameters(DatabaseType type, string schema, string integer, string fnBody, string prBody)
     {
-        var provider = new ProviderFactory().GetProvider(DatabaseType.PostgreSql);
-        var profile = Server(DatabaseType.PostgreSql, _dir);
+        var provider = new ProviderFactory().GetProvider(type);
+        var profile = Server(type, _dir);
         var id = Guid.NewGuid().ToString("N").Substring(0, 8);
-        await provider.ExecuteDdlAsync(profile, $"CREATE FUNCTION fn_{id}(a integer, b text) RETURNS integer LANGUAGE sql AS 'SELECT a'");
-        await provider.ExecuteDdlAsync(profile, $"CREATE PROCEDURE pr_{id}(a integer) LANGUAGE sql AS 'SELECT 1'");
+        await provider.ExecuteDdlAsync(profile, $"CREATE FUNCTION fn_{id}(a integer, b text) RETURNS integer {fnBody}");
+        await provider.ExecuteDdlAsync(profile, $"CREATE PROCEDURE pr_{id}(a integer) {prBody}");
         try
         {
             var routines = await provider.GetRoutinesAsync(profile);
-            var fn = Assert.Single(routines, r => r.Name == $"public.fn_{id}");
+            var fn = Assert.Single(routines, r => r.Name == $"{schema}.fn_{id}");
             Assert.Equal(RoutineKind.Function, fn.Kind);
-            Assert.Equal(new[] { "a integer", "b text" }, fn.Parameters.Select(p => p.Name + " " + p.DataType));
-            Assert.Equal(RoutineKind.Procedure, Assert.Single(routines, r => r.Name == $"public.pr_{id}").Kind);
+            Assert.Equal(new[] { "a " + integer, "b text" }, fn.Parameters.Select(p => p.Name + " " + p.DataType));
+            Assert.Equal(RoutineKind.Procedure, Assert.Single(routines, r => r.Name == $"{schema}.pr_{id}").Kind);
         }
         finally
         {

@@ -71,7 +71,7 @@ public class MySqlDialect : SqlDialectBase
     };
 
     public override string BuildGetRoutines() =>
-        SqlDialectBase.InformationSchemaRoutines("ROUTINE_SCHEMA = DATABASE()", "ORDER BY ROUTINE_NAME");
+        SqlDialectBase.InformationSchemaRoutines("r.ROUTINE_SCHEMA", "r.ROUTINE_SCHEMA = DATABASE() AND (p.ORDINAL_POSITION IS NULL OR p.ORDINAL_POSITION > 0)");
 
     // Procedures are CALLed, functions SELECTed (a function cannot be CALLed).
     public override string BuildRoutineCall(RoutineInfo routine)

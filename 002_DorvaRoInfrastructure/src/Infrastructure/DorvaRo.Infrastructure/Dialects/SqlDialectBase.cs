@@ -380,6 +380,6 @@ public abstract class SqlDialectBase : ISqlDialect
 
     protected static string InformationSchemaRoutines(string schemaColumn, string filter) =>
         $"select {schemaColumn} as schema_name, r.specific_name, r.routine_name as name, r.routine_type as kind, p.ordinal_position, p.parameter_mode, p.parameter_name, p.data_type "
-        + "from information_schema.routines r left join information_schema.parameters p on p.specific_schema = r.specific_schema and p.specific_name = r.specific_name "
+        + "from information_schema.routines r left join information_schema.parameters p on p.specific_schema = r.routine_schema and p.specific_name = r.specific_name "
         + $"where {filter} order by r.routine_name, r.specific_name, p.ordinal_position";
 }
