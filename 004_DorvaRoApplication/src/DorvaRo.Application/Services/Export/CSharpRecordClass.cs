@@ -37,21 +37,21 @@ public static partial class CSharpRecordClass
         sb.AppendLine("(");
         foreach (var p in types)
         {
-            sb.AppendLine($"    {p.type.PadRight(typeWidth)} {p.name},");
+            sb.AppendLine($"    {p.type.PadRight(typeWidth)} {p.name}{(p == types[^1] ? "" : ",")}");
         }
         sb.AppendLine(");").AppendLine();
 
         var className2 = string.IsNullOrWhiteSpace(className) ? "Records" : IdentifierNames.Sanitize(className);
         var tupleWidth = types.Count == 0 ? 0 : types.Max(p => p.name.Length);
 
-        sb.AppendLine($"var {char.ToLowerInvariant(className2[0])}{className2.Substring(1)} = new {className2}");
-        sb.AppendLine("{");
+        // A positional record has no parameterless constructor: its instance names the constructor's arguments.
+        sb.AppendLine($"var {char.ToLowerInvariant(className2[0])}{className2.Substring(1)} = new {className2}(");
         for (int i = 0; i < columns.Count; i++)
         {
             var p = types[i];
-            sb.AppendLine($"    {p.name.PadRight(tupleWidth)} = {FormatLiteral(row.GetValueOrDefault(columns[i]), p.type.TrimEnd('?'))},");
+            sb.AppendLine($"    {p.name.PadRight(tupleWidth)}: {FormatLiteral(row.GetValueOrDefault(columns[i]), p.type.TrimEnd('?'))}{(i == columns.Count - 1 ? "" : ",")}");
         }
-        return sb.AppendLine("};").ToString();
+        return sb.AppendLine(");").ToString();
     }
 
     private static string FormatLiteral(object? v, string type)
