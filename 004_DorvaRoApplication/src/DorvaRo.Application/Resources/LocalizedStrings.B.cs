@@ -410,7 +410,7 @@ namespace Resources { internal partial class LocalizedStrings {
     public static string aHs() => "Sync_WatermarkSaved";
     public static string aHT() => "Sync_RowsMissed";
     public static string aHt() => "Sync_Completed";
-    public static string aHU() => " (read ";
+    public static string aHU() => ", read ";
     public static string aHu() => "s, transform ";
     public static string aHV() => "s, write ";
     public static string aHv() => "Sync_RowCapReached";
