@@ -48,6 +48,8 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
         _grpHeaders.Controls.Add(_gridHeaders);
         _grpQuery = new GroupBox { Text = L.T(Strings.Eng.QueryParameters), Dock = DockStyle.Fill, Padding = new Padding(8) };
         _grpQuery.Controls.Add(_gridQuery);
+        UiBuilders.KeepGridEdits(_gridHeaders);
+        UiBuilders.KeepGridEdits(_gridQuery);
 
         var logRow = UiBuilders.CreateCheckBoxRow(_chkLogDetails);
         logRow.Height *= 2;

@@ -87,6 +87,7 @@ public sealed class ColumnMappingDialog : Form
         };
         _grid.CellValueChanged += OnCellValueChanged;
         _grid.DataError += (_, e) => e.ThrowException = false;
+        UiBuilders.KeepGridEdits(_grid);
 
         var header = new Label
         {
@@ -177,7 +178,11 @@ public sealed class ColumnMappingDialog : Form
         {
             var type = _destColumns.FirstOrDefault(c => c.ColumnName.Equals(mapping.DestColumn, StringComparison.OrdinalIgnoreCase))?.DisplayType ?? string.Empty;
             var source = _colSource.Items.Contains(mapping.SourceColumn) ? mapping.SourceColumn : string.Empty;
-            var row = _grid.Rows[_grid.Rows.Add(mapping.Include, mapping.DestColumn, source, mapping.IsKey, type)];
+            // The row takes its values before it joins the grid, as Windows' Rows.Add does: Mono's adds the row
+            // first, and each value then raises CellValueChanged (where a source column turns Include back on).
+            var row = new DataGridViewRow();
+            row.CreateCells(_grid, mapping.Include, mapping.DestColumn, source, mapping.IsKey, type);
+            _grid.Rows.Add(row);
             row.Tag = mapping;
         }
         UpdateStatus();

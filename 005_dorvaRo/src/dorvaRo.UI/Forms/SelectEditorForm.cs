@@ -186,6 +186,7 @@ public sealed class SelectEditorForm : Form
             _known[q.Name] = q;
         };
         _paramGrid.DataError += (_, e) => e.ThrowException = false;
+        UiBuilders.KeepGridEdits(_paramGrid);
 
         _paramHint = new Label
         {

@@ -39,6 +39,9 @@ internal static class UiBuilders {
 
     public const int IconButtonWidth = 34;
 
+    /// <summary>Runs on Mono, whose Windows Forms differs from Windows' where this is checked.</summary>
+    public static readonly bool IsMono = Type.GetType("Mono.Runtime") is not null;
+
     /// <summary>
     /// Builds the section header band: the upper-cased section title on a navy caption at the
     /// left, the optional toolbar filling the rest of the row, and a thin navy line below both.
@@ -303,6 +306,30 @@ internal static class UiBuilders {
             bar.Controls.Add(cells[i], i, 0);
         }
         return bar;
+    }
+
+    /// <summary>
+    /// Keeps a grid's edits under Mono, where two things lose them. An EditOnEnter grid starts editing its first
+    /// cell as soon as the first row is added, before the row's values are set, and writes back the value it
+    /// started with when the edit ends: a value set in code on the cell in edit (the row's values, select all) is
+    /// lost; there the cell in edit takes the value set in code. And the form's BindingContext is made the first
+    /// time a combo cell opens for editing, and the grid's rebind ends that edit with an empty value; there the
+    /// grid has its own from the start.
+    /// </summary>
+    public static void KeepGridEdits(DataGridView grid)
+    {
+        if (!IsMono) return;
+        grid.BindingContext = new BindingContext();
+        grid.CellValueChanged += (_, e) =>
+        {
+            if (!grid.IsCurrentCellInEditMode || grid.CurrentCell is not { } cell || cell.RowIndex != e.RowIndex || cell.ColumnIndex != e.ColumnIndex) return;
+            if (cell is IDataGridViewEditingCell editing)
+            {
+                editing.EditingCellValueChanged = false;
+                editing.PrepareEditingCellForEdit(false);
+            }
+            else grid.RefreshEdit();
+        };
     }
 
     /// <summary>

@@ -235,6 +235,7 @@ public sealed partial class ReplicatorPanel : UserControl, DorvaRo.UI.Controls.I
         };
         _grid.CellValueChanged += async (_, e) => await OnCellValueChangedAsync(e.RowIndex, e.ColumnIndex);
         _grid.DataError += (_, e) => e.ThrowException = false;
+        UiBuilders.KeepGridEdits(_grid);
         _grid.RowsRemoved += (_, _) => UpdateCount();
 
         _btnSelectAll.Click += (_, _) => SetVisibleSelected(true);

@@ -145,6 +145,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             if (col.HeaderText.Length > 0)
                 col.MinimumWidth = TextRenderer.MeasureText(col.HeaderText, _grid.Font).Width + 24;
         _grid.DataError += (_, e) => e.ThrowException = false;   // bad cell values are not raised as exceptions
+        UiBuilders.KeepGridEdits(_grid);
         _grid.CellValueChanged += (_, e) => { onCheckRef(e); ResetPreview(); };   // refresh auto-suggestions while the source changes
         _grid.CurrentCellDirtyStateChanged += (_, _) => { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };  // combo/check changes reach the model immediately
 

@@ -130,6 +130,7 @@ internal sealed partial class CloneTableForm : UserControl
         {
             if (_lstTables.CurrentCell is DataGridViewCheckBoxCell) _lstTables.CommitEdit(DataGridViewDataErrorContexts.Commit);
         };
+        UiBuilders.KeepGridEdits(_lstTables);
         _lstTables.CellEndEdit += (_, e) =>
         {
             var row = _lstTables.Rows[e.RowIndex];
