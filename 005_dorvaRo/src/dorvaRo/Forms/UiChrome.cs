@@ -211,6 +211,10 @@ internal static class UiBuilders {
             RowCount = 1
         };
         table.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        // Mono's ErrorProvider adds its icon to the field's parent as a control of its own; in a new row it
+        // would squeeze the label and the field to a line, in a new column it sits at the end of the row.
+        if (IsMono)
+            table.GrowStyle = TableLayoutPanelGrowStyle.AddColumns;
         // A narrow left-docked button gets a narrow trailing column of its own.
         var trailingButton = trailing as Button;
         var narrowTrailingButton = trailingButton is not null && trailing!.Dock == DockStyle.Left && trailingButton.Width <= IconButtonWidth + 4;
