@@ -1,3 +1,4 @@
+using App.Buttons;
 using DorvaRo.Localization;
 
 namespace DorvaRo.UI;
@@ -105,6 +106,11 @@ public sealed class SuggestPopup : Form
         var x = Math.Max(area.Left, Math.Min(screenPoint.X, area.Right - width));
         var y = screenPoint.Y + height > area.Bottom ? screenPoint.Y - lineHeight - height : screenPoint.Y;
         Bounds = new Rectangle(x, Math.Max(area.Top, y), width, height);
-        if (!Visible) Show(owner);
+        if (Visible) return;
+        // Mono gives a form the focus when it is shown, whatever ShowWithoutActivation says: the editor would lose
+        // it and close the list. A disabled form can't take it.
+        if (UiBuilders.IsMono) Enabled = false;
+        Show(owner);
+        Enabled = true;
     }
 }
