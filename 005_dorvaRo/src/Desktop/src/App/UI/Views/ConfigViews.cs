@@ -571,6 +571,14 @@ internal sealed class SettingsForm : Form
             if (r == DialogResult.Yes)
             {
                 Program.RestartRequested = true;
+                // Mono's Application.Exit from this modal dialog ends only the dialog's message loop, and the main
+                // loop never ends: there the dialog closes and the main loop exits.
+                if (UiBuilders.IsMono)
+                {
+                    Owner!.BeginInvoke(new Action(global::System.Windows.Forms.Application.Exit));
+                    DialogResult = DialogResult.Cancel;
+                    return;
+                }
                 global::System.Windows.Forms.Application.Exit();
                 return;
             }
