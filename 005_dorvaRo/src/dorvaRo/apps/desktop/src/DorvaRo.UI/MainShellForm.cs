@@ -67,7 +67,14 @@ public sealed partial class MainShellForm : Form
 			{
 				num2++;
 			}
+			TabPage selected = _rightTabs.SelectedTab;
 			_rightTabs.TabPages.Insert(num2, page);
+			// Mono keeps the selected index across an insert, not the selected page, and goes on showing the page
+			// that was selected: selecting that page again puts the two back in step.
+			if (UiBuilders.IsMono && selected != null)
+			{
+				_rightTabs.SelectedTab = selected;
+			}
 		}
 		_rightTabs.SelectedTab = page;
 		UpdateTabVisibility();
