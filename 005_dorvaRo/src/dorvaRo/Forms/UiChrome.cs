@@ -61,6 +61,10 @@ internal static class UiBuilders {
             ForeColor = Color.White,
             BackColor = BrandNavy
         };
+        // Mono measures an auto-sized label within its minimum width, so a longer title wraps and loses its
+        // last words: there the minimum is the title's own width.
+        if (IsMono)
+            caption.MinimumSize = new Size(Math.Max(caption.MinimumSize.Width, caption.PreferredWidth), 0);
 
         var row = new TableLayoutPanel
         {
