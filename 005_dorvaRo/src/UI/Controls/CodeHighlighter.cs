@@ -1,6 +1,8 @@
 using System.Drawing;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using App.Buttons;
 
 namespace DorvaRo.UI.Controls;
 
@@ -48,6 +50,10 @@ public static partial class CodeHighlighter
   // Colour for U+FFFD replacement characters in markup panes.
   private static readonly Color Lost = Color.FromArgb(0xf4, 0x6c, 0x6c);
 
+  // Mono takes longer for each colour change the longer its line is (seconds on a line of a few KB, minutes for a
+  // pass over it): there the colours of a pass are gathered per character here, and the box takes them in one RTF.
+  [ThreadStatic] private static Color[]? _monoColours;
+
   public static void Apply(RichTextBox box, CodeLang lang, Palette? palette = null)
   {
     var pal = palette ?? Dark;
@@ -58,11 +64,15 @@ public static partial class CodeHighlighter
     // Repainting re-stamps a colour on every match and every SelectAll — without this the box
     // visibly flashes on each reapply.
     SendMessage(box.Handle, WmSetRedraw, IntPtr.Zero, IntPtr.Zero);
+    if (UiBuilders.IsMono) _monoColours = Enumerable.Repeat(pal.Fg, text.Length).ToArray();
     try
     {
       // Clear any prior colouring; RichTextBox colours persist across appends otherwise.
-      box.SelectAll();
-      box.SelectionColor = pal.Fg;
+      if (_monoColours is null)
+      {
+        box.SelectAll();
+        box.SelectionColor = pal.Fg;
+      }
 
       if (lang is CodeLang.Json or CodeLang.Xml or CodeLang.Hl7)
       {
@@ -106,14 +116,19 @@ public static partial class CodeHighlighter
         else if (m.Groups["word"].Success) color = PickWordColor(m.Value, lang, pal);
         if (color is { } c)
         {
-          box.Select(m.Index, m.Length);
-          box.SelectionColor = c;
+          Colour(box, m.Index, m.Length, c);
         }
       }
       box.Select(0, 0);
     }
     finally
     {
+      if (_monoColours is { } colours)
+      {
+        _monoColours = null;
+        box.Rtf = ToRtf(text, colours);
+        box.Select(0, 0);
+      }
       SendMessage(box.Handle, WmSetRedraw, (IntPtr)1, IntPtr.Zero);
       box.Invalidate();
     }
@@ -159,8 +174,7 @@ public static partial class CodeHighlighter
       else color = null;
       if (color is { } c)
       {
-        box.Select(absIdx, m.Length);
-        box.SelectionColor = c;
+        Colour(box, absIdx, m.Length, c);
       }
     }
   }
@@ -176,9 +190,39 @@ public static partial class CodeHighlighter
         : m.Groups["attr"].Success ? pal.Comment
         : m.Groups["lost"].Success ? Lost
         : pal.Fg;
-      box.Select(m.Index, m.Length);
-      box.SelectionColor = c;
+      Colour(box, m.Index, m.Length, c);
     }
+  }
+
+  private static void Colour(RichTextBox box, int start, int length, Color color)
+  {
+    if (_monoColours is { } colours)
+    {
+      for (var i = start; i < start + length && i < colours.Length; i++) colours[i] = color;
+      return;
+    }
+    box.Select(start, length);
+    box.SelectionColor = color;
+  }
+
+  /// <summary>The text as RTF, each character in its colour.</summary>
+  private static string ToRtf(string text, Color[] colours)
+  {
+    var table = colours.Distinct().ToList();
+    var rtf = new StringBuilder(@"{\rtf1\ansi{\colortbl;");
+    foreach (var c in table) rtf.Append(@"\red").Append(c.R).Append(@"\green").Append(c.G).Append(@"\blue").Append(c.B).Append(';');
+    rtf.Append('}');
+    for (var i = 0; i < text.Length; i++)
+    {
+      if (i == 0 || colours[i] != colours[i - 1]) rtf.Append(@"\cf").Append(table.IndexOf(colours[i]) + 1).Append(' ');
+      var ch = text[i];
+      if (ch is '\\' or '{' or '}') rtf.Append('\\').Append(ch);
+      else if (ch == '\n') rtf.Append(@"\par ");
+      else if (ch == '\t') rtf.Append(@"\tab ");
+      else if (ch > 127) rtf.Append(@"\u").Append((short)ch).Append('?');
+      else if (ch != '\r') rtf.Append(ch);
+    }
+    return rtf.Append('}').ToString();
   }
 
   // ── keyword + literal sets ──────────────────────────────────────────────────────
