@@ -309,9 +309,20 @@ public sealed partial class MainShellForm : Form
     {
         if (value && StartHidden && _tray is not null)
         {
-            StartHidden = false;
-            if (!IsHandleCreated) CreateHandle();
-            value = false;
+            if (!UiBuilders.IsMono)
+            {
+                StartHidden = false;
+                if (!IsHandleCreated) CreateHandle();
+                value = false;
+            }
+            // Mono fires no timer before the main form has loaded, and spins on the overdue ones: there the window
+            // loads at once and hides again, and the start stays a hidden one until the window is opened.
+            else if (!Created)
+            {
+                base.SetVisibleCore(true);
+                value = false;
+            }
+            else StartHidden = false;
         }
         base.SetVisibleCore(value);
     }
