@@ -105,6 +105,7 @@ internal sealed class PostbackSettingsForm : Form
         grpFlags.Dock = DockStyle.Top;
         var grpHeaders = new GroupBox { Text = L.T("sec.pb.headers"), Dock = DockStyle.Fill, Padding = new Padding(8) };
         grpHeaders.Controls.Add(_gridHeaders);
+        UiBuilders.KeepGridEdits(_gridHeaders);
 
         var btnOpen = new ToolStripButton(L.T("btn.pb.open"), IconFactory.FolderIcon()) { ToolTipText = L.T("btn.pb.open.hint") };
         var btnSave = new ToolStripButton(L.T("btn.save"), IconFactory.DiskIcon()) { ToolTipText = L.T("btn.pb.save.hint") };

@@ -173,6 +173,7 @@ public sealed partial class DataGeneratorPanel : UserControl, IRunStatusSource
             EditMode = DataGridViewEditMode.EditOnEnter,
             BackgroundColor = SystemColors.Window
         };
+        UiBuilders.KeepGridEdits(_grid);
 
         _numRows = new NumericUpDown
         {

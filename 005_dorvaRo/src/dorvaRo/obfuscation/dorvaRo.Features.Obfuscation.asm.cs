@@ -42,6 +42,7 @@ internal sealed class MaskingPreviewForm : Form
         ShowInTaskbar = false;
         Font = new Font(L.UiFont, 9.5f);
         FormIconHelper.ApplyFormIcon(this);
+        UiBuilders.KeepGridEdits(_grid);
         buildGrid();
 
         var replaceButton = UiBuilders.CreateSecondaryButton(L.T(Resources.UiStrings.jZ()));

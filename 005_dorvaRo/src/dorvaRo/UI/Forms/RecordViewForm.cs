@@ -104,6 +104,7 @@ public sealed class RecordViewForm : Form
             SelectionMode = DataGridViewSelectionMode.CellSelect, MultiSelect = false,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = SystemColors.Window,
             BorderStyle = BorderStyle.None, EditMode = DataGridViewEditMode.EditOnEnter };
+        UiBuilders.KeepGridEdits(_grid);
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = L.T(L.Msg.ViewColField), FillWeight = 28, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = L.T(L.Msg.EditColType), FillWeight = 18, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = L.T(L.Msg.ViewColValue), FillWeight = 44 });
