@@ -152,7 +152,7 @@ public sealed class ExportService : IExportService
                 var target = CreateExportTargetProfile(operation.DestinationPath);
                 var targetProvider = _factory.GetProvider(DatabaseType.Sqlite);
 
-                var fileTable = operation.EffectiveObjectName[(operation.EffectiveObjectName.LastIndexOf('.') + 1)..];
+                var fileTable = Presets.CloneTableRun.ShortName(operation.EffectiveObjectName);
                 await targetProvider.CreateTableAsync(target, fileTable, cols, operation.KeyColumn, cancellationToken);
                 Report(ExportPhase.Counting, Localizer.T("Export.Phase.CountingRows"));
                 totalRows = await srcProvider.CountAsync(src, operation.SourceOrigin, operation.EffectiveWhere, cancellationToken);

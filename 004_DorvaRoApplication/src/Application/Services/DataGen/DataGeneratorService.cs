@@ -781,7 +781,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 File.Delete(path);
             try
             {
-                tableName = tableName[(tableName.LastIndexOf('.') + 1)..];
+                tableName = Presets.CloneTableRun.ShortName(tableName);
                 string dbName = Path.GetFileNameWithoutExtension(path) is { Length: > 0 } n ? n : LocalizedStrings.GetStringEntry4549();
                 var profile = ConnectionProfile.Create(dbName, DatabaseType.Sqlite, "", 0, path, null, null, null, null, Ui.GeneratedGroup, null, null);
                 var writeProvider = _factory.GetProviderFor(profile) ?? throw new InvalidOperationException(Localizer.T(LocalizedStrings.GetStringEntry4550(), profile.Type.ToString()));
