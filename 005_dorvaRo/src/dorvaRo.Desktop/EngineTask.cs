@@ -79,7 +79,7 @@ internal static class EngineTask
     /// lock on a file of that name in the temp folder.</summary>
     public static IDisposable? TryClaim(string name)
     {
-        if (Type.GetType("Mono.Runtime") is not null)
+        if (App.Buttons.UiBuilders.IsMono)
         {
             FileStream? file = null;
             try

@@ -95,7 +95,7 @@ internal static class v
     {
         var exe = Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry ? entry : ScheduleHelper.Executable;
         // Under Mono the program is an assembly that the runtime runs.
-        return Type.GetType("Mono.Runtime") is null ? [exe] : [MonoRuntime(), exe];
+        return App.Buttons.UiBuilders.IsMono ? [MonoRuntime(), exe] : [exe];
     }
 
     /// <summary>A start of this DorvaRo with <paramref name="args"/> (see <see cref="Command"/>).</summary>
