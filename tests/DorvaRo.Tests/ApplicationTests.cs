@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -217,6 +219,28 @@ public class ApplicationTests : IDisposable
         finally { await provider.ExecuteDdlAsync(source, $"DROP TABLE {table}"); }
     }
 
+    [Fact]
+    public async Task Code_generation_writes_a_node_module_whose_column_records_name_the_columns()
+    {
+        var source = await SavedAsync(DatabaseType.PostgreSql, "src");
+        var table = "a_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var provider = _providers.GetProvider(source.Type);
+        await provider.ExecuteDdlAsync(source, $"CREATE TABLE {table} (id SERIAL PRIMARY KEY, name VARCHAR(40) NOT NULL, email TEXT)");
+        try
+        {
+            var code = await new ExportService(_repo, _providers).GenerateAsync(new ExportOperation
+            {
+                SourceProfileId = source.Id, SourceTableName = table, KeyColumn = "id", Format = ExportFormat.NodeRepository, DestinationPath = "SEED_ONLY"
+            });
+            var line = code.Split('\n').Single(l => l.StartsWith("const columns = "));
+            using var columns = JsonDocument.Parse(line.Substring("const columns = ".Length).TrimEnd('\r', ';'));
+            var records = columns.RootElement.EnumerateArray().ToList();
+            Assert.Equal(new[] { "id", "name", "email" }, records.Select(c => c.GetProperty("name").GetString()));
+            Assert.Equal(new[] { true, false, false }, records.Select(c => c.GetProperty("identity").GetBoolean()));
+        }
+        finally { await provider.ExecuteDdlAsync(source, $"DROP TABLE {table}"); }
+    }
+
     [Theory]
     [MemberData(nameof(Engines))]
     public async Task Data_generation_inserts_rows_that_keep_their_rules(DatabaseType type)
@@ -360,6 +384,46 @@ public class ApplicationTests : IDisposable
         var body = PostbackTemplate.Render(template, variables, new Dictionary<string, object?> { ["id"] = 7L, ["name"] = "Ana" }, null);
         using var json = JsonDocument.Parse(body);
         Assert.Equal((7, "Ana", "u-1"), (json.RootElement.GetProperty("id").GetInt32(), json.RootElement.GetProperty("name").GetString(), json.RootElement.GetProperty("$uuid").GetString()));
+    }
+
+    [Fact]
+    public async Task Sync_in_postback_mode_posts_the_template_with_the_values_of_its_variables()
+    {
+        var source = await SavedAsync(DatabaseType.Sqlite, "src");
+        var target = await SavedAsync(DatabaseType.Sqlite, "dst");
+        var from = await TableAsync(source, 2);
+        var to = await TableAsync(target, 0);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var receiver = new HttpListener();
+        receiver.Prefixes.Add($"http://127.0.0.1:{port}/");
+        receiver.Start();
+        var bodies = new List<JsonDocument>();
+        var receiving = Task.Run(async () =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                var context = await receiver.GetContextAsync();
+                using (var reader = new StreamReader(context.Request.InputStream)) bodies.Add(JsonDocument.Parse(reader.ReadToEnd()));
+                context.Response.StatusCode = 200;
+                context.Response.Close();
+            }
+        });
+        var postback = new PostbackOptions
+        {
+            Destination = new IntegrationDestination { Kind = IntegrationDestinationKind.Rest, Settings = new() { ["address"] = $"http://127.0.0.1:{port}/" } },
+            Template = PostbackTemplate.Generate(["id", "name"]),
+        };
+        var result = await new SyncService(_repo, _providers, destinations: new IntegrationDestinationFactory(), secrets: new DorvaRo.Infrastructure.Integration.DpapiIntegrationSecrets()).SynchronizeAsync(new SyncOperation
+        {
+            SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = from, DestTableName = to, KeyColumn = "id", Mode = SyncMode.Postback, Postback = postback
+        });
+        Assert.True(result.Success, result.Message);
+        await receiving;
+        Assert.Equal(new[] { "1", "2" }, bodies.Select(b => b.RootElement.GetProperty("$seq").GetString()));
+        Assert.All(bodies, b => Assert.DoesNotContain("", new[] { b.RootElement.GetProperty("$uuid").GetString(), b.RootElement.GetProperty("$now").GetString() }));
     }
 
     [Fact]

@@ -489,6 +489,11 @@ public sealed partial class SyncService : ISyncService
                 [LocalizedStrings.Fo()] = destTable,
                 [LocalizedStrings.FR()] = deliveredAt.UtcDateTime.ToString(LocalizedStrings.Fr(), CultureInfo.InvariantCulture),
                 [LocalizedStrings.fJ()] = runId,
+                ["uuid"] = delivery.DeliveryId,
+                ["date"] = deliveredAt.LocalDateTime.Date,
+                ["seq"] = m,
+                ["now"] = deliveredAt.LocalDateTime,
+                ["next"] = m + 1,
             };
 
             try

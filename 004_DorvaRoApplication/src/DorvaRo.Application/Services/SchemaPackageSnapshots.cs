@@ -5,26 +5,25 @@ namespace ApiCompatibility;
 internal static class JsonReport
 {
     public static JsonObject BuildRecord(
-        string appVersion,
-        string appName,
-        string origin,
-        bool containsSecrets,
-        bool renderedPromptIncluded,
-        bool sqlBodiesIncluded,
-        bool callableSourcesIncluded,
-        int? maxChunkBytes)
+        string name,
+        string type,
+        string input,
+        bool required,
+        bool identity,
+        bool key,
+        bool binary,
+        int? maxLength)
     {
         return new JsonObject
         {
-            ["appVersion"] = appVersion,
-            ["catalogueVersion"] = appVersion,
-            ["appName"] = appName,
-            ["origin"] = origin,
-            ["containsSecrets"] = containsSecrets,
-            ["renderedPromptIncluded"] = renderedPromptIncluded,
-            ["sqlBodiesIncluded"] = sqlBodiesIncluded,
-            ["callableSourcesIncluded"] = callableSourcesIncluded,
-            ["maxChunkBytes"] = maxChunkBytes
+            ["name"] = name,
+            ["type"] = type,
+            ["input"] = input,
+            ["required"] = required,
+            ["identity"] = identity,
+            ["key"] = key,
+            ["binary"] = binary,
+            ["maxLength"] = maxLength
         };
     }
 

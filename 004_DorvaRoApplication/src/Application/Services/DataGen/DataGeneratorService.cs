@@ -777,6 +777,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
         {
             // On any failure (cancel or a bad value mid-population) the file is removed
             // rather than left behind half filled.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             if (File.Exists(path))
                 File.Delete(path);
             try
