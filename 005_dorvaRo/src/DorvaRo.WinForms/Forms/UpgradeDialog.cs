@@ -22,7 +22,7 @@ internal sealed class UpgradeDialog : Form
     public UpgradeDialog()
     {
         Text = L.T("PurchaseDemoTitle");
-        ClientSize = new Size(900, 560);
+        ClientSize = new Size(UiBuilders.IsMono ? 950 : 900, 560); // Mono's stand-in for Segoe UI is wider
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = MaximizeBox = false;
         FormBorderStyle = FormBorderStyle.None;

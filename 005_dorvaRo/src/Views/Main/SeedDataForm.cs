@@ -131,7 +131,8 @@ internal sealed class SeedDataForm : Form
         Value = value,
         ThousandsSeparator = true,
         Width = 130,
-        TextAlign = HorizontalAlignment.Right
+        // Mono draws the last digits of right-aligned text under the spin buttons.
+        TextAlign = UiBuilders.IsMono ? HorizontalAlignment.Left : HorizontalAlignment.Right
     };
 
     private static TableLayoutPanel CreateCountRow(string label, NumericUpDown box, string hint)
@@ -140,7 +141,7 @@ internal sealed class SeedDataForm : Form
         {
             Text = L.T(hint),
             AutoSize = false,
-            Width = 300,
+            Width = UiBuilders.IsMono ? 330 : 300, // Mono's stand-in for Segoe UI is wider
             TextAlign = ContentAlignment.MiddleLeft,
             ForeColor = Color.Gray
         };
