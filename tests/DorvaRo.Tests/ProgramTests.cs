@@ -78,4 +78,34 @@ public class ProgramTests : IDisposable
         Assert.Equal(0, Run("", "-template", "export", template).Code);
         Assert.Equal(1, RunJob.Invoke(null, new object[] { new[] { template }, provider }));
     }
+
+    [Fact]
+    public async Task A_scheduled_job_is_created_listed_run_disabled_and_deleted_on_the_task_scheduler()
+    {
+        var scheduler = Type.GetType("App.Buttons.TaskSchedulerArgs, DorvaRo", true)!;
+        var host = Type.GetType("App.Buttons.SliceHost, DorvaRo", true)!;
+        object? Call(string method, params object?[] args) => host.GetMethod(method)!.Invoke(null, args);
+        object? Get(object task, string property) => task.GetType().GetProperty(property)!.GetValue(task);
+        object? Task() => ((System.Collections.IEnumerable)Call("GetInstances")!).Cast<object>().SingleOrDefault();
+
+        var create = new System.Diagnostics.ProcessStartInfo((string)scheduler.GetProperty("Program")!.GetValue(null)!) { UseShellExecute = false };
+        create.EnvironmentVariables["DORVARO_DATA_DIR"] = _dir;
+        foreach (var arg in (string[])scheduler.GetMethod("Create")!.Invoke(null, new object?[] { "nightly", "\"/bin/sh\" -c \"exit 3\"", "DAILY", TimeSpan.FromHours(2), null, null })!)
+            create.ArgumentList.Add((string)scheduler.GetMethod("Argument")!.Invoke(null, new object[] { arg })!);
+        using (var process = System.Diagnostics.Process.Start(create)!)
+        {
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+        Assert.Equal(("nightly", true, null), ((string)Get(Task()!, "Name")!, (bool)Get(Task()!, "Enabled")!, Get(Task()!, "LastRun")));
+        Assert.Equal(TimeSpan.FromHours(2), ((DateTime)Get(Task()!, "NextRun")!).TimeOfDay);
+
+        Call("Terminate", "nightly");
+        for (int i = 0; i < 100 && ((bool)Get(Task()!, "Running")! || (int)Get(Task()!, "LastResult")! != 3); i++) await System.Threading.Tasks.Task.Delay(100);
+        Assert.Equal((false, 3), ((bool)Get(Task()!, "Running")!, (int)Get(Task()!, "LastResult")!));
+        Call("SetEnabled", "nightly", false);
+        Assert.False((bool)Get(Task()!, "Enabled")!);
+        Call("WriteValue", "nightly");
+        Assert.Null(Task());
+    }
 }

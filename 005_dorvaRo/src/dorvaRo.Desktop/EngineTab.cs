@@ -162,8 +162,8 @@ internal sealed class EngineForm : Form
 
     private static (int, string) RunCommand(IReadOnlyList<string> args)
     {
-        var psi = new System.Diagnostics.ProcessStartInfo(UiStrings.Bj()) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        var psi = new System.Diagnostics.ProcessStartInfo(TaskSchedulerArgs.Program) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var arg in args) psi.ArgumentList.Add(TaskSchedulerArgs.Argument(arg));
         using var p = System.Diagnostics.Process.Start(psi)!;
         var stderr = p.StandardError.ReadToEnd();
         p.WaitForExit(15000);

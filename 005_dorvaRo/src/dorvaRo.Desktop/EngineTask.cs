@@ -21,6 +21,8 @@ internal static class EngineTask
         Func<IReadOnlyList<string>, (int ExitCode, string Error)> runCommand)
     {
         var boot = trigger == EngineTrigger.Boot;
+        // Under Mono the program is an assembly that the runtime runs: the task starts the runtime with it.
+        var mono = App.Buttons.UiBuilders.IsMono ? v.StartInfo(Resources.UiStrings.LJ()) : null;
         XNamespace ns = TaskNamespace;
         var definition = new XDocument(new XElement(ns + "Task", new XAttribute("version", "1.2"),
             new XElement(ns + "RegistrationInfo", new XElement(ns + "Description", "DorvaRo background engine")),
@@ -40,8 +42,8 @@ internal static class EngineTask
                 new XElement(ns + "RestartOnFailure", new XElement(ns + "Interval", "PT1M"), new XElement(ns + "Count", 3)),
                 new XElement(ns + "Enabled", true)),
             new XElement(ns + "Actions", new XAttribute("Context", "Author"),
-                new XElement(ns + "Exec", new XElement(ns + "Command", executable),
-                    new XElement(ns + "Arguments", Resources.UiStrings.LJ())))));
+                new XElement(ns + "Exec", new XElement(ns + "Command", mono?.FileName ?? executable),
+                    new XElement(ns + "Arguments", mono?.Arguments ?? Resources.UiStrings.LJ())))));
 
         var file = Path.Combine(Path.GetTempPath(), "dorvaRo-engine-" + Guid.NewGuid().ToString("N") + ".xml");
         try

@@ -94,6 +94,8 @@ internal static class SliceHost
         Type? type;
         try { type = Type.GetTypeFromProgID("Schedule.Service"); }
         catch (Exception ex) when (ex is not COMException) { type = null; }
+        // Mono has no Task Scheduler: there its stand-in (stubs/TaskScheduler) takes the service's place.
+        if (type is null && UiBuilders.IsMono) type = typeof(global::DorvaRo.Stubs.TaskScheduler.TaskService);
         if (type is null) throw new COMException(L.T("Tasks.NoScheduler"), ClassNotRegistered);
         var service = Activator.CreateInstance(type)!;
         Call(service, "Connect", []);

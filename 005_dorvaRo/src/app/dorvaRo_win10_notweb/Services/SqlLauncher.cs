@@ -328,7 +328,7 @@ namespace App.ColumnMappingUi
 				UiBuilders.ShowError(this, L.T(Resources.UiStrings.BJ()));
 				return;
 			}
-			ProcessStartInfo startInfo = new ProcessStartInfo(Resources.UiStrings.Bj())
+			ProcessStartInfo startInfo = new ProcessStartInfo(TaskSchedulerArgs.Program)
 			{
 				UseShellExecute = false,
 				CreateNoWindow = true,
@@ -349,7 +349,7 @@ namespace App.ColumnMappingUi
 			}
 			foreach (string item in ScheduleHelper.CreateTaskSchedulerArgs(name, command, Schedules[_cboFrequency.SelectedIndex], _time.Value.TimeOfDay, runAsUser, password))
 			{
-				startInfo.ArgumentList.Add(item);
+				startInfo.ArgumentList.Add(TaskSchedulerArgs.Argument(item));
 			}
 			try
 			{
