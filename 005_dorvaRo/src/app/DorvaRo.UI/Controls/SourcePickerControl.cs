@@ -302,7 +302,9 @@ public sealed class SourcePickerControl : UserControl
         _cboKind.SelectedIndexChanged += (s, e) => { Layout_Kind(); OnSelectionChanged(); };
         _cboConn.SelectedIndexChanged += (s, e) => { _errors.SetError(_cboConn, ""); SyncMode(); ResetDependent(); OnSelectionChanged(); };
         _cboObject.TextChanged += (s, e) => { _errors.SetError(_cboObject, ""); ObjectTextChanged?.Invoke(this, EventArgs.Empty); OnSelectionChanged(); };
-        _cboObject.SelectedIndexChanged += async (s, e) => await LoadKeyColumnsAsync();
+        // Mono raises SelectedIndexChanged for a pick of the item it still has selected (New cleared the box, not
+        // the index) without putting the item's name in the box: the picked name goes in before the columns load.
+        _cboObject.SelectedIndexChanged += async (s, e) => { if (UiBuilders.IsMono && _cboObject.SelectedItem is { } picked) _cboObject.Text = _cboObject.GetItemText(picked); await LoadKeyColumnsAsync(); };
         _txtQuery.TextChanged += (s, e) => _errors.SetError(_txtQuery, "");
         _cboKey.TextChanged += (s, e) => { _errors.SetError(_cboKey, ""); OnSelectionChanged(); };
         _cboKey.DropDown += async (s, e) => await EnsureKeyColumnsAsync();
