@@ -19,7 +19,7 @@ namespace App.Buttons;
 /// firing after the window is closed or hidden. A named mutex keeps a second tray from starting,
 /// and a named event lets another copy ask this one to show its window.</summary>
 internal sealed partial class TrayHost : IDisposable {
-    private const int NeverRun = 267011;
+    private const int NeverRun = 267011, Running = 267009;
     private const string MutexName = "Local\\dorvaRo.Tray";
     private const string ShowEventName = "Local\\dorvaRo.Show";
 
@@ -284,6 +284,9 @@ internal sealed partial class TrayHost : IDisposable {
         var info = L.T(L.Main.Tray.Summary, tasks.Count, tasks.Count(IsFailedRun));
         _icon.Text = info.Length > 63 ? info[..63] : info;
         foreach (var t in tasks) {
+            if (t.LastResult == Running) {// judged by its result when it ends
+                continue;
+            }
             var known = _seen.TryGetValue(t.Name, out var before);
             _seen[t.Name] = t.LastRun;
             if (_first || !IsFailedRun(t)) {
@@ -298,5 +301,5 @@ internal sealed partial class TrayHost : IDisposable {
     }
 
     internal static bool IsFailedRun(TaskInfo task) =>
-        task.LastRun.HasValue && task.LastResult != 0 && task.LastResult != NeverRun;
+        task.LastRun.HasValue && task.LastResult is not (0 or NeverRun or Running);
 }

@@ -74,7 +74,7 @@ public sealed class RegisteredTask(string file)
 
     public int LastTaskResult => _task.LastTaskResult;
 
-    public DateTime NextRunTime => _task.NextRun(DateTime.Now) ?? Never;
+    public DateTime NextRunTime => (_task.Enabled ? _task.NextRun(DateTime.Now) : null) ?? Never;
 
     /// <summary>Starts the task's command, unless it runs already. A command that is not there fails the run
     /// with "file not found", as the scheduler's does.</summary>
@@ -96,10 +96,13 @@ public sealed class RegisteredTask(string file)
         return null;
     }
 
-    /// <summary>Ends the task's running process.</summary>
+    /// <summary>Ends the task's running process, and returns once it has ended.</summary>
     public void Stop(int flags)
     {
-        if (Running) Process.GetProcessById(_task.ProcessId).Kill();
+        if (!Running) return;
+        using var process = Process.GetProcessById(_task.ProcessId);
+        process.Kill();
+        process.WaitForExit();
     }
 
     private bool Running

@@ -264,6 +264,20 @@ public class ApplicationTests : IDisposable
         await _providers.GetProvider(type).ExecuteDdlAsync(target, $"DROP TABLE {table}");
     }
 
+    [Fact]
+    public async Task Data_generation_into_a_sqlite_file_keeps_all_rows_when_the_identity_key_is_skipped()
+    {
+        var path = Path.Combine(_dir, "people.db");
+        var request = new DataGenRequest(new List<ColumnGenPlan>
+        {
+            new() { ColumnName = "id", Category = TypeCategory.Int32, IsPrimaryKey = true, IsIdentity = true, Strategy = GenStrategy.Auto },
+            new() { ColumnName = "name", Category = TypeCategory.Text, MaxLength = 60, Strategy = GenStrategy.PickList, Options = "red, green" },
+        }, 300, Seed: 7);
+        Assert.Equal(300, await new DataGeneratorService(_providers).WriteToFileAsync(path, DataGenFileKind.SqliteDatabase, "people", request));
+        var file = ConnectionProfile.Create("people", DatabaseType.Sqlite, "", 0, path, null, null, null, null, "", null, null);
+        Assert.Equal(300, (await _providers.GetProvider(DatabaseType.Sqlite).FetchPageAsync(file, "people", "name", null, 1000, null)).Count);
+    }
+
     [Theory]
     [MemberData(nameof(Engines))]
     public async Task Integration_sends_a_csv_file_to_a_table_and_a_json_file_to_a_file(DatabaseType type)

@@ -102,6 +102,8 @@ internal sealed class PreviewDialog : Form
         Controls.Add(bottom);
         Controls.Add(tools);
         CancelButton = cancel;
+        // Mono lays the boxes out one line high when the dialog opens: there they are laid out again once it shows.
+        if (UiBuilders.IsMono) Shown += (_, _) => { templateBox.PerformLayout(); previewBox.PerformLayout(); };
         FormClosed += (_, _) => _delay.Dispose();
         RenderPreview();
     }

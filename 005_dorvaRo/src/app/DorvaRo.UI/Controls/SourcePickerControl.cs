@@ -239,8 +239,8 @@ public sealed class SourcePickerControl : UserControl
     public DataOrigin? ResolveOrigin()
     {
         if (Kind == SourceKind.Query)
-            return string.IsNullOrWhiteSpace(_txtQuery.Text) ? null : DataOrigin.Query(_txtQuery.Text.Trim());
-        return string.IsNullOrWhiteSpace(_cboObject.Text) ? null : DataOrigin.Table(_cboObject.Text.Trim());
+            return string.IsNullOrWhiteSpace(_txtQuery.Text) ? null : (DataOrigin?)DataOrigin.Query(_txtQuery.Text.Trim());
+        return string.IsNullOrWhiteSpace(_cboObject.Text) ? null : (DataOrigin?)DataOrigin.Table(_cboObject.Text.Trim());
     }
 
     /// <summary>Shared "missing/invalid input" message, kept in one place so consumers don't duplicate the constant.</summary>
