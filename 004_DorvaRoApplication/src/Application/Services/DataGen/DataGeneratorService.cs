@@ -767,8 +767,8 @@ public sealed class DataGeneratorService : IDataGeneratorService
             IsPrimaryKey = c.IsPrimaryKey,
             IsIdentity = c.IsIdentity
         }).ToList();
-        string pkCol = plannedColumns.FirstOrDefault(c => c.IsPrimaryKey)?.ColumnName
-                       ?? plannedColumns.FirstOrDefault()?.ColumnName ?? Lorem.RowNumberColumn;
+        string? keyCol = plannedColumns.FirstOrDefault(c => c.IsPrimaryKey)?.ColumnName;
+        string pkCol = keyCol ?? plannedColumns.FirstOrDefault()?.ColumnName ?? Lorem.RowNumberColumn;
 
         string? dir = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -786,7 +786,7 @@ public sealed class DataGeneratorService : IDataGeneratorService
                 string dbName = Path.GetFileNameWithoutExtension(path) is { Length: > 0 } n ? n : LocalizedStrings.GetStringEntry4549();
                 var profile = ConnectionProfile.Create(dbName, DatabaseType.Sqlite, "", 0, path, null, null, null, null, Ui.GeneratedGroup, null, null);
                 var writeProvider = _factory.GetProviderFor(profile) ?? throw new InvalidOperationException(Localizer.T(LocalizedStrings.GetStringEntry4550(), profile.Type.ToString()));
-                await writeProvider.CreateTableAsync(profile, tableName, columnSchemas, plannedColumns.FirstOrDefault(c => c.IsPrimaryKey)?.ColumnName, ct).ConfigureAwait(false);
+                await writeProvider.CreateTableAsync(profile, tableName, columnSchemas, keyCol, ct).ConfigureAwait(false);
 
                 bool keepIdentity = plannedColumns.Any(c => c.IsIdentity && ResolveStrategy(c) != GenStrategy.Skip);
                 return await BulkWriteAsync(writeProvider, profile, tableName, request, fkPools, plannedColumns.Select(c => c.ColumnName).ToList(), keepIdentity, progress, ct).ConfigureAwait(false);
