@@ -102,7 +102,9 @@ public sealed class RegisteredTask(string file)
         if (!Running) return;
         using var process = Process.GetProcessById(_task.ProcessId);
         process.Kill();
-        process.WaitForExit();
+        // Mono's WaitForExit returns at once for a process another process started; such a process is gone
+        // only once it is reaped.
+        while (Running) Thread.Sleep(50);
     }
 
     private bool Running

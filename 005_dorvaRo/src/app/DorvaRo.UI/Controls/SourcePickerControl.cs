@@ -267,7 +267,8 @@ public sealed class SourcePickerControl : UserControl
         }
         else if (string.IsNullOrWhiteSpace(_cboObject.Text))
         {
-            _errors.SetError(_cboObject, L.T(Loc.SourcePickerControl_InputMissingObject)); ok = false;
+            // The mark goes on the box's panel: the box fills it, so a mark beside the box would be cut off.
+            _errors.SetError(_cboObject.Parent, L.T(Loc.SourcePickerControl_InputMissingObject)); ok = false;
         }
         if (ShowKey && !_noSqlMode && !KeyOptional && string.IsNullOrWhiteSpace(_cboKey.Text))
         {
@@ -281,7 +282,7 @@ public sealed class SourcePickerControl : UserControl
     public void ClearErrors()
     {
         _errors.SetError(_cboConn, "");
-        _errors.SetError(_cboObject, "");
+        _errors.SetError(_cboObject.Parent, "");
         _errors.SetError(_txtQuery, "");
         _errors.SetError(_cboKey, "");
     }
@@ -301,7 +302,7 @@ public sealed class SourcePickerControl : UserControl
         _cboKind.SelectedIndex = 0;
         _cboKind.SelectedIndexChanged += (s, e) => { Layout_Kind(); OnSelectionChanged(); };
         _cboConn.SelectedIndexChanged += (s, e) => { _errors.SetError(_cboConn, ""); SyncMode(); ResetDependent(); OnSelectionChanged(); };
-        _cboObject.TextChanged += (s, e) => { _errors.SetError(_cboObject, ""); ObjectTextChanged?.Invoke(this, EventArgs.Empty); OnSelectionChanged(); };
+        _cboObject.TextChanged += (s, e) => { _errors.SetError(_cboObject.Parent, ""); ObjectTextChanged?.Invoke(this, EventArgs.Empty); OnSelectionChanged(); };
         // Mono raises SelectedIndexChanged for a pick of the item it still has selected (New cleared the box, not
         // the index) without putting the item's name in the box: the picked name goes in before the columns load.
         _cboObject.SelectedIndexChanged += async (s, e) => { if (UiBuilders.IsMono && _cboObject.SelectedItem is { } picked) _cboObject.Text = _cboObject.GetItemText(picked); await LoadKeyColumnsAsync(); };
