@@ -52,7 +52,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
             AddParam(command, dialect.ParameterPrefix + "tbl",
                 SupportedType == DatabaseType.MySql ? tableName : simpleTable);
 
-            if (cols.Contains("s"))
+            if (cols.Contains(dialect.ParameterPrefix + "s"))
                 AddParam(command, dialect.ParameterPrefix + "s", schema ?? "public");
 
             using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
@@ -106,7 +106,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
         AddParam(command, dialect.ParameterPrefix + "tbl",
             SupportedType == DatabaseType.MySql ? tableName : simpleTable);
 
-        if (refs.Contains("s"))
+        if (refs.Contains(dialect.ParameterPrefix + "s"))
             AddParam(command, dialect.ParameterPrefix + "s", schema ?? "public");
 
         using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
@@ -152,7 +152,7 @@ public abstract partial class DatabaseProviderBase : IDatabaseProvider
             AddParam(command, dialect.ParameterPrefix + "tbl",
                 SupportedType == DatabaseType.MySql ? tableName : simpleTable);
 
-            if (sql.Contains("s"))
+            if (sql.Contains(dialect.ParameterPrefix + "s"))
                 AddParam(command, dialect.ParameterPrefix + "s", schema ?? "public");
 
             var grouped = new Dictionary<string, (bool IsUnique, List<string> Columns)>(StringComparer.OrdinalIgnoreCase);
