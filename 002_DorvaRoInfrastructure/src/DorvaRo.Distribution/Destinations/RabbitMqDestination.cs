@@ -190,7 +190,7 @@ internal sealed class RabbitMqDestination : IIntegrationDestination, IAsyncDispo
 		}
 		catch (AlreadyClosedException ex)
 		{
-			return DeliveryResult.Rejected(Localizer.T(Sql.StringTable.StoredText594(), ex.ShutdownReason?.ReplyText ?? ex.Message));
+			return DeliveryResult.Unknown(Localizer.T(Sql.StringTable.StoredText594(), ex.ShutdownReason?.ReplyText ?? ex.Message));
 		}
 		catch (OperationInterruptedException ex)
 		{
