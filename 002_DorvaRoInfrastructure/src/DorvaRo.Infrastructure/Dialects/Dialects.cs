@@ -51,7 +51,7 @@ public sealed class SqlServerDialect : SqlDialectBase
     }
 
     public override string FormatWatermark(object value, ColumnSchema column)
-        => value is DateTime dt ? $"'{dt.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture)}'" : base.FormatWatermark(value, column);
+        => value is DateTime dt ? $"CAST('{dt.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture)}' AS DATETIME2(7))" : base.FormatWatermark(value, column);
 
     public override string CountExpression => "COUNT_BIG(*)";
 
@@ -175,11 +175,11 @@ public sealed class SqlServerDialect : SqlDialectBase
             WHERE t.name = @p0 AND ic.is_included_column = 0
             GROUP BY i.name, i.is_primary_key, i.is_unique, i.type_desc
             """;
-    public override string BuildCanCreateTable() => "SELECT CAST(1 AS BIT) WHERE HAS_PERMS_BY_NAME(NULL, NULL, 'CREATE TABLE') = 1";
+    public override string BuildCanCreateTable() => "SELECT CAST(1 AS BIT) WHERE HAS_PERMS_BY_NAME(DB_NAME(), 'DATABASE', 'CREATE TABLE') = 1";
     public override string BuildGetForeignKeyRefs(string tableName)
         => """
             SELECT t.name AS table_name
-                 , OBJECT_NAME(fk.parent_object_id) AS constraint_name
+                 , fk.name AS constraint_name
                  , 'FOREIGN KEY (' + STRING_AGG(pc.name, ', ') WITHIN GROUP (ORDER BY fkc.constraint_column_id) + ') REFERENCES ' + OBJECT_NAME(fk.referenced_object_id) + '(' + STRING_AGG(rc.name, ', ') WITHIN GROUP (ORDER BY fkc.constraint_column_id) + ')' AS definition
             FROM sys.foreign_keys fk
             JOIN sys.foreign_key_columns fkc ON fk.object_id = fkc.constraint_object_id
@@ -187,7 +187,7 @@ public sealed class SqlServerDialect : SqlDialectBase
             JOIN sys.columns pc ON fkc.parent_object_id = pc.object_id AND fkc.parent_column_id = pc.column_id
             JOIN sys.columns rc ON fkc.referenced_object_id = rc.object_id AND fkc.referenced_column_id = rc.column_id
             WHERE t.name = @p0
-            GROUP BY t.name, OBJECT_NAME(fk.parent_object_id), fk.referenced_object_id
+            GROUP BY t.name, fk.name, fk.referenced_object_id
             """;
     public override string BuildSetIdentityInsert(string tableName, bool enable)
         => $"SET IDENTITY_INSERT {QuoteIdentifier(tableName)} {(enable ? "ON" : "OFF")}";
