@@ -88,7 +88,7 @@ public sealed class MongoProvider : NoSqlProviderBase
     private static FilterDefinition<BsonDocument> KeyFilter(IDictionary<string, object?> row, string keyColumn)
         => Builders<BsonDocument>.Filter.Eq(StringTable.Text199(), ToBson(row.TryGetValue(keyColumn, out var value) ? value : null));
 
-    public override Task<long> BulkInsertKeyedAsync(
+    public override async Task<long> BulkInsertKeyedAsync(
         ConnectionProfile profile,
         string tableName,
         string keyColumn,
@@ -98,7 +98,17 @@ public sealed class MongoProvider : NoSqlProviderBase
         bool skipDuplicateKeyErrors = false,
         Action<IDictionary<string, object?>, string>? onRowSkipped = null,
         System.Threading.CancellationToken ct = default)
-        => WriteAsync(profile, tableName, rows.Select(row => (WriteModel<BsonDocument>)new InsertOneModel<BsonDocument>(BuildDocument(row, keyColumn, columns))), ct);
+    {
+        try
+        {
+            return await WriteAsync(profile, tableName, rows.Select(row => (WriteModel<BsonDocument>)new InsertOneModel<BsonDocument>(BuildDocument(row, keyColumn, columns))), ct).ConfigureAwait(false);
+        }
+        catch (MongoBulkWriteException<BsonDocument> ex) when (skipDuplicateKeyErrors && ex.WriteConcernError is null && ex.WriteErrors.All(e => e.Category == ServerErrorCategory.DuplicateKey))
+        {
+            foreach (var error in ex.WriteErrors) onRowSkipped?.Invoke(rows[error.Index], error.Message);
+            return rows.Count - ex.WriteErrors.Count;
+        }
+    }
 
     public override Task<long> BulkUpsertAsync(
         ConnectionProfile profile,
