@@ -66,6 +66,11 @@ public sealed class RedisProvider : NoSqlProviderBase
             {
                 var key = RedisProvider.KeyOf(table, row.TryGetValue(keyColumn, out var v) ? v : null);
                 if (replace) tasks.Add(batch.KeyDeleteAsync(key));
+                else
+                {
+                    var cleared = columns.Where(c => row.TryGetValue(c, out var n) && Text(n) is null).Select(c => (RedisValue)c).ToArray();
+                    if (cleared.Length > 0) tasks.Add(batch.HashDeleteAsync(key, cleared));
+                }
 
                 var entries = RedisProvider.ToHashEntries(row, columns);
                 if (entries.Length > 0) tasks.Add(batch.HashSetAsync(key, entries));
