@@ -78,8 +78,8 @@ public class CacheProvider(DatabaseType type = DatabaseType.Cache) : DatabasePro
         using var cmd  = CreateCommand(conn, """
             SELECT TABLE_NAME, TABLE_SCHEMA
             FROM   INFORMATION_SCHEMA.TABLES
-            WHERE  TABLE_TYPE   = 'TABLE'
-              AND  TABLE_SCHEMA NOT IN ('%SYS', 'INFORMATION_SCHEMA', '%Dictionary', 'SQLUser', 'HSAUDIT', 'CACHELIB')
+            WHERE  TABLE_TYPE   = 'BASE TABLE'
+              AND  TABLE_SCHEMA NOT IN ('%SYS', 'INFORMATION_SCHEMA', '%Dictionary', 'HSAUDIT', 'CACHELIB')
               AND  TABLE_SCHEMA NOT LIKE '%ISC%'
               AND  TABLE_SCHEMA NOT LIKE 'rdm%'
               AND  TABLE_NAME   NOT LIKE '%Dictionary%'
