@@ -24,7 +24,7 @@ public class PostgreSqlProvider : DatabaseProviderBase
 
     private readonly DatabaseType _type;
     private readonly PostgreSqlDialect _dialect = new();
-    private readonly Dictionary<string, NpgsqlDbType?[]> _copyTypeCache = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, NpgsqlDbType?[]> _copyTypeCache = new();
 
     // Per-(connection+command text) mask of result columns whose type Npgsql cannot read;
     // true = request the column as unknown (text).
