@@ -96,7 +96,7 @@ public sealed class OracleDialect : SqlDialectBase
         "AND table_name = :tableName)";
 
     public override string BuildGetForeignKeyRefs(string tableName) =>
-        "SELECT cc.column_name AS Column, rc.table_name AS RefTable, rcc.column_name AS RefColumn " +
+        "SELECT cc.column_name AS \"Column\", rc.table_name AS RefTable, rcc.column_name AS RefColumn " +
         "FROM user_constraints c JOIN user_cons_columns cc ON cc.constraint_name = c.constraint_name " +
         "JOIN user_constraints rc ON rc.constraint_name = c.r_constraint_name " +
         "JOIN user_cons_columns rcc ON rcc.constraint_name = rc.constraint_name AND rcc.position = cc.position " +
@@ -114,7 +114,7 @@ public sealed class OracleDialect : SqlDialectBase
         TypeCategory.Date         => "DATE",
         TypeCategory.Time         => "TIMESTAMP",
         TypeCategory.Guid         => "RAW(16)",
-        TypeCategory.Text         => c.MaxLength is > 0 and <= 4000 ? $"NVARCHAR2({c.MaxLength})" : "NCLOB",
+        TypeCategory.Text         => c.MaxLength is > 0 and <= 2000 ? $"NVARCHAR2({c.MaxLength})" : "NCLOB",
         TypeCategory.Binary       => "BLOB",
         TypeCategory.Json         => "NCLOB",
         _                         => "NCLOB"
