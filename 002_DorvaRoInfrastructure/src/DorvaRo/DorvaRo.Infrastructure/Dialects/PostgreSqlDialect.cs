@@ -144,7 +144,7 @@ public sealed class PostgreSqlDialect : SqlDialectBase
         TypeCategory.Double        => "DOUBLE PRECISION",
         TypeCategory.DateTime     => "TIMESTAMP",
         TypeCategory.Date         => "DATE",
-        TypeCategory.Time         => "TIMESTAMPTZ",
+        TypeCategory.Time         => "TIME",
         TypeCategory.Guid         => "UUID",
         TypeCategory.Text         => c.MaxLength is > 0 and <= 10_485_760 ? $"VARCHAR({c.MaxLength})" : "TEXT",
         TypeCategory.Binary       => "BYTEA",
