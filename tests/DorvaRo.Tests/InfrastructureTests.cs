@@ -150,6 +150,11 @@ public class InfrastructureTests : IDisposable
         await provider.ApplyEditsAsync(profile, "customers", statements);
         var rows = await provider.FetchPageAsync(profile, "customers", "id", null, 10, null);
         Assert.Equal(new[] { "1 Anna", "3 Cy" }, rows.Select(r => $"{r["id"]} {r["name"]}"));
+
+        // Only a sole INTEGER primary key is SQLite's rowid; the first column of a composite key keeps the values written.
+        Assert.True(schema.Single(c => c.ColumnName == "id").IsIdentity);
+        await provider.ExecuteDdlAsync(profile, "CREATE TABLE lines (order_id INTEGER, line INTEGER, PRIMARY KEY (order_id, line))");
+        Assert.DoesNotContain(await provider.GetColumnsAsync(profile, "lines"), c => c.IsIdentity);
     }
 
     [Theory]

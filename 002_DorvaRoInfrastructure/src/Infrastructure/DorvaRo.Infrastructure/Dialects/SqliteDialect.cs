@@ -50,7 +50,7 @@ public sealed class SqliteDialect : SqlDialectBase
     public override string BuildGetColumns(string tableName) =>
         "select p.name as COLUMN_NAME, p.type as DATA_TYPE, null as MAX_LENGTH, null as NUMERIC_PRECISION, null as NUMERIC_SCALE, "
         + "case when p.\"notnull\" = 1 then 0 else 1 end as IS_NULLABLE, case when p.pk > 0 then 1 else 0 end as IS_PRIMARY_KEY, "
-        + "case when p.pk = 1 and lower(p.type) = 'integer' then 1 else 0 end as IS_IDENTITY, p.dflt_value as COLUMN_DEFAULT, "
+        + "case when p.pk = 1 and lower(p.type) = 'integer' and (select count(*) from pragma_table_info(@tableName) k where k.pk > 0) = 1 then 1 else 0 end as IS_IDENTITY, p.dflt_value as COLUMN_DEFAULT, "
         + "p.cid + 1 as ORDINAL_POSITION from pragma_table_info(@tableName) p order by p.cid";
 
     public override string? BuildGetForeignKeyColumns(string tableName) =>
