@@ -131,8 +131,7 @@ namespace DorvaRo.Infrastructure.Integration
             {
                 // Finishing the handshake is the point.
                 using var ssl = new SslStream(client.GetStream(), leaveInnerStreamOpen: false);
-                await ssl.AuthenticateAsClientAsync(host)
-                         .ConfigureAwait(false);
+                await ssl.AuthenticateAsClientAsync(host).WaitAsync(timeout.Token).ConfigureAwait(false);
             }
         }
     }
