@@ -269,9 +269,12 @@ public sealed class CouchbaseProvider() : NoSqlProviderBase(new CouchbaseConnect
             if (merged.Count == 0) continue;
             var values = string.Join(StringTable.Text331(), merged.Select(m =>
                 $"{StringTable.FetchString865()}{Quote(m.Id)}{StringTable.Text331()}{m.Doc.ToJsonString()}{StringTable.Text244()}"));
-            await PostAsync(profile,
+            var op = await PostAsync(profile,
                 StringTable.FetchString867() + Keyspace(ks) + StringTable.FetchString868() + values,
                 ct).ConfigureAwait(false);
+            var status = op?[StringTable.FetchString875()]?.GetValue<string>();
+            if (status is not null && status != StringTable.FetchString876())
+                throw new InvalidOperationException(StringTable.FetchString877() + (op?[StringTable.FetchString878()]?.ToJsonString() ?? status));
             total += merged.Count;
         }
         return total;
