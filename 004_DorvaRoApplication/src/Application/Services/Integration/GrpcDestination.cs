@@ -13,7 +13,7 @@ namespace DorvaRo.Application.Services.Integration;
 /// <summary>
 /// Sends rows to a gRPC endpoint, no binary dependencies: requests are translated
 /// from the JSON model values by <see cref="ProtoSchema"/>, sent as unary <c>POST /Service/Method</c>
-/// over HTTP/2 with an <c>application/proto</c> body, and every
+/// over HTTP/2 with an <c>application/grpc</c> body, and every
 /// failure — including the HTTP/200-with-<c>grpc-status</c> convention — is classified by its
 /// gRPC status code. Only unary methods are accepted.
 /// </summary>
@@ -174,7 +174,7 @@ public sealed class GrpcDestination : IIntegrationDestination, IAsyncDisposable
                 _address + "/" + _method.Service + "/" + _method.Name);
             msg.Version = new Version(2, 0);
             msg.Content = new ByteArrayContent(frame);
-            msg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/proto");
+            msg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/grpc");
             msg.Headers.TE.Add(new TransferCodingWithQualityHeaderValue("trailers"));
             msg.Headers.TryAddWithoutValidation("grpc-timeout", _timeoutSeconds + "S");
             msg.Headers.TryAddWithoutValidation("user-agent", "DorvaRo/1.0");
