@@ -180,18 +180,22 @@ public class JobTests : IDisposable
             """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-03-26"}}""",
             """{"jsonrpc":"2.0","method":"notifications/initialized"}""",
             """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
-            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"list_tables","arguments":{"connection":"src"}}}""");
+            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"list_tables","arguments":{"connection":"src"}}}""",
+            """{"jsonrpc":"2.0","id":4,"method":"tools/call","params":{"name":"get_job","arguments":{"name":"copy.json"}}}""");
+        File.WriteAllText(Path.Combine(_dir, "copy.json"), """{"nome":"copy","tipo":"sync","origem":{"db":"src","object":"customers","key":"id"},"destino":{"db":"src","object":"copy"}}""");
         var output = new StringWriter();
         await server.RunAsync(new StringReader(input), output);
 
         var replies = output.ToString().Split('\n').Where(l => l.Trim().Length > 0).Select(l => JsonNode.Parse(l)!).ToList();
-        Assert.Equal(3, replies.Count);   // the notification gets no answer
+        Assert.Equal(4, replies.Count);   // the notification gets no answer
         Assert.Equal("2025-03-26", replies[0]["result"]!["protocolVersion"]!.GetValue<string>());
         Assert.Contains("list_tables", replies[1]["result"]!["tools"]!.AsArray().Select(t => t!["name"]!.GetValue<string>()));
         var call = replies[2]["result"]!;
         Assert.False(call["isError"]!.GetValue<bool>());
         var tables = JsonNode.Parse(call["content"]![0]!["text"]!.GetValue<string>())!;
         Assert.Contains("customers", tables["tables"]!.AsArray().Select(t => t!.GetValue<string>()));
+        // A key column's name is not a secret: get_job hands it back as written.
+        Assert.Equal("id", JsonNode.Parse(replies[3]["result"]!["content"]![0]!["text"]!.GetValue<string>())!["origem"]!["key"]!.GetValue<string>());
     }
 
     [Fact]

@@ -288,7 +288,8 @@ public sealed partial class McpServer
         ["password", "passwd", "secret", "token", "api_key", "apikey", "key", "sas", "credential"];
 
     private static bool SecretKey(string name) =>
-        SecretWords.Any(word => name.Contains(word, StringComparison.OrdinalIgnoreCase));
+        !name.Equals("key", StringComparison.OrdinalIgnoreCase)   // a key column name, not a secret
+        && SecretWords.Any(word => name.Contains(word, StringComparison.OrdinalIgnoreCase));
 
     private static void Redact(JsonNode? node)
     {
