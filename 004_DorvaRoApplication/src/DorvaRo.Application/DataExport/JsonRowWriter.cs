@@ -88,9 +88,20 @@ internal sealed class JsonRowWriter : IRowWriter,
          case ulong u:
             _writer.WriteNumberValue(u);
             break;
-         case float or double or decimal:
-            _writer.WriteNumberValue(Convert.ToDecimal(value,
-               CultureInfo.InvariantCulture));
+         case float f when float.IsNaN(f) || float.IsInfinity(f):
+            _writer.WriteStringValue(f.ToString(CultureInfo.InvariantCulture));
+            break;
+         case double d when double.IsNaN(d) || double.IsInfinity(d):
+            _writer.WriteStringValue(d.ToString(CultureInfo.InvariantCulture));
+            break;
+         case float f:
+            _writer.WriteRawValue(f.ToString("R", CultureInfo.InvariantCulture));
+            break;
+         case double d:
+            _writer.WriteRawValue(d.ToString("R", CultureInfo.InvariantCulture));
+            break;
+         case decimal m:
+            _writer.WriteNumberValue(m);
             break;
          case DateTime dt:
             _writer.WriteStringValue(dt.ToString(DataIO.IsoDateTimeFormat,
