@@ -15,7 +15,7 @@ public static class ConnectionHints
 		switch (type)
 		{
 			case DatabaseType.SqlServer:
-				if (Has("access")) return "app.hint.msrange";
+				if (Has("access") && !Has("not accessible")) return "app.hint.msrange";
 				if (timedOut || Has("timeout", "timed out", "超时")) return "app.hint.timeout";
 				break;
 			case DatabaseType.MySql or DatabaseType.MariaDb:
