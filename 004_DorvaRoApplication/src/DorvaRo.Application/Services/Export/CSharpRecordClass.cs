@@ -68,7 +68,7 @@ public static partial class CSharpRecordClass
             byte or short or int => System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) ?? "0",
             DateTime dt => $"new DateTime({dt.Year}, {dt.Month}, {dt.Day}, {dt.Hour}, {dt.Minute}, {dt.Second})",
             Guid gu => $"new Guid(\"{gu}\")",
-            byte[] bytes => $"new Byte[] {{ {System.Convert.ToHexString(bytes)} }}",
+            byte[] bytes => $"new Byte[] {{ {string.Join(", ", bytes.Select(b => $"0x{b:X2}"))} }}",
             _ => $"{v!.GetType().Name}.Parse({ScriptWriter2.EscapeCSharpString(System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) ?? "null")})"
         };
         return value;
