@@ -91,7 +91,8 @@ public sealed class TissGuide
                 var own = stripped.StartsWith("<?xml", StringComparison.Ordinal)
                     ? stripped[(stripped.IndexOf("?>", StringComparison.Ordinal) + 2)..]
                     : stripped;
-                root = XDocument.Parse($"<guide>{own}</guide>").Root!.Elements().First();
+                root = XDocument.Parse($"<guide>{own}</guide>").Root!.Elements().FirstOrDefault()
+                    ?? throw malformed;
                 problems.Add(Hl7Unreadable.MalformedXml.Label());
             }
             catch (XmlException)
