@@ -194,6 +194,10 @@ public sealed class DatabaseTableDestination : IIntegrationDestination, System.I
             {
                 rows[i] = row;
             }
+            else
+            {
+                results[i] = DeliveryResult.Rejected(Localizer.T("dest.table.no_match", _table));
+            }
         }
 
         var indices = Enumerable.Range(0, batch.Count).Where(i => rows[i] != null).ToList();
