@@ -83,7 +83,7 @@ public static class DbLinkRecordReader
         var schemaCol = new[] { "TABLE_SCHEMA", "SCHEMA_NAME" }.FirstOrDefault(schema.Columns.Contains);
         return schema.Rows.Cast<DataRow>()
             .Where(r => typeCol is null
-                        || r[typeCol]?.ToString() is "SYSTEM TABLE" or "SYSTEM VIEW" or "INTERNAL TABLE")
+                        || r[typeCol]?.ToString() is "TABLE" or "VIEW")
             .Select(r => schemaCol is { } sc && r[sc] is string sch && sch.Length > 0
                 ? $"{sch}.{r[nameCol]}" : $"{r[nameCol]}")
             .Distinct()
