@@ -305,6 +305,7 @@ public sealed class IntegrationService : IIntegrationService
         string? fatal = null;
         var cancelled = false;
         var reachedEnd = false;
+        var limited = false;
         try
         {
             run.Open(_logsFolder);
@@ -331,7 +332,7 @@ public sealed class IntegrationService : IIntegrationService
                     if (retry.Remaining == 0) break;
                     if (!retry.Take(position, key.Length > 0 ? key : null)) continue;
                 }
-                if (limit > 0 && run.Read >= limit) break;
+                if (limit > 0 && run.Read >= limit) { limited = _license?.MaxRowsPerRun is null; break; }   // under a licence's row cap a run ends at its limit, as a sync does
                 run.Read++;
 
                 var (values, errors) = shaper.Shape(record, new TransformContext(position, runId));
@@ -356,9 +357,10 @@ public sealed class IntegrationService : IIntegrationService
             if (fatal is null && pending.Count > 0)
             {
                 await run.SendAsync(destination, pending, ct).ConfigureAwait(false);
+                if (checkpointing && limited) SaveCheckpoint(definition, signature, runId, pending[^1].Envelope.RecordNumber, pending[^1].Key, run);
                 if (run.ShouldStop(definition.Execution)) fatal = run.StopMessage(definition.Execution);
             }
-            reachedEnd = fatal is null;
+            reachedEnd = fatal is null && !limited;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
