@@ -396,7 +396,7 @@ public sealed partial class SyncService : ISyncService
                                 if (state.processed > 0 && scope.operation.Mode != SyncMode.UpdateOnly)
                                     await CountRowsAsync(run.dstProvider, run.dstProfile, run.destTable, scope.operation, state.ReportProgress).ConfigureAwait(false);
                                 if (state.processed > 0)
-                                    await VerifyKeyUniquenessAsync(run.dstProvider, run.dstProfile, run.destTable, plan.DestKey, state.ReportProgress).ConfigureAwait(false);
+                                    await VerifyKeyUniquenessAsync(run.dstProvider, run.dstProfile, run.destTable, run.destKey, state.ReportProgress).ConfigureAwait(false);
                             }
 
                             if (run.producerError is OperationCanceledException && !cancellationToken.IsCancellationRequested)
