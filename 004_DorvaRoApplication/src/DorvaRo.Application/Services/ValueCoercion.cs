@@ -227,7 +227,7 @@ public static partial class ValueCoercion
             return DateTimeOffset.FromUnixTimeMilliseconds(number).UtcDateTime;
         if (magnitude < 100000000000000000L)
             return DateTimeOffset.FromUnixTimeMilliseconds(number / 1000L).UtcDateTime;
-        return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(number);
+        return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(number / 100L);
     }
 
     private static bool TryParseCompactDate(long number, out DateTime date)
