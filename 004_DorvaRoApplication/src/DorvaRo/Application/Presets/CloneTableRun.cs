@@ -71,7 +71,7 @@ public static class CloneTableRun
 
             var cols = await source.Provider.GetColumnsAsync(source.Profile,
                 DataOrigin.Table(name), ct).ConfigureAwait(false);
-            if (cols.Count == 0) { missing.Add(name); continue; }
+            if (cols.Count == 0) { missing.Add(name); dropped.Remove(dest); continue; }
             var pkParts = cols.Where(c => c.IsPrimaryKey).Select(c => c.ColumnName);
             var pk = KeyList.Join(pkParts);
             var idx = await source.Provider.GetIndexesAsync(source.Profile, name, ct).ConfigureAwait(false);
