@@ -160,10 +160,10 @@ public sealed class FhirResource
         for (var i = 0; i < entries.Count; i++)
         {
             // Only an element carrying a string resourceType is a resource.
-            if (entries[i]?[FhirResourceTypes.Resource] is JsonObject inner
+            if ((entries[i] as JsonObject)?[FhirResourceTypes.Resource] is JsonObject inner
                     && inner[FhirBody.ResourceType] is JsonNode nt && nt.GetValueKind() == JsonValueKind.String)
                 resources.AddRange(Of(inner, version));
-            else if (entries[i]?[FhirResourceTypes.Resource] is not null)
+            else if ((entries[i] as JsonObject)?[FhirResourceTypes.Resource] is not null)
                 resources.Add(NotReadable($"{Resource.EntryPrefix}{i + 1}{Resource.EntryNotResource}", Hl7Unreadable.NotFhir));
         }
         if (resources.Count == 0)
