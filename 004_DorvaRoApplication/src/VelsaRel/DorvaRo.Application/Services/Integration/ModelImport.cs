@@ -46,7 +46,7 @@ public static class ModelImport
         // A Swagger / OpenAPI document: model one of the schemas it declares.
         if (root is JsonObject doc && (doc.ContainsKey("swagger") || doc.ContainsKey("openapi")))
         {
-            var ops = (doc["components"]?["schemas"] ?? doc["paths"]) as JsonObject;
+            var ops = (doc["components"]?["schemas"] ?? doc["definitions"] ?? doc["paths"]) as JsonObject;
             var names = ops?.Select(p => p.Key).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList() ?? new List<string>();
             if (names.Count == 0) throw new InvalidDataException(Localizer.T("This Swagger document describes no operations."));
             // More than one schema and no choice yet: hand the names back so the caller can ask.
@@ -188,7 +188,7 @@ public static class ModelImport
             }
             JsonNode? target = rootDoc;
             foreach (var seg in refText.Substring(2).Split('/'))
-                target = target?[seg.Replace("~1", "/").Replace("~0", "~")];
+                target = (target as JsonObject)?[seg.Replace("~1", "/").Replace("~0", "~")];
             if (target is not JsonObject resolved)
             {
                 notes.Add(Localizer.T("“%1” → “%2” does not resolve to a subschema.", path, refText));
