@@ -84,9 +84,10 @@ public static class CurlCommand
                     break;
                 case "-d" or "--data" or "--data-raw" or "--data-binary" or "--data-ascii":
                     body = body is null ? Arg(tokens, ref i, token) : body + "&" + Arg(tokens, ref i, token);
+                    formEncoded = true;
                     break;
                 case "--data-urlencode":
-                    body = body is null ? Arg(tokens, ref i, token) : body + "&" + Arg(tokens, ref i, token);
+                    body = body is null ? UrlEncodeData(Arg(tokens, ref i, token)) : body + "&" + UrlEncodeData(Arg(tokens, ref i, token));
                     formEncoded = true;
                     break;
                 case "--json": body = Arg(tokens, ref i, token); json = true; break;
@@ -311,6 +312,13 @@ public static class CurlCommand
             }
         }
         return 0;
+    }
+
+    /// <summary>Encodes a --data-urlencode value: "content", "=content" or "name=content", where only the content is encoded.</summary>
+    private static string UrlEncodeData(string s)
+    {
+        var equals = s.IndexOf('=');
+        return equals < 0 ? EncodeQueryComponent(s) : (equals == 0 ? "" : s[..equals] + "=") + EncodeQueryComponent(s[(equals + 1)..]);
     }
 
     private static string EncodeQueryComponent(string s)
