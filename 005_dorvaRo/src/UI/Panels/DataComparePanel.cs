@@ -414,7 +414,7 @@ public sealed class DataComparePanel : UserControl
 
         try
         {
-            if (string.Equals(Path.GetExtension(dlg.FileName), ".md", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Path.GetExtension(dlg.FileName), ".csv", StringComparison.OrdinalIgnoreCase))
             {
                 File.WriteAllText(dlg.FileName,
                     CompareReport.ToCsv(op, result, DateTime.Now),
