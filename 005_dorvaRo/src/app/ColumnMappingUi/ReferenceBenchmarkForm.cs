@@ -309,15 +309,16 @@ internal sealed class ReferenceBenchmarkForm : Form
         try
         {
             var result = await Task.Run(() => _bench.RunAsync(req, progress, _cts.Token));
+            if (IsDisposed) return;
 
             DiffReportWriter.AppendDiffLines(_log, result.ReportLines);
             _lastHtml = string.IsNullOrEmpty(result.HtmlPath) ? null : result.HtmlPath;
             _btnReport.Enabled = _lastHtml is not null;
             OpenReport();
         }
-        catch (OperationCanceledException) { AppendLog(L.T(Strings.BmCancelled), Color.Orange); }
-        catch (Exception ex) { AppendLog(L.T(Strings.LogPrefix) + ex.Message, Color.OrangeRed); }
-        finally { SetRunning(false); _cts.Dispose(); _cts = null; }
+        catch (OperationCanceledException) { if (!IsDisposed) AppendLog(L.T(Strings.BmCancelled), Color.Orange); }
+        catch (Exception ex) { if (!IsDisposed) AppendLog(L.T(Strings.LogPrefix) + ex.Message, Color.OrangeRed); }
+        finally { if (!IsDisposed) SetRunning(false); _cts.Dispose(); _cts = null; }
     }
 
     private void SetRunning(bool running)
