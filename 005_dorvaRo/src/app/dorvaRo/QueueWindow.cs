@@ -18,6 +18,7 @@ internal sealed class JobDashboardForm : Form
     private readonly CancellationTokenSource _closing = new();
     private EngineSnapshot _state = new([], [], []);
     private bool _busy;
+    private bool _polling;
 
     public JobDashboardForm() : this(IEngineJobApi.Create()) { }
 
@@ -71,7 +72,7 @@ internal sealed class JobDashboardForm : Form
         Controls.Add(toolbar);
         Controls.Add(UiBuilders.CreateSectionHeader(Text, null));
         _unavailable.Text = L.T(Resources.UiStrings.QueueAdminUnavailable);
-        _timer.Tick += async (_, _) => await RunBusyAsync(() => Task.CompletedTask);
+        _timer.Tick += async (_, _) => { _polling = true; try { await RunBusyAsync(() => Task.CompletedTask); } finally { _polling = false; } };
         Load += async (_, _) => { await RunBusyAsync(() => Task.CompletedTask); _timer.Start(); };
         FormClosed += (_, _) => { _timer.Dispose(); _closing.Cancel(); ( _view as IDisposable )?.Dispose(); };
     }
@@ -116,7 +117,7 @@ internal sealed class JobDashboardForm : Form
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or ArgumentException or IOException)
         {
             ShowUnavailable(true);
-            if (!_timer.Enabled) UiBuilders.ShowError(this, L.T(Resources.UiStrings.QueueAdminActionFailed, ex.Message));
+            if (!_polling) UiBuilders.ShowError(this, L.T(Resources.UiStrings.QueueAdminActionFailed, ex.Message));
         }
         finally { _busy = false; }
     }
