@@ -50,7 +50,7 @@ internal static class SliceHost
     public static void SetEnabled(string name, bool enabled)
     {
         var task = Task(name);
-        task.GetType().InvokeMember("Enabled", BindingFlags.SetProperty, null, task, [enabled]);
+        Invoke(task, "Enabled", BindingFlags.SetProperty, [enabled]);
     }
 
     /// <summary>The task's state and last result, as one line.</summary>
