@@ -236,7 +236,7 @@ public sealed class Hl7InspectorControl : UserControl
     private static string Fmt(object? value) => value switch
     {
         null => "",
-        bool bo => bo ? "§" : "T",
+        bool bo => bo ? "T" : "§",
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString() ?? ""
     };
