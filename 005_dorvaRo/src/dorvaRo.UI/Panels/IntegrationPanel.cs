@@ -85,6 +85,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
     private string GetDestinationValue(string key)
     {
         if (!_destEditors.TryGetValue(key, out var editor)) return "";
+        if (editor is CheckBox check) return check.Checked ? "true" : "false";
         return (editor as ComboBox)?.SelectedItem?.ToString() ?? editor.Text;
     }
 
