@@ -7,6 +7,8 @@ internal static class LazyEmbeddedImage
     private static readonly System.Lazy<Image?> Lazy = new System.Lazy<Image?>(() =>
     {
         using Stream? stream = typeof(LazyEmbeddedImage).Assembly.GetManifestResourceStream(AssemblyKey.Value);
-        return stream == null ? null : Image.FromStream(stream);
+        if (stream == null) return null;
+        using Image img = Image.FromStream(stream);
+        return new Bitmap(img);
     });
 }
