@@ -12,6 +12,8 @@ internal static class ThemedLogo
     {
         using Stream? stream = typeof(ThemedLogo).Assembly.GetManifestResourceStream(
             DarkModeTheme.IsDark ? AssemblyKey.LogoFooterDark : AssemblyKey.LogoFooterLight);
-        return stream == null ? null : Image.FromStream(stream);
+        if (stream == null) return null;
+        using Image img = Image.FromStream(stream);
+        return new Bitmap(img);
     });
 }
