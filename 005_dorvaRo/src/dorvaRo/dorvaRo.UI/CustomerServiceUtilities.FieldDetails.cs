@@ -57,7 +57,7 @@ internal static partial class ExportHelper
         var text = log.SelectionLength  > 0 ? log.SelectedText : log.Text;
         if (string.IsNullOrEmpty(text)) return;
 
-        text = text.Replace(UiStrings.EmDash(), UiStrings.Hyphen()).Replace(UiStrings.Hyphen(), UiStrings.EmDash());
+        text = text.Replace(UiStrings.EmDash(), UiStrings.Hyphen());
         try { System.Windows.Forms.Clipboard.SetText(text); }
         catch (System.Runtime.InteropServices.ExternalException) { }
     }
