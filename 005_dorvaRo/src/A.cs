@@ -151,7 +151,7 @@ internal sealed partial class TrayHost : IDisposable {
             return;
         }
         _engineOwner = owner;
-        _engine = new JobEngine(() => AppSettings2.Load().ToEngineConfig(), (launch, token) => v.A(launch, token), null);
+        _engine = new JobEngine(() => AppSettings2.Load().ToEngineConfig(), (launch, token) => EngineLauncher.LaunchAsync(launch, token), null);
         _engine.HoldRepeats(AppSettings2.Load().SchedulesPaused || !LicenseHelper.IsAllowed(LicenseCapability.EngineService));
         RegisterRepeats(_engine);
     }

@@ -22,7 +22,7 @@ internal static class EngineTask
     {
         var boot = trigger == EngineTrigger.Boot;
         // Under Mono the program is an assembly that the runtime runs: the task starts the runtime with it.
-        var mono = App.Buttons.UiBuilders.IsMono ? v.StartInfo(Resources.UiStrings.LJ()) : null;
+        var mono = App.Buttons.UiBuilders.IsMono ? EngineLauncher.StartInfo(Resources.UiStrings.LJ()) : null;
         XNamespace ns = TaskNamespace;
         var definition = new XDocument(new XElement(ns + "Task", new XAttribute("version", "1.2"),
             new XElement(ns + "RegistrationInfo", new XElement(ns + "Description", "DorvaRo background engine")),

@@ -45,8 +45,8 @@ internal sealed partial class McpConfigDialog : SettingsDialogBase
             {
                 [Resources.UiStrings.pk()] = new JsonObject
                 {
-                    [Resources.UiStrings.aei()] = v.Command()[0],
-                    [Resources.UiStrings.aeJ()] = new JsonArray([.. v.Command().Skip(1).Append(Resources.UiStrings.Li()).Select(a => (JsonNode)a)]),
+                    [Resources.UiStrings.aei()] = EngineLauncher.Command()[0],
+                    [Resources.UiStrings.aeJ()] = new JsonArray([.. EngineLauncher.Command().Skip(1).Append(Resources.UiStrings.Li()).Select(a => (JsonNode)a)]),
                 },
             },
         };

@@ -42,7 +42,7 @@ namespace App.ColumnMappingUi
 
 		public static string BuildCommandLine(string jobFile)
 		{
-			return Resources.UiStrings.aV() + string.Join(Resources.UiStrings.av(), v.Command()) + Resources.UiStrings.av() + jobFile + Resources.UiStrings.av() + Path.ChangeExtension(jobFile, Resources.UiStrings.aW()) + Resources.UiStrings.aV();
+			return Resources.UiStrings.aV() + string.Join(Resources.UiStrings.av(), EngineLauncher.Command()) + Resources.UiStrings.av() + jobFile + Resources.UiStrings.av() + Path.ChangeExtension(jobFile, Resources.UiStrings.aW()) + Resources.UiStrings.aV();
 		}
 
 		internal static string GetJobsFolder(string configured = null)

@@ -158,7 +158,7 @@ internal static async Task<(int Code, string Message)> RunEngineJobAsync(string 
     }
 
     var b = z.ToEngineConfig().Queues.FirstOrDefault(w => w.Name == UiStrings.aFq()) ?? new EngineQueue(UiStrings.aFq(), 1, 5, 0d, 0);
-    return await v.A(x, new EngineLimits(b.CpuCores, b.MemoryMb), y).ConfigureAwait(false);
+    return await EngineLauncher.LaunchAsync(x, new EngineLimits(b.CpuCores, b.MemoryMb), y).ConfigureAwait(false);
 }
 
 static async Task<(int, string)?> RunRemoteAsync(AppSettings2 x, string y, CancellationToken z) {

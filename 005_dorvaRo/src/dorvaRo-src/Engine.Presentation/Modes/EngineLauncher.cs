@@ -10,17 +10,17 @@ namespace App.Buttons;
 /// <summary>How the engine runs a job: the job file in a child dorvaRo process (the command line's job run), its
 /// console output kept as the run's log, within the limits of its queue: the CPU cores it may use and the memory
 /// it may take (the process is ended when it takes more).</summary>
-internal static class v
+internal static class EngineLauncher
 {
     /// <summary>The engine's launch of one run.</summary>
-    public static async Task<EngineResult> A(EngineLaunch launch, CancellationToken ct)
+    public static async Task<EngineResult> LaunchAsync(EngineLaunch launch, CancellationToken ct)
     {
         var (code, log, usage) = await RunAsync(launch.File, launch.Limits, launch.TraceParent, ct).ConfigureAwait(false);
         return new EngineResult(code, log, usage);
     }
 
     /// <summary>One job file run to its end: the exit code and the log.</summary>
-    public static async Task<(int Code, string Message)> A(string file, EngineLimits limits, CancellationToken ct)
+    public static async Task<(int Code, string Message)> LaunchAsync(string file, EngineLimits limits, CancellationToken ct)
     {
         var (code, log, _) = await RunAsync(file, limits, null, ct).ConfigureAwait(false);
         return (code, log);

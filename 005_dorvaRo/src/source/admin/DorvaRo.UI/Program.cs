@@ -340,7 +340,7 @@ internal static class Program
 
             if (RestartRequested)
             {
-                try { _ = Process.Start(v.StartInfo()); }
+                try { _ = Process.Start(EngineLauncher.StartInfo()); }
                 catch { }
             }
 

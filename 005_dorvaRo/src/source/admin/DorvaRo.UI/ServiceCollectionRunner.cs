@@ -58,7 +58,7 @@ internal static class ServiceCollectionRunner
         }
 
         var settings = AppSettings2.Load();
-        using var engine = new JobEngine(() => AppSettings2.Load().ToEngineConfig(), (launch, token) => v.A(launch, token));
+        using var engine = new JobEngine(() => AppSettings2.Load().ToEngineConfig(), (launch, token) => EngineLauncher.LaunchAsync(launch, token));
         foreach (var repeat in settings.EngineRepeats)
         {
             try
