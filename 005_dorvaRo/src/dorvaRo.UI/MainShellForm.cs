@@ -177,7 +177,7 @@ public sealed partial class MainShellForm : Form
         };
         _split.Panel1.Controls.Add(leftPanel);
 
-        _rightTabs = new IHeaderLayout { Dock = DockStyle.Fill };
+        _rightTabs = new ShellTabControl { Dock = DockStyle.Fill };
         leftHeader.SizeChanged += handlers.OnHeaderLayoutChanged;
         leftHeader.LocationChanged += handlers.OnHeaderSizeChanged;
         handlers.ApplyLeftHeaderLayout();
@@ -228,7 +228,7 @@ public sealed partial class MainShellForm : Form
             else
                 _functionsMenu.DropDownItems.Add(page.Text, null, activator.OnPageActivated);
         }
-        ((IHeaderLayout)_rightTabs).AddCloseHandler(CloseTab);
+        ((ShellTabControl)_rightTabs).AddCloseHandler(CloseTab);
         RestoreOpenTabs();
         _split.Panel2.Controls.Add(_rightTabs);
         BuildNoTabsPanel();

@@ -95,7 +95,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
     private readonly CheckBox _chkLogDetails = new() { Text = L.T(S.IntegrationLogDetails), AutoSize = true };
     private readonly NumericUpDown _numLimit = new() { Minimum = 0, Maximum = 2000000000, Value = 0, ThousandsSeparator = true, Width = 110 };
     // grouped steps, a tab each; the run buttons sit below.
-    private readonly TabControl _steps = new IHeaderLayout { Dock = DockStyle.Fill };
+    private readonly TabControl _steps = new ShellTabControl { Dock = DockStyle.Fill };
     private readonly Button _btnPreview = UiBuilders.CreateSecondaryButton(L.T(S.IntegrationPreview)),
         _btnTest = UiBuilders.CreateSecondaryButton(L.T(S.CommonTest)),
         _btnSample = UiBuilders.CreateSecondaryButton(L.T(S.IntegrationSample)),

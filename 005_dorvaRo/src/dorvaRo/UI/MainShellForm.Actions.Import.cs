@@ -79,7 +79,7 @@ public sealed partial class MainShellForm
         // Safe to call multiple times: re-positioning is idempotent.
         internal void ApplyLeftHeaderLayout()
         {
-            ((IHeaderLayout)Owner._rightTabs).A(leftHeader.Top, leftHeader.Height);
+            ((ShellTabControl)Owner._rightTabs).PinToHeader(leftHeader.Top, leftHeader.Height);
         }
 
         internal void OnHeaderLayoutChanged(object sender, EventArgs e)

@@ -5,7 +5,7 @@ namespace DorvaRo.UI;
 /// closes too) and the handler decides whether the page goes; and its tab strip can be pinned to the top
 /// and height of a header beside it, so that the two read as one row.
 /// </summary>
-public class IHeaderLayout : TabControl
+public class ShellTabControl : TabControl
 {
     private const int CloseSize = 14;
     private Action<TabPage>? _close;
@@ -21,7 +21,7 @@ public class IHeaderLayout : TabControl
 
     /// <summary>Pins the tab strip to a header: it starts <paramref name="top"/> pixels down the parent and
     /// its tabs are <paramref name="height"/> pixels high.</summary>
-    public void A(int top, int height)
+    public void PinToHeader(int top, int height)
     {
         _top = top;
         if (height > 0 && ItemSize.Height != height)
