@@ -26,10 +26,10 @@ internal sealed class SeedDataForm : Form
 
     public bool Changed { get; private set; }
 
-    private readonly NumericUpDown _customers = CreateCountBox(J.Default.Customers, min: 1);
-    private readonly NumericUpDown _items = CreateCountBox(J.Default.Items, min: 1);
-    private readonly NumericUpDown _orders = CreateCountBox(J.Default.Orders, min: 1);
-    private readonly NumericUpDown _orderItems = CreateCountBox(J.Default.OrderItems, min: 0);
+    private readonly NumericUpDown _customers = CreateCountBox(DemoRowCounts.Default.Customers, min: 1);
+    private readonly NumericUpDown _items = CreateCountBox(DemoRowCounts.Default.Items, min: 1);
+    private readonly NumericUpDown _orders = CreateCountBox(DemoRowCounts.Default.Orders, min: 1);
+    private readonly NumericUpDown _orderItems = CreateCountBox(DemoRowCounts.Default.OrderItems, min: 0);
     private readonly Label _status = new()
     {
         Dock = DockStyle.Top,
@@ -148,10 +148,10 @@ internal sealed class SeedDataForm : Form
         return UiBuilders.CreateLabeledRow(label, box, note);
     }
 
-    private J ReadCounts() => new((int)_customers.Value, (int)_items.Value,
+    private DemoRowCounts ReadCounts() => new((int)_customers.Value, (int)_items.Value,
         (int)_orders.Value, (int)_orderItems.Value);
 
-    private void ApplyCounts(J counts)
+    private void ApplyCounts(DemoRowCounts counts)
     {
         _customers.Value = counts.Customers;
         _items.Value = counts.Items;
@@ -211,7 +211,7 @@ internal sealed class SeedDataForm : Form
 
     private void OnCountChanged(object? sender, EventArgs e) => UpdateTotal();
 
-    private void OnDefaults(object? sender, EventArgs e) => ApplyCounts(J.Default);
+    private void OnDefaults(object? sender, EventArgs e) => ApplyCounts(DemoRowCounts.Default);
 
     private async void OnCreateAsync(object? sender, EventArgs e) => await CreateAsync();
 
@@ -222,7 +222,7 @@ internal sealed class SeedDataForm : Form
             return;
         }
 
-        J counts = ReadCounts();
+        DemoRowCounts counts = ReadCounts();
         bool replacing = _configured;
         SetBusy(true);
         _progress.Maximum = (int)Math.Min(int.MaxValue, Math.Max(1, counts.Total));

@@ -17,8 +17,8 @@ internal static class SmokeTestRunner
     public static int Run(bool expandDemoData)
     {
         var counts = expandDemoData
-            ? new J(J.Default.Customers * 10, J.Default.Items * 10, J.Default.Orders * 10, J.Default.OrderItems * 10)
-            : J.Default;
+            ? new DemoRowCounts(DemoRowCounts.Default.Customers * 10, DemoRowCounts.Default.Items * 10, DemoRowCounts.Default.Orders * 10, DemoRowCounts.Default.OrderItems * 10)
+            : DemoRowCounts.Default;
         var dir = Path.Combine(Path.GetTempPath(), "dorvaro-benchmark-" + Process.GetCurrentProcess().Id);
         var source = Path.Combine(dir, DemoFiles.Source);
         var target = Path.Combine(dir, DemoFiles.Target);

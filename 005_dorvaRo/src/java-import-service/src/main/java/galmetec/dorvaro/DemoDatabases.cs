@@ -110,7 +110,7 @@ internal static class DemoDatabase
         settings.Save();
 
         if (create)
-            await SeedDemoProfilesAsync(settings, profiles, J.Default, false);
+            await SeedDemoProfilesAsync(settings, profiles, DemoRowCounts.Default, false);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ internal static class DemoDatabase
     /// profiles for both are added unless demo ones already exist, and the demo environment is added to
     /// the settings when it is not there yet.
     /// </summary>
-    public static async Task SeedDemoProfilesAsync(IAppSettings settings, IProfileService profiles, J? counts, bool clearTarget, IProgress<long>? progress = null, CancellationToken ct = default)
+    public static async Task SeedDemoProfilesAsync(IAppSettings settings, IProfileService profiles, DemoRowCounts? counts, bool clearTarget, IProgress<long>? progress = null, CancellationToken ct = default)
     {
         await Task.Run(() =>
         {
@@ -181,13 +181,13 @@ internal static class DemoDatabase
             foreach (var p in demo.Where(d => !File.Exists(d.DatabaseName)))
             {
                 Directory.CreateDirectory(Dir);
-                BuildDatabaseFile(p.DatabaseName, p.Name == SourceName ? J.Default : null, null, default);
+                BuildDatabaseFile(p.DatabaseName, p.Name == SourceName ? DemoRowCounts.Default : null, null, default);
             }
         });
     }
 
     /// <summary>Creates a file at <paramref name="path"/>, replacing any existing file with the schema (and, if <paramref name="counts"/> is set, the generated rows) — atomically: it builds a temporary file and renames it into place, so a cancel mid-generation can never leave a half-written database behind.</summary>
-    public static void BuildDatabaseFile(string path, J? counts, IProgress<long>? progress, CancellationToken ct)
+    public static void BuildDatabaseFile(string path, DemoRowCounts? counts, IProgress<long>? progress, CancellationToken ct)
     {
         var tmp = path + ".tmp";
         if (File.Exists(tmp))
@@ -222,7 +222,7 @@ internal static class DemoDatabase
         }
     }
 
-    private static void Populate(SqliteConnection con, J counts, IProgress<long>? progress, CancellationToken ct)
+    private static void Populate(SqliteConnection con, DemoRowCounts counts, IProgress<long>? progress, CancellationToken ct)
     {
         long done = 0;
         void Tick() { if (++done % 5000 == 0) { ct.ThrowIfCancellationRequested(); progress?.Report(done); } }
@@ -288,7 +288,7 @@ internal static class DemoDatabase
     }
 
     // Lines are spread evenly over the orders in id order, so each order's lines are contiguous.
-    private static long OrderFor(long line, J counts)
+    private static long OrderFor(long line, DemoRowCounts counts)
         => line * counts.Orders / Math.Max(1, counts.OrderItems) + 1;
 
     private static SqliteCommand Insert(SqliteConnection con, SqliteTransaction tx, string table, int columns)
