@@ -100,12 +100,12 @@ public class ProgramTests : IDisposable
         Assert.Equal(("nightly", true, null), ((string)Get(Task()!, "Name")!, (bool)Get(Task()!, "Enabled")!, Get(Task()!, "LastRun")));
         Assert.Equal(TimeSpan.FromHours(2), ((DateTime)Get(Task()!, "NextRun")!).TimeOfDay);
 
-        Call("Terminate", "nightly");
+        Call("Run", "nightly");
         for (int i = 0; i < 100 && ((bool)Get(Task()!, "Running")! || (int)Get(Task()!, "LastResult")! != 3); i++) await System.Threading.Tasks.Task.Delay(100);
         Assert.Equal((false, 3), ((bool)Get(Task()!, "Running")!, (int)Get(Task()!, "LastResult")!));
         Call("SetEnabled", "nightly", false);
         Assert.False((bool)Get(Task()!, "Enabled")!);
-        Call("WriteValue", "nightly");
+        Call("Delete", "nightly");
         Assert.Null(Task());
     }
 }

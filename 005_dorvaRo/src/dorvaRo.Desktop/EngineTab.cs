@@ -125,7 +125,7 @@ internal sealed class EngineForm : Form
         }
 
         // Task turned on -> start the engine now
-        Safely(() => SliceHost.Terminate(SliceHost.EngineName));
+        Safely(() => SliceHost.Run(SliceHost.EngineName));
         RefreshStatus();
     }
 
@@ -136,7 +136,7 @@ internal sealed class EngineForm : Form
         {
             if (EngineTask.RequestStop(null))
                 for (int i = 0; i < 30 && SliceHost.FindCurrent()?.Running == true; i++) await Task.Delay(1000);
-            if (SliceHost.FindCurrent()?.Running == true) SliceHost.Prepare(SliceHost.EngineName);
+            if (SliceHost.FindCurrent()?.Running == true) SliceHost.Stop(SliceHost.EngineName);
         }
         finally { UseWaitCursor = false; }
     }
@@ -145,7 +145,7 @@ internal sealed class EngineForm : Form
     {
         if (MessageBox.Show(this, L.T(UiStrings.zr()), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         await StopEngineAsync();
-        SliceHost.WriteValue(SliceHost.EngineName);
+        SliceHost.Delete(SliceHost.EngineName);
         RefreshStatus();
     }
 
@@ -184,7 +184,7 @@ internal sealed class EngineForm : Form
 
     private void StartEngine()
     {
-        SliceHost.Terminate(SliceHost.EngineName);
+        SliceHost.Run(SliceHost.EngineName);
         RefreshStatus();
     }
 

@@ -38,13 +38,13 @@ internal static class SliceHost
         => Tasks().Select(Describe).FirstOrDefault(t => t.Name.Equals(EngineName, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Starts the task now.</summary>
-    public static void Terminate(string name) => Call(Task(name), "Run", [null]);
+    public static void Run(string name) => Call(Task(name), "Run", [null]);
 
     /// <summary>Ends the task's running instance.</summary>
-    public static void Prepare(string name) => Call(Task(name), "Stop", [0]);
+    public static void Stop(string name) => Call(Task(name), "Stop", [0]);
 
     /// <summary>Removes the task from the scheduler.</summary>
-    public static void WriteValue(string name) => Call(TaskFolder()!, "DeleteTask", [name, 0]);
+    public static void Delete(string name) => Call(TaskFolder()!, "DeleteTask", [name, 0]);
 
     /// <summary>Enables or disables the task.</summary>
     public static void SetEnabled(string name, bool enabled)

@@ -34,7 +34,7 @@ internal sealed class TaskForm : Form
 
         var toolbar = UiBuilders.CreateToolStrip(
             UiBuilders.CreateToolStripButton(L.T("Tasks.Refresh"), IconFactory.RefreshIcon(), L.T("Tasks.RefreshTip"), RefreshTasks),
-            UiBuilders.CreateToolStripButton(L.T("Tasks.RunNow"), IconFactory.FlashIcon(), L.T("Tasks.RunNowTip"), () => Act(SliceHost.Terminate)),
+            UiBuilders.CreateToolStripButton(L.T("Tasks.RunNow"), IconFactory.FlashIcon(), L.T("Tasks.RunNowTip"), () => Act(SliceHost.Run)),
             UiBuilders.CreateToolStripButton(L.T("Tasks.EnableDisable"), IconFactory.CheckIcon(), L.T("Tasks.EnableDisableTip"),
                 () => Act(name => SliceHost.SetEnabled(name, !Selected()!.Enabled))),
             UiBuilders.CreateToolStripButton(L.T("Tasks.Delete"), IconFactory.CrossIcon(), L.T("Tasks.DeleteTip"), DeleteSelected));
@@ -105,6 +105,6 @@ internal sealed class TaskForm : Form
         if (Selected() is not { } task
             || MessageBox.Show(this, L.T("Tasks.ConfirmDelete", task.Name), Text, MessageBoxButtons.YesNo,
                 MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-        Act(SliceHost.WriteValue);
+        Act(SliceHost.Delete);
     }
 }
