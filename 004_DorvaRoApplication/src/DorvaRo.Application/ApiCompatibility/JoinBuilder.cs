@@ -57,7 +57,7 @@ internal static class JoinBuilder
                 sql.Append(joinCondition);
         }
 
-        return SqlPrettyPrinter.A(sql.ToString());
+        return SqlPrettyPrinter.FormatBody(sql.ToString());
     }
 
     /// <summary>

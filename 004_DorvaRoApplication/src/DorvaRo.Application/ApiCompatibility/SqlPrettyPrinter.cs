@@ -29,11 +29,11 @@ internal static class SqlPrettyPrinter
         if (string.IsNullOrWhiteSpace(sql))
             return sql;
         var body = SqlIdentifiers.SplitQueryHeader(sql, out var header);
-        return header + A(body);
+        return header + FormatBody(body);
     }
 
     /// <summary>Formats a statement that has no parameter header.</summary>
-    public static string A(string sql)
+    public static string FormatBody(string sql)
     {
         var s = new SqlSignature(sql ?? string.Empty, true);
         var n = s.Significant.Count;
