@@ -155,7 +155,7 @@ public static class PostbackTemplate
     /// <exception cref="JsonException">The rendered body is not valid JSON.</exception>
     public static byte[] Render(string template, IReadOnlyDictionary<string, object?> variables, IDictionary<string, object?> row, TransformContext? context)
     {
-        object? seed = variables.TryGetValue("now", out var uuid) ? uuid : null;
+        object? seed = variables.TryGetValue("now", out var now) ? now : null;
 
         StringBuilder shell = new(template.Length + 64);
         int copied = 0;
