@@ -3,7 +3,7 @@ using System.Collections;
 namespace DorvaRo.Domain.Entities;
 
 /// <summary>Shared column→slot layout for row shaping: built once per table and reused for
-/// every row, since the name→slot mapping is identical across rows (spec/02 §5 shaping).</summary>
+/// every row, since the name→slot mapping is identical across rows.</summary>
 public sealed class RowSchema
 {
     public int Width { get; }

@@ -35,10 +35,10 @@ public enum CheckpointKeyKind
 }
 
 /// <summary>
-/// Key-level checkpoint state for one inter-database migration table (spec/08 §2): the per-slice
+/// Key-level checkpoint state for one inter-database migration table: the per-slice
 /// analogue of v1's SQLite checkpoint store. Written once per committed batch; <c>Processed</c>,
 /// <c>Inserted</c> and <c>Updated</c> are cumulative over the whole run. Count/flag enrichment
-/// fields of v1's store are deliberately dropped (spec/08 §8.3).
+/// fields of v1's store are deliberately dropped.
 /// </summary>
 public sealed class SyncCheckpoint
 {
@@ -78,7 +78,7 @@ public sealed class SyncCheckpoint
     /// <summary>The correlation RunId of the sync run that wrote this checkpoint (empty when none).</summary>
     public string RunId { get; init; } = string.Empty;
 
-    /// <summary>A batch whose commit outcome is unknown (spec/08 §3.5), as a journal sub-kind name
+    /// <summary>A batch whose commit outcome is unknown, as a journal sub-kind name
     /// (<c>PendingSingle</c>/<c>PendingBulk</c>); empty when none is pending.</summary>
     public string PendingOperation { get; init; } = string.Empty;
 
@@ -104,7 +104,7 @@ public sealed class SyncCheckpoint
     /// <summary>
     /// Encode a key value (as <c>RawRow.KeyValue</c>/<c>BeginExclusive</c> delivers it) into its
     /// persisted text + type. <see langword="null"/> for a provider type the shipped providers
-    /// never deliver (callers treat that as an incomplete window, spec/08 §3.1).
+    /// never deliver (callers treat that as an incomplete window).
     /// </summary>
     /// <param name="key">The key value.</param>
     /// <returns>The encoded kind and text, or <see langword="null"/> for an unrecognized type.</returns>

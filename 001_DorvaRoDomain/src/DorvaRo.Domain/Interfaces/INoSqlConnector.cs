@@ -3,7 +3,7 @@ using DorvaRo.Domain.Entities;
 namespace DorvaRo.Domain.Interfaces;
 
 /// <summary>
-/// Capabilities the UI uses to adapt its affordances (F1 / rave 10.2). Returned by
+/// Capabilities the UI uses to adapt its affordances. Returned by
 /// <see cref="INoSqlConnector.Capabilities" />.
 /// </summary>
 public sealed record NoSqlCapabilities(
@@ -13,7 +13,7 @@ public sealed record NoSqlCapabilities(
     bool CheapCount,
     /// <summary>How the UI should label the identity column (e.g. "_id", "key").</summary>
     string KeyDescription,
-    /// <summary>The plain-language tool limitation (F20), or null when the tool is the full driver.</summary>
+    /// <summary>The plain-language tool limitation, or null when the tool is the full driver.</summary>
     string? Warning = null);
 
 /// <summary>
@@ -24,28 +24,28 @@ public sealed record NoSqlCapabilities(
 public sealed record NoSqlDocument(string Key, System.Text.Json.Nodes.JsonObject Body);
 
 /// <summary>
-/// The application-side connector seam for <b>NoSQL</b> targets (US6): the four-operation
+/// The application-side connector seam for <b>NoSQL</b> targets: the four-operation
 /// MongoDB abstraction (test-connection, list collections, count, read) plus a single-document
-/// fetch (SC-004) for the old/new-proof notice and the staging proof-of-write — kept OUT of
+/// fetch for the old/new-proof notice and the staging proof-of-write — kept OUT of
 /// <see cref="IDatabaseConnector" />, whose schema-less contract (no columns/FKs/relational
 /// export) a document store does not satisfy. An abstraction, never a driver type — the
-/// driver (and its BSON materialisation bound) lives behind this seam in Infrastructure (§4.1). (M6)
+/// driver (and its BSON materialisation bound) lives behind this seam in Infrastructure.
 /// </summary>
 public interface INoSqlConnector
 {
     /// <summary>Which target this connector speaks for — the selector keys on it so the two protocols stay strictly separated.</summary>
     DatabaseType Type { get; }
 
-    /// <summary>The capability flags the UI adapts its affordances from (F1 / rave 10.2).</summary>
+    /// <summary>The capability flags the UI adapts its affordances from.</summary>
     NoSqlCapabilities Capabilities { get; }
 
     /// <summary>Opens the client, pings the server, and reports pass/fail with latency; never throws.</summary>
     Task<ConnectionTestResult> TestAsync(ConnectionProfile profile, CancellationToken ct = default);
 
     /// <summary>
-    /// The collections in the database, ordered by name — the NoSQL analogue of objects.list
-    /// (SC-006). One level only: collection/object structure is not expanded into documents,
-    /// which would turn the count and the export into a recursive walk (plan §11 / M6).
+    /// The collections in the database, ordered by name — the NoSQL analogue of objects.list.
+    /// One level only: collection/object structure is not expanded into documents,
+    /// which would turn the count and the export into a recursive walk.
     /// </summary>
     Task<List<string>> ListCollectionsAsync(ConnectionProfile profile, CancellationToken ct = default);
 

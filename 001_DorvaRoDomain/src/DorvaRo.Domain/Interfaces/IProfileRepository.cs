@@ -5,8 +5,8 @@ namespace DorvaRo.Domain.Interfaces;
 /// <summary>
 /// CRUD persistence for <see cref="ConnectionProfile" />.
 /// <para>
-/// Lives in Domain so Application can depend on it without touching Infrastructure
-/// (Constitution §10). The JSON-backed implementation (<c>JsonProfileRepository</c>)
+/// Lives in Domain so Application can depend on it without touching Infrastructure.
+/// The JSON-backed implementation (<c>JsonProfileRepository</c>)
 /// lives in Infrastructure.
 /// </para>
 /// </summary>
@@ -14,7 +14,7 @@ public interface IProfileRepository
 {
     /// <summary>
     /// Number of persisted profiles whose password blob failed to unprotect at
-    /// load — a wrong/changed loader master key (F5.5). <c>0</c> for implementations
+    /// load — a wrong/changed loader master key. <c>0</c> for implementations
     /// with no secret material (the default; override where unreadability can occur).
     /// </summary>
     int UnreadableSecretCount => 0;

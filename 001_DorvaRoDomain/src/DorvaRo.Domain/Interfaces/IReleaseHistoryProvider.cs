@@ -2,7 +2,7 @@ using DorvaRo.Domain.Entities;
 
 namespace DorvaRo.Domain.Interfaces;
 
-/// <summary>Provides what each release contains, in the site's release-history format (REQUIREMENTS.md §18).</summary>
+/// <summary>Provides what each release contains, in the site's release-history format.</summary>
 public interface IReleaseHistoryProvider
 {
     Task<IReadOnlyList<ReleaseHistoryEntry>> GetAsync(CancellationToken cancellationToken = default);

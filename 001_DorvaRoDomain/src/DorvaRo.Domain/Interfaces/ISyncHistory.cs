@@ -2,7 +2,7 @@ using DorvaRo.Domain.Entities;
 
 namespace DorvaRo.Domain.Interfaces;
 
-/// <summary>Saves finished-run records (REQUIREMENTS.md §23) and reads them back.</summary>
+/// <summary>Saves finished-run records and reads them back.</summary>
 public interface ISyncHistory
 {
     /// <summary>Adds a run to the history.</summary>

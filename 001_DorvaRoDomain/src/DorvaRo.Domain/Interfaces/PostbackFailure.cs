@@ -2,11 +2,11 @@ namespace DorvaRo.Domain.Interfaces;
 
 /// <summary>
 /// A post-back that did not commit, reported by the inbound post-back listener on its failure
-/// observer (F3.4 / F5): the monitor-only <c>unprovable_write</c> — no key value to prove the write
+/// observer: the monitor-only <c>unprovable_write</c> — no key value to prove the write
 /// against — or an <c>ignored</c> event (unknown event id → dead-letter). The host wires that observer
 /// to write every such event durably as a circuit event, so an unprovable or unappliable write is
-/// visible and never dropped silently at the edge (SC-006). Carries the content identifiers, never
-/// the write's content (F24).
+/// visible and never dropped silently at the edge. Carries the content identifiers, never
+/// the write's content.
 /// </summary>
 public sealed record PostbackFailure(
     /// <summary>When the listener reached the verdict (UTC).</summary>
@@ -23,5 +23,5 @@ public sealed record PostbackFailure(
     string Operation,
     /// <summary>The edit deck's event id when the payload carried one (a verdict can arrive before any id check), null when absent.</summary>
     string? EventId,
-    /// <summary>Content-identifier reason (F24): <c>unprovable_write</c> or the <c>ignored</c> ladder token.</summary>
+    /// <summary>Content-identifier reason: <c>unprovable_write</c> or the <c>ignored</c> ladder token.</summary>
     string Reason);

@@ -16,7 +16,7 @@ namespace DorvaRo.UI;
 public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
 {
 
-    /// <summary>Parses a pasted cURL command into the REST destination fields (EP20.2).</summary>
+    /// <summary>Parses a pasted cURL command into the REST destination fields.</summary>
     void ImportCurlCommand()
     {
         var text = CommandDialog.PromptForCommand(FindForm());
@@ -93,7 +93,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
     }
 
     /// <summary>Imports a Protocol Buffers schema: fills the schema file and the full message type name, and
-    /// reports the repeated fields that hold the records when the hierarchy revealed them (EP60.2).</summary>
+    /// reports the repeated fields that hold the records when the hierarchy revealed them.</summary>
     void PickProtoMethod()
     {
         using var dialog = new ProtoImportForm(GetDestinationText(AIL.pE()), GetDestinationText(AIL.aCD()));
@@ -278,7 +278,7 @@ public sealed partial class IntegrationPanel : UserControl, IRunStatusSource
             source.FolderPattern = _txtPattern.Text.Trim();
             source.FolderRecursive = _chkRecursive.Checked;
             source.MessageColumn = _txtMessageColumn.Text.Trim();
-            // The per-record level is an editable list (EP60.3): typed text wins unless it is the first, stock entry.
+            // The per-record level is an editable list: typed text wins unless it is the first, stock entry.
             var customRowPer = _cboRowPer.SelectedIndex == 0 || _cboRowPer.Text == (string)_cboRowPer.Items[0]
                 ? AIL.af()
                 : _cboRowPer.Text.Trim();

@@ -9,11 +9,11 @@ namespace DorvaRo.Application.Services.Integration;
 /// Records из JSON: при JsonLines — по одному объекту на строку; иначе, если путь
 /// к коллекции пуст и первый непробельный символ == &apos;[&apos;, массив JSON-объектов
 /// читается потоково; в остальных случаях документ разбирается целиком, с CAP на
-/// размер (дизайн §3.4).
+/// размер.
 /// </summary>
 public static class JsonRecordReader
 {
-    /// <summary>Документ целиком в память — запрещено свыше этого (дизайн §3.4).</summary>
+    /// <summary>Документ целиком в память — запрещено свыше этого.</summary>
     public const long MaxWholeDocumentBytes = 256L * 1024 * 1024;
 
     // Защита от JSON-бомб: ограничение глубины вложенности.
