@@ -29,7 +29,7 @@ internal sealed class HtmlTableWriter : IRowWriter, IAsyncDisposable
     {
       NewLine = Resources.LocalizedStrings.Be()
     };
-    this._title = string.IsNullOrWhiteSpace(title) ? (string) null : title.Trim();
+    this._title = string.IsNullOrWhiteSpace(title) ? null : title.Trim();
     this._charset = encoding1.WebName;
   }
 

@@ -266,7 +266,7 @@ static bool CheckLicense(IServiceProvider x, JobLogWriter y, out string notice) 
     } catch { }
 
     if (!g.Current.Allows(Capability.Cli)) {
-        y.Write(L.T(((ILicenseGate)g).IsActivated ? UiStrings.xG() : onlineCheck is { Status: LicenseOnlineCheckStatus.Revoked } ? DescribeLicenseError(onlineCheck.ErrorCode) : g.NeedsOnlineConfirmation ? UiStrings.xf() : UiStrings.xF()));
+        y.Write(L.T(g.IsActivated ? UiStrings.xG() : onlineCheck is { Status: LicenseOnlineCheckStatus.Revoked } ? DescribeLicenseError(onlineCheck.ErrorCode) : g.NeedsOnlineConfirmation ? UiStrings.xf() : UiStrings.xF()));
         y.Flush();
         return false;
     }

@@ -67,10 +67,10 @@ internal static class DarkModeTheme
             return;
         }
         form.Load += (_, _) => ApplyToControl(form);
-        ((Control)form).HandleCreated += (_, _) =>
+        form.HandleCreated += (_, _) =>
         {
             int enabled = 1;
-            try { DwmSetWindowAttribute(((Control)form).Handle, DwmUseImmersiveDarkMode, ref enabled, 4); }
+            try { DwmSetWindowAttribute(form.Handle, DwmUseImmersiveDarkMode, ref enabled, 4); }
             catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { } // no dwmapi (Mono)
         };
     }

@@ -489,7 +489,7 @@ internal sealed class PostbackSettingsForm : Form
             {
                 // No key column or an empty table: column names alone still seed the example.
             }
-            return ((IReadOnlyList<string>)columns, seed);
+            return (columns, seed);
         };
 
     private async void OnSetMessageClick(object? sender, EventArgs e) => await EditMessageAsync();

@@ -25,7 +25,7 @@ public sealed partial class MainShellForm : Form
     {
         List<ConnectionProfile> profiles = await _profiles.GetAllAsync();
         HashSet<string> collapsedGroups = new HashSet<string>(
-            _tree.Nodes.Count > 0 ? GetTreeNodeNames() : (IEnumerable<string>)_settings.Current.CollapsedConnectionGroups,
+            _tree.Nodes.Count > 0 ? GetTreeNodeNames() : _settings.Current.CollapsedConnectionGroups,
             StringComparer.OrdinalIgnoreCase);
 
         _tree.BeginUpdate();

@@ -224,8 +224,8 @@ public sealed class TelemetryBootstrapper : IDisposable
 
         var deadline = Environment.TickCount + ShutdownMilliseconds + 500;
 
-        traceFlush.Join((int)Math.Max(0, deadline - Environment.TickCount));
-        metricFlush.Join((int)Math.Max(0, deadline - Environment.TickCount));
+        traceFlush.Join(Math.Max(0, deadline - Environment.TickCount));
+        metricFlush.Join(Math.Max(0, deadline - Environment.TickCount));
 
         // Last, once the final flush has had its say above.
         _events?.Dispose();

@@ -158,7 +158,7 @@ public static class CompareReport
           .Append(encode(explanation)).Append(H.R);
         // Cap the keys materialised in the page and in the IN(...) repro strings.
         var shown = keys.Keys.Take(MaxKeysInHtml).ToList();
-        if ((long)shown.Count < totalCount)
+        if (shown.Count < totalCount)
             sb.Append(H.BJ).Append(encode(keys.Machine
                     ? Localizer.T(T.ReportTruncatedListing, ((long)shown.Count).ToString(C.Number), totalCount.ToString(C.Number))
                     : Localizer.T(T.ReportTruncatedAllDivs, ((long)shown.Count).ToString(C.Number), totalCount.ToString(C.Number))))

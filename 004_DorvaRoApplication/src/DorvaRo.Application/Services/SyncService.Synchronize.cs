@@ -466,7 +466,7 @@ public sealed partial class SyncService : ISyncService
                     }
                     finally
                     {
-                        if (run.postback is not null) await ((IAsyncDisposable)run.postback).DisposeAsync();
+                        if (run.postback is not null) await run.postback.DisposeAsync();
                     }
                 }
                 finally { run.countCts?.Dispose(); }

@@ -225,7 +225,7 @@ public sealed partial class SyncService : ISyncService
                 Processed = processed + rowsInPage,
                 Inserted = inserted,
                 Updated = updated,
-                RowsPerSecond = (sw.Elapsed.TotalSeconds > 0) ? ((double)processed / sw.Elapsed.TotalSeconds) : 0
+                RowsPerSecond = (sw.Elapsed.TotalSeconds > 0) ? (processed / sw.Elapsed.TotalSeconds) : 0
             });
         }
 
