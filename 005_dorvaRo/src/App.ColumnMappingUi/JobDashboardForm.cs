@@ -18,7 +18,6 @@ internal sealed class JobDashboardForm : Form
     private readonly CancellationTokenSource _closing = new();
     private EngineSnapshot _state = new([], [], []);
     private bool _busy;
-    private bool _polling;
 
     public JobDashboardForm() : this(IEngineJobApi.Create()) { }
 
@@ -72,7 +71,7 @@ internal sealed class JobDashboardForm : Form
         Controls.Add(toolbar);
         Controls.Add(UiBuilders.CreateSectionHeader(Text, null));
         _unavailable.Text = L.T(Resources.UiStrings.QueueAdminUnavailable);
-        _timer.Tick += async (_, _) => { _polling = true; try { await RunBusyAsync(() => Task.CompletedTask); } finally { _polling = false; } };
+        _timer.Tick += async (_, _) => await RunBusyAsync(() => Task.CompletedTask, polling: true);
         Load += async (_, _) => { await RunBusyAsync(() => Task.CompletedTask); _timer.Start(); };
         FormClosed += (_, _) => { _timer.Dispose(); _closing.Cancel(); ( _view as IDisposable )?.Dispose(); };
     }
@@ -97,7 +96,7 @@ internal sealed class JobDashboardForm : Form
         Controls = { grid, new Label { Dock = DockStyle.Top, Height = 24, Text = L.T(title), Font = new Font(L.UiFont, 9.5f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft } }
     };
 
-    private async Task RunBusyAsync(Func<Task> action)
+    private async Task RunBusyAsync(Func<Task> action, bool polling = false)
     {
         if (_busy || IsDisposed) return;
         _busy = true;
@@ -117,7 +116,7 @@ internal sealed class JobDashboardForm : Form
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or ArgumentException or IOException)
         {
             ShowUnavailable(true);
-            if (!_polling) UiBuilders.ShowError(this, L.T(Resources.UiStrings.QueueAdminActionFailed, ex.Message));
+            if (!polling) UiBuilders.ShowError(this, L.T(Resources.UiStrings.QueueAdminActionFailed, ex.Message));
         }
         finally { _busy = false; }
     }
