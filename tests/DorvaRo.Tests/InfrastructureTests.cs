@@ -182,6 +182,20 @@ public class InfrastructureTests : IDisposable
         }
     }
 
+    private sealed class ManifestHandler(string json) : System.Net.Http.HttpMessageHandler
+    {
+        protected override Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new System.Net.Http.StringContent(json) });
+    }
+
+    [Fact]
+    public async Task Update_check_reports_a_build_with_a_later_timestamp_revision_as_newer()
+    {
+        var http = new System.Net.Http.HttpClient(new ManifestHandler("{\"version\":\"17.2.8.202507171234\",\"exe\":{\"sha256\":\"00\",\"size\":1}}"));
+        var result = await new DorvaRo.Infrastructure.Update.HttpUpdateChecker("17.2.8.202507171000", http, "http://127.0.0.1/latest.json").CheckAsync();
+        Assert.Equal((true, "17.2.8.202507171234"), (result.Available, result.LatestVersion));
+    }
+
     [Fact]
     public void Dialects_quote_page_and_upsert_in_their_engines_syntax()
     {

@@ -23,7 +23,7 @@ public static class ReleaseVersion
             trimmed = trimmed[..dash];
 
         return TryParse(trimmed, out var parsed)
-            ? parsed.ToString()
+            ? $"{parsed.Major}.{parsed.Minor}.{parsed.Patch}" + (parsed.Revision < 0 ? "" : "." + parsed.Revision)
             : StringTable.Text18();
     }
 
@@ -33,7 +33,7 @@ public static class ReleaseVersion
         var cur = Normalize(current);
         if (!TryParse(c, out var cv) || !TryParse(cur, out var curv))
             return false;
-        return cv > curv;
+        return cv.CompareTo(curv) > 0;
     }
 
     /// <summary>Total ordering over normalized versions, e.g.
@@ -50,7 +50,7 @@ public static class ReleaseVersion
     /// (no whitespace or signs). The revision is kept only when it is a
     /// plain number.
     /// </summary>
-    private static bool TryParse(string? version, out System.Version parsed)
+    private static bool TryParse(string? version, out (int Major, int Minor, int Patch, long Revision) parsed)
     {
         var parts = (version ?? string.Empty).Split('.');
         var major = ParseSegment(parts, 0);
@@ -58,17 +58,17 @@ public static class ReleaseVersion
         var patch = ParseSegment(parts, 2);
         if (major < 0 || minor < 0 || patch < 0)
         {
-            parsed = new System.Version(0, 0, 0);
+            parsed = (0, 0, 0, -1);
             return false;
         }
 
-        int revision = 0;
+        long revision = 0;
         var hasRevision = parts.Length > 3 &&
-                          int.TryParse(parts[3], NumberStyles.None, CultureInfo.InvariantCulture, out revision) &&
+                          long.TryParse(parts[3], NumberStyles.None, CultureInfo.InvariantCulture, out revision) &&
                           revision >= 0;
         parsed = hasRevision
-            ? new System.Version(major, minor, patch, revision)
-            : new System.Version(major, minor, patch);
+            ? (major, minor, patch, revision)
+            : (major, minor, patch, -1);
         return true;
     }
 
