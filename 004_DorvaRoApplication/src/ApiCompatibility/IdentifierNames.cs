@@ -21,7 +21,7 @@ internal static class IdentifierNames
         }
 
         var result = sb.ToString();
-        if (!char.IsLetter(result[0]) && result[0] != '_')
+        if ((!char.IsLetter(result[0]) && result[0] != '_') || !new Microsoft.CSharp.CSharpCodeProvider().IsValidIdentifier(result))
         {
             return "_" + result;
         }
