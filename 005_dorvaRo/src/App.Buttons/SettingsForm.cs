@@ -500,9 +500,6 @@ internal sealed class SettingsForm : Form
     private void Save()
     {
         var settings = _settings.Current;
-        settings.Environments = _envEditor.Result();
-        settings.Smtp = BuildSmtpSettings(settings.Smtp);
-
         var webhookSuccess = _hookOk.Text.Trim();
         var webhookFail = _hookFail.Text.Trim();
         foreach (var candidateUrl in (string?[])[webhookSuccess, webhookFail])
@@ -514,8 +511,6 @@ internal sealed class SettingsForm : Form
                 return;
             }
         }
-        settings.Webhooks = (webhookSuccess.Length > 0 || webhookFail.Length > 0)
-            ? new WebhookSettings { OnSuccessUrl = webhookSuccess, OnFailureUrl = webhookFail } : null;
 
         // OTEL: an enabled-but-unusable endpoint would silently break tracing at startup, so refuse.
         if (_otelEnabled.Checked && !TelemetryBootstrapper.TryParseEndpoint(_telemetry.Endpoint, out _))
@@ -524,8 +519,6 @@ internal sealed class SettingsForm : Form
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        _telemetry.Enabled = _otelEnabled.Checked;
-        settings.Telemetry = _telemetry.Enabled || TelemetryBootstrapper.TryParseEndpoint(_telemetry.Endpoint, out _) ? _telemetry : null;
         var newWork = _workRow.Enabled ? ResolveFolder(_workRow) : settings.WorkFolder;
         var newTemp = _tempRow.Enabled ? ResolveFolder(_tempRow) : settings.TempFolder;
 
@@ -543,6 +536,12 @@ internal sealed class SettingsForm : Form
                 return;
             }
         }
+        settings.Environments = _envEditor.Result();
+        settings.Smtp = BuildSmtpSettings(settings.Smtp);
+        settings.Webhooks = (webhookSuccess.Length > 0 || webhookFail.Length > 0)
+            ? new WebhookSettings { OnSuccessUrl = webhookSuccess, OnFailureUrl = webhookFail } : null;
+        _telemetry.Enabled = _otelEnabled.Checked;
+        settings.Telemetry = _telemetry.Enabled || TelemetryBootstrapper.TryParseEndpoint(_telemetry.Endpoint, out _) ? _telemetry : null;
         settings.WorkFolder = newWork;
         settings.TempFolder = newTemp;
         settings.RunLogRetentionDays = _chkRetention.Checked ? (int)_numRetention.Value : 0;
