@@ -88,7 +88,7 @@ public sealed class OracleDialect : SqlDialectBase
         "SELECT c.COLUMN_NAME AS Name, c.DATA_TYPE AS DataType, c.CHAR_LENGTH AS MaxLength, " +
         "c.DATA_PRECISION AS NumericPrecision, c.DATA_SCALE AS NumericScale, " +
         "CASE WHEN c.NULLABLE = 'Y' THEN 1 ELSE 0 END AS IsNullable " +
-        "FROM ALL_TAB_COLUMNS c WHERE c.TABLE_NAME = :tableName ORDER BY c.COLUMN_ID";
+        "FROM ALL_TAB_COLUMNS c WHERE c.TABLE_NAME = :tableName AND c.OWNER = NVL(:schemaName, c.OWNER) ORDER BY c.COLUMN_ID";
 
     public override string BuildGetForeignKeyColumns(string tableName) =>
         "SELECT column_name FROM user_cons_columns " +
