@@ -158,8 +158,19 @@ public class ApplicationTests : IDisposable
             });
             Assert.True(result.Success, result.Message);
             Assert.Equal((1, 1, 1, 3), (result.MissingInDestinationCount, result.MissingInSourceCount, result.MismatchedCount, result.MatchedCount));
+            var keys = Path.Combine(_dir, "keys");
+            foreach (var (profile, table) in new[] { (source, left), (target, right) })
+            {
+                await _providers.GetProvider(profile.Type).ExecuteDdlAsync(profile, $"CREATE TABLE {table}k (id INT NOT NULL, name VARCHAR(40) NOT NULL, PRIMARY KEY (id, name))");
+                await _providers.GetProvider(profile.Type).ExecuteDdlAsync(profile, $"INSERT INTO {table}k SELECT id, name FROM {table}");
+            }
+            await new CompareService(_repo, _providers).CompareAsync(new CompareOperation
+            {
+                SourceProfileId = source.Id, TargetProfileId = target.Id, SourceTableName = left + "k", DestTableName = right + "k", KeyColumn = "id", KeysFileBase = keys
+            });
+            Assert.Equal(new[] { "(2,'n2')", "(4,'n4')" }, DivergentKeysFile.ReadLiterals(keys + ".dest.json").OrderBy(k => k));
         }
-        finally { await provider.ExecuteDdlAsync(target, $"DROP TABLE {right}"); }
+        finally { await provider.ExecuteDdlAsync(target, $"DROP TABLE {right}"); await provider.ExecuteDdlAsync(target, $"DROP TABLE IF EXISTS {right}k"); }
     }
 
     [Fact]
@@ -205,7 +216,7 @@ public class ApplicationTests : IDisposable
         var table = "a_" + Guid.NewGuid().ToString("N").Substring(0, 8);
         var provider = _providers.GetProvider(source.Type);
         await provider.ExecuteDdlAsync(source, $"CREATE TABLE {table} (id BIGINT NOT NULL PRIMARY KEY, n INT, name VARCHAR(40), amount NUMERIC(10,2), "
-            + "f DOUBLE PRECISION, active BOOLEAN, born TIMESTAMP, g UUID, b BYTEA)");
+            + "f DOUBLE PRECISION, active BOOLEAN, born TIMESTAMP, g UUID, b BYTEA, \"default\" INT)");
         try
         {
             var code = await new ExportService(_repo, _providers).GenerateAsync(new ExportOperation
@@ -214,7 +225,7 @@ public class ApplicationTests : IDisposable
             });
             var lines = code.Split('\n').Select(l => string.Join(" ", l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))).ToList();
             var parameters = lines.Skip(lines.IndexOf("public sealed record peopleRecord") + 2).TakeWhile(l => l != ");");
-            Assert.Equal(new[] { "long id,", "int? n,", "string name,", "decimal? amount,", "double? f,", "bool? active,", "DateTime? born,", "Guid? g,", "byte[] b" }, parameters);
+            Assert.Equal(new[] { "long id,", "int? n,", "string name,", "decimal? amount,", "double? f,", "bool? active,", "DateTime? born,", "Guid? g,", "byte[] b,", "int? _default" }, parameters);
         }
         finally { await provider.ExecuteDdlAsync(source, $"DROP TABLE {table}"); }
     }

@@ -31,5 +31,5 @@ public static class SqlKeyLiteral
 	/// row literal with one SQL literal per component; a single key is returned unchanged.
 	/// </summary>
 	public static string Tuplify(string norm)
-		=> norm.Contains('\u001F') ? "ROW(" + string.Join(",", norm.Split('\u001F').Select(For)) + ")" : norm;
+		=> norm.Contains('\u001F') ? "(" + string.Join(",", norm.Split('\u001F').Select(For)) + ")" : norm;
 }
