@@ -7,6 +7,8 @@ namespace ApiCompatibility;
 /// </summary>
 internal static class IdentifierNames
 {
+    private static readonly Microsoft.CSharp.CSharpCodeProvider CSharp = new();
+
     public static string Sanitize(string name)
     {
         if (string.IsNullOrWhiteSpace(name))
@@ -21,7 +23,7 @@ internal static class IdentifierNames
         }
 
         var result = sb.ToString();
-        if ((!char.IsLetter(result[0]) && result[0] != '_') || !new Microsoft.CSharp.CSharpCodeProvider().IsValidIdentifier(result))
+        if ((!char.IsLetter(result[0]) && result[0] != '_') || !CSharp.IsValidIdentifier(result))
         {
             return "_" + result;
         }
