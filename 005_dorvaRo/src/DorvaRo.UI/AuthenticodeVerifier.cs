@@ -66,6 +66,7 @@ namespace DorvaRo.UI
             try
             {
                 Marshal.StructureToPtr(file, filePointer, false);
+                // No UI (2), a file (1), no revocation check (0x10).
                 var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, File = filePointer, ProviderFlags = 0x10 };
                 return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data);
             }
